@@ -1,0 +1,163 @@
+using GalneRen.Nucleo.Dominio.Entidades;
+using GalneRen.Nucleo.Contratos;
+using GalneRen.Nucleo.Resultados;
+
+namespace GalneRen.Nucleo.Servicios;
+
+public class ServicioAtajosCobro : IServicioAtajosCobro
+{
+    private readonly IRepositorioAtajosTeclado _repositorio;
+    private readonly IServicioFormaPago _servicioFormaPago;
+
+    public ServicioAtajosCobro(IRepositorioAtajosTeclado repositorio, IServicioFormaPago servicioFormaPago = null)
+    {
+        _repositorio = repositorio;
+        _servicioFormaPago = servicioFormaPago;
+    }
+
+    public async Task<ResultadoOperacion<ConfiguracionAtajosCobro>> ObtenerConfiguracionAsync(string negocioId)
+    {
+        try
+        {
+            // A blank shop id returns the factory defaults as a success and never touches the
+            // repository. Saving with a blank id fails instead.
+            if (string.IsNullOrWhiteSpace(negocioId))
+                return ResultadoOperacion<ConfiguracionAtajosCobro>.Exito(ConfiguracionAtajosCobro.CrearPredeterminada());
+
+            // Inicialización perezosa de los atajos predeterminados.
+            await _repositorio.SembrarPredeterminadosSiNoExistenAsync(negocioId);
+
+            var atajosPOS = await _repositorio.ListarPorContextoAsync(negocioId, "POS_GLOBAL");
+            var atajosModal = await _repositorio.ListarPorContextoAsync(negocioId, "POS_MODAL_COBRO");
+
+            // Both contexts are merged into one list so a single configuration object holds the
+            // sales screen and payment dialog keys.
+            var config = ConfiguracionAtajosCobro.DesdeLista(atajosPOS.Concat(atajosModal));
+
+            return ResultadoOperacion<ConfiguracionAtajosCobro>.Exito(config);
+        }
+        catch (Exception ex)
+        {
+            // Unexpected errors are tagged Error, while rejected input is tagged Fallo, so callers
+            // can tell them apart.
+            return ResultadoOperacion<ConfiguracionAtajosCobro>.Falla(
+                "Error al cargar la configuración de atajos: " + ex.Message, EtiquetasOperacion.Error);
+        }
+    }
+
+    public async Task<ResultadoOperacion<bool>> GuardarConfiguracionAsync(string negocioId, ConfiguracionAtajosCobro config)
+    {
+        try
+        {
+            if (string.IsNullOrWhiteSpace(negocioId))
+                return ResultadoOperacion<bool>.Falla("Negocio no válido.", EtiquetasOperacion.Fallo);
+
+            // The configuration's own collision check runs before the payment dialog check, and
+            // its message is returned unchanged.
+            var error = config.ValidarColisiones();
+            if (!string.IsNullOrEmpty(error))
+                return ResultadoOperacion<bool>.Falla(error, EtiquetasOperacion.Fallo);
+
+            // ⚙️ Dentro del Modal Cobrar NO puede haber la misma tecla repetida.
+            // Tarjeta y A Crédito se omiten cuando están vacíos.
+            var asignacionesModal = new List<(string Tecla, string Accion)>
+            {
+                (config.ModalConfirmar, "Confirmar Venta (POS_MODAL_COBRO)")
+            };
+            // Blank Tarjeta or A Crédito keys are left out so that two empty keys are not reported
+            // as a duplicate. Confirmar is always added, even when blank.
+            if (!string.IsNullOrWhiteSpace(config.ModalTarjeta)) asignacionesModal.Add((config.ModalTarjeta, "Tarjeta (POS_MODAL_COBRO)"));
+            if (!string.IsNullOrWhiteSpace(config.ModalCredito)) asignacionesModal.Add((config.ModalCredito, "A Crédito (POS_MODAL_COBRO)"));
+
+            // Keys are compared after trimming and ignoring case, so "F5" and " f5" count as the
+            // same key. The message shows the trimmed key of the first entry in the group.
+            var duplicadoModal = asignacionesModal
+                .GroupBy(p => p.Tecla.Trim(), StringComparer.OrdinalIgnoreCase)
+                .FirstOrDefault(g => g.Count() > 1);
+
+            if (duplicadoModal != null)
+            {
+                var etiquetas = string.Join(", ", duplicadoModal.Select(a => $"'{a.Accion}'"));
+                return ResultadoOperacion<bool>.Falla(
+                    $"Tecla duplicada en el Modal Cobrar: la tecla '{duplicadoModal.Key}' está asignada a varias acciones ({etiquetas}). Use una tecla distinta para cada acción.",
+                    EtiquetasOperacion.Fallo);
+            }
+
+            var atajosAValidar = new[]
+            {
+                // POS_GLOBAL — un caso por cada acción, con su nombre actual.
+                ("POS_GLOBAL", "Cobrar", config.Cobrar),
+                ("POS_GLOBAL", "Buscar Artículo", config.BuscarArticulo),
+                ("POS_GLOBAL", "Artículo Común", config.ArticuloComun),
+                ("POS_GLOBAL", "Historial de Tickets", config.HistorialTickets),
+                ("POS_GLOBAL", "En Espera", config.EnEspera),
+                ("POS_GLOBAL", "Entrada de Efectivo", config.EntradaEfectivo),
+                ("POS_GLOBAL", "Salida por Gasto", config.SalidaGasto),
+                ("POS_GLOBAL", "Báscula", config.Bascula),
+                ("POS_GLOBAL", "Verificador de Precios", config.VerificadorPrecios),
+                ("POS_GLOBAL", "Cancelar Ticket", config.CancelarTicket),
+                ("POS_GLOBAL", "Bloquear Terminal", config.Bloquear),
+                ("POS_GLOBAL", "Devolver Envases", config.DevolucionEnvases),
+                ("POS_GLOBAL", "Devolver Venta", config.DevolucionVenta),
+
+                // Modal Cobrar (POS_MODAL_COBRO).
+                ("POS_MODAL_COBRO", "Tarjeta", config.ModalTarjeta),
+                ("POS_MODAL_COBRO", "A Crédito", config.ModalCredito),
+                ("POS_MODAL_COBRO", "Confirmar Venta", config.ModalConfirmar)
+            };
+
+            // Each shortcut is checked and then written before the next one is looked at. A
+            // rejection returns at once, and shortcuts earlier in the array have already been
+            // written by then.
+            foreach (var (ctx, accion, tecla) in atajosAValidar)
+            {
+                // The action name and context are passed along with the key, presumably so the
+                // action's own current key is not reported as taken by another function.
+                if (await _repositorio.TeclaOcupadaAsync(negocioId, tecla, ctx, accion))
+                    return ResultadoOperacion<bool>.Falla(
+                        $"La combinación '{tecla}' ya está asignada a otra función en este contexto.", EtiquetasOperacion.Fallo);
+
+                await _repositorio.ActualizarTeclaAsync(negocioId, accion, ctx, tecla);
+            }
+
+            return ResultadoOperacion<bool>.Exito(true, "Configuración de atajos guardada exitosamente.");
+        }
+        catch (Exception ex)
+        {
+            return ResultadoOperacion<bool>.Falla("Error al guardar la configuración: " + ex.Message, EtiquetasOperacion.Error);
+        }
+    }
+
+    public async Task<ResultadoOperacion<ConfiguracionAtajosCobro>> RestablecerPredeterminadosAsync(string negocioId)
+    {
+        try
+        {
+            if (string.IsNullOrWhiteSpace(negocioId))
+                return ResultadoOperacion<ConfiguracionAtajosCobro>.Exito(ConfiguracionAtajosCobro.CrearPredeterminada());
+
+            // Each context is reset by its own call, so the sales screen is reset before the
+            // payment dialog.
+            await _repositorio.RestablecerPredeterminadosAsync(negocioId, "POS_GLOBAL");
+            await _repositorio.RestablecerPredeterminadosAsync(negocioId, "POS_MODAL_COBRO");
+
+            // The defaults are built in memory and not read back from the repository.
+            return ResultadoOperacion<ConfiguracionAtajosCobro>.Exito(
+                ConfiguracionAtajosCobro.CrearPredeterminada(), "Atajos restablecidos a los valores de fábrica.");
+        }
+        catch (Exception ex)
+        {
+            return ResultadoOperacion<ConfiguracionAtajosCobro>.Falla(
+                "Error al restablecer predeterminados: " + ex.Message, EtiquetasOperacion.Error);
+        }
+    }
+
+    public async Task<IEnumerable<string>> ObtenerAtajosOcupadosAsync(string negocioId)
+    {
+        if (string.IsNullOrWhiteSpace(negocioId))
+            return Array.Empty<string>();
+
+        var pos = await _repositorio.ListarPorContextoAsync(negocioId, "POS_GLOBAL");
+        // Only sales screen keys are listed; payment dialog keys and blank keys are not returned.
+        return pos.Select(c => c.Tecla).Where(t => !string.IsNullOrWhiteSpace(t));
+    }
+}

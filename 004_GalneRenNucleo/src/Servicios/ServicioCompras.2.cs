@@ -1,0 +1,287 @@
+using Microsoft.Extensions.DependencyInjection;
+using GalneRen.Nucleo.Contratos;
+using GalneRen.Nucleo.Dominio.DTOs;
+using GalneRen.Nucleo.Dominio.Entidades;
+using GalneRen.Nucleo.Dominio.Enumeraciones;
+using GalneRen.Nucleo.Resultados;
+using GalneRen.Nucleo.Utilidades;
+
+namespace GalneRen.Nucleo.Servicios;
+
+/// <summary>
+/// Logica de negocio para el modulo de Compras.
+/// </summary>
+public partial class ServicioCompras : IServicioCompras
+{
+    // ================================================================================================
+    // ANULACION DE ORDENES
+    // ================================================================================================
+
+    public async Task<ResultadoOperacion<bool>> AnularOrdenAsync(string ordenCompraId, string? motivoAnulacion)
+    {
+        if (string.IsNullOrWhiteSpace(ordenCompraId))
+        {
+            return ResultadoOperacion<bool>.Falla(GalneRen.Nucleo.Textos.Servicios.Mx016, GalneRen.Nucleo.Textos.CodigosError.Validacion);
+        }
+
+        // 1) Obtener orden para reversar inventario.
+        OrdenCompra? orden = await OrdenesCompras.ObtenerOrdenPorIdAsync(ordenCompraId);
+        if (orden == null)
+        {
+            return ResultadoOperacion<bool>.Falla(GalneRen.Nucleo.Textos.Servicios.Mx017, GalneRen.Nucleo.Textos.CodigosError.NoEncontrado);
+        }
+
+        if (string.Equals(orden.Estado, EstadoOrdenCompra.Cancelada.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase))
+        {
+            return ResultadoOperacion<bool>.Falla(GalneRen.Nucleo.Textos.Servicios.Mx018, GalneRen.Nucleo.Textos.CodigosError.ReglaNegocio);
+        }
+
+        IEnumerable<DetalleOrdenCompra> detallesEnumerable =
+            await OrdenesCompras.ObtenerDetallesOrdenAsync(ordenCompraId);
+        List<DetalleOrdenCompra> detalles = detallesEnumerable.ToList();
+
+        if (!detalles.Any())
+        {
+            return ResultadoOperacion<bool>.Falla(GalneRen.Nucleo.Textos.Servicios.Mx019, GalneRen.Nucleo.Textos.CodigosError.Validacion);
+        }
+
+        // 2) Usuario ejecutor
+        string sucursalId = orden.SucursalId;
+        // The current user is recorded as the one voiding the order; without one, the order's own
+        // user is used instead.
+        string usuarioId = string.IsNullOrWhiteSpace(UsuarioActual.UsuarioId)
+            ? orden.UsuarioId
+            : UsuarioActual.UsuarioId;
+
+        // A blank reason is replaced by a default text, so the movement note and the order notes
+        // always carry some reason.
+        string motivoLimpio = string.IsNullOrWhiteSpace(motivoAnulacion)
+            ? GalneRen.Nucleo.Textos.Servicios.Mx020
+            : motivoAnulacion.Trim();
+
+        // 3) Verificar que cada producto tenga stock suficiente para revertir.
+        // Las ordenes en borrador nunca aplicaron entrada de inventario, asi que se omiten reversas.
+        string estadoOrden = orden.Estado?.Trim();
+        // Draft orders never added stock, so they skip the age limit, the stock check, the
+        // reversal and the stock notification, and are only marked cancelled.
+        bool esBorradorOrden = string.Equals(
+            estadoOrden,
+            EstadoOrdenCompra.Borrador.ObtenerDescripcion(),
+            StringComparison.OrdinalIgnoreCase);
+
+        if (!esBorradorOrden)
+        {
+            // FechaCompra is compared with UtcNow, so it must be stored in UTC; an order older
+            // than 30 days, counting fractions of a day, cannot be voided.
+            TimeSpan antiguedad = DateTime.UtcNow - orden.FechaCompra;
+            if (antiguedad.TotalDays > 30)
+            {
+                string fechaOrden = orden.FechaCompra.AFechaLocal().ToString(GalneRen.Nucleo.Textos.General.GN09);
+                return ResultadoOperacion<bool>.Falla(
+                    $"{GalneRen.Nucleo.Textos.Servicios.Mx021}{fechaOrden}{GalneRen.Nucleo.Textos.Servicios.Mx022}",
+                    GalneRen.Nucleo.Textos.CodigosError.ReglaNegocio);
+            }
+        }
+
+        // Every line is checked before any reversal is written, so a shortage on one product
+        // leaves stock untouched for all of them rather than reversing only part of the order.
+        if (!esBorradorOrden)
+        {
+            IEnumerable<DtoDetalleOrdenCompra> detallesConNombreEnumerable =
+                await OrdenesCompras.ObtenerDetallesConProductoAsync(ordenCompraId);
+
+            List<DtoDetalleOrdenCompra> detallesConNombre = detallesConNombreEnumerable.ToList();
+
+            // ToDictionary throws on a repeated ProductoId, so an order holding the same product
+            // on two lines fails here before any stock is reversed.
+            var nombrePorProducto = detallesConNombre.ToDictionary(d => d.ProductoId, d => d.NombreProducto);
+            var faltantes = new List<string>();
+            foreach (DetalleOrdenCompra detalle in detalles)
+            {
+                decimal stockActual = await Inventarios.ObtenerCantidadActualAsync(sucursalId, detalle.ProductoId);
+                // Each line is compared on its own against current stock; two lines for the same
+                // product are not added together before the comparison.
+                if (stockActual < detalle.Cantidad)
+                {
+                    string nombre = nombrePorProducto.TryGetValue(detalle.ProductoId, out string? n) && !string.IsNullOrWhiteSpace(n)
+                        ? n : detalle.ProductoId;
+                    faltantes.Add($"{nombre} (se requiere {detalle.Cantidad:0.##} y hay {stockActual:0.##})");
+                }
+            }
+
+            if (faltantes.Any())
+            {
+                string lista = string.Join(GalneRen.Nucleo.Textos.Servicios.Mx023, faltantes);
+                return ResultadoOperacion<bool>.Falla(
+                    $"{GalneRen.Nucleo.Textos.Servicios.Mx024}{lista}{GalneRen.Nucleo.Textos.Servicios.Mx025}",
+                    GalneRen.Nucleo.Textos.CodigosError.ReglaNegocio);
+            }
+
+            // 4) Procesar reversas
+            foreach (DetalleOrdenCompra detalle in detalles)
+            {
+                // Stock is read again rather than reused from the check, so CantidadAntes reflects
+                // any change made by a previous line in this loop.
+                decimal stockActual = await Inventarios.ObtenerCantidadActualAsync(sucursalId, detalle.ProductoId);
+                // Floored at zero so the recorded after-quantity is never negative; with stock 8
+                // and quantity 5 it is 3.
+                decimal stockDespuesResta = Math.Max(0m, stockActual - detalle.Cantidad);
+
+                var movimientoReversa = new MovimientoInventario
+                {
+                    MovimientoId = Guid.NewGuid().ToString(GalneRen.Nucleo.Textos.Servicios.Mx026),
+                    SucursalId = sucursalId,
+                    ProductoId = detalle.ProductoId,
+                    Tipo = TipoMovimientoInventario.Salida.ObtenerDescripcion(), // reversa logica: salida
+                    Cantidad = detalle.Cantidad,
+                    CantidadAntes = stockActual,
+                    CantidadDespues = stockDespuesResta,
+                    ReferenciaId = orden.Folio,
+                    UsuarioId = usuarioId,
+                    Nota = $"{GalneRen.Nucleo.Textos.Servicios.Mx027}{orden.Folio}{GalneRen.Nucleo.Textos.Servicios.Mx028}{motivoLimpio}",
+                    OcurridoEn = DateTime.UtcNow
+                };
+
+                // Each movement is saved as soon as it is built, so a failure partway leaves
+                // earlier lines already reversed while the order is still not cancelled.
+                await Inventarios.RegistrarMovimientoYAjustarStockAsync(movimientoReversa);
+            }
+        }
+
+        // 5) Marcar la orden como cancelada
+        string notas = string.IsNullOrWhiteSpace(orden.Notas)
+            ? $"{GalneRen.Nucleo.Textos.Servicios.Mx029}{motivoLimpio}{GalneRen.Nucleo.Textos.Servicios.Mx030}"
+            : $"{orden.Notas}{GalneRen.Nucleo.Textos.Servicios.Mx029Anexo}{motivoLimpio}{GalneRen.Nucleo.Textos.Servicios.Mx030}";
+
+        bool actualizado = await OrdenesCompras.ActualizarEstadoOrdenAsync(
+            ordenCompraId,
+            EstadoOrdenCompra.Cancelada.ObtenerDescripcion(),
+            notas);
+
+        // By this point stock has already been reversed, so a failed status update leaves the
+        // order active with its stock removed.
+        if (!actualizado)
+        {
+            return ResultadoOperacion<bool>.Falla(GalneRen.Nucleo.Textos.Servicios.Mx031, GalneRen.Nucleo.Textos.CodigosError.ErrorActualizacion);
+        }
+
+        if (!esBorradorOrden)
+        {
+            // Only non-draft orders touched stock, so only they announce a stock change.
+            ServicioNotificacionState?.NotificarStockModificado();
+        }
+
+        string mensaje = esBorradorOrden
+            ? $"{GalneRen.Nucleo.Textos.Servicios.Mx032}{orden.Folio}{GalneRen.Nucleo.Textos.Servicios.Mx033}"
+            : $"{GalneRen.Nucleo.Textos.Servicios.Mx034}{orden.Folio}{GalneRen.Nucleo.Textos.Servicios.Mx035}";
+
+        return ResultadoOperacion<bool>.Exito(true, mensaje);
+    }
+
+    // ================================================================================================
+    // CORRECCION DE COSTOS
+    // ================================================================================================
+
+    public async Task<ResultadoOperacion<bool>> CorregirCostosOrdenAsync(
+        string ordenCompraId,
+        List<DtoItemCorregirCosto> itemsCosto)
+    {
+        if (string.IsNullOrWhiteSpace(ordenCompraId))
+        {
+            return ResultadoOperacion<bool>.Falla(GalneRen.Nucleo.Textos.Servicios.Mx036);
+        }
+
+        OrdenCompra? orden = await OrdenesCompras.ObtenerOrdenPorIdAsync(ordenCompraId);
+        if (orden == null)
+        {
+            return ResultadoOperacion<bool>.Falla(GalneRen.Nucleo.Textos.Servicios.Mx037);
+        }
+
+        // Costs can be corrected only on purchased orders; drafts and cancelled orders are
+        // refused.
+        if (!string.Equals(orden.Estado, EstadoOrdenCompra.Comprada.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase))
+        {
+            return ResultadoOperacion<bool>.Falla(GalneRen.Nucleo.Textos.Servicios.Mx038, GalneRen.Nucleo.Textos.Servicios.Mx039);
+        }
+
+        if (itemsCosto == null || itemsCosto.Count == 0)
+        {
+            return ResultadoOperacion<bool>.Falla(GalneRen.Nucleo.Textos.Servicios.Mx040);
+        }
+
+        IEnumerable<DetalleOrdenCompra> detallesExistentesEnum = await OrdenesCompras.ObtenerDetallesOrdenAsync(ordenCompraId);
+        List<DetalleOrdenCompra> detallesExistentes = detallesExistentesEnum.ToList();
+
+        // Lines are keyed by their detail id so each requested item can be matched to its line; an
+        // id that does not belong to this order is reported, not applied.
+        var dictExistentes = detallesExistentes.ToDictionary(d => d.DetalleOrdenCompraId, d => d);
+
+        var itemsInvalidos = new List<string>();
+
+        foreach (DtoItemCorregirCosto item in itemsCosto)
+        {
+            if (!dictExistentes.TryGetValue(item.DetalleOrdenCompraId, out DetalleOrdenCompra? detalleOriginal))
+            {
+                itemsInvalidos.Add($"{item.DetalleOrdenCompraId}{GalneRen.Nucleo.Textos.Servicios.Mx041}");
+                continue;
+            }
+
+            // The cost is parsed with invariant culture, so a decimal comma is either rejected or
+            // read differently; zero and negative costs are rejected.
+            if (string.IsNullOrWhiteSpace(item.NuevoCostoUnitario) ||
+                !item.NuevoCostoUnitario.TryParseComoDecimalInvariante(out decimal nuevoCosto) ||
+                nuevoCosto <= 0)
+            {
+                itemsInvalidos.Add($"{detalleOriginal.ProductoId}{GalneRen.Nucleo.Textos.Servicios.Mx042}");
+                continue;
+            }
+
+            // Actualizar linea de detalle
+            decimal nuevoSubtotal = nuevoCosto * detalleOriginal.Cantidad;
+
+            // A new line is built from the original's fields, so only CostoUnitario and Subtotal
+            // change.
+            DetalleOrdenCompra detalleActualizado = new()
+            {
+                DetalleOrdenCompraId = detalleOriginal.DetalleOrdenCompraId,
+                OrdenCompraId = detalleOriginal.OrdenCompraId,
+                ProductoId = detalleOriginal.ProductoId,
+                SucursalId = detalleOriginal.SucursalId,
+                Cantidad = detalleOriginal.Cantidad,
+                CostoUnitario = nuevoCosto,
+                Subtotal = nuevoSubtotal
+            };
+
+            bool detalleActualizadoOk = await OrdenesCompras.ActualizarDetalleOrdenAsync(detalleActualizado);
+
+            if (!detalleActualizadoOk)
+            {
+                itemsInvalidos.Add($"{detalleOriginal.ProductoId}{GalneRen.Nucleo.Textos.Servicios.Mx043}");
+                continue;
+            }
+
+            // Recalcular costo del producto
+            await Productos.RecalcularCostoProductoAsync(detalleOriginal.ProductoId);
+        }
+
+        // Recalcular total de la orden (suma de detalles ya actualizados)
+        IEnumerable<DetalleOrdenCompra> detallesActualizadosEnum = await OrdenesCompras.ObtenerDetallesOrdenAsync(ordenCompraId);
+        List<DetalleOrdenCompra> detallesActualizados = detallesActualizadosEnum.ToList();
+        // With subtotals 50.00 and 30.00, the order total becomes 80.00.
+        decimal nuevoTotalOrden = detallesActualizados.Sum(d => d.Subtotal);
+
+        await Compras.ActualizarTotalOrdenAsync(ordenCompraId, nuevoTotalOrden);
+
+        // Items that could not be corrected do not make the result a failure; the call still
+        // succeeds, and its message lists them along with the number of items requested.
+        if (itemsInvalidos.Any())
+        {
+            string resumen = string.Join(GalneRen.Nucleo.Textos.Servicios.Mx044, itemsInvalidos);
+            return ResultadoOperacion<bool>.Exito(
+                true,
+                $"{GalneRen.Nucleo.Textos.Servicios.Mx045}{itemsCosto.Count} {GalneRen.Nucleo.Textos.Servicios.Mx046}{resumen}");
+        }
+
+        return ResultadoOperacion<bool>.Exito(true, GalneRen.Nucleo.Textos.Servicios.Mx047);
+    }
+}

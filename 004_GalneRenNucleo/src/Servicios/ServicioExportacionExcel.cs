@@ -1,0 +1,95 @@
+using System.Text;
+using GalneRen.Nucleo.Constantes;
+using GalneRen.Nucleo.Contratos;
+using GalneRen.Nucleo.Resultados;
+
+namespace GalneRen.Nucleo.Servicios;
+
+/// <summary>
+/// Servicio de exportación a formato CSV compatible con Excel.
+/// Genera archivos con codificación UTF-8 BOM para compatibilidad.
+/// </summary>
+public class ServicioExportacionExcel : IServicioExportacion
+{
+    /// <summary>
+    /// Exporta una colección de objetos a archivo CSV.
+    /// </summary>
+    public async Task<ResultadoOperacion<string>> ExportarAsync<T>(
+        IEnumerable<T> datos,
+        Dictionary<string, Func<T, object?>> columnas,
+        string rutaArchivo)
+    {
+        try
+        {
+            if (datos == null)
+            {
+                return ResultadoOperacion<string>.Falla(
+                    Ct.Comun.DatosRequeridos,
+                    Ct.Codigos.Validacion);
+            }
+
+            var sb = new StringBuilder();
+
+            // Encabezados
+            var encabezados = columnas.Keys.Select(k => EscaparCsv(k!));
+            sb.AppendLine(string.Join(Ct.Caracteres.ValorSeparadorCsv, encabezados));
+
+            // Registros
+            foreach (var item in datos)
+            {
+                var valores = new List<string>();
+                // Rows walk the same dictionary as the header, so each value lines up with its
+                // heading.
+                foreach (var columna in columnas)
+                {
+                    object? valor = null;
+                    // A column whose getter throws yields an empty field instead of aborting the
+                    // whole export, so the row keeps its column count.
+                    try { valor = columna.Value(item); } catch { }
+                    valores.Add(EscaparCsv(valor?.ToString() ?? string.Empty));
+                }
+                sb.AppendLine(string.Join(Ct.Caracteres.ValorSeparadorCsv, valores));
+            }
+
+            // Escribir con BOM UTF-8
+            var encoding = new UTF8Encoding(true); // true = incluir BOM
+            // This replaces any existing file, and the BOM lets Excel detect UTF-8.
+            await File.WriteAllTextAsync(rutaArchivo, sb.ToString(), encoding);
+
+            return ResultadoOperacion<string>.Exito(
+                rutaArchivo,
+                Ct.Comun.ExportacionExitosa);
+        }
+        catch (Exception ex)
+        {
+            // Disk or path errors end up here, with the exception message appended.
+            return ResultadoOperacion<string>.Falla(
+                Ct.Comun.ErrorExportacion + ex.Message,
+                Ct.Codigos.Excepcion);
+        }
+    }
+
+    /// <summary>
+    /// Escapa un valor para CSV (maneja comas, comillas y saltos de línea).
+    /// </summary>
+    private static string EscaparCsv(string valor)
+    {
+        // Null or empty text returns a fixed constant instead of going through the wrapping below.
+        if (string.IsNullOrEmpty(valor))
+            return Ct.Caracteres.ValorComillasDobles;
+
+        if (valor.Contains(',') ||
+            valor.Contains('"') ||
+            valor.Contains('\n') ||
+            valor.Contains('\r'))
+        {
+            // Inner quotes are doubled before wrapping, so a quote inside a value never ends the
+            // field early.
+            return Ct.Caracteres.ValorComillas + valor.Replace(Ct.Caracteres.ValorComillas, Ct.Caracteres.ValorComillasDobles) + Ct.Caracteres.ValorComillas;
+        }
+
+        // Fields without special characters are still quoted, so every field is written the same
+        // way.
+        return Ct.Caracteres.ValorComillas + valor + Ct.Caracteres.ValorComillas;
+    }
+}

@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace GalneRen.Interfaz.Vistas.Configuracion.Componentes
+{
+    public partial class ModalProgresoActivacion : UserControl
+    {
+        /// <summary>
+        /// Code-behind only loads the markup; its data comes from the inherited DataContext.
+        /// </summary>
+        public ModalProgresoActivacion()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,25 @@
+using GalneRen.Comun;
+using GalneRen.Datos;
+using GalneRen.Datos.Escenarios;
+using GalneRen.Datos.ExpertosEnEntidades;
+using GalneRen.Interfaz.Mensajes;
+using GalneRen.Nucleo.Modelos;
+using Serilog;
+using System.Media;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace GalneRen.Interfaz.Vistas.Configuracion.ComponentesPerifericos
+{
+    public partial class PanelDisenadorTickets : UserControl
+    {
+        /// <summary>
+        /// InitializeComponent must run before the receipt designer touches any named control,
+        /// since the XAML creates them all.
+        /// </summary>
+        public PanelDisenadorTickets()
+        {
+            InitializeComponent();
+        }
+    }
+}

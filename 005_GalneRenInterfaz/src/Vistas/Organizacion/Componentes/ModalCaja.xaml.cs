@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace GalneRen.Interfaz.Vistas.Organizacion.Componentes;
+
+public partial class ModalCaja : UserControl
+{
+    /// <summary>
+    /// Initialises only its XAML; the data comes from the DataContext it inherits.
+    /// </summary>
+    public ModalCaja()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace GalneRen.Interfaz.Vistas.Promociones.Componentes;
+
+public partial class ModalReglasPromocion : UserControl
+{
+    /// <summary>
+    /// Initialises only its XAML; the data comes from the DataContext it inherits.
+    /// </summary>
+    public ModalReglasPromocion()
+    {
+        InitializeComponent();
+    }
+}
