@@ -9,7 +9,7 @@ namespace GalneRen.Nucleo.Contratos;
 /// ActualizarCacheCatalogoLocalAsync downloads without progress reporting and keeps only IsExito,
 /// dropping the DtoResultadoDescargaLan detail and any error message.
 /// </summary>
-public interface IServicioSincronizacionLan
+public interface IServicioSincronizacionLan : IServicioSincronizacionOffline
 {
     /// <summary>
     /// Detecta operaciones realizadas localmente sin conexión y las empuja al Servidor de la Red Local.

@@ -103,7 +103,7 @@ public static class ConstantesPermisos
     public static IReadOnlyList<string> ObtenerPermisosPredeterminadosPorRol(RolUsuario rol) =>
         rol switch
         {
-            RolUsuario.SuperAdministrador or RolUsuario.Administrador => TodosLosPermisos,
+            RolUsuario.Superadmin or RolUsuario.Admin => TodosLosPermisos,
             RolUsuario.Inventarista => PermisosPredeterminadosInventarista,
             _ => PermisosPredeterminadosCajero
         };

@@ -21,7 +21,7 @@ public static class GirosNegocioGalneRen
             Nombre: "Abarrotes y Minisúper",
             Descripcion: "Despensa, bebidas, botanas, dulces, lácteos, limpieza e higiene personal",
             Icono: "BuildingShop24",
-            PlantillaCategorias: new[]
+            CategoriasIniciales: new[]
             {
                 new PlantillaCategoriaGiro("General", "#2563EB", "Apps24", 1),
                 new PlantillaCategoriaGiro("Abarrotes", "#F59E0B", "BuildingShop24", 2),
@@ -39,7 +39,7 @@ public static class GirosNegocioGalneRen
             Nombre: "Carnicería y Pollería",
             Descripcion: "Cortes de res, cerdo, pollo, embutidos, vísceras y productos preparados",
             Icono: "Scales24",
-            PlantillaCategorias: new[]
+            CategoriasIniciales: new[]
             {
                 new PlantillaCategoriaGiro("General", "#2563EB", "Apps24", 1),
                 new PlantillaCategoriaGiro("Res", "#EF4444", "Food24", 2),
@@ -55,7 +55,7 @@ public static class GirosNegocioGalneRen
             Nombre: "Cremería y Lácteos",
             Descripcion: "Quesos, crema, mantequilla, leche, yogur, embutidos y huevos",
             Icono: "Food24",
-            PlantillaCategorias: new[]
+            CategoriasIniciales: new[]
             {
                 new PlantillaCategoriaGiro("General", "#2563EB", "Apps24", 1),
                 new PlantillaCategoriaGiro("Quesos", "#F59E0B", "Food24", 2),
@@ -70,7 +70,7 @@ public static class GirosNegocioGalneRen
             Nombre: "Frutería y Verdulería",
             Descripcion: "Frutas frescas, verduras, hierbas, chiles, tubérculos y semillas",
             Icono: "LeafOne24",
-            PlantillaCategorias: new[]
+            CategoriasIniciales: new[]
             {
                 new PlantillaCategoriaGiro("General", "#2563EB", "Apps24", 1),
                 new PlantillaCategoriaGiro("Frutas", "#F59E0B", "LeafOne24", 2),
@@ -85,7 +85,7 @@ public static class GirosNegocioGalneRen
             Nombre: "Ferretería y Tlapalería",
             Descripcion: "Herramientas, tornillería, plomería, electricidad, pinturas y materiales",
             Icono: "Wrench24",
-            PlantillaCategorias: new[]
+            CategoriasIniciales: new[]
             {
                 new PlantillaCategoriaGiro("General", "#2563EB", "Apps24", 1),
                 new PlantillaCategoriaGiro("Herramientas", "#F59E0B", "Wrench24", 2),
@@ -102,7 +102,7 @@ public static class GirosNegocioGalneRen
             Nombre: "Papelería, Regalos y Mercería",
             Descripcion: "Útiles escolares, oficina, papeles, manualidades, mercería y regalos",
             Icono: "DocumentText24",
-            PlantillaCategorias: new[]
+            CategoriasIniciales: new[]
             {
                 new PlantillaCategoriaGiro("General", "#2563EB", "Apps24", 1),
                 new PlantillaCategoriaGiro("Útiles escolares", "#0EA5E9", "Edit24", 2),
@@ -118,7 +118,7 @@ public static class GirosNegocioGalneRen
             Nombre: "Panadería y Tortillería",
             Descripcion: "Pan dulce, pan blanco, tortillas, tostadas, repostería y complementos",
             Icono: "FoodCake24",
-            PlantillaCategorias: new[]
+            CategoriasIniciales: new[]
             {
                 new PlantillaCategoriaGiro("General", "#2563EB", "Apps24", 1),
                 new PlantillaCategoriaGiro("Pan dulce", "#F59E0B", "FoodCake24", 2),
@@ -134,7 +134,7 @@ public static class GirosNegocioGalneRen
             Nombre: "Cafetería y Comida Rápida (Mostrador)",
             Descripcion: "Desayunos, antojitos, hamburguesas, tortas, bebidas y postres en mostrador",
             Icono: "Food24",
-            PlantillaCategorias: new[]
+            CategoriasIniciales: new[]
             {
                 new PlantillaCategoriaGiro("General", "#2563EB", "Apps24", 1),
                 new PlantillaCategoriaGiro("Desayunos", "#F59E0B", "Food24", 2),
@@ -150,7 +150,7 @@ public static class GirosNegocioGalneRen
             Nombre: "Paletería y Nevería",
             Descripcion: "Paletas, helados, nieves, bolis, aguas frescas, malteadas y conos",
             Icono: "FoodCake24",
-            PlantillaCategorias: new[]
+            CategoriasIniciales: new[]
             {
                 new PlantillaCategoriaGiro("General", "#2563EB", "Apps24", 1),
                 new PlantillaCategoriaGiro("Paletas", "#0EA5E9", "Food24", 2),
@@ -166,7 +166,7 @@ public static class GirosNegocioGalneRen
             Nombre: "Vinos, Licores y Depósito",
             Descripcion: "Cervezas, vinos, licores, refrescos, hielo, envases retornables y botanas",
             Icono: "DrinkBottle24",
-            PlantillaCategorias: new[]
+            CategoriasIniciales: new[]
             {
                 new PlantillaCategoriaGiro("General", "#2563EB", "Apps24", 1),
                 new PlantillaCategoriaGiro("Cervezas", "#F59E0B", "DrinkBottle24", 2),
@@ -182,7 +182,7 @@ public static class GirosNegocioGalneRen
             Nombre: "Purificadora y Agua",
             Descripcion: "Recargas de agua, garrafones retornables, agua embotellada, hielo y envases",
             Icono: "DrinkBottle24",
-            PlantillaCategorias: new[]
+            CategoriasIniciales: new[]
             {
                 new PlantillaCategoriaGiro("General", "#2563EB", "Apps24", 1),
                 new PlantillaCategoriaGiro("Recargas de agua", "#0EA5E9", "DrinkBottle24", 2),
@@ -198,7 +198,7 @@ public static class GirosNegocioGalneRen
             Nombre: "Alimento para Mascotas y Forrajería",
             Descripcion: "Alimento por costal o a granel para perro, gato y otras mascotas, accesorios e higiene",
             Icono: "HeartPulse24",
-            PlantillaCategorias: new[]
+            CategoriasIniciales: new[]
             {
                 new PlantillaCategoriaGiro("General", "#2563EB", "Apps24", 1),
                 new PlantillaCategoriaGiro("Alimento para perro", "#F59E0B", "Food24", 2),
@@ -213,7 +213,7 @@ public static class GirosNegocioGalneRen
             Nombre: "Comercio General / Otro Giro",
             Descripcion: "Catálogo estándar adaptable a cualquier tipo de comercio de mostrador",
             Icono: "BuildingRetail24",
-            PlantillaCategorias: new[]
+            CategoriasIniciales: new[]
             {
                 new PlantillaCategoriaGiro("General", "#2563EB", "Apps24", 1),
                 new PlantillaCategoriaGiro("Alimentos y Bebidas", "#10B981", "Food24", 2),

@@ -198,7 +198,7 @@ namespace GalneRen.Nucleo.Dominio.Entidades
                         // The stored text is kept so that, after decrypting, it can still be told
                         // whether the file held plain text.
                         var previo = config.PasswordFirebird;
-                        config.PasswordFirebird = Seguridad.ProtectorCredenciales.Desproteger(config.PasswordFirebird);
+                        config.PasswordFirebird = GalneRen.Nucleo.Seguridad.ProtectorCredenciales.Desproteger(config.PasswordFirebird);
 
                         // Fallback de seguridad: Si el archivo local JSON quedó limpio/vacío por una escritura inicial incompleta, forzamos la contraseña por defecto
                         if (string.IsNullOrWhiteSpace(config.PasswordFirebird))
@@ -209,7 +209,7 @@ namespace GalneRen.Nucleo.Dominio.Entidades
                         }
 
                         // Si venía en texto plano, lo guardamos de nuevo inmediatamente ya cifrado (Migración Transparente)
-                        if (!Seguridad.ProtectorCredenciales.EsTextoCifrado(previo))
+                        if (!GalneRen.Nucleo.Seguridad.ProtectorCredenciales.EsTextoCifrado(previo))
                         {
                             // Rewrites the file with the password encrypted. Guardar may also
                             // replace this instance's ServidorFirebird.
@@ -272,7 +272,7 @@ namespace GalneRen.Nucleo.Dominio.Entidades
                     PuertoFirebird = this.PuertoFirebird,
                     RutaBdFirebird = this.RutaBdFirebird,
                     UsuarioFirebird = this.UsuarioFirebird,
-                    PasswordFirebird = Seguridad.ProtectorCredenciales.Proteger(this.PasswordFirebird),
+                    PasswordFirebird = GalneRen.Nucleo.Seguridad.ProtectorCredenciales.Proteger(this.PasswordFirebird),
                     RutaBdContingenciaFirebird = this.RutaBdContingenciaFirebird,
                     NegocioId = this.NegocioId,
                     NegocioNombre = this.NegocioNombre,

@@ -22,7 +22,7 @@ public static class EnumExtensiones
     /// Matches the Description text first and then the member name, both ignoring case; the first
     /// field that matches either way wins.
     /// </summary>
-    public static T ParsearDesdeDescripcion<T>(string descripcion, T valorPorDefecto = default) where T : struct, Enum
+    public static T ParsearDesdeDescripcion<T>(this string descripcion, T valorPorDefecto = default) where T : struct, Enum
     {
         if (string.IsNullOrWhiteSpace(descripcion)) return valorPorDefecto;
 
