@@ -217,9 +217,9 @@ public class ServicioTraspaso : IServicioTraspaso
                 return ResultadoOperacion<bool>.Falla(DtoLenguaje.Instancia.dBH(), DtoLenguaje.Instancia.dK());
             }
 
-            // Only transfers in the Enviado state can be received. Receiving a completed or
+            // Only transfers in the EnTransito state can be received. Receiving a completed or
             // cancelled transfer is reported as a business-rule failure, not as an exception.
-            if (dtoTraspaso.Estado != EstadoTraspaso.Enviado)
+            if (dtoTraspaso.Estado != EstadoTraspaso.EnTransito)
             {
                 return ResultadoOperacion<bool>.Falla(DtoLenguaje.Instancia.dBI() + dtoTraspaso.EstadoTexto + DtoLenguaje.Instancia.dBJ(), DtoLenguaje.Instancia.li());
             }
@@ -266,7 +266,7 @@ public class ServicioTraspaso : IServicioTraspaso
                 }
             }
 
-            return ResultadoOperacion<bool>.Exito(resultado: true, DtoLenguaje.Instancia.dBP());
+            return ResultadoOperacion<bool>.Exito(datos: true, DtoLenguaje.Instancia.dBP());
         }
         catch (Exception excepcion)
         {
@@ -296,7 +296,7 @@ public class ServicioTraspaso : IServicioTraspaso
                 return ResultadoOperacion<bool>.Falla(DtoLenguaje.Instancia.dBD(), DtoLenguaje.Instancia.dK());
             }
 
-            if (dtoTraspaso.Estado != EstadoTraspaso.Enviado)
+            if (dtoTraspaso.Estado != EstadoTraspaso.EnTransito)
             {
                 return ResultadoOperacion<bool>.Falla(DtoLenguaje.Instancia.dBI() + dtoTraspaso.EstadoTexto + DtoLenguaje.Instancia.dc(), DtoLenguaje.Instancia.li());
             }
@@ -327,7 +327,7 @@ public class ServicioTraspaso : IServicioTraspaso
                 }
             }
 
-            return ResultadoOperacion<bool>.Exito(resultado: true, DtoLenguaje.Instancia.dBW());
+            return ResultadoOperacion<bool>.Exito(datos: true, DtoLenguaje.Instancia.dBW());
         }
         catch (Exception excepcion)
         {
@@ -393,7 +393,7 @@ public class ServicioTraspaso : IServicioTraspaso
             }
 
             string estado;
-            // Any state other than Completado or Cancelado, including Enviado, falls into the
+            // Any state other than Completado or Cancelado, including EnTransito, falls into the
             // default label.
             switch (dtoTraspaso.Estado)
             {
