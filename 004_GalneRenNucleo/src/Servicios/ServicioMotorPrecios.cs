@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Collections.Concurrent;
 using GalneRen.Nucleo.Contratos;
+using GalneRen.Nucleo.Dominio.Constantes;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Resultados;
@@ -66,12 +67,12 @@ public class ServicioMotorPrecios : IServicioMotorPrecios
         {
             // 1. Validaciones previas
             if (string.IsNullOrWhiteSpace(productoId))
-                return ResultadoOperacion<DtoResolucionPrecio>.Falla("El ID de producto es requerido.");
+                return ResultadoOperacion<DtoResolucionPrecio>.Falla("El ID de producto es requerido.", CodigosError.DatosInvalidos);
                 
             // Customer payment entries share this ID prefix and have no catalogue price, so they
             // are rejected before any lookup.
             if (productoId.StartsWith(ConstantesCreditos.ProductoIdAbonoCliente, StringComparison.OrdinalIgnoreCase))
-                return ResultadoOperacion<DtoResolucionPrecio>.Falla(ConstantesCreditos.MensajeAbonoSinPrecioCatalogo);
+                return ResultadoOperacion<DtoResolucionPrecio>.Falla(ConstantesCreditos.MensajeAbonoSinPrecioCatalogo, CodigosError.OperacionNoPermitida);
 
             var negocioId = _sesion.NegocioId; // Multi-tenancy obligatorio
             string? listaSeleccionadaId = null;
@@ -223,7 +224,7 @@ public class ServicioMotorPrecios : IServicioMotorPrecios
             if (precioListaOriginalCentavos <= 0 && productoDetalle == null)
             {
                 return ResultadoOperacion<DtoResolucionPrecio>.Falla(
-                    $"El producto '{productoId}' carece de un precio configurado base o en listas de tarifa.");
+                    $"El producto '{productoId}' carece de un precio configurado base o en listas de tarifa.", CodigosError.ProductoNoEncontrado);
             }
 
             // -------------------------------------------------------------------------
@@ -293,7 +294,7 @@ public class ServicioMotorPrecios : IServicioMotorPrecios
         }
         catch (Exception ex)
         {
-            return ResultadoOperacion<DtoResolucionPrecio>.Falla($"Error al resolver el precio dinámico: {ex.Message}");
+            return ResultadoOperacion<DtoResolucionPrecio>.Falla($"Error al resolver el precio dinámico: {ex.Message}", CodigosError.ErrorInterno);
         }
     }
 
@@ -330,7 +331,7 @@ public class ServicioMotorPrecios : IServicioMotorPrecios
         }
         catch (Exception ex)
         {
-            return ResultadoOperacion<Dictionary<string, DtoResolucionPrecio>>.Falla($"Error al procesar lote de precios: {ex.Message}");
+            return ResultadoOperacion<Dictionary<string, DtoResolucionPrecio>>.Falla($"Error al procesar lote de precios: {ex.Message}", CodigosError.ErrorInterno);
         }
     }
 
@@ -339,12 +340,12 @@ public class ServicioMotorPrecios : IServicioMotorPrecios
         try
         {
             // Inactive lists are included, so callers showing choices must filter them themselves.
-            var listas = await _repositorioListas.ListarPorNegocioAsync(negocioId, incluirInactivos: true);
+            var listas = await _repositorioListas.ListarPorNegocioAsync(negocioId, soloActivas: false);
             return ResultadoOperacion<List<ListaPrecio>>.Exito(listas, GalneRen.Recursos.Lang.Msg_Listas_Tarifa_Obtenidas);
         }
         catch (Exception ex)
         {
-            return ResultadoOperacion<List<ListaPrecio>>.Falla($"{GalneRen.Recursos.Lang.Err_Listar_Tarifas} {ex.Message}");
+            return ResultadoOperacion<List<ListaPrecio>>.Falla($"{GalneRen.Recursos.Lang.Err_Listar_Tarifas} {ex.Message}", CodigosError.ErrorInterno);
         }
     }
 
@@ -357,7 +358,7 @@ public class ServicioMotorPrecios : IServicioMotorPrecios
         }
         catch (Exception ex)
         {
-            return ResultadoOperacion<List<ListaPrecioDetalle>>.Falla($"{GalneRen.Recursos.Lang.Err_Obtener_Tarifas_Producto} {ex.Message}");
+            return ResultadoOperacion<List<ListaPrecioDetalle>>.Falla($"{GalneRen.Recursos.Lang.Err_Obtener_Tarifas_Producto} {ex.Message}", CodigosError.ErrorInterno);
         }
     }
 
@@ -374,7 +375,7 @@ public class ServicioMotorPrecios : IServicioMotorPrecios
         }
         catch (Exception ex)
         {
-            return ResultadoOperacion<bool>.Falla($"{GalneRen.Recursos.Lang.Err_Guardar_Tarifas_Producto} {ex.Message}");
+            return ResultadoOperacion<bool>.Falla($"{GalneRen.Recursos.Lang.Err_Guardar_Tarifas_Producto} {ex.Message}", CodigosError.ErrorInterno);
         }
     }
 

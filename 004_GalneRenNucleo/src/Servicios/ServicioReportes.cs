@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text;
 using GalneRen.Nucleo.Contratos;
+using GalneRen.Nucleo.Dominio.Constantes;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Dominio.Enumeraciones;
@@ -47,7 +48,7 @@ namespace GalneRen.Nucleo.Servicios
                 var esAdministrador = _sesion.TieneRol(RolUsuario.Admin);
                 // Admin alone is enough; the permission check runs only for non-Admins because of
                 // the short-circuit.
-                var permiteConsolidar = esAdministrador || _sesion.TienePermiso(CodigosPermiso.ConsolidarSucursales);
+                var permiteConsolidar = esAdministrador || _sesion.TienePermiso(ConstantesPermisos.ReportesCambiarSucursal);
                 if (!permiteConsolidar)
                 {
                     // El alcance del reporte (servicio o presentacion) no permite consolidar:
