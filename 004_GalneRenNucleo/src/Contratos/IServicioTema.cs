@@ -37,7 +37,7 @@ public interface IServicioTema
     /// <summary>
     /// Carga desde la base de datos la preferencia de tema guardada para la caja local.
     /// </summary>
-    Task CargarTemaGuardadoAsync(string negocioId, string? cajaId = null);
+    Task CargarTemaGuardadoAsync(string? negocioId = null, string? cajaId = null);
 
     /// <summary>
     /// Guarda la preferencia de tema en la base de datos local para la caja actual.

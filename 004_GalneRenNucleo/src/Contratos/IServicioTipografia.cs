@@ -57,7 +57,7 @@ public interface IServicioTipografia
     /// <summary>
     /// Lee del servicio de ajustes la preferencia tipográfica del dispositivo actual y la aplica.
     /// </summary>
-    Task CargarTipografiaGuardadaAsync(string negocioId, string? cajaId = null);
+    Task CargarTipografiaGuardadaAsync(string? negocioId = null, string? cajaId = null);
 
     /// <summary>
     /// Guarda la preferencia de tipografía en la base de datos local.

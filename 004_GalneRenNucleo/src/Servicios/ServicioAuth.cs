@@ -281,7 +281,7 @@ public class ServicioAuth : IServicioAuth
             NegocioId = negocioId
             // SucursalId, SucursalNombre, CajaId, CajaNombre quedan null: no hay caja en una validación puntual
         };
-        dtoSesion.NegocioNombre = negocio?.Nombre ?? "negocio.sin_nombre";
+        dtoSesion = dtoSesion with { NegocioNombre = negocio?.Nombre ?? "negocio.sin_nombre" };
 
         // Si se tiene acción de auditoria específica, registrarla (ej. ajustes.pin_validado)
         if (_repositorioAuditoria != null && !string.IsNullOrEmpty(accionAuditoria))
@@ -373,7 +373,7 @@ public class ServicioAuth : IServicioAuth
             NegocioId = negocioId
             // SucursalId, SucursalNombre, CajaId, CajaNombre quedan null: no hay caja en una validación puntual
         };
-        dtoSesion.NegocioNombre = negocio?.Nombre ?? "negocio.sin_nombre";
+        dtoSesion = dtoSesion with { NegocioNombre = negocio?.Nombre ?? "negocio.sin_nombre" };
 
         // Si se tiene acción de auditoria específica, registrarla (ej. ajustes.pin_validado)
         if (_repositorioAuditoria != null && !string.IsNullOrEmpty(accionAuditoria))

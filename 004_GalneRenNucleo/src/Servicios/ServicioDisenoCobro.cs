@@ -197,7 +197,7 @@ public partial class ServicioDisenoCobro : IServicioDisenoCobro
         {
             return ResultadoOperacion<bool>.Falla(
                 "El negocio es inválido.",
-                CodigosError.Validacion);
+                CodigosError.DatosInvalidos);
         }
 
         try
@@ -259,7 +259,7 @@ public partial class ServicioDisenoCobro : IServicioDisenoCobro
         {
             return ResultadoOperacion<DtoPreferenciaDisenoCobro>.Falla(
                 $"La plantilla {clavePlantilla} no existe en el catálogo.",
-                CodigosError.RecursoNoEncontrado);
+                CodigosError.RegistroNoEncontrado);
         }
 
         // Defaults completos de la plantilla: aplicar aquí deja la preferencia
