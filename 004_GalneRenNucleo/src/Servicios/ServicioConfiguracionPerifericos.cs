@@ -85,11 +85,11 @@ namespace GalneRen.Nucleo.Servicios
 
 				if (dic.TryGetValue(Locale.Get("111010101110001110110111110101010110100101100000"), out var mirRaw) && Enum.TryParse<ModoImpresionTicketVenta>(mirRaw, out var mirP)) config.Impresora.ModoImpresionVenta = mirP;
 				// The enum key takes precedence. The older bool key is read only when the enum key
-				// is absent or unparseable: true maps to Automatica, false to Manual.
+				// is absent or unparseable: true maps to Automatico, false to Desactivado.
 				if (dic.TryGetValue(Locale.Get("111010111010101011100100100111100101110110100101100000"), out var miiRaw) && Enum.TryParse<ModoImpresionInventario>(miiRaw, out var miiP)) 
 					config.Impresora.ModoImpresionInventario = miiP;
 				else if (dic.TryGetValue(Locale.Get("1101010101111110100110101001111011110110100101100000"), out var imovRaw) && bool.TryParse(imovRaw, out var imovP))
-					config.Impresora.ModoImpresionInventario = imovP ? ModoImpresionInventario.Automatica : ModoImpresionInventario.Manual;
+					config.Impresora.ModoImpresionInventario = imovP ? ModoImpresionInventario.Automatico : ModoImpresionInventario.Desactivado;
 
 				if (dic.TryGetValue(Locale.Get("11100011100110111010111100111010101110100101100001"), out var encVenta)) config.Impresora.EncabezadoVenta = encVenta;
 				if (dic.TryGetValue(Locale.Get("1000011110100101110110000011010111001011001100001"), out var pieVenta)) config.Impresora.PieVenta = pieVenta;
@@ -142,7 +142,7 @@ namespace GalneRen.Nucleo.Servicios
 					if (dic.TryGetValue(pfx + Locale.Get("1110001111101010001100111010111100111"), out var boxMiiRaw) && Enum.TryParse<ModoImpresionInventario>(boxMiiRaw, out var bmii)) 
 						config.Impresora.ModoImpresionInventario = bmii;
 					else if (dic.TryGetValue(pfx + Locale.Get("1101101111101010001100111010111100111"), out var boxMiv) && bool.TryParse(boxMiv, out var bmiv))
-						config.Impresora.ModoImpresionInventario = bmiv ? ModoImpresionInventario.Automatica : ModoImpresionInventario.Manual;
+						config.Impresora.ModoImpresionInventario = bmiv ? ModoImpresionInventario.Automatico : ModoImpresionInventario.Desactivado;
 
 					var bscPfx = Locale.Get("1111010111110101111110101") + cajaId + Locale.Get("111110101");
 					if (dic.TryGetValue(bscPfx + Locale.Get("0100101111101010001100111010111100111"), out var boxBscTp) && Enum.TryParse<TipoBascula>(boxBscTp, out var boxBtp)) config.Bascula.Tipo = boxBtp;

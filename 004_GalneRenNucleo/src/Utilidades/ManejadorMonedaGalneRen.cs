@@ -13,6 +13,9 @@ public static class ManejadorMonedaGalneRen
     /// </summary>
     private static readonly CultureInfo MexicoCulture = CultureInfo.GetCultureInfo(Constantes.ManejadorMonedaGalneRenConstantes.CulturaPredeterminadaCodigo);
 
+    /// <summary>Prefijo del folio interno de una transacción de servicios electrónicos.</summary>
+    public const string FolioServiciosElectronicos_PrefijoInterno = "SE-";
+
     /// <summary>
     /// Exact decimal division: 1999 centavos becomes 19.99 pesos with no floating-point rounding.
     /// </summary>

@@ -70,7 +70,7 @@ public class AdaptadorTaecelServicios : IProveedorServiciosElectronicos
             if (!response.IsSuccessStatusCode)
             {
                 _logger?.LogWarning("TAECEL ocupado al consultar saldo. Status: {StatusCode}, Body: {Body}", response.StatusCode, responseBody);
-                return ResultadoOperacion<decimal>.Falla("Ocupado, consulte más tarde.");
+                return ResultadoOperacion<decimal>.Falla("Ocupado, consulte más tarde.", CodigosError.ErrorComunicacion);
             }
 
             using var doc = JsonDocument.Parse(responseBody);
@@ -100,12 +100,12 @@ public class AdaptadorTaecelServicios : IProveedorServiciosElectronicos
             }
 
             var mensajeError = root.TryGetProperty("MENSAJE", out var msg) ? msg.GetString() ?? "Error desconocido" : "Error al consultar saldo.";
-            return ResultadoOperacion<decimal>.Falla(mensajeError);
+            return ResultadoOperacion<decimal>.Falla(mensajeError, CodigosError.TransaccionRechazada);
         }
         catch (Exception ex)
         {
             _logger?.LogError(ex, "Excepción no controlada en ConsultarSaldoAsync de TAECEL.");
-            return ResultadoOperacion<decimal>.Falla("Error de conexión con el servidor de TAECEL: " + ex.Message);
+            return ResultadoOperacion<decimal>.Falla("Error de conexión con el servidor de TAECEL: " + ex.Message, CodigosError.ErrorComunicacion);
         }
     }
 
@@ -120,7 +120,7 @@ public class AdaptadorTaecelServicios : IProveedorServiciosElectronicos
             var (usuario, nip) = ParsearCredenciales(config.CredencialesJson);
             if (string.IsNullOrWhiteSpace(usuario) || string.IsNullOrWhiteSpace(nip))
             {
-                return ResultadoOperacion<IReadOnlyList<ServicioCatalogoProducto>>.Falla("Usuario o NIP de TAECEL no configurados.");
+                return ResultadoOperacion<IReadOnlyList<ServicioCatalogoProducto>>.Falla("Usuario o NIP de TAECEL no configurados.", "CONFIGURACION_INCOMPLETA");
             }
 
             var baseUrl = ObtenerUrlBase(config.ModoPruebas);
@@ -138,7 +138,7 @@ public class AdaptadorTaecelServicios : IProveedorServiciosElectronicos
 
             if (!response.IsSuccessStatusCode)
             {
-                return ResultadoOperacion<IReadOnlyList<ServicioCatalogoProducto>>.Falla("Ocupado, consulte más tarde.");
+                return ResultadoOperacion<IReadOnlyList<ServicioCatalogoProducto>>.Falla("Ocupado, consulte más tarde.", CodigosError.ErrorComunicacion);
             }
 
             var catalogo = new List<ServicioCatalogoProducto>();
@@ -186,7 +186,7 @@ public class AdaptadorTaecelServicios : IProveedorServiciosElectronicos
         catch (Exception ex)
         {
             _logger?.LogError(ex, "Excepción no controlada en ObtenerCatalogoRemotoAsync de TAECEL.");
-            return ResultadoOperacion<IReadOnlyList<ServicioCatalogoProducto>>.Falla("Error de conexión al descargar catálogo: " + ex.Message);
+            return ResultadoOperacion<IReadOnlyList<ServicioCatalogoProducto>>.Falla("Error de conexión al descargar catálogo: " + ex.Message, CodigosError.ErrorComunicacion);
         }
     }
 
@@ -202,7 +202,7 @@ public class AdaptadorTaecelServicios : IProveedorServiciosElectronicos
             var (usuario, nip) = ParsearCredenciales(config.CredencialesJson);
             if (string.IsNullOrWhiteSpace(usuario) || string.IsNullOrWhiteSpace(nip))
             {
-                return ResultadoOperacion<DtoResultadoTransaccionServicio>.Falla("Usuario o NIP de TAECEL no configurados.");
+                return ResultadoOperacion<DtoResultadoTransaccionServicio>.Falla("Usuario o NIP de TAECEL no configurados.", "CONFIGURACION_INCOMPLETA");
             }
 
             var baseUrl = ObtenerUrlBase(config.ModoPruebas);
@@ -332,7 +332,7 @@ public class AdaptadorTaecelServicios : IProveedorServiciosElectronicos
         catch (Exception ex)
         {
             _logger?.LogError(ex, "Excepción no controlada en ConsultarEstatusAsync de TAECEL.");
-            return ResultadoOperacion<DtoResultadoTransaccionServicio>.Falla("Error de conexión al consultar estatus en TAECEL.");
+            return ResultadoOperacion<DtoResultadoTransaccionServicio>.Falla("Error de conexión al consultar estatus en TAECEL.", CodigosError.ErrorComunicacion);
         }
     }
 
@@ -534,7 +534,7 @@ public class AdaptadorTaecelServicios : IProveedorServiciosElectronicos
         {
             _logger?.LogError(ex, "Excepción al reportar depósito de liberación en TAECEL.");
             return ResultadoOperacion<DtoResultadoLiberacionSaldo>.Falla(
-                "Error al conectar con la API de TAECEL para reportar depósito: " + ex.Message);
+                "Error al conectar con la API de TAECEL para reportar depósito: " + ex.Message, CodigosError.ErrorComunicacion);
         }
     }
 
