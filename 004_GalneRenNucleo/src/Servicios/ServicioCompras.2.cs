@@ -17,7 +17,7 @@ public partial class ServicioCompras : IServicioCompras
     // ANULACION DE ORDENES
     // ================================================================================================
 
-    public async Task<ResultadoOperacion<bool>> AnularOrdenAsync(string ordenCompraId, string? motivoAnulacion)
+    public async Task<ResultadoOperacion<bool>> CancelarCompraAsync(string ordenCompraId, string? motivoAnulacion)
     {
         if (string.IsNullOrWhiteSpace(ordenCompraId))
         {
@@ -25,7 +25,7 @@ public partial class ServicioCompras : IServicioCompras
         }
 
         // 1) Obtener orden para reversar inventario.
-        OrdenCompra? orden = await OrdenesCompras.ObtenerOrdenPorIdAsync(ordenCompraId);
+        OrdenCompra? orden = await _repositorioCompras.ObtenerOrdenPorIdAsync(ordenCompraId);
         if (orden == null)
         {
             return ResultadoOperacion<bool>.Falla(GalneRen.Nucleo.Textos.Servicios.Mx017, GalneRen.Nucleo.Textos.CodigosError.NoEncontrado);
@@ -37,7 +37,7 @@ public partial class ServicioCompras : IServicioCompras
         }
 
         IEnumerable<DetalleOrdenCompra> detallesEnumerable =
-            await OrdenesCompras.ObtenerDetallesOrdenAsync(ordenCompraId);
+            await _repositorioCompras.ObtenerDetallesOrdenAsync(ordenCompraId);
         List<DetalleOrdenCompra> detalles = detallesEnumerable.ToList();
 
         if (!detalles.Any())
@@ -49,9 +49,9 @@ public partial class ServicioCompras : IServicioCompras
         string sucursalId = orden.SucursalId;
         // The current user is recorded as the one voiding the order; without one, the order's own
         // user is used instead.
-        string usuarioId = string.IsNullOrWhiteSpace(UsuarioActual.UsuarioId)
+        string usuarioId = string.IsNullOrWhiteSpace(_appSesion.UsuarioId)
             ? orden.UsuarioId
-            : UsuarioActual.UsuarioId;
+            : _appSesion.UsuarioId;
 
         // A blank reason is replaced by a default text, so the movement note and the order notes
         // always carry some reason.
@@ -88,17 +88,17 @@ public partial class ServicioCompras : IServicioCompras
         if (!esBorradorOrden)
         {
             IEnumerable<DtoDetalleOrdenCompra> detallesConNombreEnumerable =
-                await OrdenesCompras.ObtenerDetallesConProductoAsync(ordenCompraId);
+                await _repositorioCompras.ObtenerDetallesConProductoAsync(ordenCompraId);
 
             List<DtoDetalleOrdenCompra> detallesConNombre = detallesConNombreEnumerable.ToList();
 
             // ToDictionary throws on a repeated ProductoId, so an order holding the same product
             // on two lines fails here before any stock is reversed.
-            var nombrePorProducto = detallesConNombre.ToDictionary(d => d.ProductoId, d => d.NombreProducto);
+            var nombrePorProducto = detallesConNombre.ToDictionary(d => d.ProductoId, d => d.ProductoNombre);
             var faltantes = new List<string>();
             foreach (DetalleOrdenCompra detalle in detalles)
             {
-                decimal stockActual = await Inventarios.ObtenerCantidadActualAsync(sucursalId, detalle.ProductoId);
+                decimal stockActual = await _repositorioInventario.ObtenerCantidadActualAsync(sucursalId, detalle.ProductoId);
                 // Each line is compared on its own against current stock; two lines for the same
                 // product are not added together before the comparison.
                 if (stockActual < detalle.Cantidad)
@@ -122,7 +122,7 @@ public partial class ServicioCompras : IServicioCompras
             {
                 // Stock is read again rather than reused from the check, so CantidadAntes reflects
                 // any change made by a previous line in this loop.
-                decimal stockActual = await Inventarios.ObtenerCantidadActualAsync(sucursalId, detalle.ProductoId);
+                decimal stockActual = await _repositorioInventario.ObtenerCantidadActualAsync(sucursalId, detalle.ProductoId);
                 // Floored at zero so the recorded after-quantity is never negative; with stock 8
                 // and quantity 5 it is 3.
                 decimal stockDespuesResta = Math.Max(0m, stockActual - detalle.Cantidad);
@@ -144,7 +144,7 @@ public partial class ServicioCompras : IServicioCompras
 
                 // Each movement is saved as soon as it is built, so a failure partway leaves
                 // earlier lines already reversed while the order is still not cancelled.
-                await Inventarios.RegistrarMovimientoYAjustarStockAsync(movimientoReversa);
+                await _repositorioInventario.RegistrarMovimientoYAjustarStockAsync(movimientoReversa);
             }
         }
 
@@ -153,7 +153,7 @@ public partial class ServicioCompras : IServicioCompras
             ? $"{GalneRen.Nucleo.Textos.Servicios.Mx029}{motivoLimpio}{GalneRen.Nucleo.Textos.Servicios.Mx030}"
             : $"{orden.Notas}{GalneRen.Nucleo.Textos.Servicios.Mx029Anexo}{motivoLimpio}{GalneRen.Nucleo.Textos.Servicios.Mx030}";
 
-        bool actualizado = await OrdenesCompras.ActualizarEstadoOrdenAsync(
+        bool actualizado = await _repositorioCompras.ActualizarEstadoOrdenAsync(
             ordenCompraId,
             EstadoOrdenCompra.Cancelada.ObtenerDescripcion(),
             notas);
@@ -168,7 +168,7 @@ public partial class ServicioCompras : IServicioCompras
         if (!esBorradorOrden)
         {
             // Only non-draft orders touched stock, so only they announce a stock change.
-            ServicioNotificacionState?.NotificarStockModificado();
+            _notificador?.NotificarStockModificado();
         }
 
         string mensaje = esBorradorOrden
@@ -176,112 +176,5 @@ public partial class ServicioCompras : IServicioCompras
             : $"{GalneRen.Nucleo.Textos.Servicios.Mx034}{orden.Folio}{GalneRen.Nucleo.Textos.Servicios.Mx035}";
 
         return ResultadoOperacion<bool>.Exito(true, mensaje);
-    }
-
-    // ================================================================================================
-    // CORRECCION DE COSTOS
-    // ================================================================================================
-
-    public async Task<ResultadoOperacion<bool>> CorregirCostosOrdenAsync(
-        string ordenCompraId,
-        List<DtoItemCorregirCosto> itemsCosto)
-    {
-        if (string.IsNullOrWhiteSpace(ordenCompraId))
-        {
-            return ResultadoOperacion<bool>.Falla(GalneRen.Nucleo.Textos.Servicios.Mx036);
-        }
-
-        OrdenCompra? orden = await OrdenesCompras.ObtenerOrdenPorIdAsync(ordenCompraId);
-        if (orden == null)
-        {
-            return ResultadoOperacion<bool>.Falla(GalneRen.Nucleo.Textos.Servicios.Mx037);
-        }
-
-        // Costs can be corrected only on purchased orders; drafts and cancelled orders are
-        // refused.
-        if (!string.Equals(orden.Estado, EstadoOrdenCompra.Comprada.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase))
-        {
-            return ResultadoOperacion<bool>.Falla(GalneRen.Nucleo.Textos.Servicios.Mx038, GalneRen.Nucleo.Textos.Servicios.Mx039);
-        }
-
-        if (itemsCosto == null || itemsCosto.Count == 0)
-        {
-            return ResultadoOperacion<bool>.Falla(GalneRen.Nucleo.Textos.Servicios.Mx040);
-        }
-
-        IEnumerable<DetalleOrdenCompra> detallesExistentesEnum = await OrdenesCompras.ObtenerDetallesOrdenAsync(ordenCompraId);
-        List<DetalleOrdenCompra> detallesExistentes = detallesExistentesEnum.ToList();
-
-        // Lines are keyed by their detail id so each requested item can be matched to its line; an
-        // id that does not belong to this order is reported, not applied.
-        var dictExistentes = detallesExistentes.ToDictionary(d => d.DetalleOrdenCompraId, d => d);
-
-        var itemsInvalidos = new List<string>();
-
-        foreach (DtoItemCorregirCosto item in itemsCosto)
-        {
-            if (!dictExistentes.TryGetValue(item.DetalleOrdenCompraId, out DetalleOrdenCompra? detalleOriginal))
-            {
-                itemsInvalidos.Add($"{item.DetalleOrdenCompraId}{GalneRen.Nucleo.Textos.Servicios.Mx041}");
-                continue;
-            }
-
-            // The cost is parsed with invariant culture, so a decimal comma is either rejected or
-            // read differently; zero and negative costs are rejected.
-            if (string.IsNullOrWhiteSpace(item.NuevoCostoUnitario) ||
-                !item.NuevoCostoUnitario.TryParseComoDecimalInvariante(out decimal nuevoCosto) ||
-                nuevoCosto <= 0)
-            {
-                itemsInvalidos.Add($"{detalleOriginal.ProductoId}{GalneRen.Nucleo.Textos.Servicios.Mx042}");
-                continue;
-            }
-
-            // Actualizar linea de detalle
-            decimal nuevoSubtotal = nuevoCosto * detalleOriginal.Cantidad;
-
-            // A new line is built from the original's fields, so only CostoUnitario and Subtotal
-            // change.
-            DetalleOrdenCompra detalleActualizado = new()
-            {
-                DetalleOrdenCompraId = detalleOriginal.DetalleOrdenCompraId,
-                OrdenCompraId = detalleOriginal.OrdenCompraId,
-                ProductoId = detalleOriginal.ProductoId,
-                SucursalId = detalleOriginal.SucursalId,
-                Cantidad = detalleOriginal.Cantidad,
-                CostoUnitario = nuevoCosto,
-                Subtotal = nuevoSubtotal
-            };
-
-            bool detalleActualizadoOk = await OrdenesCompras.ActualizarDetalleOrdenAsync(detalleActualizado);
-
-            if (!detalleActualizadoOk)
-            {
-                itemsInvalidos.Add($"{detalleOriginal.ProductoId}{GalneRen.Nucleo.Textos.Servicios.Mx043}");
-                continue;
-            }
-
-            // Recalcular costo del producto
-            await Productos.RecalcularCostoProductoAsync(detalleOriginal.ProductoId);
-        }
-
-        // Recalcular total de la orden (suma de detalles ya actualizados)
-        IEnumerable<DetalleOrdenCompra> detallesActualizadosEnum = await OrdenesCompras.ObtenerDetallesOrdenAsync(ordenCompraId);
-        List<DetalleOrdenCompra> detallesActualizados = detallesActualizadosEnum.ToList();
-        // With subtotals 50.00 and 30.00, the order total becomes 80.00.
-        decimal nuevoTotalOrden = detallesActualizados.Sum(d => d.Subtotal);
-
-        await Compras.ActualizarTotalOrdenAsync(ordenCompraId, nuevoTotalOrden);
-
-        // Items that could not be corrected do not make the result a failure; the call still
-        // succeeds, and its message lists them along with the number of items requested.
-        if (itemsInvalidos.Any())
-        {
-            string resumen = string.Join(GalneRen.Nucleo.Textos.Servicios.Mx044, itemsInvalidos);
-            return ResultadoOperacion<bool>.Exito(
-                true,
-                $"{GalneRen.Nucleo.Textos.Servicios.Mx045}{itemsCosto.Count} {GalneRen.Nucleo.Textos.Servicios.Mx046}{resumen}");
-        }
-
-        return ResultadoOperacion<bool>.Exito(true, GalneRen.Nucleo.Textos.Servicios.Mx047);
     }
 }

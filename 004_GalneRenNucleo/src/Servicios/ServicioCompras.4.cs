@@ -19,7 +19,7 @@ public partial class ServicioCompras : IServicioCompras
     /// Genera un ticket en formato PDF para una compra a partir de un HTML temporal.
     /// Si no se puede convertir a PDF, devuelve la ruta del HTML.
     /// </summary>
-    public async Task<ResultadoOperacion<string>> GenerarTicketCompraPdfAsync(string idOrdenCompra, string? rutaDestino = null)
+    public async Task<ResultadoOperacion<string>> GenerarDocumentoPdfAsync(string idOrdenCompra, string? rutaDestino = null)
     {
         // A blank id is rejected before any lookup.
         if (string.IsNullOrWhiteSpace(idOrdenCompra))
@@ -41,10 +41,10 @@ public partial class ServicioCompras : IServicioCompras
         // service.
         try
         {
-            if (_servicioApi != null)
+            if (_repositorioNegocio != null)
             {
-                negocio = await _servicioApi.ObtenerNegocioAsync();
-                sucursal = await _servicioApi.ObtenerSucursalPrincipalAsync();
+                negocio = await _repositorioNegocio.ObtenerNegocioAsync();
+                sucursal = await _repositorioNegocio.ObtenerSucursalPrincipalAsync();
             }
         }
         catch { }

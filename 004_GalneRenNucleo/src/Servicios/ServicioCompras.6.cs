@@ -1,6 +1,4 @@
 using GalneRen.Nucleo.Contratos;
-using GalneRen.Nucleo.Datos.Contratos;
-using GalneRen.Nucleo.Datos.Repositorios;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Dominio.Enumeraciones;
 using GalneRen.Nucleo.Dominio.DTOs;
@@ -12,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using _t = wc.ym;
 
 namespace GalneRen.Nucleo.Servicios;
 
@@ -25,14 +24,14 @@ public partial class ServicioCompras : IServicioCompras
 /// tiers and the simple wholesale price. Each entry carries its margin at the new cost and a
 /// suggested price.
 /// </summary>
-public async Task<ResultadoOperacion<List<DtoTarifaAfectadaCompra>>> ObtenerTarifasAfectadasCompraAsync(string productoId, decimal nuevoCosto, decimal costoAnterior, string? almacenId = null)
+public async Task<ResultadoOperacion<List<DtoTarifaAfectadaCompra>>> ObtenerTarifasAfectadasPorCostoAsync(string productoId, decimal nuevoCosto, decimal costoAnterior = 0, string? almacenId = null)
 {
 // A blank product or a non-positive new cost yields an empty success, not a failure, so callers
 // can skip the step without error handling.
 if (string.IsNullOrWhiteSpace(productoId) || nuevoCosto <= 0) return ResultadoOperacion<List<DtoTarifaAfectadaCompra>>.Exito(new List<DtoTarifaAfectadaCompra>(), _t.aR());
 try
 {
-var (negocioId, configAlmacenId) = await ObtenerContextoIdsAsync();
+var (negocioId, configAlmacenId) = await ResolverContextoOperativoAsync();
 // An explicit warehouse wins over the configured one. Tiers and the simple wholesale price are
 // read only for this warehouse.
 string sucursalIdParaCalculo = !string.IsNullOrWhiteSpace(almacenId) ? almacenId! : configAlmacenId;
@@ -42,20 +41,20 @@ var resultados = new List<DtoTarifaAfectadaCompra>();
 // price below uses this same method.
 var metodoMargen = MetodoCalculoMargen.SobreCosto;
 
-if (_servicioPreferencia != null && !string.IsNullOrWhiteSpace(negocioId))
+if (_repositorioPreferencias != null && !string.IsNullOrWhiteSpace(negocioId))
 {
-string prefMargen = await _servicioPreferencia.ObtenerPreferenciaAsync(negocioId!, _t.oq());
+string prefMargen = await _repositorioPreferencias.ObtenerPreferenciaAsync(negocioId!, _t.oq());
 if (string.Equals(prefMargen, _t.oR(), StringComparison.OrdinalIgnoreCase))
 metodoMargen = MetodoCalculoMargen.SobreVenta;
 }
 
 // 1. Listas de Precios Activas
-if (_repositorioListas != null && !string.IsNullOrWhiteSpace(negocioId)) {
-var listas = await _repositorioListas.ListarPorNegocioAsync(negocioId, incluirInactivos: true);
-var detallesListas = await _repositorioListas.ListarPreciosPorProductoAsync(productoId);
+if (_repositorioListasPrecio != null && !string.IsNullOrWhiteSpace(negocioId)) {
+var listas = await _repositorioListasPrecio.ListarPorNegocioAsync(negocioId, soloActivas: false);
+var detallesListas = await _repositorioListasPrecio.ListarPreciosPorProductoAsync(productoId);
 // ToDictionary throws on a repeated ListaId. That lands in the catch, and the whole call then
 // fails.
-var mapaDetallesListas = detallesListas.ToDictionary(d => d.ListaId, d => d.PrecioFijo);
+var mapaDetallesListas = detallesListas.ToDictionary(d => d.ListaId, d => d.PrecioVentaDecimal);
 
 foreach(var lista in listas.Where(l => l.Activo)) {
 if (mapaDetallesListas.TryGetValue(lista.ListaId, out decimal precioActualLista) && precioActualLista > 0) {

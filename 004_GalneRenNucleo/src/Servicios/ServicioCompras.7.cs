@@ -18,12 +18,12 @@ namespace GalneRen.Nucleo.Servicios
         /// stock, ademas de actualizar el costo unitario y el costo promedio del producto.
         /// </summary>
         /// <param name="ordenId">Identificador de la orden de compra a marcar como recibida.</param>
-        public async Task<ResultadoOperacion<bool>> RecibirMercanciaAsync(string ordenId)
+        public async Task<ResultadoOperacion<bool>> RecibirPedidoAsync(string ordenId)
         {
             if (string.IsNullOrWhiteSpace(ordenId))
                 return ResultadoOperacion<bool>.Falla(ym.oU(), ym.aj());
 
-            var orden = await _repositorio.ObtenerOrdenPorIdAsync(ordenId);
+            var orden = await _repositorioCompras.ObtenerOrdenPorIdAsync(ordenId);
             if (orden == null)
                 return ResultadoOperacion<bool>.Falla(ym.ms(), ym.dK());
 
@@ -32,14 +32,14 @@ namespace GalneRen.Nucleo.Servicios
             if (!string.Equals(orden.Estado, EstadoOrdenCompra.Borrador.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase))
                 return ResultadoOperacion<bool>.Falla(ym.ou() + orden.Estado, ym.li());
 
-            var detalles = (await _repositorio.ObtenerDetallesOrdenAsync(ordenId)).ToList();
+            var detalles = (await _repositorioCompras.ObtenerDetallesOrdenAsync(ordenId)).ToList();
             if (!detalles.Any())
                 return ResultadoOperacion<bool>.Falla(ym.oV(), ym.aj());
 
             var almacenId = orden.SucursalId;
             // The session user is preferred, and the order's creator is used when there is no
             // session user.
-            var usuarioOperacionId = string.IsNullOrWhiteSpace(_sesion.UsuarioId) ? orden.UsuarioId : _sesion.UsuarioId;
+            var usuarioOperacionId = string.IsNullOrWhiteSpace(_appSesion.UsuarioId) ? orden.UsuarioId : _appSesion.UsuarioId;
 
             foreach (var detalle in detalles)
             {
@@ -66,7 +66,7 @@ namespace GalneRen.Nucleo.Servicios
                 // Costo del producto a partir de la compra recibida: se usa el costo del item y,
                 // cuando es cero o negativo, el costo del catalogo. El costo promedio se pondera
                 // con las existencias previas.
-                var producto = await _repositorioProductos.ObtenerProductoPorIdAsync(detalle.ProductoId, almacenId);
+                var producto = await _repositorioCatalogo.ObtenerProductoPorIdAsync(detalle.ProductoId, almacenId);
                 var costoCentavosItem = detalle.CostoUnitarioCentavos;
                 var costoCentavos = costoCentavosItem;
                 // A zero or negative item cost falls back to the catalogue cost. If that is not
@@ -88,11 +88,11 @@ namespace GalneRen.Nucleo.Servicios
                     // 800 gives (5000 + 4000) / 15 = 600.
                     costoPromedio = denominador > 0 ? (int)Math.Round((sumaCosto + sumaEntradas) / denominador) : costoCentavos;
                 }
-                await _repositorioProductos.ActualizarCostosYPrecioAsync(detalle.ProductoId, almacenId, costoCentavos, costoPromedio);
+                await _repositorioCatalogo.ActualizarCostosYPrecioAsync(detalle.ProductoId, almacenId, costoCentavos, costoPromedio);
             }
 
             // Las notas de la orden se conservan al completar.
-            var actualizado = await _repositorio.ActualizarEstadoOrdenAsync(ordenId, EstadoOrdenCompra.Completada.ObtenerDescripcion(), orden.Notas);
+            var actualizado = await _repositorioCompras.ActualizarEstadoOrdenAsync(ordenId, EstadoOrdenCompra.Completada.ObtenerDescripcion(), orden.Notas);
             // Stock and costs adjusted in the loop above stay applied even when this status update
             // fails.
             if (!actualizado)
@@ -100,8 +100,8 @@ namespace GalneRen.Nucleo.Servicios
 
             // Listeners are notified only after the order is completed. The broadcaster may be
             // absent, so the calls are skipped when it is null.
-            _difusor?.NotificarStockModificado();
-            _difusor?.NotificarCatalogoModificado();
+            _notificador?.NotificarStockModificado();
+            _notificador?.NotificarCatalogoModificado();
 
             return ResultadoOperacion<bool>.Exito(true, ym.ow() + orden.Folio + ym.oX());
         }

@@ -18,11 +18,11 @@ namespace GalneRen.Nucleo.Servicios
     {
         public async Task<ResultadoOperacion<string>> RegistrarCompraAsync(DtoRegistrarCompra datos)
         {
-            var (negocioId, sucursalBaseId) = await ObtenerNegocioYSucursalAsync();
+            var (negocioId, sucursalBaseId) = await ResolverContextoOperativoAsync();
             if (string.IsNullOrEmpty(negocioId) || string.IsNullOrEmpty(sucursalBaseId))
                 return ResultadoOperacion<string>.Falla(Mensajes.compra_54, Resources.resco_24);
 
-            var resultadoSucursal = await ObtenerSucursalParaDestinoAsync(datos.SucursalIdDestino, sucursalBaseId);
+            var resultadoSucursal = await ResolverSucursalOperativaAsync(datos.SucursalIdDestino, sucursalBaseId);
             if (!resultadoSucursal.IsExito)
                 return ResultadoOperacion<string>.Falla(resultadoSucursal.Mensaje, resultadoSucursal.CodigoError ?? Resources.resco_65);
             var sucursalId = resultadoSucursal.Datos!;
@@ -67,7 +67,7 @@ namespace GalneRen.Nucleo.Servicios
                 NegocioId = negocioId,
                 SucursalId = sucursalId,
                 ProveedorId = datos.ProveedorId,
-                UsuarioId = !string.IsNullOrEmpty(_sesionUsuario.UsuarioId) ? _sesionUsuario.UsuarioId : Resources.resco_23,
+                UsuarioId = !string.IsNullOrEmpty(_appSesion.UsuarioId) ? _appSesion.UsuarioId : Resources.resco_23,
                 Folio = folioFinal,
                 TotalCentavos = totalCentavos,
                 FechaCompra = DateTime.UtcNow,
@@ -126,7 +126,7 @@ namespace GalneRen.Nucleo.Servicios
                 // earlier line added.
                 var stockAnterior = await _repositorioInventario.ObtenerCantidadActualAsync(sucursalId, p.ProductoId);
                 var stockDespues = stockAnterior + cantidadAlmacen;
-                var nota = string.IsNullOrWhiteSpace(_sesionUsuario.UsuarioId) ? null : _sesionUsuario.UsuarioId;
+                var nota = string.IsNullOrWhiteSpace(_appSesion.UsuarioId) ? null : _appSesion.UsuarioId;
                 var notaMovimiento = p.ComprarPorEmpaque && p.TieneEmpaqueMultiple
                     ? $"{Resources.resco_39}{folioFinal}{Resources.resco_35}{p.Cantidad:F2}{Resources.resco_31}{p.EmpaqueCompra}{Resources.resco_32}{p.CantidadPorEmpaque:F2}{Resources.resco_31}{p.UnidadBase}"
                     : $"{Resources.resco_39}{folioFinal}{Resources.resco_29}";
@@ -222,8 +222,8 @@ namespace GalneRen.Nucleo.Servicios
                                 case TipoTarifaCompra.ListaPrecio:
                                     // The price list is optional here. Without it, or without a
                                     // list id, the entry is skipped.
-                                    if (_repositorioListasPrecios == null || string.IsNullOrWhiteSpace(tarifa.TarifaId)) break;
-                                    await _repositorioListasPrecios.GuardarPrecioProductoAsync(tarifa.TarifaId, p.ProductoId, precioCentavos);
+                                    if (_repositorioListasPrecio == null || string.IsNullOrWhiteSpace(tarifa.TarifaId)) break;
+                                    await _repositorioListasPrecio.GuardarPrecioProductoAsync(tarifa.TarifaId, p.ProductoId, precioCentavos);
                                     break;
                                 case TipoTarifaCompra.EscalaMayoreo:
                                     if (string.IsNullOrWhiteSpace(tarifa.TarifaId)) break;
@@ -239,10 +239,10 @@ namespace GalneRen.Nucleo.Servicios
             }
 
             // The stock notice is raised once for the whole purchase, not per line.
-            _eventos?.NotificarStockModificado();
+            _notificador?.NotificarStockModificado();
             // Notificar también el catálogo general si se actualizó algún costo o precio
-            if (datos.Partidas.Any(p => p.ActualizarCostoProducto))
-                _eventos?.NotificarCatalogoModificado();
+            if (datos.ActualizarCostoProducto)
+                _notificador?.NotificarCatalogoModificado();
 
             return ResultadoOperacion<string>.Exito(idRegistrado, $"{Resources.resco_40}{folioFinal}");
         }

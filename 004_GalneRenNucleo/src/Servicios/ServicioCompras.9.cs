@@ -20,16 +20,16 @@ public partial class ServicioCompras : IServicioCompras
     /// </summary>
     private async Task<(string NegocioId, string SucursalId)> ResolverContextoOperativoAsync()
     {
-        string negocioId = _sesion.NegocioId;
-        string sucursalId = _sesion.SucursalId;
+        string negocioId = _appSesion.NegocioId;
+        string sucursalId = _appSesion.SucursalId;
 
         // Una sesión cacheada o incompleta no debe dejar al módulo de Compras apagado.
         // Si existe negocio principal o una sucursal principal, se usa ese contexto.
-        if (string.IsNullOrEmpty(negocioId) && _repo != null)
+        if (string.IsNullOrEmpty(negocioId) && _repositorioNegocio != null)
         {
             try
             {
-                var negocio = await _repo.ObtenerNegocioAsync();
+                var negocio = await _repositorioNegocio.ObtenerNegocioAsync();
                 if (negocio != null)
                     negocioId = negocio.NegocioId;
             }
@@ -41,11 +41,11 @@ public partial class ServicioCompras : IServicioCompras
 
         // Filled independently of the business ID, so a session missing only the branch still gets
         // the main branch.
-        if (string.IsNullOrEmpty(sucursalId) && _repo != null)
+        if (string.IsNullOrEmpty(sucursalId) && _repositorioNegocio != null)
         {
             try
             {
-                var sucursal = await _repo.ObtenerSucursalPrincipalAsync();
+                var sucursal = await _repositorioNegocio.ObtenerSucursalPrincipalAsync();
                 if (sucursal != null)
                     sucursalId = sucursal.SucursalId;
             }
@@ -71,17 +71,17 @@ public partial class ServicioCompras : IServicioCompras
 
         // El cambio de sede como destino operativo solo se permite con rol Admin
         // o con el permiso específico para ello.
-        if (!_sesion.TieneRol(RolUsuario.Admin) && !_sesion.TienePermiso(ym.Pb()))
+        if (!_appSesion.TieneRol(RolUsuario.Admin) && !_appSesion.TienePermiso(ym.Pb()))
             return ResultadoOperacion<string>.Falla(ym.PC(), ym.iX());
 
         // Without a repository the requested branch cannot be checked for existence, so the
         // trimmed request is accepted as is.
-        if (_repo == null)
+        if (_repositorioNegocio == null)
             return ResultadoOperacion<string>.Exito(sucursalSolicitada, ym.aR());
 
         // Inactive branches are left out of the list, so a request for an existing but inactive
         // branch fails just like an unknown ID.
-        var sucursales = await _repo.ListarSucursalesAsync(incluirInactivas: false);
+        var sucursales = await _repositorioNegocio.ListarSucursalesAsync(incluirInactivas: false);
         var seleccionada = sucursales.FirstOrDefault(s => string.Equals(s.SucursalId, sucursalSolicitada, StringComparison.OrdinalIgnoreCase));
         if (seleccionada == null)
             return ResultadoOperacion<string>.Falla(ym.Pc(), ym.aj());

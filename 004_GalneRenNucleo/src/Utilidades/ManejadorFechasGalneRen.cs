@@ -71,6 +71,12 @@ public static partial class ManejadorFechasGalneRen
     }
 
     /// <summary>
+    /// Convierte a hora local una fecha de la capa de datos, con las mismas reglas de
+    /// <see cref="AFechaLocal(object?, DateTime?)"/> para un <see cref="DateTime"/>.
+    /// </summary>
+    public static DateTime AFechaLocal(this DateTime fecha) => AFechaLocal((object)fecha);
+
+    /// <summary>
     /// Devuelve el rango [inicio, fin] como UTC interpretando la fecha local a la que apunta el usuario.
     /// </summary>
     public static (DateTime InicioUtc, DateTime FinUtc) RangoDiaLocalAUtc(DateTime fechaInicioLocal, DateTime fechaFinLocal)
