@@ -85,7 +85,7 @@ public class ServicioVenta : IServicioVenta
             if (_servicioLicencia.EsModoPrueba)
             {
                 var metricasTrial = await _repositorioVenta.ObtenerMetricasTrialVentasAsync(_appSesion.CajaId);
-                var validacion = _servicioLicencia.ValidarPermisoCobroConEvidencia(metricasTrial.Items, metricasTrial.PrimerVentaUtc);
+                var validacion = _servicioLicencia.ValidarPermisoCobroConEvidencia(metricasTrial.TotalVentas, metricasTrial.FechaPrimeraVenta);
                 if (!validacion.IsExito)
                 {
                     return ResultadoOperacion<DtoTicketCobrado>.Falla(validacion.Mensaje!, validacion.CodigoError ?? Constantes.Errores.ValidacionIla3, detalleTecnico: validacion.DetalleTecnico);
@@ -134,7 +134,7 @@ public class ServicioVenta : IServicioVenta
         try
         {
             // Validaciones estrictas del contrato
-            if (dto.Items.Count == 0)
+            if (dto.Items.Count() == 0)
             {
                 return ResultadoOperacion<DtoTicketCobrado>.Falla("El ticket de venta debe tener al menos un concepto.", Constantes.Errores.ValidacionIla2);
             }
@@ -145,7 +145,7 @@ public class ServicioVenta : IServicioVenta
             }
 
             var items = dto.Items.ToList();
-            var esEfectivo = (dto.FormaPagoPrincipal == FormaPago.Ninguno) ||
+            var esEfectivo = (dto.FormaPagoPrincipal == FormaPago.Efectivo) ||
                              string.Equals(dto.ClaveFormaPago, EnumExtensiones.ObtenerDescripcion(FormaPago.Efectivo), StringComparison.OrdinalIgnoreCase) ||
                              dto.PermiteCambio;
             var ticketId = string.IsNullOrWhiteSpace(dto.IdempotenciaKey)
