@@ -155,17 +155,17 @@ public class ServicioDevolucionVenta : IServicioDevolucionVenta
                 Folio: ticket.Folio,
                 SucursalId: ticket.SucursalId,
                 CajaId: ticket.CajaId,
-                Cajero: ticket.UsuarioId ?? string.Empty,
-                FechaVenta: "Venta H. Matriz",
+                UsuarioId: ticket.UsuarioId ?? string.Empty,
+                CajeroNombre: "Venta H. Matriz",
                 ClienteId: ticket.ClienteId,
                 ClienteNombre: ticket.ClienteNombre ?? "Cliente Mostrador",
                 FechaVentaUtc: ticket.CreadoEn,
-                FechaVentaLocal: ticket.CreadoEn.AFechaLocal().ToString("dd/MM/yyyy HH:mm:ss"),
-                TotalCentavos: ticket.Total,
-                Total: ticket.TotalDecimal,
-                MetodosPago: metodosPago,
-                FuePagoEnEfectivo: fuePagoEnEfectivo,
-                YaDevuelto: false,
+                FechaVentaFormato: ManejadorFechasGalneRen.AFechaLocal(ticket.CreadoEn).ToString("dd/MM/yyyy HH:mm:ss"),
+                TotalVentaCentavos: ticket.Total,
+                TotalVentaDecimal: ticket.TotalDecimal,
+                FormaPagoPrincipal: metodosPago,
+                FueCobradoConTerminal: !fuePagoEnEfectivo,
+                EstaCancelado: false,
                 Partidas: partidasDto
             );
 
@@ -255,7 +255,7 @@ public class ServicioDevolucionVenta : IServicioDevolucionVenta
                         ErroresGalneRen.Autorizacion);
                 }
 
-                bool tieneRolElevado = validacionPin.Datos.Rol <= RolUsuario.Supervisor || 
+                bool tieneRolElevado = validacionPin.Datos.Rol <= RolUsuario.Admin || 
                                        (validacionPin.Datos.Permisos != null && validacionPin.Datos.Permisos.Contains(PermisosConocidosExtensiones.DevolverVenta));
 
                 if (!tieneRolElevado)
