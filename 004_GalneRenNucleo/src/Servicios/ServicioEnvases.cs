@@ -168,10 +168,10 @@ namespace GalneRen.Nucleo.Servicios
                      string totalFormateado = ManejadorMonedaGalneRen.AFormatoMoneda(ManejadorMonedaGalneRen.ACantidadPesos(totalGarantiaCalculado));
                      await _repositorioAuditoria.RegistrarEventoAsync(
                          usuarioId: dto.UsuarioId,
-                         entidadTipo: Recursos.CadenasTexto.TablaEntidadVentasEnvase_PrestamosEnvase,
-                         evento: Recursos.CadenasTexto.EventoAudit_VentasEnvase,
+                         entidad: Recursos.CadenasTexto.TablaEntidadVentasEnvase_PrestamosEnvase,
+                         accion: Recursos.CadenasTexto.EventoAudit_VentasEnvase,
                          entidadId: prestamoId,
-                         mensaje: $"{Recursos.CadenasTexto.RegistroEnvase_FolioVale} {prestamoEntidad.FolioVale} {Recursos.CadenasTexto.RegistroEnvase_RegistradoPor} {detallesEntidad.Count} {Recursos.CadenasTexto.RegistroEnvase_PorValorDe} {totalFormateado} {Recursos.CadenasTexto.RegistroEnvase_VigenteHasta} {ManejadorFechasGalneRen.AFechaLocal(fechaLimite, null).ToString(Recursos.CadenasTexto.FormatoFechaTickets)}{Recursos.CadenasTexto.Mensajes_ParenVa}"
+                         detalle: $"{Recursos.CadenasTexto.RegistroEnvase_FolioVale} {prestamoEntidad.FolioVale} {Recursos.CadenasTexto.RegistroEnvase_RegistradoPor} {detallesEntidad.Count} {Recursos.CadenasTexto.RegistroEnvase_PorValorDe} {totalFormateado} {Recursos.CadenasTexto.RegistroEnvase_VigenteHasta} {ManejadorFechasGalneRen.AFechaLocal(fechaLimite, null).ToString(Recursos.CadenasTexto.FormatoFechaTickets)}{Recursos.CadenasTexto.Mensajes_ParenVa}"
                      );
                  }
 
@@ -301,10 +301,10 @@ namespace GalneRen.Nucleo.Servicios
                 {
                      await _repositorioAuditoria.RegistrarEventoAsync(
                          usuarioId: dto.UsuarioId,
-                         entidadTipo: Recursos.CadenasTexto.TablaEntidadVentasEnvase_PrestamosEnvase,
-                         evento: Recursos.CadenasTexto.EventoAudit_VentasEnvase,
+                         entidad: Recursos.CadenasTexto.TablaEntidadVentasEnvase_PrestamosEnvase,
+                         accion: Recursos.CadenasTexto.EventoAudit_VentasEnvase,
                          entidadId: prestamo.PrestamoId,
-                         mensaje: $"{Recursos.CadenasTexto.RegistroEnvase_DevolucionVale} {prestamo.FolioVale} {Recursos.CadenasTexto.RegistroEnvase_ProcesadaCobrando} {montoFormateado} {Recursos.CadenasTexto.RegistroEnvase_En} {prestamo.TotalEnvases} {Recursos.CadenasTexto.RegistroEnvase_EnvasesReturnablesTurno} {cajaIdDestino ?? Recursos.CadenasTexto.EstadoPrestamo_Desconocida}."
+                         detalle: $"{Recursos.CadenasTexto.RegistroEnvase_DevolucionVale} {prestamo.FolioVale} {Recursos.CadenasTexto.RegistroEnvase_ProcesadaCobrando} {montoFormateado} {Recursos.CadenasTexto.RegistroEnvase_En} {prestamo.TotalEnvases} {Recursos.CadenasTexto.RegistroEnvase_EnvasesReturnablesTurno} {cajaIdDestino ?? Recursos.CadenasTexto.EstadoPrestamo_Desconocida}."
                      );
                 }
 
@@ -370,22 +370,22 @@ namespace GalneRen.Nucleo.Servicios
 
                 var dtoResumen = new DtoResumenPrestamoEnvase(
                     PrestamoId: prestamo.PrestamoId,
-                    FolioVale: prestamo.FolioVale,
+                    Folio: prestamo.FolioVale,
                     SucursalId: prestamo.SucursalId,
-                    NombreSucursalOrigen: nombreSucursalOrigen,
-                    EstadoCrudo: prestamo.Estado,
+                    NombreSucursal: nombreSucursalOrigen,
+                    Estado: prestamo.Estado,
                     EstadoTexto: prestamo.EstadoOperativo.ObtenerTextoVisual(),
-                    EstadoVariante: prestamo.EstadoOperativo.ObtenerVarianteBadge(),
-                    TotalEnvases: detallesEntidad.Sum(h => h.CantidadPrestada),
-                    TotalGarantiaCentavos: prestamo.TotalGarantiaDecimal,
+                    EstadoBadgeTipo: prestamo.EstadoOperativo.ObtenerVarianteBadge(),
+                    CantidadTotal: detallesEntidad.Sum(h => h.CantidadPrestada),
+                    ImporteTotalGarantia: prestamo.TotalGarantiaDecimal,
                     DiasVigencia: prestamo.DiasVigencia,
-                    FechaPrestamoUtc: prestamo.FechaPrestamo,
-                    FechaLimiteUtc: prestamo.FechaLimite,
-                    FechaPrestamoTexto: ManejadorFechasGalneRen.AFechaLocal(prestamo.FechaPrestamo).ToString(Recursos.CadenasTexto.Formato_FechaFull),
-                    FechaLimiteTexto: ManejadorFechasGalneRen.AFechaLocal(prestamo.FechaLimite).ToString(Recursos.CadenasTexto.FormatoFechaTickets),
-                    FolioTicketOrigen: folioTicketOrigen,
-                    ClienteNombre: clienteNombre,
-                    FechaDevolucionUtc: prestamo.FechaDevolucion,
+                    FechaEmisionUtc: prestamo.FechaPrestamo,
+                    FechaVencimientoUtc: prestamo.FechaLimite,
+                    CreadoEnLocalFormato: ManejadorFechasGalneRen.AFechaLocal(prestamo.FechaPrestamo).ToString(Recursos.CadenasTexto.Formato_FechaFull),
+                    FechaVencimientoLocalFormato: ManejadorFechasGalneRen.AFechaLocal(prestamo.FechaLimite).ToString(Recursos.CadenasTexto.FormatoFechaTickets),
+                    FolioTicket: folioTicketOrigen,
+                    NombreCliente: clienteNombre,
+                    DevueltoEn: prestamo.FechaDevolucion,
                     EstaVencido: prestamo.EstaVencido,
                     Detalles: detallesEntidad.Select(h => new DtoDetallePrestamoResumen(
                         h.DescripcionSnapshot,
@@ -461,10 +461,10 @@ namespace GalneRen.Nucleo.Servicios
                     string totalFormateado = ManejadorMonedaGalneRen.AFormatoMoneda(ManejadorMonedaGalneRen.ACantidadPesos(prestamo.TotalGarantia));
                     await _repositorioAuditoria.RegistrarEventoAsync(
                         usuarioId: usuarioId,
-                        entidadTipo: Recursos.CadenasTexto.TablaEntidadVentasEnvase_PrestamosEnvases,
-                        evento: Recursos.CadenasTexto.EventoAudit_VentasEnvase,
+                        entidad: Recursos.CadenasTexto.TablaEntidadVentasEnvase_PrestamosEnvases,
+                        accion: Recursos.CadenasTexto.EventoAudit_VentasEnvase,
                         entidadId: prestamo.PrestamoId,
-                        mensaje: $"{Recursos.CadenasTexto.RegistroEnvase_LiquidacionVale} {prestamo.FolioVale} {Recursos.CadenasTexto.RegistroEnvase_VendidoPorValor} {totalFormateado}{Recursos.CadenasTexto.Mensajes_ParenVa}"
+                        detalle: $"{Recursos.CadenasTexto.RegistroEnvase_LiquidacionVale} {prestamo.FolioVale} {Recursos.CadenasTexto.RegistroEnvase_VendidoPorValor} {totalFormateado}{Recursos.CadenasTexto.Mensajes_ParenVa}"
                     );
                 }
 
@@ -521,10 +521,10 @@ namespace GalneRen.Nucleo.Servicios
                 {
                     await _repositorioAuditoria.RegistrarEventoAsync(
                         usuarioId: null,
-                        entidadTipo: Recursos.CadenasTexto.TablaEntidadAuditoria_Envases,
-                        evento: Recursos.CadenasTexto.EventoAudit_ConfigurarParametros,
+                        entidad: Recursos.CadenasTexto.TablaEntidadAuditoria_Envases,
+                        accion: Recursos.CadenasTexto.EventoAudit_ConfigurarParametros,
                         entidadId: ClavePreferenciaDiasVigencia,
-                        mensaje: $"{Recursos.CadenasTexto.AuditConfigurar_VigenciaEnvases} {diasVigencia} {Recursos.CadenasTexto.AuditConfigurar_Dias}"
+                        detalle: $"{Recursos.CadenasTexto.AuditConfigurar_VigenciaEnvases} {diasVigencia} {Recursos.CadenasTexto.AuditConfigurar_Dias}"
                     );
                 }
 
@@ -578,10 +578,10 @@ namespace GalneRen.Nucleo.Servicios
                 {
                     await _repositorioAuditoria.RegistrarEventoAsync(
                         usuarioId: null,
-                        entidadTipo: Recursos.CadenasTexto.TablaEntidadAuditoria_Envases,
-                        evento: Recursos.CadenasTexto.EventoAudit_ConfigurarParametros,
+                        entidad: Recursos.CadenasTexto.TablaEntidadAuditoria_Envases,
+                        accion: Recursos.CadenasTexto.EventoAudit_ConfigurarParametros,
                         entidadId: ClavePreferenciaCobroAutomatico,
-                        mensaje: $"{Recursos.CadenasTexto.AuditConfigurar_VentaAutomatica} {(cobroAutomatico ? Recursos.CadenasTexto.EstadoPrestamo_Habilitada : Recursos.CadenasTexto.EstadoPrestamo_Deshabilitada)}{Recursos.CadenasTexto.Mensajes_ParenVa}"
+                        detalle: $"{Recursos.CadenasTexto.AuditConfigurar_VentaAutomatica} {(cobroAutomatico ? Recursos.CadenasTexto.EstadoPrestamo_Habilitada : Recursos.CadenasTexto.EstadoPrestamo_Deshabilitada)}{Recursos.CadenasTexto.Mensajes_ParenVa}"
                     );
                 }
 
@@ -633,10 +633,10 @@ namespace GalneRen.Nucleo.Servicios
                 {
                     await _repositorioAuditoria.RegistrarEventoAsync(
                         usuarioId: null,
-                        entidadTipo: Recursos.CadenasTexto.TablaEntidadAuditoria_Envases,
-                        evento: Recursos.CadenasTexto.EventoAudit_ConfigurarParametros,
+                        entidad: Recursos.CadenasTexto.TablaEntidadAuditoria_Envases,
+                        accion: Recursos.CadenasTexto.EventoAudit_ConfigurarParametros,
                         entidadId: ClavePreferenciaLiquidarVencidosAutomatico,
-                        mensaje: $"{Recursos.CadenasTexto.AuditConfigurar_LiquidacionExpirados} {(liquidarAutomatico ? Recursos.CadenasTexto.EstadoPrestamo_Habilitada : Recursos.CadenasTexto.EstadoPrestamo_Deshabilitada)}{Recursos.CadenasTexto.Mensajes_ParenVa}"
+                        detalle: $"{Recursos.CadenasTexto.AuditConfigurar_LiquidacionExpirados} {(liquidarAutomatico ? Recursos.CadenasTexto.EstadoPrestamo_Habilitada : Recursos.CadenasTexto.EstadoPrestamo_Deshabilitada)}{Recursos.CadenasTexto.Mensajes_ParenVa}"
                     );
                 }
 
@@ -665,10 +665,10 @@ namespace GalneRen.Nucleo.Servicios
                 {
                     await _repositorioAuditoria.RegistrarEventoAsync(
                         usuarioId: usuarioId,
-                        entidadTipo: Recursos.CadenasTexto.TablaEntidadVentasEnvase_PrestamosEnvases,
-                        evento: Recursos.CadenasTexto.EventoAudit_VentasEnvase,
+                        entidad: Recursos.CadenasTexto.TablaEntidadVentasEnvase_PrestamosEnvases,
+                        accion: Recursos.CadenasTexto.EventoAudit_VentasEnvase,
                         entidadId: sucursalId,
-                        mensaje: $"{Recursos.CadenasTexto.AuditLiquidacionAutomatica_LiquidadosMasivamente} {liquidados} {Recursos.CadenasTexto.AuditLiquidacionAutomatica_FueraValoresVencidos}"
+                        detalle: $"{Recursos.CadenasTexto.AuditLiquidacionAutomatica_LiquidadosMasivamente} {liquidados} {Recursos.CadenasTexto.AuditLiquidacionAutomatica_FueraValoresVencidos}"
                     );
                 }
 
