@@ -102,7 +102,7 @@ namespace GalneRen.Nucleo.Servicios
 
                 return ResultadoOperacion<TurnoCaja?>.Falla(
                     Traducciones.Errores.ErrorCatch + ex.Message,
-                    ResultadoOperacion.ErrorDesconocido);
+                    CodigosError.ErrorInterno);
             }
         }
 
@@ -117,7 +117,7 @@ namespace GalneRen.Nucleo.Servicios
                     {
                         return ResultadoOperacion<string>.Falla(
                             Traducciones.Errores.SinPermisoAbrirTurno,
-                            ResultadoOperacion.UsuarioSinAutorizacion);
+                            CodigosError.PermisoInsuficiente);
                     }
                 }
 
@@ -127,7 +127,7 @@ namespace GalneRen.Nucleo.Servicios
 
                 if (string.IsNullOrEmpty(cajaIdUsar))
                 {
-                    return ResultadoOperacion<string>.Falla(Traducciones.Errores.DebeSeleccionarCaja, ResultadoOperacion.DatosInvalidos);
+                    return ResultadoOperacion<string>.Falla(Traducciones.Errores.DebeSeleccionarCaja, CodigosError.DatosInvalidos);
                 }
 
                 var caja = await _repositorioNegocio.ObtenerCajaPorIdAsync(cajaIdUsar);
@@ -192,7 +192,7 @@ namespace GalneRen.Nucleo.Servicios
 
                     if (dto.FondoInicial < 0)
                     {
-                        return ResultadoOperacion<string>.Falla(Traducciones.Errores.FondoInicialNegativo, ResultadoOperacion.DatosInvalidos);
+                        return ResultadoOperacion<string>.Falla(Traducciones.Errores.FondoInicialNegativo, CodigosError.DatosInvalidos);
                     }
 
                     var turno = new TurnoCaja
@@ -221,7 +221,7 @@ namespace GalneRen.Nucleo.Servicios
             {
                 return ResultadoOperacion<string>.Falla(
                     Traducciones.Errores.ErrorAbrirTurno + ex.Message,
-                    ResultadoOperacion.ErrorDesconocido);
+                    CodigosError.ErrorInterno);
             }
         }
 
@@ -236,18 +236,18 @@ namespace GalneRen.Nucleo.Servicios
                     {
                         return ResultadoOperacion<string>.Falla(
                             Traducciones.Errores.SinPermisoRegistrarMovimiento,
-                            ResultadoOperacion.UsuarioSinAutorizacion);
+                            CodigosError.PermisoInsuficiente);
                     }
                 }
 
                 if (dto.Monto <= 0)
                 {
-                    return ResultadoOperacion<string>.Falla(Traducciones.Errores.MontoMovimientoInvalido, ResultadoOperacion.DatosInvalidos);
+                    return ResultadoOperacion<string>.Falla(Traducciones.Errores.MontoMovimientoInvalido, CodigosError.DatosInvalidos);
                 }
 
                 if (string.IsNullOrWhiteSpace(dto.Concepto))
                 {
-                    return ResultadoOperacion<string>.Falla(Traducciones.Errores.ConceptoRequerido, ResultadoOperacion.DatosInvalidos);
+                    return ResultadoOperacion<string>.Falla(Traducciones.Errores.ConceptoRequerido, CodigosError.DatosInvalidos);
                 }
 
                 string cajaIdUsar = string.IsNullOrEmpty(dto.CajaId) ? _sesion.CajaId : dto.CajaId;
@@ -283,7 +283,7 @@ namespace GalneRen.Nucleo.Servicios
             {
                 return ResultadoOperacion<string>.Falla(
                     Traducciones.Errores.ErrorRegistrarMovimiento + ex.Message,
-                    ResultadoOperacion.ErrorDesconocido);
+                    CodigosError.ErrorInterno);
             }
         }
 
@@ -312,7 +312,7 @@ namespace GalneRen.Nucleo.Servicios
                 {
                     return ResultadoOperacion<DtoResumenTurno?>.Falla(
                         Traducciones.Errores.ErrorCastTurno,
-                        ResultadoOperacion.ErrorDesconocido);
+                        CodigosError.ErrorInterno);
                 }
 
                 return ResultadoOperacion<DtoResumenTurno?>.Exito(resumen, Traducciones.Errores.CorteOk);
@@ -321,7 +321,7 @@ namespace GalneRen.Nucleo.Servicios
             {
                 return ResultadoOperacion<DtoResumenTurno?>.Falla(
                     Traducciones.Errores.ErrorResumenTurno + ex.Message,
-                    ResultadoOperacion.ErrorDesconocido);
+                    CodigosError.ErrorInterno);
             }
         }
 
@@ -383,7 +383,7 @@ namespace GalneRen.Nucleo.Servicios
                         {
                             return ResultadoOperacion<DtoCorteImpresion?>.Falla(
                                 Traducciones.Errores.SinPermisoCerrarTurno,
-                                ResultadoOperacion.UsuarioSinAutorizacion);
+                                CodigosError.PermisoInsuficiente);
                         }
 
                         var puedeCerrarSinSupervisor = _sesion.TienePermiso(PermisosSistema.CajaCerrarTurnoOtro);
@@ -394,7 +394,7 @@ namespace GalneRen.Nucleo.Servicios
                         {
                             return ResultadoOperacion<DtoCorteImpresion?>.Falla(
                                 Traducciones.Errores.SinCredencialesCerrarTurno,
-                                ResultadoOperacion.UsuarioSinAutorizacion);
+                                CodigosError.PermisoInsuficiente);
                         }
                     }
                     else
@@ -403,7 +403,7 @@ namespace GalneRen.Nucleo.Servicios
                         {
                             return ResultadoOperacion<DtoCorteImpresion?>.Falla(
                                 Traducciones.Errores.SinPermisoCorteParcial,
-                                ResultadoOperacion.UsuarioSinAutorizacion);
+                                CodigosError.PermisoInsuficiente);
                         }
                     }
                 }
@@ -519,7 +519,7 @@ namespace GalneRen.Nucleo.Servicios
             {
                 return ResultadoOperacion<DtoCorteImpresion?>.Falla(
                     Traducciones.Errores.ErrorRealizarCorte + ex.Message,
-                    ResultadoOperacion.ErrorDesconocido);
+                    CodigosError.ErrorInterno);
             }
         }
 
@@ -535,23 +535,23 @@ namespace GalneRen.Nucleo.Servicios
                     {
                         return ResultadoOperacion<bool>.Falla(
                             Traducciones.Errores.SinPermisoRectificarArqueo,
-                            ResultadoOperacion.UsuarioSinAutorizacion);
+                            CodigosError.PermisoInsuficiente);
                     }
                 }
 
                 if (string.IsNullOrWhiteSpace(dto.CorteId))
                 {
-                    return ResultadoOperacion<bool>.Falla(Traducciones.Errores.DebeSeleccionarCorte, ResultadoOperacion.DatosInvalidos);
+                    return ResultadoOperacion<bool>.Falla(Traducciones.Errores.DebeSeleccionarCorte, CodigosError.DatosInvalidos);
                 }
 
                 if (dto.EfectivoRectificado < 0)
                 {
-                    return ResultadoOperacion<bool>.Falla(Traducciones.Errores.MontoRectificadoNegativo, ResultadoOperacion.DatosInvalidos);
+                    return ResultadoOperacion<bool>.Falla(Traducciones.Errores.MontoRectificadoNegativo, CodigosError.DatosInvalidos);
                 }
 
                 if (string.IsNullOrWhiteSpace(dto.Motivo) || dto.Motivo.Trim().Length < 5)
                 {
-                    return ResultadoOperacion<bool>.Falla(Traducciones.Errores.RazonMinimaCaracteres, ResultadoOperacion.DatosInvalidos);
+                    return ResultadoOperacion<bool>.Falla(Traducciones.Errores.RazonMinimaCaracteres, CodigosError.DatosInvalidos);
                 }
 
                 // Obtener el corte original
@@ -578,7 +578,7 @@ namespace GalneRen.Nucleo.Servicios
 
                 if (!ok)
                 {
-                    return ResultadoOperacion<bool>.Falla(Traducciones.Errores.ErrorRectificarArqueo, ResultadoOperacion.ErrorDesconocido);
+                    return ResultadoOperacion<bool>.Falla(Traducciones.Errores.ErrorRectificarArqueo, CodigosError.ErrorInterno);
                 }
 
                 // Registrar evento en el log de auditoría.
@@ -608,7 +608,7 @@ namespace GalneRen.Nucleo.Servicios
             }
             catch (Exception ex)
             {
-                return ResultadoOperacion<bool>.Falla(Traducciones.Errores.ErrorRectificarArqueo + ex.Message, ResultadoOperacion.ErrorDesconocido);
+                return ResultadoOperacion<bool>.Falla(Traducciones.Errores.ErrorRectificarArqueo + ex.Message, CodigosError.ErrorInterno);
             }
         }
 
@@ -626,7 +626,7 @@ namespace GalneRen.Nucleo.Servicios
             {
                 return ResultadoOperacion<IEnumerable<DtoHistorialCorte>>.Falla(
                     Traducciones.Errores.ErrorHistorialCortes + ex.Message,
-                    ResultadoOperacion.ErrorDesconocido);
+                    CodigosError.ErrorInterno);
             }
         }
 
@@ -651,7 +651,7 @@ namespace GalneRen.Nucleo.Servicios
             {
                 return ResultadoOperacion<bool>.Falla(
                     Traducciones.Errores.ErrorRealizarCorte + ex.Message,
-                    ResultadoOperacion.ErrorDesconocido);
+                    CodigosError.ErrorInterno);
             }
         }
 
@@ -739,7 +739,7 @@ namespace GalneRen.Nucleo.Servicios
             {
                 return ResultadoOperacion<DtoCorteImpresion?>.Falla(
                     Traducciones.Errores.ErrorRealizarCorte + ex.Message,
-                    ResultadoOperacion.ErrorDesconocido);
+                    CodigosError.ErrorInterno);
             }
         }
 
@@ -766,7 +766,7 @@ namespace GalneRen.Nucleo.Servicios
             {
                 return ResultadoOperacion<IEnumerable<DtoMovimientoKardexCaja>>.Falla(
                     Traducciones.Errores.ErrorResumenTurno + ex.Message,
-                    ResultadoOperacion.ErrorDesconocido);
+                    CodigosError.ErrorInterno);
             }
         }
 
@@ -800,7 +800,7 @@ namespace GalneRen.Nucleo.Servicios
             {
                 return ResultadoOperacion<DtoConciliacionCajaTurno>.Falla(
                     Traducciones.Errores.ErrorResumenTurno + ex.Message,
-                    ResultadoOperacion.ErrorDesconocido);
+                    CodigosError.ErrorInterno);
             }
         }
     }
