@@ -15,7 +15,7 @@ namespace GalneRen.Nucleo.Servicios;
 /// <summary>
 /// Servicio de orquestación de ventas (POS). Actúa como intermediario entre la capa de UI y el repositorio de datos.
 /// </summary>
-public class ServicioVenta : IServicioVenta
+public partial class ServicioVenta : IServicioVenta
 {
     private readonly IRepositorioVenta _repositorioVenta;
     private readonly IAppSesion _appSesion;

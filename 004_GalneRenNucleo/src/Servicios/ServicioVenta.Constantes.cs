@@ -7,7 +7,10 @@ namespace GalneRen.Nucleo.Servicios;
 /// Códigos y valores fijos de ServicioVenta. Donde el código ya existe en CodigosError o en otra
 /// clase de constantes, se toma de ahí.
 /// </summary>
-internal static class Constantes
+public partial class ServicioVenta
+{
+/// <summary>Constantes propias de ServicioVenta (anidadas para no ocultar el espacio GalneRen.Nucleo.Constantes).</summary>
+private static class Constantes
 {
     /// <summary>Nombre mostrado cuando la venta no tiene cliente.</summary>
     public const string PublicoGeneral = "Público General";
@@ -53,4 +56,5 @@ internal static class Constantes
     {
         public const string IdProductoLiftPersonalizado = ProductoConstantes.IdArticuloComun;
     }
+}
 }
