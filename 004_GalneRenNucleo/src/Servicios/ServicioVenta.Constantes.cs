@@ -9,52 +9,52 @@ namespace GalneRen.Nucleo.Servicios;
 /// </summary>
 public partial class ServicioVenta
 {
-/// <summary>Constantes propias de ServicioVenta (anidadas para no ocultar el espacio GalneRen.Nucleo.Constantes).</summary>
-private static class Constantes
-{
-    /// <summary>Nombre mostrado cuando la venta no tiene cliente.</summary>
-    public const string PublicoGeneral = "Público General";
-
-    /// <summary>Códigos de error de las operaciones de venta.</summary>
-    public static class Errores
+    /// <summary>Constantes propias de ServicioVenta (anidadas para no ocultar el espacio GalneRen.Nucleo.Constantes).</summary>
+    private static class Constantes
     {
-        public const string VentaNoAutenticada = CodigosError.NoAutorizado;
-        public const string ValidacionIla2 = CodigosError.DatosInvalidos;
-        public const string ValidacionIla3 = CodigosError.LicenciaInvalida;
-        public const string ValidacionVentasIla1 = CodigosError.PagoInsuficiente;
-        public const string ValidacionVentasIla2 = CodigosError.DatosInvalidos;
-        public const string ValidacionVentasIla3 = CodigosError.CajaNoAbierta;
-        public const string VentaSinTurnoActivo = CodigosError.CajaNoAbierta;
-        public const string VentaStockInsuficiente = CodigosError.StockInsuficiente;
-        public const string VentaPromocionInvalida = "PROMOCION_INVALIDA";
-        public const string VentaTicketNoEncontrado = CodigosError.TicketNoEncontrado;
-        public const string ServidorFalla = CodigosError.ErrorInterno;
-        public const string VentaCancelarSinTicketId = CodigosError.DatosInvalidos;
-        public const string VentaCancelarSinMotivo = CodigosError.DatosInvalidos;
-        public const string VentaCancelarNoAutenticada = CodigosError.NoAutorizado;
-        public const string VentaCancelarPinRequerido = CodigosError.PermisoInsuficiente;
-        public const string VentaCancelarPinInvalido = CodigosError.CredencialesInvalidas;
-        public const string VentaCancelarRangoInsuficiente = CodigosError.PermisoInsuficiente;
-        public const string VentaCancelarSupervisorNoDisponible = "AUTORIZACION_NO_DISPONIBLE";
-    }
+        /// <summary>Nombre mostrado cuando la venta no tiene cliente.</summary>
+        public const string PublicoGeneral = "Público General";
 
-    /// <summary>Valores de Producto.PoliticaStock (0 hereda la regla general, 1 bloquea sin stock).</summary>
-    public static class PoliticaStock
-    {
-        public const int Inherit = 0;
-        public const int Bloquear = 1;
-    }
+        /// <summary>Códigos de error de las operaciones de venta.</summary>
+        public static class Errores
+        {
+            public const string VentaNoAutenticada = CodigosError.NoAutorizado;
+            public const string ValidacionIla2 = CodigosError.DatosInvalidos;
+            public const string ValidacionIla3 = CodigosError.LicenciaInvalida;
+            public const string ValidacionVentasIla1 = CodigosError.PagoInsuficiente;
+            public const string ValidacionVentasIla2 = CodigosError.DatosInvalidos;
+            public const string ValidacionVentasIla3 = CodigosError.CajaNoAbierta;
+            public const string VentaSinTurnoActivo = CodigosError.CajaNoAbierta;
+            public const string VentaStockInsuficiente = CodigosError.StockInsuficiente;
+            public const string VentaPromocionInvalida = "PROMOCION_INVALIDA";
+            public const string VentaTicketNoEncontrado = CodigosError.TicketNoEncontrado;
+            public const string ServidorFalla = CodigosError.ErrorInterno;
+            public const string VentaCancelarSinTicketId = CodigosError.DatosInvalidos;
+            public const string VentaCancelarSinMotivo = CodigosError.DatosInvalidos;
+            public const string VentaCancelarNoAutenticada = CodigosError.NoAutorizado;
+            public const string VentaCancelarPinRequerido = CodigosError.PermisoInsuficiente;
+            public const string VentaCancelarPinInvalido = CodigosError.CredencialesInvalidas;
+            public const string VentaCancelarRangoInsuficiente = CodigosError.PermisoInsuficiente;
+            public const string VentaCancelarSupervisorNoDisponible = "AUTORIZACION_NO_DISPONIBLE";
+        }
 
-    /// <summary>Claves de permiso que usa la venta.</summary>
-    public static class Permisos
-    {
-        public const string CancelarPorMonto = ConstantesPermisos.VentasCancelarTicket;
-    }
+        /// <summary>Valores de Producto.PoliticaStock (0 hereda la regla general, 1 bloquea sin stock).</summary>
+        public static class PoliticaStock
+        {
+            public const int Inherit = 0;
+            public const int Bloquear = 1;
+        }
 
-    /// <summary>Identificadores fijos de entidades especiales.</summary>
-    public static class Entidades
-    {
-        public const string IdProductoLiftPersonalizado = ProductoConstantes.IdArticuloComun;
+        /// <summary>Claves de permiso que usa la venta.</summary>
+        public static class Permisos
+        {
+            public const string CancelarPorMonto = ConstantesPermisos.VentasCancelarTicket;
+        }
+
+        /// <summary>Identificadores fijos de entidades especiales.</summary>
+        public static class Entidades
+        {
+            public const string IdProductoLiftPersonalizado = ProductoConstantes.IdArticuloComun;
+        }
     }
-}
 }
