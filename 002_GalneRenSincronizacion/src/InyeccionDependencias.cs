@@ -19,7 +19,7 @@ public static class InyeccionDependencias
         // Forwards to the registered IServicioSincronizacionNube singleton, so both interfaces
         // resolve to one shared instance; registering the concrete type again would create a
         // second, separate instance.
-        servicios.AddSingleton<IServicioSincronizacion>(proveedor => proveedor.GetRequiredService<IServicioSincronizacionNube>());
+        servicios.AddSingleton<IServicioSincronizacion>(proveedor => (IServicioSincronizacion)proveedor.GetRequiredService<IServicioSincronizacionNube>());
         servicios.AddHostedService<WorkerSincronizacionNube>();
         servicios.AddHostedService<WorkerEventosNubeSse>();
         return servicios;

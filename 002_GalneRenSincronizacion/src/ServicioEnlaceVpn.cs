@@ -310,7 +310,7 @@ namespace GalneRen.Sincronizacion
                             _ipLocalVpn = ipEnConfig;
                         }
 
-                        UltimoEstadoDiagnostico = EstadoEnlaceMatriz.Conectado;
+                        UltimoEstadoDiagnostico = EstadoEnlaceMatriz.EnLinea;
                         return ResultadoOperacion<bool>.Exito(true, StringTable.GetText152());
                     }
                 }
@@ -341,7 +341,7 @@ namespace GalneRen.Sincronizacion
                         _ipLocalVpn = ipEnConfig;
                     }
 
-                    UltimoEstadoDiagnostico = EstadoEnlaceMatriz.Conectado;
+                    UltimoEstadoDiagnostico = EstadoEnlaceMatriz.EnLinea;
                     _logger.LogInformation(StringTable.GetText155(), ipEnConfig);
                     return ResultadoOperacion<bool>.Exito(true, StringTable.GetText156());
                 }
@@ -391,7 +391,7 @@ namespace GalneRen.Sincronizacion
                             _ipLocalVpn = ipEsperada;
                         }
 
-                        UltimoEstadoDiagnostico = EstadoEnlaceMatriz.Conectado;
+                        UltimoEstadoDiagnostico = EstadoEnlaceMatriz.EnLinea;
                         return ResultadoOperacion<bool>.Exito(true, StringTable.GetText191());
                     }
                 }
@@ -435,7 +435,7 @@ namespace GalneRen.Sincronizacion
                     await EjecutarComandoSilenciosoAsync(StringTable.GetText117(), StringTable.GetText118() + serviceName + StringTable.GetText119(), 2500, cancellationToken);
                     if (await EsperarEstadoEsperadoTunnelVpnAsync(false, _ipLocalVpn, 2500, cancellationToken))
                     {
-                        UltimoEstadoDiagnostico = EstadoEnlaceMatriz.Desconocido;
+                        UltimoEstadoDiagnostico = EstadoEnlaceMatriz.Desconectado;
                         return ResultadoOperacion<bool>.Exito(true, StringTable.GetText120());
                     }
                 }
@@ -475,7 +475,7 @@ namespace GalneRen.Sincronizacion
                 // The wait result is ignored. Success is reported once the script has run, whether
                 // or not the adapter has disappeared yet.
                 await EsperarEstadoEsperadoTunnelVpnAsync(false, _ipLocalVpn, 2500, cancellationToken);
-                UltimoEstadoDiagnostico = EstadoEnlaceMatriz.Desconocido;
+                UltimoEstadoDiagnostico = EstadoEnlaceMatriz.Desconectado;
                 return ResultadoOperacion<bool>.Exito(true, StringTable.GetText120());
             }
             catch (Exception ex)
@@ -659,7 +659,7 @@ namespace GalneRen.Sincronizacion
 
             if (string.IsNullOrWhiteSpace(ipMatriz))
             {
-                resultado.Estado = EstadoEnlaceMatriz.Desconocido;
+                resultado.Estado = EstadoEnlaceMatriz.Desconectado;
                 resultado.Mensaje = StringTable.GetText129();
                 // Each diagnosis, including this empty-input case, overwrites the last stored
                 // state.
@@ -687,7 +687,7 @@ namespace GalneRen.Sincronizacion
                 // finishing does not by itself prove a connection.
                 if (completada == connectTask && cliente.Connected)
                 {
-                    resultado.Estado = EstadoEnlaceMatriz.Conectado;
+                    resultado.Estado = EstadoEnlaceMatriz.EnLinea;
                     resultado.Mensaje = $"{StringTable.GetText130()}{resultado.LatenciaMs}{StringTable.GetText131()}";
                     _ultimoEstadoDiagnostico = resultado.Estado;
                     return resultado;
@@ -703,12 +703,12 @@ namespace GalneRen.Sincronizacion
 
             if (!enrutado)
             {
-                resultado.Estado = EstadoEnlaceMatriz.VpnNoConectada;
+                resultado.Estado = EstadoEnlaceMatriz.SinInternetLocal;
                 resultado.Mensaje = StringTable.GetText132();
             }
             else
             {
-                resultado.Estado = EstadoEnlaceMatriz.VpnInactivaSinRespuesta;
+                resultado.Estado = EstadoEnlaceMatriz.ServidorApagado;
                 resultado.Mensaje = StringTable.GetText133();
             }
 
