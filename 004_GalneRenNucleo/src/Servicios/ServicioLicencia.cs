@@ -22,6 +22,11 @@ public class ServicioLicencia : IServicioLicencia
     private readonly AlmacenSeguridadTrial _almacenTrial;
     private readonly Timer _verificadorCicloOnline;
 
+    /// <summary>
+    /// Base del servidor de licencias cuando conexion.json no indica UrlServidorLicencias.
+    /// </summary>
+    public const string UrlServidorLicenciasPredeterminada = "https://licencias.example/api/v1";
+
     private DtoLicenciaCaja? _licenciaValidada;
     private InformacionTrial? _estadoTrial;
     private EstadoLicencia _estadoInterno;
@@ -540,7 +545,9 @@ public class ServicioLicencia : IServicioLicencia
         try
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(3) };
-            string urlValidacion = $"https://licencias.example/api/v1/validar/{Uri.EscapeDataString(_licenciaValidada.LicenciaId)}/{Uri.EscapeDataString(_hardwareId)}";
+            var urlServidor = ConfiguracionConexionLocal.Cargar().UrlServidorLicencias;
+            if (string.IsNullOrWhiteSpace(urlServidor)) urlServidor = UrlServidorLicenciasPredeterminada;
+            string urlValidacion = $"{urlServidor.TrimEnd('/')}/validar/{Uri.EscapeDataString(_licenciaValidada.LicenciaId)}/{Uri.EscapeDataString(_hardwareId)}";
 
             using var response = await http.GetAsync(urlValidacion, ct);
 

@@ -51,6 +51,9 @@ namespace GalneRen.Nucleo.Dominio.Entidades
         public string FuentePrimaria { get; set; }
         public string EscalaTipografia { get; set; }
 
+        // ── Servidor de licencias (vacío = ServicioLicencia.UrlServidorLicenciasPredeterminada) ──
+        public string UrlServidorLicencias { get; set; }
+
         /// <summary>
         /// Persisted flag. When true, DeterminarSiEstaConfigurado returns true without any other
         /// check.
@@ -283,6 +286,7 @@ namespace GalneRen.Nucleo.Dominio.Entidades
                     Tema = this.Tema,
                     FuentePrimaria = this.FuentePrimaria,
                     EscalaTipografia = this.EscalaTipografia,
+                    UrlServidorLicencias = this.UrlServidorLicencias,
                     EstaConfigurado = this.EstaConfigurado
                 };
 

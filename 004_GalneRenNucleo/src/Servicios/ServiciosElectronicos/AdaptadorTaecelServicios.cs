@@ -52,7 +52,7 @@ public class AdaptadorTaecelServicios : IProveedorServiciosElectronicos
                 return ResultadoOperacion<decimal>.Falla("Usuario o NIP de TAECEL no configurados.", "CONFIGURACION_INCOMPLETA");
             }
 
-            var baseUrl = ObtenerUrlBase(config.ModoPruebas);
+            var baseUrl = ObtenerUrlBase(config);
             var url = $"{baseUrl}saldo";
 
             var postData = new Dictionary<string, string>
@@ -123,7 +123,7 @@ public class AdaptadorTaecelServicios : IProveedorServiciosElectronicos
                 return ResultadoOperacion<IReadOnlyList<ServicioCatalogoProducto>>.Falla("Usuario o NIP de TAECEL no configurados.", "CONFIGURACION_INCOMPLETA");
             }
 
-            var baseUrl = ObtenerUrlBase(config.ModoPruebas);
+            var baseUrl = ObtenerUrlBase(config);
             var url = $"{baseUrl}catalogo";
 
             var postData = new Dictionary<string, string>
@@ -205,7 +205,7 @@ public class AdaptadorTaecelServicios : IProveedorServiciosElectronicos
                 return ResultadoOperacion<DtoResultadoTransaccionServicio>.Falla("Usuario o NIP de TAECEL no configurados.", "CONFIGURACION_INCOMPLETA");
             }
 
-            var baseUrl = ObtenerUrlBase(config.ModoPruebas);
+            var baseUrl = ObtenerUrlBase(config);
             var url = $"{baseUrl}recarga";
 
             var postData = new Dictionary<string, string>
@@ -289,7 +289,7 @@ public class AdaptadorTaecelServicios : IProveedorServiciosElectronicos
             // Unlike the other calls, this one has no check for empty credentials. Empty values
             // are posted and the provider's reply decides the result.
             var (usuario, nip) = ParsearCredenciales(config.CredencialesJson);
-            var baseUrl = ObtenerUrlBase(config.ModoPruebas);
+            var baseUrl = ObtenerUrlBase(config);
             var url = $"{baseUrl}consultatransaccion/";
 
             var postData = new Dictionary<string, string>
@@ -466,7 +466,7 @@ public class AdaptadorTaecelServicios : IProveedorServiciosElectronicos
                 return ResultadoOperacion<DtoResultadoLiberacionSaldo>.Falla("Usuario o NIP de TAECEL no configurados.", "CONFIGURACION_INCOMPLETA");
             }
 
-            var baseUrl = ObtenerUrlBase(config.ModoPruebas);
+            var baseUrl = ObtenerUrlBase(config);
             var url = $"{baseUrl}depositoenlinea";
 
             var postData = new Dictionary<string, string>
@@ -605,12 +605,23 @@ public class AdaptadorTaecelServicios : IProveedorServiciosElectronicos
     }
 
     /// <summary>
-    /// Test mode only switches the base URL. Every path is appended after the trailing slash, so
-    /// both constants must end in "/".
+    /// A "UrlApi" key in the credentials JSON replaces both constants; otherwise test mode only
+    /// switches the base URL. Every path is appended after the trailing slash, so both constants
+    /// must end in "/".
     /// </summary>
-    private static string ObtenerUrlBase(bool modoPruebas)
+    private static string ObtenerUrlBase(ConfiguracionServiciosElectronicos config)
     {
-        return modoPruebas ? ApiUrlPruebas : ApiUrlProduccion;
+        try
+        {
+            using var doc = JsonDocument.Parse(config.CredencialesJson);
+            if (doc.RootElement.TryGetProperty("UrlApi", out var urlElem) && !string.IsNullOrWhiteSpace(urlElem.GetString()))
+            {
+                return urlElem.GetString()!.TrimEnd('/') + "/";
+            }
+        }
+        catch { }
+
+        return config.ModoPruebas ? ApiUrlPruebas : ApiUrlProduccion;
     }
 
     #endregion
