@@ -73,6 +73,7 @@ public static class CodigosError
     public const string ConflictoDeRegistro = "CONFLICTO_DE_REGISTRO";
     public const string OperacionNoPermitida = "OPERACION_NO_PERMITIDA";
     public const string NoAutorizado = "NO_AUTORIZADO";
+    public const string LimiteExcedido = "LIMITE_EXCEDIDO";
 
     // Técnicos
     public const string ErrorInterno = "ERROR_INTERNO";

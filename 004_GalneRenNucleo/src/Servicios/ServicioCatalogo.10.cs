@@ -1,11 +1,6 @@
 using System.Collections.Concurrent;
 using Microsoft.Extensions.Logging;
-using GalneRen.Nucleo.Aplicacion.Casos.CatalogoOperativo.Dtos;
-using GalneRen.Nucleo.Aplicacion.Configuracion;
-using GalneRen.Nucleo.Aplicacion.Contratos;
 using GalneRen.Nucleo.Contratos;
-using GalneRen.Nucleo.Datos.Contratos;
-using GalneRen.Nucleo.Datos.Servicios;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Dominio.Enumeraciones;
@@ -30,7 +25,7 @@ public partial class ServicioCatalogo : IServicioCatalogo
     /// </summary>
     /// <param name="codigoBarras">Código de barras a buscar (exacto).</param>
     /// <returns>Resultado con la lista de productos o un mensaje de error.</returns>
-    public async Task<ResultadoOperacion<IEnumerable<DtoProductoCatalogo>>> BuscarPorCodigoBarrasAsync(string codigoBarras)
+    public async Task<ResultadoOperacion<IEnumerable<DtoProductoCatalogo>>> ObtenerProductosPorCodigoBarrasAsync(string codigoBarras)
     {
         if (string.IsNullOrWhiteSpace(codigoBarras))
             return ResultadoOperacion<IEnumerable<DtoProductoCatalogo>>.Falla(GalneRen.Nucleo.Dominio.Recursos.Mdr.Eg(), GalneRen.Nucleo.Recursos.RecursoSucursal.Resolver(Mdr.FJ, Mdr.RG, Mdr.BG, Mdr.BH));
@@ -47,17 +42,17 @@ public partial class ServicioCatalogo : IServicioCatalogo
         var clave   = $"{sucursalId}:{codigo}";
 
         // Verificar caché antes de consultar la BD
-        if (_cacheProductos.TryGetValue(clave, out var entrada) && DateTime.UtcNow < entrada.ExpiraEn)
-            return ResultadoOperacion<IEnumerable<DtoProductoCatalogo>>.Exito(entrada.Productos, GalneRen.Nucleo.Recursos.RecursoSucursal.Resolver(Mdr.FM, Mdr.RJ, Mdr.BG, Mdr.BK));
+        if (_cacheProductos.TryGetValue(clave, out var entrada) && DateTime.UtcNow - entrada.timestamp < VigenciaCache)
+            return ResultadoOperacion<IEnumerable<DtoProductoCatalogo>>.Exito(entrada.datos, GalneRen.Nucleo.Recursos.RecursoSucursal.Resolver(Mdr.FM, Mdr.RJ, Mdr.BG, Mdr.BK));
 
-        var productos = (await _repositorioProductos.ObtenerProductosPorCodigoBarrasAsync(codigo, negocioId, sucursalId)).ToList();
+        var productos = (await _repositorioCatalogo.ObtenerProductosPorCodigoBarrasAsync(codigo, negocioId, sucursalId)).ToList();
 
         if (!productos.Any())
             return ResultadoOperacion<IEnumerable<DtoProductoCatalogo>>.Falla($"{GalneRen.Nucleo.Recursos.RecursoSucursal.Resolver(Mdr.FN, Mdr.RK, Mdr.BL, Mdr.BP)}{codigoBarras}{GalneRen.Nucleo.Recursos.RecursoSucursal.Resolver(Mdr.FO, Mdr.RL, Mdr.BM, Mdr.BN)}", GalneRen.Nucleo.Recursos.RecursoSucursal.Resolver(Mdr.FP, Mdr.RM, Mdr.BK, Mdr.BN));
 
         // Only non-empty results are cached, so a code that is not found is queried again on every
         // call and a product added later is picked up at once.
-        _cacheProductos[clave] = (DateTime.UtcNow.Add(DuracionCache), productos);
+        _cacheProductos[clave] = (DateTime.UtcNow, productos);
 
         return ResultadoOperacion<IEnumerable<DtoProductoCatalogo>>.Exito(productos, GalneRen.Nucleo.Recursos.RecursoSucursal.Resolver(Mdr.FM, Mdr.RJ, Mdr.BG, Mdr.BK));
     }
@@ -68,7 +63,7 @@ public partial class ServicioCatalogo : IServicioCatalogo
     /// Descarga las imágenes de productos desde la BD hacia la carpeta indicada.
     /// Solo escribe imágenes que aún no existen en el disco.
     /// </summary>
-    public async Task DescargarImagenesProductosAsync(string directorioImagenes)
+    public async Task PrecargarImagenesFaltantesAsync(string directorioImagenes)
     {
         var (negocioId, _) = await ObtenerNegocioSucursalActivosAsync();
         if (string.IsNullOrEmpty(negocioId)) return;
@@ -78,7 +73,7 @@ public partial class ServicioCatalogo : IServicioCatalogo
             if (!Directory.Exists(directorioImagenes))
                 Directory.CreateDirectory(directorioImagenes);
 
-            var nombresImagenesBd = (await _repositorioProductos.ListarNombresImagenesActivasAsync(negocioId))
+            var nombresImagenesBd = (await _repositorioCatalogo.ListarNombresImagenesActivasAsync(negocioId))
                 .Where(nombre => !string.IsNullOrWhiteSpace(nombre))
                 .Select(nombre => Path.GetFileName(nombre.Trim()))
                 .Where(nombre => !File.Exists(Path.Combine(directorioImagenes, nombre)))
@@ -88,7 +83,7 @@ public partial class ServicioCatalogo : IServicioCatalogo
             if (nombresImagenesBd.Count <= 0)
                 return;
 
-            var imagenesBd = await _repositorioProductos.ObtenerImagenesPorNombresLoteAsync(nombresImagenesBd, negocioId);
+            var imagenesBd = await _repositorioCatalogo.ObtenerImagenesPorNombresLoteAsync(nombresImagenesBd, negocioId);
 
             foreach (var (nombreImagen, datosImagen) in imagenesBd)
             {
@@ -120,7 +115,7 @@ public partial class ServicioCatalogo : IServicioCatalogo
 
         try
         {
-            var tieneHistorial = await _repositorioProductos.ProductoTieneHistorialOperativoAsync(productoId);
+            var tieneHistorial = await _repositorioCatalogo.ProductoTieneHistorialOperativoAsync(productoId);
             return ResultadoOperacion<bool>.Exito(tieneHistorial, GalneRen.Nucleo.Recursos.RecursoSucursal.Resolver(Mdr.FM, Mdr.RJ, Mdr.BG, Mdr.BK));
         }
         catch (Exception ex)
@@ -130,6 +125,10 @@ public partial class ServicioCatalogo : IServicioCatalogo
         }
     }
 
+    // Negocio y sucursal resueltos desde la BD cuando la sesión no los trae.
+    private string? _negocioIdCache;
+    private string? _sucursalIdCache;
+
     /// <summary>
     /// Obtiene el negocio/sucursal activos para el usuario en sesión.
     /// Resuelve desde la sesión o la caché local y, en su defecto, desde la BD.
@@ -137,15 +136,15 @@ public partial class ServicioCatalogo : IServicioCatalogo
     private async Task<(string NegocioId, string SucursalId)> ObtenerNegocioSucursalActivosAsync()
     {
         // Fallback local, pero nunca a un ID quemado si hay datos de sesión disponibles
-        var negocioId = !string.IsNullOrEmpty(_sesion.NegocioId) ? _sesion.NegocioId : _negocioIdCache;
-        var sucursalId = !string.IsNullOrEmpty(_sesion.SucursalId) ? _sesion.SucursalId : _sucursalIdCache;
+        var negocioId = !string.IsNullOrEmpty(_appSesion.NegocioId) ? _appSesion.NegocioId : _negocioIdCache;
+        var sucursalId = !string.IsNullOrEmpty(_appSesion.SucursalId) ? _appSesion.SucursalId : _sucursalIdCache;
 
         // Fallback 2: Cargar el negocio desde la BD
-        if (string.IsNullOrEmpty(negocioId) && _contextoOperativo != null)
+        if (string.IsNullOrEmpty(negocioId) && _repositorioNegocio != null)
         {
             try
             {
-                var negocio = await _contextoOperativo.ObtenerNegocioAsync();
+                var negocio = await _repositorioNegocio.ObtenerNegocioAsync();
                 if (negocio != null)
                 {
                     negocioId = negocio.NegocioId;
@@ -159,11 +158,11 @@ public partial class ServicioCatalogo : IServicioCatalogo
         }
 
         // Fallback 3: Cargar la sucursal principal del negocio
-        if (string.IsNullOrEmpty(sucursalId) && _contextoOperativo != null)
+        if (string.IsNullOrEmpty(sucursalId) && _repositorioNegocio != null)
         {
             try
             {
-                var sucursal = await _contextoOperativo.ObtenerSucursalPrincipalAsync();
+                var sucursal = await _repositorioNegocio.ObtenerSucursalPrincipalAsync();
                 if (sucursal != null)
                 {
                     sucursalId = sucursal.SucursalId;
@@ -193,14 +192,14 @@ public partial class ServicioCatalogo : IServicioCatalogo
 
         // The permission check applies only to an authenticated non-admin session; with no session
         // or an unauthenticated one the change passes this step.
-        if (_sesion != null && _sesion.EstaAutenticado && !_sesion.TieneRol(RolUsuario.Admin) && !_sesion.TienePermiso(GalneRen.Nucleo.Recursos.RecursoSucursal.Resolver(Mdr.FW, Mdr.RV, Mdr.BX, Mdr.BY)))
+        if (_appSesion != null && _appSesion.EstaAutenticado && !_appSesion.TieneRol(RolUsuario.Admin) && !_appSesion.TienePermiso(GalneRen.Nucleo.Recursos.RecursoSucursal.Resolver(Mdr.FW, Mdr.RV, Mdr.BX, Mdr.BY)))
             return ResultadoOperacion<string>.Falla(GalneRen.Nucleo.Recursos.RecursoSucursal.Resolver(Mdr.FX, Mdr.RW, Mdr.BZ, Mdr.U2), GalneRen.Nucleo.Recursos.RecursoSucursal.Resolver(Mdr.FY, Mdr.RX, Mdr.BM, Mdr.Y2));
 
         // Without an operating context the target is not checked against the business's branches,
         // and the trimmed id is accepted as given.
-        if (_contextoOperativo != null)
+        if (_repositorioNegocio != null)
         {
-            var sucursales = await _contextoOperativo.ListarSucursalesAsync(negocioId);
+            var sucursales = await _repositorioNegocio.ListarSucursalesAsync(negocioId);
 
             var destino = sucursales.FirstOrDefault(suc => string.Equals(suc.SucursalId, sucursalIdDestino.Trim(), StringComparison.OrdinalIgnoreCase));
             if (destino == null)
@@ -219,6 +218,6 @@ public partial class ServicioCatalogo : IServicioCatalogo
         // Without an active business nothing is synchronized and no error is reported.
         if (string.IsNullOrEmpty(negocioId)) return;
 
-        await _repositorioProductos.SincronizarImagenesLocalesHaciaBdAsync(negocioId, directorioImagenes);
+        await _repositorioCatalogo.SincronizarImagenesLocalesHaciaBdAsync(negocioId, directorioImagenes);
     }
 }

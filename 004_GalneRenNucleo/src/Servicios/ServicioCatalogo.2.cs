@@ -15,7 +15,11 @@ public partial class ServicioCatalogo : IServicioCatalogo
 {
     private static readonly TimeSpan VigenciaCache = TimeSpan.FromMinutes(5);
 
-    private void LimpiarCache() => apf.Clear();
+    private void LimpiarCache() => _cacheProductos.Clear();
+
+    // A change notified by anyone (this service included) only drops the local cache; it does not
+    // notify again, so there is no loop.
+    private void AlModificarseCatalogo() => LimpiarCache();
 
     private static decimal ConvertirDecimal(string texto)
     {

@@ -2,7 +2,6 @@ using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Resultados;
-using GalneRen.Nucleo.Servicios.Inventario;
 using Microsoft.Extensions.Logging;
 
 namespace GalneRen.Nucleo.Servicios
@@ -12,14 +11,14 @@ namespace GalneRen.Nucleo.Servicios
         /// <summary>
         /// Builds an import preview without writing anything: each non-blank data row becomes an
         /// item carrying a match type and a suggested action. Fails on a missing file, a missing
-        /// user, fewer than two lines, an all-blank file or no name column; any exception becomes a
+        /// business, fewer than two lines, an all-blank file or no name column; any exception becomes a
         /// failure that includes its message.
         /// </summary>
-        public async Task<ResultadoOperacion<DtoAnalisisImportacion>> AnalizarArchivoImportacionAsync(string rutaArchivo)
+        public async Task<ResultadoOperacion<DtoAnalisisImportacion>> AnalizarCatalogoCsvAsync(string rutaArchivo)
         {
             if (!File.Exists(rutaArchivo)) return ResultadoOperacion<DtoAnalisisImportacion>.Falla(wc.ym.KU(), wc.ym.aj(), null, null);
 
-            var (usuarioId, sucursalId) = await ObtenerContextoImportacionAsync();
+            var (usuarioId, sucursalId) = await ObtenerNegocioSucursalActivosAsync();
             if (string.IsNullOrEmpty(usuarioId)) return ResultadoOperacion<DtoAnalisisImportacion>.Falla(wc.ym.Ku(), wc.ym.IL(), null, null);
 
             var analisis = new DtoAnalisisImportacion();
@@ -38,27 +37,27 @@ namespace GalneRen.Nucleo.Servicios
 
                 // The delimiter is detected from the header alone and then used for every data
                 // row.
-                char delimitador = DetectarFormatoCsv(lineas[idxInicioLibro]);
-                var columnasCabecera = ParsearLineaCsv(lineas[idxInicioLibro], delimitador).Select(c => c.Trim()).ToList();
+                char delimitador = DetectarDelimitador(lineas[idxInicioLibro]);
+                var columnasCabecera = DividirLineaCsv(lineas[idxInicioLibro], delimitador).Select(c => c.Trim()).ToList();
 
                 // Each column is found by any of several header aliases. A negative index means
                 // the column is absent, and only the name column is required.
-                int colBar = ObtenerIndiceColumna(columnasCabecera, wc.ym.KW(), wc.ym.Kw(), wc.ym.KX(), wc.ym.Kx(), wc.ym.KY(), wc.ym.Ky(), wc.ym.KZ(), wc.ym.Kz(), wc.ym.kA(), wc.ym.ka(), wc.ym.kB(), wc.ym.kb(), wc.ym.kC(), wc.ym.kc());
-                int colInt = ObtenerIndiceColumna(columnasCabecera, wc.ym.kD(), wc.ym.kd(), wc.ym.kE(), wc.ym.ke(), wc.ym.kF(), wc.ym.kf(), wc.ym.kG(), wc.ym.kg(), wc.ym.kH());
-                int colNom = ObtenerIndiceColumna(columnasCabecera, wc.ym.kh(), wc.ym.kI(), wc.ym.ki(), wc.ym.kJ(), wc.ym.kj(), wc.ym.kK());
-                int colCat = ObtenerIndiceColumna(columnasCabecera, wc.ym.kk(), wc.ym.kL(), wc.ym.kl(), wc.ym.kM(), wc.ym.km(), wc.ym.kN(), wc.ym.kn());
-                int colMar = ObtenerIndiceColumna(columnasCabecera, wc.ym.kO(), wc.ym.ko(), wc.ym.kP());
-                int colUni = ObtenerIndiceColumna(columnasCabecera, wc.ym.kp(), wc.ym.kQ(), wc.ym.kq(), wc.ym.kR(), wc.ym.kr());
-                int colUbi = ObtenerIndiceColumna(columnasCabecera, wc.ym.kS(), wc.ym.ks(), wc.ym.kT(), wc.ym.kt(), wc.ym.kU());
-                int colCos = ObtenerIndiceColumna(columnasCabecera, wc.ym.ku(), wc.ym.kV(), wc.ym.kv(), wc.ym.kW(), wc.ym.kw(), wc.ym.kX(), wc.ym.kx(), wc.ym.kY());
-                int colVen = ObtenerIndiceColumna(columnasCabecera, wc.ym.ky(), wc.ym.kZ(), wc.ym.kz(), wc.ym.LA(), wc.ym.La(), wc.ym.LB(), wc.ym.Lb(), wc.ym.LC(), wc.ym.Lc(), wc.ym.LD(), wc.ym.Ld());
-                int colMay = ObtenerIndiceColumna(columnasCabecera, wc.ym.LE(), wc.ym.Le(), wc.ym.LF(), wc.ym.Lf(), wc.ym.LG(), wc.ym.Lg());
-                int colMin = ObtenerIndiceColumna(columnasCabecera, wc.ym.LH(), wc.ym.Lh(), wc.ym.LI(), wc.ym.Li(), wc.ym.LJ(), wc.ym.Lj());
-                int colSer = ObtenerIndiceColumna(columnasCabecera, wc.ym.LK(), wc.ym.Lk(), wc.ym.LL(), wc.ym.Ll());
+                int colBar = BuscarIndiceColumna(columnasCabecera, wc.ym.KW(), wc.ym.Kw(), wc.ym.KX(), wc.ym.Kx(), wc.ym.KY(), wc.ym.Ky(), wc.ym.KZ(), wc.ym.Kz(), wc.ym.kA(), wc.ym.ka(), wc.ym.kB(), wc.ym.kb(), wc.ym.kC(), wc.ym.kc());
+                int colInt = BuscarIndiceColumna(columnasCabecera, wc.ym.kD(), wc.ym.kd(), wc.ym.kE(), wc.ym.ke(), wc.ym.kF(), wc.ym.kf(), wc.ym.kG(), wc.ym.kg(), wc.ym.kH());
+                int colNom = BuscarIndiceColumna(columnasCabecera, wc.ym.kh(), wc.ym.kI(), wc.ym.ki(), wc.ym.kJ(), wc.ym.kj(), wc.ym.kK());
+                int colCat = BuscarIndiceColumna(columnasCabecera, wc.ym.kk(), wc.ym.kL(), wc.ym.kl(), wc.ym.kM(), wc.ym.km(), wc.ym.kN(), wc.ym.kn());
+                int colMar = BuscarIndiceColumna(columnasCabecera, wc.ym.kO(), wc.ym.ko(), wc.ym.kP());
+                int colUni = BuscarIndiceColumna(columnasCabecera, wc.ym.kp(), wc.ym.kQ(), wc.ym.kq(), wc.ym.kR(), wc.ym.kr());
+                int colUbi = BuscarIndiceColumna(columnasCabecera, wc.ym.kS(), wc.ym.ks(), wc.ym.kT(), wc.ym.kt(), wc.ym.kU());
+                int colCos = BuscarIndiceColumna(columnasCabecera, wc.ym.ku(), wc.ym.kV(), wc.ym.kv(), wc.ym.kW(), wc.ym.kw(), wc.ym.kX(), wc.ym.kx(), wc.ym.kY());
+                int colVen = BuscarIndiceColumna(columnasCabecera, wc.ym.ky(), wc.ym.kZ(), wc.ym.kz(), wc.ym.LA(), wc.ym.La(), wc.ym.LB(), wc.ym.Lb(), wc.ym.LC(), wc.ym.Lc(), wc.ym.LD(), wc.ym.Ld());
+                int colMay = BuscarIndiceColumna(columnasCabecera, wc.ym.LE(), wc.ym.Le(), wc.ym.LF(), wc.ym.Lf(), wc.ym.LG(), wc.ym.Lg());
+                int colMin = BuscarIndiceColumna(columnasCabecera, wc.ym.LH(), wc.ym.Lh(), wc.ym.LI(), wc.ym.Li(), wc.ym.LJ(), wc.ym.Lj());
+                int colSer = BuscarIndiceColumna(columnasCabecera, wc.ym.LK(), wc.ym.Lk(), wc.ym.LL(), wc.ym.Ll());
 
                 if (colNom < 0) return ResultadoOperacion<DtoAnalisisImportacion>.Falla(wc.ym.LM(), wc.ym.aj(), null, null);
 
-                var productosExistentes = await _repo.ListarProductosAsync(usuarioId, sucursalId, null);
+                var productosExistentes = await _repositorioCatalogo.ListarProductosAsync(usuarioId, sucursalId, null);
                 var listaCatalogo = productosExistentes.ToList();
 
                 // Maps each barcode to the first file row and name that claimed it, keyed
@@ -68,11 +67,11 @@ namespace GalneRen.Nucleo.Servicios
 
                 // The unit cache is optional. A failure loading units is logged and the import
                 // continues with no resolved unit ids.
-                if (_catalogoInventario != null)
+                if (_repositorioUnidadMedida != null)
                 {
                     try
                     {
-                        var unidadesGlobales = await _catalogoInventario.ListarUnidadesAsync(usuarioId);
+                        var unidadesGlobales = await _repositorioUnidadMedida.ListarUnidadesAsync(usuarioId);
                         foreach (var u in unidadesGlobales)
                         {
                             // Both unit name and key map to the same id. A later unit with the
@@ -89,7 +88,7 @@ namespace GalneRen.Nucleo.Servicios
                     string lin = lineas[i];
                     if (string.IsNullOrWhiteSpace(lin)) continue;
 
-                    var cols = ParsearLineaCsv(lin, delimitador);
+                    var cols = DividirLineaCsv(lin, delimitador);
                     // Rows made only of empty cells, such as a line of delimiters, are skipped
                     // before counting so they don't inflate TotalFilas.
                     if (cols.All(string.IsNullOrWhiteSpace)) continue;
@@ -98,7 +97,7 @@ namespace GalneRen.Nucleo.Servicios
                     // missing name.
                     analisis.TotalFilas++;
 
-                    string nombre = ObtenerCelda(cols, colNom);
+                    string nombre = ObtenerValorColumna(cols, colNom);
                     if (string.IsNullOrWhiteSpace(nombre))
                     {
                         // The reported row number is i + 1, the 1-based line in the file, blank
@@ -107,20 +106,20 @@ namespace GalneRen.Nucleo.Servicios
                         continue;
                     }
 
-                    string barras = Limpiar(ObtenerCelda(cols, colBar));
-                    string interno = Limpiar(ObtenerCelda(cols, colInt));
-                    string categoria = ObtenerCelda(cols, colCat);
-                    string marca = ObtenerCelda(cols, colMar);
-                    string unidadBruta = ObtenerCelda(cols, colUni);
-                    string ubicacion = ObtenerCelda(cols, colUbi);
-                    string servicio = ObtenerCelda(cols, colSer).ToLowerInvariant();
+                    string barras = NormalizarCodigo(ObtenerValorColumna(cols, colBar));
+                    string interno = NormalizarCodigo(ObtenerValorColumna(cols, colInt));
+                    string categoria = ObtenerValorColumna(cols, colCat);
+                    string marca = ObtenerValorColumna(cols, colMar);
+                    string unidadBruta = ObtenerValorColumna(cols, colUni);
+                    string ubicacion = ObtenerValorColumna(cols, colUbi);
+                    string servicio = ObtenerValorColumna(cols, colSer).ToLowerInvariant();
 
-                    decimal costo = ConvertirDecimalSeguro(ObtenerCelda(cols, colCos));
-                    decimal venta = ConvertirDecimalSeguro(ObtenerCelda(cols, colVen));
+                    decimal costo = ConvertirDecimal(ObtenerValorColumna(cols, colCos));
+                    decimal venta = ConvertirDecimal(ObtenerValorColumna(cols, colVen));
                     // An empty wholesale cell gives null rather than zero, so "no wholesale price"
                     // stays distinct from a price of 0. A non-numeric minimum falls back to 0.
-                    decimal? mayoreo = colMay >= 0 && !string.IsNullOrWhiteSpace(ObtenerCelda(cols, colMay)) ? ConvertirDecimalSeguro(ObtenerCelda(cols, colMay)) : null;
-                    int minMay = colMin >= 0 && int.TryParse(ObtenerCelda(cols, colMin), out int m) ? m : 0;
+                    decimal? mayoreo = colMay >= 0 && !string.IsNullOrWhiteSpace(ObtenerValorColumna(cols, colMay)) ? ConvertirDecimal(ObtenerValorColumna(cols, colMay)) : null;
+                    int minMay = colMin >= 0 && int.TryParse(ObtenerValorColumna(cols, colMin), out int m) ? m : 0;
 
                     // A blank unit falls back to a default unit text. Everything else is
                     // lowercased, and the cache lookup ignores case.
@@ -152,14 +151,14 @@ namespace GalneRen.Nucleo.Servicios
                         EsServicio = servicio == wc.ym.LO() || servicio == wc.ym.Lo() || servicio == wc.ym.LP() || servicio == wc.ym.Lp()
                     };
 
-                    string combinedNombre = LimpiarNombreProducto(item.Nombre);
+                    string combinedNombre = NormalizarTexto(item.Nombre);
 
                     // A barcode seen on an earlier row wins over any catalog match, so later rows
                     // sharing it are always skipped. The match is case-insensitive, and it is
                     // Identico only when the cleaned names agree, otherwise VarianteMismoCodigo.
                     if (!string.IsNullOrWhiteSpace(item.CodigoBarras) && codigosBarrasProcesados.TryGetValue(item.CodigoBarras, out var filaPrev))
                     {
-                        if (string.Equals(combinedNombre, LimpiarNombreProducto(filaPrev.Nombre), StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(combinedNombre, NormalizarTexto(filaPrev.Nombre), StringComparison.OrdinalIgnoreCase))
                         {
                             item.TipoCoincidencia = TipoCoincidenciaImportacion.Identico;
                             item.RazonCoincidencia = wc.ym.LQ() + filaPrev.Fila + wc.ym.Lq();
@@ -190,7 +189,7 @@ namespace GalneRen.Nucleo.Servicios
                             // Among catalog products sharing the barcode, one whose cleaned name
                             // matches is the same product. If none matches, the row becomes a new
                             // variant tied to the first hit.
-                            var existenteIdentico = coincidenciasPorCodigo.FirstOrDefault(p => string.Equals(LimpiarNombreProducto(p.Nombre), combinedNombre, StringComparison.OrdinalIgnoreCase));
+                            var existenteIdentico = coincidenciasPorCodigo.FirstOrDefault(p => string.Equals(NormalizarTexto(p.Nombre), combinedNombre, StringComparison.OrdinalIgnoreCase));
 
                             if (existenteIdentico != null) prodExistente = existenteIdentico;
                             else
@@ -218,7 +217,7 @@ namespace GalneRen.Nucleo.Servicios
                     {
                         // Unlike the other comparisons, this name match is ordinal and
                         // case-sensitive on the cleaned names.
-                        prodExistente = listaCatalogo.FirstOrDefault(p => LimpiarNombreProducto(p.Nombre) == combinedNombre);
+                        prodExistente = listaCatalogo.FirstOrDefault(p => NormalizarTexto(p.Nombre) == combinedNombre);
                     }
 
                     if (prodExistente != null)

@@ -4,7 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 
 
 using GalneRen.Nucleo.Contratos;
-using GalneRen.Nucleo.Dominio.Constants;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Resultados;
@@ -17,17 +16,17 @@ public partial class ServicioCatalogo : IServicioCatalogo
     /// the call returns success even when every row failed. Only a missing active business returns
     /// a failure.
     /// </summary>
-    public async Task<ResultadoOperacion<DtoResultadoImportacion>> GuardarCatalogoDesdeImportacionAsync(
+    public async Task<ResultadoOperacion<DtoResultadoImportacion>> AplicarImportacionConfirmadaAsync(
         List<DtoItemImportacionAnalizado> productosAnalizados)
     {
-        var (negocioId, usuarioId) = await Sesion();
+        var (negocioId, usuarioId) = await ObtenerNegocioSucursalActivosAsync();
         if (string.IsNullOrEmpty(negocioId))
-            return ResultadoOperacion<DtoResultadoImportacion>.Falla("No hay negocio activo");
+            return ResultadoOperacion<DtoResultadoImportacion>.Falla("No hay negocio activo", CodigosError.DatosInvalidos);
 
         var resultado = new DtoResultadoImportacion();
 
         // PASO 1: Cargar diccionario de categorías existentes (nombre → ID)
-        var categorias = await _repoCategorias.ListarCategoriasAsync(negocioId);
+        var categorias = await _repositorioCatalogo.ListarCategoriasAsync(negocioId);
         // Categories whose names differ only by case collapse into one key and the first one
         // listed wins. Keys are lower-cased but not trimmed, so a stored name with spaces around
         // it will not match a trimmed row name.
@@ -39,16 +38,15 @@ public partial class ServicioCatalogo : IServicioCatalogo
 
         // AUTO-PRECIO: Obtener lista predeterminada y su sucursal
         string? listaPrecioDefaultId = null;
-        if (_repoListasPrecio != null && !string.IsNullOrEmpty(negocioId))
+        if (_repositorioListas != null && !string.IsNullOrEmpty(negocioId))
         {
             try
             {
-                if (_repoSucursales != null && !string.IsNullOrEmpty(usuarioId))
+                if (_repositorioNegocio != null && !string.IsNullOrEmpty(usuarioId))
                 {
                     // Obtener sucursal predeterminada para su lista de precios
-                    var sucursales = await _repoSucursales.ListarSucursalesAsync(negocioId, false);
-                    // The branch id is compared with the user id from the session; a list is taken
-                    // here only when some branch carries that same id and has a default list.
+                    var sucursales = await _repositorioNegocio.ListarSucursalesAsync(negocioId, false);
+                    // The session's branch gives the list when it carries a default list.
                     var suc = sucursales.FirstOrDefault(s => s.SucursalId == usuarioId);
                     if (suc != null && !string.IsNullOrEmpty(suc.ListaPrecioDefaultId))
                         listaPrecioDefaultId = suc.ListaPrecioDefaultId;
@@ -57,7 +55,7 @@ public partial class ServicioCatalogo : IServicioCatalogo
                 // Fallback a la predeterminada global si no hay por sucursal
                 if (string.IsNullOrEmpty(listaPrecioDefaultId))
                 {
-                    var predet = await _repoListasPrecio.ObtenerPredeterminadaAsync(negocioId);
+                    var predet = await _repositorioListas.ObtenerPredeterminadaAsync(negocioId);
                     listaPrecioDefaultId = predet?.ListaId;
                 }
             }
@@ -71,11 +69,11 @@ public partial class ServicioCatalogo : IServicioCatalogo
         // Names and codes share one case-insensitive map; when a code equals another unit's name,
         // the unit read later takes the key.
         var dictUnidades = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        if (_repoUnidades != null)
+        if (_repositorioUnidadMedida != null)
         {
             try
             {
-                var unidades = await _repoUnidades.ListarUnidadesAsync(negocioId);
+                var unidades = await _repositorioUnidadMedida.ListarUnidadesAsync(negocioId);
                 foreach (var u in unidades)
                 {
                     // Written after the name so that, within one unit, both entries point to the
@@ -119,7 +117,7 @@ public partial class ServicioCatalogo : IServicioCatalogo
                     {
                         // Crear categoría nueva según el flujo canónico
                         var nuevaCategoriaId = Guid.NewGuid().ToString();
-                        await _repoCategorias.GuardarCategoriaAsync(new Categoria
+                        await _repositorioCatalogo.GuardarCategoriaAsync(new Categoria
                         {
                             CategoriaId = nuevaCategoriaId,
                             NegocioId = negocioId,
@@ -180,7 +178,7 @@ public partial class ServicioCatalogo : IServicioCatalogo
                     var productoIdResultado = res.Datos;
 
                     // Asignar precio a la lista predeterminada activa
-                    if (_repoListasPrecio != null && !string.IsNullOrEmpty(listaPrecioDefaultId) && !string.IsNullOrEmpty(productoIdResultado) && item.PrecioVenta > 0)
+                    if (_repositorioListas != null && !string.IsNullOrEmpty(listaPrecioDefaultId) && !string.IsNullOrEmpty(productoIdResultado) && item.PrecioVenta > 0)
                     {
                         try
                         {
@@ -190,7 +188,7 @@ public partial class ServicioCatalogo : IServicioCatalogo
                             int precioEnCentavos = (int)Math.Round(item.PrecioVenta * 100);
                             // A failure to set the list price only logs a warning; the product is
                             // already saved and still counts as inserted or updated.
-                            await _repoListasPrecio.GuardarPreciosMultiplesAsync(productoIdResultado, new Dictionary<string, int>
+                            await _repositorioListas.GuardarPreciosMultiplesAsync(productoIdResultado, new Dictionary<string, int>
                             {
                                 { listaPrecioDefaultId, precioEnCentavos }
                             });

@@ -14,12 +14,12 @@ namespace GalneRen.Nucleo.Servicios
     public partial class ServicioCatalogo : IServicioCatalogo
     {
         /// <summary>Asigna un código de barras (manual o interno) a un producto existente del espacio de catálogo y lo vuelve a guardar.</summary>
-        public async Task<ResultadoOperacion<DtoProductoCatalogo>> GuardarProductoEnEspacioCentralAsync(string productoId, string? codigoBarrasManual)
+        public async Task<ResultadoOperacion<DtoProductoCatalogo>> AsignarCodigoBarrasAsync(string productoId, string? codigoBarrasManual = null)
         {
             // Both the catalog branch and the catalog space are required here; the branch scopes
             // the duplicate-barcode check and the space scopes product lookups, so either missing
             // stops the assignment before any read.
-            var (sucursalId, espacioId) = await ObtenerContextoEspacioCatalogoAsync();
+            var (sucursalId, espacioId) = await ObtenerNegocioSucursalActivosAsync();
             if (string.IsNullOrEmpty(sucursalId) || string.IsNullOrEmpty(espacioId))
             {
                 return ResultadoOperacion<DtoProductoCatalogo>.Falla(
@@ -27,7 +27,7 @@ namespace GalneRen.Nucleo.Servicios
                     TextosUsuario.ErrorGeneral());
             }
 
-            var actual = await repo.ObtenerProductoPorIdAsync(productoId, espacioId);
+            var actual = await _repositorioCatalogo.ObtenerProductoPorIdAsync(productoId, espacioId);
             if (actual == null)
             {
                 return ResultadoOperacion<DtoProductoCatalogo>.Falla(
@@ -58,7 +58,7 @@ namespace GalneRen.Nucleo.Servicios
                 // "123" count as the same code.
                 codigoBarras = codigoBarrasManual.Trim();
                 // Verificar que no esté duplicado
-                var existe = await repo.ExisteCodigoBarrasAsync(
+                var existe = await _repositorioCatalogo.ExisteCodigoBarrasAsync(
                     codigoBarras, sucursalId, productoId);
                 if (existe)
                     return ResultadoOperacion<DtoProductoCatalogo>.Falla(
@@ -118,7 +118,7 @@ namespace GalneRen.Nucleo.Servicios
 
             // The product is read again after saving so the caller gets the stored state,
             // including whatever the save wrote, rather than the DTO built above.
-            var creado = await repo.ObtenerProductoPorIdAsync(productoId, espacioId);
+            var creado = await _repositorioCatalogo.ObtenerProductoPorIdAsync(productoId, espacioId);
             return creado != null
                 ? ResultadoOperacion<DtoProductoCatalogo>.Exito(creado, "Código de barras asignado.")
                 : ResultadoOperacion<DtoProductoCatalogo>.Falla(TextosUsuario.ProductoNoEncontradoTrasGuardar(), TextosUsuario.ErrorGeneral());
@@ -129,7 +129,7 @@ namespace GalneRen.Nucleo.Servicios
         public async Task<ResultadoOperacion<IEnumerable<DtoProductoCatalogo>>> BuscarProductosAsync(
             string sucursalOrigenId, string busqueda, string categoriaId, int limite, bool soloConStock)
         {
-            var (sucursalId, _) = await ObtenerContextoEspacioCatalogoAsync();
+            var (sucursalId, _) = await ObtenerNegocioSucursalActivosAsync();
             if (string.IsNullOrEmpty(sucursalId))
             {
                 return ResultadoOperacion<IEnumerable<DtoProductoCatalogo>>.Falla(
@@ -139,7 +139,7 @@ namespace GalneRen.Nucleo.Servicios
 
             // Stock can be read from a different branch than the catalog branch, so the branch
             // used for stock is resolved separately and must come back non-empty.
-            var resSucursal = await ResolverSucursalStockAsync(sucursalOrigenId);
+            var resSucursal = await ConfirmarSeleccionSucursalAsync(sucursalOrigenId);
             if (!resSucursal.IsExito || string.IsNullOrEmpty(resSucursal.Datos))
             {
                 return ResultadoOperacion<IEnumerable<DtoProductoCatalogo>>.Falla(
@@ -155,7 +155,7 @@ namespace GalneRen.Nucleo.Servicios
             if (string.IsNullOrWhiteSpace(q))
                 return ResultadoOperacion<IEnumerable<DtoProductoCatalogo>>.Exito(Enumerable.Empty<DtoProductoCatalogo>());
 
-            var brutos = await repo.BuscarProductosAsync(q, sucursalId, sucursalStockId, categoriaId, limite, soloConStock);
+            var brutos = await _repositorioCatalogo.BuscarProductosAsync(q, sucursalId, sucursalStockId, categoriaId, limite, soloConStock);
             var lista = brutos.ToList();
             if (lista.Count > 0)
             {
@@ -171,16 +171,16 @@ namespace GalneRen.Nucleo.Servicios
 
         // ─── Limpiar imágenes huérfanas ──────────────────────────────────────────
 
-        private async Task LimpiarImagenesHuerfanasAsync(string carpetaFisica)
+        public async Task DepurarImagenesLocalesHuerfanasAsync(string carpetaFisica)
         {
             if (!System.IO.Directory.Exists(carpetaFisica)) return;
 
-            var (sucursalId, _) = await ObtenerContextoEspacioCatalogoAsync();
+            var (sucursalId, _) = await ObtenerNegocioSucursalActivosAsync();
             if (string.IsNullOrEmpty(sucursalId)) return;
 
             try
             {
-                var rutasEnBD = await repo.ListarNombresImagenesActivasAsync(sucursalId);
+                var rutasEnBD = await _repositorioCatalogo.ListarNombresImagenesActivasAsync(sucursalId);
                 // The lookup ignores case, so "Foto.webp" in the database keeps "foto.webp" on
                 // disk.
                 var conjunto = new HashSet<string>(rutasEnBD, StringComparer.OrdinalIgnoreCase);
@@ -198,7 +198,7 @@ namespace GalneRen.Nucleo.Servicios
                         {
                             // A failure to delete one file is logged at debug level and the loop
                             // moves on, so one locked file does not stop the rest of the cleanup.
-                            try { archivo.Delete(); } catch (Exception ex) { _log?.LogDebug(ex, "No se pudo eliminar la imagen huérfana: {Ruta}", archivo.FullName); }
+                            try { archivo.Delete(); } catch (Exception ex) { _logger?.LogDebug(ex, "No se pudo eliminar la imagen huérfana: {Ruta}", archivo.FullName); }
                         }
                     }
                 }
@@ -207,7 +207,7 @@ namespace GalneRen.Nucleo.Servicios
             {
                 // Cleanup failures are logged and never thrown, so the caller's main operation is
                 // not affected.
-                _log?.LogWarning(ex, "Falló la limpieza lógica de imágenes para {Carpeta}", carpetaFisica);
+                _logger?.LogWarning(ex, "Falló la limpieza lógica de imágenes para {Carpeta}", carpetaFisica);
             }
         }
 
@@ -221,12 +221,12 @@ namespace GalneRen.Nucleo.Servicios
             {
                 // A category can only be deleted when no product references it; the count is part
                 // of the message so the user knows how many products to move first.
-                var conteo = await repo.ContarProductosPorCategoriaAsync(categoriaId);
+                var conteo = await _repositorioCatalogo.ContarProductosPorCategoriaAsync(categoriaId);
                 if (conteo > 0)
                     return ResultadoOperacion<bool>.Falla(
                         $"No se puede eliminar: la categoría tiene {conteo} producto(s) asociado(s).",
                         TextosUsuario.AccionNoPermitidaEstadoActual());
-                var ok = await repo.EliminarCategoriaAsync(categoriaId);
+                var ok = await _repositorioCatalogo.EliminarCategoriaAsync(categoriaId);
                 return ok
                     ? ResultadoOperacion<bool>.Exito(true, "Categoría eliminada.")
                     : ResultadoOperacion<bool>.Falla("No se pudo eliminar la categoría.", TextosUsuario.ErrorGeneral());
@@ -245,7 +245,7 @@ namespace GalneRen.Nucleo.Servicios
                 return ResultadoOperacion<bool>.Falla("Ruta de imagen inválida.", TextosUsuario.ValorInvalido());
             // The path is trimmed before deletion; the result is reported as success no matter
             // what the repository did, because its return value is not checked.
-            await repo.EliminarImagenProductoAsync(imagenPath.Trim());
+            await _repositorioCatalogo.EliminarImagenProductoAsync(imagenPath.Trim());
             return ResultadoOperacion<bool>.Exito(true, "Imagen eliminada.");
         }
     }

@@ -62,10 +62,10 @@ public partial class ServicioCatalogo : IServicioCatalogo
     }
 
     /// <inheritdoc/>
-    public async Task<ResultadoOperacion<string>> ObtenerSiguienteSkuSugeridoAsync(
-        string descripcion, string? categoriaId)
+    public async Task<ResultadoOperacion<string>> GenerarSkuInternoAsync(
+        string descripcion = "SKU")
     {
-        var negocioId = (await ObtenerContextoParaMutacionAsync()).negocioId;
+        var negocioId = (await ObtenerNegocioSucursalActivosAsync()).NegocioId;
         if (string.IsNullOrEmpty(negocioId))
             return ResultadoOperacion<string>.Falla(
                 "Negocio no encontrado.",
@@ -91,9 +91,9 @@ public partial class ServicioCatalogo : IServicioCatalogo
     }
 
     /// <inheritdoc/>
-    public async Task<ResultadoOperacion<string>> SugerirCodigoBarrasLocalAsync()
+    public async Task<ResultadoOperacion<string>> GenerarCodigoBarrasInternoAsync()
     {
-        var negocioId = (await ObtenerContextoParaMutacionAsync()).negocioId;
+        var negocioId = (await ObtenerNegocioSucursalActivosAsync()).NegocioId;
         if (string.IsNullOrEmpty(negocioId))
             return ResultadoOperacion<string>.Falla(
                 "Negocio no encontrado.",
@@ -122,7 +122,7 @@ public partial class ServicioCatalogo : IServicioCatalogo
     }
 
     /// <inheritdoc/>
-    public async Task<ResultadoOperacion<string>> CrearPlantillaProductosExcelAsync(string rutaDestino)
+    public async Task<ResultadoOperacion<string>> GenerarPlantillaImportacionAsync(string rutaDestino)
     {
         try
         {
@@ -152,7 +152,7 @@ public partial class ServicioCatalogo : IServicioCatalogo
     /// <inheritdoc/>
     public async Task<ResultadoOperacion<string>> GuardarCategoriaAsync(DtoGuardarCategoria dto)
     {
-        var negocioId = (await ObtenerContextoParaMutacionAsync()).negocioId;
+        var negocioId = (await ObtenerNegocioSucursalActivosAsync()).NegocioId;
         if (string.IsNullOrEmpty(negocioId))
             return ResultadoOperacion<string>.Falla(
                 "Negocio no encontrado.",
@@ -212,7 +212,7 @@ public partial class ServicioCatalogo : IServicioCatalogo
 
     /// <inheritdoc/>
     public async Task<ResultadoOperacion<bool>> GuardarImagenProductoAsync(
-        string productoId, byte[] contenido, string nombreArchivo)
+        string productoId, string nombreArchivo, byte[] contenido)
     {
         if (string.IsNullOrWhiteSpace(productoId))
             return ResultadoOperacion<bool>.Falla(
@@ -224,7 +224,7 @@ public partial class ServicioCatalogo : IServicioCatalogo
                 "La imagen está vacía.",
                 CodigosResultado.DATOS_INVALIDOS);
 
-        var negocioId = (await ObtenerContextoParaMutacionAsync()).negocioId;
+        var negocioId = (await ObtenerNegocioSucursalActivosAsync()).NegocioId;
         if (string.IsNullOrEmpty(negocioId))
             return ResultadoOperacion<bool>.Falla(
                 "Negocio no encontrado.",
@@ -239,14 +239,14 @@ public partial class ServicioCatalogo : IServicioCatalogo
     }
 
     /// <inheritdoc/>
-    public async Task<bool> GuardarPreferenciaCatalogoAsync(string clave, string valor)
+    public async Task<bool> GuardarPreferenciaAsync(string clave, string valor)
     {
         // The preferences repository is optional. When it is absent, saving reports false instead
         // of throwing.
         if (_repositorioPreferencias == null || string.IsNullOrWhiteSpace(clave))
             return false;
 
-        var negocioId = (await ObtenerContextoParaMutacionAsync()).negocioId;
+        var negocioId = (await ObtenerNegocioSucursalActivosAsync()).NegocioId;
         if (string.IsNullOrEmpty(negocioId))
             return false;
 

@@ -2,7 +2,6 @@ using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
 using Microsoft.Extensions.Logging;
-using GalneRen.Nucleo.Datos;
 using GalneRen.Nucleo.Resultados;
 using GalneRen.Nucleo.Utilidades;
 
@@ -11,16 +10,16 @@ namespace GalneRen.Nucleo.Servicios
     public partial class ServicioCatalogo : IServicioCatalogo
     {
         // Guarda un producto con su precio completo (transacción atómica)
-        public async Task<ResultadoOperacion<string>> GuardarProductoCompletoAsync(DtoGuardarProductoCompleto dto)
+        public async Task<ResultadoOperacion<string>> GuardarProductoAsync(DtoGuardarProducto dto, bool notificarCambio = true)
         {
             // Validar negocio y sucursal
-            string? negocioId = await _repoConfiguracion.ObtenerNegocioIdAsync();
+            string? negocioId = (await ObtenerNegocioSucursalActivosAsync()).NegocioId;
             if (string.IsNullOrEmpty(negocioId))
-                return ResultadoOperacion<string>.Falla("No hay negocio configurado.", CodigosError.ErrorValidacion);
+                return ResultadoOperacion<string>.Falla("No hay negocio configurado.", CodigosError.DatosInvalidos);
 
-            var sucursalResultado = await ObtenerSucursalDeCajaId(dto.SucursalId);
+            var sucursalResultado = await ConfirmarSeleccionSucursalAsync(dto.SucursalId);
             if (!sucursalResultado.IsExito || string.IsNullOrEmpty(sucursalResultado.Datos))
-                return ResultadoOperacion<string>.Falla(sucursalResultado.Mensaje, sucursalResultado.CodigoError ?? CodigosError.ErrorValidacion);
+                return ResultadoOperacion<string>.Falla(sucursalResultado.Mensaje, sucursalResultado.CodigoError ?? CodigosError.DatosInvalidos);
             // From here on this resolved branch id is used, not the raw value from the request.
             string sucursalId = sucursalResultado.Datos;
 
@@ -32,30 +31,30 @@ namespace GalneRen.Nucleo.Servicios
 
             // Validaciones
             if (string.IsNullOrWhiteSpace(dto.Nombre))
-                return ResultadoOperacion<string>.Falla("El nombre del producto es requerido.", CodigosError.ValidacionFormato);
+                return ResultadoOperacion<string>.Falla("El nombre del producto es requerido.", CodigosError.DatosInvalidos);
 
             // Validar que no se perdieron precios al deserializar
             if (dto.PrecioVenta < 0 || dto.PrecioCosto < 0 || (dto.PrecioMayoreo.HasValue && dto.PrecioMayoreo.Value < 0) ||
                 (dto.PrecioOferta.HasValue && dto.PrecioOferta.Value < 0) || (dto.PrecioEmpaque.HasValue && dto.PrecioEmpaque.Value < 0))
             {
-                return ResultadoOperacion<string>.Falla("Se perdió información de precios al convertir a DTO. Verifique que todos los precios sean válidos.", CodigosError.ValidacionFormato);
+                return ResultadoOperacion<string>.Falla("Se perdió información de precios al convertir a DTO. Verifique que todos los precios sean válidos.", CodigosError.DatosInvalidos);
             }
 
             // Validaciones de stock
             if (dto.StockMinimo < 0)
-                return ResultadoOperacion<string>.Falla("El stock mínimo no puede ser negativo.", CodigosError.ValidacionFormato);
+                return ResultadoOperacion<string>.Falla("El stock mínimo no puede ser negativo.", CodigosError.DatosInvalidos);
             if (dto.StockMaximo.HasValue && dto.StockMaximo.Value < 0)
-                return ResultadoOperacion<string>.Falla("El stock máximo no puede ser negativo.", CodigosError.ValidacionFormato);
+                return ResultadoOperacion<string>.Falla("El stock máximo no puede ser negativo.", CodigosError.DatosInvalidos);
             // The max-versus-min check applies only when both values are above zero. A zero
             // maximum is accepted with any minimum, for example min 10 with max 0.
             if (dto.StockMaximo.HasValue && dto.StockMaximo.Value > 0 && dto.StockMinimo > 0 && dto.StockMaximo.Value < dto.StockMinimo)
-                return ResultadoOperacion<string>.Falla("El stock máximo no puede ser menor al stock mínimo.", CodigosError.ValidacionFormato);
+                return ResultadoOperacion<string>.Falla("El stock máximo no puede ser menor al stock mínimo.", CodigosError.DatosInvalidos);
 
             // Validaciones de envase
             if (dto.EsRetornable && string.IsNullOrWhiteSpace(dto.EnvaseProductoId))
-                return ResultadoOperacion<string>.Falla("Si el producto es retornable, debe seleccionar un envase asociado.", CodigosError.ValidacionFormato);
+                return ResultadoOperacion<string>.Falla("Si el producto es retornable, debe seleccionar un envase asociado.", CodigosError.DatosInvalidos);
             if (dto.EsEnvase && dto.EsRetornable)
-                return ResultadoOperacion<string>.Falla("Un producto no puede ser a la vez envase y retornable.", CodigosError.ValidacionFormato);
+                return ResultadoOperacion<string>.Falla("Un producto no puede ser a la vez envase y retornable.", CodigosError.DatosInvalidos);
 
             // Validar código de barras único (solo si no está vacío)
             if (!string.IsNullOrWhiteSpace(dto.CodigoBarras))
@@ -63,9 +62,9 @@ namespace GalneRen.Nucleo.Servicios
                 string codigoBarrasTrim = dto.CodigoBarras.Trim();
                 // The unit barcode is rejected only when another product uses it with the same
                 // name. The same barcode under a different name passes this check.
-                if (await _repoProducto.ExisteCodigoBarrasConMismoNombreAsync(codigoBarrasTrim, dto.Nombre.Trim(), negocioId, dto.ProductoId))
+                if (await _repositorioCatalogo.ExisteCodigoBarrasConMismoNombreAsync(codigoBarrasTrim, dto.Nombre.Trim(), negocioId, dto.ProductoId))
                 {
-                    return ResultadoOperacion<string>.Falla($"El código de barras '{codigoBarrasTrim}' ya está registrado para otro producto con el mismo nombre '{dto.Nombre.Trim()}'.", CodigosError.RegistroRepetido);
+                    return ResultadoOperacion<string>.Falla($"El código de barras '{codigoBarrasTrim}' ya está registrado para otro producto con el mismo nombre '{dto.Nombre.Trim()}'.", CodigosError.ConflictoDeRegistro);
                 }
             }
 
@@ -80,16 +79,16 @@ namespace GalneRen.Nucleo.Servicios
                 if (!string.IsNullOrWhiteSpace(dto.CodigoBarras) &&
                     string.Equals(dto.CodigoBarras.Trim(), codigoEmpaqueTrim, StringComparison.OrdinalIgnoreCase))
                 {
-                    return ResultadoOperacion<string>.Falla("El código de barras del empaque debe ser diferente al del producto unitario.", CodigosError.RegistroRepetido);
+                    return ResultadoOperacion<string>.Falla("El código de barras del empaque debe ser diferente al del producto unitario.", CodigosError.ConflictoDeRegistro);
                 }
                 if (!string.IsNullOrWhiteSpace(dto.CodigoInterno) &&
                     string.Equals(dto.CodigoInterno.Trim(), codigoEmpaqueTrim, StringComparison.OrdinalIgnoreCase))
                 {
-                    return ResultadoOperacion<string>.Falla("El código de barras del empaque debe ser diferente al código interno.", CodigosError.RegistroRepetido);
+                    return ResultadoOperacion<string>.Falla("El código de barras del empaque debe ser diferente al código interno.", CodigosError.ConflictoDeRegistro);
                 }
-                if (await _repoProducto.ExisteCodigoBarrasAsync(codigoEmpaqueTrim, negocioId, dto.ProductoId))
+                if (await _repositorioCatalogo.ExisteCodigoBarrasAsync(codigoEmpaqueTrim, negocioId, dto.ProductoId))
                 {
-                    return ResultadoOperacion<string>.Falla($"El código de barras '{codigoEmpaqueTrim}' ya está registrado como código de empaque o producto por otro ítem.", CodigosError.RegistroRepetido);
+                    return ResultadoOperacion<string>.Falla($"El código de barras '{codigoEmpaqueTrim}' ya está registrado como código de empaque o producto por otro ítem.", CodigosError.ConflictoDeRegistro);
                 }
             }
 
@@ -99,15 +98,15 @@ namespace GalneRen.Nucleo.Servicios
                 string? codigoInternoTrim = dto.CodigoInterno.Trim();
                 // Internal codes are checked through the barcode existence query, so an internal
                 // code may not match any stored barcode of another product.
-                if (await _repoProducto.ExisteCodigoBarrasAsync(codigoInternoTrim, negocioId, dto.ProductoId))
+                if (await _repositorioCatalogo.ExisteCodigoBarrasAsync(codigoInternoTrim, negocioId, dto.ProductoId))
                 {
-                    return ResultadoOperacion<string>.Falla($"El código interno '{codigoInternoTrim}' ya está registrado por otro producto.", CodigosError.RegistroRepetido);
+                    return ResultadoOperacion<string>.Falla($"El código interno '{codigoInternoTrim}' ya está registrado por otro producto.", CodigosError.ConflictoDeRegistro);
                 }
             }
 
             // Validar nombre único (siempre obligatorio)
             string nombreTrim = dto.Nombre.Trim();
-            if (await _repoProducto.ExisteNombreProductoAsync(nombreTrim, negocioId, dto.ProductoId))
+            if (await _repositorioCatalogo.ExisteNombreProductoAsync(nombreTrim, negocioId, dto.ProductoId))
             {
                 return ResultadoOperacion<string>.Falla($"Ya existe otro producto registrado con el nombre '{nombreTrim}'.", CodigosError.LimiteExcedido);
             }
@@ -126,10 +125,10 @@ namespace GalneRen.Nucleo.Servicios
             {
                 // Only a product that is being switched from simple to composite is checked. A
                 // product already stored as composite passes without the history or stock lookup.
-                DtoProductoCatalogo? productoGuardado = await _repoProducto.ObtenerProductoPorIdAsync(dto.ProductoId, sucursalId);
+                DtoProductoCatalogo? productoGuardado = await _repositorioCatalogo.ObtenerProductoPorIdAsync(dto.ProductoId, sucursalId);
                 if (productoGuardado != null && !productoGuardado.EsCompuesto)
                 {
-                    bool tieneHistorialOperativo = await _repoProducto.ProductoTieneHistorialOperativoAsync(dto.ProductoId);
+                    bool tieneHistorialOperativo = await _repositorioCatalogo.ProductoTieneHistorialOperativoAsync(dto.ProductoId);
                     // Any sale history or positive stock blocks the switch. Zero or negative stock
                     // with no history allows it.
                     if (tieneHistorialOperativo || productoGuardado.StockActual > 0)
@@ -146,20 +145,20 @@ namespace GalneRen.Nucleo.Servicios
 
             // A missing unit repository skips all unit resolution. The unit id from the request
             // and the unit text are then used as they are.
-            if (_repoUnidad != null)
+            if (_repositorioUnidadMedida != null)
             {
                 try
                 {
                     // Si no se proporcionó UnidadId desde UI, resolver por unidad con clave = dto.Unidad
                     if (string.IsNullOrWhiteSpace(unidadSeleccionadaId))
                     {
-                        List<UnidadMedida>? unidadesNegocio = await _repoUnidad.ListarUnidadesAsync(negocioId).ConfigureAwait(false) is var lista && lista != null ? lista.ToList() : null;
+                        List<UnidadMedida>? unidadesNegocio = await _repositorioUnidadMedida.ListarUnidadesAsync(negocioId).ConfigureAwait(false) is var lista && lista != null ? lista.ToList() : null;
 
                         // Red de seguridad: si el negocio no tiene unidades, sembrarlas.
                         if (unidadesNegocio == null || unidadesNegocio.Count == 0)
                         {
-                            await _repoUnidad.SembrarUnidadesPredeterminadasAsync(negocioId).ConfigureAwait(false);
-                            unidadesNegocio = (await _repoUnidad.ListarUnidadesAsync(negocioId).ConfigureAwait(false))?.ToList();
+                            await _repositorioUnidadMedida.SembrarUnidadesPredeterminadasAsync(negocioId).ConfigureAwait(false);
+                            unidadesNegocio = (await _repositorioUnidadMedida.ListarUnidadesAsync(negocioId).ConfigureAwait(false))?.ToList();
                         }
 
                         if (unidadesNegocio != null && unidadesNegocio.Count > 0)
@@ -175,7 +174,7 @@ namespace GalneRen.Nucleo.Servicios
                     else
                     {
                         // Si vino UnidadId seleccionada, asegurar que corresponde al negocio y tomar su clave SAT
-                        var validada = await _repoUnidad.ObtenerUnidadPorIdAsync(unidadSeleccionadaId).ConfigureAwait(false);
+                        var validada = await _repositorioUnidadMedida.ObtenerUnidadPorIdAsync(unidadSeleccionadaId).ConfigureAwait(false);
                         if (validada != null)
                         {
                             unidad = validada.Clave;
@@ -195,11 +194,11 @@ namespace GalneRen.Nucleo.Servicios
 
             // The default tax is fetched only when a required tax is missing. The purchase tax
             // then copies the sale tax whenever there is one.
-            if (_repoImpuesto != null && (string.IsNullOrWhiteSpace(impVentaIdEfectivo) || (!dto.EsCompuesto && string.IsNullOrWhiteSpace(impCompraIdEfectivo))))
+            if (_repositorioImpuesto != null && (string.IsNullOrWhiteSpace(impVentaIdEfectivo) || (!dto.EsCompuesto && string.IsNullOrWhiteSpace(impCompraIdEfectivo))))
             {
                 try
                 {
-                    var ivaPredeterminado = await _repoImpuesto.ObtenerPredeterminadoAsync(negocioId).ConfigureAwait(false);
+                    var ivaPredeterminado = await _repositorioImpuesto.ObtenerPredeterminadoAsync(negocioId).ConfigureAwait(false);
                     if (ivaPredeterminado != null)
                     {
                         if (string.IsNullOrWhiteSpace(impVentaIdEfectivo)) impVentaIdEfectivo = ivaPredeterminado.ImpuestoId;
@@ -287,29 +286,29 @@ namespace GalneRen.Nucleo.Servicios
                     // Producto nuevo: si trae código de barras, verificar si ya existe (incluye inactivos)
                     if (!string.IsNullOrWhiteSpace(producto.CodigoBarras))
                     {
-                        var existente = await _repoProducto.ObtenerProductoPorCodigoBarrasAsync(producto.CodigoBarras, negocioId, sucursalId);
+                        var existente = await _repositorioCatalogo.ObtenerProductoPorCodigoBarrasAsync(producto.CodigoBarras, negocioId, sucursalId);
                         if (existente != null && string.Equals(existente.Nombre.Trim(), producto.Nombre.Trim(), StringComparison.OrdinalIgnoreCase))
                         {
                             producto.ProductoId = existente.ProductoId;
-                            bool actualizado = await _repoProducto.ActualizarProductoConPrecioAsync(producto, precio);
+                            bool actualizado = await _repositorioCatalogo.ActualizarProductoConPrecioAsync(producto, precio);
                             if (!actualizado)
-                                return ResultadoOperacion<string>.Falla("Error al reactivar el producto existente.", CodigosError.ErrorValidacion);
+                                return ResultadoOperacion<string>.Falla("Error al reactivar el producto existente.", CodigosError.DatosInvalidos);
                             productoIdGuardado = producto.ProductoId;
                         }
                         else
-                            productoIdGuardado = await _repoProducto.GuardarProductoConPrecioAsync(producto, precio);
+                            productoIdGuardado = await _repositorioCatalogo.GuardarProductoConPrecioAsync(producto, precio);
                     }
                     else
-                        productoIdGuardado = await _repoProducto.GuardarProductoConPrecioAsync(producto, precio);
+                        productoIdGuardado = await _repositorioCatalogo.GuardarProductoConPrecioAsync(producto, precio);
                 }
                 else
                 {
                     // Actualizar producto existente + su precio de sucursal (UPSERT)
-                    bool actualizado = await _repoProducto.ActualizarProductoConPrecioAsync(producto, precio);
+                    bool actualizado = await _repositorioCatalogo.ActualizarProductoConPrecioAsync(producto, precio);
                     // When the repository reports false, the method returns before replication and
                     // cache clearing, so no other branch is touched.
                     if (!actualizado)
-                        return ResultadoOperacion<string>.Falla("Error al actualizar el producto.", CodigosError.ErrorValidacion);
+                        return ResultadoOperacion<string>.Falla("Error al actualizar el producto.", CodigosError.DatosInvalidos);
                     productoIdGuardado = producto.ProductoId;
                 }
 
@@ -322,14 +321,14 @@ namespace GalneRen.Nucleo.Servicios
                     ? new HashSet<string>(dto.SucursalesIdsDestino ?? dto.SucursalesIdsOferta)
                     : null;
 
-                if ((esModoReplicacion || (sucursalesSeleccionadas != null && sucursalesSeleccionadas.Count > 0)) && _repoSucursal != null)
+                if ((esModoReplicacion || (sucursalesSeleccionadas != null && sucursalesSeleccionadas.Count > 0)) && _repositorioNegocio != null)
                 {
                     // Replication errors are logged and swallowed. The product and its main branch
                     // price stay saved, so the caller still gets success when some or all copies
                     // failed.
                     try
                     {
-                        var todasLasSucursales = await _repoSucursal.ListarSucursalesAsync(negocioId, false);
+                        var todasLasSucursales = await _repositorioNegocio.ListarSucursalesAsync(negocioId, false);
                         foreach (var s in todasLasSucursales)
                         {
                             // The current branch is skipped because its price was already written
@@ -357,12 +356,12 @@ namespace GalneRen.Nucleo.Servicios
                                     OfertaHasta = precioOferta.HasValue ? dto.OfertaHasta : null,
                                     Activo = true
                                 };
-                                await _repoProducto.ActualizarProductoConPrecioAsync(producto, precioReplica);
+                                await _repositorioCatalogo.ActualizarProductoConPrecioAsync(producto, precioReplica);
 
                                 // === NUEVO: Guardar escalas por defecto para esta sucursal replicada ===
                                 if (dto.EscalasMayoreo != null && dto.EscalasMayoreo.Count > 0)
                                 {
-                                    await _repoProducto.GuardarEscalasMayoreoAsync(productoIdGuardado!, s.SucursalId, dto.EscalasMayoreo);
+                                    await _repositorioCatalogo.GuardarEscalasMayoreoAsync(productoIdGuardado!, s.SucursalId, dto.EscalasMayoreo);
                                 }
                             }
                         }
@@ -376,14 +375,18 @@ namespace GalneRen.Nucleo.Servicios
                 // Guardar escalas de mayoreo para la sucursal operativa actual
                 if (dto.EscalasMayoreo != null)
                 {
-                    await _repoProducto.GuardarEscalasMayoreoAsync(productoIdGuardado!, sucursalId, dto.EscalasMayoreo);
+                    await _repositorioCatalogo.GuardarEscalasMayoreoAsync(productoIdGuardado!, sucursalId, dto.EscalasMayoreo);
                 }
 
                 // Invalidar caché del catálogo usando el método explícito del contrato
                 if (esModoReplicacion)
                     InvalidarCacheCatalogo(); // Global para que las otras sucursales vean los cambios
                 else
-                    _cachePorSucursal.Clear();
+                    _cacheProductos.Clear();
+
+                // The change is notified unless the caller applies one received from another station.
+                if (notificarCambio)
+                    _notificador?.NotificarCatalogoModificado();
 
                 // Whether the result says created or updated depends on the request's id, so a new
                 // product that reused an existing row is still reported as created.
@@ -391,7 +394,7 @@ namespace GalneRen.Nucleo.Servicios
             }
             catch (Exception ex)
             {
-                return ResultadoOperacion<string>.Falla($"Error al guardar producto: {ex.Message}", CodigosError.ErrorValidacion);
+                return ResultadoOperacion<string>.Falla($"Error al guardar producto: {ex.Message}", CodigosError.DatosInvalidos);
             }
         }
     }

@@ -13,14 +13,14 @@ namespace GalneRen.Nucleo.Servicios
     public partial class ServicioCatalogo : IServicioCatalogo
     {
         /// <inheritdoc />
-        public async Task<ResultadoOperacion<DtoProductoCatalogo>> ObtenerProductoPorCodigoBarrasAsync(string codigoBarras, string? codigoUbicacion = null)
+        public async Task<ResultadoOperacion<DtoProductoCatalogo>> ObtenerPorCodigoBarrasAsync(string codigoBarras, string? codigoUbicacion = null)
         {
             // Whitespace-only barcodes are rejected up front so no tenant lookup or API call is
             // made for them.
             if (string.IsNullOrWhiteSpace(codigoBarras))
                 return ResultadoOperacion<DtoProductoCatalogo>.Falla(global::GalneRen.Nucleo.Recursos.RecursosNucleo.CatalogoCodigoBarrasRequerido, global::GalneRen.Nucleo.Recursos.RecursosNucleo.CodigoParametroInvalido);
 
-            var (codigoOrganizacion, codigoUbicacionSesion) = await ObtenerContextoTenantAsync();
+            var (codigoOrganizacion, codigoUbicacionSesion) = await ObtenerNegocioSucursalActivosAsync();
             if (string.IsNullOrEmpty(codigoOrganizacion))
                 return ResultadoOperacion<DtoProductoCatalogo>.Falla(global::GalneRen.Nucleo.Recursos.RecursosNucleo.ErrorCatalogoDispositivoNoAutenticado, global::GalneRen.Nucleo.Recursos.RecursosNucleo.CodigoContextoTenantInvalido);
 
@@ -30,7 +30,7 @@ namespace GalneRen.Nucleo.Servicios
 
             // The barcode is trimmed before lookup, so " 7501 " and "7501" find the same product,
             // while the not-found message below echoes the untrimmed input.
-            var producto = await _apiCatalogo.ObtenerProductoPorCodigoBarrasAsync(codigoBarras.Trim(), codigoOrganizacion, codigoUbicacionFinal);
+            var producto = await _repositorioCatalogo.ObtenerProductoPorCodigoBarrasAsync(codigoBarras.Trim(), codigoOrganizacion, codigoUbicacionFinal);
             if (producto == null)
             {
                 return ResultadoOperacion<DtoProductoCatalogo>.Falla(
@@ -49,10 +49,10 @@ namespace GalneRen.Nucleo.Servicios
 
             // The organization code is discarded here, so this lookup neither requires an
             // authenticated device nor scopes the request by organization.
-            var (_, codigoUbicacionSesion) = await ObtenerContextoTenantAsync();
+            var (_, codigoUbicacionSesion) = await ObtenerNegocioSucursalActivosAsync();
             string codigoUbicacionFinal = string.IsNullOrWhiteSpace(codigoUbicacion) ? codigoUbicacionSesion : codigoUbicacion;
 
-            var producto = await _apiCatalogo.ObtenerProductoPorIdAsync(idProducto, codigoUbicacionFinal);
+            var producto = await _repositorioCatalogo.ObtenerProductoPorIdAsync(idProducto, codigoUbicacionFinal);
             // Whatever the API returns, including null, is wrapped as success; no not-found
             // failure is produced on this path.
             return ResultadoOperacion<DtoProductoCatalogo>.Exito(producto, global::GalneRen.Nucleo.Recursos.RecursosNucleo.ProductoObtenido);
@@ -61,7 +61,7 @@ namespace GalneRen.Nucleo.Servicios
         /// <inheritdoc />
         public async Task<ResultadoOperacion<IEnumerable<DtoProductoCatalogo>>> ObtenerProductosFrecuentesAsync(int cantidad = 20)
         {
-            var (codigoOrganizacion, codigoUbicacionSesion) = await ObtenerContextoTenantAsync();
+            var (codigoOrganizacion, codigoUbicacionSesion) = await ObtenerNegocioSucursalActivosAsync();
             // Frequent products need both organization and location from the session, since no
             // location can be passed in; either one missing yields the tenant-context failure.
             if (string.IsNullOrEmpty(codigoOrganizacion) || string.IsNullOrEmpty(codigoUbicacionSesion))
@@ -69,35 +69,35 @@ namespace GalneRen.Nucleo.Servicios
 
             // The count goes to the API unchanged, with no bounds applied here for zero or
             // negative values.
-            var productos = await _apiCatalogo.ObtenerProductosFrecuentesAsync(codigoOrganizacion, codigoUbicacionSesion, cantidad);
+            var productos = await _repositorioCatalogo.ObtenerProductosFrecuentesAsync(codigoOrganizacion, codigoUbicacionSesion, cantidad);
             return ResultadoOperacion<IEnumerable<DtoProductoCatalogo>>.Exito(productos, global::GalneRen.Nucleo.Recursos.RecursosNucleo.ProductoObtenido);
         }
 
         /// <inheritdoc />
         public async Task<ResultadoOperacion<IEnumerable<DtoProductoCatalogo>>> ObtenerProductosFrecuentesPosAsync(int cantidad = 20)
         {
-            var (codigoOrganizacion, codigoUbicacionSesion) = await ObtenerContextoTenantAsync();
+            var (codigoOrganizacion, codigoUbicacionSesion) = await ObtenerNegocioSucursalActivosAsync();
             if (string.IsNullOrEmpty(codigoOrganizacion) || string.IsNullOrEmpty(codigoUbicacionSesion))
                 return ResultadoOperacion<IEnumerable<DtoProductoCatalogo>>.Falla(global::GalneRen.Nucleo.Recursos.RecursosNucleo.ErrorCatalogoContextoIncompleto, global::GalneRen.Nucleo.Recursos.RecursosNucleo.CodigoContextoTenantInvalido);
 
-            var productos = await _apiCatalogo.ObtenerProductosFrecuentesPosAsync(codigoOrganizacion, codigoUbicacionSesion, cantidad);
+            var productos = await _repositorioCatalogo.ObtenerProductosFrecuentesPosAsync(codigoOrganizacion, codigoUbicacionSesion, cantidad);
             return ResultadoOperacion<IEnumerable<DtoProductoCatalogo>>.Exito(productos, global::GalneRen.Nucleo.Recursos.RecursosNucleo.ProductoObtenido);
         }
 
         /// <inheritdoc />
-        public async Task<ResultadoOperacion<byte[]>> ObtenerImagenProductoAsync(string? rutaImagen)
+        public async Task<ResultadoOperacion<byte[]>> ObtenerImagenProductoPorNombreAsync(string rutaImagen)
         {
             if (string.IsNullOrWhiteSpace(rutaImagen))
                 return ResultadoOperacion<byte[]>.Falla(global::GalneRen.Nucleo.Recursos.RecursosNucleo.CatalogoRutaImagenRequerida, global::GalneRen.Nucleo.Recursos.RecursosNucleo.CodigoParametroInvalido);
 
-            var (codigoOrganizacion, _) = await ObtenerContextoTenantAsync();
+            var (codigoOrganizacion, _) = await ObtenerNegocioSucursalActivosAsync();
             if (string.IsNullOrEmpty(codigoOrganizacion))
                 return ResultadoOperacion<byte[]>.Falla(global::GalneRen.Nucleo.Recursos.RecursosNucleo.ErrorCatalogoDispositivoNoAutenticado, global::GalneRen.Nucleo.Recursos.RecursosNucleo.CodigoContextoTenantInvalido);
 
             // Only the file name of the stored path is sent, so any folders in the path are
             // dropped; "img/p/123.png" is requested as "123.png" under the session organization.
             string nombreArchivo = System.IO.Path.GetFileName(rutaImagen.Trim());
-            var imagenBytes = await _apiCatalogo.ObtenerImagenProductoPorNombreAsync(nombreArchivo, codigoOrganizacion);
+            var imagenBytes = await _repositorioCatalogo.ObtenerImagenProductoPorNombreAsync(nombreArchivo, codigoOrganizacion);
             
             // An empty array counts the same as a missing image, so a successful result always
             // carries at least one byte.
@@ -114,29 +114,29 @@ namespace GalneRen.Nucleo.Servicios
         {
             // Preferences degrade to null instead of a failure result when the preference API is
             // not configured, the name is blank, or no organization is in the session.
-            if (_apiConfigPref == null || string.IsNullOrWhiteSpace(nombrePreferencia))
+            if (_repositorioPreferencias == null || string.IsNullOrWhiteSpace(nombrePreferencia))
                 return null;
 
-            var (codigoOrganizacion, _) = await ObtenerContextoTenantAsync();
+            var (codigoOrganizacion, _) = await ObtenerNegocioSucursalActivosAsync();
             if (string.IsNullOrEmpty(codigoOrganizacion))
                 return null;
 
-            return await _apiConfigPref.ObtenerPreferenciaAsync(codigoOrganizacion, nombrePreferencia);
+            return await _repositorioPreferencias.ObtenerPreferenciaAsync(codigoOrganizacion, nombrePreferencia);
         }
 
         /// <inheritdoc />
-        public async Task<IReadOnlyDictionary<string, string>> ObtenerPreferenciasAsync(string modulo)
+        public async Task<IReadOnlyDictionary<string, string>> ObtenerPreferenciasModuloAsync(string modulo)
         {
             // Returns an empty dictionary rather than null so callers can enumerate without
             // checks; the module name is passed through without validation.
-            if (_apiConfigPref == null)
+            if (_repositorioPreferencias == null)
                 return new Dictionary<string, string>();
 
-            var (codigoOrganizacion, _) = await ObtenerContextoTenantAsync();
+            var (codigoOrganizacion, _) = await ObtenerNegocioSucursalActivosAsync();
             if (string.IsNullOrEmpty(codigoOrganizacion))
                 return new Dictionary<string, string>();
 
-            return await _apiConfigPref.ObtenerTodasPorModuloAsync(codigoOrganizacion, modulo);
+            return await _repositorioPreferencias.ObtenerTodasPorModuloAsync(codigoOrganizacion, modulo);
         }
     }
 }

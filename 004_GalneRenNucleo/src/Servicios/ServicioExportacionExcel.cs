@@ -14,10 +14,10 @@ public class ServicioExportacionExcel : IServicioExportacion
     /// <summary>
     /// Exporta una colección de objetos a archivo CSV.
     /// </summary>
-    public async Task<ResultadoOperacion<string>> ExportarAsync<T>(
+    public async Task<ResultadoOperacion<string>> ExportarAExcelCsvAsync<T>(
         IEnumerable<T> datos,
-        Dictionary<string, Func<T, object?>> columnas,
-        string rutaArchivo)
+        string rutaArchivo,
+        Dictionary<string, Func<T, object>> columnas)
     {
         try
         {
