@@ -1,3 +1,4 @@
+using GalneRen.Nucleo;
 using System.Security.Cryptography;
 using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Servicios;
@@ -22,7 +23,7 @@ public sealed class PruebasActualizacion : IDisposable
     {
         _servidor.Iniciar();
         _servicio = new ServiceCollection()
-            .AddSingleton<IServicioActualizacion, ServicioActualizacion>()
+            .AddNucleoServicios()
             .BuildServiceProvider()
             .GetRequiredService<IServicioActualizacion>();
         _rutaLocal = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalneRen", "Actualizaciones", _archivo);

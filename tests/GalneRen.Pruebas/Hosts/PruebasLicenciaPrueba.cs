@@ -1,3 +1,4 @@
+using GalneRen.Nucleo;
 using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Dominio.Enumeraciones;
@@ -8,15 +9,13 @@ using Microsoft.Extensions.DependencyInjection;
 namespace GalneRen.Pruebas.Hosts;
 
 /// <summary>
-/// Licencia y periodo de prueba sin archivo de licencia. ServicioLicencia se resuelve con el mismo
-/// registro que AddNucleoServicios (singleton sin argumentos); AddNucleoServicios aún está fuera del
-/// build de 004, y la venta (ServicioVenta) espera a la capa de datos.
+/// Licencia y periodo de prueba sin archivo de licencia, con ServicioLicencia resuelto de AddNucleoServicios.
 /// </summary>
 public class PruebasLicenciaPrueba
 {
     private static IServicioLicencia Licencia() =>
         new ServiceCollection()
-            .AddSingleton<IServicioLicencia, ServicioLicencia>()
+            .AddNucleoServicios()
             .BuildServiceProvider()
             .GetRequiredService<IServicioLicencia>();
 

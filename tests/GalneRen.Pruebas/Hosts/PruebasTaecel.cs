@@ -1,3 +1,4 @@
+using GalneRen.Nucleo;
 using System.Text.Json;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Dominio.Enumeraciones;
@@ -23,9 +24,7 @@ public sealed class PruebasTaecel : IDisposable
         _servidor.AgregarCuenta("comercio", "4321", 500m);
         _servidor.AgregarProducto("TELCEL50", "Telcel", "Telcel $50", 50m);
         _fabrica = new ServiceCollection()
-            .AddSingleton<AdaptadorSimuladorServicios>()
-            .AddSingleton<AdaptadorTaecelServicios>()
-            .AddSingleton<FabricaProveedoresServicios>()
+            .AddNucleoServicios()
             .BuildServiceProvider()
             .GetRequiredService<FabricaProveedoresServicios>();
     }
