@@ -40,7 +40,7 @@ public static class InyeccionDependencias
             return new ConexionBDFirebird(
                 servidor: servidor,
                 puerto: puerto,
-                databaseFile: string.IsNullOrWhiteSpace(rutaBd) ? @"C:\GalneRen\Datos\galneren_server.fdb" : rutaBd,
+                rutaBaseDatos: string.IsNullOrWhiteSpace(rutaBd) ? @"C:\GalneRen\Datos\galneren_server.fdb" : rutaBd,
                 usuario: usuario,
                 contrasena: contrasena,
                 logger: sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<ConexionBDFirebird>>());
@@ -67,7 +67,7 @@ public static class InyeccionDependencias
             return new ConexionBDFirebirdRespaldo(
                 servidor: "localhost",
                 puerto: 3051,
-                databaseFile: rutaContingenciaLocal,
+                rutaBaseDatos: rutaContingenciaLocal,
                 usuario: usuario,
                 contrasena: contrasena,
                 logger: sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<ConexionBDFirebird>>());
@@ -84,9 +84,9 @@ public static class InyeccionDependencias
             string rol = cfg.RolEstandarizado;
             
             return new Datos.Servicios.ServicioEstadoConexion(
-                endpointServidor: !string.IsNullOrWhiteSpace(cfg.ServidorFirebird) ? $"{cfg.ServidorFirebird}:{cfg.PuertoFirebird}" : $"{servidor}:{puerto}",
-                rolMaquina: rol,
-                funcionVerificarConexion: async () =>
+                nombreServidor: !string.IsNullOrWhiteSpace(cfg.ServidorFirebird) ? $"{cfg.ServidorFirebird}:{cfg.PuertoFirebird}" : $"{servidor}:{puerto}",
+                rolEstacion: rol,
+                verificadorConexion: async () =>
                 {
                     // Any failure to open, including timeouts, counts as unreachable. The
                     // connection is disposed at once, so this only probes reachability.
@@ -97,8 +97,8 @@ public static class InyeccionDependencias
                     }
                     catch { return false; }
                 },
-                caId: cfg.TerminalCajaId,
-                motorActivo: TipoMotorBd.Firebird
+                cajaAsignada: cfg.TerminalCajaId,
+                motorRespaldo: TipoMotorBd.Firebird
             );
         });
 
@@ -115,15 +115,17 @@ public static class InyeccionDependencias
         // choice between the primary and the fallback.
         servicios.AddSingleton<IFabricaConexion>(sp => sp.GetRequiredService<ConexionResiliente>());
 
+        // pendiente: ServicioSincronizacionLan (issue 001 lógica)
         // Registrar Servicio de Sincronización LAN
-        servicios.AddSingleton<IServicioSincronizacionLan>(sp => new Datos.Servicios.ServicioSincronizacionLan(
-            sp.GetRequiredService<ConexionBDFirebird>(),
-            sp.GetRequiredService<ConexionBDFirebirdRespaldo>(),
-            sp.GetRequiredService<IServicioEstadoConexion>(),
-            sp.GetService<Microsoft.Extensions.Logging.ILogger<Datos.Servicios.ServicioSincronizacionLan>>()
-        ));
+        // servicios.AddSingleton<IServicioSincronizacionLan>(sp => new Datos.Servicios.ServicioSincronizacionLan(
+        //     sp.GetRequiredService<ConexionBDFirebird>(),
+        //     sp.GetRequiredService<ConexionBDFirebirdRespaldo>(),
+        //     sp.GetRequiredService<IServicioEstadoConexion>(),
+        //     sp.GetService<Microsoft.Extensions.Logging.ILogger<Datos.Servicios.ServicioSincronizacionLan>>()
+        // ));
+        // pendiente: ServicioSincronizacionLan (issue 001 lógica)
         // Offline sync is served by the same LAN sync instance, not a separate service.
-        servicios.AddSingleton<IServicioSincronizacionOffline>(sp => sp.GetRequiredService<IServicioSincronizacionLan>());
+        // servicios.AddSingleton<IServicioSincronizacionOffline>(sp => sp.GetRequiredService<IServicioSincronizacionLan>());
 
         // Registrar Monitor de Conectividad Servidor Central
         servicios.AddSingleton<IMonitorConectividadServidor>(sp => new Datos.Servicios.MonitorConectividadServidor(
@@ -154,7 +156,8 @@ public static class InyeccionDependencias
         servicios.AddTransient<IRepositorioRol, RepositorioRol>();
         servicios.AddTransient<IRepositorioAsistencia, RepositorioAsistencia>();
         servicios.AddTransient<IRepositorioCatalogo, RepositorioCatalogo>();
-        servicios.AddTransient<IRepositorioVenta, RepositorioVenta>();
+        // pendiente: RepositorioVenta.EjecutarRegistroVentaInternoAsync (issue 001 lógica)
+        // servicios.AddTransient<IRepositorioVenta, RepositorioVenta>();
         servicios.AddTransient<IRepositorioCaja, RepositorioCaja>();
         servicios.AddTransient<IRepositorioPreferencias, RepositorioPreferencias>();
         servicios.AddTransient<IRepositorioInventario, RepositorioInventario>();
@@ -182,7 +185,8 @@ public static class InyeccionDependencias
         servicios.AddTransient<IRepositorioEnvases, RepositorioEnvases>();
         servicios.AddTransient<IRepositorioDevolucionVenta, RepositorioDevolucionVenta>();
         servicios.AddTransient<IServicioFolio, ServicioFolio>();
-        servicios.AddTransient<IServicioRespaldo, ServicioRespaldo>();
+        // pendiente: ServicioRespaldo (issue 001 lógica)
+        // servicios.AddTransient<IServicioRespaldo, ServicioRespaldo>();
 
 
         // Registrar Servicio de Conversión de Unidades de Medida

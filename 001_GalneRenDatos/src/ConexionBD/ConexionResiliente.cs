@@ -59,7 +59,7 @@ public class ConexionResiliente : IConexionBD, IFabricaConexion
         }
 
         // Modo offline: usar Firebird (Respaldo)
-        if (_servicioEstado.EstadoActual == EstadoConexionServidor.SinConexion)
+        if (_servicioEstado.EstadoActual == EstadoConexionServidor.Desconectado)
         {
             return _respaldo.AbrirConexion();
         }
@@ -73,7 +73,7 @@ public class ConexionResiliente : IConexionBD, IFabricaConexion
         catch (Exception ex)
         {
             // Si falla la primaria, se conmuta a modo offline y se usa el respaldo local.
-            _servicioEstado.ActualizarEstado(EstadoConexionServidor.SinConexion, "Conexión con servidor central perdida. Conmutando a modo offline: " + ex.Message);
+            _servicioEstado.ActualizarEstado(EstadoConexionServidor.Desconectado, "Conexión con servidor central perdida. Conmutando a modo offline: " + ex.Message);
             return _respaldo.AbrirConexion();
         }
     }
@@ -87,7 +87,7 @@ public class ConexionResiliente : IConexionBD, IFabricaConexion
         }
 
         // Modo offline: usar Firebird (Respaldo)
-        if (_servicioEstado.EstadoActual == EstadoConexionServidor.SinConexion)
+        if (_servicioEstado.EstadoActual == EstadoConexionServidor.Desconectado)
         {
             return await _respaldo.AbrirConexionAsync(cancellationToken);
         }
@@ -99,7 +99,7 @@ public class ConexionResiliente : IConexionBD, IFabricaConexion
         }
         catch (Exception ex)
         {
-            _servicioEstado.ActualizarEstado(EstadoConexionServidor.SinConexion, "Conexión con servidor central perdida. Conmutando a modo offline: " + ex.Message);
+            _servicioEstado.ActualizarEstado(EstadoConexionServidor.Desconectado, "Conexión con servidor central perdida. Conmutando a modo offline: " + ex.Message);
             return await _respaldo.AbrirConexionAsync(cancellationToken);
         }
     }

@@ -91,17 +91,17 @@ namespace GalneRen.Datos.ConexionBD
         {
             if (conexionBd is ConexionBDFirebird fbPrimario)
             {
-                fbPrimario.AsegurarBaseDatosExiste(imprimirSql: true);
+                fbPrimario.AsegurarBaseDatosExiste();
             }
             else if (conexionBd is ConexionResiliente resiliente)
             {
                 if (resiliente.Primaria is ConexionBDFirebird fbPri)
-                    fbPri.AsegurarBaseDatosExiste(imprimirSql: true);
+                    fbPri.AsegurarBaseDatosExiste();
                 // For a resilient connection, the local fallback file is ensured only on an extra
                 // checkout station, matching the check in MigrarAsync.
                 if (GalneRen.Nucleo.Dominio.Entidades.ConfiguracionConexionLocal.Cargar().EsCajaAdicional
                     && resiliente.Respaldo is ConexionBDFirebird fbRes)
-                    fbRes.AsegurarBaseDatosExiste(imprimirSql: false);
+                    fbRes.AsegurarBaseDatosExiste();
             }
             // The connection is opened only after the database files have been ensured to exist.
             await using var conexion = await conexionBd.AbrirConexionAsync();

@@ -160,7 +160,7 @@ public class RepositorioAtajosTeclado : IRepositorioAtajosTeclado
             WHERE negocio_id   = @NegocioId
               AND clave_accion = @ClaveAccion
               AND contexto     = @Contexto
-            LIMIT 1;";
+            ROWS 1;";
 
         return await conexion.QueryFirstOrDefaultAsync<ConfigAtajoTeclado>(sql,
             new { NegocioId = negocioId, ClaveAccion = claveAccion, Contexto = contexto });

@@ -30,7 +30,7 @@ public class RepositorioCaja(GalneRen.Nucleo.Contratos.IConexionBD conexion, Gal
     /// </summary>
     private string? ObtenerDestinoSyncActual(string modulo = "cortes")
     {
-        if (_servicioEstado != null && _servicioEstado.EsClienteLan && _servicioEstado.EstadoActual == EstadoConexionServidor.Desconectado)
+        if (_servicioEstado != null && _servicioEstado.EsClienteLan && _servicioEstado.EstadoActual == EstadoConexionServidor.EnLinea)
             return "servidor_lan";
         if (_servicioEstado != null && _servicioEstado.EsClienteLan)
             return null;
@@ -152,7 +152,7 @@ public class RepositorioCaja(GalneRen.Nucleo.Contratos.IConexionBD conexion, Gal
         await transaccion.CommitAsync();
 
         // Espejar apertura en la base local de contingencia
-        if (_conexion is GalneRen.Datos.ConexionBD.ConexionResiliente resiliente && _servicioEstado != null && _servicioEstado.EsClienteLan && _servicioEstado.EstadoActual == EstadoConexionServidor.Conectado)
+        if (_conexion is GalneRen.Datos.ConexionBD.ConexionResiliente resiliente && _servicioEstado != null && _servicioEstado.EsClienteLan && _servicioEstado.EstadoActual == EstadoConexionServidor.EnLinea)
         {
             try
             {
@@ -654,7 +654,7 @@ public class RepositorioCaja(GalneRen.Nucleo.Contratos.IConexionBD conexion, Gal
                 await conexion.ExecuteAsync(updateTurnoSql, new { corte.CajaId, corte.TurnoId, corte.CorteId, corte.CerradoEn }, transaccion);
 
                 // Espejar cierre de turno en la base local de contingencia
-                if (_conexion is GalneRen.Datos.ConexionBD.ConexionResiliente resiliente && _servicioEstado != null && _servicioEstado.EsClienteLan && _servicioEstado.EstadoActual == EstadoConexionServidor.Conectado)
+                if (_conexion is GalneRen.Datos.ConexionBD.ConexionResiliente resiliente && _servicioEstado != null && _servicioEstado.EsClienteLan && _servicioEstado.EstadoActual == EstadoConexionServidor.EnLinea)
                 {
                     try
                     {

@@ -41,7 +41,7 @@ namespace GalneRen.Datos.Repositorios
             // Order matters: a LAN client that is in the LAN-server state syncs to the LAN server;
             // any other LAN client gets null and never falls through to the cloud checks below.
             if (_servicioEstado != null && _servicioEstado.EsClienteLan &&
-                _servicioEstado.EstadoActual == Nucleo.Dominio.Enumeraciones.EstadoConexionServidor.ServidorLan)
+                _servicioEstado.EstadoActual == Nucleo.Dominio.Enumeraciones.EstadoConexionServidor.EnLinea)
             {
                 return "servidor_lan";
             }
@@ -221,9 +221,9 @@ namespace GalneRen.Datos.Repositorios
                         tipoEvento: "cliente_creado",
                         entidad: "clientes_clientes",
                         entidadId: cliente.ClienteId,
-                        payload: payloadNuevo,
+                        payloadJson: payloadNuevo,
                         destino: destinoNuevo,
-                        modificadoEn: creadoEn);
+                        creadoEn: creadoEn);
                 }
             }
             else
@@ -278,7 +278,7 @@ namespace GalneRen.Datos.Repositorios
                         tipoEvento: "cliente_actualizado",
                         entidad: "clientes_clientes",
                         entidadId: cliente.ClienteId,
-                        payload: payloadAct,
+                        payloadJson: payloadAct,
                         destino: destinoAct);
                 }
             }
@@ -376,7 +376,7 @@ namespace GalneRen.Datos.Repositorios
                     tipoEvento: "cliente_abono_creado",
                     entidad: "clientes_abonos",
                     entidadId: abono.AbonoId,
-                    payload: payloadAbono,
+                    payloadJson: payloadAbono,
                     destino: destinoAbono);
             }
 

@@ -39,7 +39,7 @@ namespace GalneRen.Datos.Repositorios
         {
             // LAN: si está conectado al servidor, sincronizar con servidor_lan
             if (_servicioEstado != null && _servicioEstado.EsClienteLan &&
-                _servicioEstado.EstadoActual == EstadoConexionServidor.Conectado)
+                _servicioEstado.EstadoActual == EstadoConexionServidor.EnLinea)
             {
                 return "servidor_lan";
             }

@@ -32,7 +32,7 @@ namespace GalneRen.Datos.Repositorios
         private string? ObtenerDestinoSyncActual(string modulo = "cortes")
         {
             // 1. Modo Cliente LAN conectado a Servidor
-            if (_servicioEstado != null && _servicioEstado.EsClienteLan && _servicioEstado.EstadoActual == EstadoConexionServidor.Conectado)
+            if (_servicioEstado != null && _servicioEstado.EsClienteLan && _servicioEstado.EstadoActual == EstadoConexionServidor.EnLinea)
                 return "servidor_lan";
             
             // 2. Modo Cliente LAN desconectado: no encolar eventos de sincronización de nube
@@ -496,7 +496,7 @@ namespace GalneRen.Datos.Repositorios
 
                 string nuevoEstado = (totalDevueltas >= totalVendidas && totalVendidas > 0)
                     ? EstadoTicket.Anulado.ObtenerDescripcion()
-                    : EstadoTicket.AnuladoParcial.ObtenerDescripcion();
+                    : EstadoTicket.DevolucionParcial.ObtenerDescripcion();
 
                 const string sqlActualizarEstadoTicket = @"
                 UPDATE ventas_tickets
@@ -538,11 +538,11 @@ namespace GalneRen.Datos.Repositorios
                 var resultado = new DtoResultadoDevolucionVenta(
                     DevolucionId: devolucion.DevolucionId,
                     devolucion.Folio,
-                    FolioTicket: devolucion.FolioTicket ?? string.Empty,
+                    TicketFolio: devolucion.FolioTicket ?? string.Empty,
                     TotalReembolsado: totalPesos,
-                    TotalReembolsadoFormateado: totalFormateado,
-                    PartidasReembolsadasCount: (int)Math.Round(partidas.Sum(p => p.Cantidad)),
-                    FechaHora: ahoraUtc);
+                    TotalReembolsadoFormato: totalFormateado,
+                    TotalPiezasDevueltas: (int)Math.Round(partidas.Sum(p => p.Cantidad)),
+                    OcurridoEnUtc: ahoraUtc);
 
                 return ResultadoOperacion<DtoResultadoDevolucionVenta>.Exito(
                     resultado,

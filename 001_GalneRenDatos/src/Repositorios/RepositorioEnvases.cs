@@ -36,7 +36,7 @@ namespace GalneRen.Datos.Repositorios
         /// </summary>
         private string? ObtenerDestinoSyncActual(string modulo = "cortes")
         {
-            if (_servicioEstado != null && _servicioEstado.EsClienteLan && _servicioEstado.EstadoActual == EstadoConexionServidor.Online)
+            if (_servicioEstado != null && _servicioEstado.EsClienteLan && _servicioEstado.EstadoActual == EstadoConexionServidor.EnLinea)
                 return "servidor_lan";
             if (_servicioEstado != null && _servicioEstado.EsClienteLan)
                 return null;
@@ -585,7 +585,7 @@ namespace GalneRen.Datos.Repositorios
             int filas = await conexion.ExecuteAsync(sql, new
             {
                 prestamoId,
-                EstadoVentaDefinitiva = EstadoPrestamoEnvase.VentaDefinitiva.ObtenerDescripcion(),
+                EstadoVentaDefinitiva = EstadoPrestamoEnvase.Vendido.ObtenerDescripcion(),
                 EstadoPendiente = EstadoPrestamoEnvase.Pendiente.ObtenerDescripcion(),
                 fechaUtc
             });
@@ -614,7 +614,7 @@ namespace GalneRen.Datos.Repositorios
 
             return await conexion.ExecuteAsync(sql, new
             {
-                EstadoVendido = EstadoPrestamoEnvase.VentaDefinitiva.ObtenerDescripcion(),
+                EstadoVendido = EstadoPrestamoEnvase.Vendido.ObtenerDescripcion(),
                 EstadoPendiente = EstadoPrestamoEnvase.Pendiente.ObtenerDescripcion(),
                 sucursalId,
                 fechaUtc

@@ -34,7 +34,7 @@ namespace GalneRen.Datos.Repositorios
         {
             if (_servicioEstado != null && _servicioEstado.EsClienteLan)
             {
-                if (_servicioEstado.EstadoActual == EstadoConexionServidor.Local) return "servidor_lan";
+                if (_servicioEstado.EstadoActual == EstadoConexionServidor.EnLinea) return "servidor_lan";
                 return null;
             }
             if (_servicioPlan != null)
@@ -610,7 +610,7 @@ namespace GalneRen.Datos.Repositorios
                 NegocioId = m.NegocioId ?? string.Empty,
                 Nombre = m.Nombre ?? string.Empty,
                 Operacion = m.Operacion ?? GalneRen.Nucleo.Dominio.Enumeraciones.SentidoMovimientoInventario.Ninguno.ObtenerDescripcion(),
-                TipoFormal = m.TipoFormal ?? GalneRen.Nucleo.Dominio.Enumeraciones.TipoMovimientoInventario.AjusteManual.ObtenerDescripcion(),
+                TipoFormal = m.TipoFormal ?? GalneRen.Nucleo.Dominio.Enumeraciones.TipoMovimientoInventario.Ajuste.ObtenerDescripcion(),
                 EsSistema = AConvertirInt(m.EsSistema) == 1,
                 Activo = AConvertirInt(m.Activo) == 1,
                 CreadoEn = GalneRen.Nucleo.Utilidades.ManejadorFechasGalneRen.AFechaLocal(m.CreadoEn)

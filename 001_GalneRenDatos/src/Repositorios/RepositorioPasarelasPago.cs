@@ -228,7 +228,7 @@ namespace GalneRen.Datos.Repositorios
                 "mercado_pago" => ProveedorTerminalPago.MercadoPago,
                 "clip" => ProveedorTerminalPago.Clip,
                 "getnet" => ProveedorTerminalPago.Getnet,
-                _ => ProveedorTerminalPago.Generica
+                _ => ProveedorTerminalPago.Ninguno
             };
 
             return new PasarelaPagoConfiguracion

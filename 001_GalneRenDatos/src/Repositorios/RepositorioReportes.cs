@@ -674,7 +674,7 @@ namespace GalneRen.Datos.Repositorios
                 "tarjeta_credito" => FormaPago.TarjetaCredito,
                 "transferencia" => FormaPago.Transferencia,
                 "credito" => FormaPago.Credito,
-                "vales" => FormaPago.ValesDespensa,
+                "vales" => FormaPago.Vales,
                 _ => FormaPago.Efectivo
             };
         }

@@ -298,7 +298,7 @@ public class RepositorioServiciosElectronicos : IRepositorioServiciosElectronico
             // can match stored rows.
             string tipoTexto = tipo.Value switch
             {
-                TipoServicioElectronico.Recarga => "recarga_movil",
+                TipoServicioElectronico.RecargaMovil => "recarga_movil",
                 TipoServicioElectronico.PagoServicio => "pago_servicio",
                 TipoServicioElectronico.PinDigital => "pin_digital",
                 _ => "recarga_movil"
@@ -399,7 +399,7 @@ public class RepositorioServiciosElectronicos : IRepositorioServiciosElectronico
                     NegocioId = negocioId,
                     TipoServicio = p.TipoServicio switch
                     {
-                        TipoServicioElectronico.Recarga => "recarga_movil",
+                        TipoServicioElectronico.RecargaMovil => "recarga_movil",
                         TipoServicioElectronico.PagoServicio => "pago_servicio",
                         TipoServicioElectronico.PinDigital => "pin_digital",
                         _ => "recarga_movil"
@@ -521,7 +521,7 @@ public class RepositorioServiciosElectronicos : IRepositorioServiciosElectronico
             transaccion.UsuarioId,
             TipoServicio = transaccion.TipoServicio switch
             {
-                TipoServicioElectronico.Recarga => "recarga_movil",
+                TipoServicioElectronico.RecargaMovil => "recarga_movil",
                 TipoServicioElectronico.PagoServicio => "pago_servicio",
                 TipoServicioElectronico.PinDigital => "pin_digital",
                 _ => "recarga_movil"
@@ -937,7 +937,7 @@ public class RepositorioServiciosElectronicos : IRepositorioServiciosElectronico
             {
                 "pago_servicio" => TipoServicioElectronico.PagoServicio,
                 "pin_digital" => TipoServicioElectronico.PinDigital,
-                _ => TipoServicioElectronico.Recarga
+                _ => TipoServicioElectronico.RecargaMovil
             },
             ModalidadRecarga = row.ModalidadRecargaTexto switch
             {
@@ -974,7 +974,7 @@ public class RepositorioServiciosElectronicos : IRepositorioServiciosElectronico
             {
                 "pago_servicio" => TipoServicioElectronico.PagoServicio,
                 "pin_digital" => TipoServicioElectronico.PinDigital,
-                _ => TipoServicioElectronico.Recarga
+                _ => TipoServicioElectronico.RecargaMovil
             },
             Operador = row.Operador ?? string.Empty,
             SkuProveedor = row.SkuProveedor ?? string.Empty,

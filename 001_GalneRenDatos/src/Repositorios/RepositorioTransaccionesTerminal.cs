@@ -318,7 +318,7 @@ public class RepositorioTransaccionesTerminal : IRepositorioTransaccionesTermina
             "mercado_pago" => ProveedorTerminalPago.MercadoPago,
             "clip" => ProveedorTerminalPago.Clip,
             "getnet" => ProveedorTerminalPago.Getnet,
-            _ => ProveedorTerminalPago.Desconocida
+            _ => ProveedorTerminalPago.Ninguno
         };
 
         // Conversión segura de la cadena de estado interno a la enumeración interna
@@ -330,7 +330,7 @@ public class RepositorioTransaccionesTerminal : IRepositorioTransaccionesTermina
             "expirado" => EstadoTransaccionTerminal.Expirado,
             "en_terminal" => EstadoTransaccionTerminal.EnTerminal,
             "procesando" => EstadoTransaccionTerminal.Procesando,
-            _ => EstadoTransaccionTerminal.Solicitado
+            _ => EstadoTransaccionTerminal.Pendiente
         };
 
         // Net amount falls back when the stored net is zero or negative: it becomes gross minus

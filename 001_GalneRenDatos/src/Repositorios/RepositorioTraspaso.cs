@@ -274,7 +274,7 @@ public class RepositorioTraspaso : IRepositorioTraspaso
             var movimientoId = Guid.NewGuid().ToString("N");
             // The movement type is stored as its description text, not as the enum's numeric
             // value.
-            var tipoEnum = TipoMovimientoInventario.TraspasoEnviado;
+            var tipoEnum = TipoMovimientoInventario.TraspasoSalida;
             var tipoStr = tipoEnum.ObtenerDescripcion();
             var motivo = $"Traspaso enviado a {nombreDestino} (Folio {folio})";
             var nota = $"Traspaso enviado a {nombreDestino} (Folio {folio})";
@@ -561,7 +561,7 @@ public class RepositorioTraspaso : IRepositorioTraspaso
 
             // 3. Movimiento Recibido en Destino
             var movimientoId = Guid.NewGuid().ToString("N");
-            var tipoRecibo = TipoMovimientoInventario.TraspasoRecibido.ObtenerDescripcion();
+            var tipoRecibo = TipoMovimientoInventario.TraspasoEntrada.ObtenerDescripcion();
             var motivoRecibo = $"Traspaso recibido de {nombreOrigen} (Folio {cab.Folio})";
 
             await conexion.ExecuteAsync(
@@ -701,7 +701,7 @@ public class RepositorioTraspaso : IRepositorioTraspaso
 
             // Insertar Movimiento de Cancelación de Traspaso en el origen
             var movimientoId = Guid.NewGuid().ToString("N");
-            var tipoCancel = TipoMovimientoInventario.CancelacionTraspaso.ObtenerDescripcion();
+            var tipoCancel = TipoMovimientoInventario.TraspasoCancelacion.ObtenerDescripcion();
             var motivoCancel = $"Cancelación de traspaso a {nombreDestino} (Folio {cab.Folio}): {motivoCancelacion}";
 
             await conexion.ExecuteAsync(

@@ -570,7 +570,7 @@ namespace GalneRen.Datos.Repositorios
                 Impuestos = (decimal)f.Impuestos,
                 Total = (decimal)f.Total,
                 CantidadArticulos = f.CantidadArticulos,
-                Estado = string.IsNullOrWhiteSpace(f.Estado) ? EstadoTicket.Completado.ObtenerDescripcion() : f.Estado,
+                Estado = string.IsNullOrWhiteSpace(f.Estado) ? EstadoTicket.Cobrado.ObtenerDescripcion() : f.Estado,
                 CanceladoEn = f.CanceladoEn.HasValue ? ManejadorFechasGalneRen.AFechaLocal(f.CanceladoEn.Value) : null,
                 CanceladoPorNombre = f.CanceladoPorNombre,
                 MotivoCancelacion = f.MotivoCancelacion,
@@ -967,7 +967,7 @@ namespace GalneRen.Datos.Repositorios
                             movId = movimientoId,
                             SucursalId = ticket.SucursalId,
                             ProductoId = rest.ProductoId,
-                            Tipo     = EnumExtensiones.ObtenerDescripcion(TipoMovimientoInventario.DevolucionCliente),
+                            Tipo     = EnumExtensiones.ObtenerDescripcion(TipoMovimientoInventario.Devolucion),
                             Cantidad = rest.TotalCantidad,
                             cantAntes  = efectivo,
                             cantDespues = efectivo + rest.TotalCantidad,
@@ -1037,8 +1037,8 @@ namespace GalneRen.Datos.Repositorios
                     await HelperSyncPendientes.EncolarEventoAsync(
                         conexion, tx,
                         tipoEvento: "ticket_cancelado",
-                        tabla: "ventas_tickets",
-                        registroId: ticketId,
+                        entidad: "ventas_tickets",
+                        entidadId: ticketId,
                         payloadJson: detalleJson,
                         destino: destinoNube
                     );
@@ -1061,7 +1061,7 @@ namespace GalneRen.Datos.Repositorios
         /// Ticket count and earliest sale, for one register or for all of them. Any error is logged
         /// and returned as (0, null).
         /// </summary>
-        public async Task<(int TotalTickets, DateTime? PrimerTicketUtc)> ObtenerMetricasTrialVentasAsync(string? cajaId = null)
+        public async Task<(int TotalVentas, DateTime? FechaPrimeraVenta)> ObtenerMetricasTrialVentasAsync(string? cajaId = null)
         {
             try
             {

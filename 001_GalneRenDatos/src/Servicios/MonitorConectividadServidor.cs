@@ -151,10 +151,10 @@ public class MonitorConectividadServidor : IMonitorConectividadServidor, IDispos
 
                 // Only the step from contingency back to connected runs a sync. Sync errors are
                 // swallowed, so the state still ends as connected.
-                if (_servicioEstado.EstadoActual == EstadoConexionServidor.ModoContingenciaLocal)
+                if (_servicioEstado.EstadoActual == EstadoConexionServidor.Desconectado)
                 {
                     _servicioEstado.ActualizarEstado(
-                        EstadoConexionServidor.SincronizandoCloud,
+                        EstadoConexionServidor.Sincronizando,
                         "Servidor Principal detectado. Sincronizando ventas locales...");
 
                     try
@@ -167,15 +167,15 @@ public class MonitorConectividadServidor : IMonitorConectividadServidor, IDispos
                     }
 
                     _servicioEstado.ActualizarEstado(
-                        EstadoConexionServidor.ConectadoAlServidorPrincipal,
+                        EstadoConexionServidor.EnLinea,
                         "Servidor central restablecido y sincronizado.");
                 }
-                else if (_servicioEstado.EstadoActual == EstadoConexionServidor.ConectadoAlServidorPrincipal)
+                else if (_servicioEstado.EstadoActual == EstadoConexionServidor.EnLinea)
                 {
                     // Re-sets the same state with no message, which refreshes status while already
                     // connected.
                     _servicioEstado.ActualizarEstado(
-                        EstadoConexionServidor.ConectadoAlServidorPrincipal,
+                        EstadoConexionServidor.EnLinea,
                         null);
                 }
             }
@@ -183,10 +183,10 @@ public class MonitorConectividadServidor : IMonitorConectividadServidor, IDispos
             {
                 // Only a connected terminal drops to contingency. Every other state is left
                 // unchanged when the server is unreachable.
-                if (_servicioEstado.EstadoActual == EstadoConexionServidor.ConectadoAlServidorPrincipal)
+                if (_servicioEstado.EstadoActual == EstadoConexionServidor.EnLinea)
                 {
                     _servicioEstado.ActualizarEstado(
-                        EstadoConexionServidor.ModoContingenciaLocal,
+                        EstadoConexionServidor.Desconectado,
                         "El servidor central no responde a los latidos de red.");
                 }
             }

@@ -14,7 +14,7 @@ public class ServicioEstadoConexion : IServicioEstadoConexion
     /// <summary>
     /// The station starts as connected until a check or caller reports otherwise.
     /// </summary>
-    private EstadoConexionServidor _estadoActual = EstadoConexionServidor.Conectado;
+    private EstadoConexionServidor _estadoActual = EstadoConexionServidor.EnLinea;
     private string? _cajaAsignadaNombre;
     private int _ventasPendientesSync = 0;
     private string _rolEstacion = "servidor";
@@ -46,8 +46,8 @@ public class ServicioEstadoConexion : IServicioEstadoConexion
     public string? CajaAsignadaNombre => _cajaAsignadaNombre;
 
     /// <inheritdoc/>
-    public TipoMotorBd MotorActual => _estadoActual == EstadoConexionServidor.Conectado
-        ? TipoMotorBd.FirebirdEmbebido
+    public TipoMotorBd MotorActual => _estadoActual == EstadoConexionServidor.EnLinea
+        ? TipoMotorBd.Firebird
         : _motorRespaldo;
 
     /// <inheritdoc/>
@@ -77,7 +77,7 @@ public class ServicioEstadoConexion : IServicioEstadoConexion
         string rolEstacion = "servidor",
         Func<Task<bool>>? verificadorConexion = null,
         string? cajaAsignada = null,
-        TipoMotorBd motorRespaldo = TipoMotorBd.FirebirdEmbebido)
+        TipoMotorBd motorRespaldo = TipoMotorBd.Firebird)
     {
         NombreServidor = nombreServidor;
         _rolEstacion = string.IsNullOrWhiteSpace(rolEstacion) ? "servidor" : rolEstacion;
@@ -138,12 +138,12 @@ public class ServicioEstadoConexion : IServicioEstadoConexion
 
         // Without a checker nothing is probed and the last known state is returned.
         if (_verificadorConexion == null)
-            return _estadoActual == EstadoConexionServidor.Conectado;
+            return _estadoActual == EstadoConexionServidor.EnLinea;
 
         try
         {
             var exito = await _verificadorConexion.Invoke();
-            var nuevoEstado = exito ? EstadoConexionServidor.Conectado : EstadoConexionServidor.Desconectado;
+            var nuevoEstado = exito ? EstadoConexionServidor.EnLinea : EstadoConexionServidor.Desconectado;
             
             ActualizarEstado(nuevoEstado, exito ? "Comprobación manual exitosa" : "Servidor inalcanzable en comprobación manual");
             return exito;

@@ -58,7 +58,13 @@ namespace GalneRen.Nucleo.Dominio.Enumeraciones
         /// Firebird is 1, so the default value 0 names no member and marks an unset engine.
         /// </summary>
         [System.ComponentModel.Description("firebird")]
-        Firebird = 1
+        Firebird = 1,
+
+        [System.ComponentModel.Description("postgresql")]
+        PostgreSql = 2,
+
+        [System.ComponentModel.Description("sqlserver")]
+        SqlServer = 3
     }
 
     // ==========================================================================
@@ -212,7 +218,10 @@ namespace GalneRen.Nucleo.Dominio.Enumeraciones
         Entrada = 0,
 
         [System.ComponentModel.Description("salida")]
-        Salida = 1
+        Salida = 1,
+
+        [System.ComponentModel.Description("ninguno")]
+        Ninguno = 2
     }
 
     /// <summary>
