@@ -38,7 +38,7 @@ namespace GalneRen.Datos.Repositorios
         /// </summary>
         private string? ObtenerDestinoSyncActual(string modulo = "clientes")
         {
-            // Order matters: a LAN client that is in the LAN-server state syncs to the LAN server;
+            // Order matters: a LAN client that is online (EnLinea) syncs to the LAN server;
             // any other LAN client gets null and never falls through to the cloud checks below.
             if (_servicioEstado != null && _servicioEstado.EsClienteLan &&
                 _servicioEstado.EstadoActual == Nucleo.Dominio.Enumeraciones.EstadoConexionServidor.EnLinea)

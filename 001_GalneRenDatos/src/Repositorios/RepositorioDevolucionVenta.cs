@@ -476,7 +476,7 @@ namespace GalneRen.Datos.Repositorios
                     }
                 }
 
-                // 6. Determinar estado final del ticket: AnuladoParcial o Anulado
+                // 6. Determinar estado final del ticket: DevolucionParcial o Anulado
                 const string sqlTotalesTicket = @"
                 SELECT 
                     (SELECT COALESCE(SUM(d.cantidad), 0) FROM ventas_detalle d WHERE d.ticket_id = @TicketId) AS TotalVendidas,

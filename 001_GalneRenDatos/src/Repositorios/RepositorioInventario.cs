@@ -25,7 +25,7 @@ namespace GalneRen.Datos.Repositorios
         }
 
         /// <summary>
-        /// Returns "servidor_lan" for a LAN client whose connection state is Local, and null for a
+        /// Returns "servidor_lan" for a LAN client whose connection state is EnLinea, and null for a
         /// LAN client in any other state. Otherwise it returns null when a plan service exists and
         /// cloud sync is off or the module is not allowed, and "nube" in every remaining case,
         /// including when no plan service was injected.

@@ -554,7 +554,7 @@ namespace GalneRen.Datos.Repositorios
                 sql,
                 new { sucursalId, fechaInicio = inicioLocalConvertido, fechaFin = finLocalConvertido, limite });
 
-            // A blank state is shown as Completado, and a ticket with no payment rows is shown as
+            // A blank state is shown as Cobrado, and a ticket with no payment rows is shown as
             // paid in cash.
             return filas.Select(f => new DtoResumenTicketVenta
             {
