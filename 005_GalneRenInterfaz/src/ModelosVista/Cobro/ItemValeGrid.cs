@@ -52,15 +52,15 @@ public partial class ItemValeGrid : ObservableObject
         string.IsNullOrWhiteSpace(FolioTicketVenta) ? TicketVentaId ?? "—" : FolioTicketVenta;
 
     /// <summary>
-    /// Redeemable only while Estado equals the description text of EstadoPrestamoEnvase.Activo; the
+    /// Redeemable only while Estado equals the description text of EstadoPrestamoEnvase.Pendiente; the
     /// match is an exact, case-sensitive string comparison, so any other text, including empty,
     /// reads as not redeemable.
     /// </summary>
     public bool PuedeCanjear =>
-        Estado == EnumExtensiones.ObtenerDescripcion(EstadoPrestamoEnvase.Activo);
+        Estado == EnumExtensiones.ObtenerDescripcion(EstadoPrestamoEnvase.Pendiente);
 
     public bool PuedeGenerarVenta =>
-        Estado == EnumExtensiones.ObtenerDescripcion(EstadoPrestamoEnvase.Activo)
+        Estado == EnumExtensiones.ObtenerDescripcion(EstadoPrestamoEnvase.Pendiente)
         && TienePermisoGenerarVenta;
 
     /// <summary>

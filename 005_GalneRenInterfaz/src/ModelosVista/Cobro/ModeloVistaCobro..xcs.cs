@@ -34,60 +34,6 @@ public partial class ModeloVistaCobro : ModeloVistaBase, IActivableVista, IDispo
     [ObservableProperty]
     private DtoSolicitudTransaccionServicio? _solicitudServicioActiva;
 
-    /// <summary>
-    /// Hiding the summary cancels its pending timer.
-    /// </summary>
-    partial void OnMostrarResumenCobroExitosoChanged(bool value)
-    {
-        if (!value)
-        {
-            _ctsResumenCobro?.Cancel();
-        }
-    }
-
-    partial void OnTicketParaImpresionChanged(DtoTicketCobrado? value)
-    {
-        OnPropertyChanged("TieneCambioParaImpresion");
-    }
-
-    /// <summary>
-    /// In catalog mode each keystroke cancels and replaces the previous live filter so only the
-    /// newest text filters; otherwise the same pattern applies to suggestions.
-    /// </summary>
-    partial void OnCodigoOTextoChanged(string value)
-    {
-        if (Diseno.ModoBusqueda == ModoBusquedaCobro.Catalogo)
-        {
-            _ctsFiltroCatalogo?.Cancel();
-            _ctsFiltroCatalogo?.Dispose();
-            _ctsFiltroCatalogo = new CancellationTokenSource();
-            var tokenFiltro = _ctsFiltroCatalogo.Token;
-            FiltrarCatalogoEnVivoAsync(value, tokenFiltro);
-            MostrarSugerencias = false;
-            return;
-        }
-
-        _ctsSugerencias?.Cancel();
-        _ctsSugerencias?.Dispose();
-        _ctsSugerencias = new CancellationTokenSource();
-        var tokenSugerencias = _ctsSugerencias.Token;
-        ActualizarSugerenciasAsync(value, tokenSugerencias);
-    }
-
-    /// <summary>
-    /// Prices are recalculated only when there are lines and a price engine; choosing a list on an
-    /// empty ticket changes nothing yet.
-    /// </summary>
-    partial void OnTarifaSeleccionadaChanged(ListaPrecio? value)
-    {
-        if (value == null || Partidas.Count == 0 || _servicioMotorPrecios == null)
-        {
-            return;
-        }
-
-        RecalcularPreciosPartidasPorTarifaAsync(value);
-    }
-
     [RelayCommand]
     private async Task AbrirCajonAsync()
     {

@@ -115,7 +115,7 @@ namespace GalneRen.Interfaz.ModelosVista.Cobro
             // The search box is cleared before the item is added, so the inline "qty*" prefix is
             // not applied a second time.
             CodigoOTexto = string.Empty;
-            await AgregarProductoAlTicketAsync(producto, cantidad, intentarPesoBascula: true);
+            await AgregarProductoAlTicketAsync(producto, cantidad);
             SolicitarEnfoqueBuscador?.Invoke();
         }
 
@@ -140,7 +140,7 @@ namespace GalneRen.Interfaz.ModelosVista.Cobro
         {
             // Reopening applies only to predictive search. The other modes do not use the
             // dropdown.
-            if (Diseno.ModoBusqueda != ModoBusquedaCobro.Predictivo)
+            if (Diseno.ModoBusqueda != ModoBusquedaCobro.Independiente)
             {
                 return;
             }
@@ -301,7 +301,7 @@ namespace GalneRen.Interfaz.ModelosVista.Cobro
             try
             {
                 // Modo mixto: la rejilla de productos no se muestra, se vacía el catálogo.
-                if (Diseno.ModoContenidoLateral == ModoContenidoLateral.Mixto)
+                if (Diseno.ModoContenidoLateral == ModoContenidoLateral.PublicidadPromociones)
                 {
                     // All three lists are emptied together so paging does not show stale counts.
                     ProductosRapidos.Clear();
@@ -363,7 +363,7 @@ namespace GalneRen.Interfaz.ModelosVista.Cobro
         {
             // The on-screen filter searches the whole in-memory catalog. The base list could hold
             // only frequent products or one category.
-            if (Diseno.ModoBusqueda == ModoBusquedaCobro.FiltroEnPantalla && !string.IsNullOrWhiteSpace(CodigoOTexto))
+            if (Diseno.ModoBusqueda == ModoBusquedaCobro.FiltrarCatalogo && !string.IsNullOrWhiteSpace(CodigoOTexto))
             {
                 var memoria = ObtenerCatalogoPosEnMemoria();
                 if (memoria != null && memoria.Count > 0)
@@ -642,7 +642,7 @@ namespace GalneRen.Interfaz.ModelosVista.Cobro
         /// <summary>
         /// Modo de impresión de ticket de venta configurado (para uso interno y compatibilidad).
         /// </summary>
-        public ModoImpresionTicketVenta ModoImpresion => _modoImpresionVentaCache ?? ModoImpresionTicketVenta.AutoImprimir;
+        public ModoImpresionTicketVenta ModoImpresion => _modoImpresionVentaCache ?? ModoImpresionTicketVenta.Automatico;
 
         /// <summary>
         /// Invalida el caché de impresión de ventas y fuerza la recarga en la próxima operación.
@@ -806,7 +806,7 @@ namespace GalneRen.Interfaz.ModelosVista.Cobro
                 return;
             }
 
-            SolicitarAperturaModalCobro?.Invoke(FormaPago.PorCobrar);
+            SolicitarAperturaModalCobro?.Invoke(FormaPago.Credito);
         }
 
         /// <summary>
@@ -859,7 +859,7 @@ namespace GalneRen.Interfaz.ModelosVista.Cobro
         private async Task EvaluarImpresionVentaAsync(DtoTicketCobrado ticket)
         {
             // With no configuration yet, the ticket is printed automatically.
-            ModoImpresionTicketVenta modoImpresion = _modoImpresionVentaCache ?? ModoImpresionTicketVenta.AutoImprimir;
+            ModoImpresionTicketVenta modoImpresion = _modoImpresionVentaCache ?? ModoImpresionTicketVenta.Automatico;
 
             // The configuration is loaded here only if the cache is empty. Any failure falls back
             // to automatic printing.
@@ -878,11 +878,11 @@ namespace GalneRen.Interfaz.ModelosVista.Cobro
             }
 
             // Any other mode neither prints nor asks.
-            if (modoImpresion == ModoImpresionTicketVenta.AutoImprimir)
+            if (modoImpresion == ModoImpresionTicketVenta.Automatico)
             {
                 await ImprimirTicketEnSegundoPlanoAsync(ticket);
             }
-            else if (modoImpresion == ModoImpresionTicketVenta.PreguntarAntesDeImprimir)
+            else if (modoImpresion == ModoImpresionTicketVenta.Preguntar)
             {
                 var app = Application.Current;
                 // This runs inside Task.Run, so the properties bound to the dialog are set through

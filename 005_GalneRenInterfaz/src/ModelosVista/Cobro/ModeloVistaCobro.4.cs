@@ -1,10 +1,8 @@
 using CommunityToolkit.Mvvm.Input;
 using GalneRen.Interfaz.ModelosVista.Comun;
-using GalneRen.Nucleo.Configuracion;
 using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
-using GalneRen.Nucleo.Eventos;
 using GalneRen.Nucleo.Resultados;
 using GalneRen.Nucleo.Servicios;
 using GalneRen.Nucleo.Utilidades;
@@ -143,40 +141,6 @@ public partial class ModeloVistaCobro
     /// The business phone comes first and the branch phone is only used when the business has none.
     /// </summary>
     public string TelefonoNegocio => !string.IsNullOrWhiteSpace(_negocioCache?.Telefono) ? _negocioCache.Telefono : (!string.IsNullOrWhiteSpace(_sucursalCache?.Telefono) ? _sucursalCache.Telefono : string.Empty);
-
-    public async Task CargarNegocioYSucursalAsync()
-    {
-        try
-        {
-            // Without a branch in the session nothing is loaded, and the names fall back to the
-            // session values and defaults.
-            string sucursalId = _sesion?.SucursalId;
-            if (string.IsNullOrEmpty(sucursalId)) return;
-
-            var resSuc = await _repositorioSucursales.ObtenerPorIdAsync(sucursalId);
-            if (resSuc.IsExito && resSuc.Datos is not null)
-            {
-                _sucursalCache = resSuc.Datos;
-                string negocioId = resSuc.Datos.NegocioId;
-                // The business is looked up from the branch's NegocioId, so it can only load after
-                // the branch does.
-                var resNeg = await _repositorioNegocios.ObtenerPorIdAsync(negocioId);
-                if (resNeg.IsExito && resNeg.Datos is not null)
-                {
-                    _negocioCache = resNeg.Datos;
-                }
-                // Notifications fire even when the business lookup fails, because the branch cache
-                // alone changes the branch name, address and phone.
-                OnPropertyChanged(nameof(NombreNegocio));
-                OnPropertyChanged(nameof(LogoNegocioPath));
-                OnPropertyChanged(nameof(TieneLogoNegocio));
-                OnPropertyChanged(nameof(NombreSucursal));
-                OnPropertyChanged(nameof(DireccionSucursal));
-                OnPropertyChanged(nameof(TelefonoNegocio));
-            }
-        }
-        catch { }
-    }
 
 
     /// <summary>

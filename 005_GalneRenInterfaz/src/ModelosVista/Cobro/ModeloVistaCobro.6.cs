@@ -128,7 +128,7 @@ public partial class ModeloVistaCobro : ModeloVistaBase, IActivableVista, IDispo
         {
             return Diseno.TamanoTarjeta switch
             {
-                TamanoTarjeta.Compacta => Diseno.MostrarImagen ? 120 : 0,
+                TamanoTarjeta.Compacto => Diseno.MostrarImagen ? 120 : 0,
                 TamanoTarjeta.Grande => Diseno.MostrarImagen ? 190 : 0,
                 _ => Diseno.MostrarImagen ? 155 : 0 // Mediana default
             };
@@ -145,7 +145,7 @@ public partial class ModeloVistaCobro : ModeloVistaBase, IActivableVista, IDispo
         {
             return Diseno.TamanoTarjeta switch
             {
-                TamanoTarjeta.Compacta => Diseno.MostrarImagen ? 175 : 65,
+                TamanoTarjeta.Compacto => Diseno.MostrarImagen ? 175 : 65,
                 TamanoTarjeta.Grande => Diseno.MostrarImagen ? 255 : 90,
                 _ => Diseno.MostrarImagen ? 215 : 75
             };
@@ -158,7 +158,7 @@ public partial class ModeloVistaCobro : ModeloVistaBase, IActivableVista, IDispo
         {
             return Diseno.AnchoTicket switch
             {
-                AnchoTicketCobro.Estrecho => 380,
+                AnchoTicketCobro.Compacto => 380,
                 AnchoTicketCobro.Amplio => 580,
                 _ => 480
             };
@@ -171,7 +171,7 @@ public partial class ModeloVistaCobro : ModeloVistaBase, IActivableVista, IDispo
         {
             return Diseno.AnchoTicket switch
             {
-                AnchoTicketCobro.Estrecho => 480,
+                AnchoTicketCobro.Compacto => 480,
                 AnchoTicketCobro.Amplio => 720,
                 _ => 620
             };
@@ -247,9 +247,9 @@ public partial class ModeloVistaCobro : ModeloVistaBase, IActivableVista, IDispo
 
     public bool EsLadoTicketIzquierda => Diseno.LadoTicket == LadoTicketCobro.Izquierda;
 
-    public bool MostrarPanelPublicidad => Diseno.ModoContenidoLateral == ModoContenidoLateral.Publicidad;
+    public bool MostrarPanelPublicidad => Diseno.ModoContenidoLateral == ModoContenidoLateral.PublicidadPromociones;
 
-    public bool MostrarPanelCatalogo => Diseno.ModoContenidoLateral == ModoContenidoLateral.Catalogo;
+    public bool MostrarPanelCatalogo => Diseno.ModoContenidoLateral == ModoContenidoLateral.CatalogoProductos;
 
     public bool MostrarBarraCategorias => Diseno.MostrarBarraCategorias;
 
@@ -270,13 +270,13 @@ public partial class ModeloVistaCobro : ModeloVistaBase, IActivableVista, IDispo
             // Títulos dinámicos según el modo de contenido lateral activo
 
             // CASO 1: Si en lugar del catálogo se muestra PUBLICIDAD
-            if (Diseno.ModoContenidoLateral == ModoContenidoLateral.Publicidad)
+            if (Diseno.ModoContenidoLateral == ModoContenidoLateral.PublicidadPromociones)
             {
                 return "PROMOCIONES Y AVISOS";
             }
 
             // CASO 2: Si hay búsqueda activa en el buscador inteligente
-            if (Diseno.ModoBusqueda == ModoBusquedaCobro.BuscadorInteligenteInmediato &&
+            if (Diseno.ModoBusqueda == ModoBusquedaCobro.FiltrarCatalogo &&
                 !string.IsNullOrWhiteSpace(CodigoOTexto))
             {
                 if (HayMasProductosPorMostrar)
@@ -319,7 +319,7 @@ public partial class ModeloVistaCobro : ModeloVistaBase, IActivableVista, IDispo
     /// Paging applies only in catalogue mode. In other modes this stays false even when the lists
     /// differ.
     /// </summary>
-    public bool HayMasProductosPorMostrar => Diseno.ModoContenidoLateral == ModoContenidoLateral.Catalogo && ProductosRapidos.Count < _productosFiltradosCompletos.Count;
+    public bool HayMasProductosPorMostrar => Diseno.ModoContenidoLateral == ModoContenidoLateral.CatalogoProductos && ProductosRapidos.Count < _productosFiltradosCompletos.Count;
 
     public string TextoBotonCargarMas
     {

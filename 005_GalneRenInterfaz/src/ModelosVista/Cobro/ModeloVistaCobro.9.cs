@@ -2,13 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
-using GalneRen.Nucleo.Enums;
 using GalneRen.Nucleo.Contratos;
-using GalneRen.Nucleo.Contratos.Perifericos;
-using GalneRen.Nucleo.Contratos.Repositorios;
-using GalneRen.Nucleo.Contratos.Servicios;
-using GalneRen.Nucleo.Contratos.Sincronizacion;
-using GalneRen.Interfaz.Modales;
 using GalneRen.Interfaz.ModelosVista.Comun;
 using System.Windows;
 using System.Net.Http;
@@ -52,7 +46,7 @@ public partial class ModeloVistaCobro : ModeloVistaBase, IActivableVista, IDispo
 
             // The receipt layout touches UI state, so it is queued on the dispatcher and not
             // awaited.
-            _ = Application.Current?.Dispatcher?.InvokeAsync(() => AplicarLayoutRecibo(NegocioActual));
+            _ = Application.Current?.Dispatcher?.InvokeAsync(NotificarDatosNegocio);
         }
         catch (Exception ex)
         {

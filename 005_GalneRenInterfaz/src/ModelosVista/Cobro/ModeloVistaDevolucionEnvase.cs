@@ -207,7 +207,7 @@ public partial class ModeloVistaDevolucionEnvase : ModeloVistaBase
 
         // Either the general administrator role or the returns permission is enough. This check
         // runs only when a session exists.
-        if (_sesion != null && !_sesion.TieneRol(RolUsuario.AdministradorGeneral) && 
+        if (_sesion != null && !_sesion.TieneRol(RolUsuario.Admin) && 
             !_sesion.TienePermiso("ventas.envases_devolucion"))
         {
             MostrarAlerta("[ERROR] No cuentas con permiso para procesar devoluciones de envases y reembolsar depósitos.", "error");
@@ -507,7 +507,7 @@ public partial class ModeloVistaDevolucionEnvase : ModeloVistaBase
             return;
         }
 
-        if (!_sesion.TieneRol(RolUsuario.AdministradorGeneral) && 
+        if (!_sesion.TieneRol(RolUsuario.Admin) && 
             !_sesion.TienePermiso("ventas.envases_configuracion"))
         {
             MostrarAlerta("[ERROR] No cuentas con permiso para modificar las políticas y configuración de envases.", "error");
@@ -633,7 +633,7 @@ public partial class ModeloVistaDevolucionEnvase : ModeloVistaBase
             if (resultado.IsExito && resultado.Datos != null)
             {
                 // Without a session, the sale permission counts as granted.
-                bool tienePermisoVenta = _sesion == null || _sesion.TieneRol(RolUsuario.AdministradorGeneral) || 
+                bool tienePermisoVenta = _sesion == null || _sesion.TieneRol(RolUsuario.Admin) || 
                     _sesion.TienePermiso("ventas.envases_generar_venta");
 
                 var lista = resultado.Datos.Select(p => 
@@ -661,7 +661,7 @@ public partial class ModeloVistaDevolucionEnvase : ModeloVistaBase
                 Vales = new ObservableCollection<ItemValeGrid>(lista);
                 // Pending expired vouchers are those past their limit that are still in the lent
                 // state. The batch settlement below selects them with the same rule.
-                TotalValesVencidosPendientes = lista.Count(v => v.EstaVencido && v.Estado == EstadoPrestamoEnvase.Prestado.ObtenerDescripcion());
+                TotalValesVencidosPendientes = lista.Count(v => v.EstaVencido && v.Estado == EstadoPrestamoEnvase.Pendiente.ObtenerDescripcion());
                 // The settle banner appears only when there is something to settle and the user
                 // may generate sales.
                 TieneValesVencidosParaLiquidar = TotalValesVencidosPendientes > 0 && tienePermisoVenta;
@@ -706,7 +706,7 @@ public partial class ModeloVistaDevolucionEnvase : ModeloVistaBase
         if (TotalValesVencidosPendientes <= 0)
             return;
 
-        if (_sesion != null && !_sesion.TieneRol(RolUsuario.AdministradorGeneral) && 
+        if (_sesion != null && !_sesion.TieneRol(RolUsuario.Admin) && 
             !_sesion.TienePermiso("ventas.envases_generar_venta"))
         {
             GalneRen.Interfaz.Controles.ModalConfirmacionGalneRen.MostrarAviso(
@@ -717,7 +717,7 @@ public partial class ModeloVistaDevolucionEnvase : ModeloVistaBase
 
         // The count and total in the confirmation come from the loaded grid. The service settles
         // by branch, and the number it actually settled is reported afterwards from res.Datos.
-        var vencidos = Vales.Where(v => v.EstaVencido && v.Estado == EstadoPrestamoEnvase.Prestado.ObtenerDescripcion()).ToList();
+        var vencidos = Vales.Where(v => v.EstaVencido && v.Estado == EstadoPrestamoEnvase.Pendiente.ObtenerDescripcion()).ToList();
         decimal totalAcumulado = vencidos.Sum(v => v.TotalGarantia);
 
         bool confirmado = GalneRen.Interfaz.Controles.ModalConfirmacionGalneRen.Preguntar(
@@ -773,7 +773,7 @@ public partial class ModeloVistaDevolucionEnvase : ModeloVistaBase
         if (vale == null || !vale.PuedeGenerarVenta)
             return;
 
-        if (_sesion != null && !_sesion.TieneRol(RolUsuario.AdministradorGeneral) && 
+        if (_sesion != null && !_sesion.TieneRol(RolUsuario.Admin) && 
             !_sesion.TienePermiso("ventas.envases_generar_venta"))
         {
             GalneRen.Interfaz.Controles.ModalConfirmacionGalneRen.MostrarAviso(
@@ -859,10 +859,10 @@ public partial class ModeloVistaDevolucionEnvase : ModeloVistaBase
             {
                 filtrados = filtrados.Where(v => v.EstaVencido);
             }
-            else if (FiltroEstado == EstadoPrestamoEnvase.Prestado.ObtenerDescripcion())
+            else if (FiltroEstado == EstadoPrestamoEnvase.Pendiente.ObtenerDescripcion())
             {
                 // "Prestado" leaves out expired vouchers, so the two filters never overlap.
-                filtrados = filtrados.Where(v => v.Estado == EstadoPrestamoEnvase.Prestado.ObtenerDescripcion() && !v.EstaVencido);
+                filtrados = filtrados.Where(v => v.Estado == EstadoPrestamoEnvase.Pendiente.ObtenerDescripcion() && !v.EstaVencido);
             }
             else if (FiltroEstado == EstadoPrestamoEnvase.Vendido.ObtenerDescripcion() || FiltroEstado == "vendido" || FiltroEstado == "liquidado_venta")
             {

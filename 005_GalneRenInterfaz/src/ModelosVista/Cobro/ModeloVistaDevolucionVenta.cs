@@ -107,7 +107,7 @@ public partial class ModeloVistaDevolucionVenta : ObservableObject
             return;
         }
 
-        bool tieneRolSuficiente = _appSesion.TieneRol(RolUsuario.Administrador)
+        bool tieneRolSuficiente = _appSesion.TieneRol(RolUsuario.Admin)
             || _appSesion.TienePermiso("ventas.devolucion");
 
         RequierePinSupervisor = !tieneRolSuficiente;

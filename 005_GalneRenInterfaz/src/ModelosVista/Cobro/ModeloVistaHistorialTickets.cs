@@ -169,9 +169,9 @@ public partial class ModeloVistaHistorialTickets : ObservableObject
     public string TituloAuditoriaTerminal => TransaccionTerminalSeleccionada?.Proveedor switch
     {
         null => "Auditoría de Pago",
-        GalneRen.Nucleo.Dominio.Enumeraciones.ProveedorTerminalPago.MercadoPagoPoint => "Auditoría Mercado Pago Point",
-        GalneRen.Nucleo.Dominio.Enumeraciones.ProveedorTerminalPago.ClipTotal => "Auditoría Clip Total",
-        GalneRen.Nucleo.Dominio.Enumeraciones.ProveedorTerminalPago.GetnetPostillefrancia => "Auditoría Getnet",
+        GalneRen.Nucleo.Dominio.Enumeraciones.ProveedorTerminalPago.MercadoPago => "Auditoría Mercado Pago Point",
+        GalneRen.Nucleo.Dominio.Enumeraciones.ProveedorTerminalPago.Clip => "Auditoría Clip Total",
+        GalneRen.Nucleo.Dominio.Enumeraciones.ProveedorTerminalPago.Getnet => "Auditoría Getnet",
         _ => "Auditoría Terminal Bancaria"
     };
     /// <summary>
@@ -746,8 +746,8 @@ public partial class ModeloVistaHistorialTickets : ObservableObject
             RutaLogo = rutaLogoEfectiva;
 
             // Calcular ancho del simulador y separadores en base a AnchoPapel
-            int columnas = config.AnchoPapel == AnchoPapelImpresora.MM58 ? 32 : 48;
-            AnchoSimuladorTicket = config.AnchoPapel == AnchoPapelImpresora.MM58 ? 275 : 315;
+            int columnas = config.AnchoPapel == AnchoPapelImpresora.Mm58 ? 32 : 48;
+            AnchoSimuladorTicket = config.AnchoPapel == AnchoPapelImpresora.Mm58 ? 275 : 315;
             SeparadorTicket = new string('-', columnas);
             SeparadorDobleTicket = new string('=', columnas);
 

@@ -61,10 +61,10 @@ public partial class ModeloVistaModalRecargas : ModeloVistaBase
     #region Propiedades Observables
 
     [ObservableProperty]
-    private TipoServicioElectronico _tipoSeleccionado = TipoServicioElectronico.RecargaCelular;
+    private TipoServicioElectronico _tipoSeleccionado = TipoServicioElectronico.RecargaMovil;
 
     [ObservableProperty]
-    private ModalidadRecargaMovil _modalidadSeleccionada = ModalidadRecargaMovil.TiempoAire;
+    private ModalidadRecargaMovil _modalidadSeleccionada = ModalidadRecargaMovil.SaldoRegular;
 
     [ObservableProperty]
     private ObservableCollection<string> _operadores = new();
@@ -216,22 +216,22 @@ public partial class ModeloVistaModalRecargas : ModeloVistaBase
     public event Action? SolicitarEnfoqueBotonAgregar;
 
     /// <summary>Indica si el tipo de servicio seleccionado es Recarga Celular.</summary>
-    public bool EsRecargaMovil => TipoSeleccionado == TipoServicioElectronico.RecargaCelular;
+    public bool EsRecargaMovil => TipoSeleccionado == TipoServicioElectronico.RecargaMovil;
 
     /// <summary>Indica si el tipo de servicio seleccionado es Pago de Recibo o Servicio.</summary>
-    public bool EsPagoServicio => TipoSeleccionado == TipoServicioElectronico.PagoRecibo;
+    public bool EsPagoServicio => TipoSeleccionado == TipoServicioElectronico.PagoServicio;
 
     /// <summary>Indica si el tipo de servicio seleccionado es PIN Digital / Código Telefónico.</summary>
     public bool EsPinDigital => TipoSeleccionado == TipoServicioElectronico.PinDigital;
 
     /// <summary>Indica si la modalidad seleccionada para recargas es Saldo de Tiempo Aire.</summary>
-    public bool EsModalidadSaldo => ModalidadSeleccionada == ModalidadRecargaMovil.TiempoAire;
+    public bool EsModalidadSaldo => ModalidadSeleccionada == ModalidadRecargaMovil.SaldoRegular;
 
     /// <summary>Indica si la modalidad seleccionada para recargas es Paquetes de Voz + Datos.</summary>
-    public bool EsModalidadPaquetes => ModalidadSeleccionada == ModalidadRecargaMovil.Paquetes;
+    public bool EsModalidadPaquetes => ModalidadSeleccionada == ModalidadRecargaMovil.PaqueteDatos;
 
     /// <summary>Indica si la modalidad seleccionada para recargas es Internet / Datos.</summary>
-    public bool EsModalidadInternet => ModalidadSeleccionada == ModalidadRecargaMovil.InternetDatos;
+    public bool EsModalidadInternet => ModalidadSeleccionada == ModalidadRecargaMovil.Internet;
 
     /// <summary>Indica si la forma de pago activa es Efectivo.</summary>
     public bool EsPagoEfectivo => FormaPagoActiva == null || FormaPagoActiva.PermiteCambio || FormaPagoActiva.Clave == "efectivo";
@@ -256,8 +256,8 @@ public partial class ModeloVistaModalRecargas : ModeloVistaBase
     /// <summary>Etiqueta superior informativa del tipo de servicio.</summary>
     public string TipoServicioTexto => TipoSeleccionado switch
     {
-        TipoServicioElectronico.RecargaCelular => "RECARGA DE TIEMPO AIRE",
-        TipoServicioElectronico.PagoRecibo => "PAGO DE RECIBO / SERVICIO",
+        TipoServicioElectronico.RecargaMovil => "RECARGA DE TIEMPO AIRE",
+        TipoServicioElectronico.PagoServicio => "PAGO DE RECIBO / SERVICIO",
         TipoServicioElectronico.PinDigital => "PIN / CÓDIGO DIGITAL",
         _ => "SERVICIO ELECTRÓNICO"
     };
@@ -265,8 +265,8 @@ public partial class ModeloVistaModalRecargas : ModeloVistaBase
     /// <summary>Nombre del ícono de fluent UI según el tipo de servicio.</summary>
     public string IconoTipoServicio => TipoSeleccionado switch
     {
-        TipoServicioElectronico.RecargaCelular => "Phone24",
-        TipoServicioElectronico.PagoRecibo => "DocumentBulletList24",
+        TipoServicioElectronico.RecargaMovil => "Phone24",
+        TipoServicioElectronico.PagoServicio => "DocumentBulletList24",
         TipoServicioElectronico.PinDigital => "Key24",
         _ => "Flash24"
     };
@@ -586,11 +586,11 @@ public partial class ModeloVistaModalRecargas : ModeloVistaBase
     {
         decimal calcComision = 0m;
 
-        if (TipoSeleccionado == TipoServicioElectronico.RecargaCelular)
+        if (TipoSeleccionado == TipoServicioElectronico.RecargaMovil)
         {
             calcComision = CalcularComisionRecarga();
         }
-        else if (TipoSeleccionado == TipoServicioElectronico.PagoRecibo)
+        else if (TipoSeleccionado == TipoServicioElectronico.PagoServicio)
         {
             // Bill and PIN fees are flat amounts from the configuration and do not depend on the
             // amount.
