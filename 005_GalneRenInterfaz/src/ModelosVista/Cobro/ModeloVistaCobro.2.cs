@@ -826,9 +826,6 @@ namespace GalneRen.Interfaz.ModelosVista.Cobro
             _ctsResumenCobro = new CancellationTokenSource();
             var token = _ctsResumenCobro.Token;
 
-            // Printing runs off the UI thread and is not awaited, so the cashier can start the
-            // next sale right away.
-            _ = Task.Run(async () => await EvaluarImpresionVentaAsync(ticket));
             // The grid is reloaded only if it ended up empty. A filled grid is left as it is.
             if (ProductosRapidos.Count == 0)
             {

@@ -787,7 +787,7 @@ public partial class ModeloVistaCobro : ModeloVistaBase, IActivableVista, System
         }
     }
 
-    partial void OnTicketParaImpresionChanged(DtoTicketCobrado? value)
+    partial void OnTicketParaImpresionChanged(DtoTicketCobrado value)
     {
         OnPropertyChanged("TieneCambioParaImpresion");
     }
@@ -820,7 +820,7 @@ public partial class ModeloVistaCobro : ModeloVistaBase, IActivableVista, System
     /// Prices are recalculated only when there are lines and a price engine; choosing a list on an
     /// empty ticket changes nothing yet.
     /// </summary>
-    partial void OnTarifaSeleccionadaChanged(ListaPrecio? value)
+    partial void OnTarifaSeleccionadaChanged(ListaPrecio value)
     {
         if (value == null || Partidas.Count == 0 || _servicioMotorPrecios == null)
         {

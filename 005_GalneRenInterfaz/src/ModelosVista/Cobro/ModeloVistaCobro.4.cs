@@ -429,7 +429,7 @@ public partial class ModeloVistaCobro
         }
 
         ResultadoOperacion<IEnumerable<DtoProductoCatalogo>> resPorNombre =
-            await _servicioCatalogo.BuscarProductosAsync(termino, soloPublicadosEnTienda: true, limite: 25);
+            await _servicioCatalogo.BuscarProductosAsync(termino, soloDisponiblesParaVenta: true, limite: 25);
 
         // The name search is limited to 25 products published in the store.
         if (resPorNombre.IsExito && resPorNombre.Datos is not null && resPorNombre.Datos.Any())

@@ -572,25 +572,17 @@ public partial class ModeloVistaCobro : ModeloVistaBase, IActivableVista, IDispo
         {
             // Without a repository or branch, the list is cleared and the bound totals are
             // refreshed, so nothing from before remains.
-            if (_repositorioPromociones == null || _sesion == null || string.IsNullOrWhiteSpace(_sesion.SucursalId))
+            if (_servicioPromociones == null || _sesion == null || string.IsNullOrWhiteSpace(_sesion.SucursalId))
             {
                 PromocionesActivas.Clear();
-                NotificarPropiedadCambio(nameof(TieneDescuentoPromociones));
-                NotificarPropiedadCambio(nameof(DescuentoPromocionesFormato));
-                NotificarPropiedadCambio(nameof(TotalFormato));
-                RefrescarBadgeUi();
+                OnPropertyChanged(nameof(TieneDescuentoPromociones));
+                OnPropertyChanged(nameof(DescuentoPromocionesFormato));
+                OnPropertyChanged(nameof(TotalFormato));
+                OnPropertyChanged(nameof(TotalPromocionesActivas));
                 return;
             }
 
-            var promociones = await _repositorioPromociones.ObtenerPromocionesActivasAsync(_sesion.SucursalId);
-            PromocionesActivas.Clear();
-            if (promociones != null)
-            {
-                foreach (var p in promociones)
-                {
-                    PromocionesActivas.Add(p);
-                }
-            }
+            await CargarPromocionesAsync();
 
             // The active promotions are reloaded and then applied to the current ticket.
             await EvaluarPromocionesAsync(CancellationToken.None);

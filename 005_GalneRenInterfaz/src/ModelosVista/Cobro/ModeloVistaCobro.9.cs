@@ -34,7 +34,7 @@ public partial class ModeloVistaCobro : ModeloVistaBase, IActivableVista, IDispo
             {
                 var sucursales = await _repositorioNegocio.ListarSucursalesAsync(
                     _sesion.NegocioId,
-                    soloActivas: true);
+                    incluirInactivas: false);
                 // Branch ids are matched case-insensitively; if the session branch is inactive or
                 // absent, the main branch is used instead.
                 _sucursalCache = sucursales.FirstOrDefault(s =>
@@ -72,27 +72,24 @@ public partial class ModeloVistaCobro : ModeloVistaBase, IActivableVista, IDispo
             var sucursalId = _sesion?.SucursalId ?? string.Empty;
             // Inactive ones are requested too and filtered here with the same date and branch
             // rules.
-            var r = await _servicioPromociones.ListarPromocionesAsync(negocioId, incluirInactivas: true);
+            var r = await _servicioPromociones.ListarPromocionesAsync(negocioId, soloActivas: false);
             if (r.IsExito && r.Datos is not null)
             {
                 var ahora = DateTime.Now;
                 var vigentes = r.Datos
                     .Where(p =>
-                        !p.IsEliminado &&
                         !string.IsNullOrWhiteSpace(p.Nombre) &&
-                        p.EstaActiva &&
-                        p.EstaVigente(ahora) &&
-                        (string.IsNullOrWhiteSpace(p.SucursalId) ||
-                         string.Equals(p.SucursalId, sucursalId, StringComparison.OrdinalIgnoreCase)))
+                        p.Activo &&
+                        p.EstaVigente(ahora, sucursalId))
                     .ToList();
 
                 // The observable collection is replaced on the UI thread; on failure the previous
                 // list stays as it was.
                 _ = Application.Current?.Dispatcher?.InvokeAsync(() =>
                 {
-                    _promociones.Clear();
+                    PromocionesActivas.Clear();
                     foreach (var promo in vigentes)
-                        _promociones.Add(promo);
+                        PromocionesActivas.Add(promo);
                 });
             }
             else if (!r.IsExito)

@@ -287,21 +287,21 @@ public partial class ModeloVistaDevolucionEnvase : ModeloVistaBase
                         {
                             var datosImpresion = new DtoDevolucionEnvaseImpresion(
                                 FolioVale: valeParaImprimir.Folio,
-                                NombreNegocio: negocio.Nombre ?? negocio.RazonSocial ?? "GalneRen",
-                                NombreSucursal: sucursalPrincipal.Nombre,
-                                UsuarioSesion: _sesion?.UsuarioNombre ?? "Cajero",
-                                CajaSesion: _sesion?.CajaNombre ?? "Caja",
-                                FechaHora: DateTime.Now,
-                                TotalEntregadoEfectivo: valeParaImprimir.ImporteTotalGarantia,
-                                CantidadTotalEnvases: valeParaImprimir.CantidadTotal,
-                                FolioTicketOrigen: valeParaImprimir.FolioTicket,
+                                NegocioNombre: negocio.Nombre ?? negocio.RazonSocial ?? "GalneRen",
+                                SucursalNombre: sucursalPrincipal.Nombre,
+                                CajeroNombre: _sesion?.UsuarioNombre ?? "Cajero",
+                                CajaNombre: _sesion?.CajaNombre ?? "Caja",
+                                FechaDevolucion: DateTime.Now,
+                                TotalReembolsado: valeParaImprimir.ImporteTotalGarantia,
+                                TotalEnvasesDevueltos: valeParaImprimir.CantidadTotal,
+                                TicketOrigenFolio: valeParaImprimir.FolioTicket,
                                 Partidas: valeParaImprimir.Detalles.Select(d => new DtoPartidaValeImpresion(
                                     Cantidad: d.Cantidad,
-                                    NombreEnvase: d.NombreEnvase,
-                                    PrecioGarantiaUnitario: d.PrecioGarantiaUnitario,
+                                    Descripcion: d.NombreEnvase,
+                                    PrecioUnitario: d.PrecioGarantiaUnitario,
                                     Subtotal: d.SubtotalGarantia
                                 )).ToList(),
-                                Nota: "Garantía reembolsada en efectivo al cliente. Conserve este comprobante en caja para auditoría de corte."
+                                NotaPie: "Garantía reembolsada en efectivo al cliente. Conserve este comprobante en caja para auditoría de corte."
                             );
 
                             await _servicioImpresion.ImprimirComprobanteDevolucionEnvaseAsync(
@@ -607,14 +607,14 @@ public partial class ModeloVistaDevolucionEnvase : ModeloVistaBase
             DateTime? finUtc = null;
             if (FechaInicio.HasValue && FechaFin.HasValue)
             {
-                var rango = FechaInicio.Value.RangoDiaLocalAUtc(FechaFin.Value);
+                var rango = ManejadorFechasGalneRen.RangoDiaLocalAUtc(FechaInicio.Value, FechaFin.Value);
                 inicioUtc = rango.InicioUtc;
                 finUtc = rango.FinUtc;
             }
             else if (FechaInicio.HasValue)
             {
                 // When only a start date is set, the range ends today.
-                var rango = FechaInicio.Value.RangoDiaLocalAUtc(DateTime.Today);
+                var rango = ManejadorFechasGalneRen.RangoDiaLocalAUtc(FechaInicio.Value, DateTime.Today);
                 inicioUtc = rango.InicioUtc;
                 finUtc = rango.FinUtc;
             }
@@ -724,8 +724,8 @@ public partial class ModeloVistaDevolucionEnvase : ModeloVistaBase
             "Liquidar Vales Vencidos a Venta",
             $"¿Confirmas registrar {vencidos.Count} vale(s) vencido(s) como venta definitiva de envases?\n\n" +
             $"Se conservará un importe acumulado de fianza de {totalAcumulado:C2} como ingreso de tu negocio.",
-            esPeligroso: false,
-            textoAfirmativo: "Liquidar Vales",
+            esDestructivo: false,
+            textoConfirmar: "Liquidar Vales",
             textoCancelar: "Volver");
 
         if (!confirmado)
@@ -787,8 +787,8 @@ public partial class ModeloVistaDevolucionEnvase : ModeloVistaBase
             $"¿Confirmas generar la venta definitiva del vale {vale.FolioVale}?\n\n" +
             $"Se conservará el importe de garantía ({vale.TotalGarantiaFormato}) como ingreso de tu negocio " +
             "y el vale quedará registrado como vendido.",
-            esPeligroso: false,
-            textoAfirmativo: "Generar Venta",
+            esDestructivo: false,
+            textoConfirmar: "Generar Venta",
             textoCancelar: "Volver");
 
         if (!confirmado)

@@ -312,10 +312,10 @@ public partial class ModeloVistaDevolucionVenta : ObservableObject
                      $"• Método de reintegro: {MetodoReembolsoSeleccionado}\n" +
                      $"• Motivo: {motivoFinal}\n\n" +
                      $"Los productos devueltos reingresarán automáticamente al inventario de tu negocio.",
-            destructivo: false,
-            textoPrimario: "Procesar Devolución",
-            textoSecundario: "Volver",
-            icono: Wpf.Ui.Controls.SymbolRegular.ReceiptUndo24);
+            esDestructivo: false,
+            textoConfirmar: "Procesar Devolución",
+            textoCancelar: "Volver",
+            iconoPersonalizado: Wpf.Ui.Controls.SymbolRegular.ReceiptUndo24);
 
         if (!confirmar) return;
 
@@ -414,15 +414,15 @@ public partial class ModeloVistaDevolucionVenta : ObservableObject
 
             var ticketData = new DtoTicketDevolucionImpresion(
                 FolioDevolucion: devResult.FolioDevolucion,
-                TicketFolioOriginal: devResult.TicketFolio,
-                NombreNegocio: negocio.Nombre,
-                RfcNegocio: negocio.Rfc,
-                NombreSucursal: sucursal.Nombre,
-                NombreCaja: string.IsNullOrWhiteSpace(_appSesion.CajaNombre) ? "Caja 1" : _appSesion.CajaNombre!,
-                NombreCajero: string.IsNullOrWhiteSpace(_appSesion.UsuarioNombre) ? "Cajero" : _appSesion.UsuarioNombre!,
+                FolioTicketOriginal: devResult.TicketFolio,
+                NegocioNombre: negocio.Nombre,
+                NegocioRfc: negocio.Rfc,
+                SucursalNombre: sucursal.Nombre,
+                CajaNombre: string.IsNullOrWhiteSpace(_appSesion.CajaNombre) ? "Caja 1" : _appSesion.CajaNombre!,
+                CajeroNombre: string.IsNullOrWhiteSpace(_appSesion.UsuarioNombre) ? "Cajero" : _appSesion.UsuarioNombre!,
                 ClienteNombre: TicketConsultado?.ClienteNombre ?? "Publico General",
-                FechaRegistro: DateTime.UtcNow,
-                MotivoDevolucion: motivo,
+                FechaEmision: DateTime.UtcNow,
+                Motivo: motivo,
                 TotalReembolsado: devResult.TotalReembolsado,
                 Partidas: partidasImpresion
             );

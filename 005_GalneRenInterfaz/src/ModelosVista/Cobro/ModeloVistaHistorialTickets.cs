@@ -281,9 +281,9 @@ public partial class ModeloVistaHistorialTickets : ObservableObject
             titulo: "Devolución de Mercancía",
             mensaje: $"¿Deseas realizar la devolución de mercancía para el ticket {TicketSeleccionado.Folio}?\n\nPodrás seleccionar los artículos y cantidades que el cliente desea devolver.",
             esDestructivo: false,
-            textoBotonPrimario: "Iniciar Devolución",
-            textoBotonSecundario: "Volver",
-            icono: SymbolRegular.Reply24);
+            textoConfirmar: "Iniciar Devolución",
+            textoCancelar: "Volver",
+            iconoPersonalizado: SymbolRegular.Reply24);
 
         if (!confirmar) return;
 

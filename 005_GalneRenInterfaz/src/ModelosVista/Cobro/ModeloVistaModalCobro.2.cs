@@ -158,7 +158,7 @@ public partial class ModeloVistaModalCobro : ModeloVistaBase
     /// Runs the synchronous setup and then awaits the full reload. ConfigurarCobro also starts its
     /// own background reload, so CargarAsync runs twice on this path.
     /// </summary>
-    public async Task ConfigurarCobroAsync(IEnumerable<DtoItemTicket> items, decimal subtotal, decimal descuento, decimal total, FormaPago formaPagoInicial = FormaPago.EFECTIVO, decimal descuentoGlobal = 0)
+    public async Task ConfigurarCobroAsync(IEnumerable<DtoItemTicket> items, decimal subtotal, decimal descuento, decimal total, FormaPago formaPagoInicial = FormaPago.Efectivo, decimal descuentoGlobal = 0)
     {
         ConfigurarCobro(items, subtotal, descuento, total, formaPagoInicial, descuentoGlobal);
         await CargarAsync(formaPagoInicial);
@@ -169,7 +169,7 @@ public partial class ModeloVistaModalCobro : ModeloVistaBase
         decimal subtotal,
         decimal descuento,
         decimal total,
-        FormaPago formaPagoInicial = FormaPago.EFECTIVO,
+        FormaPago formaPagoInicial = FormaPago.Efectivo,
         decimal descuentoGlobal = 0,
         string? listaPrecioId = null,
         string? listaPrecioNombre = null,
@@ -230,13 +230,13 @@ public partial class ModeloVistaModalCobro : ModeloVistaBase
         // unknown values fall back to cash.
         var claveInicial = formaPagoInicial switch
         {
-            FormaPago.EFECTIVO => "efectivo",
-            FormaPago.TARJETA_DEBITO => "tarjeta_debito",
-            FormaPago.TARJETA_CREDITO => "tarjeta_credito",
-            FormaPago.TARJETA => "tarjeta_debito",
-            FormaPago.CREDITO => "credito",
-            FormaPago.TRANSFERENCIA => "transferencia",
-            FormaPago.VALES => "vales",
+            FormaPago.Efectivo => "efectivo",
+            FormaPago.TarjetaDebito => "tarjeta_debito",
+            FormaPago.TarjetaCredito => "tarjeta_credito",
+            FormaPago.Tarjeta => "tarjeta_debito",
+            FormaPago.Credito => "credito",
+            FormaPago.Transferencia => "transferencia",
+            FormaPago.Vales => "vales",
             _ => "efectivo"
         };
 
@@ -430,7 +430,7 @@ public partial class ModeloVistaModalCobro : ModeloVistaBase
     public decimal MontoParteCombinadaEfectiva => MontoParteCombinada ?? 0m;
 
     // Propiedades auxiliares enteramente dinámicas
-    public bool EsEfectivo => (FormaPagoActiva?.PermiteCambio ?? false) || string.Equals(FormaPagoActiva?.Clave, FormaPago.EFECTIVO.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase) || (FormaPagoActiva == null && FormaPagoSeleccionada == FormaPago.EFECTIVO);
+    public bool EsEfectivo => (FormaPagoActiva?.PermiteCambio ?? false) || string.Equals(FormaPagoActiva?.Clave, FormaPago.Efectivo.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase) || (FormaPagoActiva == null && FormaPagoSeleccionada == FormaPago.Efectivo);
 
     /// <summary>
     /// The checks are ordered: credit and cash take precedence over transfer, and card is only
@@ -442,7 +442,7 @@ public partial class ModeloVistaModalCobro : ModeloVistaBase
         string.Equals(FormaPagoActiva?.Clave, "transferencia", StringComparison.OrdinalIgnoreCase) ||
         (FormaPagoActiva?.Clave?.Contains("transferencia", StringComparison.OrdinalIgnoreCase) == true) ||
         (FormaPagoActiva?.Clave?.Contains("spei", StringComparison.OrdinalIgnoreCase) == true) ||
-        (FormaPagoActiva == null && FormaPagoSeleccionada == FormaPago.TRANSFERENCIA)
+        (FormaPagoActiva == null && FormaPagoSeleccionada == FormaPago.Transferencia)
     );
 
     /// <summary>
@@ -458,7 +458,7 @@ public partial class ModeloVistaModalCobro : ModeloVistaBase
         string.Equals(FormaPagoActiva?.Clave, "tarjeta", StringComparison.OrdinalIgnoreCase) ||
         (FormaPagoActiva?.Clave?.Contains("tarjeta", StringComparison.OrdinalIgnoreCase) == true) ||
         (FormaPagoActiva?.Clave?.Contains("terminal", StringComparison.OrdinalIgnoreCase) == true) ||
-        (FormaPagoActiva == null && (FormaPagoSeleccionada == FormaPago.TARJETA_DEBITO || FormaPagoSeleccionada == FormaPago.TARJETA_CREDITO || FormaPagoSeleccionada == FormaPago.TARJETA))
+        (FormaPagoActiva == null && (FormaPagoSeleccionada == FormaPago.TarjetaDebito || FormaPagoSeleccionada == FormaPago.TarjetaCredito || FormaPagoSeleccionada == FormaPago.Tarjeta))
     );
 
     /// <summary>
@@ -466,7 +466,7 @@ public partial class ModeloVistaModalCobro : ModeloVistaBase
     /// </summary>
     public bool EsOtraFormaConReferencia => !EsTarjeta && !EsTransferencia && !EsEfectivo && !EsCredito && ((FormaPagoActiva?.RequiereReferencia) ?? false);
 
-    public bool EsCredito { get { return ((FormaPagoActiva?.EsCredito) ?? false) || (FormaPagoActiva == null && FormaPagoSeleccionada == FormaPago.CREDITO); } }
+    public bool EsCredito { get { return ((FormaPagoActiva?.EsCredito) ?? false) || (FormaPagoActiva == null && FormaPagoSeleccionada == FormaPago.Credito); } }
 
     public decimal TotalPagadoCombinado => PagosCombinados.Sum(p => p.Monto);
     public string TotalPagadoCombinadoFormato => TotalPagadoCombinado.ToString("C2", System.Globalization.CultureInfo.GetCultureInfo("es-MX"));
@@ -532,4 +532,108 @@ public partial class ModeloVistaModalCobro : ModeloVistaBase
     public decimal MontoFaltanteEfectivo => EsEfectivo ? Math.Max(0m, Total - MontoRecibidoEfectivo) : 0m;
     public bool TieneFaltanteEfectivo => EsEfectivo && MontoRecibidoEfectivo < Total;
     public string MontoFaltanteEfectivoFormato => MontoFaltanteEfectivo.ToString("C2", System.Globalization.CultureInfo.GetCultureInfo("es-MX"));
+
+    /// <summary>
+    /// Changing the customer revalidates their credit and refreshes derived values, then notifies
+    /// subscribers only if there are any.
+    /// </summary>
+    partial void OnClienteSeleccionadoChanged(DtoClienteResumen? value)
+    {
+        ValidarCreditoCliente(value);
+        OnPropertyChanged(nameof(TieneClienteSeleccionado));
+        NotificarCambiosCalculados();
+
+        if (ClienteCambiadoAsync != null)
+        {
+            DispararClienteCambiadoAsync(value);
+        }
+    }
+
+    partial void OnAtajoConfirmarChanged(string? value)
+    {
+        OnPropertyChanged(nameof(TextoBotonConfirmar));
+        OnPropertyChanged(nameof(IconoBotonConfirmar));
+    }
+
+    partial void OnFormaPagoActivaChanged(FormaPagoPersonalizada? value)
+    {
+        if (value is not null)
+        {
+            // Unknown keys map to cash, so a custom method with an unlisted key behaves as cash
+            // for the amount received.
+            FormaPagoSeleccionada = value.Clave switch
+            {
+                "efectivo" => FormaPago.Efectivo,
+                "tarjeta_debito" => FormaPago.TarjetaDebito,
+                "tarjeta_credito" => FormaPago.TarjetaCredito,
+                "tarjeta" => FormaPago.Tarjeta,
+                "credito" => FormaPago.Credito,
+                "transferencia" => FormaPago.Transferencia,
+                "vales" => FormaPago.Vales,
+                _ => FormaPago.Efectivo
+            };
+
+            if (!EsEfectivo)
+            {
+                MontoRecibido = Total;
+            }
+
+            if (EsModoCombinado)
+            {
+                // Methods that give no change are capped at the remaining balance. For example, a
+                // 120 part with 100 remaining becomes 100.
+                if (!value.PermiteCambio && MontoParteCombinadaEfectiva > MontoRestanteCombinado)
+                {
+                    MontoParteCombinada = MontoRestanteCombinado;
+                }
+                else if (MontoParteCombinadaEfectiva <= 0 && MontoRestanteCombinado > 0)
+                {
+                    MontoParteCombinada = MontoRestanteCombinado;
+                }
+            }
+        }
+
+        // Errors are cleared before the credit recheck below, so only a failure of the new method
+        // is shown.
+        TieneError = false;
+        MensajeError = string.Empty;
+        OnPropertyChanged(nameof(EsTransferencia));
+        OnPropertyChanged(nameof(EsTarjeta));
+        OnPropertyChanged(nameof(EsOtraFormaConReferencia));
+        OnPropertyChanged(nameof(MostrarPanelTerminalIntegrada));
+        OnPropertyChanged(nameof(MostrarPanelCobroManualTarjeta));
+
+        if (EsCredito && ClienteSeleccionado is not null)
+        {
+            if (!ClienteSeleccionado.Activo)
+            {
+                MostrarError("El cliente '" + ClienteSeleccionado.Nombre + "' se encuentra inactivo.");
+            }
+            else if (ClienteSeleccionado.LimiteCredito <= 0)
+            {
+                MostrarError("El cliente '" + ClienteSeleccionado.Nombre + "' no cuenta con línea de crédito autorizada.");
+            }
+            else if (ClienteSeleccionado.CreditoDisponible < Total)
+            {
+                MostrarError($"Crédito insuficiente. Disponible: ${ClienteSeleccionado.CreditoDisponible:N2}, Total venta: ${Total:N2}.");
+            }
+        }
+
+        NotificarCambiosCalculados();
+    }
+
+    partial void OnMontoRecibidoChanged(decimal? value)
+    {
+        NotificarCambiosCalculados();
+    }
+
+    partial void OnMontoParteCombinadaChanged(decimal? value)
+    {
+        NotificarCambiosCalculados();
+    }
+
+    partial void OnTicketCobradoPendienteChanged(DtoTicketCobrado? value)
+    {
+        OnPropertyChanged(nameof(TieneCambioPendiente));
+    }
 }

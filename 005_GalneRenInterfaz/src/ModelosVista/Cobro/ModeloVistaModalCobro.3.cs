@@ -445,17 +445,8 @@ namespace GalneRen.Interfaz.ModelosVista.Cobro
                 // The pending ticket is copied locally before the background work starts.
                 var ticket = TicketCobradoPendiente;
                 // Fire-and-forget. The ticket is handed off at once and does not wait for the
-                // configuration call; its errors are swallowed.
-                _ = Task.Run(async () =>
-                {
-                    try
-                    {
-                        await _servicioConfiguracion.ObtenerConfiguracionAsync(_sesion.NegocioId);
-                    }
-                    catch
-                    {
-                    }
-                });
+                // print; print errors are logged or shown by ImprimirTicketVentaConfirmadoAsync.
+                _ = Task.Run(() => ImprimirTicketVentaConfirmadoAsync(ticket));
                 VentaFinalizada?.Invoke(ticket);
             }
         }
@@ -485,7 +476,7 @@ namespace GalneRen.Interfaz.ModelosVista.Cobro
 
         public string NombreProveedorVisible => _configTerminal?.Proveedor switch
         {
-            ProveedorTerminalPago.MercadoPagoPoint => "Mercado Pago Point",
+            ProveedorTerminalPago.MercadoPago => "Mercado Pago Point",
             ProveedorTerminalPago.Clip => "Clip",
             ProveedorTerminalPago.Getnet => "Getnet",
             _ => "Terminal Bancaria"
@@ -495,7 +486,7 @@ namespace GalneRen.Interfaz.ModelosVista.Cobro
             ? _configTerminal!.NombreTerminal!
             : _configTerminal?.Proveedor switch
             {
-                ProveedorTerminalPago.MercadoPagoPoint => "Point Smart",
+                ProveedorTerminalPago.MercadoPago => "Point Smart",
                 ProveedorTerminalPago.Clip => "Clip Pro",
                 ProveedorTerminalPago.Getnet => "Getnet POS",
                 _ => "Terminal Bancaria"

@@ -74,9 +74,6 @@ public partial class ModeloVistaModalCobro : ModeloVistaBase
     private async Task GuardarAltaRapidaClienteAsync() => await GuardarAltaRapidaClienteAsyncImpl();
 
     [RelayCommand]
-    private async Task ConfirmarCobroAsync() => await ConfirmarCobroAsyncImpl();
-
-    [RelayCommand]
     private void Cancelar()
     {
         if (!PuedeCancelar) return;
@@ -432,107 +429,4 @@ public partial class ModeloVistaModalCobro : ModeloVistaBase
         IniciarAnimacionSalida();
     }
 
-    /// <summary>
-    /// Changing the customer revalidates their credit and refreshes derived values, then notifies
-    /// subscribers only if there are any.
-    /// </summary>
-    partial void OnClienteSeleccionadoChanged(DtoClienteResumen? value)
-    {
-        ValidarCreditoCliente(value);
-        OnPropertyChanged(nameof(TieneClienteSeleccionado));
-        NotificarCambiosCalculados();
-
-        if (ClienteCambiadoAsync != null)
-        {
-            DispararClienteCambiadoAsync(value);
-        }
-    }
-
-    partial void OnAtajoConfirmarChanged(string? value)
-    {
-        OnPropertyChanged(nameof(TextoBotonConfirmar));
-        OnPropertyChanged(nameof(IconoBotonConfirmar));
-    }
-
-    partial void OnFormaPagoActivaChanged(FormaPagoPersonalizada? value)
-    {
-        if (value is not null)
-        {
-            // Unknown keys map to cash, so a custom method with an unlisted key behaves as cash
-            // for the amount received.
-            FormaPagoSeleccionada = value.Clave switch
-            {
-                "efectivo" => FormaPago.Efectivo,
-                "tarjeta_debito" => FormaPago.Debito,
-                "tarjeta_credito" => FormaPago.Credito,
-                "tarjeta" => FormaPago.Tarjeta,
-                "credito" => FormaPago.CuentaPorCobrar,
-                "transferencia" => FormaPago.Transferencia,
-                "vales" => FormaPago.Vales,
-                _ => FormaPago.Efectivo
-            };
-
-            if (!EsEfectivo)
-            {
-                MontoRecibido = Total;
-            }
-
-            if (EsModoCombinado)
-            {
-                // Methods that give no change are capped at the remaining balance. For example, a
-                // 120 part with 100 remaining becomes 100.
-                if (!value.PermiteCambio && MontoParteCombinadaEfectiva > MontoRestanteCombinado)
-                {
-                    MontoParteCombinada = MontoRestanteCombinado;
-                }
-                else if (MontoParteCombinadaEfectiva <= 0 && MontoRestanteCombinado > 0)
-                {
-                    MontoParteCombinada = MontoRestanteCombinado;
-                }
-            }
-        }
-
-        // Errors are cleared before the credit recheck below, so only a failure of the new method
-        // is shown.
-        TieneError = false;
-        MensajeError = string.Empty;
-        OnPropertyChanged(nameof(EsTransferencia));
-        OnPropertyChanged(nameof(EsTarjeta));
-        OnPropertyChanged(nameof(EsOtraFormaConReferencia));
-        OnPropertyChanged(nameof(MostrarPanelTerminalIntegrada));
-        OnPropertyChanged(nameof(MostrarPanelCobroManualTarjeta));
-
-        if (EsCredito && ClienteSeleccionado is not null)
-        {
-            if (!ClienteSeleccionado.Activo)
-            {
-                MostrarError("El cliente '" + ClienteSeleccionado.Nombre + "' se encuentra inactivo.");
-            }
-            else if (ClienteSeleccionado.LimiteCredito <= 0)
-            {
-                MostrarError("El cliente '" + ClienteSeleccionado.Nombre + "' no cuenta con línea de crédito autorizada.");
-            }
-            else if (ClienteSeleccionado.CreditoDisponible < Total)
-            {
-                MostrarError($"Crédito insuficiente. Disponible: ${ClienteSeleccionado.CreditoDisponible:N2}, Total venta: ${Total:N2}.");
-            }
-        }
-
-        NotificarCambiosCalculados();
-    }
-
-    partial void OnMontoRecibidoChanged(decimal? value)
-    {
-        NotificarCambiosCalculados();
-    }
-
-    partial void OnMontoParteCombinadaChanged(decimal? value)
-    {
-        NotificarCambiosCalculados();
-    }
-
-    partial void OnTicketCobradoPendienteChanged(DtoTicketCobrado? value)
-    {
-        OnPropertyChanged(nameof(TieneCambioPendiente));
-    }
 }

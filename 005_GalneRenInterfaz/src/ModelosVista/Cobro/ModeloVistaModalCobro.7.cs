@@ -1,23 +1,14 @@
 using System.Linq;
 using System.Text.Json;
 using System.Windows;
+using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging.Abstractions;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Dominio.Enumeraciones;
-using GalneRen.Nucleo.Dominio.Interfaces;
 using GalneRen.Interfaz.ModelosVista.Comun;
-using GalneRen.Nucleo.Servicios.Clientes;
-using GalneRen.Nucleo.Servicios.Envases;
-using GalneRen.Nucleo.Servicios.Cobro;
-using GalneRen.Nucleo.Servicios.Perifericos;
-using GalneRen.Nucleo.Servicios.Pricing;
 using GalneRen.Nucleo.Resultados;
-using GalneRen.Nucleo.Servicios.Perifericos.Cajon;
-using GalneRen.Nucleo.Servicios.Perifericos.Impresion;
 using GalneRen.Nucleo.Servicios.ServiciosElectronicos;
-using GalneRen.Nucleo.Servicios.Autenticacion;
-using GalneRen.Nucleo.Servicios.Terminales;
 using Serilog;
 using GalneRen.Datos.Repositorios;
 using static GalneRen.Nucleo.Dominio.Entidades.ConfiguracionImpresora;
@@ -361,9 +352,9 @@ public partial class ModeloVistaModalCobro : ModeloVistaBase
                             CajaId: _sesion.CajaId,
                             UsuarioId: _sesion.UsuarioId,
                             TicketVentaId: ticketCobrado.TicketId,
-                            DiasPlazo: diasPlazo,
+                            DiasVigencia: diasPlazo,
                             Partidas: itemsPrestamo,
-                            Notas: $"Emitido desde Venta {ticketCobrado.Folio}"
+                            Observaciones: $"Emitido desde Venta {ticketCobrado.Folio}"
                         );
 
                         var resultadoPrestamo = await _servicioEnvases.RegistrarPrestamoAsync(dtoPrestamo);
@@ -371,30 +362,7 @@ public partial class ModeloVistaModalCobro : ModeloVistaBase
                         {
                             var prestamo = resultadoPrestamo.Datos;
                             // Imprimir vale de préstamo en segundo plano
-                            _ = Task.Run(async () =>
-                            {
-                                await _servicioImpresion.ImprimirValeEnvasesAsync(
-                                    ticketCobrado.FolioVenta ?? ticketCobrado.NumeroTicket ?? "N/A",
-                                    ticketCobrado.NombreCliente ?? "PÚBLICO EN GENERAL",
-                                    ticketCobrado.TelefonoCliente,
-                                    prestamo.PrestamoId,
-                                    prestamo.FolioCompleto ?? prestamo.NumeroVale,
-                                    prestamo.FechaLimite,
-                                    prestamo.TotalEnvases - prestamo.TotalDevuelto,
-                                    prestamo.TotalGarantia,
-                                    null, // ImpresoraOverride
-                                    _sesion.NegocioId,
-                                    _sesion.SucursalId,
-                                    _sesion.CajaId,
-                                    ticketCobrado.ClienteId,
-                                    prestamo.Items.Select(i => new GalneRen.Nucleo.Dominio.DTOs.DtoPartidaVale
-                                    {
-                                        Nombre      = i.NombreArticulo,
-                                        Cantidad    = i.CantidadPendiente,
-                                        PrecioUnitario = GalneRen.Nucleo.Utilidades.ManejadorMonedaGalneRen.APesos(i.PrecioUnitario)
-                                    }).ToList()
-                                );
-                            });
+                            _ = Task.Run(() => ImprimirValeEnvaseAutomaticoAsync(prestamo, ticketCobrado, partidasGarantia));
                         }
                         else
                         {
@@ -432,26 +400,20 @@ public partial class ModeloVistaModalCobro : ModeloVistaBase
                 }
                 // With no configured mode, or when the configuration read fails, printing defaults
                 // to background mode.
-                modoImpresion ??= ModoImpresionTicketVenta.AutomaticoEnSegundoPlano;
+                modoImpresion ??= ModoImpresionTicketVenta.Automatico;
                 Serilog.Log.Information("[Cobro] Venta {Folio} procesada con éxito por total de {Total:C2}. Modo impresión: {Modo}", ticketCobrado.Folio, ticketCobrado.Total, modoImpresion);
 
                 // The ticket is printed in the background and the sale finishes right away. A
-                // print failure is only logged.
-                if (modoImpresion == ModoImpresionTicketVenta.AutomaticoEnSegundoPlano)
+                // print failure is logged and shown as a notice.
+                if (modoImpresion == ModoImpresionTicketVenta.Automatico)
                 {
                     // Imprimir en segundo plano y finalizar la venta sin preguntar al cajero
-                    _ = Task.Run(async () =>
-                    {
-                        var resultadoImpresion   = await _servicioImpresion.ImprimirTicketDobleAsync(ticketCobrado, _sesion);
-                        if (!resultadoImpresion.IsExito)
-                            Log.Warning("Fallo al imprimir doble ticket en segundo plano para {Folio}: {Error}",
-                                ticketCobrado.NumeroTicket, resultadoImpresion.Mensaje);
-                    });
+                    _ = Task.Run(() => ImprimirTicketVentaAutomaticoAsync(ticketCobrado));
 
                     EstaProcesando = false;
                     VentaFinalizada?.Invoke(ticketCobrado);
                 }
-                else if (modoImpresion == ModoImpresionTicketVenta.PreguntarDespues)
+                else if (modoImpresion == ModoImpresionTicketVenta.Preguntar)
                 {
                     // The ticket is held so the print question can be answered later.
                     // VentaFinalizada is not raised on this path.
@@ -484,4 +446,7 @@ public partial class ModeloVistaModalCobro : ModeloVistaBase
             EstaProcesando = false;
         }
     }
+
+    [RelayCommand]
+    private async Task ConfirmarCobroAsync() => await RegistrarCobroAsync();
 }

@@ -2,20 +2,9 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
-using GalneRen.Interfaz.Estado;
-using GalneRen.Interfaz.Hardware;
+using CommunityToolkit.Mvvm.Input;
 using GalneRen.Interfaz.ModelosVista.Comun;
-using GalneRen.Nucleo.Comun;
-using GalneRen.Nucleo.Comun.Configuracion;
-using GalneRen.Nucleo.Comun.Eventos;
 using GalneRen.Nucleo.Dominio.Enums;
-using GalneRen.Nucleo.ModelosVista.Comun;
-using GalneRen.Nucleo.Servicios.Clientes;
-using GalneRen.Nucleo.Servicios.EstacionTrabajo;
-using GalneRen.Nucleo.Servicios.Facturacion;
-using GalneRen.Nucleo.Servicios.Menu;
-using GalneRen.Nucleo.Servicios.SolicitudesCobro;
-using GalneRen.Nucleo.Servicios.Ventas;
 
 namespace GalneRen.Interfaz.ModelosVista.Cobro
 {
@@ -29,6 +18,7 @@ namespace GalneRen.Interfaz.ModelosVista.Cobro
         /// Quick-register flow: validates the form, saves the customer, reloads the list, selects
         /// the new customer and closes the form; any failure leaves the form open with a message.
         /// </summary>
+        [RelayCommand]
         async Task GuardarAltaRapidaCliente()
         {
             // Re-entry guard: a second click while a save is in flight returns here instead of
@@ -98,7 +88,7 @@ namespace GalneRen.Interfaz.ModelosVista.Cobro
                 await CargarClientesAsync();
 
                 // Auto-seleccionar el cliente recién creado
-                var clienteNuevo = ClientesDisponibles.FirstOrDefault(c => c.Id == clienteIdNuevo);
+                var clienteNuevo = ClientesDisponibles.FirstOrDefault(c => c.ClienteId == clienteIdNuevo);
                 // If the new id is missing from the reloaded list, the previous selection stays
                 // and the form still closes.
                 if (clienteNuevo != null)

@@ -43,7 +43,7 @@ namespace GalneRen.Interfaz.ModelosVista.Cobro
             }
 
             // Validación de monto mínimo para Mercado Pago
-            if (_configTerminal.Proveedor == ProveedorTerminalPago.MercadoPagoPoint && monto < 5.00m)
+            if (_configTerminal.Proveedor == ProveedorTerminalPago.MercadoPago && monto < 5.00m)
             {
                 MostrarError("Mercado Pago Point requiere un monto mínimo de $5.00 MXN para procesar pagos con tarjeta. Para importes menores, cobra en Efectivo.");
                 return;
@@ -202,7 +202,7 @@ namespace GalneRen.Interfaz.ModelosVista.Cobro
                     {
                         var respuestaCobro = resEstado.Datos;
 
-                        if (respuestaCobro.Estado == EstadoTransaccionTerminal.Aprobada)
+                        if (respuestaCobro.Estado == EstadoTransaccionTerminal.Aprobado)
                         {
                             // The approved transaction is saved before ConfirmarCobroAsync runs.
                             // EnviarCobroTerminalAsync checks this field to refuse a second charge
@@ -219,7 +219,7 @@ namespace GalneRen.Interfaz.ModelosVista.Cobro
                                 IdTransaccionExterna = respuestaCobro.IdTransaccionExterna,
                                 IdOrdenExterna = respuestaCobro.IdOrdenExterna,
                                 CodigoAutorizacion = respuestaCobro.CodigoAutorizacion,
-                                Estado = EstadoTransaccionTerminal.Aprobada,
+                                Estado = EstadoTransaccionTerminal.Aprobado,
                                 DetalleEstado = respuestaCobro.Mensaje,
                                 MarcaTarjeta = respuestaCobro.MarcaTarjeta,
                                 TipoTarjeta = respuestaCobro.TipoTarjeta,
@@ -258,7 +258,7 @@ namespace GalneRen.Interfaz.ModelosVista.Cobro
                             await ConfirmarCobroAsync();
                             return;
                         }
-                        else if (respuestaCobro.Estado == EstadoTransaccionTerminal.Rechazada)
+                        else if (respuestaCobro.Estado == EstadoTransaccionTerminal.Rechazado)
                         {
                             EsTerminalRechazada = true;
                             EsTerminalCancelada = false;
@@ -281,25 +281,25 @@ namespace GalneRen.Interfaz.ModelosVista.Cobro
                                     DetalleFalloTerminal = "Verifica el código de seguridad de 3 o 4 dígitos al reverso o solicita otra tarjeta.";
                                     break;
 
-                                case MotivoRechazoTerminal.TarjetaVencidaOInvalida:
+                                case MotivoRechazoTerminal.TarjetaVencida:
                                     TituloFalloTerminal = "Tarjeta Vencida o Inválida";
                                     MensajeFalloTerminal = !string.IsNullOrWhiteSpace(msgOriginal) ? msgOriginal : "La fecha de vencimiento es incorrecta o expiró.";
                                     DetalleFalloTerminal = "Verifica la vigencia del plástico o solicita al cliente otra tarjeta.";
                                     break;
 
-                                case MotivoRechazoTerminal.TarjetaInactivaOBloqueada:
+                                case MotivoRechazoTerminal.TarjetaBloqueadaOInactiva:
                                     TituloFalloTerminal = "Tarjeta Inactiva o Bloqueada";
                                     MensajeFalloTerminal = !string.IsNullOrWhiteSpace(msgOriginal) ? msgOriginal : "La tarjeta no se encuentra activa o está bloqueada por el banco.";
                                     DetalleFalloTerminal = "El banco emisor no autorizó el plástico. Solicita al cliente otra forma de pago.";
                                     break;
 
-                                case MotivoRechazoTerminal.AutorizacionBancaria:
+                                case MotivoRechazoTerminal.RequiereAutorizacion:
                                     TituloFalloTerminal = "Requiere Autorización Bancaria";
                                     MensajeFalloTerminal = !string.IsNullOrWhiteSpace(msgOriginal) ? msgOriginal : "El banco emisor requiere autorización previa del cliente.";
                                     DetalleFalloTerminal = "Pídele al cliente que autorice la compra desde su app bancaria o utilice otra tarjeta.";
                                     break;
 
-                                case MotivoRechazoTerminal.LimiteExcedido:
+                                case MotivoRechazoTerminal.LimiteIntentosSuperado:
                                     TituloFalloTerminal = "Límite de Intentos Superado";
                                     MensajeFalloTerminal = !string.IsNullOrWhiteSpace(msgOriginal) ? msgOriginal : "Se superó el límite de intentos permitidos con esta tarjeta.";
                                     DetalleFalloTerminal = "Solicita al cliente otra tarjeta o un método de pago alternativo.";
@@ -317,7 +317,7 @@ namespace GalneRen.Interfaz.ModelosVista.Cobro
                                     DetalleFalloTerminal = "Intenta el cobro en una sola exhibición o solicita otra tarjeta.";
                                     break;
 
-                                case MotivoRechazoTerminal.ErrorLectura:
+                                case MotivoRechazoTerminal.ErrorLecturaTarjeta:
                                     TituloFalloTerminal = "Error de Lectura";
                                     MensajeFalloTerminal = !string.IsNullOrWhiteSpace(msgOriginal) ? msgOriginal : "Error al leer el chip de la tarjeta.";
                                     DetalleFalloTerminal = "Limpia el chip con cuidado, desliza la tarjeta o intenta nuevamente.";
@@ -334,7 +334,7 @@ namespace GalneRen.Interfaz.ModelosVista.Cobro
                             // and the loop keeps polling.
                             return;
                         }
-                        else if (respuestaCobro.Estado == EstadoTransaccionTerminal.Cancelada)
+                        else if (respuestaCobro.Estado == EstadoTransaccionTerminal.Cancelado)
                         {
                             EsTerminalRechazada = false;
                             EsTerminalCancelada = true;
