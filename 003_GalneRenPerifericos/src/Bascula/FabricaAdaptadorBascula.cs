@@ -18,12 +18,12 @@ public static class FabricaAdaptadorBascula
     {
         { MarcaBascula.Generica, new AdaptadorGenerico() },
         { MarcaBascula.Torrey, new AdaptadorTorrey() },
-        { MarcaBascula.CAS, new AdaptadorCas() },
-        { MarcaBascula.MettlerToledo, new AdaptadorMettler() },
-        { MarcaBascula.RhinoLabels, new AdaptadorRhino() },
-        { MarcaBascula.DigitalesSystel, new AdaptadorSystel() },
+        { MarcaBascula.Cas, new AdaptadorCas() },
+        { MarcaBascula.Mettler, new AdaptadorMettler() },
+        { MarcaBascula.Rhino, new AdaptadorRhino() },
+        { MarcaBascula.Systel, new AdaptadorSystel() },
         { MarcaBascula.Dibal, new AdaptadorDibal() },
-        { MarcaBascula.OhausScout, new AdaptadorOhaus() }
+        { MarcaBascula.Ohaus, new AdaptadorOhaus() }
     };
 
     /// <summary>

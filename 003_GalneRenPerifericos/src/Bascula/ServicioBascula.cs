@@ -70,7 +70,7 @@ public class ServicioBascula : IServicioBascula, IDisposable
 
             // No scale configured is a success of 0, not a failure, so callers cannot tell it from
             // an empty pan.
-            if (config.Tipo == Nucleo.Dominio.Entidades.TipoBascula.Sin_Bascula)
+            if (config.Tipo == Nucleo.Dominio.Entidades.TipoBascula.Ninguna)
             {
                 return ResultadoOperacion<decimal>.Exito(0m);
             }

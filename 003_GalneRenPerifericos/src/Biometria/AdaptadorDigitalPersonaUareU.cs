@@ -66,7 +66,7 @@ namespace GalneRen.Perifericos.Biometria
                         : "DigitalPersona U.are.U 4500",
                     NumeroSerie = lectorActivo.Description.SerialNumber ?? string.Empty,
                     DriverPresente = true,
-                    Estado = _capturaContinuaActiva ? EstadoHardwareLector.CapturandoHuella : EstadoHardwareLector.ListoParaUsar,
+                    Estado = _capturaContinuaActiva ? EstadoHardwareLector.Capturando : EstadoHardwareLector.Listo,
                     MensajeDetalle = "Lector de huellas óptico listo para operar."
                 }));
             }
@@ -78,7 +78,7 @@ namespace GalneRen.Perifericos.Biometria
                     Conectado = false,
                     Modelo = "DigitalPersona U.are.U",
                     DriverPresente = false,
-                    Estado = EstadoHardwareLector.DriverFaltante,
+                    Estado = EstadoHardwareLector.DriverNoInstalado,
                     MensajeDetalle = "Los controladores de DigitalPersona no están instalados en este equipo."
                 }));
             }
@@ -96,7 +96,7 @@ namespace GalneRen.Perifericos.Biometria
                     Conectado = false,
                     Modelo = "DigitalPersona U.are.U",
                     DriverPresente = false,
-                    Estado = EstadoHardwareLector.DriverFaltante,
+                    Estado = EstadoHardwareLector.DriverNoInstalado,
                     MensajeDetalle = productoFaltante
                 }));
             }
@@ -108,7 +108,7 @@ namespace GalneRen.Perifericos.Biometria
                     Conectado = false,
                     Modelo = "DigitalPersona U.are.U",
                     DriverPresente = false,
-                    Estado = EstadoHardwareLector.DriverFaltante,
+                    Estado = EstadoHardwareLector.DriverNoInstalado,
                     MensajeDetalle = "Controlador biométrico no disponible."
                 }));
             }
@@ -240,7 +240,7 @@ namespace GalneRen.Perifericos.Biometria
                         Modelo = _lectorActual.Description.Id.ProductName ?? "DigitalPersona U.are.U",
                         NumeroSerie = _lectorActual.Description.SerialNumber ?? string.Empty,
                         DriverPresente = true,
-                        Estado = EstadoHardwareLector.CapturandoHuella,
+                        Estado = EstadoHardwareLector.Capturando,
                         MensajeDetalle = "Sensor óptico activo a la espera de lectura dactilar."
                     });
 
@@ -274,7 +274,7 @@ namespace GalneRen.Perifericos.Biometria
                         Modelo = _lectorActual.Description.Id.ProductName ?? "DigitalPersona U.are.U",
                         NumeroSerie = _lectorActual.Description.SerialNumber ?? string.Empty,
                         DriverPresente = true,
-                        Estado = EstadoHardwareLector.ListoParaUsar,
+                        Estado = EstadoHardwareLector.Listo,
                         MensajeDetalle = "Sensor óptico listo para operar."
                     });
                 }
@@ -318,11 +318,12 @@ namespace GalneRen.Perifericos.Biometria
                         calidadMapeada = CalidadHuella.Buena;
                         break;
                     case Constants.CaptureQuality.DP_QUALITY_NO_FINGER:
-                        calidadMapeada = CalidadHuella.SinDedo;
+                        calidadMapeada = CalidadHuella.Insuficiente;
                         break;
-                    // Every quality other than good or no-finger is reported as Aceptable.
+                    // Every quality other than good or no-finger is reported as Buena, the lowest
+                    // usable level: its features were extracted above.
                     default:
-                        calidadMapeada = CalidadHuella.Aceptable;
+                        calidadMapeada = CalidadHuella.Buena;
                         break;
                 }
 

@@ -37,7 +37,7 @@ public class AdaptadorLectorHuellaSimulador : ILectorHuellaDigital, IDisposable
             Modelo = "Simulador Virtual DigitalPersona",
             NumeroSerie = "SIM-DP-4500-001",
             DriverPresente = true,
-            Estado = _capturaActiva ? EstadoHardwareLector.CapturandoEnrolamiento : EstadoHardwareLector.Conectado,
+            Estado = _capturaActiva ? EstadoHardwareLector.Capturando : EstadoHardwareLector.Listo,
             MensajeDetalle = "Lector biométrico virtual activo para pruebas de software."
         };
         return Task.FromResult(ResultadoOperacion<DtoEstadoLectorHuella>.Exito(estado));
@@ -54,7 +54,7 @@ public class AdaptadorLectorHuellaSimulador : ILectorHuellaDigital, IDisposable
             Modelo = "Simulador Virtual DigitalPersona",
             NumeroSerie = "SIM-DP-4500-001",
             DriverPresente = true,
-            Estado = EstadoHardwareLector.CapturandoEnrolamiento,
+            Estado = EstadoHardwareLector.Capturando,
             MensajeDetalle = "Simulador a la espera de eventos de huella."
         });
         return Task.FromResult(ResultadoOperacion<bool>.Exito(true, "Captura virtual iniciada"));
@@ -69,7 +69,7 @@ public class AdaptadorLectorHuellaSimulador : ILectorHuellaDigital, IDisposable
             Modelo = "Simulador Virtual DigitalPersona",
             NumeroSerie = "SIM-DP-4500-001",
             DriverPresente = true,
-            Estado = EstadoHardwareLector.Conectado,
+            Estado = EstadoHardwareLector.Listo,
             MensajeDetalle = "Captura virtual detenida."
         });
         return Task.FromResult(ResultadoOperacion<bool>.Exito(true, "Captura virtual detenida"));

@@ -22,15 +22,14 @@ public static class FabricaLectorHuella
         // an unset variable tries the physical reader.
         if (string.Equals(modoSimulador?.Trim(), "1", StringComparison.OrdinalIgnoreCase))
         {
-            return new AdaptadorLectorHuellaSimulador();
+            return sp.GetRequiredService<AdaptadorLectorHuellaSimulador>();
         }
 
         try
         {
-            // Only exceptions thrown while resolving the logger or constructing the adapter
+            // Only exceptions thrown while resolving the registered adapter (its logger included)
             // trigger the fallback; failures after it is returned are not caught here.
-            var logger = sp.GetRequiredService<ILogger<AdaptadorDigitalPersonaUareU>>();
-            var lectorFisico = new AdaptadorDigitalPersonaUareU(logger);
+            var lectorFisico = sp.GetRequiredService<AdaptadorDigitalPersonaUareU>();
             
             // Intentamos construir el físico y dejamos que el SDK verifique su presencia.
             return lectorFisico;
@@ -40,7 +39,7 @@ public static class FabricaLectorHuella
             // GetService may return null, so the warning is skipped when no logger is registered.
             var logger = sp.GetService<ILogger<AdaptadorLectorHuellaSimulador>>();
             logger?.LogWarning(ex, "Falla al inicializar adaptador DigitalPersona. Activando fallback a simulador.");
-            return new AdaptadorLectorHuellaSimulador();
+            return sp.GetRequiredService<AdaptadorLectorHuellaSimulador>();
         }
     }
 }

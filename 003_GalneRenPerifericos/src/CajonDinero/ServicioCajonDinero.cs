@@ -62,7 +62,7 @@ namespace GalneRen.Perifericos.CajonDinero
                 // Parse secuencia hex (ESC/POS drawer kick: 27,112,0,25,250)
                 var bytesPulso = ParsearSecuenciaHex(configCajon.SecuenciaHex);
 
-                if (configCajon.Modo == ModoAperturaCajon.Impresora)
+                if (configCajon.Modo == ModoAperturaCajon.PorImpresora)
                 {
                     if (configImpresora.TipoConexion == TipoConexionImpresora.Ninguna || string.IsNullOrWhiteSpace(configImpresora.NombreOIp))
                     {
@@ -78,7 +78,7 @@ namespace GalneRen.Perifericos.CajonDinero
                         return ResultadoOperacion<bool>.Exito(false);
                     }
 
-                    if (configImpresora.TipoConexion == TipoConexionImpresora.USB)
+                    if (configImpresora.TipoConexion == TipoConexionImpresora.WindowsSpooler)
                     {
                         if (!GalneRen.Perifericos.Impresora.EmisorRawWindows.EstaImpresoraInstalada(configImpresora.NombreOIp))
                         {
@@ -98,14 +98,14 @@ namespace GalneRen.Perifericos.CajonDinero
                         var res = await Task.Run(() => GalneRen.Perifericos.Impresora.EmisorRawWindows.EnviarBytesAImpresora(configImpresora.NombreOIp, bytesPulso, "GalneRen Apertura Cajon"));
                         return res ? ResultadoOperacion<bool>.Exito(true) : ResultadoOperacion<bool>.Falla("No se pudo enviar el pulso al puerto de la impresora.", "CAJON_NO_DISPONIBLE");
                     }
-                    else if (configImpresora.TipoConexion == TipoConexionImpresora.RedTCP)
+                    else if (configImpresora.TipoConexion == TipoConexionImpresora.RedTcp)
                     {
                         // The network send is given 3000 as its timeout.
                         var res = await GalneRen.Perifericos.Impresora.EmisorRedTcp.EnviarBytesAsync(configImpresora.NombreOIp, configImpresora.PuertoTcp, bytesPulso, 3000);
                         return res ? ResultadoOperacion<bool>.Exito(true) : ResultadoOperacion<bool>.Falla("No se pudo enviar el pulso a la impresora por red.", "CAJON_NO_DISPONIBLE");
                     }
                 }
-                else if (configCajon.Modo == ModoAperturaCajon.Serial)
+                else if (configCajon.Modo == ModoAperturaCajon.SerialDirecto)
                 {
                     if (string.IsNullOrWhiteSpace(configCajon.PuertoCom))
                     {

@@ -98,7 +98,7 @@ public class ServicioEtiquetas : IServicioEtiquetas
                 // The first label decides the paper type for the whole batch, so mixing roll and
                 // Letter sizes prints every label in the first one's format.
                 var primeraEtiqueta = paginas[0];
-                bool esPapelEstandar = primeraEtiqueta.Tamano == TamanoEtiqueta.Letter4x1 || primeraEtiqueta.Tamano == TamanoEtiqueta.Letter3x1;
+                bool esPapelEstandar = primeraEtiqueta.Tamano == TamanoEtiqueta.HojaCarta30 || primeraEtiqueta.Tamano == TamanoEtiqueta.HojaCarta24;
 
                 // Formatos de rollo con corte automático (1 documento por etiqueta para asegurar el corte individual)
                 if (cortarEntreEtiquetas && !esPapelEstandar)
@@ -205,7 +205,7 @@ public class ServicioEtiquetas : IServicioEtiquetas
     {
         int paginaActual = 0;
         var primeraEtiqueta = paginas[0];
-        bool esPapelEstandar = primeraEtiqueta.Tamano == TamanoEtiqueta.Letter4x1 || primeraEtiqueta.Tamano == TamanoEtiqueta.Letter3x1;
+        bool esPapelEstandar = primeraEtiqueta.Tamano == TamanoEtiqueta.HojaCarta30 || primeraEtiqueta.Tamano == TamanoEtiqueta.HojaCarta24;
 
         if (esPapelEstandar)
         {
@@ -216,11 +216,11 @@ public class ServicioEtiquetas : IServicioEtiquetas
 
             // Count of grid cells per sheet with three columns, so 24 means 8 rows of 1.25 in and
             // 30 means 10 rows of 1 in, starting 0.5 in from the top.
-            int etiquetasPorHoja = primeraEtiqueta.Tamano == TamanoEtiqueta.Letter3x1 ? 24 : 30;
+            int etiquetasPorHoja = primeraEtiqueta.Tamano == TamanoEtiqueta.HojaCarta24 ? 24 : 30;
             int columnas = 3;
 
             float colWidthInches = 2.625f;
-            float rowHeightInches = primeraEtiqueta.Tamano == TamanoEtiqueta.Letter3x1 ? 1.25f : 1.0f;
+            float rowHeightInches = primeraEtiqueta.Tamano == TamanoEtiqueta.HojaCarta24 ? 1.25f : 1.0f;
             float leftMarginInches = 0.1875f;
             float topMarginInches = 0.5f;
             float colGapInches = 0.125f;
@@ -316,13 +316,13 @@ public class ServicioEtiquetas : IServicioEtiquetas
         // the smallest roll size instead of throwing.
         return tamano switch
         {
-            TamanoEtiqueta.Rollo50x25 => (50.0f, 25.0f),
-            TamanoEtiqueta.Rollo50x30 => (50.0f, 30.0f),
-            TamanoEtiqueta.Rollo58x40 => (58.0f, 40.0f),
-            TamanoEtiqueta.Rollo48x30_1Linea => (48.0f, 30.0f),
-            TamanoEtiqueta.Rollo72x35_3Lineas => (72.0f, 35.0f),
-            TamanoEtiqueta.Letter4x1 => (66.7f, 25.4f),
-            TamanoEtiqueta.Letter3x1 => (66.7f, 31.75f),
+            TamanoEtiqueta.Estandar50x25 => (50.0f, 25.0f),
+            TamanoEtiqueta.Estandar50x30 => (50.0f, 30.0f),
+            TamanoEtiqueta.Gondola58x40 => (58.0f, 40.0f),
+            TamanoEtiqueta.RolloTicket58 => (48.0f, 30.0f),
+            TamanoEtiqueta.RolloTicket80 => (72.0f, 35.0f),
+            TamanoEtiqueta.HojaCarta30 => (66.7f, 25.4f),
+            TamanoEtiqueta.HojaCarta24 => (66.7f, 31.75f),
             _ => (50.0f, 25.0f)
         };
     }

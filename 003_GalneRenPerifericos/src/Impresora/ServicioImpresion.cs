@@ -3,6 +3,7 @@ using System.Text;
 using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
+using GalneRen.Nucleo.Dominio.Enumeraciones;
 using GalneRen.Nucleo.Resultados;
 
 namespace GalneRen.Perifericos.Impresora;
@@ -674,9 +675,9 @@ public class ServicioImpresion : IServicioImpresion
     public static byte[] ConstruirBytesCorte(DtoCorteImpresion corte, ConfiguracionImpresora config)
     {
         var e = new GeneradorEscPos(config.AnchoPapel);
-        // Any type text other than the description of TipoCorte.Z, compared case-insensitively,
+        // Any type text other than the description of TipoCorte.Final, compared case-insensitively,
         // prints as the partial X header.
-        string tipoGuion = string.Equals(corte.Tipo, Nucleo.Dominio.Enumeraciones.TipoCorte.Z.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase)
+        string tipoGuion = string.Equals(corte.Tipo, Nucleo.Dominio.Enumeraciones.TipoCorte.Final.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase)
             ? "CORTE Z (CIERRE DE TURNO)" 
             : "CORTE X (CORTE PARCIAL)";
 
@@ -716,7 +717,7 @@ public class ServicioImpresion : IServicioImpresion
         };
 
         // 3. Encabezado de ticket
-        string encabezado = config.ObtenerEncabezado(TipoComprobanteTicket.Corte);
+        string encabezado = config.ObtenerEncabezado(TipoComprobanteTicket.CorteCaja);
         if (!string.IsNullOrWhiteSpace(encabezado))
         {
             e.AlinearCentro();
@@ -907,7 +908,7 @@ public class ServicioImpresion : IServicioImpresion
         }
 
         // --- Pie de pagina de corte personalizado ---
-        string piePag = config.ObtenerPie(TipoComprobanteTicket.Corte);
+        string piePag = config.ObtenerPie(TipoComprobanteTicket.CorteCaja);
         if (!string.IsNullOrWhiteSpace(piePag))
         {
             e.AlinearCentro();
@@ -1032,8 +1033,8 @@ public class ServicioImpresion : IServicioImpresion
         // Movement types not listed here print as a generic inventory adjustment.
         string claseMov = movimiento.TipoMovimiento switch
         {
-            Nucleo.Dominio.Enumeraciones.TipoMovimientoInventario.EntradaManual => "ENTRADA DE ALMACÉN",
-            Nucleo.Dominio.Enumeraciones.TipoMovimientoInventario.SalidaManual => "SALIDA DE ALMACÉN",
+            Nucleo.Dominio.Enumeraciones.TipoMovimientoInventario.Entrada => "ENTRADA DE ALMACÉN",
+            Nucleo.Dominio.Enumeraciones.TipoMovimientoInventario.Salida => "SALIDA DE ALMACÉN",
             Nucleo.Dominio.Enumeraciones.TipoMovimientoInventario.Merma => "SALIDA POR MERMA",
             Nucleo.Dominio.Enumeraciones.TipoMovimientoInventario.Devolucion => "DEVOLUCIÓN DE MERCANCÍA",
             Nucleo.Dominio.Enumeraciones.TipoMovimientoInventario.Venta => "SALIDA POR VENTA",
@@ -1074,7 +1075,7 @@ public class ServicioImpresion : IServicioImpresion
         };
 
         // 1. Imprimir ENCABEZADO del comprobante interno de almacén
-        string encabezado = config.ObtenerEncabezado(TipoComprobanteTicket.Documento);
+        string encabezado = config.ObtenerEncabezado(TipoComprobanteTicket.MovimientoInventario);
         if (!string.IsNullOrWhiteSpace(encabezado))
         {
             e.AlinearCentro();
@@ -1145,7 +1146,7 @@ public class ServicioImpresion : IServicioImpresion
          .Separador('=');
 
         // 3. Imprimir PIE de página personalizado
-        string pieStr = config.ObtenerPie(TipoComprobanteTicket.Documento);
+        string pieStr = config.ObtenerPie(TipoComprobanteTicket.MovimientoInventario);
         if (!string.IsNullOrWhiteSpace(pieStr))
         {
             e.AlinearCentro();
@@ -1282,7 +1283,7 @@ public class ServicioImpresion : IServicioImpresion
         }
 
         // The shorter label on 58 mm paper keeps the label and amount on one row at double size.
-        string tituloGarantia = config.AnchoPapel == AnchoPapelImpresora.M58_32 ? "TOTAL:" : "TOTAL GARANTÍA:";
+        string tituloGarantia = config.AnchoPapel == AnchoPapelImpresora.Mm58 ? "TOTAL:" : "TOTAL GARANTÍA:";
         e.Separador('=')
          .Negrita(true)
          .TamanoDoble(true)
@@ -1431,7 +1432,7 @@ public class ServicioImpresion : IServicioImpresion
             e.FilaItemTicket(p.Cantidad, p.Descripcion, p.PrecioUnitario, p.Subtotal);
         }
 
-        string tituloDevuelto = config.AnchoPapel == Nucleo.Dominio.Entidades.AnchoPapelImpresora.M58_32 ? "DEVUELTO:" : "TOTAL DEVUELTO:";
+        string tituloDevuelto = config.AnchoPapel == Nucleo.Dominio.Entidades.AnchoPapelImpresora.Mm58 ? "DEVUELTO:" : "TOTAL DEVUELTO:";
         e.Separador('=')
          .Negrita(true)
          .TamanoDoble(true)
@@ -1441,7 +1442,7 @@ public class ServicioImpresion : IServicioImpresion
          .Separador('-');
 
         // Firmas
-        string lineaF = new string('_', config.AnchoPapel == Nucleo.Dominio.Entidades.AnchoPapelImpresora.M58_32 ? 24 : 32);
+        string lineaF = new string('_', config.AnchoPapel == Nucleo.Dominio.Entidades.AnchoPapelImpresora.Mm58 ? 24 : 32);
         e.AlinearCentro()
          .Negrita(true)
          .Linea("GARANTIA REEMBOLSADA EN EFECTIVO")
@@ -1473,11 +1474,11 @@ public class ServicioImpresion : IServicioImpresion
     {
         // The spooler call runs on a thread-pool thread, so the synchronous write does not block
         // the caller.
-        if (config.TipoConexion == TipoConexionImpresora.UsbWindows)
+        if (config.TipoConexion == TipoConexionImpresora.WindowsSpooler)
         {
             return await Task.Run(() => EmisorRawWindows.EnviarBytesAImpresora(config.NombreOIp, bytes, nombreDoc));
         }
-        else if (config.TipoConexion == TipoConexionImpresora.RedLanTcp)
+        else if (config.TipoConexion == TipoConexionImpresora.RedTcp)
         {
             return await EmisorRedTcp.EnviarBytesAsync(config.NombreOIp, config.PuertoTcp, bytes);
         }
@@ -1743,9 +1744,9 @@ public class ServicioImpresion : IServicioImpresion
             e.Negrita(true);
             string titulo = transaccion.TipoServicio switch
             {
-                Nucleo.Dominio.Enumeraciones.TipoServicioElectronico.Recarga => "RECARGA ELECTRONICA",
-                Nucleo.Dominio.Enumeraciones.TipoServicioElectronico.Pago => "PAGO DE SERVICIO",
-                Nucleo.Dominio.Enumeraciones.TipoServicioElectronico.Pin => "PIN / TARJETA DIGITAL",
+                Nucleo.Dominio.Enumeraciones.TipoServicioElectronico.RecargaMovil => "RECARGA ELECTRONICA",
+                Nucleo.Dominio.Enumeraciones.TipoServicioElectronico.PagoServicio => "PAGO DE SERVICIO",
+                Nucleo.Dominio.Enumeraciones.TipoServicioElectronico.PinDigital => "PIN / TARJETA DIGITAL",
                 _ => "SERVICIO ELECTRONICO"
             };
             e.Linea(titulo);

@@ -27,13 +27,13 @@ public class FabricaTerminalPago : IFabricaTerminalPago
         if (string.IsNullOrWhiteSpace(proveedorClave)) return null;
 
         // Matching ignores case and surrounding spaces, so " MercadoPago " resolves to
-        // MERCADO_PAGO_POINT. Unknown keys become None.
+        // MercadoPago. Unknown keys become Ninguno.
         var proveedor = proveedorClave.Trim().ToLowerInvariant() switch
         {
-            "mercado_pago" or "mercadopago" or "point" => ProveedorTerminalPago.MERCADO_PAGO_POINT,
-            "clip" => ProveedorTerminalPago.CLIP,
-            "getnet" => ProveedorTerminalPago.GETNET,
-            _ => ProveedorTerminalPago.None
+            "mercado_pago" or "mercadopago" or "point" => ProveedorTerminalPago.MercadoPago,
+            "clip" => ProveedorTerminalPago.Clip,
+            "getnet" => ProveedorTerminalPago.Getnet,
+            _ => ProveedorTerminalPago.Ninguno
         };
 
         return ObtenerAdaptador(proveedor);

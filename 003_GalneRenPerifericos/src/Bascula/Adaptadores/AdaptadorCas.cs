@@ -21,7 +21,7 @@ public sealed class AdaptadorCas : IAdaptadorBascula
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <inheritdoc />
-    public MarcaBascula Marca => MarcaBascula.CAS;
+    public MarcaBascula Marca => MarcaBascula.Cas;
 
     /// <inheritdoc />
     public string ComandoPeticion => "W\r\n";

@@ -17,7 +17,7 @@ public sealed class AdaptadorMettler : IAdaptadorBascula
         RegexOptions.Compiled);
 
     /// <inheritdoc />
-    public MarcaBascula Marca => MarcaBascula.MettlerToledo;
+    public MarcaBascula Marca => MarcaBascula.Mettler;
 
     /// <inheritdoc />
     public string ComandoPeticion => "S\r\n";

@@ -34,7 +34,7 @@ public class ServicioOAuthMercadoPago : IServicioOAuthMercadoPago
         _httpClient = httpClient ?? new HttpClient();
     }
 
-    private static string ObtenerBaseApi() => ConfiguracionNubeGalneRen.ResolverUrlApi();
+    private static string ObtenerBaseApi() => ConfiguracionNubeGalneRen.ResolverUrlApi(null);
 
     public async Task<ResultadoOperacion<DtoResultadoOAuthMercadoPago>> IniciarFlujoVinculacionAsync(
         CancellationToken ct = default,

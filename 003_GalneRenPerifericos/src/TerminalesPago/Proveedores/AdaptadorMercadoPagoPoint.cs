@@ -22,9 +22,24 @@ namespace GalneRen.Perifericos.TerminalesPago.Proveedores;
 public class AdaptadorMercadoPagoPoint : IServicioTerminalPago
 {
     private readonly HttpClient _httpClient;
-    private const string BaseUrl = "https://api.mercadopago.com";
+    private const string BaseUrlProduccion = "https://api.mercadopago.com";
 
-    public ProveedorTerminalPago Proveedor => ProveedorTerminalPago.MercadoPagoPoint;
+    /// <summary>
+    /// Variable de entorno con otra URL base para la API (un sandbox o un servidor local de
+    /// pruebas). Sin ella, o en blanco, se usa la URL de producción.
+    /// </summary>
+    public const string VariableUrlApi = "GALNEREN_MERCADOPAGO_API_URL";
+
+    private static string BaseUrl
+    {
+        get
+        {
+            var url = Environment.GetEnvironmentVariable(VariableUrlApi)?.Trim().TrimEnd('/');
+            return string.IsNullOrWhiteSpace(url) ? BaseUrlProduccion : url;
+        }
+    }
+
+    public ProveedorTerminalPago Proveedor => ProveedorTerminalPago.MercadoPago;
 
     public AdaptadorMercadoPagoPoint(HttpClient? httpClient = null)
     {
@@ -135,7 +150,7 @@ public class AdaptadorMercadoPagoPoint : IServicioTerminalPago
                                 Nombre = $"{modeloCertificado} ({id})",
                                 Modelo = modeloCertificado,
                                 NumeroSerie = serialNumber ?? id,
-                                Proveedor = ProveedorTerminalPago.MercadoPagoPoint,
+                                Proveedor = ProveedorTerminalPago.MercadoPago,
                                 EnLinea = true,
                                 ModoOperacion = modoOperacion
                             };
@@ -187,7 +202,7 @@ public class AdaptadorMercadoPagoPoint : IServicioTerminalPago
                                     Nombre = nombre,
                                     Modelo = modelo,
                                     NumeroSerie = id,
-                                    Proveedor = ProveedorTerminalPago.MercadoPagoPoint,
+                                    Proveedor = ProveedorTerminalPago.MercadoPago,
                                     EnLinea = true,
                                     ModoOperacion = modoLegacy
                                 };
@@ -424,8 +439,8 @@ public class AdaptadorMercadoPagoPoint : IServicioTerminalPago
                 {
                     IdOrdenExterna = intentId,
                     DeviceId = deviceId ?? string.Empty,
-                    Proveedor = ProveedorTerminalPago.MercadoPagoPoint,
-                    Estado = EstadoTransaccionTerminal.Cancelada,
+                    Proveedor = ProveedorTerminalPago.MercadoPago,
+                    Estado = EstadoTransaccionTerminal.Cancelado,
                     Mensaje = "El cobro fue cancelado en la terminal."
                 });
 
@@ -497,7 +512,7 @@ public class AdaptadorMercadoPagoPoint : IServicioTerminalPago
                 IdOrdenExterna = intentId,
                 DeviceId = deviceIdRetorno,
                 ModeloTerminal = DeducirNombreComercialModelo(deviceIdRetorno),
-                Proveedor = ProveedorTerminalPago.MercadoPagoPoint,
+                Proveedor = ProveedorTerminalPago.MercadoPago,
                 PayloadRespuesta = raw
             };
 
@@ -519,7 +534,7 @@ public class AdaptadorMercadoPagoPoint : IServicioTerminalPago
             // Si ya existe un id de pago nativo, se enriquece el resultado consultando /v1/payments/{id}
             if (!string.IsNullOrWhiteSpace(idPagoNativo))
             {
-                resultadoDto.Estado = EstadoTransaccionTerminal.SincronizandoPago;
+                resultadoDto.Estado = EstadoTransaccionTerminal.Procesando;
                 resultadoDto.Mensaje = "Verificando autorización con el banco emisor...";
                 
                 await EnriquecerDetallePagoAsync(credencial, idPagoNativo, resultadoDto, ct);
@@ -534,12 +549,12 @@ public class AdaptadorMercadoPagoPoint : IServicioTerminalPago
                 // produces it.
                 case "at_terminal":
                 case "created":
-                    resultadoDto.Estado = EstadoTransaccionTerminal.PendienteDePago;
+                    resultadoDto.Estado = EstadoTransaccionTerminal.EnTerminal;
                     resultadoDto.Mensaje = "Esperando tarjeta en la terminal Point...";
                     break;
                 case "processing":
                 case "in_process":
-                    resultadoDto.Estado = EstadoTransaccionTerminal.SincronizandoPago;
+                    resultadoDto.Estado = EstadoTransaccionTerminal.Procesando;
                     resultadoDto.Mensaje = "Procesando cobro en la terminal...";
                     break;
                 case "canceled":
@@ -549,21 +564,21 @@ public class AdaptadorMercadoPagoPoint : IServicioTerminalPago
                 case "finished":
                 case "expired":
                 case "abandoned":
-                    resultadoDto.Estado = EstadoTransaccionTerminal.Cancelada;
+                    resultadoDto.Estado = EstadoTransaccionTerminal.Cancelado;
                     resultadoDto.Mensaje = "El cobro fue cancelado en la terminal.";
                     break;
                 case "error":
                 case "rejected":
                 case "failed":
                 case "cc_rejected":
-                    resultadoDto.Estado = EstadoTransaccionTerminal.Rechazada;
+                    resultadoDto.Estado = EstadoTransaccionTerminal.Rechazado;
                     resultadoDto.CodigoRechazoProveedor = statusDetail;
                     var (motivoFinal, mensajeFinal) = MapearMotivoRechazo(statusDetail);
                     resultadoDto.MotivoRechazo = motivoFinal;
                     resultadoDto.Mensaje = mensajeFinal;
                     break;
                 default:
-                    resultadoDto.Estado = EstadoTransaccionTerminal.Desconocido;
+                    resultadoDto.Estado = EstadoTransaccionTerminal.Error;
                     resultadoDto.Mensaje = $"Estado de la terminal: {state}";
                     break;
             }
@@ -603,8 +618,8 @@ public class AdaptadorMercadoPagoPoint : IServicioTerminalPago
                 {
                     IdOrdenExterna = orderId,
                     DeviceId = deviceId ?? string.Empty,
-                    Proveedor = ProveedorTerminalPago.MercadoPagoPoint,
-                    Estado = EstadoTransaccionTerminal.Cancelada,
+                    Proveedor = ProveedorTerminalPago.MercadoPago,
+                    Estado = EstadoTransaccionTerminal.Cancelado,
                     Mensaje = "El cobro fue cancelado en la terminal."
                 });
 
@@ -633,7 +648,7 @@ public class AdaptadorMercadoPagoPoint : IServicioTerminalPago
                 IdOrdenExterna = orderId,
                 DeviceId = deviceIdRetorno,
                 ModeloTerminal = DeducirNombreComercialModelo(deviceIdRetorno),
-                Proveedor = ProveedorTerminalPago.MercadoPagoPoint,
+                Proveedor = ProveedorTerminalPago.MercadoPago,
                 PayloadRespuesta = raw
             };
 
@@ -712,7 +727,7 @@ public class AdaptadorMercadoPagoPoint : IServicioTerminalPago
 
             if (status == "processed" || status == "approved")
             {
-                resultadoDto.Estado = EstadoTransaccionTerminal.Autorizada;
+                resultadoDto.Estado = EstadoTransaccionTerminal.Aprobado;
                 resultadoDto.Exitoso = true;
                 resultadoDto.Mensaje = "Cobro aprobado con éxito.";
                 // When no reference_id came with an approved payment, the payment id doubles as
@@ -722,7 +737,7 @@ public class AdaptadorMercadoPagoPoint : IServicioTerminalPago
             }
             else if (status == "failed" || status == "rejected")
             {
-                resultadoDto.Estado = EstadoTransaccionTerminal.Rechazada;
+                resultadoDto.Estado = EstadoTransaccionTerminal.Rechazado;
                 resultadoDto.Exitoso = false;
                 resultadoDto.CodigoRechazoProveedor = statusDetail;
                 var (motivoFinal, mensajeFinal) = MapearMotivoRechazo(statusDetail);
@@ -731,13 +746,13 @@ public class AdaptadorMercadoPagoPoint : IServicioTerminalPago
             }
             else if (status == "canceled" || status == "cancelled" || statusDetail == "cancellation_requested" || statusDetail == "cancel_by_terminal" || statusDetail == "canceled_by_api")
             {
-                resultadoDto.Estado = EstadoTransaccionTerminal.Cancelada;
+                resultadoDto.Estado = EstadoTransaccionTerminal.Cancelado;
                 resultadoDto.Exitoso = false;
                 resultadoDto.Mensaje = "El cobro fue cancelado en la terminal.";
             }
             else
             {
-                resultadoDto.Estado = EstadoTransaccionTerminal.SincronizandoPago;
+                resultadoDto.Estado = EstadoTransaccionTerminal.Procesando;
                 resultadoDto.Mensaje = "Acerque, deslice o inserte la tarjeta en la terminal...";
             }
 
@@ -749,8 +764,8 @@ public class AdaptadorMercadoPagoPoint : IServicioTerminalPago
                 // no detail; for any other state, no status_detail.
                 var requiereEnriquecer = resultadoDto.Estado switch
                 {
-                    EstadoTransaccionTerminal.Autorizada => string.IsNullOrWhiteSpace(resultadoDto.CodigoAutorizacion) || string.IsNullOrWhiteSpace(resultadoDto.MarcaTarjeta),
-                    EstadoTransaccionTerminal.Rechazada => resultadoDto.MotivoRechazo == MotivoRechazoTerminal.RechazoGenerico || string.IsNullOrWhiteSpace(statusDetail),
+                    EstadoTransaccionTerminal.Aprobado => string.IsNullOrWhiteSpace(resultadoDto.CodigoAutorizacion) || string.IsNullOrWhiteSpace(resultadoDto.MarcaTarjeta),
+                    EstadoTransaccionTerminal.Rechazado => resultadoDto.MotivoRechazo == MotivoRechazoTerminal.RechazoGeneralBanco || string.IsNullOrWhiteSpace(statusDetail),
                     _ => string.IsNullOrWhiteSpace(statusDetail)
                 };
 
@@ -824,12 +839,12 @@ public class AdaptadorMercadoPagoPoint : IServicioTerminalPago
                 switch (pStatus)
                 {
                     case "approved":
-                        dto.Estado = EstadoTransaccionTerminal.Autorizada;
+                        dto.Estado = EstadoTransaccionTerminal.Aprobado;
                         dto.Exitoso = true;
                         dto.Mensaje = "Cobro aprobado con éxito.";
                         break;
                     case "rejected":
-                        dto.Estado = EstadoTransaccionTerminal.Rechazada;
+                        dto.Estado = EstadoTransaccionTerminal.Rechazado;
                         dto.Exitoso = false;
                         dto.CodigoRechazoProveedor = statusDetail;
                         var (motivoRechazo, mensajeRechazo) = MapearMotivoRechazo(statusDetail);
@@ -838,13 +853,13 @@ public class AdaptadorMercadoPagoPoint : IServicioTerminalPago
                         break;
                     case "cancelled":
                     case "canceled":
-                        dto.Estado = EstadoTransaccionTerminal.Cancelada;
+                        dto.Estado = EstadoTransaccionTerminal.Cancelado;
                         dto.Exitoso = false;
                         dto.Mensaje = "El cobro fue cancelado en la terminal.";
                         break;
                     case "in_process":
                     case "pending":
-                        dto.Estado = EstadoTransaccionTerminal.SincronizandoPago;
+                        dto.Estado = EstadoTransaccionTerminal.Procesando;
                         dto.Exitoso = false;
                         dto.Mensaje = "Procesando pago con el banco emisor...";
                         break;
@@ -1090,7 +1105,7 @@ public class AdaptadorMercadoPagoPoint : IServicioTerminalPago
     private static (MotivoRechazoTerminal motivo, string mensaje) MapearMotivoRechazo(string? statusDetail)
     {
         if (string.IsNullOrWhiteSpace(statusDetail))
-            return (MotivoRechazoTerminal.RechazoGenerico, "La tarjeta fue rechazada por el banco emisor.");
+            return (MotivoRechazoTerminal.RechazoGeneralBanco, "La tarjeta fue rechazada por el banco emisor.");
 
         // Matching uses substrings and runs in order, so the first rule wins. For example,
         // "cc_rejected_card_disabled" maps to TarjetaInactiva, while a text containing both
@@ -1105,25 +1120,25 @@ public class AdaptadorMercadoPagoPoint : IServicioTerminalPago
             return (MotivoRechazoTerminal.CodigoSeguridadInvalido, "El codigo de seguridad es incorrecto.");
             
         if (sd.Contains("bad_filled_date") || sd.Contains("expired") || sd.Contains("vencid"))
-            return (MotivoRechazoTerminal.TarjetaExpirada, "La fecha de vencimiento es incorrecta.");
+            return (MotivoRechazoTerminal.TarjetaVencida, "La fecha de vencimiento es incorrecta.");
             
         if (sd.Contains("card_disabled") || sd.Contains("bloquead") || sd.Contains("inactiv") || sd.Contains("disabled"))
-            return (MotivoRechazoTerminal.TarjetaInactiva, "La tarjeta no esta habilitada o se encuentra bloqueada.");
+            return (MotivoRechazoTerminal.TarjetaBloqueadaOInactiva, "La tarjeta no esta habilitada o se encuentra bloqueada.");
             
         if (sd.Contains("call_for_authorize") || sd.Contains("autoriz"))
-            return (MotivoRechazoTerminal.RequiereAutorizacionBanco, "El banco emisor requiere autorizacion previa del cliente.");
+            return (MotivoRechazoTerminal.RequiereAutorizacion, "El banco emisor requiere autorizacion previa del cliente.");
             
         if (sd.Contains("max_attempts") || sd.Contains("intentos"))
-            return (MotivoRechazoTerminal.MaximoIntentosExcedido, "Se supero el limite de intentos permitidos con esta tarjeta.");
+            return (MotivoRechazoTerminal.LimiteIntentosSuperado, "Se supero el limite de intentos permitidos con esta tarjeta.");
             
         if (sd.Contains("duplicated") || sd.Contains("duplicad"))
-            return (MotivoRechazoTerminal.TransaccionDuplicada, "Cobro duplicado. Ya se registro un pago por el mismo monto.");
+            return (MotivoRechazoTerminal.CobroDuplicado, "Cobro duplicado. Ya se registro un pago por el mismo monto.");
             
         if (sd.Contains("invalid_installments") || sd.Contains("cuotas"))
-            return (MotivoRechazoTerminal.CuotasNoDisponibles, "La tarjeta no procesa pagos en las cuotas solicitadas.");
+            return (MotivoRechazoTerminal.CuotasNoPermitidas, "La tarjeta no procesa pagos en las cuotas solicitadas.");
             
         if (sd.Contains("high_risk") || sd.Contains("riesgo") || sd.Contains("fraud"))
-            return (MotivoRechazoTerminal.RiesgoBancario, "Rechazado por politicas de seguridad bancaria.");
+            return (MotivoRechazoTerminal.RiesgoOPoliticaEmisor, "Rechazado por politicas de seguridad bancaria.");
             
         if (sd.Contains("card_error") || sd.Contains("chip") || sd.Contains("lectura"))
             return (MotivoRechazoTerminal.ErrorLecturaTarjeta, "Error de lectura de la tarjeta.");
@@ -1131,7 +1146,7 @@ public class AdaptadorMercadoPagoPoint : IServicioTerminalPago
         if (sd.Contains("bad_filled_other") || sd.Contains("datos"))
             return (MotivoRechazoTerminal.DatosTarjetaInvalidos, "Los datos de la tarjeta son incorrectos.");
 
-        return (MotivoRechazoTerminal.RechazoGenerico, "La tarjeta fue rechazada por el banco emisor.");
+        return (MotivoRechazoTerminal.RechazoGeneralBanco, "La tarjeta fue rechazada por el banco emisor.");
     }
 
     /// <summary>
