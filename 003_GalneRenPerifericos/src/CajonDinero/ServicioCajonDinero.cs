@@ -139,7 +139,7 @@ namespace GalneRen.Perifericos.CajonDinero
                     return ResultadoOperacion<bool>.Exito(true);
                 }
 
-                // Connection types other than USB and RedTCP, and unknown modes, fall through to
+                // Connection types other than WindowsSpooler and RedTcp, and unknown modes, fall through to
                 // success with true without sending anything.
                 return ResultadoOperacion<bool>.Exito(true);
             }

@@ -432,7 +432,7 @@ public class AdaptadorMercadoPagoPoint : IServicioTerminalPago
             using var response = await _httpClient.SendAsync(request, ct);
             var raw = await response.Content.ReadAsStringAsync(ct);
 
-            // A 404 on poll is reported as a successful Cancelada result, not as a failure. The
+            // A 404 on poll is reported as a successful Cancelado result, not as a failure. The
             // caller therefore stops polling instead of surfacing an error.
             if (response.StatusCode == HttpStatusCode.NotFound)
                 return ResultadoOperacion<DtoRespuestaCobroTerminal>.Exito(new DtoRespuestaCobroTerminal
@@ -632,7 +632,7 @@ public class AdaptadorMercadoPagoPoint : IServicioTerminalPago
             using var json = JsonDocument.Parse(raw);
             var root = json.RootElement;
 
-            // A missing or null status counts as "created" and ends in the SincronizandoPago
+            // A missing or null status counts as "created" and ends in the Procesando
             // branch below.
             var status = root.TryGetProperty("status", out var sElem) ? sElem.GetString()?.ToLowerInvariant() ?? "created" : "created";
             string? statusDetail = root.TryGetProperty("status_detail", out var sdElem) ? sdElem.GetString()?.ToLowerInvariant() : null;
@@ -1108,8 +1108,8 @@ public class AdaptadorMercadoPagoPoint : IServicioTerminalPago
             return (MotivoRechazoTerminal.RechazoGeneralBanco, "La tarjeta fue rechazada por el banco emisor.");
 
         // Matching uses substrings and runs in order, so the first rule wins. For example,
-        // "cc_rejected_card_disabled" maps to TarjetaInactiva, while a text containing both
-        // "expired" and "datos" maps to TarjetaExpirada. Spanish fragments are included so
+        // "cc_rejected_card_disabled" maps to TarjetaBloqueadaOInactiva, while a text containing both
+        // "expired" and "datos" maps to TarjetaVencida. Spanish fragments are included so
         // already-translated messages map to the same reason.
         var sd = statusDetail.Trim().ToLowerInvariant();
 
