@@ -390,8 +390,7 @@ CREATE TABLE catalogo_listas_precios (
     CONSTRAINT pk_catalogo_listas_precios PRIMARY KEY (lista_id)
 );
 
--- El codigo nombra esta tabla catalogo_listas_precios_detalles (32 caracteres): Firebird 3 admite
--- nombres de hasta 31, asi que se crea con el nombre corto que el codigo debe usar.
+-- Detalle de listas de precios (Firebird 3 admite nombres de hasta 31 caracteres).
 CREATE TABLE catalogo_listas_precios_det (
     detalle_id     VARCHAR(36) NOT NULL,
     lista_id       VARCHAR(36),
@@ -416,8 +415,7 @@ CREATE TABLE catalogo_grupos_opciones (
     CONSTRAINT pk_catalogo_grupos_opciones PRIMARY KEY (grupo_id)
 );
 
--- El codigo nombra esta tabla catalogo_grupos_opciones_elementos (34 caracteres): Firebird 3 admite
--- nombres de hasta 31, asi que se crea con el nombre corto que el codigo debe usar.
+-- Elementos de los grupos de opciones (Firebird 3 admite nombres de hasta 31 caracteres).
 CREATE TABLE catalogo_grupos_opciones_elem (
     elemento_id   VARCHAR(36) NOT NULL,
     grupo_id      VARCHAR(36),

@@ -71,7 +71,7 @@ public class RepositorioCatalogo : IRepositorioCatalogo
         FROM catalogo_productos p
         LEFT JOIN catalogo_categorias c ON p.categoria_id = c.categoria_id
         LEFT JOIN config_sucursales suc ON suc.sucursal_id = @sucursalId
-        LEFT JOIN catalogo_listas_precios_detalles lpd ON p.producto_id = lpd.producto_id AND lpd.lista_id = suc.lista_precio_default_id
+        LEFT JOIN catalogo_listas_precios_det lpd ON p.producto_id = lpd.producto_id AND lpd.lista_id = suc.lista_precio_default_id
         LEFT JOIN catalogo_listas_precios lp ON lp.lista_id = suc.lista_precio_default_id
         LEFT JOIN catalogo_precios pr   ON p.producto_id = pr.producto_id AND pr.sucursal_id = @sucursalId
         LEFT JOIN inventario_stock stk  ON p.producto_id = stk.producto_id AND stk.sucursal_id = @sucursalId
@@ -152,7 +152,7 @@ public class RepositorioCatalogo : IRepositorioCatalogo
         LEFT JOIN catalogo_marcas m ON p.marca_id = m.marca_id
         LEFT JOIN compras_proveedores prov ON p.proveedor_id = prov.proveedor_id
         LEFT JOIN config_sucursales suc ON suc.sucursal_id = @sucursalId
-        LEFT JOIN catalogo_listas_precios_detalles lpd ON p.producto_id = lpd.producto_id AND lpd.lista_id = suc.lista_precio_default_id
+        LEFT JOIN catalogo_listas_precios_det lpd ON p.producto_id = lpd.producto_id AND lpd.lista_id = suc.lista_precio_default_id
         LEFT JOIN catalogo_listas_precios lp ON lp.lista_id = suc.lista_precio_default_id
         LEFT JOIN catalogo_precios pr ON p.producto_id = pr.producto_id AND pr.sucursal_id = @sucursalId
         LEFT JOIN inventario_stock stk ON p.producto_id = stk.producto_id AND stk.sucursal_id = @sucursalId
@@ -506,7 +506,7 @@ public class RepositorioCatalogo : IRepositorioCatalogo
             if (!string.IsNullOrEmpty(listaDefaultId))
             {
                 var sqlListaDetalle = @"
-                    UPDATE OR INSERT INTO catalogo_listas_precios_detalles (
+                    UPDATE OR INSERT INTO catalogo_listas_precios_det (
                         detalle_id, lista_id, producto_id, precio_venta, creado_en, modificado_en
                     ) VALUES (
                         @DetalleId, @ListaId, @ProductoId, @PrecioVenta, @CreadoEn, @CreadoEn
@@ -770,7 +770,7 @@ public class RepositorioCatalogo : IRepositorioCatalogo
             if (!string.IsNullOrEmpty(listaDefaultId))
             {
                 var sqlListaDetalle = @"
-                    UPDATE OR INSERT INTO catalogo_listas_precios_detalles (
+                    UPDATE OR INSERT INTO catalogo_listas_precios_det (
                         detalle_id, lista_id, producto_id, precio_venta, creado_en, modificado_en
                     ) VALUES (
                         @DetalleId, @ListaId, @ProductoId, @PrecioVenta, @ModificadoEn, @ModificadoEn
@@ -904,7 +904,7 @@ public class RepositorioCatalogo : IRepositorioCatalogo
             LEFT JOIN catalogo_marcas m ON p.marca_id = m.marca_id
             LEFT JOIN compras_proveedores prov ON p.proveedor_id = prov.proveedor_id
             LEFT JOIN config_sucursales suc ON suc.sucursal_id = @sucursalId
-            LEFT JOIN catalogo_listas_precios_detalles lpd ON p.producto_id = lpd.producto_id AND lpd.lista_id = suc.lista_precio_default_id
+            LEFT JOIN catalogo_listas_precios_det lpd ON p.producto_id = lpd.producto_id AND lpd.lista_id = suc.lista_precio_default_id
             LEFT JOIN catalogo_listas_precios lp ON lp.lista_id = suc.lista_precio_default_id
             LEFT JOIN catalogo_precios pr ON p.producto_id = pr.producto_id AND pr.sucursal_id = @sucursalId
             LEFT JOIN inventario_stock stk ON p.producto_id = stk.producto_id AND stk.sucursal_id = @sucursalId
@@ -997,7 +997,7 @@ public class RepositorioCatalogo : IRepositorioCatalogo
             LEFT JOIN catalogo_marcas m ON p.marca_id = m.marca_id
             LEFT JOIN compras_proveedores prov ON p.proveedor_id = prov.proveedor_id
             LEFT JOIN config_sucursales suc ON suc.sucursal_id = @sucursalId
-            LEFT JOIN catalogo_listas_precios_detalles lpd ON p.producto_id = lpd.producto_id AND lpd.lista_id = suc.lista_precio_default_id
+            LEFT JOIN catalogo_listas_precios_det lpd ON p.producto_id = lpd.producto_id AND lpd.lista_id = suc.lista_precio_default_id
             LEFT JOIN catalogo_listas_precios lp ON lp.lista_id = suc.lista_precio_default_id
             LEFT JOIN catalogo_precios pr ON p.producto_id = pr.producto_id AND pr.sucursal_id = @sucursalId
             LEFT JOIN inventario_stock stk ON p.producto_id = stk.producto_id AND stk.sucursal_id = @sucursalId
@@ -1092,7 +1092,7 @@ public class RepositorioCatalogo : IRepositorioCatalogo
             LEFT JOIN catalogo_marcas m ON p.marca_id = m.marca_id
             LEFT JOIN compras_proveedores prov ON p.proveedor_id = prov.proveedor_id
             LEFT JOIN config_sucursales suc ON suc.sucursal_id = @sucursalId
-            LEFT JOIN catalogo_listas_precios_detalles lpd ON p.producto_id = lpd.producto_id AND lpd.lista_id = suc.lista_precio_default_id
+            LEFT JOIN catalogo_listas_precios_det lpd ON p.producto_id = lpd.producto_id AND lpd.lista_id = suc.lista_precio_default_id
             LEFT JOIN catalogo_listas_precios lp ON lp.lista_id = suc.lista_precio_default_id
             LEFT JOIN catalogo_precios pr ON p.producto_id = pr.producto_id AND pr.sucursal_id = @sucursalId
             LEFT JOIN inventario_stock stk ON p.producto_id = stk.producto_id AND stk.sucursal_id = @sucursalId
@@ -1182,7 +1182,7 @@ public class RepositorioCatalogo : IRepositorioCatalogo
             LEFT JOIN catalogo_marcas m ON p.marca_id = m.marca_id
             LEFT JOIN compras_proveedores prov ON p.proveedor_id = prov.proveedor_id
             LEFT JOIN config_sucursales suc ON suc.sucursal_id = @sucursalId
-            LEFT JOIN catalogo_listas_precios_detalles lpd ON p.producto_id = lpd.producto_id AND lpd.lista_id = suc.lista_precio_default_id
+            LEFT JOIN catalogo_listas_precios_det lpd ON p.producto_id = lpd.producto_id AND lpd.lista_id = suc.lista_precio_default_id
             LEFT JOIN catalogo_listas_precios lp ON lp.lista_id = suc.lista_precio_default_id
             LEFT JOIN catalogo_precios pr ON p.producto_id = pr.producto_id AND pr.sucursal_id = @sucursalId
             LEFT JOIN inventario_stock stk ON p.producto_id = stk.producto_id AND stk.sucursal_id = @sucursalId
@@ -1401,7 +1401,7 @@ public class RepositorioCatalogo : IRepositorioCatalogo
         LEFT JOIN catalogo_marcas m ON p.marca_id = m.marca_id
         LEFT JOIN compras_proveedores prov ON p.proveedor_id = prov.proveedor_id
         LEFT JOIN config_sucursales suc ON suc.sucursal_id = @sucursalId
-        LEFT JOIN catalogo_listas_precios_detalles lpd ON p.producto_id = lpd.producto_id AND lpd.lista_id = suc.lista_precio_default_id
+        LEFT JOIN catalogo_listas_precios_det lpd ON p.producto_id = lpd.producto_id AND lpd.lista_id = suc.lista_precio_default_id
         LEFT JOIN catalogo_listas_precios lp ON lp.lista_id = suc.lista_precio_default_id
         LEFT JOIN catalogo_precios pr ON p.producto_id = pr.producto_id AND pr.sucursal_id = @sucursalId
         LEFT JOIN inventario_stock stk ON p.producto_id = stk.producto_id AND stk.sucursal_id = @sucursalId
@@ -1487,7 +1487,7 @@ public class RepositorioCatalogo : IRepositorioCatalogo
             FROM catalogo_productos p
             LEFT JOIN catalogo_categorias c ON p.categoria_id = c.categoria_id
             LEFT JOIN config_sucursales suc ON suc.sucursal_id = @sucursalId
-            LEFT JOIN catalogo_listas_precios_detalles lpd ON p.producto_id = lpd.producto_id AND lpd.lista_id = suc.lista_precio_default_id
+            LEFT JOIN catalogo_listas_precios_det lpd ON p.producto_id = lpd.producto_id AND lpd.lista_id = suc.lista_precio_default_id
             LEFT JOIN catalogo_listas_precios lp ON lp.lista_id = suc.lista_precio_default_id
             LEFT JOIN catalogo_precios pr   ON p.producto_id = pr.producto_id AND pr.sucursal_id = @sucursalId
             LEFT JOIN inventario_stock stk  ON p.producto_id = stk.producto_id AND stk.sucursal_id = @sucursalId
@@ -1557,7 +1557,7 @@ public class RepositorioCatalogo : IRepositorioCatalogo
         FROM catalogo_productos p
         LEFT JOIN catalogo_categorias c ON p.categoria_id = c.categoria_id
         LEFT JOIN config_sucursales suc ON suc.sucursal_id = @sucursalId
-        LEFT JOIN catalogo_listas_precios_detalles lpd ON p.producto_id = lpd.producto_id AND lpd.lista_id = suc.lista_precio_default_id
+        LEFT JOIN catalogo_listas_precios_det lpd ON p.producto_id = lpd.producto_id AND lpd.lista_id = suc.lista_precio_default_id
         LEFT JOIN catalogo_listas_precios lp ON lp.lista_id = suc.lista_precio_default_id
         LEFT JOIN catalogo_precios pr   ON p.producto_id = pr.producto_id AND pr.sucursal_id = @sucursalId
         LEFT JOIN inventario_stock stk  ON p.producto_id = stk.producto_id AND stk.sucursal_id = @sucursalId
@@ -1892,7 +1892,7 @@ public class RepositorioCatalogo : IRepositorioCatalogo
                 if (!string.IsNullOrEmpty(listaDefaultId))
                 {
                     const string sqlListaDetalle = @"
-                        UPDATE OR INSERT INTO catalogo_listas_precios_detalles (
+                        UPDATE OR INSERT INTO catalogo_listas_precios_det (
                             detalle_id, lista_id, producto_id, precio_venta, creado_en, modificado_en
                         ) VALUES (
                             @DetalleId, @ListaId, @productoId, @nuevoPrecioVentaCentavos, @ModificadoEn, @ModificadoEn

@@ -98,7 +98,7 @@ namespace GalneRen.Datos.Repositorios
                 ON p.proveedor_id = prv.proveedor_id
             INNER JOIN config_sucursales s2 
                 ON s2.sucursal_id = @sucursalId AND p.negocio_id = s2.negocio_id
-            LEFT JOIN catalogo_listas_precios_detalles lpd
+            LEFT JOIN catalogo_listas_precios_det lpd
                 ON lpd.producto_id = p.producto_id AND lpd.lista_id = s2.lista_precio_default_id
             LEFT JOIN catalogo_listas_precios lp
                 ON lp.lista_id = s2.lista_precio_default_id
@@ -182,7 +182,7 @@ namespace GalneRen.Datos.Repositorios
                 ON p.proveedor_id = prv.proveedor_id
             INNER JOIN config_sucursales s2 
                 ON s2.sucursal_id = @sucursalId AND p.negocio_id = s2.negocio_id
-            LEFT JOIN catalogo_listas_precios_detalles lpd
+            LEFT JOIN catalogo_listas_precios_det lpd
                 ON lpd.producto_id = p.producto_id AND lpd.lista_id = s2.lista_precio_default_id
             LEFT JOIN catalogo_listas_precios lp
                 ON lp.lista_id = s2.lista_precio_default_id

@@ -268,7 +268,7 @@ public class RepositorioListasPrecio : IRepositorioListasPrecio
                     // in a list; a repeated product id overwrites the earlier price instead of
                     // adding a second row.
                     const string sqlInserDetalle = @"
-                    UPDATE OR INSERT INTO catalogo_listas_precios_detalles (
+                    UPDATE OR INSERT INTO catalogo_listas_precios_det (
                         detalle_id, lista_id, producto_id, precio_venta, creado_en
                     ) VALUES (
                         @DetalleId, @ListaId, @ProductoId, @PrecioVenta, @CreadoEn
@@ -441,7 +441,7 @@ public class RepositorioListasPrecio : IRepositorioListasPrecio
         impacto.CantidadProductosConTarifa = await conexion.ExecuteScalarAsync<int>(
             @"
             SELECT COUNT(1) 
-            FROM catalogo_listas_precios_detalles 
+            FROM catalogo_listas_precios_det 
             WHERE lista_id = @ListaId AND precio_venta > 0;",
             new { ListaId = listaId });
 
@@ -548,7 +548,7 @@ public class RepositorioListasPrecio : IRepositorioListasPrecio
                 precio_venta  AS PrecioVenta,
                 creado_en     AS CreadoEn,
                 modificado_en AS ModificadoEn
-            FROM catalogo_listas_precios_detalles
+            FROM catalogo_listas_precios_det
             WHERE lista_id = @ListaId;";
 
         var resultado = await conexion.QueryAsync<ListaPrecioDetalle>(consulta, new { ListaId = listaId });
@@ -567,7 +567,7 @@ public class RepositorioListasPrecio : IRepositorioListasPrecio
                 precio_venta  AS PrecioVenta,
                 creado_en     AS CreadoEn,
                 modificado_en AS ModificadoEn
-            FROM catalogo_listas_precios_detalles
+            FROM catalogo_listas_precios_det
             WHERE producto_id = @ProductoId;";
 
         var resultado = await conexion.QueryAsync<ListaPrecioDetalle>(consulta, new { ProductoId = productoId });
@@ -591,7 +591,7 @@ public class RepositorioListasPrecio : IRepositorioListasPrecio
                 precio_venta  AS PrecioVenta,
                 creado_en     AS CreadoEn,
                 modificado_en AS ModificadoEn
-            FROM catalogo_listas_precios_detalles
+            FROM catalogo_listas_precios_det
             WHERE lista_id = @ListaId AND producto_id = @ProductoId;";
 
         return await conexion.QueryFirstOrDefaultAsync<ListaPrecioDetalle>(
@@ -614,7 +614,7 @@ public class RepositorioListasPrecio : IRepositorioListasPrecio
         var fechaUtc = DateTime.UtcNow;
 
         const string sqlUpdate = @"
-            UPDATE catalogo_listas_precios_detalles SET
+            UPDATE catalogo_listas_precios_det SET
                 precio_venta = @PrecioVenta,
                 modificado_en = @FechaUtc
             WHERE lista_id = @ListaId AND producto_id = @ProductoId;";
@@ -634,7 +634,7 @@ public class RepositorioListasPrecio : IRepositorioListasPrecio
         }
 
         const string sqlInsert = @"
-            INSERT INTO catalogo_listas_precios_detalles (
+            INSERT INTO catalogo_listas_precios_det (
                 detalle_id, lista_id, producto_id, precio_venta, creado_en
             ) VALUES (
                 @DetalleId, @ListaId, @ProductoId, @PrecioVenta, @FechaUtc
@@ -679,7 +679,7 @@ public class RepositorioListasPrecio : IRepositorioListasPrecio
                 }
 
                 const string sqlUpdate = @"
-                    UPDATE catalogo_listas_precios_detalles SET
+                    UPDATE catalogo_listas_precios_det SET
                         precio_venta = @PrecioVenta,
                         modificado_en = @FechaUtc
                     WHERE lista_id = @ListaId AND producto_id = @ProductoId;";
@@ -697,7 +697,7 @@ public class RepositorioListasPrecio : IRepositorioListasPrecio
                 if (actualizado == 0)
                 {
                     const string sqlInsert = @"
-                        INSERT INTO catalogo_listas_precios_detalles (
+                        INSERT INTO catalogo_listas_precios_det (
                             detalle_id, lista_id, producto_id, precio_venta, creado_en
                         ) VALUES (
                             @DetalleId, @ListaId, @ProductoId, @PrecioVenta, @FechaUtc
@@ -740,7 +740,7 @@ public class RepositorioListasPrecio : IRepositorioListasPrecio
             SELECT 
                 producto_id  AS ProductoId,
                 precio_venta AS PrecioVenta
-            FROM catalogo_listas_precios_detalles
+            FROM catalogo_listas_precios_det
             WHERE lista_id = @ListaId AND producto_id IN @ProductosIds;";
 
         var resultados = await conexion.QueryAsync<DtoPrecioProductoSql>(
@@ -762,7 +762,7 @@ public class RepositorioListasPrecio : IRepositorioListasPrecio
         await using var conexion = (DbConnection)await _conexion.AbrirConexionAsync();
 
         const string sql = @"
-            DELETE FROM catalogo_listas_precios_detalles
+            DELETE FROM catalogo_listas_precios_det
             WHERE lista_id = @ListaId AND producto_id = @ProductoId;";
 
         // This is a hard delete of the price row; true only when a row existed.

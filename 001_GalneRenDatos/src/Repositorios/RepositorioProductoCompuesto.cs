@@ -107,7 +107,7 @@ public class RepositorioProductoCompuesto : IRepositorioProductoCompuesto
                     CAST(COALESCE(i.cantidad, 1.0) AS DOUBLE PRECISION) AS CantidadObj,
                     COALESCE(s.cantidad, 0.0) AS StockActualObj,
                     i.orden AS Orden
-                FROM catalogo_grupos_opciones_elementos i
+                FROM catalogo_grupos_opciones_elem i
                 INNER JOIN catalogo_productos p ON i.producto_id = p.producto_id AND p.eliminado_en IS NULL
                 LEFT JOIN catalogo_unidades_medida u ON p.unidad_id = u.unidad_id
                 LEFT JOIN inventario_stock s ON p.producto_id = s.producto_id AND s.sucursal_id = @sucursalId
@@ -310,7 +310,7 @@ public class RepositorioProductoCompuesto : IRepositorioProductoCompuesto
                 e.orden AS Orden,
                 e.activo AS Activo,
                 e.creado_en AS CreadoEn
-            FROM catalogo_grupos_opciones_elementos e
+            FROM catalogo_grupos_opciones_elem e
             LEFT JOIN catalogo_productos p ON p.producto_id = e.producto_id
             WHERE e.grupo_id = @grupoId AND e.eliminado_en IS NULL
             ORDER BY e.orden ASC;";
@@ -336,7 +336,7 @@ public class RepositorioProductoCompuesto : IRepositorioProductoCompuesto
     {
         await using var conexion = await _conexion.AbrirConexionAsync();
         string query = @"
-            UPDATE catalogo_grupos_opciones_elementos
+            UPDATE catalogo_grupos_opciones_elem
             SET eliminado_en = @EliminadoEn
             WHERE elemento_id = @elementoId AND eliminado_en IS NULL;";
         int filas = await conexion.ExecuteAsync(query, new { elementoId, EliminadoEn = DateTime.UtcNow });
@@ -350,7 +350,7 @@ public class RepositorioProductoCompuesto : IRepositorioProductoCompuesto
     {
         await using var conexion = await _conexion.AbrirConexionAsync();
         string query = @"
-            UPDATE catalogo_grupos_opciones_elementos
+            UPDATE catalogo_grupos_opciones_elem
             SET eliminado_en = @EliminadoEn
             WHERE grupo_id = @grupoId AND eliminado_en IS NULL;";
         int filas = await conexion.ExecuteAsync(query, new { grupoId, EliminadoEn = DateTime.UtcNow });
@@ -369,7 +369,7 @@ public class RepositorioProductoCompuesto : IRepositorioProductoCompuesto
         // in the group updates that row instead, restoring it if it was soft-deleted and
         // overwriting its elemento_id with the value sent, including a freshly generated one.
         string query = @"
-            UPDATE OR INSERT INTO catalogo_grupos_opciones_elementos (
+            UPDATE OR INSERT INTO catalogo_grupos_opciones_elem (
                 elemento_id, grupo_id, producto_id, precio_extra, cantidad, orden, activo, creado_en, eliminado_en
             ) VALUES (
                 @ElementoId, @GrupoId, @ProductoId, @PrecioExtra, @Cantidad, @Orden, @Activo, @CreadoEn, NULL
@@ -496,7 +496,7 @@ public class RepositorioProductoCompuesto : IRepositorioProductoCompuesto
         await using var conexion = await _conexion.AbrirConexionAsync();
         const string sql = @"
             SELECT DISTINCT g.nombre
-            FROM catalogo_grupos_opciones_elementos e
+            FROM catalogo_grupos_opciones_elem e
             INNER JOIN catalogo_grupos_opciones g ON g.grupo_id = e.grupo_id
             WHERE e.producto_id = @productoId AND e.eliminado_en IS NULL AND g.eliminado_en IS NULL
             ORDER BY g.nombre ASC;";

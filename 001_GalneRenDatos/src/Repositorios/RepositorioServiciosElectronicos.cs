@@ -38,7 +38,7 @@ public class RepositorioServiciosElectronicos : IRepositorioServiciosElectronico
         public string? CredencialesJson { get; set; }
         public int AlertaSaldoMinCentavos { get; set; }
         public int ComisionRecargaCentavos { get; set; }
-        public int TopeMontoComisionRecargaCentavos { get; set; }
+        public int TopeComisionRecargaCentavos { get; set; }
         public int ComisionServicioCentavos { get; set; }
         public int ComisionPinesCentavos { get; set; }
         public int ExigirPinCajero { get; set; }
@@ -125,7 +125,7 @@ public class RepositorioServiciosElectronicos : IRepositorioServiciosElectronico
                 credenciales_json              AS CredencialesJson,
                 alerta_saldo_min_centavos      AS AlertaSaldoMinCentavos,
                 comision_recarga_centavos      AS ComisionRecargaCentavos,
-                tope_comision_recarga_centavos AS TopeMontoComisionRecargaCentavos,
+                tope_comision_recarga_centavos AS TopeComisionRecargaCentavos,
                 comision_servicio_centavos     AS ComisionServicioCentavos,
                 comision_pines_centavos        AS ComisionPinesCentavos,
                 exigir_pin_cajero              AS ExigirPinCajero,
@@ -914,7 +914,7 @@ public class RepositorioServiciosElectronicos : IRepositorioServiciosElectronico
             CredencialesJson = row.CredencialesJson ?? "{}",
             AlertaSaldoMinCentavos = row.AlertaSaldoMinCentavos,
             ComisionRecargaCentavos = row.ComisionRecargaCentavos,
-            TopeMontoComisionRecargaCentavos = row.TopeMontoComisionRecargaCentavos,
+            TopeMontoComisionRecargaCentavos = row.TopeComisionRecargaCentavos,
             ComisionServicioCentavos = row.ComisionServicioCentavos,
             ComisionPinesCentavos = row.ComisionPinesCentavos,
             ExigirPinCajero = row.ExigirPinCajero == 1,
