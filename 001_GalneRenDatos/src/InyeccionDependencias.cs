@@ -115,17 +115,15 @@ public static class InyeccionDependencias
         // choice between the primary and the fallback.
         servicios.AddSingleton<IFabricaConexion>(sp => sp.GetRequiredService<ConexionResiliente>());
 
-        // pendiente: ServicioSincronizacionLan (issue 001 lógica)
         // Registrar Servicio de Sincronización LAN
-        // servicios.AddSingleton<IServicioSincronizacionLan>(sp => new Datos.Servicios.ServicioSincronizacionLan(
-        //     sp.GetRequiredService<ConexionBDFirebird>(),
-        //     sp.GetRequiredService<ConexionBDFirebirdRespaldo>(),
-        //     sp.GetRequiredService<IServicioEstadoConexion>(),
-        //     sp.GetService<Microsoft.Extensions.Logging.ILogger<Datos.Servicios.ServicioSincronizacionLan>>()
-        // ));
-        // pendiente: ServicioSincronizacionLan (issue 001 lógica)
+        servicios.AddSingleton<IServicioSincronizacionLan>(sp => new Datos.Servicios.ServicioSincronizacionLan(
+            sp.GetRequiredService<ConexionBDFirebird>(),
+            sp.GetRequiredService<ConexionBDFirebirdRespaldo>(),
+            sp.GetRequiredService<IServicioEstadoConexion>(),
+            sp.GetService<Microsoft.Extensions.Logging.ILogger<Datos.Servicios.ServicioSincronizacionLan>>()
+        ));
         // Offline sync is served by the same LAN sync instance, not a separate service.
-        // servicios.AddSingleton<IServicioSincronizacionOffline>(sp => sp.GetRequiredService<IServicioSincronizacionLan>());
+        servicios.AddSingleton<IServicioSincronizacionOffline>(sp => sp.GetRequiredService<IServicioSincronizacionLan>());
 
         // Registrar Monitor de Conectividad Servidor Central
         servicios.AddSingleton<IMonitorConectividadServidor>(sp => new Datos.Servicios.MonitorConectividadServidor(
@@ -156,8 +154,7 @@ public static class InyeccionDependencias
         servicios.AddTransient<IRepositorioRol, RepositorioRol>();
         servicios.AddTransient<IRepositorioAsistencia, RepositorioAsistencia>();
         servicios.AddTransient<IRepositorioCatalogo, RepositorioCatalogo>();
-        // pendiente: RepositorioVenta.EjecutarRegistroVentaInternoAsync (issue 001 lógica)
-        // servicios.AddTransient<IRepositorioVenta, RepositorioVenta>();
+        servicios.AddTransient<IRepositorioVenta, RepositorioVenta>();
         servicios.AddTransient<IRepositorioCaja, RepositorioCaja>();
         servicios.AddTransient<IRepositorioPreferencias, RepositorioPreferencias>();
         servicios.AddTransient<IRepositorioInventario, RepositorioInventario>();
@@ -185,8 +182,7 @@ public static class InyeccionDependencias
         servicios.AddTransient<IRepositorioEnvases, RepositorioEnvases>();
         servicios.AddTransient<IRepositorioDevolucionVenta, RepositorioDevolucionVenta>();
         servicios.AddTransient<IServicioFolio, ServicioFolio>();
-        // pendiente: ServicioRespaldo (issue 001 lógica)
-        // servicios.AddTransient<IServicioRespaldo, ServicioRespaldo>();
+        servicios.AddTransient<IServicioRespaldo, ServicioRespaldo>();
 
 
         // Registrar Servicio de Conversión de Unidades de Medida
