@@ -34,16 +34,8 @@ internal sealed class EntornoNube : IAsyncDisposable
         var nube = new ServidorNubeGalneRen();
         await nube.IniciarAsync();
 
-        var servicios = new ServiceCollection();
-        servicios.AddLogging();
-        servicios.AddDatosGalneRen(BaseDatosPrueba.Servidor, BaseDatosPrueba.Puerto, BaseDatosPrueba.NuevaRuta("sync"),
-            BaseDatosPrueba.Usuario, BaseDatosPrueba.Contrasena);
-        servicios.AddPerifericosGalneRen();
-        servicios.AddSincronizacionGalneRen();
-        servicios.AddNucleoServicios();
-        var proveedor = servicios.BuildServiceProvider();
-
-        await proveedor.GetRequiredService<IMigradorBaseDatos>().MigrarAsync();
+        ProgramaPrueba.Configurar(rutaBd: BaseDatosPrueba.NuevaRuta("sync"));
+        var proveedor = (await ProgramaPrueba.IniciarAsync()).Servicios;
         proveedor.GetRequiredService<IAppSesion>().IniciarSesion(new DtoUsuarioSesion
         {
             UsuarioId = "usuario-prueba",
