@@ -210,7 +210,7 @@ public partial class ModeloVistaLogin : ModeloVistaBase
                 // Admin and it has no till of its own. A Servidor role that already has a
                 // TerminalCajaId is treated as a normal till.
                 esServidorAdmin = (string.Equals(configLocal.RolEstacion, RolEstacion.Servidor.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase) || 
-                                   string.Equals(configLocal.RolEstacion, RolEstacion.Admin.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase)) && 
+                                   string.Equals(configLocal.RolEstacion, RolEstacion.ServidorAdministrativo.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase)) && 
                                   string.IsNullOrEmpty(terminalCajaId);
                 EsCajaAdicional = configLocal.EsCajaAdicional;
             }
