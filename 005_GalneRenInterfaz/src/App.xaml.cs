@@ -304,7 +304,7 @@ namespace GalneRen.Interfaz
                     {
                         Log.Information("Usuario solicitó iniciar en Modo Offline / Contingencia Firebird local.");
                         var srvEstado = _host.Services.GetService<IServicioEstadoConexion>();
-                        srvEstado?.ActualizarEstado(EstadoConexionServidor.ModoOffline, "Iniciando en Modo Offline (Servidor central no alcanzado en arranque)");
+                        srvEstado?.ActualizarEstado(EstadoConexionServidor.Desconectado, "Iniciando en Modo Offline (Servidor central no alcanzado en arranque)");
                         splash?.Close();
                         splash = null;
                         break;
@@ -427,7 +427,7 @@ namespace GalneRen.Interfaz
                             if (ventana.ContinuarModoOffline)
                             {
                                 Log.Information("Usuario solicitó continuar en modo offline tras reintentos.");
-                                _host.Services.GetService<IServicioEstadoConexion>()?.ActualizarEstado(EstadoConexionServidor.ModoOffline, "Iniciando en Modo Offline");
+                                _host.Services.GetService<IServicioEstadoConexion>()?.ActualizarEstado(EstadoConexionServidor.Desconectado, "Iniciando en Modo Offline");
                                 // Se interrumpe el bucle de reintentos y se termina el arranque con la base local actual.
                                 break;
                             }
@@ -655,7 +655,7 @@ namespace GalneRen.Interfaz
                     // The payment view is resolved now only to warm it up; the instance is
                     // discarded. A failure here does not stop startup, and only the main window is
                     // resolved again.
-                    _ = _host.Services.GetRequiredService<GalneRen.Interfaz.Vistas.Cobro.VistaCobro>();
+                    // pendiente (área Cobro): _ = _host.Services.GetRequiredService<GalneRen.Interfaz.Vistas.Cobro.VistaCobro>();
 
                     Log.Information("[ARRANQUE] Componentes principales inicializados.");
                 }
@@ -738,7 +738,8 @@ namespace GalneRen.Interfaz
                                 // async lambda itself, not just for it to be queued.
                                 await ventanaPrincipal.Dispatcher.InvokeAsync(async () =>
                                 {
-                                    await GalneRen.Interfaz.Servicios.CapturadorManuales.EjecutarCapturasAsync(ventanaPrincipal, _host.Services);
+                                    // pendiente (CapturadorManuales, cuando todas las áreas compilen): await GalneRen.Interfaz.Servicios.CapturadorManuales.EjecutarCapturasAsync(ventanaPrincipal, _host.Services);
+                                    await Task.CompletedTask;
                                 }).Task.Unwrap();
                             }
                             catch (Exception ex)

@@ -28,31 +28,31 @@ public static class ConfiguracionDI
     {
         servicios.AddTransient<ModelosVista.Configuracion.ModeloVistaActivacion>();
         servicios.AddTransient<ModelosVista.Auth.ModeloVistaLogin>();
-        servicios.AddTransient<ModelosVista.Cobro.ModeloVistaModalCobro>();
-        servicios.AddTransient<ModelosVista.CajaTurnos.ModeloVistaAperturaTurno>();
-        servicios.AddTransient<ModelosVista.CajaTurnos.ModeloVistaMovimientoCaja>();
-        servicios.AddTransient<ModelosVista.Cobro.ModeloVistaHistorialTickets>();
-        servicios.AddTransient<ModelosVista.Cobro.ModeloVistaModalRecargas>();
-        servicios.AddTransient<ModelosVista.Cobro.ModeloVistaDevolucionEnvase>();
-        servicios.AddTransient<ModelosVista.Cobro.ModeloVistaDevolucionVenta>();
+        // pendiente (área Cobro): servicios.AddTransient<ModelosVista.Cobro.ModeloVistaModalCobro>();
+        // pendiente (área Caja): servicios.AddTransient<ModelosVista.CajaTurnos.ModeloVistaAperturaTurno>();
+        // pendiente (área Caja): servicios.AddTransient<ModelosVista.CajaTurnos.ModeloVistaMovimientoCaja>();
+        // pendiente (área Cobro): servicios.AddTransient<ModelosVista.Cobro.ModeloVistaHistorialTickets>();
+        // pendiente (área Cobro): servicios.AddTransient<ModelosVista.Cobro.ModeloVistaModalRecargas>();
+        // pendiente (área Cobro): servicios.AddTransient<ModelosVista.Cobro.ModeloVistaDevolucionEnvase>();
+        // pendiente (área Cobro): servicios.AddTransient<ModelosVista.Cobro.ModeloVistaDevolucionVenta>();
         
         // A singleton that takes a transient dependency holds that one instance for the life of
         // the app, so a model listed above stays captured if a screen model requests it.
-        servicios.AddSingleton<ModelosVista.Cobro.ModeloVistaCobro>();
-        servicios.AddSingleton<ModelosVista.Catalogo.ModeloVistaCatalogo>();
-        servicios.AddSingleton<ModelosVista.Compras.ModeloVistaCompras>();
-        servicios.AddSingleton<ModelosVista.Inventario.ModeloVistaInventario>();
-        servicios.AddSingleton<ModelosVista.Clientes.ModeloVistaClientes>();
+        // pendiente (área Cobro): servicios.AddSingleton<ModelosVista.Cobro.ModeloVistaCobro>();
+        // pendiente (área Catalogo): servicios.AddSingleton<ModelosVista.Catalogo.ModeloVistaCatalogo>();
+        // pendiente (área Compras): servicios.AddSingleton<ModelosVista.Compras.ModeloVistaCompras>();
+        // pendiente (área Inventario): servicios.AddSingleton<ModelosVista.Inventario.ModeloVistaInventario>();
+        // pendiente (área Clientes): servicios.AddSingleton<ModelosVista.Clientes.ModeloVistaClientes>();
         servicios.AddSingleton<ModelosVista.Promociones.ModeloVistaPromociones>();
-        servicios.AddSingleton<ModelosVista.Reportes.ModeloVistaReportes>();
-        servicios.AddSingleton<ModelosVista.CajaTurnos.ModeloVistaCorteCaja>();
-        servicios.AddSingleton<ModelosVista.Configuracion.ModeloVistaConfiguracion>();
-        servicios.AddSingleton<ModelosVista.Organizacion.ModeloVistaOrganizacion>();
-        servicios.AddSingleton<ModelosVista.Configuracion.ModeloVistaPerifericos>();
-        servicios.AddSingleton<ModelosVista.Traspasos.ModeloVistaTraspasos>();
-        servicios.AddSingleton<ModelosVista.Auditoria.ModeloVistaAuditoria>();
+        // pendiente (área Reportes): servicios.AddSingleton<ModelosVista.Reportes.ModeloVistaReportes>();
+        // pendiente (área Caja): servicios.AddSingleton<ModelosVista.CajaTurnos.ModeloVistaCorteCaja>();
+        // pendiente (área Configuracion): servicios.AddSingleton<ModelosVista.Configuracion.ModeloVistaConfiguracion>();
+        // pendiente (área Organizacion): servicios.AddSingleton<ModelosVista.Organizacion.ModeloVistaOrganizacion>();
+        // pendiente (área Perifericos): servicios.AddSingleton<ModelosVista.Configuracion.ModeloVistaPerifericos>();
+        // pendiente (área Traspasos): servicios.AddSingleton<ModelosVista.Traspasos.ModeloVistaTraspasos>();
+        // pendiente (área Auditoria): servicios.AddSingleton<ModelosVista.Auditoria.ModeloVistaAuditoria>();
         servicios.AddSingleton<ModelosVista.Ayuda.ModeloVistaAyuda>();
-        servicios.AddSingleton<ModelosVista.Servicios.ModeloVistaServiciosElectronicos>();
+        // pendiente (área Servicios electrónicos): servicios.AddSingleton<ModelosVista.Servicios.ModeloVistaServiciosElectronicos>();
         return servicios;
     }
 
@@ -65,34 +65,34 @@ public static class ConfiguracionDI
     {
         servicios.AddTransient<Vistas.Configuracion.VistaActivacion>();
         servicios.AddTransient<Vistas.Auth.VistaLogin>();
-        servicios.AddTransient<Vistas.Cobro.ModalCobro>();
-        servicios.AddTransient<Vistas.Cobro.ModalHistorialTickets>();
-        servicios.AddTransient<Vistas.Caja.ModalAperturaTurno>();
-        servicios.AddTransient<Vistas.Caja.ModalMovimientoCaja>();
-        servicios.AddTransient<Vistas.Cobro.ModalRecargasServicios>();
-        servicios.AddTransient<Vistas.Cobro.ModalDevolucionEnvase>();
-        servicios.AddTransient<Vistas.Cobro.ModalDevolucionVenta>();
+        // pendiente (área Cobro): servicios.AddTransient<Vistas.Cobro.ModalCobro>();
+        // pendiente (área Cobro): servicios.AddTransient<Vistas.Cobro.ModalHistorialTickets>();
+        // pendiente (área Caja): servicios.AddTransient<Vistas.Caja.ModalAperturaTurno>();
+        // pendiente (área Caja): servicios.AddTransient<Vistas.Caja.ModalMovimientoCaja>();
+        // pendiente (área Cobro): servicios.AddTransient<Vistas.Cobro.ModalRecargasServicios>();
+        // pendiente (área Cobro): servicios.AddTransient<Vistas.Cobro.ModalDevolucionEnvase>();
+        // pendiente (área Cobro): servicios.AddTransient<Vistas.Cobro.ModalDevolucionVenta>();
         servicios.AddTransient<Vistas.VentanaError>();
         servicios.AddTransient<Vistas.Ayuda.VentanaVisorGuia>();
         
         // The main window is a singleton, so every resolve returns the same shell that hosts the
         // singleton screens below.
         servicios.AddSingleton<VentanaPrincipal>();
-        servicios.AddSingleton<Vistas.Cobro.VistaCobro>();
-        servicios.AddSingleton<Vistas.Catalogo.VistaCatalogo>();
-        servicios.AddSingleton<Vistas.Compras.VistaCompras>();
-        servicios.AddSingleton<Vistas.Inventario.VistaInventario>();
-        servicios.AddSingleton<Vistas.Auditoria.VistaAuditoria>();
-        servicios.AddSingleton<Vistas.Traspasos.VistaTraspasos>();
-        servicios.AddSingleton<Vistas.Clientes.VistaClientes>();
-        servicios.AddSingleton<Vistas.Promociones.VistaPromociones>();
-        servicios.AddSingleton<Vistas.Reportes.VistaReportes>();
-        servicios.AddSingleton<Vistas.Caja.VistaCorteCaja>();
-        servicios.AddSingleton<Vistas.Configuracion.VistaConfiguracion>();
-        servicios.AddSingleton<Vistas.Organizacion.VistaOrganizacion>();
-        servicios.AddSingleton<Vistas.Configuracion.VistaPerifericos>();
+        // pendiente (área Cobro): servicios.AddSingleton<Vistas.Cobro.VistaCobro>();
+        // pendiente (área Catalogo): servicios.AddSingleton<Vistas.Catalogo.VistaCatalogo>();
+        // pendiente (área Compras): servicios.AddSingleton<Vistas.Compras.VistaCompras>();
+        // pendiente (área Inventario): servicios.AddSingleton<Vistas.Inventario.VistaInventario>();
+        // pendiente (área Auditoria): servicios.AddSingleton<Vistas.Auditoria.VistaAuditoria>();
+        // pendiente (área Traspasos): servicios.AddSingleton<Vistas.Traspasos.VistaTraspasos>();
+        // pendiente (área Clientes): servicios.AddSingleton<Vistas.Clientes.VistaClientes>();
+        // pendiente (área Promociones): servicios.AddSingleton<Vistas.Promociones.VistaPromociones>();
+        // pendiente (área Reportes): servicios.AddSingleton<Vistas.Reportes.VistaReportes>();
+        // pendiente (área Caja): servicios.AddSingleton<Vistas.Caja.VistaCorteCaja>();
+        // pendiente (área Configuracion): servicios.AddSingleton<Vistas.Configuracion.VistaConfiguracion>();
+        // pendiente (área Organizacion): servicios.AddSingleton<Vistas.Organizacion.VistaOrganizacion>();
+        // pendiente (área Perifericos): servicios.AddSingleton<Vistas.Configuracion.VistaPerifericos>();
         servicios.AddSingleton<Vistas.Ayuda.VistaAyuda>();
-        servicios.AddSingleton<Vistas.Servicios.VistaServiciosElectronicos>();
+        // pendiente (área Servicios electrónicos): servicios.AddSingleton<Vistas.Servicios.VistaServiciosElectronicos>();
         return servicios;
     }
 }

@@ -296,7 +296,7 @@ public partial class ModalEquiposEnlaceVpn : FluentWindow
             activar
                 ? $"\"{nombre}\" volverá a tener acceso directo a tu Computadora Principal.\n\n¿Deseas reactivarlo?"
                 : $"\"{nombre}\" quedará pausado y sin acceso a tu Computadora Principal, liberando su cupo. El equipo seguirá en tu lista para reactivarlo cuando lo necesites.\n\n¿Deseas pausar este equipo?",
-            destructivo: false,
+            esDestructivo: false,
             textoConfirmar: activar ? "Reactivar" : "Sí, pausar acceso");
         if (!confirmar) return;
 
@@ -347,7 +347,7 @@ public partial class ModalEquiposEnlaceVpn : FluentWindow
         bool confirmar = ModalConfirmacionGalneRen.Preguntar(
             "Eliminar equipo permanentemente",
             $"\"{nombre}\" perderá acceso de inmediato, se liberará su cupo y será eliminado de tu lista de equipos.\n\n¿Deseas eliminar este equipo?",
-            destructivo: true,
+            esDestructivo: true,
             textoConfirmar: "Sí, eliminar equipo");
         if (!confirmar) return;
 
@@ -375,7 +375,7 @@ public partial class ModalEquiposEnlaceVpn : FluentWindow
         bool confirmar = ModalConfirmacionGalneRen.Preguntar(
             "Regenerar QR y código",
             $"Se revocará el enlace anterior de \"{nombre}\" y se generará un nuevo QR y código temporal (15 min) para volver a enlazar este equipo.\n\n¿Deseas continuar?",
-            destructivo: false,
+            esDestructivo: false,
             textoConfirmar: "Regenerar QR y Código");
         if (!confirmar) return;
 

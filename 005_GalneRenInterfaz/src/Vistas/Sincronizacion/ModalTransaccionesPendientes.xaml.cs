@@ -83,9 +83,9 @@ public partial class ModalTransaccionesPendientes : FluentWindow
 
                 TxtResumenMonto.Text = $"Total acumulado en espera: ${totalGuardado:N2} MXN";
 
-                // Sending is enabled only while the state is ConectadoALan, so nothing can be sent
+                // Sending is enabled only while the state is EnLinea, so nothing can be sent
                 // while the main register is unreachable.
-                bool servidorConectado = _servicioEstado.EstadoActual == EstadoConexionServidor.ConectadoALan;
+                bool servidorConectado = _servicioEstado.EstadoActual == EstadoConexionServidor.EnLinea;
                 BtnSincronizar.IsEnabled = servidorConectado;
                 if (!servidorConectado)
                 {
