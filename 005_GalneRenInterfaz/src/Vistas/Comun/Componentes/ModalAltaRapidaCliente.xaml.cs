@@ -1,4 +1,3 @@
-using GalneRen.Nucleo.Modelos;
 using Serilog;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,4 +1,3 @@
-using GalneRen.Nucleo.Modelos;
 using System.Windows.Controls;
 
 namespace GalneRen.Interfaz.Vistas.Comun.Componentes
