@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using CommunityToolkit.Mvvm.Input;
 using GalneRen.Interfaz.Controles;
+using GalneRen.Interfaz.ModelosVista.Ayuda;
 using GalneRen.Interfaz.Vistas.Actualizacion;
 using GalneRen.Interfaz.Vistas.Auth;
 using GalneRen.Interfaz.Vistas.Sincronizacion;
@@ -129,19 +130,19 @@ public partial class VentanaPrincipal : FluentWindow
         _ = ActualizarEstadoTurnoAsync();
         _ = AplicarPreferenciaPantallaCompletaAsync();
 
-        // The screen in use stays when it is still allowed; otherwise the first allowed one opens.
-        if (_tagActual == null || !_botonesMenu.TryGetValue(_tagActual, out var boton) || boton.Visibility != Visibility.Visible)
+        // The screen in use stays (and is activated again for this session) when it is still
+        // allowed; otherwise the first allowed one opens.
+        var destino = _tagActual != null && _botonesMenu.TryGetValue(_tagActual, out var boton) && boton.Visibility == Visibility.Visible
+            ? _tagActual
+            : Modulos.FirstOrDefault(m => _botonesMenu.TryGetValue(m.Tag, out var b) && b.Visibility == Visibility.Visible)?.Tag;
+        if (destino != null)
         {
-            var primero = Modulos.FirstOrDefault(m => _botonesMenu.TryGetValue(m.Tag, out var b) && b.Visibility == Visibility.Visible);
-            if (primero != null)
-            {
-                NavegarPorTag(primero.Tag);
-            }
-            else
-            {
-                FrameContenido.Content = null;
-                _tagActual = null;
-            }
+            NavegarPorTag(destino);
+        }
+        else
+        {
+            FrameContenido.Content = null;
+            _tagActual = null;
         }
     }
 
@@ -218,6 +219,7 @@ public partial class VentanaPrincipal : FluentWindow
         var vista = ResolverVista(modulo);
         if (vista == null) return;
 
+        var tagAnterior = _tagActual;
         FrameContenido.Content = vista;
         _tagActual = modulo.Tag;
         MarcarBotonActivo();
@@ -227,6 +229,12 @@ public partial class VentanaPrincipal : FluentWindow
             if (vista is FrameworkElement elemento && elemento.DataContext is IActivableVista activable)
             {
                 await activable.OnActivarAsync();
+            }
+
+            // Help opens on the guide of the screen the user comes from.
+            if (vista is FrameworkElement ayuda && ayuda.DataContext is ModeloVistaAyuda modeloAyuda)
+            {
+                await modeloAyuda.CargarContextoAsync(sub ?? tagAnterior);
             }
 
             if (!string.IsNullOrWhiteSpace(sub) && vista is FrameworkElement conContexto && conContexto.DataContext != null)

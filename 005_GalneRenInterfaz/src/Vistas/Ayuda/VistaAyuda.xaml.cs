@@ -20,11 +20,15 @@ public partial class VistaAyuda : UserControl
         DataContext = _viewModel;
 
         _viewModel.PropertyChanged += ModeloVista_PropertyChanged;
-        // The model does not implement IActivableVista, so it is initialised here; later loads
-        // return at once because the modules are already listed.
+        // The model does not implement IActivableVista, so it is initialised here unless a load
+        // (the main window's help context) is already running; later loads return at once
+        // because the modules are already listed.
         Loaded += async (_, _) =>
         {
-            await _viewModel.InicializarAsync();
+            if (!_viewModel.EstaCargando)
+            {
+                await _viewModel.InicializarAsync();
+            }
             MostrarContenido();
         };
     }
