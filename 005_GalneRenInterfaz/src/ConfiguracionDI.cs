@@ -28,17 +28,17 @@ public static class ConfiguracionDI
     {
         servicios.AddTransient<ModelosVista.Configuracion.ModeloVistaActivacion>();
         servicios.AddTransient<ModelosVista.Auth.ModeloVistaLogin>();
-        // pendiente (área Cobro): servicios.AddTransient<ModelosVista.Cobro.ModeloVistaModalCobro>();
+        servicios.AddTransient<ModelosVista.Cobro.ModeloVistaModalCobro>();
         // pendiente (área Caja): servicios.AddTransient<ModelosVista.CajaTurnos.ModeloVistaAperturaTurno>();
         // pendiente (área Caja): servicios.AddTransient<ModelosVista.CajaTurnos.ModeloVistaMovimientoCaja>();
-        // pendiente (área Cobro): servicios.AddTransient<ModelosVista.Cobro.ModeloVistaHistorialTickets>();
-        // pendiente (área Cobro): servicios.AddTransient<ModelosVista.Cobro.ModeloVistaModalRecargas>();
-        // pendiente (área Cobro): servicios.AddTransient<ModelosVista.Cobro.ModeloVistaDevolucionEnvase>();
-        // pendiente (área Cobro): servicios.AddTransient<ModelosVista.Cobro.ModeloVistaDevolucionVenta>();
+        servicios.AddTransient<ModelosVista.Cobro.ModeloVistaHistorialTickets>();
+        servicios.AddTransient<ModelosVista.Cobro.ModeloVistaModalRecargas>();
+        servicios.AddTransient<ModelosVista.Cobro.ModeloVistaDevolucionEnvase>();
+        servicios.AddTransient<ModelosVista.Cobro.ModeloVistaDevolucionVenta>();
         
         // A singleton that takes a transient dependency holds that one instance for the life of
         // the app, so a model listed above stays captured if a screen model requests it.
-        // pendiente (área Cobro): servicios.AddSingleton<ModelosVista.Cobro.ModeloVistaCobro>();
+        servicios.AddSingleton<ModelosVista.Cobro.ModeloVistaCobro>();
         // pendiente (área Catalogo): servicios.AddSingleton<ModelosVista.Catalogo.ModeloVistaCatalogo>();
         // pendiente (área Compras): servicios.AddSingleton<ModelosVista.Compras.ModeloVistaCompras>();
         // pendiente (área Inventario): servicios.AddSingleton<ModelosVista.Inventario.ModeloVistaInventario>();
@@ -65,13 +65,13 @@ public static class ConfiguracionDI
     {
         servicios.AddTransient<Vistas.Configuracion.VistaActivacion>();
         servicios.AddTransient<Vistas.Auth.VistaLogin>();
-        // pendiente (área Cobro): servicios.AddTransient<Vistas.Cobro.ModalCobro>();
-        // pendiente (área Cobro): servicios.AddTransient<Vistas.Cobro.ModalHistorialTickets>();
+        servicios.AddTransient<Vistas.Cobro.ModalCobro>();
+        servicios.AddTransient<Vistas.Cobro.ModalHistorialTickets>();
         // pendiente (área Caja): servicios.AddTransient<Vistas.Caja.ModalAperturaTurno>();
         // pendiente (área Caja): servicios.AddTransient<Vistas.Caja.ModalMovimientoCaja>();
-        // pendiente (área Cobro): servicios.AddTransient<Vistas.Cobro.ModalRecargasServicios>();
-        // pendiente (área Cobro): servicios.AddTransient<Vistas.Cobro.ModalDevolucionEnvase>();
-        // pendiente (área Cobro): servicios.AddTransient<Vistas.Cobro.ModalDevolucionVenta>();
+        servicios.AddTransient<Vistas.Cobro.ModalRecargasServicios>();
+        servicios.AddTransient<Vistas.Cobro.ModalDevolucionEnvase>();
+        servicios.AddTransient<Vistas.Cobro.ModalDevolucionVenta>();
         servicios.AddTransient<Vistas.VentanaError>();
         servicios.AddTransient<Vistas.Ayuda.VentanaVisorGuia>();
         

@@ -28,7 +28,7 @@ public partial class ImagenProductoCobro : UserControl
             nameof(AjusteImagen),
             typeof(AjusteImagenCobro),
             typeof(ImagenProductoCobro),
-            new PropertyMetadata(AjusteImagenCobro.Ajustar, OnAjusteImagenChanged));
+            new PropertyMetadata(AjusteImagenCobro.ContenerCompleta, OnAjusteImagenChanged));
 
     public string RutaImagen
     {
@@ -158,7 +158,7 @@ public partial class ImagenProductoCobro : UserControl
     {
         // Fill mode crops to cover the whole area with no margin; any other value fits the whole
         // picture inside a 4-pixel margin.
-        if (AjusteImagen == AjusteImagenCobro.Relleno)
+        if (AjusteImagen == AjusteImagenCobro.LlenarRecuadro)
         {
             ImgProducto.Stretch = Stretch.UniformToFill;
             ImgProducto.Margin = new Thickness(0);

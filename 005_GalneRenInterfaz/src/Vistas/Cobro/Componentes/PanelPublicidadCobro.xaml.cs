@@ -29,7 +29,7 @@ public partial class PanelPublicidadCobro : UserControl
             nameof(AjusteImagen),
             typeof(AjusteImagenCobro),
             typeof(PanelPublicidadCobro),
-            new PropertyMetadata(AjusteImagenCobro.Ajustar, OnAjusteImagenChanged));
+            new PropertyMetadata(AjusteImagenCobro.ContenerCompleta, OnAjusteImagenChanged));
 
     public int SegundosRotacion
     {
@@ -219,7 +219,7 @@ public partial class PanelPublicidadCobro : UserControl
 
     private void ActualizarModoAjuste()
     {
-        ImgBanner.Stretch = AjusteImagen == AjusteImagenCobro.Relleno 
+        ImgBanner.Stretch = AjusteImagen == AjusteImagenCobro.LlenarRecuadro 
             ? Stretch.UniformToFill 
             : Stretch.Uniform;
     }
