@@ -987,7 +987,7 @@ public partial class VistaCobro : UserControl
                     _viewModel.AgregarProductoRapidoCommand.Execute(producto);
                 // In catalogue-only mode, the filter text is cleared after adding, so the next
                 // scan starts empty.
-                if (_viewModel.Diseno.ModoBusqueda == Nucleo.Dominio.Enums.ModoBusquedaCobro.CatalogoOnly && !string.IsNullOrWhiteSpace(_viewModel.CodigoOTexto))
+                if (_viewModel.Diseno.ModoBusqueda == Nucleo.Dominio.Enums.ModoBusquedaCobro.FiltrarCatalogo && !string.IsNullOrWhiteSpace(_viewModel.CodigoOTexto))
                     _viewModel.CodigoOTexto = string.Empty;
                 EnfocarBuscador();
                 e.Handled = true;
@@ -1141,7 +1141,7 @@ public partial class VistaCobro : UserControl
     {
         // Suggestions only reopen in hybrid search mode and only with at least 2 characters, which
         // is the same threshold the Down key uses.
-        if (_viewModel.Diseno.ModoBusqueda != Nucleo.Dominio.Enums.ModoBusquedaCobro.Hibrido)
+        if (_viewModel.Diseno.ModoBusqueda != Nucleo.Dominio.Enums.ModoBusquedaCobro.Independiente)
             return;
 
         var texto = _viewModel.CodigoOTexto?.Trim();
