@@ -5,13 +5,10 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Serilog;
 using GalneRen.Interfaz.ModelosVista.Comun;
-using GalneRen.Interfaz.ModelosVista.Caja;
-using GalneRen.Interfaz.ModelosVista.Ventas;
 using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Dominio.Enumeraciones;
-using GalneRen.Nucleo.Dominio.EventosSistema;
 using GalneRen.Nucleo.Resultados;
 
 using GalneRen.Nucleo.Constantes;

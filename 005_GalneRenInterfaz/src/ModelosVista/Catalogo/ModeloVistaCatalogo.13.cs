@@ -11,13 +11,11 @@ using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Perifericos;
-using GalneRen.Perifericos.Impresora;
 using Microsoft.Win32;
 using System.Data;
 using System.IO;
 using System.Windows;
 using CommunityToolkit.Mvvm.Messaging;
-using GalneRen.Nucleo.Mensajes;
 using Microsoft.Extensions.DependencyInjection;
 using System.Runtime.ExceptionServices;
 using GalneRen.Nucleo.Resultados;
@@ -27,11 +25,6 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo
     public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
     {
         [ObservableProperty] private bool _mostrarAltaRapida = false;
-        [ObservableProperty] private string _altaRapidaCodigoBarras = string.Empty;
-        [ObservableProperty] private string _altaRapidaNombre = string.Empty;
-        [ObservableProperty] private decimal? _altaRapidaPrecioCosto;
-        [ObservableProperty] private decimal? _altaRapidaPrecioVenta;
-        [ObservableProperty] private bool _altaRapidaEsServicio = false;
         [ObservableProperty] private decimal? _altaRapidaStockInicial = null;
 
         [RelayCommand]

@@ -2,22 +2,9 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GalneRen.Nucleo.Contratos;
-using GalneRen.Nucleo.Contratos.Comunes;
-using GalneRen.Nucleo.Contratos.Dominio;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Interfaz.ModelosVista.Comun;
-using GalneRen.Interfaz.Historial;
-using GalneRen.Interfaz.Servicios.Ia;
-using GalneRen.Interfaz.Servicios.Escaner;
-using GalneRen.Interfaz.Servicios.SistemaArchivos;
-using GalneRen.Interfaz.Servicios.ImagenesCatalogo;
-using GalneRen.Interfaz.Servicios.SatImportacion;
-using GalneRen.Interfaz.Servicios.SatUnidades;
-using GalneRen.Perifericos.ControlImpresion;
-using GalneRen.Perifericos.GestorImpresion;
-using GalneRen.Perifericos.Impresion;
-using GalneRen.Nucleo.Configuracion;
 using GalneRen.Nucleo.Utilidades;
 using System.Globalization;
 using Serilog;
@@ -72,7 +59,7 @@ public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(AltaRapidaTieneFuenteNube))]
-    private string? _altaRapidaFuenteTexto;
+    private string? _altaRapidaFuenteTexto = string.Empty;
 
     private bool _actualizandoBidireccionalAltaRapida;
 
@@ -203,29 +190,24 @@ public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
     }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(PrecioSucursalActivo))]
     private Sucursal? _sucursalEtiquetaSeleccionada;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(EstadoResumenEtiquetas))]
     [NotifyPropertyChangedFor(nameof(EsAlcanceCategoria))]
     [NotifyPropertyChangedFor(nameof(EsAlcanceManual))]
     private bool _esAlcanceTodos = true;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(EstadoResumenEtiquetas))]
     [NotifyPropertyChangedFor(nameof(EsAlcanceTodos))]
     [NotifyPropertyChangedFor(nameof(EsAlcanceManual))]
     private bool _esAlcanceCategoria;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(EstadoResumenEtiquetas))]
     [NotifyPropertyChangedFor(nameof(EsAlcanceTodos))]
     [NotifyPropertyChangedFor(nameof(EsAlcanceCategoria))]
     private bool _esAlcanceManual;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(EstadoResumenEtiquetas))]
     private Categoria? _categoriaEtiquetaSeleccionada;
 
     [ObservableProperty]
@@ -278,12 +260,12 @@ public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(AbreviaturaOPlaceholderActual))]
     [NotifyPropertyChangedFor(nameof(ExplicacionFactorConversion))]
-    private string? _nuevaUnidadNombre;
+    private string? _nuevaUnidadNombre = string.Empty;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(AbreviaturaOPlaceholderActual))]
     [NotifyPropertyChangedFor(nameof(ExplicacionFactorConversion))]
-    private string? _nuevaUnidadClave;
+    private string? _nuevaUnidadClave = string.Empty;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ExplicacionFactorConversion))]
@@ -378,15 +360,12 @@ public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
     }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CostoEquivalenteInsumo))]
     private GalneRen.Nucleo.Dominio.DTOs.DtoProductoCatalogo? _recetaInsumoSeleccionado;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CostoEquivalenteInsumo))]
-    private decimal _recetaInsumoCantidad;
+    private decimal _recetaInsumoCantidad = 1.0m;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CostoEquivalenteInsumo))]
     private UnidadMedida? _recetaInsumoUnidadSeleccionada;
 
     partial void OnRecetaInsumoSeleccionadoChanged(GalneRen.Nucleo.Dominio.DTOs.DtoProductoCatalogo? value)
@@ -432,20 +411,12 @@ public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
     partial void OnFiltroGestionGruposChanged(string value) => AplicarFiltroGruposCatalogo();
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(NuevoElementoInventarioFraccional))]
-    [NotifyPropertyChangedFor(nameof(CostoEquivalenteElemento))]
-    [NotifyPropertyChangedFor(nameof(MostrarControlFraccionEquivalencia))]
-    [NotifyPropertyChangedFor(nameof(EsUnidadCombo))]
     private GalneRen.Nucleo.Dominio.DTOs.DtoProductoCatalogo? _gestionNuevoElementoProducto;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(NuevoElementoInventarioFraccional))]
-    [NotifyPropertyChangedFor(nameof(CostoEquivalenteElemento))]
-    private decimal _gestionNuevoElementoCantidad;
+    private decimal _gestionNuevoElementoCantidad = 1.0m;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(NuevoElementoInventarioFraccional))]
-    [NotifyPropertyChangedFor(nameof(CostoEquivalenteElemento))]
     private UnidadMedida? _gestionNuevoElementoUnidadSeleccionada;
 
     partial void OnGestionNuevoElementoProductoChanged(GalneRen.Nucleo.Dominio.DTOs.DtoProductoCatalogo? value)
@@ -464,10 +435,6 @@ public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
     }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(EtiquetaPrecioEfectivoInventario))]
-    [NotifyPropertyChangedFor(nameof(MostrarSelectorSucursalFiltro))]
-    [NotifyPropertyChangedFor(nameof(MostrarSelectorSucursalInventario))]
-    [NotifyPropertyChangedFor(nameof(EsSoloLecturaColumnasPrecio))]
     private Sucursal? _sucursalSeleccionada;
 
     partial void OnSucursalSeleccionadaChanged(Sucursal? value)
@@ -510,23 +477,16 @@ public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
     }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(SeleccionKardexListado))]
     private string _detalleKardexTextoFiltro = string.Empty;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(SeleccionKardexListado))]
-    [NotifyPropertyChangedFor(nameof(DetalleKardexConteoFiltrado))]
-    [NotifyPropertyChangedFor(nameof(TituloCardDetalleKardex))]
-    private string? _detalleKardexPeriodoActivo;
+    private string? _detalleKardexPeriodoActivo = "semana";
 
     [ObservableProperty]
     private string _detalleComprasTextoFiltro = string.Empty;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(SeleccionComprasListado))]
-    [NotifyPropertyChangedFor(nameof(DetalleComprasConteoListado))]
-    [NotifyPropertyChangedFor(nameof(TituloCardDetalleCompras))]
-    private string _detalleComprasPeriodoActivo = ModeloVistaHistorialPreciosProducto.PeriodoIncluirTodos;
+    private string _detalleComprasPeriodoActivo = "semana";
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(MostrarPestanaKardex))]
@@ -558,7 +518,7 @@ public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(MuestraAvisoDescatalogarConStock))]
     [NotifyPropertyChangedFor(nameof(MensajeAvisoDescatalogarConStock))]
-    private bool _editorActivo;
+    private bool _editorActivo = true;
 
     partial void OnEditorActivoChanged(bool value)
     {
@@ -567,11 +527,6 @@ public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
     }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(UsaInventarioFraccional))]
-    [NotifyPropertyChangedFor(nameof(UsaCantidadSimpleInventario))]
-    [NotifyPropertyChangedFor(nameof(UsaCantidadEditorSimple))]
-    [NotifyPropertyChangedFor(nameof(EditorCantidadStockFraccional))]
-    [NotifyPropertyChangedFor(nameof(EsUnidadCombo))]
     private string? _editorUnidadId;
 
     /// <summary>
@@ -587,10 +542,6 @@ public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
     }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(UsaInventarioFraccional))]
-    [NotifyPropertyChangedFor(nameof(UsaCantidadSimpleInventario))]
-    [NotifyPropertyChangedFor(nameof(UsaCantidadEditorSimple))]
-    [NotifyPropertyChangedFor(nameof(EsUnidadCombo))]
     private string _editorUnidad = "pza";
 
     partial void OnEditorUnidadChanged(string value)
@@ -600,7 +551,6 @@ public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
     }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(UsaInventarioFraccional))]
     [NotifyPropertyChangedFor(nameof(ResumenImpuestosTexto))]
     private UnidadMedida? _editorUnidadSeleccionada;
 

@@ -8,11 +8,9 @@ using CommunityToolkit.Mvvm.Input;
 using GalneRen.Interfaz.ModelosVista.Cobro;
 using GalneRen.Interfaz.ModelosVista.Comun;
 using GalneRen.Nucleo.Contratos;
-using GalneRen.Nucleo.Contratos.Repositorios.Catalogo;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Resultados;
-using GalneRen.Nucleo.ValueObjects;
 
 namespace GalneRen.Interfaz.ModelosVista.Catalogo;
 

@@ -9,7 +9,6 @@ using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Dominio.Enumeraciones;
-using GalneRen.Nucleo.Dominio.ObjetosValor;
 using GalneRen.Nucleo.Resultados;
 
 namespace GalneRen.Interfaz.ModelosVista.Catalogo

@@ -13,7 +13,6 @@ using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Resultados;
 using GalneRen.Interfaz.Vistas;
-using GalneRen.Nucleo.Primitivos;
 
 namespace GalneRen.Interfaz.ModelosVista.Catalogo
 {

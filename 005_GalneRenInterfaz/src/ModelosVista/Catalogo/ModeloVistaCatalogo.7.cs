@@ -6,16 +6,10 @@ using System.Linq;
 using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
-using GalneRen.Interfaz.Utilidades;
 using Microsoft.Extensions.DependencyInjection;
-using GalneRen.Interfaz.Vistas.Catalogo;
 using Wpf.Ui.Controls;
 using GalneRen.Interfaz.ModelosVista.Comun;
-using GalneRen.Perifericos.Configuracion;
-using GalneRen.Perifericos.Contratos;
 using GalneRen.Nucleo.Dominio.Enumeraciones;
-using GalneRen.Nucleo.Dominio.Enumeraciones.Exportacion;
-using GalneRen.Nucleo.Utilidades.Extensiones;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using System.Drawing.Imaging;
@@ -42,15 +36,6 @@ public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
 
     [ObservableProperty]
     private string _altaRapidaMensajeExito = string.Empty;
-
-    [ObservableProperty]
-    private string _altaRapidaFuenteTexto = string.Empty;
-
-    [ObservableProperty]
-    private bool _esAlcanceTodos = true;
-
-    [ObservableProperty]
-    private string _busquedaArticuloEtiqueta = string.Empty;
 
     /// <summary>
     /// This is the full list of items that can be selected for labels.
@@ -118,27 +103,10 @@ public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
     private string _errorAltaRapidaProveedor = string.Empty;
 
     [ObservableProperty]
-    private string _nuevaUnidadNombre = string.Empty;
-
-    [ObservableProperty]
-    private string _nuevaUnidadClave = string.Empty;
-
-    [ObservableProperty]
     private string _nuevaUnidadClaveSat = "H87";
 
     [ObservableProperty]
     private string _nuevaUnidadCategoria = "conteo";
-
-    /// <summary>
-    /// The factor and its text stay paired: the text holds what the user types and the decimal
-    /// holds the value that gets used. Set both when resetting, or the form shows one value and
-    /// saves another.
-    /// </summary>
-    [ObservableProperty]
-    private decimal _nuevaUnidadFactorConversion = 1.0m;
-
-    [ObservableProperty]
-    private string _nuevaUnidadFactorConversionTexto = "1";
 
     /// <summary>
     /// Each category names its base unit, and the conversion factor of a new unit is read against
@@ -167,9 +135,6 @@ public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
     public ObservableCollection<DtoGrupoRecetaItem> GruposOpcionesReceta { get; } = new ObservableCollection<DtoGrupoRecetaItem>();
     public ObservableCollection<GrupoOpcion> GruposOpcionesDisponibles { get; } = new ObservableCollection<GrupoOpcion>();
     public ObservableCollection<DtoProductoCatalogo> CatalogoInsumosDisponibles { get; } = new ObservableCollection<DtoProductoCatalogo>();
-
-    [ObservableProperty]
-    private decimal _recetaInsumoCantidad = 1.0m;
 
     public ObservableCollection<UnidadMedida> RecetaInsumoUnidadesCompatibles { get; } = new ObservableCollection<UnidadMedida>();
 
@@ -203,8 +168,6 @@ public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
     private int _gestionGrupoMin = 1;
     [ObservableProperty]
     private int _gestionGrupoMax = 1;
-    [ObservableProperty]
-    private string _filtroGestionGrupos = string.Empty;
 
     public ObservableCollection<DtoGrupoCatalogoItem> GruposOpcionesCatalogo { get; } = new ObservableCollection<DtoGrupoCatalogoItem>();
     /// <summary>
@@ -212,9 +175,6 @@ public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
     /// visible collection from this list, so changes to the groups must update this list.
     /// </summary>
     private readonly List<DtoGrupoCatalogoItem> _todosLosGruposCatalogo = new List<DtoGrupoCatalogoItem>();
-
-    [ObservableProperty]
-    private decimal _gestionNuevoElementoCantidad = 1.0m;
 
     [ObservableProperty]
     private string _gestionNuevoElementoUnidad = string.Empty;
@@ -241,11 +201,6 @@ public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
 
     [ObservableProperty]
     private string _sucursalActivaNombre = "Sucursal Principal";
-
-    // MAESTRO-DETALLE
-
-    [ObservableProperty]
-    private string _textoBusqueda = string.Empty;
 
     // OPCIONES DE VISIBILIDAD DE COLUMNAS (PERSISTIDAS EN DB)
     [ObservableProperty]
@@ -281,23 +236,11 @@ public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
     [ObservableProperty]
     private ObservableCollection<DtoHistorialCompraProducto> _detalleCompras = new();
 
-    [ObservableProperty]
-    private string _detalleKardexTextoFiltro = string.Empty;
-
-    [ObservableProperty]
-    private string _detalleKardexPeriodoActivo = "semana";
-
     /// <summary>
     /// These are all kardex movements of the product in detail. The period and text filters rebuild
     /// DetalleKardex from this list without querying again.
     /// </summary>
     private List<DtoItemKardex> _todosMovimientosKardexDetalle = new();
-
-    [ObservableProperty]
-    private string _detalleComprasTextoFiltro = string.Empty;
-
-    [ObservableProperty]
-    private string _detalleComprasPeriodoActivo = "semana";
 
     /// <summary>
     /// Holds every purchase of the product in detail. DetalleCompras is filtered from it in the
@@ -330,9 +273,6 @@ public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
     private bool _editorEsNuevo = true;
 
     [ObservableProperty]
-    private bool _editorActivo = true;
-
-    [ObservableProperty]
     private bool _editorDisponibleParaVenta = true;
 
     [ObservableProperty]
@@ -340,9 +280,6 @@ public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
 
     [ObservableProperty]
     private string _editorNombre = string.Empty;
-
-    [ObservableProperty]
-    private string _editorUnidad = string.Empty;
 
     // EMPAQUE COMERCIAL (PRESENTACIÓN)
     private decimal _empaqueCantidadOriginal = 10.0m;
@@ -494,12 +431,6 @@ public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
     // --- PROPIEDADES DE LISTAS DE PRECIOS ---
     [ObservableProperty]
     private ObservableCollection<ListaPrecio> _listasPreciosDisponibles = new ObservableCollection<ListaPrecio>();
-
-    [ObservableProperty]
-    private string _formListaNombre = string.Empty;
-
-    [ObservableProperty]
-    private string _formListaDescripcion = string.Empty;
 
     /// <summary>
     /// Only the catalog, brand, supplier, unit and export services are required. Every other

@@ -4,7 +4,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
-using GalneRen.Interfaz.Modales;
 using GalneRen.Interfaz.ModelosVista.Comun;
 using GalneRen.Interfaz.Servicios;
 using GalneRen.Nucleo.Contratos;

@@ -10,7 +10,6 @@ using GalneRen.Nucleo.Dominio.Enumeraciones;
 using GalneRen.Nucleo.Resultados;
 using GalneRen.Nucleo.Utilidades;
 using GalneRen.Nucleo.Contratos;
-using GalneRen.Interfaz.Navegacion;
 using Microsoft.Win32;
 
 namespace GalneRen.Interfaz.ModelosVista.Catalogo

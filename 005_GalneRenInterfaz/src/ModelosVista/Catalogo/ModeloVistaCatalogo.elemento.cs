@@ -6,21 +6,12 @@ using System.Text.Json;
 
 using Microsoft.Extensions.DependencyInjection;
 
-using GalneRen.Nucleo.Comun;
 using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Dominio.Enums;
-using GalneRen.Nucleo.Aplicacion.Sesion;
-using GalneRen.Datos.Repositorios.Catalogo;
-using GalneRen.Datos.Repositorios.Personas;
-using GalneRen.Datos.Repositorios.Ventas;
-using GalneRen.Datos.Repositorios.Comun;
-using GalneRen.Datos.Bases;
-using GalneRen.Perifericos.Printing;
 
 using GalneRen.Interfaz.ModelosVista.Comun;
-using GalneRen.Interfaz.Componentes.Dialogos;
 
 namespace GalneRen.Interfaz.ModelosVista.Catalogo
 {
