@@ -18,31 +18,6 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo
 {
     public partial class ModeloVistaCatalogo
     {
-        private async System.Threading.Tasks.Task CargarTarifasProductoEnEditorAsync(string productoId)
-        {
-            TarifasEditor.Clear();
-            foreach (var opc in OpcionesTarifasCatalogo)
-            {
-                // Every pass re-fetches the same product's tariffs; hoisting this call above the
-                // loop would give the same result with a single service call.
-                var tarifasDelProd = await _servicioCatalogo.ObtenerTarifasPorProductoAsync(productoId);
-                var existente = tarifasDelProd.FirstOrDefault(t => t.ListaPrecioId == opc.ListaPrecioId);
-
-                // One row is created per catalog price list, whether or not the product has a
-                // tariff there; rows with no match carry a null value and a null TarifaPrecioId.
-                TarifasEditor.Add(new TarifaPrecioProductoItemVM(
-                    opc.ListaPrecioId, 
-                    opc.Etiqueta, 
-                    existente?.Valor,
-                    (TipoValorTarifa)opc.TipoValor,
-                    opc.PorcentajeBase,
-                    opc.BasePrecioId)
-                {
-                    TarifaPrecioId = existente?.TarifaPrecioId
-                });
-            }
-        }
-
         [RelayCommand]
         private void DuplicarProducto(DtoProductoCatalogo? producto)
         {
@@ -211,9 +186,9 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo
             // raised before its own try block goes unobserved.
             ResolverImagenEditorAsync(producto.ImagenPath);
 
-            // Also not awaited, so TarifasEditor is cleared and refilled while the editor may
+            // Also not awaited, so the price-list rows are cleared and refilled while the editor may
             // already be visible.
-            CargarTarifasProductoEnEditorAsync(producto.ProductoId);
+            _ = CargarTarifasPersonalizadasParaProductoAsync(producto.ProductoId);
 
             EditorTieneError = false;
             EditorMensajeError = string.Empty;

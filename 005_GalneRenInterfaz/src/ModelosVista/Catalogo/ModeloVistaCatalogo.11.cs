@@ -142,7 +142,7 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo
         /// Letter-size sheet formats can only be exported to PDF. Every other size can only be
         /// printed directly, because these two flags are always opposites.
         /// </summary>
-        public bool EsTamanoHojaCarta => EtiquetaTamanoSeleccionado is TamanoEtiqueta.HojaCarta3x10 or TamanoEtiqueta.HojaCarta3x8;
+        public bool EsTamanoHojaCarta => EtiquetaTamanoSeleccionado is TamanoEtiqueta.HojaCarta30 or TamanoEtiqueta.HojaCarta24;
         public bool PuedeExportarPdf => EsTamanoHojaCarta;
         public bool PuedeImprimirDirecto => !EsTamanoHojaCarta;
 
@@ -294,7 +294,7 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo
 
         /// <summary>
         /// Detection and the lookup of the configured printer run on a thread-pool thread. Only the
-        /// changes to the collection and the selection are sent back through NotificarUI.
+        /// changes to the collection and the selection are sent back through the UI dispatcher.
         /// </summary>
         private void CargarImpresorasEnSegundoPlano()
         {
@@ -302,15 +302,14 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo
             {
                 try
                 {
-                    var impresorasDetectadas = await GalneRen.Perifericos.Impresoras.ProveedorImpresoras.ObtenerImpresoras();
-                    var nombresImpresoras = impresorasDetectadas.Select(i => i.Nombre).ToList();
+                    var nombresImpresoras = (_servicioEtiquetas?.ObtenerImpresorasInstaladas() ?? Enumerable.Empty<string>()).ToList();
 
                     // The ticket printer configured for the business is used to preselect a label
                     // printer.
                     var configurada = await ObtenerImpresoraConfiguradaTicketAsync();
                     string? impresoraConfigurada = configurada;
 
-                    NotificarUI(() =>
+                    System.Windows.Application.Current?.Dispatcher.Invoke(() =>
                     {
                         ImpresorasInstaladas.Clear();
 

@@ -167,9 +167,9 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo
                 "Eliminar Grupo de Opciones",
                 $"¿Estás seguro de eliminar el grupo '{item.Nombre}'?\n\n" +
                 $"Cuenta con {item.CantidadElementos} opción(es) o sabor(es) registrados y se eliminará permanentemente.",
-                cancelar: true,
-                ok: "Sí, Eliminar",
-                cancel: "Cancelar");
+                esDestructivo: true,
+                textoConfirmar: "Sí, Eliminar",
+                textoCancelar: "Cancelar");
             if (!confirmar) return;
 
             var res = await _servicioProductoCompuesto.EliminarGrupoOpcionAsync(item.GrupoId);
@@ -225,9 +225,9 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo
                     $"El costo de los insumos y materiales ({RecetaCostoMinimoCalculado:C2} a {RecetaCostoMaximoCalculado:C2}) supera el precio de venta en mostrador ({RecetaProductoPadrePrecioVenta:C2}).\n\n" +
                     $"Tu negocio tendría una pérdida estimada de {textoPerdida} por cada venta.\n\n" +
                     "¿Deseas guardar la receta de todos modos o prefieres revisar los costos e insumos?",
-                    cancelar: false,
-                    ok: "Guardar de todos modos",
-                    cancel: "Revisar receta");
+                    esDestructivo: false,
+                    textoConfirmar: "Guardar de todos modos",
+                    textoCancelar: "Revisar receta");
 
                 if (!confirmar) return;
             }
@@ -240,9 +240,9 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo
                     $"Esto representaría una pérdida de hasta {perdidaMaxima:C2} en esas ventas.\n\n" +
                     "Te sugerimos cobrar un precio extra en esas opciones o ajustar el precio del producto.\n\n" +
                     "¿Deseas guardar la receta de todos modos o prefieres revisar las opciones?",
-                    cancelar: false,
-                    ok: "Guardar de todos modos",
-                    cancel: "Revisar receta");
+                    esDestructivo: false,
+                    textoConfirmar: "Guardar de todos modos",
+                    textoCancelar: "Revisar receta");
 
                 if (!confirmar) return;
             }

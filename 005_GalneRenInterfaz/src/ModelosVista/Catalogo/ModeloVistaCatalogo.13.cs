@@ -93,8 +93,8 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo
         {
             // Only exact SKU matches are affected. Items that need confirmation are left
             // untouched.
-            foreach (var item in ItemsImportacionAnalizados.Where(i => i.TipoCoincidencia == TipoCoincidenciaImportacion.SKUIdenticoCompleto))
-                item.Accion = AccionImportacion.Actualizar;
+            foreach (var item in ItemsImportacionAnalizados.Where(i => i.TipoCoincidencia == TipoCoincidenciaImportacion.Identico))
+                item.Accion = AccionImportacion.ActualizarExistente;
 
             ActualizarEstadoPuedeConfirmar();
             MostrarNotificacion("Artículos existentes configurados para actualizar.", false);
@@ -103,7 +103,7 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo
         [RelayCommand]
         private void MarcarIdenticosComoOmitir()
         {
-            foreach (var item in ItemsImportacionAnalizados.Where(i => i.TipoCoincidencia == TipoCoincidenciaImportacion.SKUIdenticoCompleto))
+            foreach (var item in ItemsImportacionAnalizados.Where(i => i.TipoCoincidencia == TipoCoincidenciaImportacion.Identico))
                 item.Accion = AccionImportacion.Omitir;
 
             ActualizarEstadoPuedeConfirmar();
@@ -114,8 +114,8 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo
         {
             // Only barcode matches with different attributes are turned into new items. Other
             // conflicts keep the action they had.
-            foreach (var item in ItemsImportacionRequierenConfirmacion.Where(i => i.TipoCoincidencia == TipoCoincidenciaImportacion.MismoCodigoBarrasDiferentesAtributos))
-                item.Accion = AccionImportacion.CrearNueva;
+            foreach (var item in ItemsImportacionRequierenConfirmacion.Where(i => i.TipoCoincidencia == TipoCoincidenciaImportacion.VarianteMismoCodigo))
+                item.Accion = AccionImportacion.CrearComoNuevaVariante;
 
             ActualizarEstadoPuedeConfirmar();
         }
@@ -126,7 +126,7 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo
             // These bulk actions touch only the items that need confirmation, never the new or
             // identical ones.
             foreach (var item in ItemsImportacionRequierenConfirmacion)
-                item.Accion = AccionImportacion.Actualizar;
+                item.Accion = AccionImportacion.ActualizarExistente;
 
             ActualizarEstadoPuedeConfirmar();
         }
@@ -376,7 +376,7 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo
 
                 // Nothing is written unless the user accepts. Declining simply returns and leaves
                 // the error area already cleared.
-                bool confirmado = Confirmar("Cambiar Tarifa Predeterminada", mensajeSb.ToString(), isDanger: false, confirmText: "Establecer como Predeterminada", cancelText: "Cancelar");
+                bool confirmado = Confirmar("Cambiar Tarifa Predeterminada", mensajeSb.ToString(), esDestructivo: false, textoConfirmar: "Establecer como Predeterminada", textoCancelar: "Cancelar");
 
                 if (!confirmado) return;
                 var resultado = await _repositorioListas.EstablecerPredeterminadaAsync(negocioId, lista.ListaId);
@@ -467,7 +467,7 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo
                 mensajeSb.AppendLine();
                 mensajeSb.AppendLine("Esta acción no se puede deshacer.");
 
-                bool confirmado = Confirmar("Eliminar Lista de Precios", mensajeSb.ToString(), isDanger: true, confirmText: "Eliminar Lista", cancelText: "Cancelar");
+                bool confirmado = Confirmar("Eliminar Lista de Precios", mensajeSb.ToString(), esDestructivo: true, textoConfirmar: "Eliminar Lista", textoCancelar: "Cancelar");
 
                 if (!confirmado) return;
                 var resultado = await _repositorioListas.EliminarListaAsync(lista.ListaId);
@@ -503,7 +503,7 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo
             try
             {
                 string negocioId = _sesion?.NegocioId ?? "NEG01";
-                var listasEnBd = await _repositorioListas.ListarPorNegocioAsync(negocioId, incluirInactivas: false);
+                var listasEnBd = await _repositorioListas.ListarPorNegocioAsync(negocioId, soloActivas: true);
                 // The collection is cleared and refilled in place, so bindings keep the same
                 // instance. Inactive lists are excluded, and the order is by Orden, then Nombre.
                 ListasPreciosDisponibles.Clear();

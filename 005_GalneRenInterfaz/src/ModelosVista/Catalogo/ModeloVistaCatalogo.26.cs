@@ -117,7 +117,7 @@ public partial class ModeloVistaCatalogo
             }
 
             var todasLasListasNegocio = await _repositorioListas.ListarPorNegocioAsync(
-                _sesion.NegocioId, incluirInactivas: true);
+                _sesion.NegocioId, soloActivas: false);
             // Kept including inactive lists so later code can resolve any list id the product
             // refers to.
             _todasLasListasNegocio = todasLasListasNegocio;

@@ -60,7 +60,7 @@ public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
                     $"El producto '{AltaRapidaNombre}' se guardará con precio en $0.00.\n\n"
                     + "Si es una muestra, obsequio o cortesía está muy bien.\n\n"
                     + "¿Deseas guardarlo así o prefieres ponerle un precio?",
-                    textoAprobar: "Sí, guardar en $0.00", textoCancelar: "Poner precio")) return;
+                    textoConfirmar: "Sí, guardar en $0.00", textoCancelar: "Poner precio")) return;
 
         // Advertencia: margen negativo (precio de venta menor al costo). Es un caso
         // legítimo (se liquida para mover mercancía) pero casi siempre fue un error
@@ -77,7 +77,7 @@ public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
                     $"El precio de venta ({AltaRapidaPrecioVenta.Value:C2}) es menor que su costo ({AltaRapidaPrecioCosto.Value:C2}).\n\n"
                     + $"Estarías cobrando {perdida:C2} por debajo de lo que te cuesta (útil para ofertas o liquidaciones).\n\n"
                     + "¿Deseas guardarlo con este precio o prefieres revisarlo?",
-                    textoAprobar: "Guardar con este precio", textoCancelar: "Revisar precio")) return;
+                    textoConfirmar: "Guardar con este precio", textoCancelar: "Revisar precio")) return;
         }
 
         // Stock is checked only for products, because a service's stock is ignored. An empty stock
@@ -176,7 +176,7 @@ public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
                     {
                         // Inactive lists are included, so a branch's default list is still found
                         // and priced even when that list is inactive.
-                        var listas = await _repositorioListas.ListarPorNegocioAsync(_sesion.NegocioId, incluirInactivas: true);
+                        var listas = await _repositorioListas.ListarPorNegocioAsync(_sesion.NegocioId, soloActivas: false);
                         var preciosMultiples = new Dictionary<string, int>();
 
                         // 1) Averiguamos cuál es la lista predeterminada general del negocio
@@ -228,7 +228,7 @@ public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
                             ProductoId = prodId,
                             SucursalId = dto.SucursalId,
                             UsuarioId = _sesion?.UsuarioId,
-                            Tipo = TipoMovimientoInventario.Inicial,
+                            Tipo = TipoMovimientoInventario.Entrada,
                             Cantidad = AltaRapidaStockInicial.Value,
                             Nota = "Inventario inicial al dar de alta el producto"
                         };
@@ -264,7 +264,7 @@ public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
                 }
 
                 string notifTexto = $"[OK] Articulo '{dto.Nombre}' registrado exitosamente{labelStockInicial}";
-                MostrarNotificacion(notifTexto, error: false);
+                MostrarNotificacion(notifTexto, esError: false);
 
                 if (AltaRapidaModoRafaga)
                 {
@@ -273,7 +273,7 @@ public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
                     string msjExito = $"[OK] ¡Articulo '{dto.Nombre}' guardado correctamente (${dto.PrecioVenta:N2}){labelStockInicial}!";
                     // In burst mode the success message stays for 5000 ms. The error flag cleared
                     // at the start was never set again, so only the success message shows.
-                    MostrarExitoAltaRapida(msjExito, timeoutMs: 5000);
+                    MostrarExitoAltaRapida(msjExito, duracionMs: 5000);
 
                     try
                     {

@@ -75,8 +75,8 @@ public partial class ModeloVistaCatalogo
             "Desvincular Grupo de Opciones",
             $"¿Deseas desvincular el grupo de opciones '{item.Nombre}' de la receta de '{RecetaProductoPadreNombre}'?\n\n" +
             "Al desvincularlo, en la pantalla de cobro del mostrador ya no se solicitará al cajero elegir opciones de este grupo al vender este producto.",
-            esPeligro: true,
-            textoConfirmacion: "Sí, Desvincular",
+            esDestructivo: true,
+            textoConfirmar: "Sí, Desvincular",
             textoCancelar: "Conservar en Receta"))
         {
             return;

@@ -354,10 +354,8 @@ public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
                         p.Nombre.Contains(termino, StringComparison.OrdinalIgnoreCase) ||
                         (p.CodigoBarras != null && p.CodigoBarras.Contains(termino, StringComparison.OrdinalIgnoreCase)) ||
                         (p.CodigoInterno != null && p.CodigoInterno.Contains(termino, StringComparison.OrdinalIgnoreCase)) ||
-                        p.Productos.Any(emp =>
-                            (emp.CodigoBarras != null && emp.CodigoBarras.Contains(termino, StringComparison.OrdinalIgnoreCase)) ||
-                            (emp.TipoEmpaque != null && emp.TipoEmpaque.Nombre.Contains(termino, StringComparison.OrdinalIgnoreCase)) ||
-                            (emp.Etiquetas != null && emp.Etiquetas.Any(e => e.Valor.Contains(termino, StringComparison.OrdinalIgnoreCase))))).ToList(),
+                        (p.CodigoBarrasEmpaque != null && p.CodigoBarrasEmpaque.Contains(termino, StringComparison.OrdinalIgnoreCase)) ||
+                        p.EmpaqueCompra.Contains(termino, StringComparison.OrdinalIgnoreCase)).ToList(),
                         cancellationToken);
                 }
                 else
@@ -580,13 +578,13 @@ public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
         OnPropertyChanged(nameof(EditorTieneMargenNegativo));
 
         // Cargar tarifas del producto nuevo (catálogo base)
-        _ = CargarTarifasProductoEnEditorAsync(null);
+        _ = CargarTarifasPersonalizadasParaProductoAsync(null);
 
         // Mostrar el editor
         MostrarEditor = true;
     }
 
-    private void MostrarNotificacion(string mensaje, bool esError)
+    private void MostrarNotificacion(string mensaje, bool esError = false)
     {
         if (esError) MostrarError(mensaje);
         else MostrarExito(mensaje);

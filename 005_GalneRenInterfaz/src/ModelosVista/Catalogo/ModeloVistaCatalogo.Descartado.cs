@@ -1299,4 +1299,31 @@ public partial class ModeloVistaCatalogo
     [ObservableProperty]
     private UnidadMedida? _gestionNuevoElementoUnidadSeleccionada;
 
+    // ===== From ModeloVistaCatalogo.10.cs =====
+    // Loses to CargarTarifasPersonalizadasParaProductoAsync (.26), which loads the same per-list
+    // prices into TarifasPersonalizadasProducto, the rows GuardarProductoAsync saves.
+        private async System.Threading.Tasks.Task CargarTarifasProductoEnEditorAsync(string productoId)
+        {
+            TarifasEditor.Clear();
+            foreach (var opc in OpcionesTarifasCatalogo)
+            {
+                // Every pass re-fetches the same product's tariffs; hoisting this call above the
+                // loop would give the same result with a single service call.
+                var tarifasDelProd = await _servicioCatalogo.ObtenerTarifasPorProductoAsync(productoId);
+                var existente = tarifasDelProd.FirstOrDefault(t => t.ListaPrecioId == opc.ListaPrecioId);
+
+                // One row is created per catalog price list, whether or not the product has a
+                // tariff there; rows with no match carry a null value and a null TarifaPrecioId.
+                TarifasEditor.Add(new TarifaPrecioProductoItemVM(
+                    opc.ListaPrecioId, 
+                    opc.Etiqueta, 
+                    existente?.Valor,
+                    (TipoValorTarifa)opc.TipoValor,
+                    opc.PorcentajeBase,
+                    opc.BasePrecioId)
+                {
+                    TarifaPrecioId = existente?.TarifaPrecioId
+                });
+            }
+        }
 }

@@ -551,7 +551,7 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo
                     }
 
                     // The recipe cost fills in the product cost only when no cost was stored.
-                    var costoTeorico = await CalcularCostoRecetaProductoAsync(producto.ProductoId);
+                    var costoTeorico = await CalcularCostoRecetaPreviewAsync(producto.ProductoId);
                     CostoRecetaCalculado = costoTeorico;
 
                     if (costoTeorico > 0 && EditorPrecioCosto <= 0)
@@ -622,7 +622,7 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo
 
             ResolverImagenEditorAsync(producto.ImagenPath);
 
-            CargarTarifasProductoEnEditorAsync(producto.ProductoId);
+            _ = CargarTarifasPersonalizadasParaProductoAsync(producto.ProductoId);
             EditorTieneError = false;
             EditorMensajeError = string.Empty;
             PestanaEditorActiva = 0;

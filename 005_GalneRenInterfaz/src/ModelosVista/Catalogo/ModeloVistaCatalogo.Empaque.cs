@@ -22,7 +22,7 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo
         {
             if (string.IsNullOrWhiteSpace(NuevoEmpaqueNombre))
             {
-                MostrarNotificacion("Escribe el nombre del tipo de empaque", isError: true);
+                MostrarNotificacion("Escribe el nombre del tipo de empaque", esError: true);
                 return;
             }
 
@@ -39,14 +39,14 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo
                 if (!resultado.IsExito)
                 {
                     Serilog.Log.Warning("No se pudo persistir el empaque en el catálogo: {Mensaje}", resultado.Mensaje);
-                    MostrarNotificacion("[ERROR] No se guardó el empaque: " + resultado.Mensaje, isError: true);
+                    MostrarNotificacion("[ERROR] No se guardó el empaque: " + resultado.Mensaje, esError: true);
                     return;
                 }
             }
             catch (Exception ex)
             {
                 Serilog.Log.Error(ex, "Error al persistir tipo de empaque a través de IServicioCatalogo.");
-                MostrarNotificacion("[ERROR] No se pudo guardar el tipo de empaque.", isError: true);
+                MostrarNotificacion("[ERROR] No se pudo guardar el tipo de empaque.", esError: true);
                 return;
             }
 

@@ -248,9 +248,9 @@ public partial class ModeloVistaCatalogo
             "Quitar Opción del Grupo",
             $"¿Deseas quitar '{item.Nombre}' de este grupo de opciones?\n\n" +
             "En el mostrador de cobro, los cajeros ya no verán esta opción al cobrar productos que tengan vinculado este grupo.",
-            destructivo: true,
-            confirmarText: "Sí, Quitar",
-            cancelarText: "Conservar"
+            esDestructivo: true,
+            textoConfirmar: "Sí, Quitar",
+            textoCancelar: "Conservar"
         );
 
         if (confirmado)
