@@ -40,7 +40,7 @@ public static class InyeccionDependencias
             return new ConexionBDFirebird(
                 servidor: servidor,
                 puerto: puerto,
-                databaseFile: string.IsNullOrWhiteSpace(rutaBd) ? @"C:\GalneRen\Datos\galneren_server.fdb" : rutaBd,
+                rutaBaseDatos: string.IsNullOrWhiteSpace(rutaBd) ? @"C:\GalneRen\Datos\galneren_server.fdb" : rutaBd,
                 usuario: usuario,
                 contrasena: contrasena,
                 logger: sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<ConexionBDFirebird>>());
@@ -67,7 +67,7 @@ public static class InyeccionDependencias
             return new ConexionBDFirebirdRespaldo(
                 servidor: "localhost",
                 puerto: 3051,
-                databaseFile: rutaContingenciaLocal,
+                rutaBaseDatos: rutaContingenciaLocal,
                 usuario: usuario,
                 contrasena: contrasena,
                 logger: sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<ConexionBDFirebird>>());
@@ -84,9 +84,9 @@ public static class InyeccionDependencias
             string rol = cfg.RolEstandarizado;
             
             return new Datos.Servicios.ServicioEstadoConexion(
-                endpointServidor: !string.IsNullOrWhiteSpace(cfg.ServidorFirebird) ? $"{cfg.ServidorFirebird}:{cfg.PuertoFirebird}" : $"{servidor}:{puerto}",
-                rolMaquina: rol,
-                funcionVerificarConexion: async () =>
+                nombreServidor: !string.IsNullOrWhiteSpace(cfg.ServidorFirebird) ? $"{cfg.ServidorFirebird}:{cfg.PuertoFirebird}" : $"{servidor}:{puerto}",
+                rolEstacion: rol,
+                verificadorConexion: async () =>
                 {
                     // Any failure to open, including timeouts, counts as unreachable. The
                     // connection is disposed at once, so this only probes reachability.
@@ -97,8 +97,8 @@ public static class InyeccionDependencias
                     }
                     catch { return false; }
                 },
-                caId: cfg.TerminalCajaId,
-                motorActivo: TipoMotorBd.Firebird
+                cajaAsignada: cfg.TerminalCajaId,
+                motorRespaldo: TipoMotorBd.Firebird
             );
         });
 

@@ -25,7 +25,7 @@ namespace GalneRen.Datos.Repositorios
         }
 
         /// <summary>
-        /// Returns "servidor_lan" for a LAN client whose connection state is Local, and null for a
+        /// Returns "servidor_lan" for a LAN client whose connection state is EnLinea, and null for a
         /// LAN client in any other state. Otherwise it returns null when a plan service exists and
         /// cloud sync is off or the module is not allowed, and "nube" in every remaining case,
         /// including when no plan service was injected.
@@ -34,7 +34,7 @@ namespace GalneRen.Datos.Repositorios
         {
             if (_servicioEstado != null && _servicioEstado.EsClienteLan)
             {
-                if (_servicioEstado.EstadoActual == EstadoConexionServidor.Local) return "servidor_lan";
+                if (_servicioEstado.EstadoActual == EstadoConexionServidor.EnLinea) return "servidor_lan";
                 return null;
             }
             if (_servicioPlan != null)
@@ -98,7 +98,7 @@ namespace GalneRen.Datos.Repositorios
                 ON p.proveedor_id = prv.proveedor_id
             INNER JOIN config_sucursales s2 
                 ON s2.sucursal_id = @sucursalId AND p.negocio_id = s2.negocio_id
-            LEFT JOIN catalogo_listas_precios_detalles lpd
+            LEFT JOIN catalogo_listas_precios_det lpd
                 ON lpd.producto_id = p.producto_id AND lpd.lista_id = s2.lista_precio_default_id
             LEFT JOIN catalogo_listas_precios lp
                 ON lp.lista_id = s2.lista_precio_default_id
@@ -182,7 +182,7 @@ namespace GalneRen.Datos.Repositorios
                 ON p.proveedor_id = prv.proveedor_id
             INNER JOIN config_sucursales s2 
                 ON s2.sucursal_id = @sucursalId AND p.negocio_id = s2.negocio_id
-            LEFT JOIN catalogo_listas_precios_detalles lpd
+            LEFT JOIN catalogo_listas_precios_det lpd
                 ON lpd.producto_id = p.producto_id AND lpd.lista_id = s2.lista_precio_default_id
             LEFT JOIN catalogo_listas_precios lp
                 ON lp.lista_id = s2.lista_precio_default_id
@@ -610,7 +610,7 @@ namespace GalneRen.Datos.Repositorios
                 NegocioId = m.NegocioId ?? string.Empty,
                 Nombre = m.Nombre ?? string.Empty,
                 Operacion = m.Operacion ?? GalneRen.Nucleo.Dominio.Enumeraciones.SentidoMovimientoInventario.Ninguno.ObtenerDescripcion(),
-                TipoFormal = m.TipoFormal ?? GalneRen.Nucleo.Dominio.Enumeraciones.TipoMovimientoInventario.AjusteManual.ObtenerDescripcion(),
+                TipoFormal = m.TipoFormal ?? GalneRen.Nucleo.Dominio.Enumeraciones.TipoMovimientoInventario.Ajuste.ObtenerDescripcion(),
                 EsSistema = AConvertirInt(m.EsSistema) == 1,
                 Activo = AConvertirInt(m.Activo) == 1,
                 CreadoEn = GalneRen.Nucleo.Utilidades.ManejadorFechasGalneRen.AFechaLocal(m.CreadoEn)

@@ -38,7 +38,7 @@ public class RepositorioServiciosElectronicos : IRepositorioServiciosElectronico
         public string? CredencialesJson { get; set; }
         public int AlertaSaldoMinCentavos { get; set; }
         public int ComisionRecargaCentavos { get; set; }
-        public int TopeMontoComisionRecargaCentavos { get; set; }
+        public int TopeComisionRecargaCentavos { get; set; }
         public int ComisionServicioCentavos { get; set; }
         public int ComisionPinesCentavos { get; set; }
         public int ExigirPinCajero { get; set; }
@@ -125,7 +125,7 @@ public class RepositorioServiciosElectronicos : IRepositorioServiciosElectronico
                 credenciales_json              AS CredencialesJson,
                 alerta_saldo_min_centavos      AS AlertaSaldoMinCentavos,
                 comision_recarga_centavos      AS ComisionRecargaCentavos,
-                tope_comision_recarga_centavos AS TopeMontoComisionRecargaCentavos,
+                tope_comision_recarga_centavos AS TopeComisionRecargaCentavos,
                 comision_servicio_centavos     AS ComisionServicioCentavos,
                 comision_pines_centavos        AS ComisionPinesCentavos,
                 exigir_pin_cajero              AS ExigirPinCajero,
@@ -298,7 +298,7 @@ public class RepositorioServiciosElectronicos : IRepositorioServiciosElectronico
             // can match stored rows.
             string tipoTexto = tipo.Value switch
             {
-                TipoServicioElectronico.Recarga => "recarga_movil",
+                TipoServicioElectronico.RecargaMovil => "recarga_movil",
                 TipoServicioElectronico.PagoServicio => "pago_servicio",
                 TipoServicioElectronico.PinDigital => "pin_digital",
                 _ => "recarga_movil"
@@ -399,7 +399,7 @@ public class RepositorioServiciosElectronicos : IRepositorioServiciosElectronico
                     NegocioId = negocioId,
                     TipoServicio = p.TipoServicio switch
                     {
-                        TipoServicioElectronico.Recarga => "recarga_movil",
+                        TipoServicioElectronico.RecargaMovil => "recarga_movil",
                         TipoServicioElectronico.PagoServicio => "pago_servicio",
                         TipoServicioElectronico.PinDigital => "pin_digital",
                         _ => "recarga_movil"
@@ -521,7 +521,7 @@ public class RepositorioServiciosElectronicos : IRepositorioServiciosElectronico
             transaccion.UsuarioId,
             TipoServicio = transaccion.TipoServicio switch
             {
-                TipoServicioElectronico.Recarga => "recarga_movil",
+                TipoServicioElectronico.RecargaMovil => "recarga_movil",
                 TipoServicioElectronico.PagoServicio => "pago_servicio",
                 TipoServicioElectronico.PinDigital => "pin_digital",
                 _ => "recarga_movil"
@@ -914,7 +914,7 @@ public class RepositorioServiciosElectronicos : IRepositorioServiciosElectronico
             CredencialesJson = row.CredencialesJson ?? "{}",
             AlertaSaldoMinCentavos = row.AlertaSaldoMinCentavos,
             ComisionRecargaCentavos = row.ComisionRecargaCentavos,
-            TopeMontoComisionRecargaCentavos = row.TopeMontoComisionRecargaCentavos,
+            TopeMontoComisionRecargaCentavos = row.TopeComisionRecargaCentavos,
             ComisionServicioCentavos = row.ComisionServicioCentavos,
             ComisionPinesCentavos = row.ComisionPinesCentavos,
             ExigirPinCajero = row.ExigirPinCajero == 1,
@@ -937,7 +937,7 @@ public class RepositorioServiciosElectronicos : IRepositorioServiciosElectronico
             {
                 "pago_servicio" => TipoServicioElectronico.PagoServicio,
                 "pin_digital" => TipoServicioElectronico.PinDigital,
-                _ => TipoServicioElectronico.Recarga
+                _ => TipoServicioElectronico.RecargaMovil
             },
             ModalidadRecarga = row.ModalidadRecargaTexto switch
             {
@@ -974,7 +974,7 @@ public class RepositorioServiciosElectronicos : IRepositorioServiciosElectronico
             {
                 "pago_servicio" => TipoServicioElectronico.PagoServicio,
                 "pin_digital" => TipoServicioElectronico.PinDigital,
-                _ => TipoServicioElectronico.Recarga
+                _ => TipoServicioElectronico.RecargaMovil
             },
             Operador = row.Operador ?? string.Empty,
             SkuProveedor = row.SkuProveedor ?? string.Empty,
