@@ -4,14 +4,16 @@ using GalneRen.Interfaz.ModelosVista.Catalogo;
 namespace GalneRen.Interfaz.Vistas.Catalogo;
 
 /// <summary>
-/// Pantalla del catálogo de productos (etiqueta "catalogo" de la ventana principal). Los modales
-/// del catálogo viven dentro de esta vista y se muestran con las banderas del modelo de vista.
+/// Pantalla del catálogo de productos; el modelo se inyecta y es el contexto de enlace.
 /// </summary>
 public partial class VistaCatalogo : UserControl
 {
+    private readonly ModeloVistaCatalogo _viewModel;
+
     public VistaCatalogo(ModeloVistaCatalogo viewModel)
     {
         InitializeComponent();
-        DataContext = viewModel;
+        _viewModel = viewModel;
+        DataContext = _viewModel;
     }
 }
