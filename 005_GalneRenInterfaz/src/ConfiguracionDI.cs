@@ -39,7 +39,7 @@ public static class ConfiguracionDI
         // A singleton that takes a transient dependency holds that one instance for the life of
         // the app, so a model listed above stays captured if a screen model requests it.
         // pendiente (área Cobro): servicios.AddSingleton<ModelosVista.Cobro.ModeloVistaCobro>();
-        // pendiente (área Catalogo): servicios.AddSingleton<ModelosVista.Catalogo.ModeloVistaCatalogo>();
+        servicios.AddSingleton<ModelosVista.Catalogo.ModeloVistaCatalogo>();
         // pendiente (área Compras): servicios.AddSingleton<ModelosVista.Compras.ModeloVistaCompras>();
         // pendiente (área Inventario): servicios.AddSingleton<ModelosVista.Inventario.ModeloVistaInventario>();
         // pendiente (área Clientes): servicios.AddSingleton<ModelosVista.Clientes.ModeloVistaClientes>();
@@ -79,7 +79,7 @@ public static class ConfiguracionDI
         // singleton screens below.
         servicios.AddSingleton<VentanaPrincipal>();
         // pendiente (área Cobro): servicios.AddSingleton<Vistas.Cobro.VistaCobro>();
-        // pendiente (área Catalogo): servicios.AddSingleton<Vistas.Catalogo.VistaCatalogo>();
+        servicios.AddSingleton<Vistas.Catalogo.VistaCatalogo>();
         // pendiente (área Compras): servicios.AddSingleton<Vistas.Compras.VistaCompras>();
         // pendiente (área Inventario): servicios.AddSingleton<Vistas.Inventario.VistaInventario>();
         // pendiente (área Auditoria): servicios.AddSingleton<Vistas.Auditoria.VistaAuditoria>();
