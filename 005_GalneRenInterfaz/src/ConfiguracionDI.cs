@@ -85,7 +85,7 @@ public static class ConfiguracionDI
         // pendiente (área Auditoria): servicios.AddSingleton<Vistas.Auditoria.VistaAuditoria>();
         // pendiente (área Traspasos): servicios.AddSingleton<Vistas.Traspasos.VistaTraspasos>();
         // pendiente (área Clientes): servicios.AddSingleton<Vistas.Clientes.VistaClientes>();
-        // pendiente (área Promociones): servicios.AddSingleton<Vistas.Promociones.VistaPromociones>();
+        servicios.AddSingleton<Vistas.Promociones.VistaPromociones>();
         // pendiente (área Reportes): servicios.AddSingleton<Vistas.Reportes.VistaReportes>();
         // pendiente (área Caja): servicios.AddSingleton<Vistas.Caja.VistaCorteCaja>();
         // pendiente (área Configuracion): servicios.AddSingleton<Vistas.Configuracion.VistaConfiguracion>();
