@@ -72,13 +72,13 @@ namespace GalneRen.Datos.Repositorios
             {
                 await conexion.ExecuteAsync(
                     "UPDATE config_preferencias SET valor = @valor, actualizado_en = CURRENT_TIMESTAMP WHERE negocio_id = @negocioId AND clave = @clave;",
-                    new { negocioId, clave, valor });
+                    new { negocioId, clave, valor = new DbString { Value = valor, Length = valor.Length } });
             }
             else
             {
                 await conexion.ExecuteAsync(
                     "INSERT INTO config_preferencias (negocio_id, clave, valor) VALUES (@negocioId, @clave, @valor);",
-                    new { negocioId, clave, valor });
+                    new { negocioId, clave, valor = new DbString { Value = valor, Length = valor.Length } });
             }
         }
 
@@ -119,14 +119,14 @@ namespace GalneRen.Datos.Repositorios
                             SET valor = @valor,
                                 actualizado_en = CURRENT_TIMESTAMP
                             WHERE negocio_id = @negocioId AND clave = @clave;",
-                        new { negocioId, clave, valor }, transaccion);
+                        new { negocioId, clave, valor = new DbString { Value = valor, Length = valor.Length } }, transaccion);
                 }
                 else
                 {
                     await conexion.ExecuteAsync(@"
                             INSERT INTO config_preferencias (negocio_id, clave, valor)
                             VALUES (@negocioId, @clave, @valor);",
-                        new { negocioId, clave, valor }, transaccion);
+                        new { negocioId, clave, valor = new DbString { Value = valor, Length = valor.Length } }, transaccion);
                 }
             }
 
