@@ -1,5 +1,7 @@
 using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.DTOs;
+using GalneRen.Nucleo.Dominio.Entidades;
+using GalneRen.Nucleo.Resultados;
 
 namespace GalneRen.Pruebas.Comun;
 
@@ -16,5 +18,46 @@ public static class PasosOrganizacion
         var entrada = await p.Obtener<IServicioAuth>().IniciarSesionConPasswordAsync(datos.UsernameAdmin, datos.PasswordAdmin, caja.CajaId);
         Assert.True(entrada.IsExito, entrada.Mensaje);
         return entrada.Datos!;
+    }
+
+    /// <summary>Un colaborador nuevo, como lo da de alta Organización → Usuarios.</summary>
+    public static async Task<Usuario> CrearUsuarioAsync(ProgramaPrueba p, string username, string rol, params string[] sucursales)
+    {
+        var negocioId = p.Obtener<IAppSesion>().NegocioId;
+        var usuario = new Usuario
+        {
+            NegocioId = negocioId,
+            SucursalesIds = sucursales.Length > 0 ? sucursales.ToList() : [p.Obtener<IAppSesion>().SucursalId],
+            Nombre = username,
+            Username = username,
+            PasswordHash = BCrypt.Net.BCrypt.HashPassword(Contrasena, 10),
+            Rol = rol,
+            RolId = (await p.Obtener<IRepositorioRol>().ObtenerRolPorClaveAsync(rol, negocioId))?.RolId
+        };
+        await p.Obtener<IRepositorioUsuario>().GuardarUsuarioAsync(usuario);
+        return usuario;
+    }
+
+    public const string Contrasena = "Clave123!";
+
+    /// <summary>Entrada con contraseña en la caja de la sesión actual.</summary>
+    public static async Task<ResultadoOperacion<DtoUsuarioSesion>> EntrarAsync(ProgramaPrueba p, string username, string? contrasena = null) =>
+        await p.Obtener<IServicioAuth>().IniciarSesionConPasswordAsync(username, contrasena ?? Contrasena, p.Obtener<IAppSesion>().CajaId);
+
+    /// <summary>Un producto nuevo del catálogo, con su precio en la sucursal de la sesión.</summary>
+    public static async Task<string> CrearProductoAsync(ProgramaPrueba p, string nombre, decimal precio, string? categoriaId = null)
+    {
+        var catalogo = p.Obtener<IServicioCatalogo>();
+        categoriaId ??= (await catalogo.ListarCategoriasAsync()).Datos!.First().CategoriaId;
+        var r = await catalogo.GuardarProductoAsync(new DtoGuardarProducto
+        {
+            Nombre = nombre,
+            CategoriaId = categoriaId,
+            CodigoBarras = Random.Shared.NextInt64(750_000_000_000, 759_999_999_999).ToString(),
+            PrecioCosto = precio / 2,
+            PrecioVenta = precio
+        });
+        Assert.True(r.IsExito, r.Mensaje);
+        return r.Datos!;
     }
 }

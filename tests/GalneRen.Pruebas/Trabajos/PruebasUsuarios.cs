@@ -1,0 +1,53 @@
+using GalneRen.Nucleo.Contratos;
+using GalneRen.Nucleo.Dominio.Entidades;
+using GalneRen.Nucleo.Dominio.Enumeraciones;
+using GalneRen.Pruebas.Comun;
+
+namespace GalneRen.Pruebas.Trabajos;
+
+public class PruebasUsuarios
+{
+    [Fact]
+    public async Task UnColaboradorCambiaDeRolYSucursalesEntraConSuHuellaYDesactivadoYaNoEntra()
+    {
+        ProgramaPrueba.Configurar();
+        await using var p = await ProgramaPrueba.IniciarAsync();
+        var sesion = await PasosOrganizacion.ActivarYEntrarAsync(p);
+        var usuarios = p.Obtener<IRepositorioUsuario>();
+        var norte = (await p.Obtener<IRepositorioNegocio>().CrearYAprovisionarSucursalAsync(
+            new Sucursal { NegocioId = sesion.NegocioId, Nombre = "Norte", Prefijo = "NOR" }, null, crearCajaInicial: false)).Datos!;
+        var ana = await PasosOrganizacion.CrearUsuarioAsync(p, "ana", "cajero");
+
+        ana.Rol = "inventarista";
+        ana.RolId = (await p.Obtener<IRepositorioRol>().ObtenerRolPorClaveAsync("inventarista", sesion.NegocioId)).RolId;
+        ana.SucursalesIds = [norte, sesion.SucursalId];
+        Assert.True(await usuarios.ActualizarUsuarioAsync(ana));
+        var leida = await usuarios.ObtenerPorIdAsync(ana.UsuarioId);
+        Assert.Equal(("inventarista", ana.RolId), (leida.Rol, leida.RolId));
+        Assert.Equal(new[] { norte, sesion.SucursalId }.Order(), leida.SucursalesIds.Order());
+
+        // Fingerprint enrolment through the simulator reader (GALNEREN_BIOMETRIA_SIMULADOR=1), four samples.
+        IServicioBiometria biometria;
+        var anterior = Environment.GetEnvironmentVariable("GALNEREN_BIOMETRIA_SIMULADOR");
+        Environment.SetEnvironmentVariable("GALNEREN_BIOMETRIA_SIMULADOR", "1");
+        try { biometria = p.Obtener<IServicioBiometria>(); }
+        finally { Environment.SetEnvironmentVariable("GALNEREN_BIOMETRIA_SIMULADOR", anterior); }
+        var muestras = new List<byte[]>();
+        for (var paso = 1; paso <= 4; paso++)
+            muestras.Add((await biometria.CapturarMuestraEnrolamientoAsync(paso)).Datos!.BytesMuestra);
+        var enrolada = await biometria.GuardarHuellaEnroladaAsync(sesion.NegocioId, ana.UsuarioId, DedoMano.IndiceDerecho, muestras);
+        Assert.True(enrolada.IsExito, enrolada.Mensaje);
+        Assert.Equal(DedoMano.IndiceDerecho, Assert.Single((await biometria.ListarHuellasUsuarioAsync(ana.UsuarioId)).Datos!).Dedo);
+
+        var porHuella = await biometria.IniciarSesionConHuellaAsync(muestras[0], sesion.CajaId);
+        Assert.True(porHuella.IsExito, porHuella.Mensaje);
+        Assert.Equal((ana.UsuarioId, RolUsuario.Inventarista), (porHuella.Datos!.UsuarioId, p.Obtener<IAppSesion>().Rol));
+
+        // Deactivated as Organización's switch does: neither the finger nor the password lets her in.
+        leida.Activo = false;
+        Assert.True(await usuarios.ActualizarUsuarioAsync(leida));
+        Assert.False((await biometria.IniciarSesionConHuellaAsync(muestras[0], sesion.CajaId)).IsExito);
+        Assert.False((await PasosOrganizacion.EntrarAsync(p, "ana")).IsExito);
+        Assert.DoesNotContain(await usuarios.ListarUsuariosActivosAsync(sesion.NegocioId), u => u.UsuarioId == ana.UsuarioId);
+    }
+}
