@@ -63,9 +63,9 @@ public partial class ServicioCatalogo : IServicioCatalogo
             return Array.Empty<Impuesto>();
 
         var todos = await _repositorioImpuesto.ListarPorNegocioAsync(idNegocio);
-        // Taxes flagged as deleted are filtered out in memory; an empty list is returned rather
+        // Deleted and deactivated taxes are filtered out in memory; an empty list is returned rather
         // than a failure when there is no repository or no business in context.
-        return todos.Where(i => i.EliminadoEn == null).ToList();
+        return todos.Where(i => i.EliminadoEn == null && i.Activo).ToList();
     }
 
     public async Task<IReadOnlyList<TipoEmpaque>> ListarTiposEmpaqueAsync()
