@@ -27,8 +27,8 @@ public class ServicioAtajosCobro : IServicioAtajosCobro
             // Inicialización perezosa de los atajos predeterminados.
             await _repositorio.SembrarPredeterminadosSiNoExistenAsync(negocioId);
 
-            var atajosPOS = await _repositorio.ListarPorContextoAsync(negocioId, "POS_GLOBAL");
-            var atajosModal = await _repositorio.ListarPorContextoAsync(negocioId, "POS_MODAL_COBRO");
+            var atajosPOS = await _repositorio.ListarPorContextoAsync(negocioId, ContextoAtajo.PosPrincipal);
+            var atajosModal = await _repositorio.ListarPorContextoAsync(negocioId, ContextoAtajo.ModalCobro);
 
             // Both contexts are merged into one list so a single configuration object holds the
             // sales screen and payment dialog keys.
@@ -85,25 +85,25 @@ public class ServicioAtajosCobro : IServicioAtajosCobro
 
             var atajosAValidar = new[]
             {
-                // POS_GLOBAL — un caso por cada acción, con su nombre actual.
-                ("POS_GLOBAL", "Cobrar", config.Cobrar),
-                ("POS_GLOBAL", "Buscar Artículo", config.BuscarArticulo),
-                ("POS_GLOBAL", "Artículo Común", config.ArticuloComun),
-                ("POS_GLOBAL", "Historial de Tickets", config.HistorialTickets),
-                ("POS_GLOBAL", "En Espera", config.EnEspera),
-                ("POS_GLOBAL", "Entrada de Efectivo", config.EntradaEfectivo),
-                ("POS_GLOBAL", "Salida por Gasto", config.SalidaGasto),
-                ("POS_GLOBAL", "Báscula", config.Bascula),
-                ("POS_GLOBAL", "Verificador de Precios", config.VerificadorPrecios),
-                ("POS_GLOBAL", "Cancelar Ticket", config.CancelarTicket),
-                ("POS_GLOBAL", "Bloquear Terminal", config.Bloquear),
-                ("POS_GLOBAL", "Devolver Envases", config.DevolucionEnvases),
-                ("POS_GLOBAL", "Devolver Venta", config.DevolucionVenta),
+                // pos_principal — un caso por cada acción, con su clave de acción.
+                (ContextoAtajo.PosPrincipal, "cobrar", config.Cobrar),
+                (ContextoAtajo.PosPrincipal, "buscar", config.BuscarArticulo),
+                (ContextoAtajo.PosPrincipal, "articulo_comun", config.ArticuloComun),
+                (ContextoAtajo.PosPrincipal, "historial_tickets", config.HistorialTickets),
+                (ContextoAtajo.PosPrincipal, "en_espera", config.EnEspera),
+                (ContextoAtajo.PosPrincipal, "entrada_efectivo", config.EntradaEfectivo),
+                (ContextoAtajo.PosPrincipal, "salida_gasto", config.SalidaGasto),
+                (ContextoAtajo.PosPrincipal, "bascula", config.Bascula),
+                (ContextoAtajo.PosPrincipal, "verificador_precios", config.VerificadorPrecios),
+                (ContextoAtajo.PosPrincipal, "cancelar_ticket", config.CancelarTicket),
+                (ContextoAtajo.PosPrincipal, "bloquear", config.Bloquear),
+                (ContextoAtajo.PosPrincipal, "devolucion_envases", config.DevolucionEnvases),
+                (ContextoAtajo.PosPrincipal, "devolucion_venta", config.DevolucionVenta),
 
-                // Modal Cobrar (POS_MODAL_COBRO).
-                ("POS_MODAL_COBRO", "Tarjeta", config.ModalTarjeta),
-                ("POS_MODAL_COBRO", "A Crédito", config.ModalCredito),
-                ("POS_MODAL_COBRO", "Confirmar Venta", config.ModalConfirmar)
+                // Modal Cobrar (modal_cobro).
+                (ContextoAtajo.ModalCobro, "modal_tarjeta", config.ModalTarjeta),
+                (ContextoAtajo.ModalCobro, "modal_credito", config.ModalCredito),
+                (ContextoAtajo.ModalCobro, "modal_confirmar", config.ModalConfirmar)
             };
 
             // Each shortcut is checked and then written before the next one is looked at. A
@@ -137,8 +137,8 @@ public class ServicioAtajosCobro : IServicioAtajosCobro
 
             // Each context is reset by its own call, so the sales screen is reset before the
             // payment dialog.
-            await _repositorio.RestablecerPredeterminadosAsync(negocioId, "POS_GLOBAL");
-            await _repositorio.RestablecerPredeterminadosAsync(negocioId, "POS_MODAL_COBRO");
+            await _repositorio.RestablecerPredeterminadosAsync(negocioId, ContextoAtajo.PosPrincipal);
+            await _repositorio.RestablecerPredeterminadosAsync(negocioId, ContextoAtajo.ModalCobro);
 
             // The defaults are built in memory and not read back from the repository.
             return ResultadoOperacion<ConfiguracionAtajosCobro>.Exito(
@@ -156,7 +156,7 @@ public class ServicioAtajosCobro : IServicioAtajosCobro
         if (string.IsNullOrWhiteSpace(negocioId))
             return Array.Empty<string>();
 
-        var pos = await _repositorio.ListarPorContextoAsync(negocioId, "POS_GLOBAL");
+        var pos = await _repositorio.ListarPorContextoAsync(negocioId, ContextoAtajo.PosPrincipal);
         // Only sales screen keys are listed; payment dialog keys and blank keys are not returned.
         return pos.Select(c => c.Tecla).Where(t => !string.IsNullOrWhiteSpace(t));
     }
