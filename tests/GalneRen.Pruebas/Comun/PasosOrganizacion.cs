@@ -1,6 +1,7 @@
 using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
+using GalneRen.Nucleo.Dominio.Enumeraciones;
 using GalneRen.Nucleo.Resultados;
 
 namespace GalneRen.Pruebas.Comun;
@@ -59,5 +60,31 @@ public static class PasosOrganizacion
         });
         Assert.True(r.IsExito, r.Mensaje);
         return r.Datos!;
+    }
+
+    /// <summary>Una venta cobrada de un solo pago, como la arma la pantalla de cobro, con existencia previa.</summary>
+    public static async Task<DtoTicketCobrado> VenderAsync(ProgramaPrueba p, string productoId, decimal cantidad, string claveFormaPago)
+    {
+        var producto = (await p.Obtener<IServicioCatalogo>().ObtenerProductoPorIdAsync(productoId)).Datos!;
+        var conteo = await p.Obtener<IServicioInventario>().RegistrarAjusteAsync(new DtoAjusteStock
+        {
+            ProductoId = productoId, Cantidad = producto.StockActual + cantidad, EsConteoFisico = true, Nota = "Conteo"
+        });
+        Assert.True(conteo.IsExito, conteo.Mensaje);
+        var partida = new DtoItemTicket
+        {
+            ProductoId = producto.ProductoId, CategoriaId = producto.CategoriaId, Nombre = producto.Nombre, CodigoBarras = producto.CodigoBarras,
+            Cantidad = cantidad, PrecioMenudeo = producto.PrecioVenta, PrecioUnitario = producto.PrecioVenta,
+            PoliticaStock = producto.PoliticaStock, StockDisponible = producto.StockActual + cantidad, CostoUnitario = producto.PrecioCosto
+        };
+        var total = partida.Importe;
+        var venta = await p.Obtener<IServicioVenta>().ProcesarVentaAsync(new DtoCobroVenta
+        {
+            Items = [partida], Subtotal = total, Total = total,
+            FormaPagoPrincipal = claveFormaPago == "efectivo" ? FormaPago.Efectivo : FormaPago.Tarjeta,
+            ClaveFormaPago = claveFormaPago, PermiteCambio = claveFormaPago == "efectivo", MontoRecibido = total
+        });
+        Assert.True(venta.IsExito, venta.Mensaje + " " + venta.DetalleTecnico);
+        return venta.Datos!;
     }
 }
