@@ -8,11 +8,9 @@ using CommunityToolkit.Mvvm.Input;
 using GalneRen.Interfaz.ModelosVista.Cobro;
 using GalneRen.Interfaz.ModelosVista.Comun;
 using GalneRen.Nucleo.Contratos;
-using GalneRen.Nucleo.Contratos.Repositorios.Catalogo;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Resultados;
-using GalneRen.Nucleo.ValueObjects;
 
 namespace GalneRen.Interfaz.ModelosVista.Catalogo;
 
@@ -119,7 +117,7 @@ public partial class ModeloVistaCatalogo
             }
 
             var todasLasListasNegocio = await _repositorioListas.ListarPorNegocioAsync(
-                _sesion.NegocioId, incluirInactivas: true);
+                _sesion.NegocioId, soloActivas: false);
             // Kept including inactive lists so later code can resolve any list id the product
             // refers to.
             _todasLasListasNegocio = todasLasListasNegocio;
