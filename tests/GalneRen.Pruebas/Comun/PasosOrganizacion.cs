@@ -62,20 +62,24 @@ public static class PasosOrganizacion
         return r.Datos!;
     }
 
-    /// <summary>Una venta cobrada de un solo pago, como la arma la pantalla de cobro, con existencia previa.</summary>
+    /// <summary>Una venta cobrada de un solo pago, como la arma la pantalla de cobro; sin existencia suficiente, antes un conteo físico.</summary>
     public static async Task<DtoTicketCobrado> VenderAsync(ProgramaPrueba p, string productoId, decimal cantidad, string claveFormaPago)
     {
         var producto = (await p.Obtener<IServicioCatalogo>().ObtenerProductoPorIdAsync(productoId)).Datos!;
-        var conteo = await p.Obtener<IServicioInventario>().RegistrarAjusteAsync(new DtoAjusteStock
+        if (producto.StockActual < cantidad)
         {
-            ProductoId = productoId, Cantidad = producto.StockActual + cantidad, EsConteoFisico = true, Nota = "Conteo"
-        });
-        Assert.True(conteo.IsExito, conteo.Mensaje);
+            var conteo = await p.Obtener<IServicioInventario>().RegistrarAjusteAsync(new DtoAjusteStock
+            {
+                ProductoId = productoId, Cantidad = cantidad, EsConteoFisico = true, Nota = "Conteo"
+            });
+            Assert.True(conteo.IsExito, conteo.Mensaje);
+            producto = (await p.Obtener<IServicioCatalogo>().ObtenerProductoPorIdAsync(productoId)).Datos!;
+        }
         var partida = new DtoItemTicket
         {
             ProductoId = producto.ProductoId, CategoriaId = producto.CategoriaId, Nombre = producto.Nombre, CodigoBarras = producto.CodigoBarras,
             Cantidad = cantidad, PrecioMenudeo = producto.PrecioVenta, PrecioUnitario = producto.PrecioVenta,
-            PoliticaStock = producto.PoliticaStock, StockDisponible = producto.StockActual + cantidad, CostoUnitario = producto.PrecioCosto
+            PoliticaStock = producto.PoliticaStock, StockDisponible = producto.StockActual, CostoUnitario = producto.PrecioCosto
         };
         var total = partida.Importe;
         var venta = await p.Obtener<IServicioVenta>().ProcesarVentaAsync(new DtoCobroVenta
