@@ -26,9 +26,8 @@ public class PruebasActualizaciones
         var version = $"{Version.Parse(actualizacion.ObtenerVersionActual()).Major + 1}.0.0";
         servidor.Publicar(version, archivo, instalador, "Mejoras");
 
-        var servicio = Assert.IsType<ServicioActualizacion>(actualizacion);
-        Assert.Equal(ServicioActualizacion.UrlActualizacionesPredeterminada, await servicio.ObtenerUrlManifiestoConfiguradaAsync());
-        Assert.True((await servicio.GuardarUrlManifiestoAsync(servidor.UrlManifiesto)).IsExito);
+        Assert.Equal(ServicioActualizacion.UrlActualizacionesPredeterminada, await actualizacion.ObtenerUrlManifiestoConfiguradaAsync());
+        Assert.True((await actualizacion.GuardarUrlManifiestoAsync(servidor.UrlManifiesto)).IsExito);
 
         var consulta = await actualizacion.VerificarActualizacionAsync();
         Assert.True(consulta.IsExito, consulta.Mensaje);

@@ -40,7 +40,13 @@ public class PruebasSucursales
         Assert.False(rechazo.IsExito);
         Assert.Equal("OPERACION_NO_PERMITIDA", rechazo.CodigoError);
 
-        var corte = await p.Obtener<IServicioCaja>().RealizarCorteAsync(new DtoRealizarCorte { TurnoId = turno.Datos!, EfectivoDeclarado = 500m, AutorizadoPorUsuarioId = sesion.UsuarioId });
+        // The Z cut closes it, authorised by a manager's credentials as the cut's dialog asks.
+        await PasosOrganizacion.CrearUsuarioAsync(p, "gerente", "admin");
+        var supervisor = (await p.Obtener<IServicioAuth>().ValidarCredencialesAsync("gerente", PasosOrganizacion.Contrasena)).Datos!;
+        var corte = await p.Obtener<IServicioCaja>().RealizarCorteAsync(new DtoRealizarCorte
+        {
+            TurnoId = turno.Datos!, EfectivoDeclarado = 500m, AutorizadoPorUsuarioId = supervisor.UsuarioId
+        });
         Assert.True(corte.IsExito, corte.Mensaje);
         Assert.True((await negocios.DesactivarSucursalAsync(norte)).IsExito);
         Assert.DoesNotContain(await negocios.ListarSucursalesAsync(sesion.NegocioId), s => s.SucursalId == norte);
