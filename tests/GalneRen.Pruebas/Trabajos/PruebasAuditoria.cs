@@ -13,10 +13,10 @@ public class PruebasAuditoria
         ProgramaPrueba.Configurar();
         await using var p = await ProgramaPrueba.IniciarAsync();
         var admin = await PasosOrganizacion.ActivarYEntrarAsync(p);
-        var ana = await PasosOrganizacion.CrearUsuarioAsync(p, "ana", "cajero");
+        var ana = await PruebasUsuarios.CrearUsuarioAsync(p, "ana", "cajero");
         // Events the program itself writes: a failed and a good login, and a supervisor check.
-        Assert.False((await PasosOrganizacion.EntrarAsync(p, "ana", "equivocada")).IsExito);
-        Assert.True((await PasosOrganizacion.EntrarAsync(p, "ana")).IsExito);
+        Assert.False((await PruebasUsuarios.EntrarAsync(p, "ana", "equivocada")).IsExito);
+        Assert.True((await PruebasUsuarios.EntrarAsync(p, "ana")).IsExito);
         Assert.True((await p.Obtener<IServicioAuth>().ValidarPinAsync(ProgramaPrueba.DatosActivacion().PinAdmin, "caja.retiro_autorizado")).IsExito);
         var auditoria = p.Obtener<IRepositorioAuditoria>();
         async Task<IReadOnlyList<DtoEventoAuditoriaSeguridad>> Eventos(DtoFiltroAuditoriaSeguridad f) =>

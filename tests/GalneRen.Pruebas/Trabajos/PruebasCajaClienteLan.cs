@@ -17,7 +17,7 @@ public class PruebasCajaClienteLan
         var rutaCentral = ProgramaPrueba.Configurar("servidor");
         await using var servidor = await ProgramaPrueba.IniciarAsync();
         var sesion = await PasosOrganizacion.ActivarYEntrarAsync(servidor);
-        var arroz = await PasosOrganizacion.CrearProductoAsync(servidor, "Arroz 1 kg", 30m);
+        var arroz = await PruebasReportes.CrearProductoAsync(servidor, "Arroz 1 kg", 30m);
         Assert.True((await servidor.Obtener<IServicioInventario>().RegistrarAjusteAsync(new DtoAjusteStock
         {
             ProductoId = arroz, Cantidad = 10m, EsConteoFisico = true, Nota = "Inicial"
@@ -40,12 +40,12 @@ public class PruebasCajaClienteLan
         reconfigurable.Reconfigurar(BaseDatosPrueba.Servidor, PuertoCerrado(), rutaCentral, BaseDatosPrueba.Usuario, BaseDatosPrueba.Contrasena);
         Assert.False(await monitor.EjecutarVerificacionAsync());
         Assert.Equal(EstadoConexionServidor.Desconectado, estado.EstadoActual);
-        var venta = await PasosOrganizacion.VenderAsync(caja, arroz, 4, "efectivo");
+        var venta = await PruebasReportes.VenderAsync(caja, arroz, 4, "efectivo");
         Assert.Contains(await lan.ObtenerTransaccionesPendientesAsync(), t => t.EntidadId == venta.TicketId);
         Assert.Null(await servidor.Obtener<IRepositorioVenta>().ObtenerPorIdAsync(venta.TicketId));
 
         // Meanwhile the server's catalogue grows; when it answers again the monitor pushes and pulls.
-        var frijol = await PasosOrganizacion.CrearProductoAsync(servidor, "Frijol 1 kg", 35m);
+        var frijol = await PruebasReportes.CrearProductoAsync(servidor, "Frijol 1 kg", 35m);
         reconfigurable.Reconfigurar(BaseDatosPrueba.Servidor, BaseDatosPrueba.Puerto, rutaCentral, BaseDatosPrueba.Usuario, BaseDatosPrueba.Contrasena);
         Assert.True(await monitor.EjecutarVerificacionAsync());
 

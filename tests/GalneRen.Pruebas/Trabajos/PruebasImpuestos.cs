@@ -31,7 +31,7 @@ public class PruebasImpuestos
         Assert.Equal(frontera.ImpuestoId, (await impuestos.ObtenerPredeterminadoAsync(sesion.NegocioId))!.ImpuestoId);
 
         // A product saved without a tax takes the default one.
-        var productoId = await PasosOrganizacion.CrearProductoAsync(p, "Agua 1 l", 12m);
+        var productoId = await PruebasReportes.CrearProductoAsync(p, "Agua 1 l", 12m);
         Assert.Equal(frontera.ImpuestoId, (await catalogo.ObtenerProductoPorIdAsync(productoId)).Datos!.ImpuestoVentaId);
         var uso = await impuestos.ObtenerResumenUsoAsync(frontera.ImpuestoId);
         Assert.Equal((1, 1), (uso.TotalProductos, uso.EnVenta));

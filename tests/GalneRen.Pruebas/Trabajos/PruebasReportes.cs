@@ -1,12 +1,60 @@
 using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Enumeraciones;
+using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Pruebas.Comun;
 
 namespace GalneRen.Pruebas.Trabajos;
 
 public class PruebasReportes
 {
+    /// <summary>Un producto nuevo del catálogo, con su precio en la sucursal de la sesión.</summary>
+    internal static async Task<string> CrearProductoAsync(ProgramaPrueba p, string nombre, decimal precio, string? categoriaId = null)
+    {
+        var catalogo = p.Obtener<IServicioCatalogo>();
+        categoriaId ??= (await catalogo.ListarCategoriasAsync()).Datos!.First().CategoriaId;
+        var r = await catalogo.GuardarProductoAsync(new DtoGuardarProducto
+        {
+            Nombre = nombre,
+            CategoriaId = categoriaId,
+            CodigoBarras = Random.Shared.NextInt64(750_000_000_000, 759_999_999_999).ToString(),
+            PrecioCosto = precio / 2,
+            PrecioVenta = precio
+        });
+        Assert.True(r.IsExito, r.Mensaje);
+        return r.Datos!;
+    }
+
+    /// <summary>Una venta cobrada de un solo pago, como la arma la pantalla de cobro; sin existencia suficiente, antes un conteo físico.</summary>
+    internal static async Task<DtoTicketCobrado> VenderAsync(ProgramaPrueba p, string productoId, decimal cantidad, string claveFormaPago)
+    {
+        var producto = (await p.Obtener<IServicioCatalogo>().ObtenerProductoPorIdAsync(productoId)).Datos!;
+        if (producto.StockActual < cantidad)
+        {
+            var conteo = await p.Obtener<IServicioInventario>().RegistrarAjusteAsync(new DtoAjusteStock
+            {
+                ProductoId = productoId, Cantidad = cantidad, EsConteoFisico = true, Nota = "Conteo"
+            });
+            Assert.True(conteo.IsExito, conteo.Mensaje);
+            producto = (await p.Obtener<IServicioCatalogo>().ObtenerProductoPorIdAsync(productoId)).Datos!;
+        }
+        var partida = new DtoItemTicket
+        {
+            ProductoId = producto.ProductoId, CategoriaId = producto.CategoriaId, Nombre = producto.Nombre, CodigoBarras = producto.CodigoBarras,
+            Cantidad = cantidad, PrecioMenudeo = producto.PrecioVenta, PrecioUnitario = producto.PrecioVenta,
+            PoliticaStock = producto.PoliticaStock, StockDisponible = producto.StockActual, CostoUnitario = producto.PrecioCosto
+        };
+        var total = partida.Importe;
+        var venta = await p.Obtener<IServicioVenta>().ProcesarVentaAsync(new DtoCobroVenta
+        {
+            Items = [partida], Subtotal = total, Total = total,
+            FormaPagoPrincipal = claveFormaPago == "efectivo" ? FormaPago.Efectivo : FormaPago.Tarjeta,
+            ClaveFormaPago = claveFormaPago, PermiteCambio = claveFormaPago == "efectivo", MontoRecibido = total
+        });
+        Assert.True(venta.IsExito, venta.Mensaje + " " + venta.DetalleTecnico);
+        return venta.Datos!;
+    }
+
     [Fact]
     public async Task LosReportesResumenLasVentasHechasYSeExportanACsv()
     {
@@ -15,10 +63,10 @@ public class PruebasReportes
         var sesion = await PasosOrganizacion.ActivarYEntrarAsync(p);
         Assert.True((await p.Obtener<IServicioCaja>().AbrirTurnoAsync(new DtoAperturaTurno { FondoInicial = 200m })).IsExito);
         var categorias = (await p.Obtener<IServicioCatalogo>().ListarCategoriasAsync()).Datos!.Take(2).ToList();
-        var cafe = await PasosOrganizacion.CrearProductoAsync(p, "Café 250 g", 60m, categorias[0].CategoriaId);
-        var pan = await PasosOrganizacion.CrearProductoAsync(p, "Pan de caja", 40m, categorias[1].CategoriaId);
-        await PasosOrganizacion.VenderAsync(p, cafe, 3, "efectivo");
-        await PasosOrganizacion.VenderAsync(p, pan, 1, "tarjeta");
+        var cafe = await CrearProductoAsync(p, "Café 250 g", 60m, categorias[0].CategoriaId);
+        var pan = await CrearProductoAsync(p, "Pan de caja", 40m, categorias[1].CategoriaId);
+        await VenderAsync(p, cafe, 3, "efectivo");
+        await VenderAsync(p, pan, 1, "tarjeta");
         var ventas = p.Obtener<IRepositorioVenta>();
         var hora = DateTime.Now.Hour;
         DateTime desde = DateTime.Today, hasta = DateTime.Today;

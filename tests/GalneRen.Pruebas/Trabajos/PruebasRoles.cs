@@ -32,12 +32,12 @@ public class PruebasRoles
         var rolId = await roles.GuardarRolAsync(new Rol { NegocioId = sesion.NegocioId, Nombre = "Supervisor de piso" }, claves);
         Assert.Equal(claves.Order(), (await roles.ObtenerClavesPermisosPorRolAsync(rolId)).Order());
 
-        await PasosOrganizacion.CrearUsuarioAsync(p, "beto", "cajero");
-        await PasosOrganizacion.CrearUsuarioAsync(p, "sofia", (await roles.ObtenerRolPorIdAsync(rolId)).Clave);
+        await PruebasUsuarios.CrearUsuarioAsync(p, "beto", "cajero");
+        await PruebasUsuarios.CrearUsuarioAsync(p, "sofia", (await roles.ObtenerRolPorIdAsync(rolId)).Clave);
         var caja = p.Obtener<IServicioCaja>();
 
         // A cashier opens a shift but has no permission for an X cut: refused.
-        Assert.True((await PasosOrganizacion.EntrarAsync(p, "beto")).IsExito);
+        Assert.True((await PruebasUsuarios.EntrarAsync(p, "beto")).IsExito);
         var turno = await caja.AbrirTurnoAsync(new DtoAperturaTurno { FondoInicial = 300m });
         Assert.True(turno.IsExito, turno.Mensaje);
         var corteX = new DtoRealizarCorte { TurnoId = turno.Datos!, Tipo = "parcial", EfectivoDeclarado = 300m };
@@ -45,7 +45,7 @@ public class PruebasRoles
         Assert.Equal(CodigosError.PermisoInsuficiente, (await caja.RealizarCorteAsync(corteX)).CodigoError);
 
         // The custom role's user has it.
-        Assert.True((await PasosOrganizacion.EntrarAsync(p, "sofia")).IsExito);
+        Assert.True((await PruebasUsuarios.EntrarAsync(p, "sofia")).IsExito);
         Assert.Equal(claves.Order(), appSesion.Permisos.Order());
         var corte = await caja.RealizarCorteAsync(corteX);
         Assert.True(corte.IsExito, corte.Mensaje);

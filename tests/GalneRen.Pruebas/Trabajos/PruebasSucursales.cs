@@ -15,7 +15,7 @@ public class PruebasSucursales
         var sesion = await PasosOrganizacion.ActivarYEntrarAsync(p);
         var negocios = p.Obtener<IRepositorioNegocio>();
         var licencia = p.Obtener<IServicioLicencia>();
-        var productoId = await PasosOrganizacion.CrearProductoAsync(p, "Arroz 1 kg", 32m);
+        var productoId = await PruebasReportes.CrearProductoAsync(p, "Arroz 1 kg", 32m);
 
         // As Organización's "Nueva sucursal": checked against the plan, then created copying the main branch.
         Assert.True(licencia.PuedeAgregarSucursal((await negocios.ListarSucursalesAsync(sesion.NegocioId)).Count()));
@@ -41,8 +41,8 @@ public class PruebasSucursales
         Assert.Equal("OPERACION_NO_PERMITIDA", rechazo.CodigoError);
 
         // The Z cut closes it, authorised by a manager's credentials as the cut's dialog asks.
-        await PasosOrganizacion.CrearUsuarioAsync(p, "gerente", "admin");
-        var supervisor = (await p.Obtener<IServicioAuth>().ValidarCredencialesAsync("gerente", PasosOrganizacion.Contrasena)).Datos!;
+        await PruebasUsuarios.CrearUsuarioAsync(p, "gerente", "admin");
+        var supervisor = (await p.Obtener<IServicioAuth>().ValidarCredencialesAsync("gerente", PruebasUsuarios.Contrasena)).Datos!;
         var corte = await p.Obtener<IServicioCaja>().RealizarCorteAsync(new DtoRealizarCorte
         {
             TurnoId = turno.Datos!, EfectivoDeclarado = 500m, AutorizadoPorUsuarioId = supervisor.UsuarioId

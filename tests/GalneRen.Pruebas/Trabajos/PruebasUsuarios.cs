@@ -1,12 +1,38 @@
 using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Dominio.Enumeraciones;
+using GalneRen.Nucleo.Dominio.DTOs;
+using GalneRen.Nucleo.Resultados;
 using GalneRen.Pruebas.Comun;
 
 namespace GalneRen.Pruebas.Trabajos;
 
 public class PruebasUsuarios
 {
+    /// <summary>Un colaborador nuevo, como lo da de alta Organización → Usuarios.</summary>
+    internal static async Task<Usuario> CrearUsuarioAsync(ProgramaPrueba p, string username, string rol, params string[] sucursales)
+    {
+        var negocioId = p.Obtener<IAppSesion>().NegocioId;
+        var usuario = new Usuario
+        {
+            NegocioId = negocioId,
+            SucursalesIds = sucursales.Length > 0 ? sucursales.ToList() : [p.Obtener<IAppSesion>().SucursalId],
+            Nombre = username,
+            Username = username,
+            PasswordHash = BCrypt.Net.BCrypt.HashPassword(Contrasena, 10),
+            Rol = rol,
+            RolId = (await p.Obtener<IRepositorioRol>().ObtenerRolPorClaveAsync(rol, negocioId))?.RolId
+        };
+        await p.Obtener<IRepositorioUsuario>().GuardarUsuarioAsync(usuario);
+        return usuario;
+    }
+
+    internal const string Contrasena = "Clave123!";
+
+    /// <summary>Entrada con contraseña en la caja de la sesión actual.</summary>
+    internal static async Task<ResultadoOperacion<DtoUsuarioSesion>> EntrarAsync(ProgramaPrueba p, string username, string? contrasena = null) =>
+        await p.Obtener<IServicioAuth>().IniciarSesionConPasswordAsync(username, contrasena ?? Contrasena, p.Obtener<IAppSesion>().CajaId);
+
     [Fact]
     public async Task UnColaboradorCambiaDeRolYSucursalesEntraConSuHuellaYDesactivadoYaNoEntra()
     {
@@ -16,7 +42,7 @@ public class PruebasUsuarios
         var usuarios = p.Obtener<IRepositorioUsuario>();
         var norte = (await p.Obtener<IRepositorioNegocio>().CrearYAprovisionarSucursalAsync(
             new Sucursal { NegocioId = sesion.NegocioId, Nombre = "Norte", Prefijo = "NOR" }, null, crearCajaInicial: false)).Datos!;
-        var ana = await PasosOrganizacion.CrearUsuarioAsync(p, "ana", "cajero");
+        var ana = await CrearUsuarioAsync(p, "ana", "cajero");
 
         ana.Rol = "inventarista";
         ana.RolId = (await p.Obtener<IRepositorioRol>().ObtenerRolPorClaveAsync("inventarista", sesion.NegocioId)).RolId;
@@ -47,7 +73,7 @@ public class PruebasUsuarios
         leida.Activo = false;
         Assert.True(await usuarios.ActualizarUsuarioAsync(leida));
         Assert.False((await biometria.IniciarSesionConHuellaAsync(muestras[0], sesion.CajaId)).IsExito);
-        Assert.False((await PasosOrganizacion.EntrarAsync(p, "ana")).IsExito);
+        Assert.False((await EntrarAsync(p, "ana")).IsExito);
         Assert.DoesNotContain(await usuarios.ListarUsuariosActivosAsync(sesion.NegocioId), u => u.UsuarioId == ana.UsuarioId);
     }
 }
