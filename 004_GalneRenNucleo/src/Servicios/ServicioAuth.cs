@@ -79,7 +79,7 @@ public class ServicioAuth : IServicioAuth
                     ConstantesAuditoria.LoginFallido,
                     ConstantesAuditoria.CategoriaAuth,
                     null,
-                    $"{{\"username\":\"{username.Trim()}\", \"razon\":\"Usuario no encontrado o inactivo\"}}");
+                    $"{{\"username\":\"{username.Trim()}\", \"motivo\":\"usuario_inexistente_o_inactivo\"}}");
             }
 
             return ResultadoOperacion<DtoUsuarioSesion>.Falla(
@@ -108,7 +108,7 @@ public class ServicioAuth : IServicioAuth
                     ConstantesAuditoria.LoginFallido,
                     ConstantesAuditoria.CategoriaAuth,
                     usuario.UsuarioId,
-                    $"{{\"username\":\"{username.Trim()}\", \"razon\":\"Contraseña incorrecta\"}}");
+                    $"{{\"username\":\"{username.Trim()}\", \"motivo\":\"password_incorrecto\"}}");
             }
 
             // The same error key as an unknown user is returned, so the message does not reveal
@@ -320,7 +320,7 @@ public class ServicioAuth : IServicioAuth
                     accionErrorUser,
                     ConstantesAuditoria.CategoriaAuth,
                     null,
-                    $"{{\"username\":\"{username.Trim()}\", \"razon\":\"Usuario no encontrado o inactivo\"}}");
+                    $"{{\"username\":\"{username.Trim()}\", \"motivo\":\"usuario_inexistente_o_inactivo\"}}");
             }
             return ResultadoOperacion<DtoUsuarioSesion>.Falla("error.usuario_no_encontrado", "error.usuario_no_encontrado_detalle");
         }
@@ -351,7 +351,7 @@ public class ServicioAuth : IServicioAuth
                     accionErrorPass,
                     ConstantesAuditoria.CategoriaAuth,
                     usuario.UsuarioId,
-                    $"{{\"username\":\"{username.Trim()}\", \"razon\":\"Contraseña incorrecta\"}}");
+                    $"{{\"username\":\"{username.Trim()}\", \"motivo\":\"password_incorrecto\"}}");
             }
             return ResultadoOperacion<DtoUsuarioSesion>.Falla("error.usuario_no_encontrado", "error.usuario_no_encontrado_detalle");
         }
