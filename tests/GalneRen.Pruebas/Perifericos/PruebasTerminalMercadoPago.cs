@@ -7,6 +7,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace GalneRen.Pruebas.Perifericos;
 
+[Collection(GalneRen.Pruebas.Trabajos.ColeccionVariableMercadoPago.Nombre)]
 public class PruebasTerminalMercadoPago : IAsyncLifetime
 {
     private const string Token = "APP_USR-prueba-123";
