@@ -1,5 +1,6 @@
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Contratos;
+using GalneRen.Nucleo.Dominio.Enumeraciones;
 using GalneRen.Pruebas.Comun;
 
 namespace GalneRen.Pruebas.Trabajos;
@@ -26,10 +27,14 @@ public class PruebasArranque
 
         var config = ConfiguracionConexionLocal.Cargar();
         Assert.Equal((negocio.NegocioId, sucursal.SucursalId, true), (config.NegocioId, config.TerminalSucursalId, config.EstaConfigurado));
+        // El rol de estación que guarda la activación es un texto oculto (TextLibrary.Pp): el equipo ya no se lee como servidor principal.
+        Assert.False(config.EsServidorPrincipal);
 
         var admin = await programa.Obtener<IRepositorioUsuario>().ObtenerPorUsernameAsync("admin");
         Assert.Equal("Administrador", admin.Nombre);
         Assert.True(BCrypt.Net.BCrypt.Verify("Admin123!", admin.PasswordHash) && BCrypt.Net.BCrypt.Verify("1234", admin.PinHash));
+        // Su clave de rol también es un texto oculto (TextLibrary.PQ): se lee como cajero.
+        Assert.Equal(RolUsuario.Cajero, admin.ObtenerRolEnum());
 
         // Datos por defecto: impuestos, categorías, formas de pago, listas de precio (la predeterminada en la sucursal), unidades, roles.
         Assert.Contains(await programa.Obtener<IRepositorioImpuesto>().ListarPorNegocioAsync(negocio.NegocioId), i => i.Porcentaje == 16m && i.EsPredeterminado);
