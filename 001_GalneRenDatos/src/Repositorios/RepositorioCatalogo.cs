@@ -895,6 +895,8 @@ public class RepositorioCatalogo : IRepositorioCatalogo
                 pr.oferta_desde      AS OfertaDesde,
                 pr.oferta_hasta      AS OfertaHasta,
                 p.activo             AS Activo,
+                COALESCE(p.disponible_para_venta, 1) AS DisponibleParaVenta,
+                COALESCE(p.es_favorito, 0) AS EsFavorito,
                 p.imagen_path        AS ImagenPath,
                 CAST(COALESCE(stk.cantidad, 0) AS DOUBLE PRECISION) AS StockActual,
                 CAST(COALESCE(stk.cantidad_min, p.stock_minimo, 0) AS DOUBLE PRECISION) AS StockMinimo,
