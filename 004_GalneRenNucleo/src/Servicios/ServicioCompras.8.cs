@@ -16,7 +16,10 @@ namespace GalneRen.Nucleo.Servicios
     /// </summary>
     public partial class ServicioCompras : IServicioCompras
     {
-        public async Task<ResultadoOperacion<string>> RegistrarCompraAsync(DtoRegistrarCompra datos)
+        public Task<ResultadoOperacion<string>> RegistrarCompraAsync(DtoRegistrarCompra datos) => RegistrarOrdenCompraAsync(datos, comoBorrador: false);
+
+        // A draft (a purchase order not yet received) is saved with its lines and moves no stock.
+        private async Task<ResultadoOperacion<string>> RegistrarOrdenCompraAsync(DtoRegistrarCompra datos, bool comoBorrador)
         {
             var (negocioId, sucursalBaseId) = await ResolverContextoOperativoAsync();
             if (string.IsNullOrEmpty(negocioId) || string.IsNullOrEmpty(sucursalBaseId))
@@ -71,7 +74,7 @@ namespace GalneRen.Nucleo.Servicios
                 Folio = folioFinal,
                 TotalCentavos = totalCentavos,
                 FechaCompra = DateTime.UtcNow,
-                Estado = EstadoOrdenCompra.Completada.ObtenerDescripcion(),
+                Estado = (comoBorrador ? EstadoOrdenCompra.Borrador : EstadoOrdenCompra.Completada).ObtenerDescripcion(),
                 Notas = datos.Notas?.Trim()
             };
 
@@ -115,6 +118,8 @@ namespace GalneRen.Nucleo.Servicios
             {
                 idRegistrado = await _repositorioCompras.RegistrarOrdenAsync(orden, detalles);
             }
+            if (comoBorrador)
+                return ResultadoOperacion<string>.Exito(idRegistrado, $"{Resources.resco_40}{folioFinal}");
 
             // This second pass runs only after the order is saved. Each line adds stock and may
             // update prices, and the results of these writes are not checked.

@@ -87,7 +87,7 @@ public partial class ServicioCompras : IServicioCompras
                 SucursalIdsActualizarPrecios = dto.SucursalIdsActualizarPrecios
             };
 
-            var rComp = await RegistrarCompraAsync(dtoModificado);
+            var rComp = await RegistrarOrdenCompraAsync(dtoModificado, comoBorrador: true);
             return rComp.EsExitoso
                 ? ResultadoOperacion<string>.Exito(rComp.Datos!)
                 : ResultadoOperacion<string>.Falla(rComp.Mensaje, rComp.CodigoError ?? CodigosError.ErrorInterno);
