@@ -60,7 +60,8 @@ public static class HelperSyncPendientes
                 tipoEvento,
                 entidad,
                 entidadId,
-                payload = payloadJson,
+                // An explicit length: Dapper sizes a string over 4000 characters as -1, which FirebirdClient rejects.
+                payload = new DbString { Value = payloadJson, Length = payloadJson?.Length ?? 0 },
                 destino,
                 creadoEn = creadoEn ?? DateTime.UtcNow,
             }, tx);
