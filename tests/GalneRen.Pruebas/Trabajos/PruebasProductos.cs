@@ -40,14 +40,12 @@ public class PruebasProductos
         Assert.Equal(720m, leido.PrecioEmpaque);
         Assert.Equal(iva.ImpuestoId, leido.ImpuestoVentaId);
 
-
         // Precio por lista
         var motor = p.Obtener<IServicioMotorPrecios>();
         var listas = (await motor.ListarListasDisponiblesAsync(sesion.NegocioId)).Datos!;
         var tarifas = await motor.GuardarTarifasProductoAsync(id, listas.ToDictionary(l => l.ListaId, l => l.EsPredeterminada ? 6000 : 5500));
         Assert.True(tarifas.IsExito, tarifas.Mensaje);
         Assert.Equal(listas.Count, (await motor.ObtenerTarifasProductoAsync(id)).Datos!.Count);
-
         Assert.Equal(60m, (await catalogo.ObtenerProductoPorIdAsync(id)).Datos!.PrecioVenta); // la lista predeterminada manda
 
         var editado = await catalogo.GuardarProductoAsync(new DtoGuardarProducto
