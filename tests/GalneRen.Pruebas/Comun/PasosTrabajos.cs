@@ -11,11 +11,13 @@ public static class PasosTrabajos
     {
         var activacion = await p.Obtener<IServicioConfiguracion>().RealizarActivacionInicialAsync(ProgramaPrueba.DatosActivacion());
         Assert.True(activacion.IsExito, activacion.Mensaje);
-        var sesion = await p.Obtener<IServicioAuth>().IniciarSesionConPasswordAsync("admin", "Admin123!", null!);
-        Assert.True(sesion.IsExito, sesion.Mensaje);
+        var caja = GalneRen.Nucleo.Dominio.Entidades.ConfiguracionConexionLocal.Cargar().TerminalCajaId ?? string.Empty;
+        var sesion = await p.Obtener<IServicioAuth>().IniciarSesionConPasswordAsync("admin", "Admin123!", caja);
+        Assert.True(sesion.IsExito, sesion.Mensaje + " " + sesion.CodigoError);
         if (fondoTurno is { } fondo)
         {
-            var turno = await p.Obtener<IServicioCaja>().AbrirTurnoAsync(new DtoAperturaTurno { FondoInicial = fondo });
+            var turno = await p.Obtener<IServicioCaja>().AbrirTurnoAsync(new DtoAperturaTurno
+            { CajaId = sesion.Datos!.CajaId, SucursalId = sesion.Datos.SucursalId, UsuarioId = sesion.Datos.UsuarioId, FondoInicial = fondo });
             Assert.True(turno.IsExito, turno.Mensaje);
         }
         return sesion.Datos!;

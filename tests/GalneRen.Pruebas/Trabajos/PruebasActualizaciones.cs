@@ -17,7 +17,7 @@ public class PruebasActualizaciones
     {
         ProgramaPrueba.Configurar();
         await using var p = await ProgramaPrueba.IniciarAsync();
-        await PasosOrganizacion.ActivarYEntrarAsync(p);
+        await PasosTrabajos.ActivarYEntrarAsync(p);
         using var servidor = new ServidorActualizaciones();
         servidor.Iniciar();
         var actualizacion = p.Obtener<IServicioActualizacion>();

@@ -14,7 +14,7 @@ public class PruebasAjustesPuntoVenta
     {
         ProgramaPrueba.Configurar();
         await using var p = await ProgramaPrueba.IniciarAsync();
-        var sesion = await PasosOrganizacion.ActivarYEntrarAsync(p);
+        var sesion = await PasosTrabajos.ActivarYEntrarAsync(p);
         var negocioId = sesion.NegocioId;
 
         // Checkout shortcuts: saved, read back, then back to the factory keys.

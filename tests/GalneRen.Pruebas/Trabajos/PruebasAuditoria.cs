@@ -12,7 +12,7 @@ public class PruebasAuditoria
     {
         ProgramaPrueba.Configurar();
         await using var p = await ProgramaPrueba.IniciarAsync();
-        var admin = await PasosOrganizacion.ActivarYEntrarAsync(p);
+        var admin = await PasosTrabajos.ActivarYEntrarAsync(p);
         var ana = await PruebasUsuarios.CrearUsuarioAsync(p, "ana", "cajero");
         // Events the program itself writes: a failed and a good login, and a supervisor check.
         Assert.False((await PruebasUsuarios.EntrarAsync(p, "ana", "equivocada")).IsExito);

@@ -16,7 +16,7 @@ public class PruebasCajaClienteLan
         // The main server, activated, with a product in stock.
         var rutaCentral = ProgramaPrueba.Configurar("servidor");
         await using var servidor = await ProgramaPrueba.IniciarAsync();
-        var sesion = await PasosOrganizacion.ActivarYEntrarAsync(servidor);
+        var sesion = await PasosTrabajos.ActivarYEntrarAsync(servidor);
         var arroz = await PruebasReportes.CrearProductoAsync(servidor, "Arroz 1 kg", 30m);
         Assert.True((await servidor.Obtener<IServicioInventario>().RegistrarAjusteAsync(new DtoAjusteStock
         {

@@ -11,7 +11,7 @@ public class PruebasCajas
     {
         ProgramaPrueba.Configurar();
         await using var p = await ProgramaPrueba.IniciarAsync();
-        var sesion = await PasosOrganizacion.ActivarYEntrarAsync(p);
+        var sesion = await PasosTrabajos.ActivarYEntrarAsync(p);
         var negocios = p.Obtener<IRepositorioNegocio>();
         var licencia = p.Obtener<IServicioLicencia>();
         async Task<int> ActivasAsync() => (await negocios.ListarCajasPorSucursalAsync()).Count();

@@ -11,7 +11,7 @@ public class PruebasCatalogosBase
     {
         ProgramaPrueba.Configurar();
         await using var p = await ProgramaPrueba.IniciarAsync();
-        await PasosCatalogo.ActivarYEntrarAsync(p);
+        await PasosTrabajos.ActivarYEntrarAsync(p);
         var catalogo = p.Obtener<IServicioCatalogo>();
 
         var cat = await catalogo.GuardarCategoriaAsync(new DtoGuardarCategoria { Nombre = "Lácteos" });

@@ -12,7 +12,7 @@ public class PruebasChecador
     {
         ProgramaPrueba.Configurar();
         await using var p = await ProgramaPrueba.IniciarAsync();
-        var sesion = await PasosOrganizacion.ActivarYEntrarAsync(p);
+        var sesion = await PasosTrabajos.ActivarYEntrarAsync(p);
         await using var reloj = new RelojAnvizGc150(contrasenaComunicacion: "13579");
         reloj.AgregarUsuario(new UsuarioAnviz(7, "Luis", Huella1: true));
         reloj.AgregarUsuario(new UsuarioAnviz(8, "Rosa", Tarjeta: 4401));

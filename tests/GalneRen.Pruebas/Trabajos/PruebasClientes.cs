@@ -12,7 +12,7 @@ public class PruebasClientes
     {
         ProgramaPrueba.Configurar();
         await using var p = await ProgramaPrueba.IniciarAsync();
-        await PasosCatalogo.ActivarYEntrarAsync(p, fondoTurno: 200m);
+        await PasosTrabajos.ActivarYEntrarAsync(p, fondoTurno: 200m);
         var clientes = p.Obtener<IServicioCliente>();
         var alta = await clientes.GuardarClienteAsync(new DtoGuardarCliente { Nombre = "Juan Pérez", Rfc = "PEJJ800101AB1", Telefono = "5550001111", LimiteCredito = 1000m });
         Assert.True(alta.IsExito, alta.Mensaje);

@@ -11,7 +11,7 @@ public class PruebasCompras
     {
         ProgramaPrueba.Configurar();
         await using var p = await ProgramaPrueba.IniciarAsync();
-        var sesion = await PasosCatalogo.ActivarYEntrarAsync(p);
+        var sesion = await PasosTrabajos.ActivarYEntrarAsync(p);
         var catalogo = p.Obtener<IServicioCatalogo>();
         var compras = p.Obtener<IServicioCompras>();
         var inventario = p.Obtener<IServicioInventario>();

@@ -12,7 +12,7 @@ public class PruebasExportacionYResumen
     {
         ProgramaPrueba.Configurar();
         await using var p = await ProgramaPrueba.IniciarAsync();
-        var sesion = await PasosCatalogo.ActivarYEntrarAsync(p, fondoTurno: 100m);
+        var sesion = await PasosTrabajos.ActivarYEntrarAsync(p, fondoTurno: 100m);
         var catalogo = p.Obtener<IServicioCatalogo>();
         var inventario = p.Obtener<IServicioInventario>();
         foreach (var (nombre, precio) in new[] { ("Leche, entera 1L", 26m), ("Pan \"Bimbo\" grande", 45m) })

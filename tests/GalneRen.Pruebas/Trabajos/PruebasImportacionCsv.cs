@@ -11,7 +11,7 @@ public class PruebasImportacionCsv
     {
         ProgramaPrueba.Configurar();
         await using var p = await ProgramaPrueba.IniciarAsync();
-        await PasosCatalogo.ActivarYEntrarAsync(p);
+        await PasosTrabajos.ActivarYEntrarAsync(p);
         var catalogo = p.Obtener<IServicioCatalogo>();
         var carpeta = Directory.CreateTempSubdirectory("galneren_csv_").FullName;
 

@@ -11,7 +11,7 @@ public class PruebasImpuestos
     {
         ProgramaPrueba.Configurar();
         await using var p = await ProgramaPrueba.IniciarAsync();
-        var sesion = await PasosOrganizacion.ActivarYEntrarAsync(p);
+        var sesion = await PasosTrabajos.ActivarYEntrarAsync(p);
         var impuestos = p.Obtener<IRepositorioImpuesto>();
         var catalogo = p.Obtener<IServicioCatalogo>();
         var original = (await impuestos.ObtenerPredeterminadoAsync(sesion.NegocioId))!;

@@ -12,7 +12,7 @@ public class PruebasInventario
     {
         ProgramaPrueba.Configurar();
         await using var p = await ProgramaPrueba.IniciarAsync();
-        var sesion = await PasosCatalogo.ActivarYEntrarAsync(p);
+        var sesion = await PasosTrabajos.ActivarYEntrarAsync(p);
         var inventario = p.Obtener<IServicioInventario>();
         var producto = (await p.Obtener<IServicioCatalogo>().GuardarProductoAsync(new DtoGuardarProducto { Nombre = "Leche entera 1L", PrecioCosto = 18m, PrecioVenta = 26m, StockMinimo = 5m })).Datos!;
         async Task<bool> Ajustar(TipoMovimientoInventario tipo, decimal cantidad, string nota, bool conteo = false) =>

@@ -16,7 +16,7 @@ public class PruebasLicencia
     {
         ProgramaPrueba.Configurar();
         await using var p = await ProgramaPrueba.IniciarAsync();
-        var sesion = await PasosOrganizacion.ActivarYEntrarAsync(p);
+        var sesion = await PasosTrabajos.ActivarYEntrarAsync(p);
         var licencia = p.Obtener<IServicioLicencia>();
         var negocios = p.Obtener<IRepositorioNegocio>();
 

@@ -12,7 +12,7 @@ public class PruebasListasPrecio
     {
         ProgramaPrueba.Configurar();
         await using var p = await ProgramaPrueba.IniciarAsync();
-        var sesion = await PasosCatalogo.ActivarYEntrarAsync(p);
+        var sesion = await PasosTrabajos.ActivarYEntrarAsync(p);
         var listas = p.Obtener<IRepositorioListasPrecio>();
         var original = (await listas.ObtenerPredeterminadaAsync(sesion.NegocioId))!;
 

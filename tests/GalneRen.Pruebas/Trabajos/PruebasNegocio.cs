@@ -11,7 +11,7 @@ public class PruebasNegocio
     {
         ProgramaPrueba.Configurar();
         await using var p = await ProgramaPrueba.IniciarAsync();
-        var sesion = await PasosOrganizacion.ActivarYEntrarAsync(p);
+        var sesion = await PasosTrabajos.ActivarYEntrarAsync(p);
         var negocios = p.Obtener<IRepositorioNegocio>();
         var preferencias = p.Obtener<IRepositorioPreferencias>();
         var logo = RandomNumberGenerator.GetBytes(6_000);

@@ -15,7 +15,7 @@ public class PruebasPerifericos
     {
         ProgramaPrueba.Configurar();
         await using var p = await ProgramaPrueba.IniciarAsync();
-        var sesion = await PasosOrganizacion.ActivarYEntrarAsync(p);
+        var sesion = await PasosTrabajos.ActivarYEntrarAsync(p);
         await using var impresora = new ServidorImpresoraEscPos();
         var red = new ConfiguracionImpresora
         {

@@ -16,7 +16,7 @@ public class PruebasPlanNube
     {
         ProgramaPrueba.Configurar();
         await using var p = await ProgramaPrueba.IniciarAsync();
-        await PasosOrganizacion.ActivarYEntrarAsync(p);
+        await PasosTrabajos.ActivarYEntrarAsync(p);
         var plan = p.Obtener<IServicioPlanNube>();
         var clientes = p.Obtener<IServicioCliente>();
         var sync = p.Obtener<IRepositorioSync>();

@@ -13,7 +13,7 @@ public class PruebasProductos
     {
         ProgramaPrueba.Configurar();
         await using var p = await ProgramaPrueba.IniciarAsync();
-        var sesion = await PasosCatalogo.ActivarYEntrarAsync(p);
+        var sesion = await PasosTrabajos.ActivarYEntrarAsync(p);
         var catalogo = p.Obtener<IServicioCatalogo>();
         var impuestos = await catalogo.ListarImpuestosActivosAsync();
         var iva = impuestos.First(i => i.Codigo == "IVA" && i.Porcentaje > 0);

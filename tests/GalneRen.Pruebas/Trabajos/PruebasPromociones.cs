@@ -12,7 +12,7 @@ public class PruebasPromociones
     {
         ProgramaPrueba.Configurar();
         await using var p = await ProgramaPrueba.IniciarAsync();
-        var sesion = await PasosCatalogo.ActivarYEntrarAsync(p, fondoTurno: 500m);
+        var sesion = await PasosTrabajos.ActivarYEntrarAsync(p, fondoTurno: 500m);
         var catalogo = p.Obtener<IServicioCatalogo>();
         var promociones = p.Obtener<IServicioPromociones>();
         var categoria = (await catalogo.GuardarCategoriaAsync(new DtoGuardarCategoria { Nombre = "Lácteos" })).Datos!;

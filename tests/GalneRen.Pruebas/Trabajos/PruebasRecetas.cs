@@ -12,7 +12,7 @@ public class PruebasRecetas
     {
         ProgramaPrueba.Configurar();
         await using var p = await ProgramaPrueba.IniciarAsync();
-        var sesion = await PasosCatalogo.ActivarYEntrarAsync(p);
+        var sesion = await PasosTrabajos.ActivarYEntrarAsync(p);
         var catalogo = p.Obtener<IServicioCatalogo>();
         var compuestos = p.Obtener<IServicioProductoCompuesto>();
         var categoria = (await catalogo.ListarCategoriasAsync()).Datos!.First().CategoriaId;

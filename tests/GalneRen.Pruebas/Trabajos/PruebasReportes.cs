@@ -60,7 +60,7 @@ public class PruebasReportes
     {
         ProgramaPrueba.Configurar();
         await using var p = await ProgramaPrueba.IniciarAsync();
-        var sesion = await PasosOrganizacion.ActivarYEntrarAsync(p);
+        var sesion = await PasosTrabajos.ActivarYEntrarAsync(p);
         Assert.True((await p.Obtener<IServicioCaja>().AbrirTurnoAsync(new DtoAperturaTurno { FondoInicial = 200m })).IsExito);
         var categorias = (await p.Obtener<IServicioCatalogo>().ListarCategoriasAsync()).Datos!.Take(2).ToList();
         var cafe = await CrearProductoAsync(p, "Café 250 g", 60m, categorias[0].CategoriaId);

@@ -15,7 +15,7 @@ public class PruebasRoles
     {
         ProgramaPrueba.Configurar();
         await using var p = await ProgramaPrueba.IniciarAsync();
-        var sesion = await PasosOrganizacion.ActivarYEntrarAsync(p);
+        var sesion = await PasosTrabajos.ActivarYEntrarAsync(p);
         var roles = p.Obtener<IRepositorioRol>();
         var appSesion = p.Obtener<IAppSesion>();
 

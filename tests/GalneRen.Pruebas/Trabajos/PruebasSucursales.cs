@@ -12,7 +12,7 @@ public class PruebasSucursales
     {
         ProgramaPrueba.Configurar();
         await using var p = await ProgramaPrueba.IniciarAsync();
-        var sesion = await PasosOrganizacion.ActivarYEntrarAsync(p);
+        var sesion = await PasosTrabajos.ActivarYEntrarAsync(p);
         var negocios = p.Obtener<IRepositorioNegocio>();
         var licencia = p.Obtener<IServicioLicencia>();
         var productoId = await PruebasReportes.CrearProductoAsync(p, "Arroz 1 kg", 32m);

@@ -13,7 +13,7 @@ public class PruebasTraspasos
     {
         ProgramaPrueba.Configurar();
         await using var p = await ProgramaPrueba.IniciarAsync();
-        var sesion = await PasosCatalogo.ActivarYEntrarAsync(p);
+        var sesion = await PasosTrabajos.ActivarYEntrarAsync(p);
         var negocio = p.Obtener<IRepositorioNegocio>();
         var inventario = p.Obtener<IServicioInventario>();
         var traspasos = p.Obtener<IServicioTraspaso>();

@@ -38,7 +38,7 @@ public class PruebasUsuarios
     {
         ProgramaPrueba.Configurar();
         await using var p = await ProgramaPrueba.IniciarAsync();
-        var sesion = await PasosOrganizacion.ActivarYEntrarAsync(p);
+        var sesion = await PasosTrabajos.ActivarYEntrarAsync(p);
         var usuarios = p.Obtener<IRepositorioUsuario>();
         var norte = (await p.Obtener<IRepositorioNegocio>().CrearYAprovisionarSucursalAsync(
             new Sucursal { NegocioId = sesion.NegocioId, Nombre = "Norte", Prefijo = "NOR" }, null, crearCajaInicial: false)).Datos!;
