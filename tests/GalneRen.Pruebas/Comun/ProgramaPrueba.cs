@@ -53,6 +53,17 @@ public sealed class ProgramaPrueba : IAsyncDisposable
     /// <summary>Construye los servicios con la configuración guardada y migra la base.</summary>
     public static async Task<ProgramaPrueba> IniciarAsync()
     {
+        var programa = Unir();
+        await programa.Obtener<IMigradorBaseDatos>().MigrarAsync();
+        return programa;
+    }
+
+    /// <summary>
+    /// Construye los servicios con la configuración guardada, sin crear ni abrir la base: para las
+    /// pruebas que no usan datos (tras <see cref="Configurar"/>).
+    /// </summary>
+    public static ProgramaPrueba Unir()
+    {
         var config = ConfiguracionConexionLocal.Cargar();
         var servicios = new ServiceCollection();
         servicios.AddLogging();
@@ -61,9 +72,7 @@ public sealed class ProgramaPrueba : IAsyncDisposable
         servicios.AddPerifericosGalneRen();
         servicios.AddSincronizacionGalneRen();
         servicios.AddNucleoServicios();
-        var proveedor = servicios.BuildServiceProvider();
-        await proveedor.GetRequiredService<IMigradorBaseDatos>().MigrarAsync();
-        return new ProgramaPrueba(proveedor, config.RutaBdFirebird);
+        return new ProgramaPrueba(servicios.BuildServiceProvider(), config.RutaBdFirebird);
     }
 
     /// <summary>Los datos de la primera activación que usan las pruebas.</summary>

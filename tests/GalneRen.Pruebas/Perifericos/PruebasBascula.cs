@@ -1,7 +1,5 @@
-using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Perifericos.Bascula;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace GalneRen.Pruebas.Perifericos;
 
@@ -9,7 +7,7 @@ public class PruebasBascula
 {
     /// <summary>
     /// A frame of each brand's protocol as the brand's adapter reads it (ServicioBascula picks the
-    /// adapter by the configured brand); null = refused (overload, unstable, under zero).
+    /// adapter by the configured brand); null = refused (overload, unstable); under zero reads 0.
     /// </summary>
     [Theory]
     [InlineData(MarcaBascula.Generica, "\u0002  1.250 kg\r\n", 1.250)]
@@ -38,26 +36,5 @@ public class PruebasBascula
             Assert.True(resultado.IsExito, resultado.Mensaje);
             Assert.Equal((decimal)kilos.Value, resultado.Datos);
         }
-    }
-
-    /// <summary>
-    /// A serial pseudo-terminal here refuses DTR/RTS, which ServicioBascula raises on open, so the
-    /// weighing job runs on the configured simulator type.
-    /// </summary>
-    [Fact]
-    public async Task BasculaSimuladaEntregaElPesoYLoPublica()
-    {
-        await using var proveedor = ContenedorPerifericos.Crear();
-        var bascula = proveedor.GetRequiredService<IServicioBascula>();
-        var simulada = Assert.IsType<ServicioBascula>(bascula);
-        decimal publicado = -1m;
-        using var suscripcion = bascula.FlujoPeso.Subscribe(p => publicado = p);
-
-        simulada.PesoSimulado = 0.755m;
-        var lectura = await bascula.LeerPesoAsync(new ConfiguracionBascula { Tipo = TipoBascula.Simulador });
-
-        Assert.True(lectura.IsExito, lectura.Mensaje);
-        Assert.Equal(0.755m, lectura.Datos);
-        Assert.Equal(0.755m, publicado);
     }
 }

@@ -1,14 +1,13 @@
 using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.DTOs;
+using GalneRen.Pruebas.Comun;
 using GalneRen.Stubs.AnvizGc150;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace GalneRen.Pruebas.Perifericos;
 
 public class PruebasChecadorAnviz : IAsyncLifetime
 {
     private readonly RelojAnvizGc150 _reloj = new(contrasenaComunicacion: "24680");
-    private readonly ServiceProvider _proveedor = ContenedorPerifericos.Crear();
 
     private DtoOpcionesConexionChecador Opciones(string password) => new()
     {
@@ -18,9 +17,12 @@ public class PruebasChecadorAnviz : IAsyncLifetime
         TimeoutSegundos = 5
     };
 
+    /// <summary>More users than one packet holds (8) and more punches than one packet (25).</summary>
     [Fact]
     public async Task DescargaUsuariosYMarcajesDelReloj()
     {
+        ProgramaPrueba.Configurar();
+        await using var p = ProgramaPrueba.Unir();
         _reloj.AgregarUsuario(new UsuarioAnviz(1001, "María", Huella1: true, Administrador: true));
         for (int i = 0; i < 9; i++)
         {
@@ -33,7 +35,7 @@ public class PruebasChecadorAnviz : IAsyncLifetime
         }
         _reloj.AgregarMarcaje(new MarcajeAnviz(2003, entrada.AddHours(9), Verificacion: 8, Estado: 1));
 
-        var adaptador = _proveedor.GetRequiredService<IAdaptadorChecador>();
+        var adaptador = p.Obtener<IAdaptadorChecador>();
 
         var usuarios = await adaptador.DescargarUsuariosAsync(Opciones("24680"));
         Assert.True(usuarios.IsExito, usuarios.Mensaje);
@@ -56,7 +58,9 @@ public class PruebasChecadorAnviz : IAsyncLifetime
     [Fact]
     public async Task ContrasenaIncorrectaEsRechazada()
     {
-        var adaptador = _proveedor.GetRequiredService<IAdaptadorChecador>();
+        ProgramaPrueba.Configurar();
+        await using var p = ProgramaPrueba.Unir();
+        var adaptador = p.Obtener<IAdaptadorChecador>();
 
         var estado = await adaptador.ObtenerEstadoAsync(Opciones("12345"));
 
@@ -66,9 +70,5 @@ public class PruebasChecadorAnviz : IAsyncLifetime
 
     public Task InitializeAsync() => Task.CompletedTask;
 
-    public async Task DisposeAsync()
-    {
-        await _proveedor.DisposeAsync();
-        await _reloj.DisposeAsync();
-    }
+    public async Task DisposeAsync() => await _reloj.DisposeAsync();
 }

@@ -2,15 +2,14 @@ using System.Text;
 using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
+using GalneRen.Pruebas.Comun;
 using GalneRen.Stubs.ImpresoraEscPos;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace GalneRen.Pruebas.Perifericos;
 
 public class PruebasImpresoraYCajon : IAsyncLifetime
 {
     private readonly ServidorImpresoraEscPos _impresora = new();
-    private readonly ServiceProvider _proveedor = ContenedorPerifericos.Crear();
 
     private ConfiguracionImpresora ConfigRed() => new()
     {
@@ -24,6 +23,8 @@ public class PruebasImpresoraYCajon : IAsyncLifetime
     [Fact]
     public async Task TicketDeVentaLlegaALaImpresoraConPartidasTotalesYCorte()
     {
+        ProgramaPrueba.Configurar();
+        await using var p = ProgramaPrueba.Unir();
         var ticket = new DtoTicketCobrado
         {
             Folio = "S01-000123",
@@ -44,7 +45,7 @@ public class PruebasImpresoraYCajon : IAsyncLifetime
         var negocio = new Negocio { NegocioId = "N1", Nombre = "Abarrotes Ñandú" };
         var sucursal = new Sucursal { Nombre = "Centro" };
 
-        var impresion = _proveedor.GetRequiredService<IServicioImpresion>();
+        var impresion = p.Obtener<IServicioImpresion>();
         var resultado = await impresion.ImprimirTicketVentaAsync(ticket, negocio, sucursal, ConfigRed());
 
         Assert.True(resultado.IsExito, resultado.Mensaje);
@@ -66,7 +67,9 @@ public class PruebasImpresoraYCajon : IAsyncLifetime
     [Fact]
     public async Task PulsoDelCajonLlegaALaImpresora()
     {
-        var cajon = _proveedor.GetRequiredService<IServicioCajonDinero>();
+        ProgramaPrueba.Configurar();
+        await using var p = ProgramaPrueba.Unir();
+        var cajon = p.Obtener<IServicioCajonDinero>();
 
         var resultado = await cajon.AbrirCajonAsync(
             new ConfiguracionCajonDinero { Habilitado = true, Modo = ModoAperturaCajon.PorImpresora },
@@ -79,9 +82,5 @@ public class PruebasImpresoraYCajon : IAsyncLifetime
 
     public Task InitializeAsync() => Task.CompletedTask;
 
-    public async Task DisposeAsync()
-    {
-        await _proveedor.DisposeAsync();
-        await _impresora.DisposeAsync();
-    }
+    public async Task DisposeAsync() => await _impresora.DisposeAsync();
 }

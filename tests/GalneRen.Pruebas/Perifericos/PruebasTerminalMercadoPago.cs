@@ -2,8 +2,8 @@ using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Enumeraciones;
 using GalneRen.Perifericos.TerminalesPago.Proveedores;
+using GalneRen.Pruebas.Comun;
 using GalneRen.Stubs.MercadoPago;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace GalneRen.Pruebas.Perifericos;
 
@@ -13,13 +13,11 @@ public class PruebasTerminalMercadoPago : IAsyncLifetime
     private const string Token = "APP_USR-prueba-123";
     private const string Terminal = "PAX_A910__SMARTPOS1234";
     private readonly ServidorMercadoPago _mercadoPago = new(Token);
-    private ServiceProvider _proveedor = null!;
 
     public Task InitializeAsync()
     {
         _mercadoPago.AgregarTerminal(Terminal, "SMARTPOS1234");
         Environment.SetEnvironmentVariable(AdaptadorMercadoPagoPoint.VariableUrlApi, _mercadoPago.UrlBase);
-        _proveedor = ContenedorPerifericos.Crear();
         return Task.CompletedTask;
     }
 
@@ -42,7 +40,9 @@ public class PruebasTerminalMercadoPago : IAsyncLifetime
     [Fact]
     public async Task CobroAprobadoYLuegoRechazadoConSuMotivo()
     {
-        var terminal = _proveedor.GetRequiredService<IFabricaTerminalPago>().ObtenerAdaptador(ProveedorTerminalPago.MercadoPago);
+        ProgramaPrueba.Configurar();
+        await using var p = ProgramaPrueba.Unir();
+        var terminal = p.Obtener<IFabricaTerminalPago>().ObtenerAdaptador(ProveedorTerminalPago.MercadoPago);
 
         _mercadoPago.ResultadoCobro = ResultadoCobroSimulado.Aprobado;
         var aprobado = await CobrarAsync(terminal, 12345);
@@ -67,7 +67,6 @@ public class PruebasTerminalMercadoPago : IAsyncLifetime
     public async Task DisposeAsync()
     {
         Environment.SetEnvironmentVariable(AdaptadorMercadoPagoPoint.VariableUrlApi, null);
-        await _proveedor.DisposeAsync();
         await _mercadoPago.DisposeAsync();
     }
 }

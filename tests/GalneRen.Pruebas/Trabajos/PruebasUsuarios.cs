@@ -3,6 +3,7 @@ using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Dominio.Enumeraciones;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Resultados;
+using GalneRen.Perifericos.Biometria;
 using GalneRen.Pruebas.Comun;
 
 namespace GalneRen.Pruebas.Trabajos;
@@ -65,7 +66,12 @@ public class PruebasUsuarios
         Assert.True(enrolada.IsExito, enrolada.Mensaje);
         Assert.Equal(DedoMano.IndiceDerecho, Assert.Single((await biometria.ListarHuellasUsuarioAsync(ana.UsuarioId)).Datos!).Dedo);
 
-        var porHuella = await biometria.IniciarSesionConHuellaAsync(muestras[0], sesion.CajaId);
+        // The login screen listens in the background; the finger laid on the reader gives the sample it logs in with.
+        DtoCapturaHuella? dedo = null;
+        biometria.HuellaDetectadaEnSegundoPlano += (_, c) => dedo = c;
+        Assert.True((await biometria.IniciarCapturaEnSegundoPlanoAsync()).IsExito);
+        p.Obtener<AdaptadorLectorHuellaSimulador>().SimularLecturaDedo(muestras[0]);
+        var porHuella = await biometria.IniciarSesionConHuellaAsync(dedo!.BytesMuestra, sesion.CajaId);
         Assert.True(porHuella.IsExito, porHuella.Mensaje);
         Assert.Equal((ana.UsuarioId, RolUsuario.Inventarista), (porHuella.Datos!.UsuarioId, p.Obtener<IAppSesion>().Rol));
 

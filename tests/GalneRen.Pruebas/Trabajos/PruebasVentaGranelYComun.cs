@@ -28,11 +28,13 @@ public class PruebasVentaGranelYComun
         config.Bascula.Tipo = TipoBascula.Simulador;
         Assert.True((await p.Obtener<IServicioConfiguracionPerifericos>().GuardarConfiguracionAsync(sesion.NegocioId, config, sesion.CajaId)).IsExito);
         var bascula = p.Obtener<IServicioBascula>();
+        decimal publicado = -1m;
+        using var suscripcion = bascula.FlujoPeso.Subscribe(kg => publicado = kg);
         bascula.PesoSimulado = 0.75m;
         var lectura = await bascula.LeerPesoAsync();
         Assert.True(lectura.IsExito, lectura.Mensaje);
         var peso = lectura.Datos;
-        Assert.Equal(0.75m, peso);
+        Assert.Equal((0.75m, 0.75m), (peso, publicado));
 
         var pesado = PruebasVenta.Partida(jamon, peso);
         var comun = new DtoItemTicket { ProductoId = "prod_comun", Nombre = "Bolsa de hielo", CodigoBarras = "0", Cantidad = 2, PrecioUnitario = 25m, EsComun = true, EsServicio = true, StockDisponible = -1 };
