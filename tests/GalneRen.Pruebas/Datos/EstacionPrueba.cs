@@ -27,30 +27,6 @@ public sealed class EstacionPrueba : IAsyncDisposable
 
     public T Obtener<T>() where T : notnull => Servicios.GetRequiredService<T>();
 
-    /// <summary>
-    /// Writes the station's conexion.json and points ConfiguracionConexionLocal at it. The setting is
-    /// async-local, so call this directly in the test method (not from an awaited helper) before
-    /// building the station, and again before switching back to a station built earlier.
-    /// </summary>
-    public static string Configurar(string rol, string rutaBd, string? rutaLocal = null)
-    {
-        var carpeta = Path.GetDirectoryName(BaseDatosPrueba.NuevaRuta("cfg"))!;
-        var ruta = Path.Combine(carpeta, "estacion_" + Guid.NewGuid().ToString("N"), "conexion.json");
-        ConfiguracionConexionLocal.RutaArchivoPersonalizada = ruta;
-        new ConfiguracionConexionLocal
-        {
-            RolEstacion = rol,
-            ServidorFirebird = BaseDatosPrueba.Servidor,
-            PuertoFirebird = BaseDatosPrueba.Puerto,
-            RutaBdFirebird = rutaBd,
-            RutaBdContingenciaFirebird = rutaLocal ?? rutaBd + ".local.fdb",
-            UsuarioFirebird = BaseDatosPrueba.Usuario,
-            PasswordFirebird = BaseDatosPrueba.Contrasena,
-            EstaConfigurado = true
-        }.Guardar();
-        return ruta;
-    }
-
     /// <summary>Builds the services for the configured station and migrates its databases.</summary>
     public static async Task<EstacionPrueba> IniciarAsync(string rutaBd)
     {

@@ -13,7 +13,7 @@ public sealed class BaseVentas : IAsyncLifetime
     public async Task InitializeAsync()
     {
         var ruta = BaseDatosPrueba.NuevaRuta("ventas");
-        EstacionPrueba.Configurar("servidor", ruta);
+        ProgramaPrueba.Configurar("servidor", ruta);
         Estacion = await EstacionPrueba.IniciarAsync(ruta);
     }
 

@@ -13,7 +13,7 @@ public sealed class BaseRespaldos : IAsyncLifetime
     public async Task InitializeAsync()
     {
         var ruta = BaseDatosPrueba.NuevaRuta("respaldos");
-        EstacionPrueba.Configurar("servidor", ruta);
+        ProgramaPrueba.Configurar("servidor", ruta);
         Estacion = await EstacionPrueba.IniciarAsync(ruta);
         Catalogo = await EstacionPrueba.SembrarAsync(Conexion);
     }

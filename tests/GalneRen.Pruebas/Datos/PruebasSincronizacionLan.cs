@@ -18,11 +18,11 @@ public sealed class RedLocal : IAsyncLifetime
     public async Task InitializeAsync()
     {
         var rutaCentral = BaseDatosPrueba.NuevaRuta("lan_central");
-        EstacionPrueba.Configurar("servidor", rutaCentral);
+        ProgramaPrueba.Configurar("servidor", rutaCentral);
         Servidor = await EstacionPrueba.IniciarAsync(rutaCentral);
         Catalogo = await EstacionPrueba.SembrarAsync(Central, stock: 10m);
 
-        EstacionPrueba.Configurar("cliente", rutaCentral, BaseDatosPrueba.NuevaRuta("lan_local"));
+        ProgramaPrueba.Configurar("cliente", rutaCentral, BaseDatosPrueba.NuevaRuta("lan_local"));
         Caja = await EstacionPrueba.IniciarAsync(rutaCentral);
     }
 
