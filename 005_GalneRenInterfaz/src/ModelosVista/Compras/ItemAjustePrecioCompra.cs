@@ -61,7 +61,7 @@ public partial class ItemAjustePrecioCompra : ObservableObject
     /// Changing the method does not recalculate the current margins. It only applies from the next
     /// price or margin edit.
     /// </summary>
-    public MetodoCalculoMargen MetodoMargen { get; set; } = MetodoCalculoMargen.PorCosto;
+    public MetodoCalculoMargen MetodoMargen { get; set; } = MetodoCalculoMargen.SobreCosto;
 
     // ── Empaque / presentación ──────────────────────────────────────
 

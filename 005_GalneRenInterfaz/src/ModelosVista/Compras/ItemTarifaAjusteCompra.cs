@@ -23,7 +23,7 @@ public partial class ItemTarifaAjusteCompra : ObservableObject
     public decimal NuevoCosto { get; init; }
     public decimal MargenActual { get; init; }
     public decimal PrecioSugerido { get; init; }
-    public MetodoCalculoMargen MetodoMargen { get; set; } = MetodoCalculoMargen.MarkupSobreCosto;
+    public MetodoCalculoMargen MetodoMargen { get; set; } = MetodoCalculoMargen.SobreCosto;
 
     [ObservableProperty]
     private bool _aplicarCambio = true;

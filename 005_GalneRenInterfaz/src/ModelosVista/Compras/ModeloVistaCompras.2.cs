@@ -288,7 +288,7 @@ public partial class ModeloVistaCompras : ModeloVistaBase, IActivableVista
         }
 
         var idSucursalAlmacen = SucursalReceptoraSeleccionada?.SucursalId;
-        var resultado = await _servicioCatalogo.BuscarProductosAsync(terminoLimpio, null, idSucursalAlmacen, incluirDescatalogados: false, limite: 25);
+        var resultado = await _servicioCatalogo.BuscarProductosAsync(terminoLimpio, null, idSucursalAlmacen, soloDisponiblesParaVenta: false, limite: 25);
 
         // The token is checked only after the catalog call returns, so a stale search cannot
         // overwrite suggestions from a newer one.
@@ -452,7 +452,7 @@ public partial class ModeloVistaCompras : ModeloVistaBase, IActivableVista
         {
             // When no barcode matches, falls back to a name search and takes the first result
             // without asking the user.
-            var resultadoLibre = await _servicioCatalogo.BuscarProductosAsync(codigoLimpio, null, idSucursalAlmacen, incluirDescatalogados: false, limite: 25);
+            var resultadoLibre = await _servicioCatalogo.BuscarProductosAsync(codigoLimpio, null, idSucursalAlmacen, soloDisponiblesParaVenta: false, limite: 25);
             if (resultadoLibre.IsExito && resultadoLibre.Datos != null && resultadoLibre.Datos.Any())
             {
                 SeleccionarProducto(resultadoLibre.Datos.First(), codigoLimpio);

@@ -7,14 +7,11 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GalneRen.Interfaz.ModelosVista.Comun;
 using GalneRen.Nucleo.Contratos;
-using GalneRen.Nucleo.Contratos.Servicios;
-using GalneRen.Nucleo.Contratos.Repositorios;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Seguridad;
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.Messaging;
-using GalneRen.Datos.Datos.SqlServer;
 
 namespace GalneRen.Interfaz.ModelosVista.Compras;
 

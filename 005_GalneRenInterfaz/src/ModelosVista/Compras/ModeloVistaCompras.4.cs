@@ -53,12 +53,6 @@ public partial class ModeloVistaCompras
     [ObservableProperty]
     private bool _mostrarColumnaPartidas = true;
 
-    /// <summary>
-    /// Toggle persistente para controlar visibilidad de columna Notas
-    /// </summary>
-    [ObservableProperty]
-    private bool _mostrarColumnaNotas = true;
-
     [ObservableProperty]
     private string _nuevoProvRazonSocial = string.Empty;
 
@@ -115,9 +109,6 @@ public partial class ModeloVistaCompras
     private DtoCompraDetallada? _compraDetalleSeleccionada;
 
     [ObservableProperty]
-    private bool _cargandoDetalle = false;
-
-    [ObservableProperty]
     private string _textoFiltroHistorial = string.Empty;
 
     [ObservableProperty]
@@ -139,9 +130,6 @@ public partial class ModeloVistaCompras
     /// </summary>
     [ObservableProperty]
     private string? _marcaIdPedidoSeleccionada = string.Empty;
-
-    [ObservableProperty]
-    private string _filtroStockPedido = Datos.Productos.FiltroStockProductoCatalogo.Todos;
 
     /// <summary>
     /// Counts the distinct products chosen for the order, while the next field counts their total

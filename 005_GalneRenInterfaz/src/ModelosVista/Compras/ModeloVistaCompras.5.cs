@@ -4,12 +4,9 @@ using CommunityToolkit.Mvvm.Input;
 using GalneRen.Interfaz.ModelosVista.Comun;
 using GalneRen.Nucleo.Constantes;
 using GalneRen.Nucleo.Contratos;
-using GalneRen.Nucleo.Contratos.Repositorios;
-using GalneRen.Nucleo.Contratos.Servicios;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Dominio.Enums;
-using GalneRen.Nucleo.Dominio.Filtros;
 using Microsoft.Extensions.DependencyInjection;
 using System.Linq;
 using System.Threading;
@@ -19,11 +16,6 @@ namespace GalneRen.Interfaz.ModelosVista.Compras;
 
 public partial class ModeloVistaCompras : ModeloVistaBase, IActivableVista
 {
-    [ObservableProperty]
-    private bool _mostrarModalCorregirCostos;
-
-    [ObservableProperty]
-    private decimal _totalCorregidoCostos;
 
     [ObservableProperty]
     private bool _mostrarColumnaCodigo = true;
@@ -32,92 +24,22 @@ public partial class ModeloVistaCompras : ModeloVistaBase, IActivableVista
     private bool _mostrarColumnaProducto = true;
 
     [ObservableProperty]
-    private bool _mostrarColumnaStock = true;
-
-    [ObservableProperty]
     private bool _mostrarColumnaCantidad = true;
 
     [ObservableProperty]
     private bool _mostrarColumnaCosto = true;
 
     [ObservableProperty]
-    private bool _mostrarColumnaCostoAnterior = true;
-
-    [ObservableProperty]
-    private bool _mostrarColumnaVariacion = true;
-
-    [ObservableProperty]
-    private bool _mostrarColumnaBaseFiscal = false;
-
-    [ObservableProperty]
-    private bool _mostrarColumnaIva = false;
-
-    [ObservableProperty]
-    private bool _mostrarColumnaIeps = false;
-
-    [ObservableProperty]
     private bool _mostrarColumnaSubtotal = true;
 
     [ObservableProperty]
-    private bool _mostrarColumnaPrecioVenta;
-
-    [ObservableProperty]
-    private bool _mostrarColumnaMargen;
-
-    [ObservableProperty]
-    private bool _mostrarDesgloseFiscalCompra;
-
-    [ObservableProperty]
-    private string _ordenIdBorradorEnEdicion = string.Empty;
-
-    [ObservableProperty]
-    private string _folioBorradorEnEdicion = string.Empty;
-
-    [ObservableProperty]
-    private string _filtroEstadoHistorial = "Todos";
-
-    // KPIs del mes para el header del historial.
-    [ObservableProperty]
-    private int _totalComprasHistorico;
-
-    [ObservableProperty]
-    private decimal _totalMontoHistorico;
-
-    [ObservableProperty]
-    private decimal _promedioPorCompra;
+    private string _filtroEstadoHistorial = "todos";
 
     [ObservableProperty]
     private string _subtextoPeriodo = "Sin compras registradas este mes";
 
     [ObservableProperty]
-    private bool? _todosProductosMarcados;
-
-    [ObservableProperty]
-    private DtoSucursalAjustePrecio _sucursalReceptoraSeleccionada = null!;
-
-    [ObservableProperty]
-    private Proveedor _proveedorSeleccionado = null!;
-
-    [ObservableProperty]
-    private string _textoBusquedaProducto = string.Empty;
-
-    [ObservableProperty]
-    private string _textoFiltroHistorial = string.Empty;
-
-    [ObservableProperty]
-    private string _filtroArticuloPedido = string.Empty;
-
-    [ObservableProperty]
-    private string _categoriaIdPedidoSeleccionada = string.Empty;
-
-    [ObservableProperty]
-    private string _marcaIdPedidoSeleccionada = string.Empty;
-
-    [ObservableProperty]
     private string _filtroStockPedido = "Todos";
-
-    [ObservableProperty]
-    private string _filtroPeriodoHistorial = "MesActual";
 
     /// <summary>
     /// Runs when the header "select all" checkbox changes. Null is the indeterminate state for a
@@ -208,69 +130,6 @@ public partial class ModeloVistaCompras : ModeloVistaBase, IActivableVista
     partial void OnFiltroStockPedidoChanged(string value) => AplicarFiltrosPedido();
     partial void OnFiltroPeriodoHistorialChanged(string value) => AplicarFiltroHistorial();
     partial void OnFiltroEstadoHistorialChanged(string value) => AplicarFiltroHistorial();
-
-    [RelayCommand]
-    private void MarcarTodasSucursales() => MarcarTodasSucursalesCore();
-
-    [RelayCommand]
-    private void SoloSucursalActual() => SoloSucursalActualCore();
-
-    [RelayCommand]
-    private void CerrarModalAjustePrecios() => CerrarModalAjustePreciosCore();
-
-    [RelayCommand]
-    private void MarcarTodosAjustePrecios(object? param)
-    {
-        // The argument can be a bool, null or a string from XAML. Null or unparsable text toggles:
-        // anything other than all-checked (false or indeterminate) becomes check-all.
-        bool? marcar = param switch
-        {
-            bool b => b,
-            null => !(TodosProductosMarcados == true),
-            _ => bool.TryParse(param.ToString(), out var parsed) ? parsed : !(TodosProductosMarcados == true)
-        };
-        MarcarTodosAjustePreciosCore(marcar);
-    }
-
-    /// <summary>
-    /// Saves without touching sale prices only when no margin is low. Otherwise the price
-    /// adjustment modal opens and nothing is saved, so the user must review and pick an option
-    /// there.
-    /// </summary>
-    [RelayCommand]
-    private async Task RegistrarCompraSinCambiarPreciosAsync()
-    {
-        if (!ValidarCompraPreciosAntesGuardar()) return;
-
-        // Read once so the flag passed to the modal and the branch taken always agree.
-        var hayMargenBajo = HayMargenBajo;
-        ModalAjusteConMargenBajo = hayMargenBajo;
-
-        if (hayMargenBajo)
-        {
-            MostrarModalAjustePrecios = true;
-            // The wording depends on whether automatic costing is in effect: a margin that would
-            // fall below the configured one versus a margin already recalculated from the new
-            // cost.
-            MensajeModalAjuste = !_hayCosteoAutomaticoEfectivo
-                ? "El margen quedaría por debajo del configurado. Revise los precios antes de guardar."
-                : "Margen actualizado por nuevo costo. Revise los precios afectados antes de guardar.";
-            return;
-        }
-
-        await RegistrarCompraAsync(ActualizarPrecios: false);
-    }
-
-    /// <summary>
-    /// Skips the margin check on purpose: this is the confirm path from the adjustment modal and
-    /// saves with price updates.
-    /// </summary>
-    [RelayCommand]
-    private async Task ConfirmarYRegistrarCompraConPreciosAsync()
-    {
-        if (!ValidarCompraPreciosAntesGuardar()) return;
-        await RegistrarCompraAsync(ActualizarPrecios: true);
-    }
 
     [RelayCommand]
     private void VerPestanaNuevaCompra() => VerPestanaNuevaCompraCore();

@@ -20,6 +20,7 @@ public partial class ModeloVistaCompras : ModeloVistaBase, IActivableVista
     /// Valida la orden de compra. Si hay partidas con cambio de costo, prepara y muestra
     /// el ajuste de precios; de lo contrario registra la compra directamente.
     /// </summary>
+    [RelayCommand]
     private async Task RegistrarCompraAsync()
     {
         // Validation stops at the first failing rule, so only one warning is shown per attempt;

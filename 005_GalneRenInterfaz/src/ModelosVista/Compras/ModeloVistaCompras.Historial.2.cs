@@ -19,10 +19,10 @@ namespace GalneRen.Interfaz.ModelosVista.Compras
             var orden = CompraDetalleSeleccionada;
 
             // The state is trimmed and compared without regard to case against the description of
-            // Generada. A null state counts as a confirmed purchase, so the user is warned that
+            // Borrador. A null state counts as a confirmed purchase, so the user is warned that
             // stock will be reversed.
             bool esPedido = string.Equals(orden.Estado?.Trim(), 
-                EstadoOrdenCompra.Generada.ObtenerDescripcion(), 
+                EstadoOrdenCompra.Borrador.ObtenerDescripcion(), 
                 StringComparison.OrdinalIgnoreCase);
 
             string titulo = esPedido ? "Cancelar Pedido a Proveedor" : "Cancelar Compra Confirmada";
@@ -175,7 +175,7 @@ namespace GalneRen.Interfaz.ModelosVista.Compras
             {
                 var orden = CompraDetalleSeleccionada;
                 string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-                string tipoDocumento = string.Equals(orden.Estado, EstadoOrdenCompra.Generada.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase) ? "Pedido" : "Compra";
+                string tipoDocumento = string.Equals(orden.Estado, EstadoOrdenCompra.Borrador.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase) ? "Pedido" : "Compra";
                 // Slashes in the folio would be read as folder separators in the path, so they are
                 // replaced with dashes.
                 string folioSeguro = string.IsNullOrWhiteSpace(orden.Folio) ? "SinFolio" : orden.Folio.Replace("/", "-").Replace("\\", "-");
@@ -279,10 +279,10 @@ namespace GalneRen.Interfaz.ModelosVista.Compras
                 ProveedorSeleccionado = Proveedores.FirstOrDefault(pr => pr.ProveedorId == orden.ProveedorId);
             }
 
-            // A pending order, shown as Generada, reopens as the same draft with its folio, so
+            // A pending order, shown as Borrador, reopens as the same draft with its folio, so
             // saving updates it. Any other state becomes a copy with an empty folio and no draft
             // id.
-            bool esBorrador = string.Equals(orden.Estado, EstadoOrdenCompra.Generada.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase);
+            bool esBorrador = string.Equals(orden.Estado, EstadoOrdenCompra.Borrador.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase);
             if (esBorrador)
             {
                 OrdenIdBorradorEnEdicion = orden.OrdenId;

@@ -3,7 +3,6 @@ using System.Windows;
 using Microsoft.Win32;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using GalneRen.Datos.PDF.Comprobantes;
 using GalneRen.Interfaz.ModelosVista.Comun;
 using GalneRen.Interfaz.Servicios;
 using GalneRen.Nucleo.Contratos;
@@ -83,73 +82,11 @@ namespace GalneRen.Interfaz.ModelosVista.Compras
         }
 
         [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(TieneMultiplesSucursalesReceptoras))]
-        private DtoSucursalAjustePrecio? _sucursalReceptoraSeleccionada;
-
-        [ObservableProperty]
-        private bool _estaEnModoOffline;
-
-        [ObservableProperty]
-        private Proveedor? _proveedorSeleccionado;
-
-        [ObservableProperty]
-        private bool _errorProveedor;
-
-        [ObservableProperty]
-        private bool _mostrarNuevaCompra;
-
-        [ObservableProperty]
-        private bool _mostrarSugerencias;
-
-        [ObservableProperty]
-        private bool _mostrarAltaRapidaProveedor;
-
-        [ObservableProperty]
-        private int _nuevoProvDiasCredito;
-
-        [ObservableProperty]
-        private bool _tieneErrorAltaRapidaProveedor;
-
-        [ObservableProperty]
-        private bool _mostrarModalDetalle;
-
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(EsCompletada))]
-        [NotifyPropertyChangedFor(nameof(EsCancelada))]
-        [NotifyPropertyChangedFor(nameof(EsBorrador))]
-        [NotifyPropertyChangedFor(nameof(PuedeCancelarCompra))]
-        [NotifyPropertyChangedFor(nameof(PuedeRecibirPedido))]
-        [NotifyPropertyChangedFor(nameof(PuedeEditarPedido))]
-        [NotifyPropertyChangedFor(nameof(PuedeCorregirCompra))]
-        [NotifyPropertyChangedFor(nameof(PuedeCorregirCostos))]
-        [NotifyPropertyChangedFor(nameof(EsCompraCerradaPorAntiguedad))]
-        [NotifyPropertyChangedFor(nameof(MostrarDesgloseFiscalEnDetalle))]
-        private DtoCompraDetallada? _compraDetalleSeleccionada;
-
-        [ObservableProperty]
         private bool _cargandoDetalle;
 
         private CancellationTokenSource? _ctsFiltroHistorial;
         private bool _datosCargados;
         private CancellationTokenSource? _ctsBusquedaProducto;
-
-        [ObservableProperty]
-        private bool _mostrarModalGenerarPedido;
-
-        [ObservableProperty]
-        private string? _categoriaIdPedidoSeleccionada;
-
-        [ObservableProperty]
-        private string? _marcaIdPedidoSeleccionada;
-
-        [ObservableProperty]
-        private int _totalProductosSeleccionadosPedido;
-
-        [ObservableProperty]
-        private int _totalArticulosSeleccionadosPedido;
-
-        [ObservableProperty]
-        private decimal _totalMontoEstimadoPedido;
 
         [ObservableProperty]
         private bool _mostrarColumnaNotas;
@@ -222,7 +159,7 @@ namespace GalneRen.Interfaz.ModelosVista.Compras
             }
             // Both registration paths call the same routine in online mode; the choice of path
             // only changes which price fields are filled on each cart line.
-            await EjecutarRegistroCompraAsync(esModoOffline: false);
+            await EjecutarRegistroCompraAsync(pedirConfirmacion: false);
         }
 
         [RelayCommand]
@@ -291,7 +228,7 @@ namespace GalneRen.Interfaz.ModelosVista.Compras
                     p.TarifasSecundariasAjuste.Clear();
                 }
             }
-            await EjecutarRegistroCompraAsync(esModoOffline: false);
+            await EjecutarRegistroCompraAsync(pedirConfirmacion: false);
         }
     }
 }
