@@ -10,7 +10,6 @@ using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Dominio.Enumeraciones;
 using GalneRen.Nucleo.Utilidades;
 using GalneRen.Nucleo.Resultados;
-using GalneRen.Nucleo.Servicios.Contratos;
 
 namespace GalneRen.Interfaz.ModelosVista.Inventario;
 
@@ -115,20 +114,20 @@ public partial class ModeloVistaInventario : ModeloVistaBase, IActivableVista
 
         if (string.Equals(AjusteModo, SentidoMovimientoInventario.Salida.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase))
         {
-            // An outgoing adjustment becomes AgotadoObsoleto only when the reason's formal type
+            // An outgoing adjustment becomes Salida only when the reason's formal type
             // matches that description, ignoring case and surrounding spaces. Any other or missing
-            // type falls back to SalidaMerma.
-            tipoMovimiento = string.Equals(tipoFormal, TipoMovimientoInventario.AgotadoObsoleto.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase)
-                ? TipoMovimientoInventario.AgotadoObsoleto
-                : TipoMovimientoInventario.SalidaMerma;
+            // type falls back to Merma.
+            tipoMovimiento = string.Equals(tipoFormal, TipoMovimientoInventario.Salida.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase)
+                ? TipoMovimientoInventario.Salida
+                : TipoMovimientoInventario.Merma;
         }
         else
         {
-            // Incoming adjustments default to EntradaCompra unless the reason explicitly maps to
-            // EntradaAjuste.
-            tipoMovimiento = string.Equals(tipoFormal, TipoMovimientoInventario.EntradaAjuste.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase)
-                ? TipoMovimientoInventario.EntradaAjuste
-                : TipoMovimientoInventario.EntradaCompra;
+            // Incoming adjustments default to Entrada unless the reason explicitly maps to
+            // Ajuste.
+            tipoMovimiento = string.Equals(tipoFormal, TipoMovimientoInventario.Ajuste.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase)
+                ? TipoMovimientoInventario.Ajuste
+                : TipoMovimientoInventario.Entrada;
         }
 
         // ============================================================
@@ -140,10 +139,10 @@ public partial class ModeloVistaInventario : ModeloVistaBase, IActivableVista
             bool tienePermisoAjuste = _appSesion.TienePermiso("inventario.ajuste_stock");
             bool tienePermisoMerma = _appSesion.TienePermiso("inventario.mermas");
             
-            // Only SalidaMerma can be authorized by the mermas permission alone. AgotadoObsoleto
+            // Only Merma can be authorized by the mermas permission alone. Salida
             // and all entry types still require inventario.ajuste_stock. When there is no session
             // object, this whole check is skipped.
-            bool esMerma = tipoMovimiento == TipoMovimientoInventario.SalidaMerma;
+            bool esMerma = tipoMovimiento == TipoMovimientoInventario.Merma;
 
             bool accesoAutorizado = esMerma 
                 ? (tienePermisoMerma || tienePermisoAjuste)
@@ -216,7 +215,7 @@ public partial class ModeloVistaInventario : ModeloVistaBase, IActivableVista
         // Nothing is written before the operator accepts. For outflows the dialog is marked
         // destructive, and cancelling leaves the modal open with the values still entered.
         if (!Confirmar("Confirmar Ajuste de Stock", sbConfirmacion.ToString().TrimEnd(),
-                esDestructiva: esSalidaOperacion, textoConfirmacion: "Sí, Aplicar Ajuste", textoCancelacion: "Cancelar"))
+                esDestructivo: esSalidaOperacion, textoConfirmar: "Sí, Aplicar Ajuste", textoCancelar: "Cancelar"))
         {
             return;
         }
@@ -245,7 +244,7 @@ public partial class ModeloVistaInventario : ModeloVistaBase, IActivableVista
 
                 // Impresión de comprobante de movimiento de inventario
                 bool imprimir = false;
-                if (_modoImpresionInventario == ModoImpresionInventario.Automatica)
+                if (_modoImpresionInventario == ModoImpresionInventario.Automatico)
                 {
                     imprimir = true;
                 }
@@ -257,7 +256,7 @@ public partial class ModeloVistaInventario : ModeloVistaBase, IActivableVista
                         $"• Movimiento: {AjusteMovimientoTexto}\n" +
                         $"• Stock resultante: {AjusteStockFinalEstimado:N2} {AjusteUnidadMedida}\n\n" +
                         $"¿Deseas imprimir el comprobante oficial de este movimiento para firmas y archivo?",
-                        esDestructiva: false, textoConfirmacion: "Imprimir Comprobante", textoCancelacion: "Omitir");
+                        esDestructivo: false, textoConfirmar: "Imprimir Comprobante", textoCancelar: "Omitir");
                 }
 
                 if (imprimir && _servicioImpresion is not null)
@@ -472,15 +471,6 @@ public partial class ModeloVistaInventario : ModeloVistaBase, IActivableVista
     }
 
     /// <summary>
-    /// Filtra al hacer clic rápido sobre KPIs superiores de auditoría.
-    /// </summary>
-    [RelayCommand]
-    public void FiltrarAuditoriaPorTarjeta(string? tipo)
-    {
-        FiltroAuditoriaTipo = tipo;
-    }
-
-    /// <summary>
     /// Restablece las columnas visibles de la grilla de auditoría a la vista por defecto.
     /// </summary>
     [RelayCommand]
@@ -606,9 +596,9 @@ public partial class ModeloVistaInventario : ModeloVistaBase, IActivableVista
             decimal totalPerdidaFinanciera = 0;
             foreach (var m in _todosLosMovimientosAuditoria)
             {
-                // Only SalidaMerma counts toward the shrinkage totals. AgotadoObsoleto movements
+                // Only Merma counts toward the shrinkage totals. Salida movements
                 // are not included.
-                if (string.Equals(m.Tipo, TipoMovimientoInventario.SalidaMerma.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(m.Tipo, TipoMovimientoInventario.Merma.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase))
                 {
                     totalPiezasMalogradas += m.Cantidad;
                     totalPerdidaFinanciera += m.ImportePerdidaEstimado;

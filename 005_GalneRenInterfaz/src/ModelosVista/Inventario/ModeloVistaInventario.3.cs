@@ -100,7 +100,7 @@ public partial class ModeloVistaInventario : ModeloVistaBase, IActivableVista{
     /// explicit permission is required.
     /// </summary>
     public bool PuedeCambiarAlmacen => _appSesion == null
-        || _appSesion.TieneRol(RolUsuario.Administrador)
+        || _appSesion.TieneRol(RolUsuario.Admin)
         || _appSesion.TienePermiso("inventario.cambiar_sucursal");
     public bool MostrarSelectorAlmacen => TieneMultiplesAlmacenes && PuedeCambiarAlmacen;
 
@@ -108,6 +108,8 @@ public partial class ModeloVistaInventario : ModeloVistaBase, IActivableVista{
     /// Almacén actualmente seleccionado para filtrar existencias y KPIs.
     /// </summary>
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(TieneMultiplesAlmacenes))]
+    [NotifyPropertyChangedFor(nameof(SucursalActivaNombre))]
     private DtoSucursalAlmacen? _sucursalSeleccionada;
 
     /// <summary>
@@ -434,9 +436,9 @@ public partial class ModeloVistaInventario : ModeloVistaBase, IActivableVista{
 
                 var coincideSemaforo = this.FiltroSemaforo switch
                 {
-                    "optimos" => nuevo.EstadoSemaforo == EstadoSemaforoStock.Verde,
-                    "bajos" => nuevo.EstadoSemaforo == EstadoSemaforoStock.Amarillo,
-                    "agotados" => nuevo.EstadoSemaforo == EstadoSemaforoStock.Rojo,
+                    "optimos" => nuevo.EstadoSemaforo == EstadoSemaforoStock.Optimo,
+                    "bajos" => nuevo.EstadoSemaforo == EstadoSemaforoStock.Bajo,
+                    "agotados" => nuevo.EstadoSemaforo == EstadoSemaforoStock.Agotado,
                     _ => true
                 };
 
@@ -557,7 +559,7 @@ public partial class ModeloVistaInventario : ModeloVistaBase, IActivableVista{
     private string _ajusteError = string.Empty;
 
     /// <summary>Modo de impresión para movimientos manuales de inventario (modo global).</summary>
-    private ModoImpresionInventario _modoImpresionInventario = ModoImpresionInventario.SoloTicket;
+    private ModoImpresionInventario _modoImpresionInventario = ModoImpresionInventario.Desactivado;
 
     /// <summary>Nombre del empaque del producto actual (ej. "Caja").</summary>
     [ObservableProperty]
@@ -624,7 +626,7 @@ public partial class ModeloVistaInventario : ModeloVistaBase, IActivableVista{
     private string _nuevoMotivoOperacion = SentidoMovimientoInventario.Entrada.ObtenerDescripcion();
 
     [ObservableProperty]
-    private string _nuevoMotivoTipo = TipoMovimientoInventario.AjusteManual.ObtenerDescripcion();
+    private string _nuevoMotivoTipo = TipoMovimientoInventario.Ajuste.ObtenerDescripcion();
 
     public ModeloVistaInventario(
         IServicioInventario servicioInventario,

@@ -3,9 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using GalneRen.Interfaz.ModelosVista.Comun;
 using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.DTOs;
-using GalneRen.Nucleo.Dominio.Entidades.Catalogos;
-using GalneRen.Nucleo.Dominio.Entidades.Enums;
-using GalneRen.Nucleo.Dominio.Entidades.Ventas;
 using GalneRen.Nucleo.Dominio.Enumeraciones;
 using GalneRen.Nucleo.Servicios;
 using System;
@@ -21,14 +18,6 @@ namespace GalneRen.Interfaz.ModelosVista.Inventario;
 
 public partial class ModeloVistaInventario : ModeloVistaBase, IActivableVista
 {
-    [ObservableProperty]
-    private bool _mostrarModalAjuste;
-
-    [ObservableProperty]
-    private string _ajusteProductoNombre = string.Empty;
-
-    [ObservableProperty]
-    private string _ajusteCodigoBarras = string.Empty;
 
     private static List<DtoStockProducto> FiltrarProductosMemoria(IEnumerable<DtoStockProducto> origen, string busqueda, string filtroSemaforo)
     {
@@ -298,7 +287,7 @@ public partial class ModeloVistaInventario : ModeloVistaBase, IActivableVista
                 {
                     MotivosDisponibles.Add(new DtoMotivoAjuste { Nombre = "Conteo físico (Sobrante / A favor)", Operacion = opEntradaStr, TipoFormal = EnumExtensiones.ObtenerDescripcion(TipoMovimientoInventario.Ajuste) });
                     MotivosDisponibles.Add(new DtoMotivoAjuste { Nombre = "Recepción rápida sin factura", Operacion = opEntradaStr, TipoFormal = EnumExtensiones.ObtenerDescripcion(TipoMovimientoInventario.Entrada) });
-                    MotivosDisponibles.Add(new DtoMotivoAjuste { Nombre = "Devolución de cliente", Operacion = opEntradaStr, TipoFormal = EnumExtensiones.ObtenerDescripcion(TipoMovimientoInventario.Baja) });
+                    MotivosDisponibles.Add(new DtoMotivoAjuste { Nombre = "Devolución de cliente", Operacion = opEntradaStr, TipoFormal = EnumExtensiones.ObtenerDescripcion(TipoMovimientoInventario.Devolucion) });
                     MotivosDisponibles.Add(new DtoMotivoAjuste { Nombre = "Producto recuperado en almacén", Operacion = opEntradaStr, TipoFormal = EnumExtensiones.ObtenerDescripcion(TipoMovimientoInventario.Ajuste) });
                 }
             }

@@ -8,7 +8,6 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GalneRen.Interfaz.ModelosVista.Comun;
-using GalneRen.Nucleo.Comun;
 using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
@@ -69,24 +68,6 @@ namespace GalneRen.Interfaz.ModelosVista.Inventario
 
         [ObservableProperty]
         private DtoStockProducto _productoSeleccionado;
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(TieneMultiplesAlmacenes))]
-        [NotifyPropertyChangedFor(nameof(SucursalActivaNombre))]
-        private DtoSucursalAlmacen _sucursalSeleccionada;
-        [ObservableProperty]
-        private bool _mostrarColumnaMarca;
-        [ObservableProperty]
-        private bool _mostrarColumnaProveedor;
-        [ObservableProperty]
-        private bool _mostrarColumnaUbicacion;
-        [ObservableProperty]
-        private bool _mostrarColumnaMaximo;
-        [ObservableProperty]
-        private bool _mostrarColumnaCosto;
-        [ObservableProperty]
-        private bool _mostrarColumnaValorStock;
-        [ObservableProperty]
-        private bool _mostrarColumnaMargen;
 
         private CancellationTokenSource _ctsBusqueda;
         private readonly IServicioNotificacionCambios _notificador;
@@ -172,7 +153,7 @@ namespace GalneRen.Interfaz.ModelosVista.Inventario
                 // Both branches clear the physical-count flag and set the movement type, so the
                 // type always matches the direction shown in the preview.
                 AjusteEsConteoFisico = false;
-                AjusteTipo = TipoMovimientoInventario.MermaAjuste;
+                AjusteTipo = TipoMovimientoInventario.Merma;
             }
             else
             {
@@ -193,7 +174,7 @@ namespace GalneRen.Interfaz.ModelosVista.Inventario
                     : $"Actualmente hay {AjusteCantidadActual:N2} {AjusteUnidadMedida}. Vas a sumar {cantidadFinalEquivalente:N2} {AjusteUnidadMedida}. Después de guardar quedarán {AjusteStockFinalEstimado:N2} {AjusteUnidadMedida}.";
 
                 AjusteEsConteoFisico = false;
-                AjusteTipo = TipoMovimientoInventario.EntradaAjuste;
+                AjusteTipo = TipoMovimientoInventario.Ajuste;
             }
 
             // These calls notify the computed texts and the mode flags explicitly, so the view
