@@ -20,8 +20,6 @@ namespace GalneRen.Interfaz.ModelosVista.CajaTurnos
 {
     public partial class ModeloVistaCorteCaja : ModeloVistaBase, IActivableVista
     {
-        [ObservableProperty]
-        private string _observaciones = string.Empty;
 
         [ObservableProperty]
         private bool _esModoConteoRapido = true;
@@ -119,7 +117,7 @@ namespace GalneRen.Interfaz.ModelosVista.CajaTurnos
 
         // Propiedades de filtrado para el historial de la pestaña combinada de la Caja
         [ObservableProperty] private string _textoBusqueda = string.Empty;
-        [ObservableProperty] private string _filtroTipo = "todos";      // todos, corte_z, corte_x
+        [ObservableProperty] private string _filtroTipo = "todos";      // todos, final, parcial
         [ObservableProperty] private string _filtroPeriodo = "todos";   // todos, hoy, ayer, 7dias, mes, custom
 
         /// <summary>
@@ -391,42 +389,41 @@ namespace GalneRen.Interfaz.ModelosVista.CajaTurnos
                 if (FiltroPeriodo == "hoy")
                 {
                     var rangoHoy = ManejadorFechasGalneRen.RangoDiaLocalAUtc(DateTime.Today, DateTime.Today);
-                    fechaInicioUtc = rangoHoy.desdeUtc;
-                    fechaFinUtc = rangoHoy.hastaUtc;
+                    fechaInicioUtc = rangoHoy.InicioUtc;
+                    fechaFinUtc = rangoHoy.FinUtc;
                 }
                 else if (FiltroPeriodo == "ayer")
                 {
                     DateTime ayer = DateTime.Today.AddDays(-1);
                     var rangoAyer = ManejadorFechasGalneRen.RangoDiaLocalAUtc(ayer, ayer);
-                    fechaInicioUtc = rangoAyer.desdeUtc;
-                    fechaFinUtc = rangoAyer.hastaUtc;
+                    fechaInicioUtc = rangoAyer.InicioUtc;
+                    fechaFinUtc = rangoAyer.FinUtc;
                 }
                 else if (FiltroPeriodo == "7dias")
                 {
                     // Six days back plus today makes seven calendar days.
                     var rango7 = ManejadorFechasGalneRen.RangoDiaLocalAUtc(DateTime.Today.AddDays(-6), DateTime.Today);
-                    fechaInicioUtc = rango7.desdeUtc;
-                    fechaFinUtc = rango7.hastaUtc;
+                    fechaInicioUtc = rango7.InicioUtc;
+                    fechaFinUtc = rango7.FinUtc;
                 }
                 else if (FiltroPeriodo == "mes")
                 {
                     // This covers the first of the current local month through the end of today.
                     var inicioMes = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
                     var rangoMes = ManejadorFechasGalneRen.RangoDiaLocalAUtc(inicioMes, DateTime.Today);
-                    fechaInicioUtc = rangoMes.desdeUtc;
-                    fechaFinUtc = rangoMes.hastaUtc;
+                    fechaInicioUtc = rangoMes.InicioUtc;
+                    fechaFinUtc = rangoMes.FinUtc;
                 }
                 else if (FiltroDesde.HasValue && FiltroHasta.HasValue)
                 {
                     var rangoCustom = ManejadorFechasGalneRen.RangoDiaLocalAUtc(FiltroDesde.Value, FiltroHasta.Value);
-                    fechaInicioUtc = rangoCustom.desdeUtc;
-                    fechaFinUtc = rangoCustom.hastaUtc;
+                    fechaInicioUtc = rangoCustom.InicioUtc;
+                    fechaFinUtc = rangoCustom.FinUtc;
                 }
 
                 ResultadoOperacion<IEnumerable<DtoHistorialCorte>> res = await _servicioCaja.ObtenerHistorialCortesAsync(
-                    tipoCorte: null,
-                    fechaDesde: fechaInicioUtc,
-                    fechaHasta: fechaFinUtc);
+                    desde: fechaInicioUtc,
+                    hasta: fechaFinUtc);
 
                 // On failure the previous list stays in place and no message is shown.
                 if (res.IsExito && res.Datos != null)
@@ -473,11 +470,11 @@ namespace GalneRen.Interfaz.ModelosVista.CajaTurnos
             var lista = origen;
 
             // Aplicar filtro de tipo de corte
-            if (string.Equals(filtroTipo, TipoCorte.CorteZ.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(filtroTipo, TipoCorte.Final.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase))
             {
                 lista = lista.Where(c => c.EsCorteZ);
             }
-            else if (string.Equals(filtroTipo, TipoCorte.CorteX.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(filtroTipo, TipoCorte.Parcial.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase))
             {
                 // Every corte that is not Z is counted as X.
                 lista = lista.Where(c => !c.EsCorteZ);

@@ -8,7 +8,6 @@ using System.IO;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using GalneRen.Interfaz.ModelosVista.Comun;
-using GalneRen.Interfaz.ModelosVista.PortalFacturas;
 using GalneRen.Interfaz.Servicios;
 using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.DTOs;

@@ -363,7 +363,7 @@ public partial class ModeloVistaCorteCaja : ModeloVistaBase, IActivableVista
             $"El turno seguirá abierto para que sigas cobrando normalmente.";
 
         if (!Confirmar("Corte Parcial Rápido", mensajeConfirmacion,
-            esPeligroso: false, textoConfirmar: "Hacer Corte e Imprimir", textoCancelar: "Cancelar"))
+            esDestructivo: false, textoConfirmar: "Hacer Corte e Imprimir", textoCancelar: "Cancelar"))
             return;
 
         await ProcesarCorteGenericoAsync("parcial", efectivoDeclaradoEspecifico: montoEsperado);
@@ -382,7 +382,7 @@ public partial class ModeloVistaCorteCaja : ModeloVistaBase, IActivableVista
             $"Se imprimirá el ticket de cierre y terminará el turno de la caja.";
 
         if (!Confirmar("Cerrar Turno (Corte Rápido)", mensajeConfirmacion,
-            esPeligroso: true, textoConfirmar: "Cerrar Turno e Imprimir", textoCancelar: "Cancelar"))
+            esDestructivo: true, textoConfirmar: "Cerrar Turno e Imprimir", textoCancelar: "Cancelar"))
             return;
 
         // Only the final cut passes the current user as the authorizer. The partial one does not.
@@ -439,7 +439,7 @@ public partial class ModeloVistaCorteCaja : ModeloVistaBase, IActivableVista
               $"Nota: El turno permanecerá abierto y podrás continuar cobrando normalmente.";
 
         if (!Confirmar("Registrar Corte Parcial", mensajeConfirmacion,
-            esPeligroso: false, textoConfirmar: "Registrar Corte Parcial", textoCancelar: "Cancelar"))
+            esDestructivo: false, textoConfirmar: "Registrar Corte Parcial", textoCancelar: "Cancelar"))
             return;
 
         await ProcesarCorteGenericoAsync("parcial");

@@ -8,8 +8,6 @@ using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Dominio.Enumeraciones;
-using GalneRen.Datos.Contratos.Servicios;
-using GalneRen.Nucleo.Contratos.Repositorios;
 using System.Linq;
 
 namespace GalneRen.Interfaz.ModelosVista.CajaTurnos

@@ -7,10 +7,7 @@ using CommunityToolkit.Mvvm.Messaging;
 using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
-using GalneRen.Interfaz.Utilidades;
 using GalneRen.Interfaz.ModelosVista.Comun;
-using GalneRen.Datos.Repositorios.Ventas;
-using GalneRen.Datos.Almacenamiento;
 
 using System.Globalization;
 using GalneRen.Nucleo.Servicios;
@@ -21,19 +18,6 @@ namespace GalneRen.Interfaz.ModelosVista.CajaTurnos;
 
 public partial class ModeloVistaCorteCaja : ModeloVistaBase, IActivableVista
 {
-    [ObservableProperty] private bool _esError;
-    
-    [ObservableProperty] private int _cant1000;
-    [ObservableProperty] private int _cant500;
-    [ObservableProperty] private int _cant200;
-    [ObservableProperty] private int _cant100;
-    [ObservableProperty] private int _cant50;
-    [ObservableProperty] private int _cant20;
-    [ObservableProperty] private int _cant10;
-    [ObservableProperty] private int _cant5;
-    [ObservableProperty] private int _cant2;
-    [ObservableProperty] private int _cant1;
-    [ObservableProperty] private int _cant050;
 
     private readonly IServicioCaja _servicioCaja;
     private readonly IServicioImpresion _servicioImpresion;
@@ -355,8 +339,8 @@ public partial class ModeloVistaCorteCaja : ModeloVistaBase, IActivableVista
     public bool PuedeCerrarTurno => !_sesion.EstaAutenticado || _sesion.TienePermiso("caja.cerrar_turno") || _sesion.TienePermiso("caja.corte_z");
     public bool PuedeRealizarCorteX => !_sesion.EstaAutenticado || _sesion.TienePermiso("caja.corte_x");
     public bool PuedeRealizarCorteZ => !_sesion.EstaAutenticado || _sesion.TienePermiso("caja.corte_z");
-    public bool PuedeCorteDirecto => !_sesion.EstaAutenticado || _sesion.Rol == Nucleo.Dominio.Enumeraciones.RolUsuario.Admin || _sesion.Rol == Nucleo.Dominio.Enumeraciones.RolUsuario.Supervisor || _sesion.TienePermiso("caja.corte_directo");
-    public bool PuedeRectificarCorte => !_sesion.EstaAutenticado || _sesion.Rol == Nucleo.Dominio.Enumeraciones.RolUsuario.Admin || _sesion.Rol == Nucleo.Dominio.Enumeraciones.RolUsuario.Supervisor || _sesion.TienePermiso("caja.rectificar_corte");
+    public bool PuedeCorteDirecto => !_sesion.EstaAutenticado || _sesion.Rol == Nucleo.Dominio.Enumeraciones.RolUsuario.Admin || _sesion.Rol == Nucleo.Dominio.Enumeraciones.RolUsuario.Superadmin || _sesion.TienePermiso("caja.corte_directo");
+    public bool PuedeRectificarCorte => !_sesion.EstaAutenticado || _sesion.Rol == Nucleo.Dominio.Enumeraciones.RolUsuario.Admin || _sesion.Rol == Nucleo.Dominio.Enumeraciones.RolUsuario.Superadmin || _sesion.TienePermiso("caja.rectificar_corte");
     public bool PuedeRegistrarMovimientosEfectivo => !_sesion.EstaAutenticado || _sesion.TienePermiso("caja.movimiento_efectivo");
     public bool PuedeVerHistorialTickets => !_sesion.EstaAutenticado || _sesion.TienePermiso("ventas.ver_historial");
     
