@@ -61,7 +61,7 @@ public partial class ModeloVistaAuditoria : ModeloVistaBase, IActivableVista
     /// </summary>
     public bool PuedeCambiarAlmacen =>
         _appSesion is null ||
-        _appSesion.TieneRol(RolUsuario.Administrador) ||
+        _appSesion.TieneRol(RolUsuario.Admin) ||
         _appSesion.TienePermiso("inventario.cambiar_sucursal");
 
     /// <summary>
@@ -80,7 +80,7 @@ public partial class ModeloVistaAuditoria : ModeloVistaBase, IActivableVista
     /// Permite visualizar movimientos de existencias globales.
     /// </summary>
     public bool PuedeVerAuditoriaInventario => _appSesion is null ||
-                                                _appSesion.TieneRol(RolUsuario.Administrador) ||
+                                                _appSesion.TieneRol(RolUsuario.Admin) ||
                                                 _appSesion.TienePermiso("auditoria.ver");
     
     /// <summary>
@@ -88,7 +88,7 @@ public partial class ModeloVistaAuditoria : ModeloVistaBase, IActivableVista
     /// Permite consultar el historial de accesos al sistema y cancelaciones de venta.
     /// </summary>
     public bool PuedeVerAuditoriaSeguridad => _appSesion is null ||
-                                               _appSesion.TieneRol(RolUsuario.Administrador) ||
+                                               _appSesion.TieneRol(RolUsuario.Admin) ||
                                                _appSesion.TienePermiso("auditoria.seguridad");
     /// <summary>
     /// This runs after a warehouse change, once the first load is complete.
@@ -362,7 +362,7 @@ public partial class ModeloVistaAuditoria : ModeloVistaBase, IActivableVista
                 // A shrinkage row is recognised by comparing its Tipo text with the enum's
                 // description, ignoring case. Changing that description changes which rows are
                 // added up.
-                if (string.Equals(mov.Tipo, TipoMovimientoInventario.AjusteMerma.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(mov.Tipo, TipoMovimientoInventario.Merma.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase))
                 {
                     totalPiezasMermadas += mov.Cantidad;
                     totalPerdidaEstimada += mov.ImportePerdidaEstimado;

@@ -702,7 +702,7 @@ public partial class ModeloVistaClientes : ModeloVistaBase, IActivableVista
         {
             FormaPago.Efectivo => "Efectivo",
             FormaPago.Tarjeta => "Tarjeta Bancaria",
-            FormaPago.Spei => "Transferencia SPEI",
+            FormaPago.Transferencia => "Transferencia SPEI",
             _ => AbonoFormaPago.ToString()
         };
 

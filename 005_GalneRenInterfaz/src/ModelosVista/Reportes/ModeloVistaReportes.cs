@@ -28,7 +28,7 @@ public partial class ModeloVistaReportes : ModeloVistaBase, IActivableVista
     /// QuitarFiltroAsync and ActualizarChip.
     /// </summary>
     public bool PuedeCambiarSucursal => _sesion is not null && _sesion.EstaAutenticado &&
-                                        (_sesion.TieneRol(RolUsuario.Administrador) || _sesion.TienePermiso("reportes.cambiar_sucursal"));
+                                        (_sesion.TieneRol(RolUsuario.Admin) || _sesion.TienePermiso("reportes.cambiar_sucursal"));
 
 
     private readonly IServicioReportes _servicioReportes;
@@ -87,7 +87,7 @@ public partial class ModeloVistaReportes : ModeloVistaBase, IActivableVista
     [ObservableProperty]
     private OpcionReporteCatalogo? _reporteSeleccionado;
 
-    [ObservableProperty] private TipoReporteAnalitico _tipoReporteActivo = TipoReporteAnalitico.Resumen;
+    [ObservableProperty] private TipoReporteAnalitico _tipoReporteActivo = TipoReporteAnalitico.ResumenEjecutivo;
 
     [ObservableProperty] private string _textoFiltroProductos = string.Empty;
 
@@ -267,12 +267,12 @@ public partial class ModeloVistaReportes : ModeloVistaBase, IActivableVista
     }
 
     // Indicadores del tipo de reporte activo
-    public bool EsReporteResumen => TipoReporteActivo == TipoReporteAnalitico.Resumen;
-    public bool EsReporteProductosDetalle => TipoReporteActivo == TipoReporteAnalitico.ProductosVendidos;
-    public bool EsReporteListasPrecios => TipoReporteActivo == TipoReporteAnalitico.ListasPrecios;
-    public bool EsReporteTiposPrecio => TipoReporteActivo == TipoReporteAnalitico.TiposPrecio;
-    public bool EsReporteCajeros => TipoReporteActivo == TipoReporteAnalitico.Cajeros;
-    public bool EsReporteFormasPago => TipoReporteActivo == TipoReporteAnalitico.FormasPago;
+    public bool EsReporteResumen => TipoReporteActivo == TipoReporteAnalitico.ResumenEjecutivo;
+    public bool EsReporteProductosDetalle => TipoReporteActivo == TipoReporteAnalitico.ProductosVendidosDetalle;
+    public bool EsReporteListasPrecios => TipoReporteActivo == TipoReporteAnalitico.ListasDePrecios;
+    public bool EsReporteTiposPrecio => TipoReporteActivo == TipoReporteAnalitico.TiposDePrecio;
+    public bool EsReporteCajeros => TipoReporteActivo == TipoReporteAnalitico.VentasPorCajero;
+    public bool EsReporteFormasPago => TipoReporteActivo == TipoReporteAnalitico.FormasDePago;
     public bool EsReporteCategorias => TipoReporteActivo == TipoReporteAnalitico.Categorias;
     public bool EsReporteVentasPorHora => TipoReporteActivo == TipoReporteAnalitico.VentasPorHora;
 
@@ -555,11 +555,11 @@ public partial class ModeloVistaReportes : ModeloVistaBase, IActivableVista
         // load.
         bool necesita = TipoReporteActivo switch
         {
-            TipoReporteAnalitico.Resumen => !_resumenCargado,
-            TipoReporteAnalitico.ProductosVendidos => !_productosDetalleCargado,
-            TipoReporteAnalitico.ListasPrecios or TipoReporteAnalitico.TiposPrecio => !_listasYReglasCargado,
-            TipoReporteAnalitico.Cajeros => !_cajerosCargado,
-            TipoReporteAnalitico.FormasPago or TipoReporteAnalitico.Categorias or TipoReporteAnalitico.VentasPorHora => !_metodosYCategoriasCargado,
+            TipoReporteAnalitico.ResumenEjecutivo => !_resumenCargado,
+            TipoReporteAnalitico.ProductosVendidosDetalle => !_productosDetalleCargado,
+            TipoReporteAnalitico.ListasDePrecios or TipoReporteAnalitico.TiposDePrecio => !_listasYReglasCargado,
+            TipoReporteAnalitico.VentasPorCajero => !_cajerosCargado,
+            TipoReporteAnalitico.FormasDePago or TipoReporteAnalitico.Categorias or TipoReporteAnalitico.VentasPorHora => !_metodosYCategoriasCargado,
             _ => false
         };
 
@@ -591,20 +591,20 @@ public partial class ModeloVistaReportes : ModeloVistaBase, IActivableVista
     {
         switch (tipo)
         {
-            case TipoReporteAnalitico.Resumen:
+            case TipoReporteAnalitico.ResumenEjecutivo:
                 await CargarResumenEjecutivoAsync();
                 break;
-            case TipoReporteAnalitico.ProductosVendidos:
+            case TipoReporteAnalitico.ProductosVendidosDetalle:
                 await CargarReporteProductosDetalleAsync();
                 break;
-            case TipoReporteAnalitico.ListasPrecios:
-            case TipoReporteAnalitico.TiposPrecio:
+            case TipoReporteAnalitico.ListasDePrecios:
+            case TipoReporteAnalitico.TiposDePrecio:
                 await CargarReporteListasYReglasAsync();
                 break;
-            case TipoReporteAnalitico.Cajeros:
+            case TipoReporteAnalitico.VentasPorCajero:
                 await CargarReporteCajerosAsync();
                 break;
-            case TipoReporteAnalitico.FormasPago:
+            case TipoReporteAnalitico.FormasDePago:
             case TipoReporteAnalitico.Categorias:
             case TipoReporteAnalitico.VentasPorHora:
                 await CargarReporteMetodosYCategoriasAsync();
@@ -819,7 +819,7 @@ public partial class ModeloVistaReportes : ModeloVistaBase, IActivableVista
     public ObservableCollection<DtoVentaPorFormaPago> FormasPagoFiltro { get; } = new()
     {
         new DtoVentaPorFormaPago { FormaPago = FormaPago.Efectivo },
-        new DtoVentaPorFormaPago { FormaPago = FormaPago.TarjetaBancaria },
+        new DtoVentaPorFormaPago { FormaPago = FormaPago.Tarjeta },
         new DtoVentaPorFormaPago { FormaPago = FormaPago.TarjetaDebito },
         new DtoVentaPorFormaPago { FormaPago = FormaPago.TarjetaCredito },
         new DtoVentaPorFormaPago { FormaPago = FormaPago.Transferencia },
@@ -1074,7 +1074,7 @@ public partial class ModeloVistaReportes : ModeloVistaBase, IActivableVista
         return fp switch
         {
             FormaPago.Efectivo => "Efectivo",
-            FormaPago.TarjetaBancaria => "Tarjeta Bancaria",
+            FormaPago.Tarjeta => "Tarjeta Bancaria",
             FormaPago.TarjetaDebito => "Tarjeta de Débito",
             FormaPago.TarjetaCredito => "Tarjeta de Crédito",
             FormaPago.Transferencia => "Transferencia / SPEI",

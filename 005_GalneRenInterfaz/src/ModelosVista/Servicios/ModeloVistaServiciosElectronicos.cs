@@ -270,7 +270,7 @@ namespace GalneRen.Interfaz.ModelosVista.Servicios
                     // Any provider other than TaeCelV2 shows as the simulator. Both labels must
                     // match the strings in ProveedoresDisponibles exactly, or the selector will
                     // show no item.
-                    ProveedorSeleccionado = c.Proveedor == ProveedorServiciosElectronicos.TaeCelV2 ? "TaeCel 2.0 (México)" : "Simulador de Pruebas";
+                    ProveedorSeleccionado = c.Proveedor == ProveedorServiciosElectronicos.Taecel ? "TaeCel 2.0 (México)" : "Simulador de Pruebas";
                     ModoPruebas = c.ModoPruebas;
                     ComisionRecarga = c.ComisionRecargaPesos;
                     TopeComisionRecarga = c.TopeMontoComisionRecargaPesos;
@@ -338,20 +338,20 @@ namespace GalneRen.Interfaz.ModelosVista.Servicios
             Cargando = true;
             try
             {
-                // Credentials are stored as a JSON object with "Key" and "Nip" properties.
+                // Credentials are stored as a JSON object with "Usuario" and "Nip" properties, the names the Taecel adapter reads.
                 // ExtraerCredenciales reads those same property names, so renaming one side breaks
                 // loading.
-                var credencial = new { Key = KeyTaeCel.Trim(), Nip = NipTaeCel.Trim() };
+                var credencial = new { Usuario = KeyTaeCel.Trim(), Nip = NipTaeCel.Trim() };
                 var jsonCred = JsonSerializer.Serialize(credencial);
 
                 // The provider is picked by a case-insensitive "TaeCel" substring of the label, so
-                // any label containing that word saves as TaeCelV2 and every other label saves as
+                // any label containing that word saves as Taecel and every other label saves as
                 // the simulator.
                 var entidad = new ConfiguracionServiciosElectronicos
                 {
                     NegocioId = _sesion.NegocioId,
                     SucursalId = _sesion.SucursalId,
-                    Proveedor = ProveedorSeleccionado.Contains("TaeCel", StringComparison.OrdinalIgnoreCase) ? ProveedorServiciosElectronicos.TaeCelV2 : ProveedorServiciosElectronicos.Simulador,
+                    Proveedor = ProveedorSeleccionado.Contains("TaeCel", StringComparison.OrdinalIgnoreCase) ? ProveedorServiciosElectronicos.Taecel : ProveedorServiciosElectronicos.Simulador,
                     ModoPruebas = ModoPruebas,
                     PaisCodigoIso = "MX",
                     CredencialesJson = jsonCred,
@@ -461,27 +461,27 @@ namespace GalneRen.Interfaz.ModelosVista.Servicios
             // Filtro de estado exitoso/fallido
             if (FiltroEstadoHistorial == 1) // Exitosos
             {
-                filtrados = filtrados.Where(t => t.Estado == EstadoTransaccionServicio.Exitoso);
+                filtrados = filtrados.Where(t => t.Estado == EstadoTransaccionServicio.Exitosa);
             }
             else if (FiltroEstadoHistorial == 2) // Fallidos
             {
                 // "Fallidos" means every state other than Exitoso, so any state besides success
                 // and failure also lands here.
-                filtrados = filtrados.Where(t => t.Estado != EstadoTransaccionServicio.Exitoso);
+                filtrados = filtrados.Where(t => t.Estado != EstadoTransaccionServicio.Exitosa);
             }
 
             // Filtro por tipo de servicio
             if (FiltroTipoHistorial == 1) // Recarga
             {
-                filtrados = filtrados.Where(t => t.TipoServicio == TipoServicioElectronico.Recarga);
+                filtrados = filtrados.Where(t => t.TipoServicio == TipoServicioElectronico.RecargaMovil);
             }
             else if (FiltroTipoHistorial == 2) // Servicio
             {
-                filtrados = filtrados.Where(t => t.TipoServicio == TipoServicioElectronico.Servicio);
+                filtrados = filtrados.Where(t => t.TipoServicio == TipoServicioElectronico.PagoServicio);
             }
             else if (FiltroTipoHistorial == 3) // Pin
             {
-                filtrados = filtrados.Where(t => t.TipoServicio == TipoServicioElectronico.Pin);
+                filtrados = filtrados.Where(t => t.TipoServicio == TipoServicioElectronico.PinDigital);
             }
 
             string? busqueda = FiltroReferencia?.Trim();
@@ -505,7 +505,7 @@ namespace GalneRen.Interfaz.ModelosVista.Servicios
             foreach (var t in filtrados)
             {
                 HistorialTransacciones.Add(t);
-                if (t.Estado == EstadoTransaccionServicio.Exitoso)
+                if (t.Estado == EstadoTransaccionServicio.Exitosa)
                 {
                     recaudado += t.TotalCobradoPesos;
                     comisiones += t.ComisionTiendaPesos;
@@ -627,15 +627,15 @@ namespace GalneRen.Interfaz.ModelosVista.Servicios
             // Filtro por tipo de servicio
             if (FiltroTipoServicio == 1) // Telefonía
             {
-                filtrados = filtrados.Where(p => p.TipoServicio == TipoServicioElectronico.Recarga);
+                filtrados = filtrados.Where(p => p.TipoServicio == TipoServicioElectronico.RecargaMovil);
             }
             else if (FiltroTipoServicio == 2) // Internet TV
             {
-                filtrados = filtrados.Where(p => p.TipoServicio == TipoServicioElectronico.Servicio);
+                filtrados = filtrados.Where(p => p.TipoServicio == TipoServicioElectronico.PagoServicio);
             }
             else if (FiltroTipoServicio == 3) // Otros
             {
-                filtrados = filtrados.Where(p => p.TipoServicio == TipoServicioElectronico.Pin);
+                filtrados = filtrados.Where(p => p.TipoServicio == TipoServicioElectronico.PinDigital);
             }
 
             // Filtro por operador específico
@@ -670,7 +670,7 @@ namespace GalneRen.Interfaz.ModelosVista.Servicios
                 using var doc = JsonDocument.Parse(json);
                 // A missing property or a JSON null becomes an empty string, so the bound text
                 // boxes never receive null.
-                KeyTaeCel = doc.RootElement.TryGetProperty("Key", out var key) ? key.GetString() ?? "" : "";
+                KeyTaeCel = doc.RootElement.TryGetProperty("Usuario", out var key) ? key.GetString() ?? "" : "";
                 NipTaeCel = doc.RootElement.TryGetProperty("Nip", out var nip) ? nip.GetString() ?? "" : "";
             }
             catch

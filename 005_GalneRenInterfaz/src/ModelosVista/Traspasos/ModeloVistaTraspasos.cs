@@ -323,7 +323,7 @@ public partial class ModeloVistaTraspasos : ModeloVistaBase, IActivableVista
                 // Calcular conteos globales totales
                 ConteoTotalTraspasos = _todosLosTraspasos.Count;
                 ConteoTraspasosEnTransito = _todosLosTraspasos.Count(t => t.Estado == EstadoTraspaso.EnTransito);
-                ConteoTraspasosCompletados = _todosLosTraspasos.Count(t => t.Estado == EstadoTraspaso.Recibido);
+                ConteoTraspasosCompletados = _todosLosTraspasos.Count(t => t.Estado == EstadoTraspaso.Completado);
 
                 AplicarFiltrosTraspasos();
             }
@@ -482,10 +482,10 @@ public partial class ModeloVistaTraspasos : ModeloVistaBase, IActivableVista
                         $"Tu negocio actualmente cuenta con una sola sucursal activa: \"{nombreUnica}\".\n\n" +
                         "Los traspasos de mercancía se realizan entre dos tiendas diferentes. Para poder utilizar este módulo, necesitas tener registradas al menos dos sucursales (una de origen y otra de destino).\n\n" +
                         "Puedes dar de alta una nueva sucursal en el menú:\nOrganización > Sucursales.",
-                        esPeligroso: false,
+                        esDestructivo: false,
                         textoConfirmar: "Entendido",
                         textoCancelar: string.Empty,
-                        icono: SymbolRegular.Info24);
+                        iconoPersonalizado: SymbolRegular.Info24);
                     return;
                 }
 
@@ -554,10 +554,10 @@ public partial class ModeloVistaTraspasos : ModeloVistaBase, IActivableVista
             if (!ModalConfirmacionGalneRen.Preguntar(
                 "Descartar Traspaso",
                 "Tienes productos agregados en la lista de envío.\n\n¿Estás seguro de que deseas salir y descartar este traspaso?",
-                esPeligroso: true,
+                esDestructivo: true,
                 textoConfirmar: "Descartar",
                 textoCancelar: "Continuar Editando",
-                icono: SymbolRegular.Dismiss24))
+                iconoPersonalizado: SymbolRegular.Dismiss24))
             {
                 return;
             }
@@ -696,10 +696,10 @@ public partial class ModeloVistaTraspasos : ModeloVistaBase, IActivableVista
             if (ModalConfirmacionGalneRen.Preguntar(
                 "Quitar Producto",
                 $"¿Deseas quitar '{item.ProductoNombre}' ({item.Cantidad:N2} {item.UnidadMedida}) de la lista de envío?",
-                esPeligroso: true,
+                esDestructivo: true,
                 textoConfirmar: "Quitar",
                 textoCancelar: "Conservar",
-                icono: SymbolRegular.Delete24))
+                iconoPersonalizado: SymbolRegular.Delete24))
             {
                 PartidasNuevoTraspaso.Remove(item);
             }
@@ -780,10 +780,10 @@ public partial class ModeloVistaTraspasos : ModeloVistaBase, IActivableVista
             $"• Origen: {SucursalOrigenSeleccionada!.Nombre}\n" +
             $"• Destino: {SucursalDestinoSeleccionada!.Nombre}\n\n" +
             $"Las piezas se descontarán del inventario origen y el envío cambiará a 'En Tránsito'.{mensajeExtra}",
-            esPeligroso: partidasAgotadas.Count > 0,
+            esDestructivo: partidasAgotadas.Count > 0,
             textoConfirmar: "Sí, Despachar",
             textoCancelar: "Revisar",
-            icono: SymbolRegular.ClipboardTextEdit24))
+            iconoPersonalizado: SymbolRegular.ClipboardTextEdit24))
         {
             return;
         }
@@ -923,10 +923,10 @@ public partial class ModeloVistaTraspasos : ModeloVistaBase, IActivableVista
                     $"Esta computadora está configurada en la sucursal de origen ({traspaso.SucursalOrigenNombre}).\n\n" +
                     "No puedes confirmar la recepción de un envío despachado desde aquí. La recepción física debe ser confirmada en la sucursal de destino.\n\n" +
                     "Si la mercancía no fue entregada, utiliza la opción 'Cancelar Traspaso' para devolver las existencias al almacén de origen.",
-                    esPeligroso: false,
+                    esDestructivo: false,
                     textoConfirmar: "Entendido",
                     textoCancelar: string.Empty,
-                    icono: SymbolRegular.Warning24);
+                    iconoPersonalizado: SymbolRegular.Warning24);
                 return;
             }
 
@@ -936,10 +936,10 @@ public partial class ModeloVistaTraspasos : ModeloVistaBase, IActivableVista
                     "Sucursal No Autorizada",
                     $"Este traspaso está dirigido a '{traspaso.SucursalDestinoNombre}'.\n\n" +
                     "Tu equipo actual está configurado en otra sucursal. Solo la sucursal de destino está autorizada para confirmar la llegada e ingreso de la mercancía a su inventario.",
-                    esPeligroso: false,
+                    esDestructivo: false,
                     textoConfirmar: "Entendido",
                     textoCancelar: string.Empty,
-                    icono: SymbolRegular.Info24);
+                    iconoPersonalizado: SymbolRegular.Info24);
                 return;
             }
         }
@@ -952,10 +952,10 @@ public partial class ModeloVistaTraspasos : ModeloVistaBase, IActivableVista
             $"• Sucursal Destino: {traspaso.SucursalDestinoNombre}\n" +
             $"• Mercancía a ingresar: {traspaso.TotalArticulos:N2} unidades ({traspaso.TotalLineas} productos)\n\n" +
             $"Las piezas se ingresarán de inmediato a las existencias locales de esta sucursal y el estado pasará a 'Recibido'.",
-            esPeligroso: false,
+            esDestructivo: false,
             textoConfirmar: "Sí, Recibir e Ingresar",
             textoCancelar: "Revisar después",
-            icono: SymbolRegular.Building24))
+            iconoPersonalizado: SymbolRegular.Building24))
         {
             return;
         }
@@ -1057,10 +1057,10 @@ public partial class ModeloVistaTraspasos : ModeloVistaBase, IActivableVista
             $"¿Estás seguro de cancelar definitivamente el traspaso {TraspasoSeleccionado.Folio}?\n\n" +
             $"Motivo: \"{MotivoCancelacionTraspaso}\"\n\n" +
             $"Las piezas se reintegrarán automáticamente al inventario de la sucursal de origen '{TraspasoSeleccionado.SucursalOrigenNombre}'.",
-            esPeligroso: true,
+            esDestructivo: true,
             textoConfirmar: "Sí, Cancelar Traspaso",
             textoCancelar: "No, Mantener",
-            icono: SymbolRegular.Warning24))
+            iconoPersonalizado: SymbolRegular.Warning24))
         {
             return;
         }
