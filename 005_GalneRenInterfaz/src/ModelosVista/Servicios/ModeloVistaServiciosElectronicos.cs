@@ -267,7 +267,7 @@ namespace GalneRen.Interfaz.ModelosVista.Servicios
                 if (configResult.EsExitoso && configResult.Datos != null)
                 {
                     var c = configResult.Datos;
-                    // Any provider other than TaeCelV2 shows as the simulator. Both labels must
+                    // Any provider other than Taecel shows as the simulator. Both labels must
                     // match the strings in ProveedoresDisponibles exactly, or the selector will
                     // show no item.
                     ProveedorSeleccionado = c.Proveedor == ProveedorServiciosElectronicos.Taecel ? "TaeCel 2.0 (México)" : "Simulador de Pruebas";
