@@ -29,8 +29,8 @@ public static class ConfiguracionDI
         servicios.AddTransient<ModelosVista.Configuracion.ModeloVistaActivacion>();
         servicios.AddTransient<ModelosVista.Auth.ModeloVistaLogin>();
         // pendiente (área Cobro): servicios.AddTransient<ModelosVista.Cobro.ModeloVistaModalCobro>();
-        // pendiente (área Caja): servicios.AddTransient<ModelosVista.CajaTurnos.ModeloVistaAperturaTurno>();
-        // pendiente (área Caja): servicios.AddTransient<ModelosVista.CajaTurnos.ModeloVistaMovimientoCaja>();
+        servicios.AddTransient<ModelosVista.CajaTurnos.ModeloVistaAperturaTurno>();
+        servicios.AddTransient<ModelosVista.CajaTurnos.ModeloVistaMovimientoCaja>();
         // pendiente (área Cobro): servicios.AddTransient<ModelosVista.Cobro.ModeloVistaHistorialTickets>();
         // pendiente (área Cobro): servicios.AddTransient<ModelosVista.Cobro.ModeloVistaModalRecargas>();
         // pendiente (área Cobro): servicios.AddTransient<ModelosVista.Cobro.ModeloVistaDevolucionEnvase>();
@@ -40,19 +40,19 @@ public static class ConfiguracionDI
         // the app, so a model listed above stays captured if a screen model requests it.
         // pendiente (área Cobro): servicios.AddSingleton<ModelosVista.Cobro.ModeloVistaCobro>();
         // pendiente (área Catalogo): servicios.AddSingleton<ModelosVista.Catalogo.ModeloVistaCatalogo>();
-        // pendiente (área Compras): servicios.AddSingleton<ModelosVista.Compras.ModeloVistaCompras>();
-        // pendiente (área Inventario): servicios.AddSingleton<ModelosVista.Inventario.ModeloVistaInventario>();
-        // pendiente (área Clientes): servicios.AddSingleton<ModelosVista.Clientes.ModeloVistaClientes>();
+        servicios.AddSingleton<ModelosVista.Compras.ModeloVistaCompras>();
+        servicios.AddSingleton<ModelosVista.Inventario.ModeloVistaInventario>();
+        servicios.AddSingleton<ModelosVista.Clientes.ModeloVistaClientes>();
         servicios.AddSingleton<ModelosVista.Promociones.ModeloVistaPromociones>();
-        // pendiente (área Reportes): servicios.AddSingleton<ModelosVista.Reportes.ModeloVistaReportes>();
-        // pendiente (área Caja): servicios.AddSingleton<ModelosVista.CajaTurnos.ModeloVistaCorteCaja>();
+        servicios.AddSingleton<ModelosVista.Reportes.ModeloVistaReportes>();
+        servicios.AddSingleton<ModelosVista.CajaTurnos.ModeloVistaCorteCaja>();
         // pendiente (área Configuracion): servicios.AddSingleton<ModelosVista.Configuracion.ModeloVistaConfiguracion>();
         // pendiente (área Organizacion): servicios.AddSingleton<ModelosVista.Organizacion.ModeloVistaOrganizacion>();
         // pendiente (área Perifericos): servicios.AddSingleton<ModelosVista.Configuracion.ModeloVistaPerifericos>();
-        // pendiente (área Traspasos): servicios.AddSingleton<ModelosVista.Traspasos.ModeloVistaTraspasos>();
-        // pendiente (área Auditoria): servicios.AddSingleton<ModelosVista.Auditoria.ModeloVistaAuditoria>();
+        servicios.AddSingleton<ModelosVista.Traspasos.ModeloVistaTraspasos>();
+        servicios.AddSingleton<ModelosVista.Auditoria.ModeloVistaAuditoria>();
         servicios.AddSingleton<ModelosVista.Ayuda.ModeloVistaAyuda>();
-        // pendiente (área Servicios electrónicos): servicios.AddSingleton<ModelosVista.Servicios.ModeloVistaServiciosElectronicos>();
+        servicios.AddSingleton<ModelosVista.Servicios.ModeloVistaServiciosElectronicos>();
         return servicios;
     }
 

@@ -375,11 +375,11 @@ namespace GalneRen.Interfaz.Vistas.Caja
 
         private void ValidarPermisosYAprobar(DtoUsuarioSesion usuario)
         {
-            // Verificar si el usuario es Admin o si posee el permiso 'caja.corte_z'; sin lista de permisos se acepta al Supervisor
-            bool tienePermiso = usuario.Rol == RolUsuario.Administrador ||
+            // Verificar si el usuario es Admin o si posee el permiso 'caja.corte_z'; sin lista de permisos se acepta al Superadmin
+            bool tienePermiso = usuario.Rol == RolUsuario.Admin ||
                                 (usuario.Permisos != null
                                     ? usuario.Permisos.Contains("caja.corte_z", StringComparer.OrdinalIgnoreCase)
-                                    : usuario.Rol == RolUsuario.Supervisor);
+                                    : usuario.Rol == RolUsuario.Superadmin);
 
             if (!tienePermiso)
             {
