@@ -80,7 +80,7 @@ public static class ConfiguracionDI
         servicios.AddSingleton<VentanaPrincipal>();
         // pendiente (área Cobro): servicios.AddSingleton<Vistas.Cobro.VistaCobro>();
         // pendiente (área Catalogo): servicios.AddSingleton<Vistas.Catalogo.VistaCatalogo>();
-        // pendiente (área Compras): servicios.AddSingleton<Vistas.Compras.VistaCompras>();
+        servicios.AddSingleton<Vistas.Compras.VistaCompras>();
         // pendiente (área Inventario): servicios.AddSingleton<Vistas.Inventario.VistaInventario>();
         // pendiente (área Auditoria): servicios.AddSingleton<Vistas.Auditoria.VistaAuditoria>();
         // pendiente (área Traspasos): servicios.AddSingleton<Vistas.Traspasos.VistaTraspasos>();

@@ -115,6 +115,9 @@ public partial class CampoTextoGalneRen : UserControl
 
     public void Clear() => Texto = string.Empty;
 
+    /// <summary>The inner text box, for callers that place the caret themselves.</summary>
+    public TextBox TextBoxInterno => TextoInterno;
+
     private static void OnTextoChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
         if (d is not CampoTextoGalneRen campo) return;
