@@ -81,7 +81,7 @@ public static class ConfiguracionDI
         // pendiente (área Cobro): servicios.AddSingleton<Vistas.Cobro.VistaCobro>();
         // pendiente (área Catalogo): servicios.AddSingleton<Vistas.Catalogo.VistaCatalogo>();
         servicios.AddSingleton<Vistas.Compras.VistaCompras>();
-        // pendiente (área Inventario): servicios.AddSingleton<Vistas.Inventario.VistaInventario>();
+        servicios.AddSingleton<Vistas.Inventario.VistaInventario>();
         // pendiente (área Auditoria): servicios.AddSingleton<Vistas.Auditoria.VistaAuditoria>();
         // pendiente (área Traspasos): servicios.AddSingleton<Vistas.Traspasos.VistaTraspasos>();
         // pendiente (área Clientes): servicios.AddSingleton<Vistas.Clientes.VistaClientes>();
