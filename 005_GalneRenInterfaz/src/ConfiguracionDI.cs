@@ -83,7 +83,7 @@ public static class ConfiguracionDI
         servicios.AddSingleton<Vistas.Compras.VistaCompras>();
         servicios.AddSingleton<Vistas.Inventario.VistaInventario>();
         // pendiente (área Auditoria): servicios.AddSingleton<Vistas.Auditoria.VistaAuditoria>();
-        // pendiente (área Traspasos): servicios.AddSingleton<Vistas.Traspasos.VistaTraspasos>();
+        servicios.AddSingleton<Vistas.Traspasos.VistaTraspasos>();
         // pendiente (área Clientes): servicios.AddSingleton<Vistas.Clientes.VistaClientes>();
         // pendiente (área Promociones): servicios.AddSingleton<Vistas.Promociones.VistaPromociones>();
         // pendiente (área Reportes): servicios.AddSingleton<Vistas.Reportes.VistaReportes>();
