@@ -67,8 +67,8 @@ public static class ConfiguracionDI
         servicios.AddTransient<Vistas.Auth.VistaLogin>();
         // pendiente (área Cobro): servicios.AddTransient<Vistas.Cobro.ModalCobro>();
         // pendiente (área Cobro): servicios.AddTransient<Vistas.Cobro.ModalHistorialTickets>();
-        // pendiente (área Caja): servicios.AddTransient<Vistas.Caja.ModalAperturaTurno>();
-        // pendiente (área Caja): servicios.AddTransient<Vistas.Caja.ModalMovimientoCaja>();
+        servicios.AddTransient<Vistas.Caja.ModalAperturaTurno>();
+        servicios.AddTransient<Vistas.Caja.ModalMovimientoCaja>();
         // pendiente (área Cobro): servicios.AddTransient<Vistas.Cobro.ModalRecargasServicios>();
         // pendiente (área Cobro): servicios.AddTransient<Vistas.Cobro.ModalDevolucionEnvase>();
         // pendiente (área Cobro): servicios.AddTransient<Vistas.Cobro.ModalDevolucionVenta>();
