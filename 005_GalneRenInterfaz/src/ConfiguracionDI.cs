@@ -84,7 +84,7 @@ public static class ConfiguracionDI
         servicios.AddSingleton<Vistas.Inventario.VistaInventario>();
         // pendiente (área Auditoria): servicios.AddSingleton<Vistas.Auditoria.VistaAuditoria>();
         servicios.AddSingleton<Vistas.Traspasos.VistaTraspasos>();
-        // pendiente (área Clientes): servicios.AddSingleton<Vistas.Clientes.VistaClientes>();
+        servicios.AddSingleton<Vistas.Clientes.VistaClientes>();
         // pendiente (área Promociones): servicios.AddSingleton<Vistas.Promociones.VistaPromociones>();
         // pendiente (área Reportes): servicios.AddSingleton<Vistas.Reportes.VistaReportes>();
         // pendiente (área Caja): servicios.AddSingleton<Vistas.Caja.VistaCorteCaja>();
