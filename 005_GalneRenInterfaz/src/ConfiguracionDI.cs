@@ -82,7 +82,7 @@ public static class ConfiguracionDI
         // pendiente (área Catalogo): servicios.AddSingleton<Vistas.Catalogo.VistaCatalogo>();
         servicios.AddSingleton<Vistas.Compras.VistaCompras>();
         servicios.AddSingleton<Vistas.Inventario.VistaInventario>();
-        // pendiente (área Auditoria): servicios.AddSingleton<Vistas.Auditoria.VistaAuditoria>();
+        servicios.AddSingleton<Vistas.Auditoria.VistaAuditoria>();
         servicios.AddSingleton<Vistas.Traspasos.VistaTraspasos>();
         servicios.AddSingleton<Vistas.Clientes.VistaClientes>();
         // pendiente (área Promociones): servicios.AddSingleton<Vistas.Promociones.VistaPromociones>();
