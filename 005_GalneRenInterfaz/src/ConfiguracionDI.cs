@@ -92,7 +92,7 @@ public static class ConfiguracionDI
         // pendiente (área Organizacion): servicios.AddSingleton<Vistas.Organizacion.VistaOrganizacion>();
         // pendiente (área Perifericos): servicios.AddSingleton<Vistas.Configuracion.VistaPerifericos>();
         servicios.AddSingleton<Vistas.Ayuda.VistaAyuda>();
-        // pendiente (área Servicios electrónicos): servicios.AddSingleton<Vistas.Servicios.VistaServiciosElectronicos>();
+        servicios.AddSingleton<Vistas.Servicios.VistaServiciosElectronicos>();
         return servicios;
     }
 }
