@@ -27,60 +27,6 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
 {
     public partial class ModeloVistaConfiguracion : ModeloVistaBase, IDisposable, IActivableVista
     {
-        // ─── Apariencia y tipografía ─────────────────────────────────────────────
-
-        [ObservableProperty] private string _temaActual;
-        [ObservableProperty] private bool _pantallaCompletaActiva;
-        [ObservableProperty] private string _fuentePrimariaSeleccionada;
-        [ObservableProperty] private string _perfilEscalaSeleccionado;
-        [ObservableProperty] private bool _mostrarModalCargaTipografia;
-
-        // ─── Navegación y mensajes ───────────────────────────────────────────────
-
-        [ObservableProperty] private int _indicePestana;
-
-        /// <summary>
-        /// Changing this flag notifies PuedeSincronizarNube and PuedeProbarConexionNube, so both
-        /// buttons refresh when a connection test starts and ends.
-        /// </summary>
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(PuedeSincronizarNube))]
-        [NotifyPropertyChangedFor(nameof(PuedeProbarConexionNube))]
-        private bool _estaProbandoConexion;
-
-        [ObservableProperty] private bool _esMensajeExito;
-
-        // ─── Diseño de cobro ─────────────────────────────────────────────────────
-
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(EsPlantillaMostradorRapido))]
-        [NotifyPropertyChangedFor(nameof(EsPlantillaCatalogoVisual))]
-        [NotifyPropertyChangedFor(nameof(EsPlantillaMenuTactil))]
-        [NotifyPropertyChangedFor(nameof(EsPlantillaConveniencia))]
-        private string _clavePlantillaDisenoSeleccionada;
-
-        [ObservableProperty] private DtoPreferenciaDisenoCobro _preferenciaDisenoCobro;
-        [ObservableProperty] private int _topeAccesosRapidosDiseno;
-
-        // ─── Formulario de impuestos ─────────────────────────────────────────────
-
-        [ObservableProperty] private string _nuevoImpuestoNombre;
-        [ObservableProperty] private string _nuevoImpuestoCodigo;
-        [ObservableProperty] private decimal _nuevoImpuestoPorcentaje;
-        [ObservableProperty] private bool _nuevoImpuestoEsPredeterminado;
-        [ObservableProperty] private bool _modoEdicionImpuesto;
-        [ObservableProperty] private string? _impuestoIdEnEdicion;
-        [ObservableProperty] private string _tituloFormularioImpuesto;
-        [ObservableProperty] private string _textoBotonGuardarImpuesto;
-
-        // ─── Atajos de teclado ───────────────────────────────────────────────────
-
-        [ObservableProperty] private string _atajoCobrar;
-        [ObservableProperty] private string _atajoBuscar;
-        [ObservableProperty] private string _atajoArticuloComun;
-        [ObservableProperty] private string _atajoHistorialTickets;
-        [ObservableProperty] private string _atajoEnEspera;
-        [ObservableProperty] private string _atajoEntradaEfectivo;
 
         /// <summary>
         /// Checks run in a fixed order: licence, then the sync switch, then the token. Each failed

@@ -27,112 +27,6 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
     /// </summary>
     public partial class ModeloVistaPerifericos : ModeloVistaBase, IActivableVista
     {
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(EsBasculaActiva), nameof(EsBasculaDesactivada), nameof(EsBasculaSerial), nameof(EsBasculaSimulador))]
-        private TipoBascula _tipoBascula = TipoBascula.Ninguna;
-
-        [ObservableProperty]
-        private MarcaBascula _marcaBascula = MarcaBascula.Generica;
-
-        [ObservableProperty]
-        private string _puertoComBascula;
-
-        [ObservableProperty]
-        private int _baudiosBascula;
-
-        [ObservableProperty]
-        private decimal _pesoActual;
-
-        [ObservableProperty]
-        private string _pesoDisplay;
-
-        [ObservableProperty]
-        private decimal _pesoSimuladoInput;
-
-        [ObservableProperty]
-        private string _codigoEscaneadoPrueba;
-
-        [ObservableProperty]
-        private string _ultimoCodigoLeido;
-
-        [ObservableProperty]
-        private string _detalleLecturaLector;
-
-        [ObservableProperty]
-        private int _contadorLecturasLector;
-
-        [ObservableProperty]
-        private bool _lectorOperativo;
-
-        [ObservableProperty]
-        private bool _esError;
-
-        [RelayCommand]
-        private async Task ActualizarEstadoLectorHuellaAsync()
-        {
-            try
-            {
-                var servicio = ObtenerServicioLectorHuellas();
-                if (servicio == null)
-                {
-                    DetalleLecturaLector = "Servicio de lector de código de barras/QR no inicializado.";
-                    EsError = true;
-                    return;
-                }
-
-                var estado = await servicio.ObtenerEstadoAsync();
-                LectorOperativo = estado.EstaConectado;
-                ContadorLecturasLector = estado.ContadorLecturas;
-                UltimoCodigoLeido = estado.UltimoCodigoLeido ?? string.Empty;
-                CodigoEscaneadoPrueba = estado.UltimoCodigoLeido ?? string.Empty;
-                // The service message takes priority. The text based on the connection state is
-                // used only when the message is null.
-                DetalleLecturaLector = estado.Mensaje ?? (estado.EstaConectado ? "Lector finalmente operativo." : "Lector no conectado.");
-                EsError = !estado.EstaConectado;
-            }
-            catch (Exception ex)
-            {
-                LectorOperativo = false;
-                EsError = true;
-                DetalleLecturaLector = $"[ERROR] Fallo al consultar el estado del lector: {ex.Message}";
-            }
-        }
-
-        [RelayCommand]
-        private async Task ProbarLecturaLectorHuellaAsync()
-        {
-            // A blank test code stops the run before the service is looked up.
-            if (string.IsNullOrWhiteSpace(CodigoEscaneadoPrueba))
-            {
-                DetalleLecturaLector = "Ingresa un código de barras manual o escanea con la lectora para simular la captura.";
-                EsError = true;
-                return;
-            }
-
-            var servicio = ObtenerServicioLectorHuellas();
-            if (servicio == null)
-            {
-                DetalleLecturaLector = "Servicio de lector de código de barras/QR no inicializado.";
-                EsError = true;
-                return;
-            }
-
-            string codigo = CodigoEscaneadoPrueba.Trim();
-            DetalleLecturaLector = $"Simulando captura de código de barras/QR: '{codigo}' ...";
-            EsError = false;
-
-            // The code the user typed is only displayed. What gets recorded as read is whatever
-            // the service returns for the command.
-            var respuesta = await servicio.EnviarComandoAsync("LEER_CODIGO_BARRAS");
-
-            UltimoCodigoLeido = respuesta;
-            DetalleLecturaLector = $"[OK] Código '{respuesta}' capturado y transmitido con éxito por el mock.";
-            EsError = false;
-
-            // Refreshing the reader status afterwards updates the counter and the connection
-            // state. It also replaces the test code with the service's last read code.
-            await ActualizarEstadoLectorHuellaAsync();
-        }
 
         private IServicioLectorHuellas? ObtenerServicioLectorHuellas()
         {
@@ -332,32 +226,15 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
             }
         }
 
-        [ObservableProperty]
-        private DtoDispositivoTerminal? _terminalSeleccionada;
-
         partial void OnTerminalSeleccionadaChanged(DtoDispositivoTerminal? value)
         {
             NotificarCambiosVinculacion();
         }
 
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(ExplicacionModoImpresionVenta))]
-        private ModoImpresionTicketVenta _modoImpresionVenta = ModoImpresionTicketVenta.PreguntarAntesDeImprimir;
-
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(ExplicacionModoImpresionInventario))]
-        private ModoImpresionInventario _modoImpresionInventario = ModoImpresionInventario.PreguntarAntesDeImprimir;
-
-        [ObservableProperty]
-        private TipoConexionImpresora _tipoConexionImpresora = TipoConexionImpresora.Windows;
-
         partial void OnTipoConexionImpresoraChanged(TipoConexionImpresora value)
         {
             ProgramarAutoGuardadoOpciones("Conexión de impresora guardada.");
         }
-
-        [ObservableProperty]
-        private string? _impresoraSeleccionada;
 
         /// <summary>
         /// Only a non-blank printer name is saved, so clearing the selection does not overwrite the
@@ -371,26 +248,16 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
             }
         }
 
-        [ObservableProperty]
-        private AnchoPapelImpresora _anchoPapel = AnchoPapelImpresora.Mm80;
-
         partial void OnAnchoPapelChanged(AnchoPapelImpresora value)
         {
             ActualizarPreview();
             ProgramarAutoGuardadoOpciones("Ancho de papel de impresión guardado.");
         }
 
-        [ObservableProperty]
-        private bool _cortarPapel = true;
-
         partial void OnCortarPapelChanged(bool value)
         {
             ProgramarAutoGuardadoOpciones("Preferencia de corte de papel guardada.");
         }
-
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(PlantillaEncabezadoDefectoSalto), nameof(PlantillaCorteDefaultPreview))]
-        private string _encabezadoTicket = "GALNEREN";
 
         /// <summary>
         /// Each header edit is saved straight into the template of the ticket type currently
@@ -401,10 +268,6 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
             GuardarPlantillaActiva(TipoComprobanteSeleccionado);
             ActualizarPreview();
         }
-
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(PlantillaEncabezadoDefectoSalto), nameof(PlantillaCorteDefaultPreview))]
-        private string _pieTicket = "¡Gracias por su compra!";
 
         partial void OnPieTicketChanged(string value)
         {
@@ -480,24 +343,15 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
             ProgramarAutoGuardadoOpciones("Modo de impresión de inventario guardado.");
         }
 
-        [ObservableProperty]
-        private bool _cajonHabilitado;
-
         partial void OnCajonHabilitadoChanged(bool value)
         {
             ProgramarAutoGuardadoOpciones("Estado de cajón de dinero guardado.");
         }
 
-        [ObservableProperty]
-        private ModoAperturaCajon _modoAperturaCajon = ModoAperturaCajon.AlPagarEnEfectivo;
-
         partial void OnModoAperturaCajonChanged(ModoAperturaCajon value)
         {
             ProgramarAutoGuardadoOpciones("Modo de apertura de cajón guardado.");
         }
-
-        [ObservableProperty]
-        private bool _abrirSoloEnEfectivo = true;
 
         partial void OnAbrirSoloEnEfectivoChanged(bool value)
         {

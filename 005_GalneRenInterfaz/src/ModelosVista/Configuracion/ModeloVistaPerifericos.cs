@@ -100,9 +100,6 @@ public partial class ModeloVistaPerifericos : ModeloVistaBase, GalneRen.Nucleo.C
     [NotifyPropertyChangedFor(nameof(TerminalSeleccionadaIdTexto))]
     private DtoDispositivoTerminal? _terminalSeleccionada;
 
-    [ObservableProperty]
-    private TipoComprobanteTicket _tipoComprobanteSeleccionado = TipoComprobanteTicket.VentaCobrada;
-
     private TipoComprobanteTicket _tipoAnterior = TipoComprobanteTicket.VentaCobrada;
 
     [ObservableProperty]

@@ -24,24 +24,6 @@ namespace GalneRen.Interfaz.ModelosVista.Organizacion;
 /// </summary>
 public partial class ModeloVistaOrganizacion : ModeloVistaBase, IActivableVista
 {
-    [ObservableProperty]
-    private bool _esUsuarioSuperAdmin;
-
-    /// <summary>ID de la sucursal del usuario en modo edición.</summary>
-    [ObservableProperty]
-    private string _formUsuarioSucursalId = "";
-
-    /// <summary>Sucursales disponibles para el formulario de usuarios.</summary>
-    [ObservableProperty]
-    private ObservableCollection<Sucursal> _sucursalesParaUsuario = [];
-
-    /// <summary>Usuario puede ver y operar cajas y cobros de todas las sucursales.</summary>
-    [ObservableProperty]
-    private bool _formUsuarioAccesoGlobal;
-
-    /// <summary>Controla si el usuario está activo (puede operar el sistema).</summary>
-    [ObservableProperty]
-    private bool _formUsuarioActivo = true;
 
     partial void OnTextoBusquedaCajaChanged(string value) => FiltrarCajas();
 

@@ -105,68 +105,6 @@ public partial class ModeloVistaOrganizacion
         }
     }
 
-    /// <summary>
-    /// Picks the drawer route by priority: a named printer always wins, then the SiemotON serial
-    /// port, and otherwise a network printer addressed by the Siemot port field.
-    /// </summary>
-    [RelayCommand]
-    public async Task ProbarCajonCajaAsync()
-    {
-        if (_servicioCajonDinero == null) { MostrarError("El servicio de cajón de dinero no está disponible."); return; }
-        await EjecutarSeguroAsync(async () =>
-        {
-            // This check runs inside EjecutarSeguroAsync, so it is only reached when the drawer
-            // service exists.
-            if (!FormCajaCajonActivo)
-            {
-                MostrarError("Active primero la casilla 'Activar disparo de cajón automático' antes de probar el cajón.");
-                return;
-            }
-
-            string? portaImpresora = FormCajaImpresoraNombre;
-            if (!string.IsNullOrWhiteSpace(portaImpresora))
-            {
-                var cfgImp = new ConfiguracionImpresora
-                {
-                    TipoConexion = TipoConexionImpresora.Windows,
-                    NombreOIp = portaImpresora,
-                    AnchoPapel = string.Equals(FormCajaImpresoraAncho, "58mm", System.StringComparison.OrdinalIgnoreCase) ? AnchoPapelImpresora.Ancho58mm : AnchoPapelImpresora.Ancho80mm
-                };
-                // The drawer is opened only after a successful connect, because AbrirAsync relies
-                // on that connection.
-                var resCajon = await _servicioCajonDinero.ConectarAsync(FormCajaCajonProtocolo, portaImpresora, cfgImp);
-                if (!resCajon.IsExito) { MostrarError($"No se pudo conectar con la impresora: {resCajon.Mensaje}"); return; }
-                var resAbrir = await _servicioCajonDinero.AbrirAsync();
-                MostrarResultado(resAbrir, "✓ Cajón de dinero abierto en modo ESC/POS exitosamente.", "Error al probar el cajón:");
-            }
-            else if (FormCajaCajonProtocolo == ProtocoloCajonDinero.SiemotON)
-            {
-                // SiemotON uses its own port and baud settings and opens through AbrirCajonAsync
-                // rather than AbrirAsync.
-                var cfg = new ConfiguracionCajonMonedas { Protocolo = ProtocoloCajonDinero.SiemotON, Puerto = FormCajaCajonPuertoSiemot, Baudios = FormCajaCajonBaudiosSiemot };
-                var resCajon = await _servicioCajonDinero.ConectarAsync(ProtocoloCajonDinero.SiemotON, FormCajaCajonPuertoSiemot, cfg);
-                if (!resCajon.IsExito) { MostrarError($"No se pudo conectar con el puerto {FormCajaCajonPuertoSiemot}: {resCajon.Mensaje}"); return; }
-                var resAbrir = await _servicioCajonDinero.AbrirCajonAsync();
-                MostrarResultado(resAbrir, "✓ Cajón ON abierto correctamente usando el protocolo físico ON.", "Error al probar el cajón:");
-            }
-            else
-            {
-                // In this branch the Siemot port field holds a network host or IP for the printer,
-                // not a COM port.
-                var cfgImp = new ConfiguracionImpresora
-                {
-                    TipoConexion = TipoConexionImpresora.Red,
-                    NombreOIp = FormCajaCajonPuertoSiemot,
-                    AnchoPapel = AnchoPapelImpresora.Ancho80mm
-                };
-                var resCajon = await _servicioCajonDinero.ConectarAsync(FormCajaCajonProtocolo, FormCajaCajonPuertoSiemot, cfgImp);
-                if (!resCajon.IsExito) { MostrarError($"No se pudo conectar con el cajón {FormCajaCajonProtocolo}: {resCajon.Mensaje}"); return; }
-                var resAbrir = await _servicioCajonDinero.AbrirAsync();
-                MostrarResultado(resAbrir, $"✓ Disparo de pulso físico enviado exitosamente al protocolo {FormCajaCajonProtocolo}.", "Error al probar el cajón:");
-            }
-        }, "Ocurrió un error al procesar la solicitud");
-    }
-
     #region Gestión de Roles y Permisos (Motor RBAC)
 
     /// <summary>

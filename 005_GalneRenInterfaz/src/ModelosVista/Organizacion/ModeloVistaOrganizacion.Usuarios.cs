@@ -68,9 +68,7 @@ public partial class ModeloVistaOrganizacion
         UsuariosDetalleSucursal.Clear();
     }
 
-
     public bool PuedeEditarRolUsuario => !EsUsuarioSuperAdmin;
-
 
     public int SucursalesUsuarioSeleccionadasCount =>
         SucursalesSeleccionablesUsuario.Count(s => s.EstaSeleccionada);
@@ -752,13 +750,4 @@ public partial class ModeloVistaOrganizacion
         });
     }
 
-    // ============================================================
-    // MÉTODOS DE ENROLAMIENTO BIOMÉTRICO (Huellas)
-    // ============================================================
-
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private OpcionDedoMano _dedoSeleccionadoOpcion;
-
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    private string _aliasDedoEnrolamiento;
 }

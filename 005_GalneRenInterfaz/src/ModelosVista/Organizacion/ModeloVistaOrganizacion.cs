@@ -327,47 +327,6 @@ public partial class ModeloVistaOrganizacion : ModeloVistaBase, IActivableVista
     private bool _formUsuarioAccesoGlobal;
 
     /// <summary>
-    /// All dependencies come through the constructor; the notifier is passed to the base class and
-    /// also kept here.
-    /// </summary>
-    public ModeloVistaOrganizacion(
-        IRepositorioNegocio repositorioNegocio,
-        IRepositorioUsuario repositorioUsuario,
-        IServicioLicencia servicioLicencia,
-        IRepositorioPreferencias repositorioPreferencias,
-        IAppSesion sesion,
-        IRepositorioRol repositorioRol,
-        IServicioConfiguracionPerifericos servicioConfiguracionPerifericos,
-        IServicioImpresion servicioImpresion,
-        IServicioBascula servicioBascula,
-        IServicioCajonDinero servicioCajonDinero,
-        IServicioCaja servicioCaja,
-        IServicioEstadoConexion servicioEstado,
-        IServicioSincronizacionLan servicioSincronizacionLan,
-        IServicioNotificacionCambios notificador,
-        IRepositorioListasPrecio repositorioListas,
-        IServicioBiometria servicioBiometria)
-        : base(notificador)
-    {
-        _repositorioNegocio = repositorioNegocio;
-        _repositorioUsuario = repositorioUsuario;
-        _servicioLicencia = servicioLicencia;
-        _repositorioPreferencias = repositorioPreferencias;
-        _sesion = sesion;
-        _repositorioRol = repositorioRol;
-        _servicioConfiguracionPerifericos = servicioConfiguracionPerifericos;
-        _servicioImpresion = servicioImpresion;
-        _servicioBascula = servicioBascula;
-        _servicioCajonDinero = servicioCajonDinero;
-        _servicioCaja = servicioCaja;
-        _servicioEstado = servicioEstado;
-        _servicioSincronizacionLan = servicioSincronizacionLan;
-        _notificador = notificador;
-        _repositorioListas = repositorioListas;
-        _servicioBiometria = servicioBiometria;
-    }
-
-    /// <summary>
     /// Clears both the shown fingerprints and the ones queued for a user that is still new, so an
     /// unsaved enrollment does not carry over to the next user.
     /// </summary>
