@@ -6,8 +6,6 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GalneRen.Interfaz.ModelosVista.Comun;
-using GalneRen.Nucleo.Contratos.Repositorios;
-using GalneRen.Nucleo.Contratos.DisenoCobro;
 using GalneRen.Interfaz.Controles;
 using GalneRen.Nucleo.Contratos;
 using Wpf.Ui.Controls;

@@ -2,8 +2,6 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GalneRen.Interfaz.ModelosVista.Comun;
-using GalneRen.Nucleo.Aplicacion.AplicacionOrquestadores;
-using GalneRen.Nucleo.Aplicacion.Comandos;
 using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;

@@ -39,13 +39,20 @@ public partial class ModeloVistaConfiguracion : ModeloVistaBase, IDisposable, IA
     /// Programa el guardado diferido (350 ms) de una preferencia del negocio, cancelando
     /// cualquier guardado pendiente anterior, y muestra el mensaje indicado al terminar.
     /// </summary>
-    private void ProgramarPersistenciaPreferenciaRetardada(string clavePreferencia, string valor, string mensajeToast)
+    private void ProgramarAutoGuardadoPreferencia(string clavePreferencia, string valor, string mensajeToast)
     {
+        // While a load is running this returns at once, so values assigned by
+        // CargarConfiguracionAsync are never written back as if the user had changed them.
+        if (_cargandoConfiguracion)
+        {
+            return;
+        }
+
         // Each call cancels the pending one, so rapid changes within 350 ms save only the last
         // value.
-        _tokenPersistenciaRetardada?.Cancel();
-        _tokenPersistenciaRetardada = new System.Threading.CancellationTokenSource();
-        System.Threading.CancellationToken token = _tokenPersistenciaRetardada.Token;
+        _ctsAutoGuardadoPreferencia?.Cancel();
+        _ctsAutoGuardadoPreferencia = new System.Threading.CancellationTokenSource();
+        System.Threading.CancellationToken token = _ctsAutoGuardadoPreferencia.Token;
 
         Task.Run(async () =>
         {

@@ -26,7 +26,7 @@ public partial class ModeloVistaConfiguracion : ModeloVistaBase, IDisposable, IA
     {
         if (string.IsNullOrWhiteSpace(ApiToken))
         {
-            MostrarMensaje("Primero inicia sesión en GalneRen Cloud para descargar cambios.");
+            MostrarMensaje("Primero inicia sesión en GalneRen Cloud para descargar cambios.", false);
             return;
         }
 
@@ -34,7 +34,7 @@ public partial class ModeloVistaConfiguracion : ModeloVistaBase, IDisposable, IA
         // keyed by it.
         if (_servicioCatalogo == null || _repositorioCatalogo == null || string.IsNullOrWhiteSpace(_sesion.NegocioId))
         {
-            MostrarMensaje("No se pudo acceder al catálogo local en esta sesión.");
+            MostrarMensaje("No se pudo acceder al catálogo local en esta sesión.", false);
             return;
         }
 
@@ -240,7 +240,7 @@ public partial class ModeloVistaConfiguracion : ModeloVistaBase, IDisposable, IA
         catch (Exception ex)
         {
             Serilog.Log.Error(ex, "Error al descargar cambios desde GalneRen Cloud.");
-            MostrarMensaje("No se pudieron descargar cambios de la nube: " + ex.Message);
+            MostrarMensaje("No se pudieron descargar cambios de la nube: " + ex.Message, false);
         }
         finally
         {

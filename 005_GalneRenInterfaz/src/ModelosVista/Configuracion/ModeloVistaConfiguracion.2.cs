@@ -379,7 +379,6 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
                 OnPropertyChanged(nameof(EsTemaOscuro));
                 OnPropertyChanged(nameof(EsTemaClaro));
 
-
                 FuentePrimariaSeleccionada = _servicioTipografia.FuentePrimaria;
                 PerfilEscalaSeleccionado = _servicioTipografia.PerfilEscala;
 
@@ -496,7 +495,7 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
                     // head-office link as synchronised.
                     if (EsEnlaceVpnActivo && EsCajaPrincipal)
                     {
-                        EstadoEnlaceMatriz = GalneRen.Nucleo.Dominio.DTOs.EstadoEnlaceMatriz.Sincronizado;
+                        EstadoEnlaceMatriz = GalneRen.Nucleo.Dominio.DTOs.EstadoEnlaceMatriz.EnLinea;
                         TextoDiagnosticoMatriz = $"Computadora Principal lista para recibir Cajas Adicionales ({IpMatrizVpn})";
                         NotificarEstadoEnlaceMatriz();
                     }
@@ -565,57 +564,5 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
             }
         }
 
-        private void ProgramarAutoGuardadoPreferencia(string clavePreferencia, string valor, string mensajeToast)
-        {
-            // While a load is running this returns at once, so values assigned by
-            // CargarConfiguracionAsync are never written back as if the user had changed them.
-            if (_cargandoConfiguracion)
-            {
-                return;
-            }
-
-            // One timer is shared by every key. A new call cancels whatever save is still waiting,
-            // for any key, so only the last call made within 500 ms is written.
-            _ctsAutoGuardadoPreferencia?.Cancel();
-            _ctsAutoGuardadoPreferencia = new CancellationTokenSource();
-            var token = _ctsAutoGuardadoPreferencia.Token;
-
-            _ = Task.Run(async () =>
-            {
-                try
-                {
-                    // The token only cancels this wait. Once the delay has passed and the save has
-                    // been handed to the dispatcher, a later call no longer stops it.
-                    await Task.Delay(500, token);
-                    
-                    // The save and the toast run on the dispatcher thread. Properties they touch
-                    // are bound to the view.
-                    await _dispatcher.InvokeAsync(async () =>
-                    {
-                        Debug.WriteLine($"--- [AUTOGUARDADO] Guardando preferencia {clavePreferencia}={valor} ---");
-                        var respuesta = await _repositorioPreferencias.GuardarPreferenciaAsync(null, clavePreferencia, valor);
-                        if (respuesta.EsExitoso)
-                        {
-                            Debug.WriteLine($"--- [AUTOGUARDADO] Preferencia {clavePreferencia} guardada con éxito ---");
-                            await MostrarToastAsync(mensajeToast, "Preferencia guardada");
-                        }
-                        else
-                        {
-                            Debug.WriteLine($"--- [AUTOGUARDADO] Falló al guardar preferencia {clavePreferencia}: {respuesta.Error?.Detalle ?? respuesta.Error?.Mensaje} ---");
-                        }
-                    });
-                }
-                catch (TaskCanceledException)
-                {
-                    // Ignorar si se canceló por el debounce
-                }
-                catch (Exception ex)
-                {
-                    // Other failures are only written to the debug output. The user sees no toast
-                    // and no error message.
-                    Debug.WriteLine($"--- [AUTOGUARDADO] Falló al guardar preferencia {clavePreferencia}: {ex.Message} ---");
-                }
-            }, token);
-        }
     }
 }

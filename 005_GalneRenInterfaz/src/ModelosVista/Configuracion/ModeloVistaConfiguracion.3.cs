@@ -44,7 +44,7 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
                             ModalConfirmacionGalneRen.MostrarAviso(
                                 "Dirección IP Inválida",
                                 "Para operar como Caja Adicional, debes ingresar la dirección IP local de la Caja Principal (ej. 192.168.1.50) en lugar de 127.0.0.1 o localhost.",
-                                esError: true
+                                esDestructivo: true
                             );
                             return;
                         }
@@ -64,7 +64,7 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
                                 "No es posible guardar esta computadora como Caja Principal porque cuenta con una licencia oficial de Caja Adicional (Terminal Cliente).\n\n" +
                                 "Para operar como Caja Principal (Servidor Central), requieres una licencia de Servidor.\n\n" +
                                 "Puedes solicitar la actualización de tu licencia pagando únicamente la diferencia de precio. Comunícate con soporte técnico de GalneRen.",
-                                esError: true
+                                esDestructivo: true
                             );
                             return;
                         }
@@ -82,7 +82,7 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
                                     "Esta terminal tiene un turno de caja abierto en este momento.\n\n" +
                                     "Cambiar de servidor o modo de operación con un turno abierto causaría discrepancias graves de arqueo y corte.\n\n" +
                                     "Por favor, realiza primero el Corte de Caja (Corte Z) antes de modificar la conexión.",
-                                    esError: true
+                                    esDestructivo: true
                                 );
                                 return;
                             }
@@ -94,7 +94,7 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
                                 "Ventas Pendientes de Envío",
                                 $"Hay {_servicioEstadoConexion.VentasPendientesSync} venta(s) realizadas sin conexión pendientes de enviar a la Caja Principal.\n\n" +
                                 "Por favor, conéctate a la red local para que se envíen automáticamente antes de modificar la conexión.",
-                                esError: true
+                                esDestructivo: true
                             );
                             return;
                         }
@@ -119,7 +119,7 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
                                         $"No se pudo conectar a la computadora central en {hostTest}:{puertoTest}.\n\n" +
                                         $"Detalle: {resultadoConexion.Mensaje}\n\n" +
                                         "Los cambios no fueron guardados para evitar dejar esta terminal inoperativa. Verifica que la Caja Principal esté encendida y conectada a la misma red local.",
-                                        esError: true
+                                        esDestructivo: true
                                     );
                                     return;
                                 }
@@ -463,10 +463,10 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
 
         public int DisenoModoBusquedaIndice
         {
-            get => PreferenciaDisenoCobro.ModoBusqueda != ModoBusquedaCobro.ModalBuscador ? 1 : 0;
+            get => PreferenciaDisenoCobro.ModoBusqueda != ModoBusquedaCobro.Independiente ? 1 : 0;
             set
             {
-                var nuevo = value == 0 ? ModoBusquedaCobro.ModalBuscador : ModoBusquedaCobro.BuscadorDesplegable;
+                var nuevo = value == 0 ? ModoBusquedaCobro.Independiente : ModoBusquedaCobro.FiltrarCatalogo;
                 if (PreferenciaDisenoCobro.ModoBusqueda != nuevo)
                 {
                     PreferenciaDisenoCobro.ModoBusqueda = nuevo;
@@ -480,12 +480,12 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
 
         public bool DisenoModoBusquedaEsIndependiente
         {
-            get => PreferenciaDisenoCobro.ModoBusqueda == ModoBusquedaCobro.ModalBuscador;
+            get => PreferenciaDisenoCobro.ModoBusqueda == ModoBusquedaCobro.Independiente;
             set
             {
-                if (value && PreferenciaDisenoCobro.ModoBusqueda != ModoBusquedaCobro.ModalBuscador)
+                if (value && PreferenciaDisenoCobro.ModoBusqueda != ModoBusquedaCobro.Independiente)
                 {
-                    PreferenciaDisenoCobro.ModoBusqueda = ModoBusquedaCobro.ModalBuscador;
+                    PreferenciaDisenoCobro.ModoBusqueda = ModoBusquedaCobro.Independiente;
                     OnPropertyChanged(nameof(DisenoModoBusquedaEsIndependiente));
                     OnPropertyChanged(nameof(DisenoModoBusquedaIndice));
                     OnPropertyChanged(nameof(DisenoModoBusquedaEsFiltrar));
@@ -496,12 +496,12 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
 
         public bool DisenoModoBusquedaEsFiltrar
         {
-            get => PreferenciaDisenoCobro.ModoBusqueda == ModoBusquedaCobro.BuscadorDesplegable;
+            get => PreferenciaDisenoCobro.ModoBusqueda == ModoBusquedaCobro.FiltrarCatalogo;
             set
             {
-                if (value && PreferenciaDisenoCobro.ModoBusqueda != ModoBusquedaCobro.BuscadorDesplegable)
+                if (value && PreferenciaDisenoCobro.ModoBusqueda != ModoBusquedaCobro.FiltrarCatalogo)
                 {
-                    PreferenciaDisenoCobro.ModoBusqueda = ModoBusquedaCobro.BuscadorDesplegable;
+                    PreferenciaDisenoCobro.ModoBusqueda = ModoBusquedaCobro.FiltrarCatalogo;
                     OnPropertyChanged(nameof(DisenoModoBusquedaEsFiltrar));
                     OnPropertyChanged(nameof(DisenoModoBusquedaIndice));
                     OnPropertyChanged(nameof(DisenoModoBusquedaEsIndependiente));

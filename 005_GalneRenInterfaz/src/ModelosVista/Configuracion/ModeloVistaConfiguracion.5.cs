@@ -9,11 +9,9 @@ using Microsoft.Win32;
 using GalneRen.Datos.Repositorios;
 using GalneRen.Interfaz.ModelosVista.Comun;
 using GalneRen.Nucleo.Contratos;
-using GalneRen.Nucleo.Dominio.Afip;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Dominio.Enumeraciones;
-using GalneRen.Nucleo.Negocio.Login;
 using GalneRen.Nucleo.Resultados;
 using Serilog;
 
@@ -453,9 +451,9 @@ public partial class ModeloVistaConfiguracion : ModeloVistaBase, IDisposable, IA
     // Colores dinámicos para los Badges y notificaciones de estado del enlace
     public string ColorEstadoMatrizBrushKey => EstadoEnlaceMatriz switch
     {
-        GalneRen.Nucleo.Dominio.DTOs.EstadoEnlaceMatriz.VpnActiva => "ExitoBrush",
-        GalneRen.Nucleo.Dominio.DTOs.EstadoEnlaceMatriz.NoEncontradaEnRed => "AlertaBrush",
-        GalneRen.Nucleo.Dominio.DTOs.EstadoEnlaceMatriz.ErrorCredenciales => "PeligroBrush",
+        GalneRen.Nucleo.Dominio.DTOs.EstadoEnlaceMatriz.EnLinea => "ExitoBrush",
+        GalneRen.Nucleo.Dominio.DTOs.EstadoEnlaceMatriz.ServidorApagado => "AlertaBrush",
+        GalneRen.Nucleo.Dominio.DTOs.EstadoEnlaceMatriz.SinInternetLocal => "PeligroBrush",
         _ => "TextoSecundarioBrush"
     };
 
@@ -464,25 +462,25 @@ public partial class ModeloVistaConfiguracion : ModeloVistaBase, IDisposable, IA
     /// </summary>
     public string FondoEstadoMatrizBrushKey => EstadoEnlaceMatriz switch
     {
-        GalneRen.Nucleo.Dominio.DTOs.EstadoEnlaceMatriz.VpnActiva => "BadgeExitoFondoBrush",
-        GalneRen.Nucleo.Dominio.DTOs.EstadoEnlaceMatriz.NoEncontradaEnRed => "AcentoSoftBrush",
-        GalneRen.Nucleo.Dominio.DTOs.EstadoEnlaceMatriz.ErrorCredenciales => "BadgePeligroFondoBrush",
+        GalneRen.Nucleo.Dominio.DTOs.EstadoEnlaceMatriz.EnLinea => "BadgeExitoFondoBrush",
+        GalneRen.Nucleo.Dominio.DTOs.EstadoEnlaceMatriz.ServidorApagado => "AcentoSoftBrush",
+        GalneRen.Nucleo.Dominio.DTOs.EstadoEnlaceMatriz.SinInternetLocal => "BadgePeligroFondoBrush",
         _ => "FondoElevadoBrush"
     };
 
     public string BordeEstadoMatrizBrushKey => EstadoEnlaceMatriz switch
     {
-        GalneRen.Nucleo.Dominio.DTOs.EstadoEnlaceMatriz.VpnActiva => "BadgeExitoBordeBrush",
-        GalneRen.Nucleo.Dominio.DTOs.EstadoEnlaceMatriz.NoEncontradaEnRed => "BordeBrush",
-        GalneRen.Nucleo.Dominio.DTOs.EstadoEnlaceMatriz.ErrorCredenciales => "BadgePeligroBordeBrush",
+        GalneRen.Nucleo.Dominio.DTOs.EstadoEnlaceMatriz.EnLinea => "BadgeExitoBordeBrush",
+        GalneRen.Nucleo.Dominio.DTOs.EstadoEnlaceMatriz.ServidorApagado => "BordeBrush",
+        GalneRen.Nucleo.Dominio.DTOs.EstadoEnlaceMatriz.SinInternetLocal => "BadgePeligroBordeBrush",
         _ => "BordeBrush"
     };
 
     public string IconoEstadoMatriz => EstadoEnlaceMatriz switch
     {
-        GalneRen.Nucleo.Dominio.DTOs.EstadoEnlaceMatriz.VpnActiva => "CheckmarkCircle24",
-        GalneRen.Nucleo.Dominio.DTOs.EstadoEnlaceMatriz.NoEncontradaEnRed => "Warning24",
-        GalneRen.Nucleo.Dominio.DTOs.EstadoEnlaceMatriz.ErrorCredenciales => "GlobeProhibited24",
+        GalneRen.Nucleo.Dominio.DTOs.EstadoEnlaceMatriz.EnLinea => "CheckmarkCircle24",
+        GalneRen.Nucleo.Dominio.DTOs.EstadoEnlaceMatriz.ServidorApagado => "Warning24",
+        GalneRen.Nucleo.Dominio.DTOs.EstadoEnlaceMatriz.SinInternetLocal => "GlobeProhibited24",
         _ => "CloudOff24"
     };
 
@@ -683,8 +681,8 @@ public partial class ModeloVistaConfiguracion : ModeloVistaBase, IDisposable, IA
             }
 
             EstadoEnlaceMatriz = EsEnlaceVpnActivo
-                ? GalneRen.Nucleo.Dominio.DTOs.EstadoEnlaceMatriz.VpnActiva
-                : GalneRen.Nucleo.Dominio.DTOs.EstadoEnlaceMatriz.Inactiva;
+                ? GalneRen.Nucleo.Dominio.DTOs.EstadoEnlaceMatriz.EnLinea
+                : GalneRen.Nucleo.Dominio.DTOs.EstadoEnlaceMatriz.Desconectado;
 
             // The message depends on EsCajaPrincipal, so it uses the role already set above.
             TextoDiagnosticoMatriz = EsEnlaceVpnActivo

@@ -44,8 +44,8 @@ public partial class ModeloVistaConfiguracion : ModeloVistaBase, IDisposable, IA
                 "No es posible configurarla como Caja Principal (Servidor Central) porque su licencia no lo autoriza.\n\n" +
                 "Si deseas que este equipo sea la computadora central de tu negocio, puedes actualizar tu licencia pagando únicamente la diferencia de precio con respecto a una licencia de Servidor.\n\n" +
                 "Comunícate con soporte técnico de GalneRen para solicitar tu actualización.",
-                esPeligro: true,
-                textoOk: "Entendido");
+                esDestructivo: true,
+                textoBoton: "Entendido");
 
             // Forces the role back to "cliente" rather than only refreshing the bindings, so the
             // station leaves this path as an extra register even if RolEstacion held something
@@ -80,8 +80,8 @@ public partial class ModeloVistaConfiguracion : ModeloVistaBase, IDisposable, IA
                         "Turno de Caja Abierto",
                         $"Esta computadora tiene un turno de caja abierto en este momento.\n\n" +
                         $"Para poder enlazar este equipo como Caja Adicional a otra máquina, primero debes cerrar el turno y realizar el Corte de Caja.",
-                        esPeligro: true,
-                        textoOk: "Entendido");
+                        esDestructivo: true,
+                        textoBoton: "Entendido");
 
                     OnPropertyChanged(nameof(EsCajaPrincipal));
                     OnPropertyChanged(nameof(EsCajaSecundaria));
@@ -120,8 +120,8 @@ public partial class ModeloVistaConfiguracion : ModeloVistaBase, IDisposable, IA
                 bool confirmar = ModalConfirmacionGalneRen.Preguntar(
                     "Atención: Cambio a Caja Adicional",
                     constructor.ToString(),
-                    esPeligro: true,
-                    textoOk: "Sí, Cambiar a Caja Adicional",
+                    esDestructivo: true,
+                    textoConfirmar: "Sí, Cambiar a Caja Adicional",
                     textoCancelar: "Cancelar");
 
                 if (!confirmar)
@@ -138,8 +138,8 @@ public partial class ModeloVistaConfiguracion : ModeloVistaBase, IDisposable, IA
                 bool confirmarVacio = ModalConfirmacionGalneRen.Preguntar(
                     "Cambio a Caja Adicional",
                     "Esta computadora está configurada como Caja Principal.\n\nAl cambiarla a Caja Adicional, se conectará por la red local a la otra Caja Principal de tu negocio y registrará las ventas allá.\n\n¿Deseas continuar?",
-                    esPeligro: false,
-                    textoOk: "Sí, Cambiar a Caja Adicional",
+                    esDestructivo: false,
+                    textoConfirmar: "Sí, Cambiar a Caja Adicional",
                     textoCancelar: "Cancelar");
 
                 if (!confirmarVacio)
@@ -168,8 +168,8 @@ public partial class ModeloVistaConfiguracion : ModeloVistaBase, IDisposable, IA
                         "Turno de Caja Abierto",
                         "Esta computadora tiene un turno de caja abierto en este momento en la Caja Principal.\n\n" +
                         "Para poder desconectar este equipo y operarlo de forma independiente, primero debes cerrar el turno y realizar el Corte de Caja.",
-                        esPeligro: true,
-                        textoOk: "Entendido");
+                        esDestructivo: true,
+                        textoBoton: "Entendido");
 
                     OnPropertyChanged(nameof(EsCajaPrincipal));
                     OnPropertyChanged(nameof(EsCajaSecundaria));
@@ -184,8 +184,8 @@ public partial class ModeloVistaConfiguracion : ModeloVistaBase, IDisposable, IA
                     "Ventas Pendientes de Envío",
                     $"Esta computadora tiene {_servicioEstadoConexion.VentasPendientesSync} venta(s) realizadas sin conexión pendientes de enviar a la Caja Principal.\n\n" +
                     "Debes conectarte a la red local para que se envíen antes de desconectar o cambiar este equipo.",
-                    esPeligro: true,
-                    textoOk: "Entendido");
+                    esDestructivo: true,
+                    textoBoton: "Entendido");
 
                 OnPropertyChanged(nameof(EsCajaPrincipal));
                 OnPropertyChanged(nameof(EsCajaSecundaria));
@@ -205,8 +205,8 @@ public partial class ModeloVistaConfiguracion : ModeloVistaBase, IDisposable, IA
             bool confirmarCambio = ModalConfirmacionGalneRen.Preguntar(
                 "Cambio a Caja Principal",
                 constructor.ToString(),
-                esPeligro: false,
-                textoOk: "Sí, Cambiar a Caja Principal",
+                esDestructivo: false,
+                textoConfirmar: "Sí, Cambiar a Caja Principal",
                 textoCancelar: "Cancelar");
 
             if (!confirmarCambio)
@@ -229,8 +229,8 @@ public partial class ModeloVistaConfiguracion : ModeloVistaBase, IDisposable, IA
             ModalConfirmacionGalneRen.MostrarAviso(
                 "Modo de Operación Seleccionado",
                 "Esta computadora operará como Caja Principal de tu negocio.\n\nPara confirmar y activar este modo de operación, presiona el botón 'Guardar Cambios' al final de la pantalla.",
-                esPeligro: false,
-                textoOk: "Entendido");
+                esDestructivo: false,
+                textoBoton: "Entendido");
         }
         else
         {
@@ -256,8 +256,8 @@ public partial class ModeloVistaConfiguracion : ModeloVistaBase, IDisposable, IA
                 ModalConfirmacionGalneRen.MostrarAviso(
                     "Modo de Operación Seleccionado",
                     "Esta computadora operará como Caja Adicional.\n\nVerifica la dirección IP de la computadora central, presiona 'Probar Conexión a la Caja Principal' y posteriormente presiona 'Guardar Cambios'.",
-                    esPeligro: false,
-                    textoOk: "Entendido");
+                    esDestructivo: false,
+                    textoBoton: "Entendido");
             }
         }
 
@@ -444,7 +444,7 @@ public partial class ModeloVistaConfiguracion : ModeloVistaBase, IDisposable, IA
             if (!string.IsNullOrWhiteSpace(dispRes.Datos.ConfigTexto))
             {
                 TextoDiagnosticoMatriz = "Activando enlace privado de sucursales...";
-                inicioRes = await _servicioEnlaceVpn.IniciarTunelVpnAsync(dispRes.Datos.ConfigTexto, nombreInterfaz: "GalneRen-VPN", permitirUacSiFalla: true, esKeepAliveLoop: false);
+                inicioRes = await _servicioEnlaceVpn.IniciarTunelVpnAsync(dispRes.Datos.ConfigTexto, nombreTunel: "GalneRen-VPN", permitirElevacion: true);
             }
 
             // 4. Configuración automática de Firebird

@@ -539,7 +539,7 @@ public partial class ModeloVistaConfiguracion : ModeloVistaBase, IDisposable, IA
             var confirmoRestaurar = GalneRen.Interfaz.Controles.ModalConfirmacionGalneRen.Preguntar(
                 titulo: "Restaurar Copia de Seguridad",
                 mensaje: avisoRestauracion,
-                esDestructiva: true,
+                esDestructivo: true,
                 textoConfirmar: "Restaurar Ahora",
                 textoCancelar: "Cancelar");
 
@@ -574,7 +574,7 @@ public partial class ModeloVistaConfiguracion : ModeloVistaBase, IDisposable, IA
                 var deseaReiniciar = GalneRen.Interfaz.Controles.ModalConfirmacionGalneRen.Preguntar(
                     titulo: "Restauración Completada",
                     mensaje: mensajeExito,
-                    esDestructiva: false,
+                    esDestructivo: false,
                     textoConfirmar: "Reiniciar Ahora",
                     textoCancelar: "Cerrar y Reiniciar Después");
 
@@ -725,14 +725,14 @@ public partial class ModeloVistaConfiguracion : ModeloVistaBase, IDisposable, IA
 
         var modal = new ModalVinculacionNubeGalneRen(
             urlApi,
-            esRegistroPrefill: true,
-            negocioIdLocal: negLocal?.NegocioId ?? negocioId,
-            negocioNombre: negLocal?.Nombre ?? _sesion.NegocioNombre,
-            negocioRfc: negLocal?.Rfc,
-            negocioTelefono: negLocal?.Telefono,
-            sucursalNombre: sucLocal?.Nombre ?? _sesion.SucursalNombre,
-            sucursalPrefijo: sucLocal?.Prefijo ?? "S01",
-            propietarioNombre: _sesion.UsuarioNombre);
+            modoRegistro: true,
+            negocioIdDesktop: negLocal?.NegocioId ?? negocioId,
+            nombreNegocio: negLocal?.Nombre ?? _sesion.NegocioNombre,
+            rfcNegocio: negLocal?.Rfc,
+            telefonoNegocio: negLocal?.Telefono,
+            nombreSucursal: sucLocal?.Nombre ?? _sesion.SucursalNombre,
+            prefijoSucursal: sucLocal?.Prefijo ?? "S01",
+            nombreResponsable: _sesion.UsuarioNombre);
 
         var ok = modal.ShowDialog();
         // The modal is treated as cancelled if it returns without a token, even when the user

@@ -5,23 +5,13 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Serilog;
 using GalneRen.Nucleo.Contratos;
-using GalneRen.Nucleo.Datos;
 using GalneRen.Nucleo.Dominio.Constantes;
 using GalneRen.Nucleo.Dominio.DTOs.DisenoCobro;
 using GalneRen.Nucleo.Dominio.Entidades;
-using GalneRen.Nucleo.Dominio.Entidades.DisenoCobro;
-using GalneRen.Nucleo.Dominio.Entidades.Seguridad;
 using GalneRen.Nucleo.Dominio.Modelos;
-using GalneRen.Nucleo.Servicios.Infraestructura;
-using GalneRen.Nucleo.Servicios.Seguridad;
-using GalneRen.Nucleo.Servicios.Sincronizacion;
 using GalneRen.Interfaz.ModelosVista.Comun;
 using GalneRen.Interfaz.Servicios;
-using GalneRen.Datos.Seeders.Sistema;
-using GalneRen.Nucleo.Dominio.Entidades.Fiscalidad;
 using System.Reactive.Linq;
-using GalneRen.Nucleo.Servicios.Impuestos;
-using GalneRen.Nucleo.Dominio.ValueObjects;
 
 namespace GalneRen.Interfaz.ModelosVista.Configuracion
 {
@@ -68,7 +58,7 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
                 // more. Any other failure goes straight to the error branch with the first result.
                 if (!resultado.IsExito && resultado.CodigoError == "PERMISO_INSUFICIENTE")
                 {
-                    var tokenNuevo = await IntentarRenovarSesionNubeAsync(urlEfectiva, mostrarMensajeSiFalla: true);
+                    var tokenNuevo = await IntentarRenovarSesionNubeAsync(urlEfectiva, permitirModalSiFalla: true);
                     // If renewal gives no token, the original failed result stays and is reported
                     // as the error.
                     if (!string.IsNullOrWhiteSpace(tokenNuevo))
@@ -156,7 +146,7 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
                 await SubirCatalogoNubeAsync();
 
                 // 4. BAJADA: Descargamos los cambios que hizo en GalneRen Cloud (Web)
-                await BajarCambiosNubeAsync();
+                await DescargarCambiosNubeAsync();
 
                 // 5. BITÁCORA: Registramos la fuente de verdad en Configuración.
                 await RegistrarUltimaSincronizacionExitosaAsync();

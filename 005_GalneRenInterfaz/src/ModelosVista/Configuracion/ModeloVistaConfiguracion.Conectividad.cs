@@ -137,7 +137,7 @@ public partial class ModeloVistaConfiguracion
             // above, because a start can report success without the interface actually coming up.
             bool vpnActivo = _servicioEnlaceVpn.ValidarTunelRealmenteActivo(ipObjetivo);
             EsEnlaceVpnActivo = vpnActivo;
-            EstadoEnlaceMatriz = vpnActivo ? EstadoEnlaceMatriz.Conectado : EstadoEnlaceMatriz.Desconectado;
+            EstadoEnlaceMatriz = vpnActivo ? EstadoEnlaceMatriz.EnLinea : EstadoEnlaceMatriz.Desconectado;
             TextoDiagnosticoMatriz = vpnActivo
                 ? (EsCajaPrincipal ? $"Computadora Principal lista para recibir Cajas Adicionales ({IpMatrizVpn})" : "Enlace activo con la Computadora Principal")
                 : (permitirAutoInicio ? "Enlace pendiente de activación inicial en Windows" : "Enlace detenido por el usuario");
@@ -258,7 +258,7 @@ public partial class ModeloVistaConfiguracion
             bool sigueActivo = _servicioEnlaceVpn.ValidarTunelRealmenteActivo(ipObjetivo);
 
             EsEnlaceVpnActivo = sigueActivo;
-            EstadoEnlaceMatriz = sigueActivo ? EstadoEnlaceMatriz.Conectado : EstadoEnlaceMatriz.Desconectado;
+            EstadoEnlaceMatriz = sigueActivo ? EstadoEnlaceMatriz.EnLinea : EstadoEnlaceMatriz.Desconectado;
             TextoDiagnosticoMatriz = sigueActivo
                 ? "No se pudo detener el enlace (permiso requerido)"
                 : "Enlace detenido por el usuario";
@@ -312,7 +312,7 @@ public partial class ModeloVistaConfiguracion
         // is re-read after it closes.
         string ipObjetivo = !string.IsNullOrWhiteSpace(IpVpnAsignada) ? IpVpnAsignada : IpMatrizVpn;
         EsEnlaceVpnActivo = _servicioEnlaceVpn.ValidarTunelRealmenteActivo(ipObjetivo);
-        EstadoEnlaceMatriz = EsEnlaceVpnActivo ? EstadoEnlaceMatriz.Conectado : EstadoEnlaceMatriz.Desconectado;
+        EstadoEnlaceMatriz = EsEnlaceVpnActivo ? EstadoEnlaceMatriz.EnLinea : EstadoEnlaceMatriz.Desconectado;
         NotificarEstadoEnlaceMatriz();
     }
 
@@ -487,7 +487,7 @@ public partial class ModeloVistaConfiguracion
         }
         catch (Exception ex)
         {
-            EstadoEnlaceMatriz = EstadoEnlaceMatriz.Error;
+            EstadoEnlaceMatriz = EstadoEnlaceMatriz.Desconectado;
             TextoDiagnosticoMatriz = "Error en diagnóstico: " + ex.Message;
             NotificarEstadoEnlaceMatriz();
         }

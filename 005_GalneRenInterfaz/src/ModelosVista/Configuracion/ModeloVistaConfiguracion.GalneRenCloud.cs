@@ -23,7 +23,7 @@ public partial class ModeloVistaConfiguracion
         bool confirmado = ModalConfirmacionGalneRen.Preguntar(
             "Cerrar sesión en GalneRen Cloud",
             $"¿Deseas cerrar la sesión de {emailActual} en esta computadora?\n\nSe detendrá el enlace remoto de sucursales y la sincronización en la nube. Tu punto de venta seguirá operando al 100% en modo local sin perder información.",
-            destacado: true,
+            esDestructivo: true,
             textoConfirmar: "Sí, cerrar sesión",
             textoCancelar: "Cancelar");
 

@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.Input;
-using GalneRen.Nucleo.Aplicacion.AplicacionOrquestadores;
 using GalneRen.Nucleo.Dominio.DTOs;
 
 namespace GalneRen.Interfaz.ModelosVista.Configuracion;
@@ -15,6 +14,10 @@ public partial class ModeloVistaConfiguracion
     /// error.
     /// </summary>
     internal static Guid ParsearGuidONuevo(string raw) => Guid.TryParse(raw, out var g) ? g : Guid.NewGuid();
+
+    private static HerramientaSistemaWindows OsServicios() => new("services.msc");
+    private static HerramientaSistemaWindows OsEventos() => new("eventvwr.msc");
+    private static HerramientaSistemaWindows OsSolucion() => new("ms-settings:troubleshoot");
 
     [RelayCommand] private void AbrirServicios() => OsServicios().Abrir();
     [RelayCommand] private void AbrirEventos() => OsEventos().Abrir();

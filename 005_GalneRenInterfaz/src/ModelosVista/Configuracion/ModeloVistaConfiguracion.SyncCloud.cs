@@ -98,8 +98,8 @@ public partial class ModeloVistaConfiguracion
                 .ToList();
             var cajasLocales = cajas.Select(c => (object)new
             {
-                cajaId = TryConvertirGuid(c.CajaId),
-                sucursalId = TryConvertirGuid(c.SucursalId),
+                cajaId = ParsearGuidONuevo(c.CajaId),
+                sucursalId = ParsearGuidONuevo(c.SucursalId),
                 nombre = string.IsNullOrWhiteSpace(c.Nombre) ? "Caja 1" : c.Nombre.Trim(),
                 prefijo = string.IsNullOrWhiteSpace(c.Prefijo) ? "C01" : c.Prefijo.Trim().ToUpperInvariant(),
                 secuencial = c.Secuencial
@@ -113,7 +113,7 @@ public partial class ModeloVistaConfiguracion
                 ? null
                 : new
                 {
-                    negocioId = TryConvertirGuid(negLocal.NegocioId),
+                    negocioId = ParsearGuidONuevo(negLocal.NegocioId),
                     nombre = string.IsNullOrWhiteSpace(negLocal.Nombre) ? "Mi Negocio" : negLocal.Nombre.Trim(),
                     rfc = string.IsNullOrWhiteSpace(negLocal.Rfc) ? null : negLocal.Rfc.Trim(),
                     razonSocial = string.IsNullOrWhiteSpace(negLocal.RazonSocial) ? null : negLocal.RazonSocial.Trim(),
@@ -123,7 +123,7 @@ public partial class ModeloVistaConfiguracion
                     zonaHoraria = string.IsNullOrWhiteSpace(negLocal.ZonaHoraria) ? "America/Mexico_City" : negLocal.ZonaHoraria.Trim(),
                     sucursales = sucsLocales.Select(s => new
                     {
-                        sucursalId = TryConvertirGuid(s.SucursalId),
+                        sucursalId = ParsearGuidONuevo(s.SucursalId),
                         nombre = string.IsNullOrWhiteSpace(s.Nombre) ? "Sucursal" : s.Nombre.Trim(),
                         prefijo = string.IsNullOrWhiteSpace(s.Prefijo) ? "S01" : s.Prefijo.Trim().ToUpperInvariant(),
                         esPrincipal = s.EsPrincipal,
@@ -159,7 +159,7 @@ public partial class ModeloVistaConfiguracion
                 {
                     var payloadUni = unidadesLocales.Select(u => new
                     {
-                        unidadId = TryConvertirGuid(u.UnidadId),
+                        unidadId = ParsearGuidONuevo(u.UnidadId),
                         clave = (u.Clave ?? "pza").Trim().ToLowerInvariant(),
                         nombre = u.Nombre,
                         categoria = string.IsNullOrWhiteSpace(u.Categoria) ? "conteo" : u.Categoria,
@@ -191,7 +191,7 @@ public partial class ModeloVistaConfiguracion
             {
                 var payloadImp = impuestosLocales.Select(imp => new
                 {
-                    impuestoId = TryConvertirGuid(imp.ImpuestoId),
+                    impuestoId = ParsearGuidONuevo(imp.ImpuestoId),
                     nombre = imp.Nombre,
                     codigo = string.IsNullOrWhiteSpace(imp.Codigo) ? "IVA" : imp.Codigo.Trim(),
                     porcentaje = imp.Porcentaje,
@@ -222,7 +222,7 @@ public partial class ModeloVistaConfiguracion
             {
                 var payloadCategorias = categorias.Select(c => new
                 {
-                    categoriaId = TryConvertirGuid(c.CategoriaId),
+                    categoriaId = ParsearGuidONuevo(c.CategoriaId),
                     nombre = c.Nombre,
                     descripcion = (string?)null,
                     colorHex = string.IsNullOrWhiteSpace(c.ColorHex) ? "#ff6b00" : c.ColorHex,
@@ -260,7 +260,7 @@ public partial class ModeloVistaConfiguracion
 
                 var bloque = productos.Skip(i).Take(tamanoLote).Select(p => new
                 {
-                    productoId = TryConvertirGuid(p.ProductoId),
+                    productoId = ParsearGuidONuevo(p.ProductoId),
                     codigoBarras = string.IsNullOrWhiteSpace(p.CodigoBarras) ? null : p.CodigoBarras.Trim(),
                     nombre = p.Nombre,
                     precioCentavos = (int)Math.Round(p.PrecioVenta * 100, MidpointRounding.AwayFromZero),
@@ -390,7 +390,7 @@ public partial class ModeloVistaConfiguracion
                 {
                     var payloadCli = clientes.Select(c => new
                     {
-                        clienteId = TryConvertirGuid(c.ClienteId),
+                        clienteId = ParsearGuidONuevo(c.ClienteId),
                         sucursalId = (string?)null,
                         rfc = string.IsNullOrWhiteSpace(c.Rfc) ? null : c.Rfc.Trim(),
                         nombre = c.Nombre,
@@ -423,7 +423,7 @@ public partial class ModeloVistaConfiguracion
                             var utcAbono = col.CreadoEn.Kind == DateTimeKind.Utc ? col.CreadoEn : DateTime.SpecifyKind(col.CreadoEn, DateTimeKind.Local).ToUniversalTime();
                             cajasLocales.Add(new
                             {
-                                abonoId = TryConvertirGuid(col.AbonoId),
+                                abonoId = ParsearGuidONuevo(col.AbonoId),
                                 clienteId = Guid.TryParse(cliConMov.ClienteId, out var cliG) ? (Guid?)cliG : null,
                                 nombreCliente = cliConMov.Nombre,
                                 montoCentavos = col.MontoCentavos,
@@ -457,7 +457,7 @@ public partial class ModeloVistaConfiguracion
                 {
                     var payloadProv = provs.Select(p => new
                     {
-                        proveedorId = TryConvertirGuid(p.ProveedorId),
+                        proveedorId = ParsearGuidONuevo(p.ProveedorId),
                         rfc = string.IsNullOrWhiteSpace(p.Rfc) ? null : p.Rfc.Trim(),
                         razonSocial = p.RazonSocial,
                         nombreContacto = string.IsNullOrWhiteSpace(p.NombreContacto) ? null : p.NombreContacto.Trim(),
@@ -488,7 +488,7 @@ public partial class ModeloVistaConfiguracion
 
                         cajasLocales.Add(new
                         {
-                            ordenId = TryConvertirGuid(comp.OrdenId),
+                            ordenId = ParsearGuidONuevo(comp.OrdenId),
                             folio = comp.Folio,
                             proveedorId = Guid.TryParse(comp.ProveedorId, out var pG) ? (Guid?)pG : null,
                             nombreProveedor = comp.ProveedorNombre,
@@ -537,7 +537,7 @@ public partial class ModeloVistaConfiguracion
                         var utcAbierto = activo.AbiertoEn.Kind == DateTimeKind.Utc ? activo.AbiertoEn : DateTime.SpecifyKind(activo.AbiertoEn, DateTimeKind.Local).ToUniversalTime();
                         cortesPayload.Add(new
                         {
-                            turnoId = TryConvertirGuid(activo.TurnoId),
+                            turnoId = ParsearGuidONuevo(activo.TurnoId),
                             fondoInicialCentavos = activo.FondoInicial,
                             totalVentasCentavos = 0L,
                             totalEfectivoCentavos = 0L,
@@ -566,7 +566,7 @@ public partial class ModeloVistaConfiguracion
 
                     cortesPayload.Add(new
                     {
-                        turnoId = TryConvertirGuid(corte.CorteId),
+                        turnoId = ParsearGuidONuevo(corte.CorteId),
                         fondoInicialCentavos = (long)Math.Round(corte.FondoInicial * 100, MidpointRounding.AwayFromZero),
                         totalVentasCentavos = (long)Math.Round(corte.TotalVentas * 100, MidpointRounding.AwayFromZero),
                         totalEfectivoCentavos = (long)Math.Round(corte.TotalEfectivo * 100, MidpointRounding.AwayFromZero),
@@ -683,7 +683,7 @@ public partial class ModeloVistaConfiguracion
                 {
                     var payloadUsuarios = usuariosLocales.Select(u => new
                     {
-                        usuarioId = TryConvertirGuid(u.UsuarioId),
+                        usuarioId = ParsearGuidONuevo(u.UsuarioId),
                         nombre = u.Nombre,
                         username = u.Username,
                         rol = string.IsNullOrWhiteSpace(u.Rol) ? "cajero" : u.Rol.Trim().ToLowerInvariant(),
@@ -715,7 +715,7 @@ public partial class ModeloVistaConfiguracion
                         var utcOcurrido = m.OcurridoEn.Kind == DateTimeKind.Utc ? m.OcurridoEn : DateTime.SpecifyKind(m.OcurridoEn, DateTimeKind.Local).ToUniversalTime();
                         return new
                         {
-                            movimientoId = TryConvertirGuid(m.MovimientoId),
+                            movimientoId = ParsearGuidONuevo(m.MovimientoId),
                             productoId = Guid.TryParse(m.ProductoId, out var prodG) ? (Guid?)prodG : null,
                             codigoBarras = string.IsNullOrWhiteSpace(m.CodigoBarras) ? null : m.CodigoBarras.Trim(),
                             productoNombre = m.ProductoNombre,

@@ -6,11 +6,8 @@ using GalneRen.Interfaz.ModelosVista.Comun;
 using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.DTOs.DisenoCobro;
-using GalneRen.Nucleo.Dominio.DTOs.Puntos.Ajustes;
-using GalneRen.Nucleo.Dominio.DTOs.Puntos.Estimaciones;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Dominio.Enums;
-using GalneRen.Servicios.Configuracion;
 using Wpf.Ui.Controls;
 using MessageBox = System.Windows.MessageBox;
 using MessageBoxButton = System.Windows.MessageBoxButton;
@@ -272,7 +269,7 @@ public partial class ModeloVistaConfiguracion : ModeloVistaBase, IDisposable, IA
         // The theme is saved per business and register. A failed save propagates before the
         // success message is shown.
         await _servicioTema.GuardarPreferenciaTemaAsync(_sesion.NegocioId, tema, _sesion.CajaId);
-        MostrarMensaje($"Tema {tema.ToUpperInvariant()} aplicado correctamente.", isSuccess: true);
+        MostrarMensaje($"Tema {tema.ToUpperInvariant()} aplicado correctamente.", esExito: true);
     }
 
     [RelayCommand]

@@ -8,7 +8,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
-using GalneRen.Datos.Locales;
 using GalneRen.Interfaz.ModelosVista.Comun;
 using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.DTOs;
@@ -577,8 +576,8 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
                 esDestructivo: esDestructivo,
                 textoConfirmar: textoConfirmar,
                 textoCancelar: textoCancelar,
-                propietario: null,
-                icono: icono);
+                owner: null,
+                iconoPersonalizado: icono);
         }
 
         private void MostrarAvisoAccion(string titulo, string mensaje, Wpf.Ui.Controls.SymbolRegular? icono = null)
@@ -596,8 +595,8 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
                 esDestructivo: false,
                 textoConfirmar: "Entendido",
                 textoCancelar: null,
-                propietario: null,
-                icono: icono);
+                owner: null,
+                iconoPersonalizado: icono);
         }
     }
 }

@@ -238,31 +238,31 @@ public partial class ModeloVistaPerifericos : ModeloVistaBase, IActivableVista
         OnPropertyChanged(nameof(TerminalActualTexto));
     }
 
-    public bool EsImpresoraWindows => TipoConexionImpresora == TipoConexionImpresora.Windows;
-    public bool EsImpresoraRed => TipoConexionImpresora == TipoConexionImpresora.Red;
+    public bool EsImpresoraWindows => TipoConexionImpresora == TipoConexionImpresora.WindowsSpooler;
+    public bool EsImpresoraRed => TipoConexionImpresora == TipoConexionImpresora.RedTcp;
     /// <summary>
     /// Any connection type other than Desactivada counts as active, so this and
     /// EsImpresoraDesactivada are always opposites.
     /// </summary>
-    public bool EsImpresoraActiva => TipoConexionImpresora != TipoConexionImpresora.Desactivada;
-    public bool EsImpresoraDesactivada => TipoConexionImpresora == TipoConexionImpresora.Desactivada;
+    public bool EsImpresoraActiva => TipoConexionImpresora != TipoConexionImpresora.Ninguna;
+    public bool EsImpresoraDesactivada => TipoConexionImpresora == TipoConexionImpresora.Ninguna;
 
     /// <summary>
     /// Unknown enum values produce an empty explanation rather than an exception.
     /// </summary>
     public string ExplicacionModoImpresionVenta => ModoImpresionVenta switch
     {
-        ModoImpresionTicketVenta.AutomaticoInmediata => "El ticket se imprimirá de forma automática e inmediata tan pronto como se confirme el cobro.",
-        ModoImpresionTicketVenta.AutomaticoPreguntar => "Al generar la venta, se preguntará en pantalla si desea imprimir con atajos rápidos ([Enter] = Imprimir, [Esc] = Omitir).",
-        ModoImpresionTicketVenta.ManualPosterior => "No se emitirá ticket automáticamente. Si el cliente lo requiere, podrá reimprimirse desde el Historial de Ventas.",
+        ModoImpresionTicketVenta.Automatico => "El ticket se imprimirá de forma automática e inmediata tan pronto como se confirme el cobro.",
+        ModoImpresionTicketVenta.Preguntar => "Al generar la venta, se preguntará en pantalla si desea imprimir con atajos rápidos ([Enter] = Imprimir, [Esc] = Omitir).",
+        ModoImpresionTicketVenta.Desactivado => "No se emitirá ticket automáticamente. Si el cliente lo requiere, podrá reimprimirse desde el Historial de Ventas.",
         _ => string.Empty
     };
 
     public string ExplicacionModoImpresionInventario => ModoImpresionInventario switch
     {
-        ModoImpresionInventario.AutomaticoInmediata => "El comprobante térmico con líneas de firma se imprimirá de inmediato y de forma automática al aplicar el ajuste.",
-        ModoImpresionInventario.AutomaticoPreguntar => "Al registrar una entrada o salida, se preguntará en pantalla si deseas imprimir el comprobante con firmas ([Enter] = Imprimir, [Esc] = Omitir).",
-        ModoImpresionInventario.ManualPosterior => "No se emitirá comprobante en papel automáticamente para ahorrar papel térmico en tienda.",
+        ModoImpresionInventario.Automatico => "El comprobante térmico con líneas de firma se imprimirá de inmediato y de forma automática al aplicar el ajuste.",
+        ModoImpresionInventario.Preguntar => "Al registrar una entrada o salida, se preguntará en pantalla si deseas imprimir el comprobante con firmas ([Enter] = Imprimir, [Esc] = Omitir).",
+        ModoImpresionInventario.Desactivado => "No se emitirá comprobante en papel automáticamente para ahorrar papel térmico en tienda.",
         _ => string.Empty
     };
 
@@ -278,7 +278,7 @@ public partial class ModeloVistaPerifericos : ModeloVistaBase, IActivableVista
                 EncabezadoVenta = EncabezadoTicket;
                 PieVenta = PieTicket;
                 break;
-            case TipoComprobanteTicket.Corte:
+            case TipoComprobanteTicket.CorteCaja:
                 EncabezadoCorte = EncabezadoTicket;
                 PieCorte = PieTicket;
                 break;
@@ -309,7 +309,7 @@ public partial class ModeloVistaPerifericos : ModeloVistaBase, IActivableVista
                 PieTicket = PieVenta;
                 TituloPlantillaActiva = "Ticket de Venta al Público";
                 break;
-            case TipoComprobanteTicket.Corte:
+            case TipoComprobanteTicket.CorteCaja:
                 EncabezadoTicket = EncabezadoCorte;
                 PieTicket = PieCorte;
                 TituloPlantillaActiva = "Ticket de Corte de Caja (X y Z)";
@@ -341,12 +341,12 @@ public partial class ModeloVistaPerifericos : ModeloVistaBase, IActivableVista
     public bool EsCajonDesactivado => !CajonHabilitado;
 
     // Báscula
-    public bool EsBasculaActiva => TipoBascula != TipoBascula.Desactivada;
+    public bool EsBasculaActiva => TipoBascula != TipoBascula.Ninguna;
     /// <summary>
     /// Serial and Simulador are each also active; EsBasculaActiva covers every type except
     /// Desactivada.
     /// </summary>
-    public bool EsBasculaDesactivada => TipoBascula == TipoBascula.Desactivada;
-    public bool EsBasculaSerial => TipoBascula == TipoBascula.Serial;
+    public bool EsBasculaDesactivada => TipoBascula == TipoBascula.Ninguna;
+    public bool EsBasculaSerial => TipoBascula == TipoBascula.SerialCOM;
     public bool EsBasculaSimulador => TipoBascula == TipoBascula.Simulador;
 }

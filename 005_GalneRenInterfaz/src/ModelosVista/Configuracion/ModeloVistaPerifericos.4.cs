@@ -117,6 +117,27 @@ public partial class ModeloVistaPerifericos : ModeloVistaBase, IActivableVista
     [ObservableProperty]
     private bool _mostrarHardware = true;
 
+    // Each sub-section command shows its own panel and hides the other three.
+    [RelayCommand]
+    private void VerHardware() => MostrarSeccion(hardware: true);
+
+    [RelayCommand]
+    private void VerDisenoTickets() => MostrarSeccion(disenoTickets: true);
+
+    [RelayCommand]
+    private void VerTerminalBancaria() => MostrarSeccion(terminalBancaria: true);
+
+    [RelayCommand]
+    private void VerChecador() => MostrarSeccion(checador: true);
+
+    private void MostrarSeccion(bool hardware = false, bool disenoTickets = false, bool terminalBancaria = false, bool checador = false)
+    {
+        MostrarHardware = hardware;
+        MostrarDisenoTickets = disenoTickets;
+        MostrarTerminalBancaria = terminalBancaria;
+        MostrarChecador = checador;
+    }
+
     // ==========================================================
     // PROVEEDOR DE LA TERMINAL BANCARIA / CHECADOR BIOMÉTRICO (v3.59.16+)
     // ==========================================================
@@ -124,7 +145,7 @@ public partial class ModeloVistaPerifericos : ModeloVistaBase, IActivableVista
     /// Proveedor de terminal Cobro<->Terminal y checador biometrico. Cambiar entre Off, Acuda Net (POS/red) y Soft Clever (ECR/USB).
     /// </summary>
     [ObservableProperty]
-    private ProveedorTerminalPago _terminalProveedor = ProveedorTerminalPago.AcudaPosNetworking;
+    private ProveedorTerminalPago _terminalProveedor = ProveedorTerminalPago.MercadoPago;
 
     /// <summary>
     /// Identificador del dispositivo asignado en la central de Mercado Pago.
@@ -209,7 +230,7 @@ public partial class ModeloVistaPerifericos : ModeloVistaBase, IActivableVista
     [NotifyPropertyChangedFor(nameof(EsImpresoraRed))]
     [NotifyPropertyChangedFor(nameof(EsImpresoraActiva))]
     [NotifyPropertyChangedFor(nameof(EsImpresoraDesactivada))]
-    private TipoConexionImpresora _tipoConexionImpresora = TipoConexionImpresora.Windows;
+    private TipoConexionImpresora _tipoConexionImpresora = TipoConexionImpresora.WindowsSpooler;
 
     /// <summary>
     /// Nombre del dispositivo o impresora seleccionada actualmente.
@@ -290,7 +311,7 @@ public partial class ModeloVistaPerifericos : ModeloVistaBase, IActivableVista
     /// se imprimen ticket desglosado o se acumulan en hoja carta A4/Oficio.
     /// </summary>
     [ObservableProperty]
-    private ModoImpresionInventario _modoImpresionInventario = ModoImpresionInventario.TicketTermico;
+    private ModoImpresionInventario _modoImpresionInventario = ModoImpresionInventario.Automatico;
 
     [ObservableProperty]
     private string _encabezadoResolvido = string.Empty;
@@ -540,7 +561,7 @@ public partial class ModeloVistaPerifericos : ModeloVistaBase, IActivableVista
             {
                 // This branch runs only when nothing was selected before, so a printer the user
                 // had chosen is never disabled here.
-                TipoConexionImpresora = TipoConexionImpresora.Desactivada;
+                TipoConexionImpresora = TipoConexionImpresora.Ninguna;
             }
         }
 
@@ -615,7 +636,7 @@ public partial class ModeloVistaPerifericos : ModeloVistaBase, IActivableVista
             TipoConexionImpresora = config.Impresora.TipoConexion;
             // For network printers the saved name field holds the IP address; for other types it
             // holds the Windows printer name.
-            if (config.Impresora.TipoConexion == TipoConexionImpresora.Red)
+            if (config.Impresora.TipoConexion == TipoConexionImpresora.RedTcp)
             {
                 DireccionIpRed = config.Impresora.NombreOIp;
             }
@@ -696,5 +717,96 @@ public partial class ModeloVistaPerifericos : ModeloVistaBase, IActivableVista
         {
             _cargandoConfiguracion = false;
         }
+    }
+
+    /// <summary>
+    /// Saves the screen's peripheral settings for this register (the reverse of
+    /// CargarConfiguracionAsync). Values the screen does not edit keep what is stored.
+    /// </summary>
+    private async Task AutoGuardarOpcionesAsync(string mensajeToast)
+    {
+        string negocioId = _sesion.NegocioId;
+        if (string.IsNullOrEmpty(negocioId)) return;
+
+        // The template in the editor is written back first, so unsaved header or footer edits are
+        // stored too.
+        GuardarPlantillaActiva(TipoComprobanteSeleccionado);
+
+        var leido = await _servicioConfiguracion.ObtenerConfiguracionAsync(negocioId, _sesion.CajaId);
+        var config = leido.Datos ?? new ConfiguracionPerifericos();
+
+        config.Impresora.TipoConexion = TipoConexionImpresora;
+        config.Impresora.NombreOIp = TipoConexionImpresora == TipoConexionImpresora.RedTcp ? DireccionIpRed : ImpresoraSeleccionada ?? string.Empty;
+        config.Impresora.PuertoTcp = PuertoTcpRed;
+        config.Impresora.AnchoPapel = AnchoPapel;
+        config.Impresora.CortarPapel = CortarPapel;
+        config.Impresora.ModoImpresionVenta = ModoImpresionVenta;
+        config.Impresora.ModoImpresionInventario = ModoImpresionInventario;
+        config.Impresora.ImprimirComprobanteMovimientoInventarioPorDefecto = ImprimirComprobanteMovimientoInventarioPorDefecto;
+        config.Impresora.EncabezadoVenta = EncabezadoVenta;
+        config.Impresora.PieVenta = PieVenta;
+        config.Impresora.EncabezadoCorte = EncabezadoCorte;
+        config.Impresora.PieCorte = PieCorte;
+        config.Impresora.EncabezadoMovimiento = EncabezadoMovimiento;
+        config.Impresora.PieMovimiento = PieMovimiento;
+        config.Impresora.EncabezadoValeEnvase = EncabezadoValeEnvase;
+        config.Impresora.PieValeEnvase = PieValeEnvase;
+
+        config.Cajon.Habilitado = CajonHabilitado;
+        config.Cajon.Modo = ModoAperturaCajon;
+        config.Cajon.PuertoCom = string.IsNullOrWhiteSpace(PuertoComCajon) ? null : PuertoComCajon;
+        config.Cajon.SecuenciaHex = SecuenciaHexCajon;
+        config.Cajon.AbrirSoloEnEfectivo = AbrirSoloEnEfectivo;
+
+        config.Bascula.Tipo = TipoBascula;
+        config.Bascula.Marca = MarcaBascula;
+        config.Bascula.PuertoCom = PuertoComBascula;
+        config.Bascula.Baudios = BaudiosBascula;
+
+        config.TerminalPago.Proveedor = TerminalProveedor;
+        config.TerminalPago.DeviceId = TerminalDeviceId;
+        config.TerminalPago.NombreTerminal = TerminalNombre;
+        config.TerminalPago.TimeoutSegundos = TerminalTimeout;
+        config.TerminalPago.CobroAutomaticoAlSeleccionarTarjeta = TerminalCobroAutomatico;
+        config.TerminalPago.ImprimirVoucherEnTerminal = TerminalImprimirVoucher;
+        config.TerminalPago.Habilitado = TerminalHabilitada;
+
+        var resultado = await _servicioConfiguracion.GuardarConfiguracionAsync(negocioId, config, _sesion.CajaId);
+        if (resultado.IsExito)
+        {
+            _notificador?.NotificarPreferenciasModificadas();
+            MostrarExito(mensajeToast);
+        }
+        else
+        {
+            MostrarError(resultado.Mensaje);
+        }
+    }
+
+    /// <summary>
+    /// Queues AutoGuardarOpcionesAsync 500 ms after the last change. Values assigned while the
+    /// configuration loads are not written back.
+    /// </summary>
+    private void ProgramarAutoGuardadoOpciones(string mensajeToast)
+    {
+        if (_cargandoConfiguracion) return;
+
+        _ctsAutoGuardado?.Cancel();
+        _ctsAutoGuardado = new CancellationTokenSource();
+        var token = _ctsAutoGuardado.Token;
+
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                await Task.Delay(500, token);
+                await System.Windows.Application.Current.Dispatcher.InvokeAsync(() => AutoGuardarOpcionesAsync(mensajeToast)).Task.Unwrap();
+            }
+            catch (TaskCanceledException) { }
+            catch (Exception ex)
+            {
+                Serilog.Log.Warning(ex, "Error al guardar la configuración de periféricos.");
+            }
+        }, token);
     }
 }

@@ -44,10 +44,10 @@ public partial class ModeloVistaPerifericos : ModeloVistaBase, IActivableVista
         if (!string.IsNullOrWhiteSpace(_tokenMercadoPagoOriginal))
         {
             var confirmar = ConfirmarAccion(
-                tituloCabecera: "Reemplazar Credenciales de Mercado Pago",
+                titulo: "Reemplazar Credenciales de Mercado Pago",
                 mensaje: "Actualmente tu caja ya tiene una cuenta vinculada.\n\n¿Estás seguro de que deseas reemplazar las credenciales actuales con este nuevo Access Token manual?\n\nAl cambiar de cuenta, la terminal física asignada actualmente se desvinculará para que puedas seleccionar los dispositivos de la nueva cuenta.",
                 esDestructivo: false,
-                textoAceptar: "Reemplazar y Guardar",
+                textoConfirmar: "Reemplazar y Guardar",
                 textoCancelar: "Conservar Actual",
                 icono: SymbolRegular.Warning48
             );
@@ -231,7 +231,7 @@ public partial class ModeloVistaPerifericos : ModeloVistaBase, IActivableVista
                 }
 
                 // Detección silenciosa automática de terminales
-                await DetectarTerminalesSilenciosoAsync();
+                await DetectarTerminalesInternoAsync();
 
                 // Mostrar modal de éxito
                 string modoEntorno = ModoSandbox ? "Modo Pruebas (Sandbox)" : "Producción";
@@ -401,7 +401,7 @@ public partial class ModeloVistaPerifericos : ModeloVistaBase, IActivableVista
     [RelayCommand]
     public void SeleccionarPreviewVenta()
     {
-        TipoComprobanteSeleccionado = TipoComprobanteTicket.TicketVenta;
+        TipoComprobanteSeleccionado = TipoComprobanteTicket.Venta;
     }
 
     [RelayCommand]
@@ -461,19 +461,19 @@ public partial class ModeloVistaPerifericos : ModeloVistaBase, IActivableVista
         // "Comprobante".
         string nombreComprobante = TipoComprobanteSeleccionado switch
         {
-            TipoComprobanteTicket.TicketVenta => "Ticket de Venta",
+            TipoComprobanteTicket.Venta => "Ticket de Venta",
             TipoComprobanteTicket.CorteCaja => "Corte de Caja (X/Z)",
             TipoComprobanteTicket.MovimientoCaja => "Movimiento de Caja",
-            TipoComprobanteTicket.MovimientoAlmacen => "Movimiento de Almacén",
+            TipoComprobanteTicket.MovimientoInventario => "Movimiento de Almacén",
             TipoComprobanteTicket.ValeEnvase => "Vale de Envase",
             _ => "Comprobante"
         };
 
         var confirmar = ConfirmarAccion(
-            tituloCabecera: "Restablecer Diseño Original",
+            titulo: "Restablecer Diseño Original",
             mensaje: $"¿Deseas restablecer el diseño original para '{nombreComprobante}'?\n\nSe borrarán los textos y cambios que hayas personalizado en el encabezado y pie de ticket para volver al diseño sugerido de fábrica.",
             esDestructivo: true,
-            textoAceptar: "Restablecer Diseño",
+            textoConfirmar: "Restablecer Diseño",
             textoCancelar: "Cancelar",
             icono: SymbolRegular.ArrowClockwise24
         );
@@ -485,7 +485,7 @@ public partial class ModeloVistaPerifericos : ModeloVistaBase, IActivableVista
         // previewed below.
         switch (TipoComprobanteSeleccionado)
         {
-            case TipoComprobanteTicket.TicketVenta:
+            case TipoComprobanteTicket.Venta:
                 EncabezadoTicket = "{LOGO}\n{NEGOCIO}";
                 PieTicket = "!Gracias por su preferencia!";
                 break;
@@ -497,7 +497,7 @@ public partial class ModeloVistaPerifericos : ModeloVistaBase, IActivableVista
                 EncabezadoTicket = "{LOGO}\n{NEGOCIO}\nVALE DE CAJA - CONTROL INTERNO";
                 PieTicket = "Documento oficial de control interno y almacén.\nVálido únicamente con firmas de conformidad y sello.\n\n_____________________        _____________________\n   ENTREGÓ / OPERADOR           AUTORIZÓ / SUPERVISOR";
                 break;
-            case TipoComprobanteTicket.MovimientoAlmacen:
+            case TipoComprobanteTicket.MovimientoInventario:
                 EncabezadoTicket = "{LOGO}\n{NEGOCIO}\nVALE DE CAJA - CONTROL INTERNO";
                 PieTicket = "Documento oficial de control interno y almacén.\nVálido únicamente con firmas de conformidad y sello.\n\n_____________________        _____________________\n   ENTREGÓ / OPERADOR           AUTORIZÓ / SUPERVISOR";
                 break;
@@ -542,8 +542,8 @@ public partial class ModeloVistaPerifericos : ModeloVistaBase, IActivableVista
 
         // 58 mm paper gives 32 characters and a 290-unit preview. Every other width gives 48
         // characters and 350 units, so the separators are 32 or 48 dashes.
-        int anchoCaracteres = AnchoPapel == AnchoPapelImpresora.Papel58mm ? 32 : 48;
-        AnchoSimuladorTicket = AnchoPapel == AnchoPapelImpresora.Papel58mm ? 290 : 350;
+        int anchoCaracteres = AnchoPapel == AnchoPapelImpresora.Mm58 ? 32 : 48;
+        AnchoSimuladorTicket = AnchoPapel == AnchoPapelImpresora.Mm58 ? 290 : 350;
         SeparadorTicket = new string('-', anchoCaracteres);
         SeparadorDobleTicket = new string('=', anchoCaracteres);
 

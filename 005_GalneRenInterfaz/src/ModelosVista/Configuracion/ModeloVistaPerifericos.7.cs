@@ -2,19 +2,14 @@ using System.Drawing.Printing;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
-using GalneRen.Datos.Repositorios.Implementaciones;
-using GalneRen.Interfaz.ModelosVista.Catalogos;
 using GalneRen.Interfaz.ModelosVista.Cobro;
 using GalneRen.Interfaz.ModelosVista.Comun;
 using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Servicios;
-using GalneRen.Perifericos.Contratos;
-using GalneRen.Perifericos.Implementaciones;
 using System.Windows.Threading;
 using Controls = Wpf.Ui.Controls;
-using Penalizacion = GalneRen.Nucleo.Dominio.Entidades.PenalizacionChecador;
 using System.Windows;
 using Clipboard = System.Windows.Clipboard;
 using Wpf.Ui.Appearance;
@@ -28,11 +23,11 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
     public partial class ModeloVistaPerifericos : ModeloVistaBase, IActivableVista
     {
 
-        private IServicioLectorHuellas? ObtenerServicioLectorHuellas()
+        private ILectorHuellaDigital? ObtenerServicioLectorHuellas()
         {
             // If there is no service provider or the service is not registered, this returns null,
             // and callers must handle that.
-            return App.ServiceProvider?.GetService(typeof(IServicioLectorHuellas)) as IServicioLectorHuellas;
+            return App.Services?.GetService(typeof(ILectorHuellaDigital)) as ILectorHuellaDigital;
         }
 
         /// <summary>
@@ -84,11 +79,11 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
             {
                 if (string.IsNullOrWhiteSpace(TokenMercadoPago))
                 {
-                    MostrarNotificacion("[AVISO] Para cobrar con la terminal, ingresa tu Access Token y pulsa 'Detectar Terminales'.");
+                    MostrarNotificacion("[AVISO] Para cobrar con la terminal, ingresa tu Access Token y pulsa 'Detectar Terminales'.", true);
                 }
                 else
                 {
-                    MostrarNotificacion("[AVISO] Selecciona una terminal Point en la lista para vincularla a esta caja.");
+                    MostrarNotificacion("[AVISO] Selecciona una terminal Point en la lista para vincularla a esta caja.", true);
                 }
             }
 
@@ -290,17 +285,17 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
 
             // Actualizar flags de visualización explícitos
             EsPreviewVenta = value == TipoComprobanteTicket.Venta;
-            EsPreviewCorte = value == TipoComprobanteTicket.Corte;
-            EsPreviewMovimiento = value == TipoComprobanteTicket.Movimiento || value == TipoComprobanteTicket.MovimientoCaja;
-            EsPreviewValeEnvase = value == TipoComprobanteTicket.ValeDevolucionEnvase;
+            EsPreviewCorte = value == TipoComprobanteTicket.CorteCaja;
+            EsPreviewMovimiento = value == TipoComprobanteTicket.MovimientoInventario || value == TipoComprobanteTicket.MovimientoCaja;
+            EsPreviewValeEnvase = value == TipoComprobanteTicket.ValeEnvase;
 
             // This is the preview key for each ticket type. Both movement types share
             // "movimiento", and any type not listed falls back to "venta".
             TipoTicketPreview = value switch
             {
-                TipoComprobanteTicket.Corte => "corte",
-                TipoComprobanteTicket.Movimiento or TipoComprobanteTicket.MovimientoCaja => "movimiento",
-                TipoComprobanteTicket.ValeDevolucionEnvase => "vale_envase",
+                TipoComprobanteTicket.CorteCaja => "corte",
+                TipoComprobanteTicket.MovimientoInventario or TipoComprobanteTicket.MovimientoCaja => "movimiento",
+                TipoComprobanteTicket.ValeEnvase => "vale_envase",
                 _ => "venta"
             };
 
@@ -335,7 +330,7 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
 
             // Printing the inventory receipt by default follows the mode. It is on for every mode
             // except Nunca.
-            ImprimirComprobanteMovimientoInventarioPorDefecto = value != ModoImpresionInventario.Nunca;
+            ImprimirComprobanteMovimientoInventarioPorDefecto = value != ModoImpresionInventario.Desactivado;
 
             ServicioConfiguracionPerifericos.InvalidarCache();
             _notificador?.NotificarPreferenciasModificadas();

@@ -3,19 +3,8 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
-using GalneRen.Datos.Repositorios.Configuracion;
-using GalneRen.Interfaz.Registros.Aplicacion;
 using GalneRen.Interfaz.ModelosVista.Comun;
-using GalneRen.Interfaz.Vistas.Ventas;
 using GalneRen.Nucleo.Contratos;
-using GalneRen.Nucleo.Entidades.Comun;
-using GalneRen.Nucleo.Entidades.Configuracion;
-using GalneRen.Nucleo.Entidades.Ventas;
-using GalneRen.Nucleo.Servicios.Comun;
-using GalneRen.Nucleo.Servicios.Configuracion;
-using GalneRen.Nucleo.Servicios.Perifericos;
-using GalneRen.Nucleo.Servicios.Reportes;
-using GalneRen.Nucleo.Utilidades.Comun;
 
 namespace GalneRen.Interfaz.ModelosVista.Configuracion;
 

@@ -9,14 +9,11 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GalneRen.Interfaz.ModelosVista.Comun;
-using GalneRen.Nucleo.Aplicacion.Anuncios;
 using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Dominio.Enumeraciones;
 using GalneRen.Nucleo.Resultados;
-using GalneRen.Perifericos.Checador;
-using GalneRen.Perifericos.Pasarelas;
 using Serilog;
 using Wpf.Ui;
 using Wpf.Ui.Appearance;
@@ -100,7 +97,7 @@ public partial class ModeloVistaPerifericos : ModeloVistaBase, GalneRen.Nucleo.C
     [NotifyPropertyChangedFor(nameof(TerminalSeleccionadaIdTexto))]
     private DtoDispositivoTerminal? _terminalSeleccionada;
 
-    private TipoComprobanteTicket _tipoAnterior = TipoComprobanteTicket.VentaCobrada;
+    private TipoComprobanteTicket _tipoAnterior = TipoComprobanteTicket.Venta;
 
     [ObservableProperty]
     private bool _esPreviewCorte;
@@ -191,7 +188,7 @@ public partial class ModeloVistaPerifericos : ModeloVistaBase, GalneRen.Nucleo.C
                 {
                     // Capturing counts as ready, so refreshing during a capture does not show the
                     // reader as disconnected.
-                    case EstadoHardwareLector.Conectado:
+                    case EstadoHardwareLector.Listo:
                     case EstadoHardwareLector.Capturando:
                         LectorHuellaTextoEstado = "Listo y Conectado";
                         LectorHuellaVariante = "exito";

@@ -7,13 +7,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Dominio.Enumeraciones;
-using static GalneRen.Nucleo.Dominio.Excepciones.ExcepcionesDominio;
 using GalneRen.Interfaz.Servicios;
 using GalneRen.Interfaz.ModelosVista.Comun;
-using GalneRen.Interfaz.ModelosVista.Principal;
 using GalneRen.Nucleo.Contratos;
-using GalneRen.Nucleo.Contratos.Periferico;
-using GalneRen.Nucleo.Contratos.Repositorio;
 using GalneRen.Nucleo.Servicios;
 
 namespace GalneRen.Interfaz.ModelosVista.Organizacion;
@@ -69,19 +65,7 @@ public partial class ModeloVistaOrganizacion : ModeloVistaBase, IActivableVista
         // Values assigned while organization data is loading must not schedule a save, or loading
         // would write the same data straight back.
         if (_cargandoDatosOrganizacion) return;
-        // Cancelling the previous source is what makes the pause restart on every change; the old
-        // source is replaced without being disposed.
-        _ctsAutoGuardadoRegimen?.Cancel();
-        _ctsAutoGuardadoRegimen = new CancellationTokenSource();
-        var token = _ctsAutoGuardadoRegimen.Token;
-        _ = Task.Run(async () =>
-        {
-            // The 1.5 s delay collapses rapid edits into one save; each change cancels the prior
-            // token, so only the last value within the pause is saved, silently and with the
-            // refresh deferred.
-            try { await Task.Delay(1500, token); if (!token.IsCancellationRequested) await EjecutarGuardarDatosNegocioAsync(silencioso: true, diferirRefresco: true); }
-            catch (TaskCanceledException) { }
-        }, token);
+        AutoGuardarRegimenFiscal(value);
     }
 
     partial void OnTextoBusquedaRolChanged(string value) => FiltrarRoles();

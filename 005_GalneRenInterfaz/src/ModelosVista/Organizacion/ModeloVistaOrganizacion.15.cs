@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using GalneRen.Interfaz.Contratos;
 using GalneRen.Interfaz.ModelosVista.Comun;
 using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.Entidades;
@@ -12,7 +11,6 @@ using GalneRen.Nucleo.Resultados;
 using Serilog;
 using Wpf.Ui.Appearance;
 using Microsoft.Win32;
-using GalneRen.Interfaz.Utilidades;
 
 namespace GalneRen.Interfaz.ModelosVista.Organizacion;
 
@@ -24,13 +22,13 @@ public partial class ModeloVistaOrganizacion : ModeloVistaBase, IActivableVista
         var cajon = new ConfiguracionCajonDinero
         {
             Habilitado = FormCajaCajonHabilitado,
-            Modo = Enum.TryParse<ModoAperturaCajon>(FormCajaCajonModo, out var mode) ? mode : ModoAperturaCajon.Manual,
+            Modo = Enum.TryParse<ModoAperturaCajon>(FormCajaCajonModo, out var mode) ? mode : ModoAperturaCajon.PorImpresora,
             AbrirSoloEnEfectivo = FormCajaCajonSoloEfectivo
         };
 
         var impresora = new ConfiguracionImpresora
         {
-            TipoConexion = FormCajaImpresoraNombre == "Predeterminada del Sistema" ? TipoConexionImpresora.Windows : TipoConexionImpresora.Red,
+            TipoConexion = FormCajaImpresoraNombre == "Predeterminada del Sistema" ? TipoConexionImpresora.WindowsSpooler : TipoConexionImpresora.RedTcp,
             NombreOIp = FormCajaImpresoraNombre == "Predeterminada del Sistema" ? string.Empty : FormCajaImpresoraNombre
         };
 
@@ -49,9 +47,9 @@ public partial class ModeloVistaOrganizacion : ModeloVistaBase, IActivableVista
     {
         // Cancelling the previous source makes the earlier pending save stop at its delay, so only
         // the last value typed within 350 ms is written. The old source is not disposed here.
-        _cts_rf?.Cancel();
-        _cts_rf = new CancellationTokenSource();
-        var token = _cts_rf.Token;
+        _ctsAutoGuardadoRegimen?.Cancel();
+        _ctsAutoGuardadoRegimen = new CancellationTokenSource();
+        var token = _ctsAutoGuardadoRegimen.Token;
 
         _ = Task.Run(async () =>
         {

@@ -1,15 +1,10 @@
 using BCrypt.Net;
-using GalneRen.Interfaz.Servicios.Hardware;
 using GalneRen.Interfaz.ModelosVista.Comun;
 using GalneRen.Nucleo.Contratos;
-using GalneRen.Nucleo.Dominio.Agregados.Reabastecimiento.Backoffice;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Enums;
 using GalneRen.Nucleo.Dominio.Entidades;
-using GalneRen.Nucleo.Dominio.Rbac;
 using GalneRen.Nucleo.Seguridad;
-using GalneRen.Perifericos.Dominio;
-using GalneRen.Perifericos.Modelos;
 using Microsoft.Extensions.DependencyInjection;
 using GalneRen.Nucleo.Resultados;
 using System;

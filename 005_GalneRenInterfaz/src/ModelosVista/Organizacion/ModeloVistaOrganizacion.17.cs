@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using GalneRen.Nucleo.Contratos.Repositorios;
-using GalneRen.Nucleo.Contratos.Servicios;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Interfaz.ModelosVista.Comun;
 using GalneRen.Nucleo.Contratos;
@@ -131,8 +129,8 @@ public partial class ModeloVistaOrganizacion : ModeloVistaBase, IActivableVista
                 || FormCajaImpresoraNombre == "Predeterminada del Sistema";
 
             configuracion.Impresora.TipoConexion = usarPredeterminada
-                ? TipoConexionImpresora.Predeterminada
-                : TipoConexionImpresora.Especifica;
+                ? TipoConexionImpresora.WindowsSpooler
+                : TipoConexionImpresora.WindowsSpooler;
             configuracion.Impresora.NombreOIp = usarPredeterminada ? string.Empty : FormCajaImpresoraNombre.Trim();
             // Any value other than "58mm", including empty, selects 80 mm paper.
             configuracion.Impresora.AnchoPapel = string.Equals(FormCajaImpresoraAncho, "58mm", StringComparison.OrdinalIgnoreCase)

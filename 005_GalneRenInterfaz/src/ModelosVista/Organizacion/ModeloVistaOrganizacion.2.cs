@@ -4,7 +4,6 @@ using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Dominio.Enumeraciones;
-using GalneRen.Nucleo.Dominio.Validadores;
 using GalneRen.Nucleo.Seguridad;
 
 namespace GalneRen.Interfaz.ModelosVista.Organizacion;
@@ -75,7 +74,7 @@ public partial class ModeloVistaOrganizacion : ModeloVistaBase, IActivableVista
 
         // Defaults to the right index finger, falling back to the first entry; First throws if
         // DedosDisponibles is empty.
-        DedoSeleccionadoOpcion = DedosDisponibles.FirstOrDefault(d => d.Dedo == DedoMano.DedoIndiceDerecho) ?? DedosDisponibles.First();
+        DedoSeleccionadoOpcion = DedosDisponibles.FirstOrDefault(d => d.Dedo == DedoMano.IndiceDerecho) ?? DedosDisponibles.First();
         // The first fingerprint gets the primary alias and any later one the backup alias, based
         // on how many are already listed.
         AliasDedoEnrolamiento = HuellasUsuario.Count == 0 ? "Dedo Principal" : "Dedo de Respaldo";

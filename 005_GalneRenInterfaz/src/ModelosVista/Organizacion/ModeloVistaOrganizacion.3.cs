@@ -41,7 +41,7 @@ public partial class ModeloVistaOrganizacion : ModeloVistaBase, IActivableVista
                 {
                     c.ImpresoraNombre = resultadoPerifericos.Datos.Impresora.NombreOIp;
                     // Any paper width other than 58 mm is shown as "80mm".
-                    c.ImpresoraAncho = resultadoPerifericos.Datos.Impresora.AnchoPapel == AnchoPapelImpresora.Milimetros58 ? "58mm" : "80mm";
+                    c.ImpresoraAncho = resultadoPerifericos.Datos.Impresora.AnchoPapel == AnchoPapelImpresora.Mm58 ? "58mm" : "80mm";
                 }
                 if (resultadoPerifericos.Datos.Bascula is not null)
                 {
@@ -281,7 +281,7 @@ public partial class ModeloVistaOrganizacion : ModeloVistaBase, IActivableVista
         if (cajaLocalUnica is not null)
         {
             // --- RUTA DE CERTIFICACIÓN PROACTIVA FIRMADA ---
-            _ = Task.Run(() => _servicioLicencia.CertificarOfflineFirmadoAsync());
+            _ = Task.Run(() => _servicioLicencia.SincronizarEstadoLicenciaOnlineAsync());
         }
 
         // Each register's flag is rewritten, so at most one register ends up marked local. This
@@ -319,10 +319,10 @@ public partial class ModeloVistaOrganizacion : ModeloVistaBase, IActivableVista
         // Access is allowed when either the session roles include owner or administrator, or the
         // lower-cased role key equals the description of one of those roles.
         var rolSesion = _sesion.RolClave?.ToLowerInvariant();
-        if (!_sesion.TieneRol(RolUsuario.Propietario) &&
-            !_sesion.TieneRol(RolUsuario.Administrador) &&
-            rolSesion != RolUsuario.Propietario.ObtenerDescripcion() &&
-            rolSesion != RolUsuario.Administrador.ObtenerDescripcion())
+        if (!_sesion.TieneRol(RolUsuario.Superadmin) &&
+            !_sesion.TieneRol(RolUsuario.Admin) &&
+            rolSesion != RolUsuario.Superadmin.ObtenerDescripcion() &&
+            rolSesion != RolUsuario.Admin.ObtenerDescripcion())
         {
             ModalConfirmacionGalneRen.MostrarAviso("Acción No Permitida", "Solo el administrador puede crear cajas.", true);
             return;
@@ -458,7 +458,7 @@ public partial class ModeloVistaOrganizacion : ModeloVistaBase, IActivableVista
                 if (resultadoPerifericos.Datos.Impresora is not null && !string.IsNullOrWhiteSpace(resultadoPerifericos.Datos.Impresora.NombreOIp) && resultadoPerifericos.Datos.Impresora.TipoConexion != TipoConexionImpresora.Ninguna)
                 {
                     FormCajaImpresoraNombre = resultadoPerifericos.Datos.Impresora.NombreOIp;
-                    FormCajaImpresoraAncho = resultadoPerifericos.Datos.Impresora.AnchoPapel == AnchoPapelImpresora.Milimetros58 ? "58mm" : "80mm";
+                    FormCajaImpresoraAncho = resultadoPerifericos.Datos.Impresora.AnchoPapel == AnchoPapelImpresora.Mm58 ? "58mm" : "80mm";
                 }
                 else
                 {

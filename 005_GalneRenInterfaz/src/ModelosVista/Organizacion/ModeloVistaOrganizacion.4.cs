@@ -142,7 +142,7 @@ public partial class ModeloVistaOrganizacion : ModeloVistaBase, IActivableVista
                 if (string.Equals(configLocal.RolEstacion, GalneRen.Nucleo.Dominio.Enumeraciones.RolEstacion.ServidorAdministrativo.ObtenerDescripcion(), 
                     StringComparison.OrdinalIgnoreCase))
                 {
-                    configLocal.RolEstacion = GalneRen.Nucleo.Dominio.Enumeraciones.RolEstacion.Local.ObtenerDescripcion();
+                    configLocal.RolEstacion = GalneRen.Nucleo.Dominio.Enumeraciones.RolEstacion.Servidor.ObtenerDescripcion();
                 }
 
                 configLocal.Guardar();
@@ -235,7 +235,7 @@ public partial class ModeloVistaOrganizacion : ModeloVistaBase, IActivableVista
         if (string.IsNullOrEmpty(negocioId)) return;
 
         // Unbinding requires the Administrator role. Binding this machine has no such check here.
-        if (!_sesion.TieneRol(RolUsuario.Administrador))
+        if (!_sesion.TieneRol(RolUsuario.Admin))
         {
             ModalConfirmacionGalneRen.MostrarAviso(
                 "Acción No Permitida",
@@ -380,7 +380,7 @@ public partial class ModeloVistaOrganizacion : ModeloVistaBase, IActivableVista
         string negocioId = _sesion.NegocioId;
         if (string.IsNullOrEmpty(negocioId)) return;
 
-        if (!_sesion.TieneRol(RolUsuario.Administrador))
+        if (!_sesion.TieneRol(RolUsuario.Admin))
         {
             ModalConfirmacionGalneRen.MostrarAviso(
                 "Acción No Permitida",
@@ -463,7 +463,7 @@ public partial class ModeloVistaOrganizacion : ModeloVistaBase, IActivableVista
         // " collide. The same name is allowed in different sucursales.
         string nombreNormalizado = FormCajaNombre.Trim();
         if (_todasCajas.Any(c => string.Equals(c.Nombre.Trim(), nombreNormalizado, StringComparison.OrdinalIgnoreCase) &&
-                                 c.SucursalId == FormCajaSucursalId))
+                                 c.SucursalId == FormCajaSucursalId && !(EsEdicionCaja && c.CajaId == FormCajaId)))
         {
             MostrarError($"Ya existe una caja llamada '{nombreNormalizado}' en la sucursal seleccionada. Por favor, asigna un nombre distintivo (por ejemplo: 'Caja 2').");
             return;
@@ -482,8 +482,8 @@ public partial class ModeloVistaOrganizacion : ModeloVistaBase, IActivableVista
 
         // Prefixes must be unique within a sucursal, case-insensitively, because they distinguish
         // each register's ticket numbers. The check runs on the normalized value.
-        if (_todasCajas.Any(c => string.Equals(c.FolioPrefijo, prefijoNormalizado, StringComparison.OrdinalIgnoreCase) &&
-                                  c.SucursalId == FormCajaSucursalId))
+        if (_todasCajas.Any(c => string.Equals(c.Prefijo, prefijoNormalizado, StringComparison.OrdinalIgnoreCase) &&
+                                  c.SucursalId == FormCajaSucursalId && !(EsEdicionCaja && c.CajaId == FormCajaId)))
         {
             MostrarError($"El prefijo de folio '{prefijoNormalizado}' ya está en uso por otra caja en esta sucursal. Cada caja debe contar con un prefijo único para garantizar la foliación consecutiva de sus tickets.");
             return;
@@ -491,24 +491,7 @@ public partial class ModeloVistaOrganizacion : ModeloVistaBase, IActivableVista
 
         await EjecutarSeguroAsync(async () =>
         {
-            // A missing or unknown CajaId creates a new register with a new GUID and registration
-            // time. Otherwise the existing record is overwritten and reactivated.
-            GalneRen.Nucleo.Dominio.Entidades.Caja? cajaExistente = await _repositorioNegocio.ObtenerCajaPorIdAsync(CajaId ?? string.Empty);
-            if (cajaExistente == null)
-            {
-                cajaExistente = new GalneRen.Nucleo.Dominio.Entidades.Caja { CajaId = Guid.NewGuid().ToString(), FecHoraRegistro = DateTime.UtcNow };
-            }
-
-            cajaExistente.Nombre = nombreNormalizado;
-            cajaExistente.SucursalId = FormCajaSucursalId;
-            cajaExistente.FolioPrefijo = prefijoNormalizado;
-            cajaExistente.FolioSecuencial = FormCajaSecuencial;
-            cajaExistente.FecHoraEdicion = DateTime.UtcNow;
-            cajaExistente.Activo = true;
-
-            await _repositorioNegocio.GuardarCajaAsync(cajaExistente);
-            MostrarExito($"[OK] Caja '{cajaExistente.Nombre}' y su folio de venta ('{cajaExistente.FolioPrefijo}') fueron guardados correctamente.");
-            await CargarCajasPorSucursalAsync(SucursalFiltroCajasSeleccionada?.SucursalId);
+            await GuardarCajaFormularioAsync(nombreNormalizado, prefijoNormalizado);
             
             await CargarAsignacionTerminalAsync();
             
@@ -523,7 +506,7 @@ public partial class ModeloVistaOrganizacion : ModeloVistaBase, IActivableVista
     {
         if (caja == null) return;
 
-        if (!_sesion.TieneRol(RolUsuario.Administrador))
+        if (!_sesion.TieneRol(RolUsuario.Admin))
         {
             ModalConfirmacionGalneRen.MostrarAviso(
                 "Acción No Permitida",

@@ -29,7 +29,7 @@ namespace GalneRen.Interfaz.ModelosVista.Organizacion
 
             // The role check runs before the licence check, so a non-administrator never sees the
             // plan-limit message.
-            if (!_sesion.TieneRol(RolUsuario.Administrador))
+            if (!_sesion.TieneRol(RolUsuario.Admin))
             {
                 ModalConfirmacionGalneRen.MostrarAviso("Acción No Permitida", "Solo un Administrador tiene autorización para reactivar terminales de cobro.");
                 return;
@@ -52,11 +52,11 @@ namespace GalneRen.Interfaz.ModelosVista.Organizacion
             }
 
             bool confirmar = Confirmar(
-                tituloModal: "Reactivar Caja",
-                mensajeConfirmacion: $"¿Desea reactivar la caja '{caja.Nombre}'?\n\nAl reactivarla:\n• Volverá a estar disponible para operar y vincularse a computadoras.\n• Pasará a ocupar {cajasActivas + 1} de las {_servicioLicencia.MaxCajas} cajas permitidas en su plan.",
-                esDestructiva: false,
-                tituloBotonAceptar: "Reactivar Caja",
-                tituloBotonCancelar: "Cancelar");
+                titulo: "Reactivar Caja",
+                mensaje: $"¿Desea reactivar la caja '{caja.Nombre}'?\n\nAl reactivarla:\n• Volverá a estar disponible para operar y vincularse a computadoras.\n• Pasará a ocupar {cajasActivas + 1} de las {_servicioLicencia.MaxCajas} cajas permitidas en su plan.",
+                esDestructivo: false,
+                textoConfirmar: "Reactivar Caja",
+                textoCancelar: "Cancelar");
 
             if (!confirmar) return;
 

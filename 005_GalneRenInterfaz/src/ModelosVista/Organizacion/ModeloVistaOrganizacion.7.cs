@@ -11,18 +11,14 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using Wpf.Ui.Controls;
-using GalneRen.Autenticacion;
 using GalneRen.Datos;
 using GalneRen.Datos.Repositorios;
 using GalneRen.Interfaz.Controles;
-using GalneRen.Interfaz.ModelosVista.Autenticacion;
 using GalneRen.Interfaz.ModelosVista.Comun;
-using GalneRen.Interfaz.Navegacion;
 using GalneRen.Interfaz.Servicios;
 using GalneRen.Nucleo.Dominio.Constantes;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Dominio.Enumeraciones;
-using GalneRen.Nucleo.Dominio.Operativa;
 using GalneRen.Nucleo.Dominio.Seguridad;
 using GalneRen.Nucleo.Resultados;
 using GalneRen.Nucleo.Seguridad;
@@ -45,7 +41,7 @@ public partial class ModeloVistaOrganizacion
         EstaLicenciado = _servicioLicencia.EstaLicenciado;
         // Both a blocked trial and an expired trial set LicenciaBloqueada. The detailed text for
         // each is picked in the branches below.
-        LicenciaBloqueada = _servicioLicencia.Estado == EstadoLicencia.TrialBloqueado || _servicioLicencia.Estado == EstadoLicencia.TrialVencido;
+        LicenciaBloqueada = _servicioLicencia.Estado == EstadoLicencia.Manipulada || _servicioLicencia.Estado == EstadoLicencia.Vencida;
 
         // 2. Estado Actual, Vigencia y Trial Countdowns
         if (_servicioLicencia.EstaLicenciado)
@@ -90,7 +86,7 @@ public partial class ModeloVistaOrganizacion
             EstadoLicenciaTexto = $"Modo de Prueba ({trial.DiasRestantes} días restantes)";
             VigenciaLicenciaTexto = $"Hasta {expDt:dd/MM/yyyy} ({trial.TicketsRestantes} tickets restantes)";
         }
-        else if (_servicioLicencia.Estado == EstadoLicencia.TrialBloqueado)
+        else if (_servicioLicencia.Estado == EstadoLicencia.Manipulada)
         {
             // ESCENARIO C: Bloqueo por Fraude / Reloj Retrocedido
             PlanNombre = "Prueba Bloqueada";
@@ -102,7 +98,7 @@ public partial class ModeloVistaOrganizacion
             DiasRestantesPrueba = 0;
             TicketsRestantesPrueba = 0;
         }
-        else if (_servicioLicencia.Estado == EstadoLicencia.TrialVencido)
+        else if (_servicioLicencia.Estado == EstadoLicencia.Vencida)
         {
             // ESCENARIO D: Periodo de prueba venció
             PlanNombre = "Prueba Finalizada";
@@ -402,10 +398,10 @@ public partial class ModeloVistaOrganizacion
         var rolLower = _sesion.RolClave?.ToLowerInvariant();
         // Admin status is accepted either through TieneRol or by comparing the lowercased role key
         // with each role's description. Either match is enough.
-        bool esAdmin = _sesion.TieneRol(RolUsuario.SuperAdmin) ||
-                       _sesion.TieneRol(RolUsuario.Administrador) ||
-                       rolLower == RolUsuario.SuperAdmin.ObtenerDescripcion() ||
-                       rolLower == RolUsuario.Administrador.ObtenerDescripcion();
+        bool esAdmin = _sesion.TieneRol(RolUsuario.Superadmin) ||
+                       _sesion.TieneRol(RolUsuario.Admin) ||
+                       rolLower == RolUsuario.Superadmin.ObtenerDescripcion() ||
+                       rolLower == RolUsuario.Admin.ObtenerDescripcion();
 
         if (!esAdmin)
         {

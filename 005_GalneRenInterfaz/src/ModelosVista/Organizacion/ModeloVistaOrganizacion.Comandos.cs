@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.Input;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Dominio.Enumeraciones;
-using GalneRen.Nucleo.Excepciones;
 using GalneRen.Nucleo.Resultados;
 using Serilog;
 using System;
@@ -31,9 +30,9 @@ public partial class ModeloVistaOrganizacion
             // to 80mm.
             var config = new ConfiguracionImpresora
             {
-                TipoConexion = TipoConexionImpresora.Windows,
+                TipoConexion = TipoConexionImpresora.WindowsSpooler,
                 NombreOIp = FormCajaImpresoraNombre,
-                AnchoPapel = string.Equals(FormCajaImpresoraAncho, "58mm", System.StringComparison.OrdinalIgnoreCase) ? AnchoPapelImpresora.Ancho58mm : AnchoPapelImpresora.Ancho80mm,
+                AnchoPapel = string.Equals(FormCajaImpresoraAncho, "58mm", System.StringComparison.OrdinalIgnoreCase) ? AnchoPapelImpresora.Mm58 : AnchoPapelImpresora.Mm80,
                 CortarPapel = true
             };
             // A failed result is shown with the service's own message, and an exception is caught
@@ -290,7 +289,7 @@ public partial class ModeloVistaOrganizacion
 
         // Blocks saving anything that claims the SuperAdmin key or name, by either field,
         // case-insensitively, so the root role cannot be recreated or overwritten.
-        if (string.Equals(FormRolClave, RolUsuario.SuperAdministrador.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase) ||
+        if (string.Equals(FormRolClave, RolUsuario.Superadmin.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase) ||
             string.Equals(FormRolNombre.Trim(), "super administrador", StringComparison.OrdinalIgnoreCase))
         {
             MostrarError("El rol Super Administrador es la cuenta raíz inmutable del sistema y no puede ser modificado.");

@@ -602,4 +602,77 @@ public partial class ModeloVistaOrganizacion
         _repositorioListas = repositorioListas;
         _servicioBiometria = servicioBiometria;
     }
+
+    // ===== From ModeloVistaOrganizacion.14.cs (body of OnNegocioRegimenFiscalChanged calling EjecutarGuardarDatosNegocioAsync, which exists nowhere; the hook calls AutoGuardarRegimenFiscal of .15, which does this job) =====
+        // Cancelling the previous source is what makes the pause restart on every change; the old
+        // source is replaced without being disposed.
+        _ctsAutoGuardadoRegimen?.Cancel();
+        _ctsAutoGuardadoRegimen = new CancellationTokenSource();
+        var token = _ctsAutoGuardadoRegimen.Token;
+        _ = Task.Run(async () =>
+        {
+            // The 1.5 s delay collapses rapid edits into one save; each change cancels the prior
+            // token, so only the last value within the pause is saved, silently and with the
+            // refresh deferred.
+            try { await Task.Delay(1500, token); if (!token.IsCancellationRequested) await EjecutarGuardarDatosNegocioAsync(silencioso: true, diferirRefresco: true); }
+            catch (TaskCanceledException) { }
+        }, token);
+
+    // ===== From ModeloVistaOrganizacion.4.cs (inline register save in GuardarCajaAsync, against the old Caja members (FolioPrefijo, FecHoraRegistro); GuardarCajaFormularioAsync of .17 does this save against the current Caja, with its peripherals and licence) =====
+            // A missing or unknown CajaId creates a new register with a new GUID and registration
+            // time. Otherwise the existing record is overwritten and reactivated.
+            GalneRen.Nucleo.Dominio.Entidades.Caja? cajaExistente = await _repositorioNegocio.ObtenerCajaPorIdAsync(CajaId ?? string.Empty);
+            if (cajaExistente == null)
+            {
+                cajaExistente = new GalneRen.Nucleo.Dominio.Entidades.Caja { CajaId = Guid.NewGuid().ToString(), FecHoraRegistro = DateTime.UtcNow };
+            }
+
+            cajaExistente.Nombre = nombreNormalizado;
+            cajaExistente.SucursalId = FormCajaSucursalId;
+            cajaExistente.FolioPrefijo = prefijoNormalizado;
+            cajaExistente.FolioSecuencial = FormCajaSecuencial;
+            cajaExistente.FecHoraEdicion = DateTime.UtcNow;
+            cajaExistente.Activo = true;
+
+            await _repositorioNegocio.GuardarCajaAsync(cajaExistente);
+            MostrarExito($"[OK] Caja '{cajaExistente.Nombre}' y su folio de venta ('{cajaExistente.FolioPrefijo}') fueron guardados correctamente.");
+            await CargarCajasPorSucursalAsync(SucursalFiltroCajasSeleccionada?.SucursalId);
+
+    // ===== From ModeloVistaOrganizacion.Usuarios.cs (pending fingerprints saved as CredencialBiometrica rows through a biometric repository that exists nowhere; IServicioBiometria.GuardarHuellaEnroladaAsync stores them, as ModeloVistaOrganizacion.16 does) =====
+                    foreach (var huellaBytes in _huellasPendientesNuevo)
+                    {
+                        var credBio = new Nucleo.Dominio.Entidades.CredencialBiometrica
+                        {
+                            UsuarioId = nuevoUsuario.UsuarioId,
+                            TipoBiometrico = Nucleo.Dominio.Enumeraciones.TipoBiometrico.Huella,
+                            DatosBiometricos = huellaBytes,
+                            Origen = Nucleo.Dominio.Enumeraciones.OrigenBiometrico.Digital,
+                            Activo = true,
+                            CreadoEn = DateTime.UtcNow
+                        };
+                        await _repositorioBiometrico.GuardarCredencialAsync(credBio);
+                    }
+
+    // ===== From ModeloVistaOrganizacion.Usuarios.cs (UsuarioEnModalEnrolamientoHuella exists nowhere, and Usuario has no CredencialBiometrica: the test below always came out true, so both modals close) =====
+                await _repositorioUsuario.ActualizarUsuarioAsync(usuario);
+                UsuarioEnModalEnrolamientoHuella = usuario;
+
+    // ===== From ModeloVistaOrganizacion.Usuarios.cs (same) =====
+                UsuarioEnModalEnrolamientoHuella = nuevoUsuario;
+                MostrarExito
+
+    // ===== From ModeloVistaOrganizacion.Usuarios.cs (same) =====
+            // Closes both modals only when there is no user to enrol or that user's credential
+            // does not report an available fingerprint; a null anywhere in the chain yields true
+            // through the ?? fallback. Either way the enrolment reference is cleared afterwards.
+            if (!UsuarioEnModalEnrolamientoHuella?.CredencialBiometrica?.TieneHuealDisponible ?? true)
+            {
+                ModalUsuarioVisible = false;
+                ModalEnrolamientoHuellaVisible = false;
+                UsuarioEnModalEnrolamientoHuella = null;
+            }
+            else
+            {
+                UsuarioEnModalEnrolamientoHuella = null;
+            }
 }

@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.Input;
+using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Dominio.Enumeraciones;
 using GalneRen.Nucleo.Resultados;
@@ -303,8 +304,8 @@ public partial class ModeloVistaOrganizacion
         FormUsuarioId = usuario.UsuarioId;
         FormUsuarioNombre = usuario.Nombre;
         FormUsuarioUsername = usuario.Username;
-        // Password and PIN stay blank when editing. In GuardarUsuarioAsync a blank password skips
-        // password validation, and a blank PIN becomes null.
+        // Password and PIN stay blank when editing. In GuardarUsuarioAsync a blank password or PIN
+        // keeps the stored one.
         FormUsuarioPassword = string.Empty;
         FormUsuarioPin = string.Empty;
 
@@ -317,7 +318,7 @@ public partial class ModeloVistaOrganizacion
         FormUsuarioRol = usuario.Rol;
 
         // Cargo SuperAdmin no permite cambio de rol
-        EsUsuarioSuperAdmin = string.Equals(usuario.Rol, RolUsuario.SuperAdmin.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase);
+        EsUsuarioSuperAdmin = string.Equals(usuario.Rol, RolUsuario.Superadmin.ObtenerDescripcion(), StringComparison.OrdinalIgnoreCase);
         OnPropertyChanged(nameof(PuedeEditarRolUsuario));
         
         if (EsUsuarioSuperAdmin)
@@ -353,7 +354,7 @@ public partial class ModeloVistaOrganizacion
                          "Si sales ahora, las muestras capturadas se descartarán.\n\n" +
                          "¿Deseas salir sin guardar al colaborador?",
                 esDestructivo: true,
-                textoAceptar: "Sí, Descartar",
+                textoConfirmar: "Sí, Descartar",
                 textoCancelar: "Continuar Editando");
 
             if (!confirmarDescarte)
@@ -451,10 +452,10 @@ public partial class ModeloVistaOrganizacion
 
         // A SuperAdmin keeps its fixed role and gets no RolId. Otherwise the selected role's key
         // is used, falling back to FormUsuarioRol.
-        var rol = EsUsuarioSuperAdmin ? RolUsuario.SuperAdmin.ObtenerDescripcion() : (RolSeleccionadoInfo?.Clave ?? FormUsuarioRol);
+        var rol = EsUsuarioSuperAdmin ? RolUsuario.Superadmin.ObtenerDescripcion() : (RolSeleccionadoInfo?.Clave ?? FormUsuarioRol);
         var rolIdFinal = EsUsuarioSuperAdmin ? null : RolSeleccionadoInfo?.RolId;
         
-        var superAdminDesc = RolUsuario.SuperAdmin.ObtenerDescripcion();
+        var superAdminDesc = RolUsuario.Superadmin.ObtenerDescripcion();
         List<string> sucursalesSeleccionadas;
         
         // Global access or the SuperAdmin role is saved as an empty branch list, the same form
@@ -488,13 +489,15 @@ public partial class ModeloVistaOrganizacion
             if (EsEdicionUsuario)
             {
                 // Actualizar Usuario existente
+                // Password and PIN start blank when editing; a blank one keeps the stored hash.
+                var actual = await _repositorioUsuario.ObtenerPorIdAsync(FormUsuarioId);
                 var usuario = new Usuario
                 {
                     UsuarioId = FormUsuarioId,
                     Nombre = nombreLimpio,
                     Username = usernameLimpio,
-                    PasswordHash = FormUsuarioPassword,
-                    PinHash = pinLimpio,
+                    PasswordHash = string.IsNullOrWhiteSpace(FormUsuarioPassword) ? actual.PasswordHash : BCrypt.Net.BCrypt.HashPassword(FormUsuarioPassword.Trim(), 10),
+                    PinHash = string.IsNullOrEmpty(pinLimpio) ? actual.PinHash : BCrypt.Net.BCrypt.HashPassword(pinLimpio, 10),
                     Rol = rol,
                     RolId = rolIdFinal,
                     SucursalId = sucursalFinal,
@@ -503,7 +506,6 @@ public partial class ModeloVistaOrganizacion
                 };
 
                 await _repositorioUsuario.ActualizarUsuarioAsync(usuario);
-                UsuarioEnModalEnrolamientoHuella = usuario;
                 MostrarExito("[OK] Usuario '" + usuario.Username + "' actualizado correctamente.");
             }
             else
@@ -511,10 +513,11 @@ public partial class ModeloVistaOrganizacion
                 // Crear nuevo Usuario
                 var nuevoUsuario = new Usuario
                 {
+                    NegocioId = _sesion.NegocioId,
                     Nombre = nombreLimpio,
                     Username = usernameLimpio,
-                    PasswordHash = FormUsuarioPassword,
-                    PinHash = pinLimpio,
+                    PasswordHash = BCrypt.Net.BCrypt.HashPassword(FormUsuarioPassword.Trim(), 10),
+                    PinHash = string.IsNullOrEmpty(pinLimpio) ? null : BCrypt.Net.BCrypt.HashPassword(pinLimpio, 10),
                     Rol = rol,
                     RolId = rolIdFinal,
                     SucursalId = sucursalFinal,
@@ -525,47 +528,25 @@ public partial class ModeloVistaOrganizacion
                 // Fingerprints are saved only after creation, because they need the UsuarioId that
                 // creation assigns. If one save fails, the earlier ones stay stored and the
                 // pending list is not cleared.
-                await _repositorioUsuario.CrearUsuarioAsync(nuevoUsuario);
+                await _repositorioUsuario.GuardarUsuarioAsync(nuevoUsuario);
 
                 // === Guardar credenciales biométricas acumuladas tras crear el usuario ===
                 if (_huellasPendientesNuevo.Count > 0)
                 {
-                    foreach (var huellaBytes in _huellasPendientesNuevo)
-                    {
-                        var credBio = new Nucleo.Dominio.Entidades.CredencialBiometrica
-                        {
-                            UsuarioId = nuevoUsuario.UsuarioId,
-                            TipoBiometrico = Nucleo.Dominio.Enumeraciones.TipoBiometrico.Huella,
-                            DatosBiometricos = huellaBytes,
-                            Origen = Nucleo.Dominio.Enumeraciones.OrigenBiometrico.Digital,
-                            Activo = true,
-                            CreadoEn = DateTime.UtcNow
-                        };
-                        await _repositorioBiometrico.GuardarCredencialAsync(credBio);
-                    }
+                    foreach (var hp in _huellasPendientesNuevo)
+                        await _servicioBiometria!.GuardarHuellaEnroladaAsync(
+                            _sesion.NegocioId, nuevoUsuario.UsuarioId, hp.Dedo, hp.Muestras, hp.Alias);
 
                     _huellasPendientesNuevo.Clear();
                 }
                 
-                UsuarioEnModalEnrolamientoHuella = nuevoUsuario;
                 MostrarExito("[OK] Usuario '" + nuevoUsuario.Username + "' creado correctamente.");
             }
 
             await CargarUsuariosAsync();
             
-            // Closes both modals only when there is no user to enrol or that user's credential
-            // does not report an available fingerprint; a null anywhere in the chain yields true
-            // through the ?? fallback. Either way the enrolment reference is cleared afterwards.
-            if (!UsuarioEnModalEnrolamientoHuella?.CredencialBiometrica?.TieneHuealDisponible ?? true)
-            {
-                ModalUsuarioVisible = false;
-                ModalEnrolamientoHuellaVisible = false;
-                UsuarioEnModalEnrolamientoHuella = null;
-            }
-            else
-            {
-                UsuarioEnModalEnrolamientoHuella = null;
-            }
+            ModalUsuarioVisible = false;
+            ModalEnrolamientoHuellaVisible = false;
         });
     }
 
@@ -607,7 +588,7 @@ public partial class ModeloVistaOrganizacion
                 titulo: "Desactivar Colaborador",
                 mensaje: mensajeDesactivar.ToString().TrimEnd(),
                 esDestructivo: true,
-                textoAceptar: "Sí, Desactivar",
+                textoConfirmar: "Sí, Desactivar",
                 textoCancelar: "Cancelar"))
             {
                 return;
@@ -623,7 +604,7 @@ public partial class ModeloVistaOrganizacion
                 titulo: "Reactivar Colaborador",
                 mensaje: mensajeActivar.ToString().TrimEnd(),
                 esDestructivo: false,
-                textoAceptar: "Sí, Reactivar Acceso",
+                textoConfirmar: "Sí, Reactivar Acceso",
                 textoCancelar: "Cancelar"))
             {
                 return;
@@ -677,7 +658,7 @@ public partial class ModeloVistaOrganizacion
             titulo: "Dar de Baja Usuario",
             mensaje: mensaje.ToString(),
             esDestructivo: true,
-            textoAceptar: "Dar de baja",
+            textoConfirmar: "Dar de baja",
             textoCancelar: "Cancelar"))
         {
             return;
@@ -702,7 +683,7 @@ public partial class ModeloVistaOrganizacion
         }
 
         // Only the Administrador role may reactivate, as checked against the current session.
-        if (!_sesion.TieneRol(RolUsuario.Administrador))
+        if (!_sesion.TieneRol(RolUsuario.Admin))
         {
             MostrarError("Solo un Administrador tiene autorización para reactivar usuarios.");
             return;
@@ -726,7 +707,7 @@ public partial class ModeloVistaOrganizacion
             titulo: "Reactivar Usuario",
             mensaje: mensaje,
             esDestructivo: false,
-            textoAceptar: "Reactivar Usuario",
+            textoConfirmar: "Reactivar Usuario",
             textoCancelar: "Cancelar"))
         {
             return;

@@ -7,16 +7,12 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using GalneRen.Interfaz.Servicios.Auditoria;
-using GalneRen.Interfaz.Servicios.Seguridad;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Dominio.Enumeraciones;
 using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Resultados;
 using GalneRen.Interfaz.ModelosVista.Comun;
-using GalneRen.Interfaz.Servicios.Mensajes;
-using GalneRen.Nucleo.Contratos.Historial;
 using GalneRen.Nucleo.Utilidades;
 
 namespace GalneRen.Interfaz.ModelosVista.Organizacion;
