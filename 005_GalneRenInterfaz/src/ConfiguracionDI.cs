@@ -47,7 +47,7 @@ public static class ConfiguracionDI
         // pendiente (área Reportes): servicios.AddSingleton<ModelosVista.Reportes.ModeloVistaReportes>();
         // pendiente (área Caja): servicios.AddSingleton<ModelosVista.CajaTurnos.ModeloVistaCorteCaja>();
         // pendiente (área Configuracion): servicios.AddSingleton<ModelosVista.Configuracion.ModeloVistaConfiguracion>();
-        // pendiente (área Organizacion): servicios.AddSingleton<ModelosVista.Organizacion.ModeloVistaOrganizacion>();
+        servicios.AddSingleton<ModelosVista.Organizacion.ModeloVistaOrganizacion>();
         // pendiente (área Perifericos): servicios.AddSingleton<ModelosVista.Configuracion.ModeloVistaPerifericos>();
         // pendiente (área Traspasos): servicios.AddSingleton<ModelosVista.Traspasos.ModeloVistaTraspasos>();
         // pendiente (área Auditoria): servicios.AddSingleton<ModelosVista.Auditoria.ModeloVistaAuditoria>();
@@ -89,7 +89,7 @@ public static class ConfiguracionDI
         // pendiente (área Reportes): servicios.AddSingleton<Vistas.Reportes.VistaReportes>();
         // pendiente (área Caja): servicios.AddSingleton<Vistas.Caja.VistaCorteCaja>();
         // pendiente (área Configuracion): servicios.AddSingleton<Vistas.Configuracion.VistaConfiguracion>();
-        // pendiente (área Organizacion): servicios.AddSingleton<Vistas.Organizacion.VistaOrganizacion>();
+        servicios.AddSingleton<Vistas.Organizacion.VistaOrganizacion>();
         // pendiente (área Perifericos): servicios.AddSingleton<Vistas.Configuracion.VistaPerifericos>();
         servicios.AddSingleton<Vistas.Ayuda.VistaAyuda>();
         // pendiente (área Servicios electrónicos): servicios.AddSingleton<Vistas.Servicios.VistaServiciosElectronicos>();

@@ -302,6 +302,9 @@ public partial class ModeloVistaPerifericos : ModeloVistaBase, IActivableVista
     /// </summary>
     public void CargarPlantillaActiva(TipoComprobanteTicket tipo)
     {
+        // While the editor is being filled, header and footer still belong to different
+        // templates; the change hooks skip writing them back until both are set.
+        _cargandoPlantilla = true;
         switch (tipo)
         {
             case TipoComprobanteTicket.Venta:
@@ -331,7 +334,10 @@ public partial class ModeloVistaPerifericos : ModeloVistaBase, IActivableVista
                 TituloPlantillaActiva = "Vale de Envase Retornable";
                 break;
         }
+        _cargandoPlantilla = false;
     }
+
+    private bool _cargandoPlantilla;
 
     // Cajón
     public bool EsCajonActivo => CajonHabilitado;

@@ -260,14 +260,18 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
         /// </summary>
         partial void OnEncabezadoTicketChanged(string value)
         {
+            if (_cargandoPlantilla) return;
             GuardarPlantillaActiva(TipoComprobanteSeleccionado);
             ActualizarPreview();
+            ProgramarAutoGuardadoOpciones("Diseño del ticket guardado.");
         }
 
         partial void OnPieTicketChanged(string value)
         {
+            if (_cargandoPlantilla) return;
             GuardarPlantillaActiva(TipoComprobanteSeleccionado);
             ActualizarPreview();
+            ProgramarAutoGuardadoOpciones("Diseño del ticket guardado.");
         }
 
         [ObservableProperty]

@@ -1,5 +1,4 @@
 using GalneRen.Datos;
-using GalneRen.Nucleo.Modelos;
 using Serilog;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,8 +1,5 @@
 using GalneRen.Datos;
-using GalneRen.Interfaz.Mensajes;
 using GalneRen.Interfaz.ModelosVista.Configuracion;
-using GalneRen.Nucleo.Modelos;
-using GalneRen.Sincronizacion.Servicios;
 using Serilog;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,6 +1,4 @@
-using GalneRen.Interfaz.Mensajes;
 using GalneRen.Interfaz.ModelosVista.Configuracion;
-using GalneRen.Perifericos.Controladores.Checador;
 using Serilog;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,9 +1,4 @@
-using GalneRen.Comun;
 using GalneRen.Datos;
-using GalneRen.Datos.Escenarios;
-using GalneRen.Datos.ExpertosEnEntidades;
-using GalneRen.Interfaz.Mensajes;
-using GalneRen.Nucleo.Modelos;
 using Serilog;
 using System.Media;
 using System.Windows;

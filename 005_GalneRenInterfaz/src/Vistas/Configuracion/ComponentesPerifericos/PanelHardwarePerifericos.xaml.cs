@@ -1,10 +1,5 @@
-using GalneRen.Datos.Escenarios;
-using GalneRen.Datos.ExpertosEnEntidades;
-using GalneRen.Interfaz.Mensajes;
 using GalneRen.Interfaz.ModelosVista.Configuracion;
 using GalneRen.Nucleo;
-using GalneRen.Nucleo.Modelos;
-using GalneRen.Perifericos.Controladores.Checador;
 using Serilog;
 using System.Windows;
 using System.Windows.Controls;

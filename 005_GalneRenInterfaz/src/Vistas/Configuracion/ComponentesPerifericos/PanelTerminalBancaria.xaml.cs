@@ -1,7 +1,4 @@
-using GalneRen.Datos.Escenarios;
-using GalneRen.Datos.ExpertosEnEntidades;
 using GalneRen.Nucleo;
-using GalneRen.Nucleo.Modelos;
 using Serilog;
 using System.Windows;
 using System.Windows.Controls;
