@@ -2,13 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
-using GalneRen.Nucleo.Enums;
 using GalneRen.Nucleo.Contratos;
-using GalneRen.Nucleo.Contratos.Perifericos;
-using GalneRen.Nucleo.Contratos.Repositorios;
-using GalneRen.Nucleo.Contratos.Servicios;
-using GalneRen.Nucleo.Contratos.Sincronizacion;
-using GalneRen.Interfaz.Modales;
 using GalneRen.Interfaz.ModelosVista.Comun;
 using System.Windows;
 using System.Net.Http;
@@ -40,7 +34,7 @@ public partial class ModeloVistaCobro : ModeloVistaBase, IActivableVista, IDispo
             {
                 var sucursales = await _repositorioNegocio.ListarSucursalesAsync(
                     _sesion.NegocioId,
-                    soloActivas: true);
+                    incluirInactivas: false);
                 // Branch ids are matched case-insensitively; if the session branch is inactive or
                 // absent, the main branch is used instead.
                 _sucursalCache = sucursales.FirstOrDefault(s =>
@@ -52,7 +46,7 @@ public partial class ModeloVistaCobro : ModeloVistaBase, IActivableVista, IDispo
 
             // The receipt layout touches UI state, so it is queued on the dispatcher and not
             // awaited.
-            _ = Application.Current?.Dispatcher?.InvokeAsync(() => AplicarLayoutRecibo(NegocioActual));
+            _ = Application.Current?.Dispatcher?.InvokeAsync(NotificarDatosNegocio);
         }
         catch (Exception ex)
         {
@@ -78,27 +72,24 @@ public partial class ModeloVistaCobro : ModeloVistaBase, IActivableVista, IDispo
             var sucursalId = _sesion?.SucursalId ?? string.Empty;
             // Inactive ones are requested too and filtered here with the same date and branch
             // rules.
-            var r = await _servicioPromociones.ListarPromocionesAsync(negocioId, incluirInactivas: true);
+            var r = await _servicioPromociones.ListarPromocionesAsync(negocioId, soloActivas: false);
             if (r.IsExito && r.Datos is not null)
             {
                 var ahora = DateTime.Now;
                 var vigentes = r.Datos
                     .Where(p =>
-                        !p.IsEliminado &&
                         !string.IsNullOrWhiteSpace(p.Nombre) &&
-                        p.EstaActiva &&
-                        p.EstaVigente(ahora) &&
-                        (string.IsNullOrWhiteSpace(p.SucursalId) ||
-                         string.Equals(p.SucursalId, sucursalId, StringComparison.OrdinalIgnoreCase)))
+                        p.Activo &&
+                        p.EstaVigente(ahora, sucursalId))
                     .ToList();
 
                 // The observable collection is replaced on the UI thread; on failure the previous
                 // list stays as it was.
                 _ = Application.Current?.Dispatcher?.InvokeAsync(() =>
                 {
-                    _promociones.Clear();
+                    PromocionesActivas.Clear();
                     foreach (var promo in vigentes)
-                        _promociones.Add(promo);
+                        PromocionesActivas.Add(promo);
                 });
             }
             else if (!r.IsExito)

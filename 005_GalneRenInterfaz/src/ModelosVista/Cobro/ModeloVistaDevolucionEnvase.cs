@@ -207,7 +207,7 @@ public partial class ModeloVistaDevolucionEnvase : ModeloVistaBase
 
         // Either the general administrator role or the returns permission is enough. This check
         // runs only when a session exists.
-        if (_sesion != null && !_sesion.TieneRol(RolUsuario.AdministradorGeneral) && 
+        if (_sesion != null && !_sesion.TieneRol(RolUsuario.Admin) && 
             !_sesion.TienePermiso("ventas.envases_devolucion"))
         {
             MostrarAlerta("[ERROR] No cuentas con permiso para procesar devoluciones de envases y reembolsar depósitos.", "error");
@@ -287,21 +287,21 @@ public partial class ModeloVistaDevolucionEnvase : ModeloVistaBase
                         {
                             var datosImpresion = new DtoDevolucionEnvaseImpresion(
                                 FolioVale: valeParaImprimir.Folio,
-                                NombreNegocio: negocio.Nombre ?? negocio.RazonSocial ?? "GalneRen",
-                                NombreSucursal: sucursalPrincipal.Nombre,
-                                UsuarioSesion: _sesion?.UsuarioNombre ?? "Cajero",
-                                CajaSesion: _sesion?.CajaNombre ?? "Caja",
-                                FechaHora: DateTime.Now,
-                                TotalEntregadoEfectivo: valeParaImprimir.ImporteTotalGarantia,
-                                CantidadTotalEnvases: valeParaImprimir.CantidadTotal,
-                                FolioTicketOrigen: valeParaImprimir.FolioTicket,
+                                NegocioNombre: negocio.Nombre ?? negocio.RazonSocial ?? "GalneRen",
+                                SucursalNombre: sucursalPrincipal.Nombre,
+                                CajeroNombre: _sesion?.UsuarioNombre ?? "Cajero",
+                                CajaNombre: _sesion?.CajaNombre ?? "Caja",
+                                FechaDevolucion: DateTime.Now,
+                                TotalReembolsado: valeParaImprimir.ImporteTotalGarantia,
+                                TotalEnvasesDevueltos: valeParaImprimir.CantidadTotal,
+                                TicketOrigenFolio: valeParaImprimir.FolioTicket,
                                 Partidas: valeParaImprimir.Detalles.Select(d => new DtoPartidaValeImpresion(
                                     Cantidad: d.Cantidad,
-                                    NombreEnvase: d.NombreEnvase,
-                                    PrecioGarantiaUnitario: d.PrecioGarantiaUnitario,
+                                    Descripcion: d.NombreEnvase,
+                                    PrecioUnitario: d.PrecioGarantiaUnitario,
                                     Subtotal: d.SubtotalGarantia
                                 )).ToList(),
-                                Nota: "Garantía reembolsada en efectivo al cliente. Conserve este comprobante en caja para auditoría de corte."
+                                NotaPie: "Garantía reembolsada en efectivo al cliente. Conserve este comprobante en caja para auditoría de corte."
                             );
 
                             await _servicioImpresion.ImprimirComprobanteDevolucionEnvaseAsync(
@@ -507,7 +507,7 @@ public partial class ModeloVistaDevolucionEnvase : ModeloVistaBase
             return;
         }
 
-        if (!_sesion.TieneRol(RolUsuario.AdministradorGeneral) && 
+        if (!_sesion.TieneRol(RolUsuario.Admin) && 
             !_sesion.TienePermiso("ventas.envases_configuracion"))
         {
             MostrarAlerta("[ERROR] No cuentas con permiso para modificar las políticas y configuración de envases.", "error");
@@ -607,14 +607,14 @@ public partial class ModeloVistaDevolucionEnvase : ModeloVistaBase
             DateTime? finUtc = null;
             if (FechaInicio.HasValue && FechaFin.HasValue)
             {
-                var rango = FechaInicio.Value.RangoDiaLocalAUtc(FechaFin.Value);
+                var rango = ManejadorFechasGalneRen.RangoDiaLocalAUtc(FechaInicio.Value, FechaFin.Value);
                 inicioUtc = rango.InicioUtc;
                 finUtc = rango.FinUtc;
             }
             else if (FechaInicio.HasValue)
             {
                 // When only a start date is set, the range ends today.
-                var rango = FechaInicio.Value.RangoDiaLocalAUtc(DateTime.Today);
+                var rango = ManejadorFechasGalneRen.RangoDiaLocalAUtc(FechaInicio.Value, DateTime.Today);
                 inicioUtc = rango.InicioUtc;
                 finUtc = rango.FinUtc;
             }
@@ -633,7 +633,7 @@ public partial class ModeloVistaDevolucionEnvase : ModeloVistaBase
             if (resultado.IsExito && resultado.Datos != null)
             {
                 // Without a session, the sale permission counts as granted.
-                bool tienePermisoVenta = _sesion == null || _sesion.TieneRol(RolUsuario.AdministradorGeneral) || 
+                bool tienePermisoVenta = _sesion == null || _sesion.TieneRol(RolUsuario.Admin) || 
                     _sesion.TienePermiso("ventas.envases_generar_venta");
 
                 var lista = resultado.Datos.Select(p => 
@@ -661,7 +661,7 @@ public partial class ModeloVistaDevolucionEnvase : ModeloVistaBase
                 Vales = new ObservableCollection<ItemValeGrid>(lista);
                 // Pending expired vouchers are those past their limit that are still in the lent
                 // state. The batch settlement below selects them with the same rule.
-                TotalValesVencidosPendientes = lista.Count(v => v.EstaVencido && v.Estado == EstadoPrestamoEnvase.Prestado.ObtenerDescripcion());
+                TotalValesVencidosPendientes = lista.Count(v => v.EstaVencido && v.Estado == EstadoPrestamoEnvase.Pendiente.ObtenerDescripcion());
                 // The settle banner appears only when there is something to settle and the user
                 // may generate sales.
                 TieneValesVencidosParaLiquidar = TotalValesVencidosPendientes > 0 && tienePermisoVenta;
@@ -706,7 +706,7 @@ public partial class ModeloVistaDevolucionEnvase : ModeloVistaBase
         if (TotalValesVencidosPendientes <= 0)
             return;
 
-        if (_sesion != null && !_sesion.TieneRol(RolUsuario.AdministradorGeneral) && 
+        if (_sesion != null && !_sesion.TieneRol(RolUsuario.Admin) && 
             !_sesion.TienePermiso("ventas.envases_generar_venta"))
         {
             GalneRen.Interfaz.Controles.ModalConfirmacionGalneRen.MostrarAviso(
@@ -717,15 +717,15 @@ public partial class ModeloVistaDevolucionEnvase : ModeloVistaBase
 
         // The count and total in the confirmation come from the loaded grid. The service settles
         // by branch, and the number it actually settled is reported afterwards from res.Datos.
-        var vencidos = Vales.Where(v => v.EstaVencido && v.Estado == EstadoPrestamoEnvase.Prestado.ObtenerDescripcion()).ToList();
+        var vencidos = Vales.Where(v => v.EstaVencido && v.Estado == EstadoPrestamoEnvase.Pendiente.ObtenerDescripcion()).ToList();
         decimal totalAcumulado = vencidos.Sum(v => v.TotalGarantia);
 
         bool confirmado = GalneRen.Interfaz.Controles.ModalConfirmacionGalneRen.Preguntar(
             "Liquidar Vales Vencidos a Venta",
             $"¿Confirmas registrar {vencidos.Count} vale(s) vencido(s) como venta definitiva de envases?\n\n" +
             $"Se conservará un importe acumulado de fianza de {totalAcumulado:C2} como ingreso de tu negocio.",
-            esPeligroso: false,
-            textoAfirmativo: "Liquidar Vales",
+            esDestructivo: false,
+            textoConfirmar: "Liquidar Vales",
             textoCancelar: "Volver");
 
         if (!confirmado)
@@ -773,7 +773,7 @@ public partial class ModeloVistaDevolucionEnvase : ModeloVistaBase
         if (vale == null || !vale.PuedeGenerarVenta)
             return;
 
-        if (_sesion != null && !_sesion.TieneRol(RolUsuario.AdministradorGeneral) && 
+        if (_sesion != null && !_sesion.TieneRol(RolUsuario.Admin) && 
             !_sesion.TienePermiso("ventas.envases_generar_venta"))
         {
             GalneRen.Interfaz.Controles.ModalConfirmacionGalneRen.MostrarAviso(
@@ -787,8 +787,8 @@ public partial class ModeloVistaDevolucionEnvase : ModeloVistaBase
             $"¿Confirmas generar la venta definitiva del vale {vale.FolioVale}?\n\n" +
             $"Se conservará el importe de garantía ({vale.TotalGarantiaFormato}) como ingreso de tu negocio " +
             "y el vale quedará registrado como vendido.",
-            esPeligroso: false,
-            textoAfirmativo: "Generar Venta",
+            esDestructivo: false,
+            textoConfirmar: "Generar Venta",
             textoCancelar: "Volver");
 
         if (!confirmado)
@@ -859,10 +859,10 @@ public partial class ModeloVistaDevolucionEnvase : ModeloVistaBase
             {
                 filtrados = filtrados.Where(v => v.EstaVencido);
             }
-            else if (FiltroEstado == EstadoPrestamoEnvase.Prestado.ObtenerDescripcion())
+            else if (FiltroEstado == EstadoPrestamoEnvase.Pendiente.ObtenerDescripcion())
             {
                 // "Prestado" leaves out expired vouchers, so the two filters never overlap.
-                filtrados = filtrados.Where(v => v.Estado == EstadoPrestamoEnvase.Prestado.ObtenerDescripcion() && !v.EstaVencido);
+                filtrados = filtrados.Where(v => v.Estado == EstadoPrestamoEnvase.Pendiente.ObtenerDescripcion() && !v.EstaVencido);
             }
             else if (FiltroEstado == EstadoPrestamoEnvase.Vendido.ObtenerDescripcion() || FiltroEstado == "vendido" || FiltroEstado == "liquidado_venta")
             {
