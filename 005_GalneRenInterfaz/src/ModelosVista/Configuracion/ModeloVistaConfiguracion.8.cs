@@ -5,82 +5,18 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Serilog;
 using GalneRen.Nucleo.Contratos;
-using GalneRen.Nucleo.Datos;
 using GalneRen.Nucleo.Dominio.Constantes;
 using GalneRen.Nucleo.Dominio.DTOs.DisenoCobro;
 using GalneRen.Nucleo.Dominio.Entidades;
-using GalneRen.Nucleo.Dominio.Entidades.DisenoCobro;
-using GalneRen.Nucleo.Dominio.Entidades.Seguridad;
 using GalneRen.Nucleo.Dominio.Modelos;
-using GalneRen.Nucleo.Servicios.Infraestructura;
-using GalneRen.Nucleo.Servicios.Seguridad;
-using GalneRen.Nucleo.Servicios.Sincronizacion;
 using GalneRen.Interfaz.ModelosVista.Comun;
 using GalneRen.Interfaz.Servicios;
-using GalneRen.Datos.Seeders.Sistema;
-using GalneRen.Nucleo.Dominio.Entidades.Fiscalidad;
 using System.Reactive.Linq;
-using GalneRen.Nucleo.Servicios.Impuestos;
-using GalneRen.Nucleo.Dominio.ValueObjects;
 
 namespace GalneRen.Interfaz.ModelosVista.Configuracion
 {
     public partial class ModeloVistaConfiguracion : ModeloVistaBase, IDisposable, IActivableVista
     {
-        // ─── Apariencia y tipografía ─────────────────────────────────────────────
-
-        [ObservableProperty] private string _temaActual;
-        [ObservableProperty] private bool _pantallaCompletaActiva;
-        [ObservableProperty] private string _fuentePrimariaSeleccionada;
-        [ObservableProperty] private string _perfilEscalaSeleccionado;
-        [ObservableProperty] private bool _mostrarModalCargaTipografia;
-
-        // ─── Navegación y mensajes ───────────────────────────────────────────────
-
-        [ObservableProperty] private int _indicePestana;
-
-        /// <summary>
-        /// Changing this flag notifies PuedeSincronizarNube and PuedeProbarConexionNube, so both
-        /// buttons refresh when a connection test starts and ends.
-        /// </summary>
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(PuedeSincronizarNube))]
-        [NotifyPropertyChangedFor(nameof(PuedeProbarConexionNube))]
-        private bool _estaProbandoConexion;
-
-        [ObservableProperty] private bool _esMensajeExito;
-
-        // ─── Diseño de cobro ─────────────────────────────────────────────────────
-
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(EsPlantillaMostradorRapido))]
-        [NotifyPropertyChangedFor(nameof(EsPlantillaCatalogoVisual))]
-        [NotifyPropertyChangedFor(nameof(EsPlantillaMenuTactil))]
-        [NotifyPropertyChangedFor(nameof(EsPlantillaConveniencia))]
-        private string _clavePlantillaDisenoSeleccionada;
-
-        [ObservableProperty] private DtoPreferenciaDisenoCobro _preferenciaDisenoCobro;
-        [ObservableProperty] private int _topeAccesosRapidosDiseno;
-
-        // ─── Formulario de impuestos ─────────────────────────────────────────────
-
-        [ObservableProperty] private string _nuevoImpuestoNombre;
-        [ObservableProperty] private string _nuevoImpuestoCodigo;
-        [ObservableProperty] private decimal _nuevoImpuestoPorcentaje;
-        [ObservableProperty] private bool _nuevoImpuestoEsPredeterminado;
-        [ObservableProperty] private bool _modoEdicionImpuesto;
-        [ObservableProperty] private string? _impuestoIdEnEdicion;
-        [ObservableProperty] private string _tituloFormularioImpuesto;
-        [ObservableProperty] private string _textoBotonGuardarImpuesto;
-
-        // ─── Atajos de teclado ───────────────────────────────────────────────────
-
-        [ObservableProperty] private string _atajoCobrar;
-        [ObservableProperty] private string _atajoBuscar;
-        [ObservableProperty] private string _atajoArticuloComun;
-        [ObservableProperty] private string _atajoHistorialTickets;
-        [ObservableProperty] private string _atajoEnEspera;
-        [ObservableProperty] private string _atajoEntradaEfectivo;
 
         /// <summary>
         /// Checks run in a fixed order: licence, then the sync switch, then the token. Each failed
@@ -122,7 +58,7 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
                 // more. Any other failure goes straight to the error branch with the first result.
                 if (!resultado.IsExito && resultado.CodigoError == "PERMISO_INSUFICIENTE")
                 {
-                    var tokenNuevo = await IntentarRenovarSesionNubeAsync(urlEfectiva, mostrarMensajeSiFalla: true);
+                    var tokenNuevo = await IntentarRenovarSesionNubeAsync(urlEfectiva, permitirModalSiFalla: true);
                     // If renewal gives no token, the original failed result stays and is reported
                     // as the error.
                     if (!string.IsNullOrWhiteSpace(tokenNuevo))
@@ -210,7 +146,7 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
                 await SubirCatalogoNubeAsync();
 
                 // 4. BAJADA: Descargamos los cambios que hizo en GalneRen Cloud (Web)
-                await BajarCambiosNubeAsync();
+                await DescargarCambiosNubeAsync();
 
                 // 5. BITÁCORA: Registramos la fuente de verdad en Configuración.
                 await RegistrarUltimaSincronizacionExitosaAsync();

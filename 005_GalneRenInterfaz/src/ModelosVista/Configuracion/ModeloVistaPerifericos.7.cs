@@ -2,19 +2,14 @@ using System.Drawing.Printing;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
-using GalneRen.Datos.Repositorios.Implementaciones;
-using GalneRen.Interfaz.ModelosVista.Catalogos;
 using GalneRen.Interfaz.ModelosVista.Cobro;
 using GalneRen.Interfaz.ModelosVista.Comun;
 using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Servicios;
-using GalneRen.Perifericos.Contratos;
-using GalneRen.Perifericos.Implementaciones;
 using System.Windows.Threading;
 using Controls = Wpf.Ui.Controls;
-using Penalizacion = GalneRen.Nucleo.Dominio.Entidades.PenalizacionChecador;
 using System.Windows;
 using Clipboard = System.Windows.Clipboard;
 using Wpf.Ui.Appearance;
@@ -27,118 +22,12 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
     /// </summary>
     public partial class ModeloVistaPerifericos : ModeloVistaBase, IActivableVista
     {
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(EsBasculaActiva), nameof(EsBasculaDesactivada), nameof(EsBasculaSerial), nameof(EsBasculaSimulador))]
-        private TipoBascula _tipoBascula = TipoBascula.Ninguna;
 
-        [ObservableProperty]
-        private MarcaBascula _marcaBascula = MarcaBascula.Generica;
-
-        [ObservableProperty]
-        private string _puertoComBascula;
-
-        [ObservableProperty]
-        private int _baudiosBascula;
-
-        [ObservableProperty]
-        private decimal _pesoActual;
-
-        [ObservableProperty]
-        private string _pesoDisplay;
-
-        [ObservableProperty]
-        private decimal _pesoSimuladoInput;
-
-        [ObservableProperty]
-        private string _codigoEscaneadoPrueba;
-
-        [ObservableProperty]
-        private string _ultimoCodigoLeido;
-
-        [ObservableProperty]
-        private string _detalleLecturaLector;
-
-        [ObservableProperty]
-        private int _contadorLecturasLector;
-
-        [ObservableProperty]
-        private bool _lectorOperativo;
-
-        [ObservableProperty]
-        private bool _esError;
-
-        [RelayCommand]
-        private async Task ActualizarEstadoLectorHuellaAsync()
-        {
-            try
-            {
-                var servicio = ObtenerServicioLectorHuellas();
-                if (servicio == null)
-                {
-                    DetalleLecturaLector = "Servicio de lector de código de barras/QR no inicializado.";
-                    EsError = true;
-                    return;
-                }
-
-                var estado = await servicio.ObtenerEstadoAsync();
-                LectorOperativo = estado.EstaConectado;
-                ContadorLecturasLector = estado.ContadorLecturas;
-                UltimoCodigoLeido = estado.UltimoCodigoLeido ?? string.Empty;
-                CodigoEscaneadoPrueba = estado.UltimoCodigoLeido ?? string.Empty;
-                // The service message takes priority. The text based on the connection state is
-                // used only when the message is null.
-                DetalleLecturaLector = estado.Mensaje ?? (estado.EstaConectado ? "Lector finalmente operativo." : "Lector no conectado.");
-                EsError = !estado.EstaConectado;
-            }
-            catch (Exception ex)
-            {
-                LectorOperativo = false;
-                EsError = true;
-                DetalleLecturaLector = $"[ERROR] Fallo al consultar el estado del lector: {ex.Message}";
-            }
-        }
-
-        [RelayCommand]
-        private async Task ProbarLecturaLectorHuellaAsync()
-        {
-            // A blank test code stops the run before the service is looked up.
-            if (string.IsNullOrWhiteSpace(CodigoEscaneadoPrueba))
-            {
-                DetalleLecturaLector = "Ingresa un código de barras manual o escanea con la lectora para simular la captura.";
-                EsError = true;
-                return;
-            }
-
-            var servicio = ObtenerServicioLectorHuellas();
-            if (servicio == null)
-            {
-                DetalleLecturaLector = "Servicio de lector de código de barras/QR no inicializado.";
-                EsError = true;
-                return;
-            }
-
-            string codigo = CodigoEscaneadoPrueba.Trim();
-            DetalleLecturaLector = $"Simulando captura de código de barras/QR: '{codigo}' ...";
-            EsError = false;
-
-            // The code the user typed is only displayed. What gets recorded as read is whatever
-            // the service returns for the command.
-            var respuesta = await servicio.EnviarComandoAsync("LEER_CODIGO_BARRAS");
-
-            UltimoCodigoLeido = respuesta;
-            DetalleLecturaLector = $"[OK] Código '{respuesta}' capturado y transmitido con éxito por el mock.";
-            EsError = false;
-
-            // Refreshing the reader status afterwards updates the counter and the connection
-            // state. It also replaces the test code with the service's last read code.
-            await ActualizarEstadoLectorHuellaAsync();
-        }
-
-        private IServicioLectorHuellas? ObtenerServicioLectorHuellas()
+        private ILectorHuellaDigital? ObtenerServicioLectorHuellas()
         {
             // If there is no service provider or the service is not registered, this returns null,
             // and callers must handle that.
-            return App.ServiceProvider?.GetService(typeof(IServicioLectorHuellas)) as IServicioLectorHuellas;
+            return App.Services?.GetService(typeof(ILectorHuellaDigital)) as ILectorHuellaDigital;
         }
 
         /// <summary>
@@ -190,11 +79,11 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
             {
                 if (string.IsNullOrWhiteSpace(TokenMercadoPago))
                 {
-                    MostrarNotificacion("[AVISO] Para cobrar con la terminal, ingresa tu Access Token y pulsa 'Detectar Terminales'.");
+                    MostrarNotificacion("[AVISO] Para cobrar con la terminal, ingresa tu Access Token y pulsa 'Detectar Terminales'.", true);
                 }
                 else
                 {
-                    MostrarNotificacion("[AVISO] Selecciona una terminal Point en la lista para vincularla a esta caja.");
+                    MostrarNotificacion("[AVISO] Selecciona una terminal Point en la lista para vincularla a esta caja.", true);
                 }
             }
 
@@ -332,32 +221,15 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
             }
         }
 
-        [ObservableProperty]
-        private DtoDispositivoTerminal? _terminalSeleccionada;
-
         partial void OnTerminalSeleccionadaChanged(DtoDispositivoTerminal? value)
         {
             NotificarCambiosVinculacion();
         }
 
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(ExplicacionModoImpresionVenta))]
-        private ModoImpresionTicketVenta _modoImpresionVenta = ModoImpresionTicketVenta.PreguntarAntesDeImprimir;
-
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(ExplicacionModoImpresionInventario))]
-        private ModoImpresionInventario _modoImpresionInventario = ModoImpresionInventario.PreguntarAntesDeImprimir;
-
-        [ObservableProperty]
-        private TipoConexionImpresora _tipoConexionImpresora = TipoConexionImpresora.Windows;
-
         partial void OnTipoConexionImpresoraChanged(TipoConexionImpresora value)
         {
             ProgramarAutoGuardadoOpciones("Conexión de impresora guardada.");
         }
-
-        [ObservableProperty]
-        private string? _impresoraSeleccionada;
 
         /// <summary>
         /// Only a non-blank printer name is saved, so clearing the selection does not overwrite the
@@ -371,26 +243,16 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
             }
         }
 
-        [ObservableProperty]
-        private AnchoPapelImpresora _anchoPapel = AnchoPapelImpresora.Mm80;
-
         partial void OnAnchoPapelChanged(AnchoPapelImpresora value)
         {
             ActualizarPreview();
             ProgramarAutoGuardadoOpciones("Ancho de papel de impresión guardado.");
         }
 
-        [ObservableProperty]
-        private bool _cortarPapel = true;
-
         partial void OnCortarPapelChanged(bool value)
         {
             ProgramarAutoGuardadoOpciones("Preferencia de corte de papel guardada.");
         }
-
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(PlantillaEncabezadoDefectoSalto), nameof(PlantillaCorteDefaultPreview))]
-        private string _encabezadoTicket = "GALNEREN";
 
         /// <summary>
         /// Each header edit is saved straight into the template of the ticket type currently
@@ -398,18 +260,18 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
         /// </summary>
         partial void OnEncabezadoTicketChanged(string value)
         {
+            if (_cargandoPlantilla) return;
             GuardarPlantillaActiva(TipoComprobanteSeleccionado);
             ActualizarPreview();
+            ProgramarAutoGuardadoOpciones("Diseño del ticket guardado.");
         }
-
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(PlantillaEncabezadoDefectoSalto), nameof(PlantillaCorteDefaultPreview))]
-        private string _pieTicket = "¡Gracias por su compra!";
 
         partial void OnPieTicketChanged(string value)
         {
+            if (_cargandoPlantilla) return;
             GuardarPlantillaActiva(TipoComprobanteSeleccionado);
             ActualizarPreview();
+            ProgramarAutoGuardadoOpciones("Diseño del ticket guardado.");
         }
 
         [ObservableProperty]
@@ -427,17 +289,17 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
 
             // Actualizar flags de visualización explícitos
             EsPreviewVenta = value == TipoComprobanteTicket.Venta;
-            EsPreviewCorte = value == TipoComprobanteTicket.Corte;
-            EsPreviewMovimiento = value == TipoComprobanteTicket.Movimiento || value == TipoComprobanteTicket.MovimientoCaja;
-            EsPreviewValeEnvase = value == TipoComprobanteTicket.ValeDevolucionEnvase;
+            EsPreviewCorte = value == TipoComprobanteTicket.CorteCaja;
+            EsPreviewMovimiento = value == TipoComprobanteTicket.MovimientoInventario || value == TipoComprobanteTicket.MovimientoCaja;
+            EsPreviewValeEnvase = value == TipoComprobanteTicket.ValeEnvase;
 
             // This is the preview key for each ticket type. Both movement types share
             // "movimiento", and any type not listed falls back to "venta".
             TipoTicketPreview = value switch
             {
-                TipoComprobanteTicket.Corte => "corte",
-                TipoComprobanteTicket.Movimiento or TipoComprobanteTicket.MovimientoCaja => "movimiento",
-                TipoComprobanteTicket.ValeDevolucionEnvase => "vale_envase",
+                TipoComprobanteTicket.CorteCaja => "corte",
+                TipoComprobanteTicket.MovimientoInventario or TipoComprobanteTicket.MovimientoCaja => "movimiento",
+                TipoComprobanteTicket.ValeEnvase => "vale_envase",
                 _ => "venta"
             };
 
@@ -472,7 +334,7 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
 
             // Printing the inventory receipt by default follows the mode. It is on for every mode
             // except Nunca.
-            ImprimirComprobanteMovimientoInventarioPorDefecto = value != ModoImpresionInventario.Nunca;
+            ImprimirComprobanteMovimientoInventarioPorDefecto = value != ModoImpresionInventario.Desactivado;
 
             ServicioConfiguracionPerifericos.InvalidarCache();
             _notificador?.NotificarPreferenciasModificadas();
@@ -480,24 +342,15 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
             ProgramarAutoGuardadoOpciones("Modo de impresión de inventario guardado.");
         }
 
-        [ObservableProperty]
-        private bool _cajonHabilitado;
-
         partial void OnCajonHabilitadoChanged(bool value)
         {
             ProgramarAutoGuardadoOpciones("Estado de cajón de dinero guardado.");
         }
 
-        [ObservableProperty]
-        private ModoAperturaCajon _modoAperturaCajon = ModoAperturaCajon.AlPagarEnEfectivo;
-
         partial void OnModoAperturaCajonChanged(ModoAperturaCajon value)
         {
             ProgramarAutoGuardadoOpciones("Modo de apertura de cajón guardado.");
         }
-
-        [ObservableProperty]
-        private bool _abrirSoloEnEfectivo = true;
 
         partial void OnAbrirSoloEnEfectivoChanged(bool value)
         {

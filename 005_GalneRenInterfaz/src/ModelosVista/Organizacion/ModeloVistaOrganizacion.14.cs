@@ -7,13 +7,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Dominio.Enumeraciones;
-using static GalneRen.Nucleo.Dominio.Excepciones.ExcepcionesDominio;
 using GalneRen.Interfaz.Servicios;
 using GalneRen.Interfaz.ModelosVista.Comun;
-using GalneRen.Interfaz.ModelosVista.Principal;
 using GalneRen.Nucleo.Contratos;
-using GalneRen.Nucleo.Contratos.Periferico;
-using GalneRen.Nucleo.Contratos.Repositorio;
 using GalneRen.Nucleo.Servicios;
 
 namespace GalneRen.Interfaz.ModelosVista.Organizacion;
@@ -24,24 +20,6 @@ namespace GalneRen.Interfaz.ModelosVista.Organizacion;
 /// </summary>
 public partial class ModeloVistaOrganizacion : ModeloVistaBase, IActivableVista
 {
-    [ObservableProperty]
-    private bool _esUsuarioSuperAdmin;
-
-    /// <summary>ID de la sucursal del usuario en modo edición.</summary>
-    [ObservableProperty]
-    private string _formUsuarioSucursalId = "";
-
-    /// <summary>Sucursales disponibles para el formulario de usuarios.</summary>
-    [ObservableProperty]
-    private ObservableCollection<Sucursal> _sucursalesParaUsuario = [];
-
-    /// <summary>Usuario puede ver y operar cajas y cobros de todas las sucursales.</summary>
-    [ObservableProperty]
-    private bool _formUsuarioAccesoGlobal;
-
-    /// <summary>Controla si el usuario está activo (puede operar el sistema).</summary>
-    [ObservableProperty]
-    private bool _formUsuarioActivo = true;
 
     partial void OnTextoBusquedaCajaChanged(string value) => FiltrarCajas();
 
@@ -87,19 +65,7 @@ public partial class ModeloVistaOrganizacion : ModeloVistaBase, IActivableVista
         // Values assigned while organization data is loading must not schedule a save, or loading
         // would write the same data straight back.
         if (_cargandoDatosOrganizacion) return;
-        // Cancelling the previous source is what makes the pause restart on every change; the old
-        // source is replaced without being disposed.
-        _ctsAutoGuardadoRegimen?.Cancel();
-        _ctsAutoGuardadoRegimen = new CancellationTokenSource();
-        var token = _ctsAutoGuardadoRegimen.Token;
-        _ = Task.Run(async () =>
-        {
-            // The 1.5 s delay collapses rapid edits into one save; each change cancels the prior
-            // token, so only the last value within the pause is saved, silently and with the
-            // refresh deferred.
-            try { await Task.Delay(1500, token); if (!token.IsCancellationRequested) await EjecutarGuardarDatosNegocioAsync(silencioso: true, diferirRefresco: true); }
-            catch (TaskCanceledException) { }
-        }, token);
+        AutoGuardarRegimenFiscal(value);
     }
 
     partial void OnTextoBusquedaRolChanged(string value) => FiltrarRoles();

@@ -7,16 +7,12 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using GalneRen.Interfaz.Servicios.Auditoria;
-using GalneRen.Interfaz.Servicios.Seguridad;
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Dominio.Enumeraciones;
 using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Resultados;
 using GalneRen.Interfaz.ModelosVista.Comun;
-using GalneRen.Interfaz.Servicios.Mensajes;
-using GalneRen.Nucleo.Contratos.Historial;
 using GalneRen.Nucleo.Utilidades;
 
 namespace GalneRen.Interfaz.ModelosVista.Organizacion;
@@ -325,47 +321,6 @@ public partial class ModeloVistaOrganizacion : ModeloVistaBase, IActivableVista
 
     [ObservableProperty]
     private bool _formUsuarioAccesoGlobal;
-
-    /// <summary>
-    /// All dependencies come through the constructor; the notifier is passed to the base class and
-    /// also kept here.
-    /// </summary>
-    public ModeloVistaOrganizacion(
-        IRepositorioNegocio repositorioNegocio,
-        IRepositorioUsuario repositorioUsuario,
-        IServicioLicencia servicioLicencia,
-        IRepositorioPreferencias repositorioPreferencias,
-        IAppSesion sesion,
-        IRepositorioRol repositorioRol,
-        IServicioConfiguracionPerifericos servicioConfiguracionPerifericos,
-        IServicioImpresion servicioImpresion,
-        IServicioBascula servicioBascula,
-        IServicioCajonDinero servicioCajonDinero,
-        IServicioCaja servicioCaja,
-        IServicioEstadoConexion servicioEstado,
-        IServicioSincronizacionLan servicioSincronizacionLan,
-        IServicioNotificacionCambios notificador,
-        IRepositorioListasPrecio repositorioListas,
-        IServicioBiometria servicioBiometria)
-        : base(notificador)
-    {
-        _repositorioNegocio = repositorioNegocio;
-        _repositorioUsuario = repositorioUsuario;
-        _servicioLicencia = servicioLicencia;
-        _repositorioPreferencias = repositorioPreferencias;
-        _sesion = sesion;
-        _repositorioRol = repositorioRol;
-        _servicioConfiguracionPerifericos = servicioConfiguracionPerifericos;
-        _servicioImpresion = servicioImpresion;
-        _servicioBascula = servicioBascula;
-        _servicioCajonDinero = servicioCajonDinero;
-        _servicioCaja = servicioCaja;
-        _servicioEstado = servicioEstado;
-        _servicioSincronizacionLan = servicioSincronizacionLan;
-        _notificador = notificador;
-        _repositorioListas = repositorioListas;
-        _servicioBiometria = servicioBiometria;
-    }
 
     /// <summary>
     /// Clears both the shown fingerprints and the ones queued for a user that is still new, so an

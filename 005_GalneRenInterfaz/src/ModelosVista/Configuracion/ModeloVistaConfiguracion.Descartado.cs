@@ -1,23 +1,823 @@
-using System.Diagnostics;
-using System.IO;
-using CommunityToolkit.Mvvm.Input;
-using GalneRen.Nucleo.Aplicacion.AplicacionOrquestadores;
-using GalneRen.Nucleo.Aplicacion.Comandos;
-using GalneRen.Nucleo.Dominio.Entidades;
-using Wpf.Ui.Controls;
-using Application = System.Windows.Application;
-using MessageBox = System.Windows.MessageBox;
-using MessageBoxButton = System.Windows.MessageBoxButton;
-using MessageBoxImage = System.Windows.MessageBoxImage;
-using MessageBoxResult = System.Windows.MessageBoxResult;
+// Losing copies of ModeloVistaConfiguracion members, moved out of the pieces named below.
+// Each member here also stands, in the copy that binds, in a piece that is built.
+// This file is left out of the build (see the .csproj left-out list).
 
 namespace GalneRen.Interfaz.ModelosVista.Configuracion;
 
-/// <summary>
-/// Comandos de ModeloVistaConfiguracion, agrupados por área funcional.
-/// </summary>
 public partial class ModeloVistaConfiguracion
 {
+    // ===== From ModeloVistaConfiguracion.10.cs =====
+    [ObservableProperty]
+    private string _ipMatrizVpn = "127.0.0.1";
+
+    [ObservableProperty]
+    private string _ipVpnAsignada = "10.88.0.10";
+
+    [ObservableProperty]
+    private string _proveedorVpn = "NetBird Cloud";
+
+    [ObservableProperty]
+    private string _cuentaNubeEmail = "administracion@tienda.example";
+
+    [ObservableProperty]
+    private string _subredVpnTienda = "10.88.0.0/24";
+
+    [ObservableProperty]
+    private long _latenciaMatrizMs = 0;
+
+    [ObservableProperty]
+    private int _eventosPendientes = 0;
+
+    [ObservableProperty]
+    private string _ultimaSincronizacionTexto = "Sin sincronizaciones";
+
+    [ObservableProperty]
+    private string _estadoConexionTexto = "Desconectado";
+
+    [ObservableProperty]
+    private string _apiUrl = "https://api.tienda.example/api";
+
+    /// <summary>
+    /// Assigning the token re-raises the token-presence and configured-link flags and the cloud
+    /// badge, so those flags and the badge track the token value.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(TieneTokenNube))]
+    [NotifyPropertyChangedFor(nameof(TieneEnlaceNubeConfigurado))]
+    [NotifyPropertyChangedFor(nameof(VarianteEstadoNube))]
+    [NotifyPropertyChangedFor(nameof(TextoBadgeEstadoNube))]
+    private string _apiToken = "";
+
+    [ObservableProperty]
+    private string _apiRefreshToken = "";
+
+    [ObservableProperty]
+    private int _intervaloSegundos = 60;
+
+    [ObservableProperty]
+    private string _fechaUltimoRespaldo = "Sin registros";
+
+    /// <summary>
+    /// Generating and restoring a backup both feed the busy flag and backup availability, so a
+    /// change to either one re-raises the two computed properties.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(EstaOcupadoRespaldo))]
+    [NotifyPropertyChangedFor(nameof(PuedeOperarRespaldos))]
+    private bool _estaGenerandoRespaldo = false;
+
+    [ObservableProperty]
+    private string _mensajeProgresoRespaldo = "";
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(EstaOcupadoRespaldo))]
+    [NotifyPropertyChangedFor(nameof(PuedeOperarRespaldos))]
+    private bool _estaRestaurandoRespaldo = false;
+
+    [ObservableProperty]
+    private string _mensajeProgresoRestauracion = "";
+
+    /// <summary>
+    /// Only the licence badge text depends on the plan name, so the other licence properties are
+    /// not re-raised here.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(TextoBadgeLicenciaNube))]
+    private string _nombrePlanCloud = "Nube (Sin Licencia)";
+
+    // ===== From ModeloVistaConfiguracion.11.cs =====
+    [ObservableProperty]
+    private string _resumenDatosNube = "Los datos se sincronizan y respaldan de forma automática en la nube segura de GalneRen cada vez que se registra un ticket de venta o un retiro de caja.";
+
+    [ObservableProperty]
+    private int _cloudTotalProductos = 0;
+
+    [ObservableProperty]
+    private int _cloudTotalCategorias = 0;
+
+    [ObservableProperty]
+    private int _cloudTotalUnidades = 0;
+
+    [ObservableProperty]
+    private int _cloudTotalClientes = 0;
+
+    [ObservableProperty]
+    private int _cloudTotalProveedores = 0;
+
+    [ObservableProperty]
+    private int _cloudTotalTickets = 0;
+
+    [ObservableProperty]
+    private bool _estaSubiendoCatalogo = false;
+
+    [ObservableProperty]
+    private bool _mostrarProgresoSubidaNube = false;
+
+    [ObservableProperty]
+    private double _porcentajeSubidaNube = 0;
+
+    [ObservableProperty]
+    private string _textoPasoActualNube = "Listo para subir";
+
+    [ObservableProperty]
+    private bool _estaBajandoNube = false;
+
+    [RelayCommand]
+    private async Task EstablecerTemaAsync(string? nombreTema)
+    {
+        if (string.IsNullOrWhiteSpace(nombreTema)) return;
+        await AplicarCambioTemaAsync(nombreTema.Trim());
+    }
+
+    [RelayCommand]
+    private async Task AplicarTipografiaAsync()
+    {
+        // An empty font selection falls back to Arial. The display label "Inter (Predeterminada)"
+        // is stored as plain "Inter".
+        var clave = string.IsNullOrWhiteSpace(FuenteSeleccionada) ? "Arial" : FuenteSeleccionada.Trim();
+        if (clave == "Inter (Predeterminada)") clave = "Inter";
+
+        // Only the part before the first ':' is used as the font to apply. The full text is still
+        // what gets stored.
+        var partes = clave.Split(':');
+        string baseFontKey = partes[0].Trim();
+        // If the selected scale profile is not found, the first available profile is used. If the
+        // list is empty, the factor falls back to 1.0.
+        var escalaSeleccionada = FuentesEscalaDisponibles.FirstOrDefault(e => e.Clave == PerfilEscalaSeleccionado) ?? FuentesEscalaDisponibles.FirstOrDefault();
+        double factorEscala = escalaSeleccionada?.FactorEscala ?? 1.0;
+
+        await ThemeManager.Current.AplicarFuentePrincipalAsync(baseFontKey, factorEscala);
+
+        var prefs = new Dictionary<string, string>
+        {
+            ["theme_font_primary"] = clave,
+            ["theme_font_font_scale"] = factorEscala.ToString("0.00")
+        };
+        await _repositorioPreferenciasUsuario.GuardarVariosAsync(prefs);
+        ConfiguracionUi.Raiz.Set("font", prefs);
+
+        // The originals are updated to the applied values, so the screen no longer treats the font
+        // as a pending change.
+        _fuenteSeleccionadaOriginal = clave;
+        _perfilEscalaSeleccionadoOriginal = PerfilEscalaSeleccionado;
+
+        if (_parent is Views.Windows.VentanaConfiguraciones ventana)
+        {
+            ventana.ActualizarIndicadoresMejorasAbiertos();
+        }
+
+        ModalConfirmacionGalneRen.MostrarAviso(
+            "Tipografía Aplicada",
+            "La familia tipográfica, el tamaño relativo y la escala global han sido aplicados y guardados correctamente. Las ventanas abiertas reflejan el cambio de inmediato.",
+            false,
+            null,
+            null,
+            Wpf.Ui.Controls.SymbolRegular.CheckmarkCircle24);
+    }
+
+    [RelayCommand]
+    private async Task RestablecerTipografiaPredeterminadaAsync()
+    {
+        var datos = await _repositorioPreferenciasUsuario.ObtenerExplicitasAsync("theme_font_primary");
+        var claveActual = datos.TryGetValue("theme_font_primary", out var val) ? val : "Arial";
+
+        // These values all count as already default, so the reset returns without a prompt or a
+        // save.
+        var estaEnPredeterminada = claveActual == "Arial" ||
+                                   claveActual == "Inter" ||
+                                   claveActual == "Roboto" ||
+                                   claveActual == "Inter (Predeterminada)";
+
+        if (estaEnPredeterminada)
+        {
+            return;
+        }
+
+        var confirmar = ModalConfirmacionGalneRen.Preguntar(
+            "Restablecer Tipografía Original",
+            "Se aplicará la tipografía por defecto del sistema utilizando Arial con tamaño M y factor 100 %.\n\nEsto sustituirá tu tipografía interna del panel y menús para reestablecer el estilo original en todo el sistema de forma permanente.\n\nEl cambio será universal para todos los usuarios del sistema. ¿Deseas continuar?",
+            false,
+            "Sí, Restablecer Original",
+            "No, Mantener Actual",
+            null,
+            Wpf.Ui.Controls.SymbolRegular.ArrowReset20
+        );
+
+        if (!confirmar) return;
+
+        // Both the selections and their originals are set, so the reset does not show up as an
+        // unsaved change.
+        FuenteSeleccionada = "Arial";
+        PerfilEscalaSeleccionado = "M";
+        _fuenteSeleccionadaOriginal = "Arial";
+        _perfilEscalaSeleccionadoOriginal = "M";
+
+        var prefs = new Dictionary<string, string>
+        {
+            ["theme_font_primary"] = "Arial",
+            ["theme_font_font_scale"] = "1.00"
+        };
+        await _repositorioPreferenciasUsuario.GuardarVariosAsync(prefs);
+        ConfiguracionUi.Raiz.Set("font", prefs);
+
+        // The preference is saved before the font is applied, the reverse of the order used when
+        // applying a custom font.
+        await ThemeManager.Current.AplicarFuentePrincipalAsync("Arial", 1.00);
+
+        if (_parent is Views.Windows.VentanaConfiguraciones ventana)
+        {
+            ventana.ActualizarIndicadoresMejorasAbiertos();
+        }
+
+        ModalConfirmacionGalneRen.MostrarAviso(
+            "Tipografía Restablecida",
+            "La tipografía original del sistema (Arial, M, 100 %) ha sido restablecida y aplicada de forma universal e inmediata para todos los usuarios.",
+            false,
+            null,
+            null,
+            Wpf.Ui.Controls.SymbolRegular.CheckmarkCircle24);
+    }
+
+    [RelayCommand]
+    private async Task GuardarConfiguracionAsync()
+    {
+        try
+        {
+            MensajeExito = "";
+            MensajeError = "";
+
+            if (SyncHabilitado)
+            {
+                if (!TieneLicenciaNube)
+                {
+                    ModalConfirmacionGalneRen.MostrarAviso("Addon de Nube (GalneRen Cloud) Requerido", "GalneRen Cloud es el servicio oficial de sincronización, respaldo automático y control multidispositivo. Se ofrece como suscripción independiente que activa el Addon de Nube y requiere un vendedor registrado previamente. Contacte al distribuidor o visite portal-nube.example para obtener su suscripción e Instalar GalneRen Cloud Addon.", false, "Entendido", null, Wpf.Ui.Controls.SymbolRegular.Info32);
+                    return;
+                }
+
+                // The clean-up prompt appears only when a store is selected. Declining it still
+                // continues with the normal save.
+                if (!string.IsNullOrWhiteSpace(AlmacenSeleccionadoId))
+                {
+                    if (ModalConfirmacionGalneRen.Preguntar("Limpiar Despliegue de Tienda",
+                        "¿Qué solicita esto?\n" +
+                        "Se busca limpiar el despliegue de la tienda con sucursal ligada antes de guardar de nuevo.\n\n" +
+                        "¿Qué hace esto?\n" +
+                        "La limpieza elimina eljefe oficinista, empleados y requerimientos de despliegue de la sucursal/tienda ligada en el punto de venta y desde la nube. Después, se guardará de nuevo la configuración para que la plantilla jefe sea ocupada por el cliente que se vincule en la siguiente guardada.\n\n" +
+                        "Prosigues a sincronizar de manera limpia manteniendo los productos y categorías vigentes?",
+                        false, "Sí, Limpiar y Sincronizar", "No, Mantener Actual", null, Wpf.Ui.Controls.SymbolRegular.Delete24))
+                    {
+                        // Order matters: the store staff is cleared first, then the token is
+                        // ensured, and only then is the store linked again.
+                        await _servicioSincronizacion.LimpiarEmpleadosTiendaAsync();
+                        await _servicioCredenciales.AsegurarTokenAsync();
+                        // The token flag is refreshed so the connection test further down sees the
+                        // current token.
+                        TieneTokenNube = _servicioCredenciales.TokenSeguroExiste();
+
+                        await _caja.VincularTiendaAsync(AlmacenSeleccionadoId);
+                    }
+                }
+            }
+
+            var valor = SyncHabilitado ? "true" : "false";
+            await _caja.GuardarPreferenciaAsync("sync_habilitado", valor);
+
+            var valorMostrarRegistro = MostrarRegistro ? "true" : "false";
+            await _caja.GuardarPreferenciaAsync("ui_mostrar_registro", valorMostrarRegistro);
+
+            await _caja.GuardarPreferenciaAsync("rol_galneren", RolSincronizacionSeleccionado);
+
+            var valorCorteCiegas = CorteCiegas ? "true" : "false";
+            await _caja.GuardarPreferenciaAsync("caja_corte_ciegas", valorCorteCiegas);
+
+            var valorPermitirSinStock = PermitirVentaSinStock ? "true" : "false";
+            await _caja.GuardarPreferenciaAsync("ventas_permitir_venta_sin_stock", valorPermitirSinStock);
+
+            var valorAlertaStockInsuficiente = AlertaStockInsuficiente ? "true" : "false";
+            await _caja.GuardarPreferenciaAsync("ventas_alerta_stock_insuficiente", valorAlertaStockInsuficiente);
+
+            var valorRecargasActivas = RecargasActivasPuntoVenta ? "true" : "false";
+            await _caja.GuardarPreferenciaAsync("pos_recargas_activas", valorRecargasActivas);
+
+            var valorCobroAutoEnvase = CobroAutomaticoEnvase ? "1" : "0";
+            await _caja.GuardarPreferenciaAsync("envases_cobro_automatico", valorCobroAutoEnvase);
+
+            // The stored voucher validity is held to 1–365 days, and zero or negative falls back
+            // to 30. For example, 500 becomes 365, 0 becomes 30 and 45 stays 45. The adjusted
+            // value is written back to the property so the screen shows what was stored.
+            var diasConsultarVigencia = DiasVigenciaVales > 0 ? Math.Min(DiasVigenciaVales, 365) : 30;
+            await _caja.GuardarPreferenciaAsync("dias_vigencia_vale_envase", diasConsultarVigencia.ToString());
+            DiasVigenciaVales = diasConsultarVigencia;
+
+
+            // The server address is saved before it is checked, so a rejected address still stays
+            // stored.
+            await _caja.GuardarPreferenciaAsync("servidor_firebird", ServidorFirebird);
+
+            var ipValidacion = (ServidorFirebird ?? "").Trim();
+            if (ipValidacion != "127.0.0.1" && !ipValidacion.Equals("localhost", StringComparison.OrdinalIgnoreCase) && ipValidacion != "::1")
+            {
+                if (ipValidacion.StartsWith("10."))
+                {
+                    var patronIPv4 = @"^10\.(\d{1,3})\.(\d{1,3})\.(\d{1,3})$";
+                    var match = System.Text.RegularExpressions.Regex.Match(ipValidacion, patronIPv4);
+
+                    if (match.Success)
+                    {
+                        int n1 = int.Parse(match.Groups[1].Value);
+                        int n2 = int.Parse(match.Groups[2].Value);
+                        int n3 = int.Parse(match.Groups[3].Value);
+
+                        bool esValida = (n1 == 0) && (n2 == 0) && (n3 >= 1) && (n3 <= 254);
+
+                        if (!esValida)
+                        {
+                            ModalConfirmacionGalneRen.MostrarAviso(
+                                "Aviso de IP de VPN",
+                                "Aviso: Con IP 10.0.0.X, se asignan los valores de 10.0.0.1 para el Equipo de la Matriz y 10.0.0.2 al 10.0.0.254 para las Tiendas (Uso para Soporte)",
+                                false,
+                                "Entendido",
+                                null,
+                                Wpf.Ui.Controls.SymbolRegular.Warning24);
+                            // Returning here stops the rest of the save, but every preference
+                            // written above, including the server address itself, is already
+                            // stored.
+                            return;
+                        }
+                    }
+                }
+            }
+
+            if (SyncHabilitado)
+            {
+                // The VPN values are stored only while sync is enabled. Each one goes through
+                // ValidarUtilidades first.
+                await _caja.GuardarPreferenciaAsync("es_enlace_vpn_activo", EsEnlaceVpnActivo ? "true" : "false");
+                await _caja.GuardarPreferenciaAsync("ip_matriz_vpn", ValidarUtilidades.ValidarIpVpn(IpMatrizVpn));
+                await _caja.GuardarPreferenciaAsync("ip_asignada_vpn", ValidarUtilidades.ValidarIpVpn(IpVpnAsignada));
+                await _caja.GuardarPreferenciaAsync("subred_vpn_tienda", ValidarUtilidades.ValidarSubredVpn(SubredVpnTienda));
+            }
+
+            await _caja.GuardarPreferenciaAsync("metodo_costeo", MetodoCosteo);
+
+            await _caja.GuardarPreferenciaAsync("metodo_calculo_margen", MetodoCalculoMargen);
+
+            // The cloud store id is only looked up when sync is on, and is otherwise passed as
+            // null to the purge.
+            var tiendaIdTarifario = SyncHabilitado
+                ? _servicioCredenciales.TraerTiendaNubeSegura()
+                : null;
+
+            // Hiding tariff lists purges the non-standard ones before the flag is stored.
+            if (!MostrarTarifarios)
+            {
+                await _servicioTarifarios.PurgardarTarifariosNoEstandarAsync(tiendaIdTarifario);
+            }
+
+            var valorTarifarios = MostrarTarifarios ? "true" : "false";
+            await _caja.GuardarPreferenciaAsync("ui_mostrar_tarifarios", valorTarifarios);
+
+            var listaPasos = new List<string> { "· Credenciales", "· Datos Fiscales", "· Registro del Negocio" };
+            if (IncluirPasoNube) listaPasos.Add("· Conexión Nube");
+            if (IncluirPasoBackup) listaPasos.Add("· Respaldos y Sincronización");
+            if (IncluirPasoConfiguracion) listaPasos.Add("· Configuración Avanzada");
+
+            // The wizard steps are kept as a single newline-separated text. The first three steps
+            // are always included, and the optional ones follow in this fixed order.
+            await _caja.GuardarPreferenciaAsync("onboarding_steps", string.Join(Environment.NewLine, listaPasos));
+
+            // Any theme name not listed here is stored as the plain Dark mode. The same mapping is
+            // repeated in the refresh dictionary below, and both must list the same names or the
+            // saved and live themes will differ.
+            if (TemaSeleccionado == "Oscuro")
+                await _caja.GuardarPreferenciaAsync(ClavesTemaUi.ModoTema, ThemeManager.ModosConfig.DarkV8);
+            else if (TemaSeleccionado == "Claro")
+                await _caja.GuardarPreferenciaAsync(ClavesTemaUi.ModoTema, ThemeManager.ModosConfig.LightV8);
+            else if (TemaSeleccionado == "Win 10")
+                await _caja.GuardarPreferenciaAsync(ClavesTemaUi.ModoTema, ThemeManager.ModosConfig.Windows10);
+            else if (TemaSeleccionado == "Win 11")
+                await _caja.GuardarPreferenciaAsync(ClavesTemaUi.ModoTema, ThemeManager.ModosConfig.Windows11);
+            else if (TemaSeleccionado == "Discord")
+                await _caja.GuardarPreferenciaAsync(ClavesTemaUi.ModoTema, ThemeManager.ModosConfig.DiscordV2);
+            else if (TemaSeleccionado == "VS Dark Plus")
+                await _caja.GuardarPreferenciaAsync(ClavesTemaUi.ModoTema, ThemeManager.ModosConfig.VSDarkPlus);
+            else if (TemaSeleccionado == "VS Code Light")
+                await _caja.GuardarPreferenciaAsync(ClavesTemaUi.ModoTema, ThemeManager.ModosConfig.VSCodeLight);
+            else if (TemaSeleccionado == "GitHub Dark")
+                await _caja.GuardarPreferenciaAsync(ClavesTemaUi.ModoTema, ThemeManager.ModosConfig.GitHubDark);
+            else
+                await _caja.GuardarPreferenciaAsync(ClavesTemaUi.ModoTema, ThemeManager.ModosConfig.Dark);
+
+            // The wallpaper counts as active only when a path is set and the file exists on disk
+            // right now.
+            var wallpaperActivo = !string.IsNullOrWhiteSpace(FondoPersonalizado) && File.Exists(FondoPersonalizado);
+            await _caja.GuardarPreferenciaAsync(ClavesTemaUi.WallpaperActivo, wallpaperActivo ? "true" : "false");
+
+            // A null colour preview is not written, so the previously stored colour stays in
+            // effect.
+            if (PanelColorPreview != null)
+                await _caja.GuardarPreferenciaAsync(ClavesTemaUi.PanelColor, PanelColorPreview.ToString());
+            if (VentanaColorPreview != null)
+                await _caja.GuardarPreferenciaAsync(ClavesTemaUi.VentanaColor, VentanaColorPreview.ToString());
+            if (MarcoColorPreview != null)
+                await _caja.GuardarPreferenciaAsync(ClavesTemaUi.MarcoColor, MarcoColorPreview.ToString());
+            if (BarraSuperiorStartColorPreview != null)
+                await _caja.GuardarPreferenciaAsync(ClavesTemaUi.BarraSuperiorStartColor, BarraSuperiorStartColorPreview.ToString());
+            if (BarraSuperiorEndColorPreview != null)
+                await _caja.GuardarPreferenciaAsync(ClavesTemaUi.BarraSuperiorEndColor, BarraSuperiorEndColorPreview.ToString());
+            if (BarraSuperiorMiddleColorPreview != null)
+                await _caja.GuardarPreferenciaAsync(ClavesTemaUi.BarraSuperiorMiddleColor, BarraSuperiorMiddleColorPreview.ToString());
+
+            // This pushes the same theme values into the live UI configuration, so open windows
+            // change without a restart.
+            var refresh = new Dictionary<string, string>
+            {
+                [ClavesTemaUi.ModoTema] = TemaSeleccionado == "Oscuro"
+                    ? ThemeManager.ModosConfig.DarkV8
+                    : TemaSeleccionado == "Claro"
+                        ? ThemeManager.ModosConfig.LightV8
+                        : TemaSeleccionado == "Win 10"
+                            ? ThemeManager.ModosConfig.Windows10
+                            : TemaSeleccionado == "Win 11"
+                                ? ThemeManager.ModosConfig.Windows11
+                                : TemaSeleccionado == "Discord"
+                                    ? ThemeManager.ModosConfig.DiscordV2
+                                    : TemaSeleccionado == "VS Dark Plus"
+                                        ? ThemeManager.ModosConfig.VSDarkPlus
+                                        : TemaSeleccionado == "VS Code Light"
+                                            ? ThemeManager.ModosConfig.VSCodeLight
+                                            : TemaSeleccionado == "GitHub Dark"
+                                                ? ThemeManager.ModosConfig.GitHubDark
+                                                : ThemeManager.ModosConfig.Dark,
+                [ClavesTemaUi.WallpaperActivo] = wallpaperActivo ? "true" : "false"
+            };
+            if (PanelColorPreview != null)
+                refresh[ClavesTemaUi.PanelColor] = PanelColorPreview.ToString();
+            if (VentanaColorPreview != null)
+                refresh[ClavesTemaUi.VentanaColor] = VentanaColorPreview.ToString();
+            if (MarcoColorPreview != null)
+                refresh[ClavesTemaUi.MarcoColor] = MarcoColorPreview.ToString();
+            if (BarraSuperiorStartColorPreview != null)
+                refresh[ClavesTemaUi.BarraSuperiorStartColor] = BarraSuperiorStartColorPreview.ToString();
+            if (BarraSuperiorEndColorPreview != null)
+                refresh[ClavesTemaUi.BarraSuperiorEndColor] = BarraSuperiorEndColorPreview.ToString();
+            if (BarraSuperiorMiddleColorPreview != null)
+                refresh[ClavesTemaUi.BarraSuperiorMiddleColor] = BarraSuperiorMiddleColorPreview.ToString();
+            // Set only receives the colour keys whose previews are non-null.
+            ConfiguracionUi.Raiz.Set("theme", refresh);
+
+            await _caja.GuardarPreferenciaAsync("sync_auto_subir", SyncAutoSubir ? "true" : "false");
+            await _caja.GuardarPreferenciaAsync("sync_auto_bajar", SyncAutoBajar ? "true" : "false");
+
+            // The sync flag is set before the preferences are reloaded, so the reload runs with
+            // the new state.
+            _sinNube.SincronizacionHabilitada = SyncHabilitado;
+            await _sinNube.CargarPreferenciasAsync();
+
+            // The connection is only tested when sync is on and a token exists. The upload offer
+            // appears only if the test leaves the cloud connected.
+            if (SyncHabilitado && TieneTokenNube)
+            {
+                await _sinNube.ProbarConexionAsync();
+                if (_sinNube.NubeConectada && ModalConfirmacionGalneRen.Preguntar("Sincronización Habilitada", "El servicio de sincronización remota se ha habilitado y la conexión con GalneRen Cloud es exitosa.\n\nEl sistema se encuentra protegido en todo momento.\n\n¿Deseas vincular y subir el catálogo maestro completo a la nube por primera vez?", false, "Sí, subir catálogo", "Más tarde", null, Wpf.Ui.Controls.SymbolRegular.CloudArrowUp24))
+                {
+                    // After the bulk upload the method returns, so neither the saved notice nor
+                    // the navigation below runs.
+                    await EjecutarSincronizacionManualMasivaAsync();
+                    return;
+                }
+            }
+
+            ModalConfirmacionGalneRen.MostrarAviso("Entendido", "Los cambios se han guardado correctamente.", false, "Entendido", null, Wpf.Ui.Controls.SymbolRegular.CheckmarkCircle24);
+
+            if (_parent is Views.Windows.VentanaConfiguraciones ventana)
+            {
+                ventana.SolicitarNavegacion?.Invoke("configuraciones");
+            }
+        }
+        catch (Exception ex)
+        {
+            // Any failure lands here. Preferences saved before the failing step stay saved.
+            MensajeError = $"Error al guardar configuraciones: {ex.Message}";
+            MensajeExito = "";
+        }
+    }
+
+    [RelayCommand]
+    private async Task SeleccionarPlantillaDisenoAsync(string? claveTemplate)
+    {
+        if (string.IsNullOrWhiteSpace(claveTemplate))
+        {
+            return;
+        }
+
+        await ThemeManager.Current.AplicarPlantillaCobroAsync(claveTemplate);
+    }
+
+    [RelayCommand]
+    private async Task GuardarAjustesDisenoAsync()
+    {
+        try
+        {
+            await _repositorioDisenoCobroV3.GuardarPreferenciasAsync(PreferenciaDisenoCobro);
+            // Other screens are notified through the refresher only after the save succeeds.
+            _refrescadorV3?.Publicar(GalneRen.Nucleo.Contratos.DisenoCobro.EventosDisenoCobroV3.PreferenciasActualizadas);
+            if (ModalConfirmacionGalneRen.Preguntar(
+                "Restablecer diseño de cobro",
+                "Tus ajustes de diseño de cobro han sido guardados. ¿Deseas recargar los estilos aplicados para reflejar los cambios en la ventana de cobro y el punto de venta ahora mismo?",
+                false,
+                "Sí, recargar estilos",
+                "No, cerrar solamente",
+                null,
+                Wpf.Ui.Controls.SymbolRegular.ArrowSync16))
+            {
+                // Passing null as the scale reloads the styles with only the font family given.
+                await ThemeManager.Current.AplicarFuentePrincipalAsync(FuenteSeleccionada, null);
+            }
+
+            if (_parent is Views.Windows.VentanaConfiguraciones ventana)
+            {
+                ventana.ActualizarIndicadoresMejorasAbiertos();
+            }
+        }
+        catch (Exception ex)
+        {
+            ModalConfirmacionGalneRen.MostrarAviso("Error", _logger?.Detalle(ex) ?? $"Ocurrió un error al guardar los ajustes del diseño: {ex.Message}", false, "Aceptar", null, Wpf.Ui.Controls.SymbolRegular.Warning24);
+        }
+    }
+
+    [RelayCommand]
+    private async Task RestablecerDisenoPredeterminadoAsync()
+    {
+        // The defaults replace the in-memory preference before saving. If the save fails, the
+        // screen still shows the defaults.
+        PreferenciaDisenoCobro = new GalneRen.Nucleo.Dominio.DTOs.DisenoCobro.DtoPreferenciaDisenoCobro();
+        try
+        {
+            await _repositorioDisenoCobroV3.GuardarPreferenciasAsync(PreferenciaDisenoCobro);
+            _refrescadorV3?.Publicar(GalneRen.Nucleo.Contratos.DisenoCobro.EventosDisenoCobroV3.PreferenciasActualizadas);
+            if (ModalConfirmacionGalneRen.Preguntar(
+                "Restablecer diseño de cobro",
+                "Diseño de cobro restablecido a los valores originales. ¿Deseas recargar los estilos aplicados para reflejar los cambios en la ventana de cobro y el punto de venta ahora mismo?",
+                false,
+                "Sí, recargar estilos",
+                "No, cerrar solamente",
+                null,
+                Wpf.Ui.Controls.SymbolRegular.ArrowSync16))
+            {
+                await ThemeManager.Current.AplicarFuentePrincipalAsync(FuenteSeleccionada, null);
+            }
+
+            if (_parent is Views.Windows.VentanaConfiguraciones ventana)
+            {
+                ventana.ActualizarIndicadoresMejorasAbiertos();
+            }
+        }
+        catch (Exception ex)
+        {
+            ModalConfirmacionGalneRen.MostrarAviso("Error", _logger?.Detalle(ex) ?? $"Ocurrió un error al restablecer los ajustes del diseño: {ex.Message}", false, "Aceptar", null, Wpf.Ui.Controls.SymbolRegular.Warning24);
+        }
+    }
+
+    [RelayCommand]
+    private async Task CargarBannersPublicidadAsync()
+    {
+        try
+        {
+            // The list is cleared first. If loading fails, it stays empty or partly filled, and
+            // the error message is shown.
+            BannersPublicidad.Clear();
+            var banners = await _repositorioBannersPublicidad.ObtenerPorTiendaAsync();
+            foreach (var b in banners)
+            {
+                BannersPublicidad.Add(b);
+            }
+        }
+        catch (Exception ex)
+        {
+            MensajeError = $"Error al cargar banners de publicidad: {ex.Message}";
+        }
+    }
+
+    [RelayCommand]
+    private async Task AgregarBannerPublicidadAsync()
+    {
+        try
+        {
+            var ofd = new Microsoft.Win32.OpenFileDialog
+            {
+                Title = "Seleccionar Imagen de Banner Publicitario",
+                Filter = "Imágenes (*.png;*.jpg;*.jpeg)|*.png;*.jpg;*.jpeg|Todos los archivos (*.*)|*.*",
+                CheckFileExists = true,
+                Multiselect = false
+            };
+
+            if (ofd.ShowDialog() == true)
+            {
+                // Banner images are copied into a per-user folder under local application data.
+                // The selected file itself is not kept.
+                var carpetaBanners = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "GalneRen", "Banners");
+                var ruta = await _repositorioBannersPublicidad.ProcesarOptimizarYGuardarImagenAsync(ofd.FileName, carpetaBanners, 400.0);
+                await _repositorioBannersPublicidad.GuardarAsync(ruta, null);
+                // The list is reloaded from the repository instead of adding the new item locally,
+                // so its order and ids come from storage.
+                await CargarBannersPublicidadAsync();
+                MensajeExito = "Banner publicitario optimizado y agregado con éxito.";
+            }
+        }
+        catch (Exception ex)
+        {
+            MensajeError = $"Error al agregar banner: {ex.Message}";
+        }
+    }
+
+    [RelayCommand]
+    private async Task EliminarBannerPublicidadAsync(GalneRen.Nucleo.Dominio.DTOs.DisenoCobro.ItemBannerPublicidad? banner)
+    {
+        // A null banner is ignored without any message.
+        if (banner == null) return;
+        try
+        {
+            await _repositorioBannersPublicidad.EliminarAsync(banner.Id);
+            await CargarBannersPublicidadAsync();
+            MensajeExito = "Banner publicitario eliminado correctamente.";
+        }
+        catch (Exception ex)
+        {
+            MensajeError = $"Error al eliminar banner: {ex.Message}";
+        }
+    }
+
+    // ===== From ModeloVistaConfiguracion.8.cs =====
+        // ─── Apariencia y tipografía ─────────────────────────────────────────────
+
+        [ObservableProperty] private string _temaActual;
+
+        [ObservableProperty] private string _fuentePrimariaSeleccionada;
+
+        [ObservableProperty] private string _perfilEscalaSeleccionado;
+
+        [ObservableProperty] private bool _esMensajeExito;
+
+        // ─── Diseño de cobro ─────────────────────────────────────────────────────
+
+        [ObservableProperty]
+        [NotifyPropertyChangedFor(nameof(EsPlantillaMostradorRapido))]
+        [NotifyPropertyChangedFor(nameof(EsPlantillaCatalogoVisual))]
+        [NotifyPropertyChangedFor(nameof(EsPlantillaMenuTactil))]
+        [NotifyPropertyChangedFor(nameof(EsPlantillaConveniencia))]
+        private string _clavePlantillaDisenoSeleccionada;
+
+        [ObservableProperty] private DtoPreferenciaDisenoCobro _preferenciaDisenoCobro;
+
+        [ObservableProperty] private int _topeAccesosRapidosDiseno;
+
+        // ─── Formulario de impuestos ─────────────────────────────────────────────
+
+        [ObservableProperty] private string _nuevoImpuestoNombre;
+
+        [ObservableProperty] private string _nuevoImpuestoCodigo;
+
+        [ObservableProperty] private decimal _nuevoImpuestoPorcentaje;
+
+        [ObservableProperty] private string _tituloFormularioImpuesto;
+
+        [ObservableProperty] private string _textoBotonGuardarImpuesto;
+
+        // ─── Atajos de teclado ───────────────────────────────────────────────────
+
+        [ObservableProperty] private string _atajoCobrar;
+
+        [ObservableProperty] private string _atajoBuscar;
+
+        [ObservableProperty] private string _atajoArticuloComun;
+
+        [ObservableProperty] private string _atajoHistorialTickets;
+
+        [ObservableProperty] private string _atajoEnEspera;
+
+        [ObservableProperty] private string _atajoEntradaEfectivo;
+
+    // ===== From ModeloVistaConfiguracion.9.cs =====
+    /// <summary>
+    /// The generated AtajoSalidaGasto property raises PropertyChanged, so bound shortcut fields
+    /// refresh when it changes. The null! marks a value that must be assigned before the view reads
+    /// it.
+    /// </summary>
+    [ObservableProperty]
+    private string _atajoSalidaGasto = null!;
+
+    [ObservableProperty]
+    private string _atajoBascula = null!;
+
+    [ObservableProperty]
+    private string _atajoVerificadorPrecios = null!;
+
+    [ObservableProperty]
+    private string _atajoCancelarTicket = null!;
+
+    [ObservableProperty]
+    private string _atajoBloquear = null!;
+
+    [ObservableProperty]
+    private string _atajoAbrirCajon = null!;
+
+    [ObservableProperty]
+    private string _atajoModalTarjeta = null!;
+
+    [ObservableProperty]
+    private string _atajoModalCredito = null!;
+
+    [ObservableProperty]
+    private string _atajoConfirmarCobro = null!;
+
+    /// <summary>Nombre comercial mostrado en el ticket.</summary>
+    [ObservableProperty]
+    private string _nombreComercial = null!;
+
+    /// <summary>RFC del negocio para ticket fiscal.</summary>
+    [ObservableProperty]
+    private string _rfc = null!;
+
+    /// <summary>Telefono de contacto mostrado en el ticket.</summary>
+    [ObservableProperty]
+    private string _telefono = null!;
+
+    /// <summary>Direccion fisica del negocio para el ticket.</summary>
+    [ObservableProperty]
+    private string _direccion = null!;
+
+    /// <summary>Ruta absoluta al archivo de logo del negocio.</summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(TieneLogo))]
+    private string _logoPath = null!;
+
+    /// <summary>
+    /// Starts as true, so until saved settings are applied, sales proceed even when stock would go
+    /// negative.
+    /// </summary>
+    [ObservableProperty]
+    private bool _permitirVentaSinStock = true;
+
+    [ObservableProperty]
+    private bool _alertaStockInsuficiente;
+
+    [ObservableProperty]
+    private bool _cobroAutomaticoEnvase;
+
+    /// <summary>
+    /// Whole days only. The shown code does not limit the range, so zero or negative values are
+    /// accepted here.
+    /// </summary>
+    [ObservableProperty]
+    private int _diasVigenciaVales;
+
+    /// <summary>
+    /// Stored as free text, so any value written here must match what the costing code compares
+    /// against.
+    /// </summary>
+    [ObservableProperty]
+    private string _metodoCosteo = null!;
+
+    [ObservableProperty]
+    private string _metodoCalculoMargen = null!;
+
+    [ObservableProperty]
+    private string _rolEstacion = null!;
+
+    [ObservableProperty]
+    private string _servidorFirebird = null!;
+
+    /// <summary>
+    /// Defaults to 3050, Firebird's standard listening port, so the field is valid before saved
+    /// settings are loaded.
+    /// </summary>
+    [ObservableProperty]
+    private int _puertoFirebird = 3050;
+
+    [ObservableProperty]
+    private string _rutaBdFirebird = null!;
+
+    [ObservableProperty]
+    private string _usuarioFirebird = null!;
+
+    [ObservableProperty]
+    private string _passwordFirebird = null!;
+
+    /// <summary>
+    /// Starts as Detenido so the head-office link shows as stopped until a real status is assigned.
+    /// </summary>
+    [ObservableProperty]
+    private EstadoEnlaceMatriz _estadoEnlaceMatriz = EstadoEnlaceMatriz.Detenido;
+
+    /// <summary>
+    /// Must be assigned before binding, because the null! initializer only silences the compiler
+    /// warning.
+    /// </summary>
+    [ObservableProperty]
+    private string _textoDiagnosticoMatriz = null!;
+
+    // ===== From ModeloVistaConfiguracion.Comandos.cs =====
     // =======================================================================
     //  Impuestos
     // =======================================================================
@@ -657,6 +1457,7 @@ public partial class ModeloVistaConfiguracion
     }
 
     [RelayCommand] private void AbrirGestionWireGuard() => _gestionarWireGuard.Ejecutar();
+
     [RelayCommand] private void AbrirEquiposYCodigosVpn() => _abrirEquiposYCodigosVpn.Ejecutar();
 
     [RelayCommand]
@@ -916,7 +1717,7 @@ public partial class ModeloVistaConfiguracion
             AgregarMensaje($"No se pudo reiniciar la aplicación: {ex.Message}", "Respaldo y restauración", TipoMensajeInfoBar.Error);
         }
     }
-    
+
     // =======================================================================
     //  Registro de cuenta y red
     // =======================================================================
@@ -1147,13 +1948,6 @@ public partial class ModeloVistaConfiguracion
         await EjecutarSincronizacionAsync();
     }
 
-    [RelayCommand]
-    private async Task BajarCambiosNubeAsync()
-    {
-        AgregarMensaje("Iniciando descarga de cambios...", "Bajar cambios de la nube", TipoMensajeInfoBar.Info);
-        await EjecutarSincronizacionAsync();
-    }
-
     // =======================================================================
     //  Motor y E/S
     // =======================================================================
@@ -1168,6 +1962,68 @@ public partial class ModeloVistaConfiguracion
     private async Task SincronizarAhoraAsync()
     {
         AgregarMensaje("Iniciando sincronización manual...", "Motor y E/S", TipoMensajeInfoBar.Info);
+        await EjecutarSincronizacionAsync();
+    }
+
+    // ===== From ModeloVistaConfiguracion.2.cs =====
+        private void ProgramarAutoGuardadoPreferencia(string clavePreferencia, string valor, string mensajeToast)
+        {
+            // While a load is running this returns at once, so values assigned by
+            // CargarConfiguracionAsync are never written back as if the user had changed them.
+            if (_cargandoConfiguracion)
+            {
+                return;
+            }
+
+            // One timer is shared by every key. A new call cancels whatever save is still waiting,
+            // for any key, so only the last call made within 500 ms is written.
+            _ctsAutoGuardadoPreferencia?.Cancel();
+            _ctsAutoGuardadoPreferencia = new CancellationTokenSource();
+            var token = _ctsAutoGuardadoPreferencia.Token;
+
+            _ = Task.Run(async () =>
+            {
+                try
+                {
+                    // The token only cancels this wait. Once the delay has passed and the save has
+                    // been handed to the dispatcher, a later call no longer stops it.
+                    await Task.Delay(500, token);
+                    
+                    // The save and the toast run on the dispatcher thread. Properties they touch
+                    // are bound to the view.
+                    await _dispatcher.InvokeAsync(async () =>
+                    {
+                        Debug.WriteLine($"--- [AUTOGUARDADO] Guardando preferencia {clavePreferencia}={valor} ---");
+                        var respuesta = await _repositorioPreferencias.GuardarPreferenciaAsync(null, clavePreferencia, valor);
+                        if (respuesta.EsExitoso)
+                        {
+                            Debug.WriteLine($"--- [AUTOGUARDADO] Preferencia {clavePreferencia} guardada con éxito ---");
+                            await MostrarToastAsync(mensajeToast, "Preferencia guardada");
+                        }
+                        else
+                        {
+                            Debug.WriteLine($"--- [AUTOGUARDADO] Falló al guardar preferencia {clavePreferencia}: {respuesta.Error?.Detalle ?? respuesta.Error?.Mensaje} ---");
+                        }
+                    });
+                }
+                catch (TaskCanceledException)
+                {
+                    // Ignorar si se canceló por el debounce
+                }
+                catch (Exception ex)
+                {
+                    // Other failures are only written to the debug output. The user sees no toast
+                    // and no error message.
+                    Debug.WriteLine($"--- [AUTOGUARDADO] Falló al guardar preferencia {clavePreferencia}: {ex.Message} ---");
+                }
+            }, token);
+        }
+
+    // ===== From ModeloVistaConfiguracion.Comandos.cs =====
+    [RelayCommand]
+    private async Task BajarCambiosNubeAsync()
+    {
+        AgregarMensaje("Iniciando descarga de cambios...", "Bajar cambios de la nube", TipoMensajeInfoBar.Info);
         await EjecutarSincronizacionAsync();
     }
 }
