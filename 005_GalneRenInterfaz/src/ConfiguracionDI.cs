@@ -46,9 +46,9 @@ public static class ConfiguracionDI
         servicios.AddSingleton<ModelosVista.Promociones.ModeloVistaPromociones>();
         // pendiente (área Reportes): servicios.AddSingleton<ModelosVista.Reportes.ModeloVistaReportes>();
         // pendiente (área Caja): servicios.AddSingleton<ModelosVista.CajaTurnos.ModeloVistaCorteCaja>();
-        // pendiente (área Configuracion): servicios.AddSingleton<ModelosVista.Configuracion.ModeloVistaConfiguracion>();
+        servicios.AddSingleton<ModelosVista.Configuracion.ModeloVistaConfiguracion>();
         servicios.AddSingleton<ModelosVista.Organizacion.ModeloVistaOrganizacion>();
-        // pendiente (área Perifericos): servicios.AddSingleton<ModelosVista.Configuracion.ModeloVistaPerifericos>();
+        servicios.AddSingleton<ModelosVista.Configuracion.ModeloVistaPerifericos>();
         // pendiente (área Traspasos): servicios.AddSingleton<ModelosVista.Traspasos.ModeloVistaTraspasos>();
         // pendiente (área Auditoria): servicios.AddSingleton<ModelosVista.Auditoria.ModeloVistaAuditoria>();
         servicios.AddSingleton<ModelosVista.Ayuda.ModeloVistaAyuda>();
@@ -88,9 +88,9 @@ public static class ConfiguracionDI
         servicios.AddSingleton<Vistas.Promociones.VistaPromociones>();
         // pendiente (área Reportes): servicios.AddSingleton<Vistas.Reportes.VistaReportes>();
         // pendiente (área Caja): servicios.AddSingleton<Vistas.Caja.VistaCorteCaja>();
-        // pendiente (área Configuracion): servicios.AddSingleton<Vistas.Configuracion.VistaConfiguracion>();
+        servicios.AddSingleton<Vistas.Configuracion.VistaConfiguracion>();
         servicios.AddSingleton<Vistas.Organizacion.VistaOrganizacion>();
-        // pendiente (área Perifericos): servicios.AddSingleton<Vistas.Configuracion.VistaPerifericos>();
+        servicios.AddSingleton<Vistas.Configuracion.VistaPerifericos>();
         servicios.AddSingleton<Vistas.Ayuda.VistaAyuda>();
         // pendiente (área Servicios electrónicos): servicios.AddSingleton<Vistas.Servicios.VistaServiciosElectronicos>();
         return servicios;
