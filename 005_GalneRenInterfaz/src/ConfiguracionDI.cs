@@ -29,8 +29,8 @@ public static class ConfiguracionDI
         servicios.AddTransient<ModelosVista.Configuracion.ModeloVistaActivacion>();
         servicios.AddTransient<ModelosVista.Auth.ModeloVistaLogin>();
         servicios.AddTransient<ModelosVista.Cobro.ModeloVistaModalCobro>();
-        // pendiente (área Caja): servicios.AddTransient<ModelosVista.CajaTurnos.ModeloVistaAperturaTurno>();
-        // pendiente (área Caja): servicios.AddTransient<ModelosVista.CajaTurnos.ModeloVistaMovimientoCaja>();
+        servicios.AddTransient<ModelosVista.CajaTurnos.ModeloVistaAperturaTurno>();
+        servicios.AddTransient<ModelosVista.CajaTurnos.ModeloVistaMovimientoCaja>();
         servicios.AddTransient<ModelosVista.Cobro.ModeloVistaHistorialTickets>();
         servicios.AddTransient<ModelosVista.Cobro.ModeloVistaModalRecargas>();
         servicios.AddTransient<ModelosVista.Cobro.ModeloVistaDevolucionEnvase>();
@@ -40,19 +40,19 @@ public static class ConfiguracionDI
         // the app, so a model listed above stays captured if a screen model requests it.
         servicios.AddSingleton<ModelosVista.Cobro.ModeloVistaCobro>();
         servicios.AddSingleton<ModelosVista.Catalogo.ModeloVistaCatalogo>();
-        // pendiente (área Compras): servicios.AddSingleton<ModelosVista.Compras.ModeloVistaCompras>();
-        // pendiente (área Inventario): servicios.AddSingleton<ModelosVista.Inventario.ModeloVistaInventario>();
-        // pendiente (área Clientes): servicios.AddSingleton<ModelosVista.Clientes.ModeloVistaClientes>();
+        servicios.AddSingleton<ModelosVista.Compras.ModeloVistaCompras>();
+        servicios.AddSingleton<ModelosVista.Inventario.ModeloVistaInventario>();
+        servicios.AddSingleton<ModelosVista.Clientes.ModeloVistaClientes>();
         servicios.AddSingleton<ModelosVista.Promociones.ModeloVistaPromociones>();
-        // pendiente (área Reportes): servicios.AddSingleton<ModelosVista.Reportes.ModeloVistaReportes>();
-        // pendiente (área Caja): servicios.AddSingleton<ModelosVista.CajaTurnos.ModeloVistaCorteCaja>();
+        servicios.AddSingleton<ModelosVista.Reportes.ModeloVistaReportes>();
+        servicios.AddSingleton<ModelosVista.CajaTurnos.ModeloVistaCorteCaja>();
         servicios.AddSingleton<ModelosVista.Configuracion.ModeloVistaConfiguracion>();
         servicios.AddSingleton<ModelosVista.Organizacion.ModeloVistaOrganizacion>();
         servicios.AddSingleton<ModelosVista.Configuracion.ModeloVistaPerifericos>();
-        // pendiente (área Traspasos): servicios.AddSingleton<ModelosVista.Traspasos.ModeloVistaTraspasos>();
-        // pendiente (área Auditoria): servicios.AddSingleton<ModelosVista.Auditoria.ModeloVistaAuditoria>();
+        servicios.AddSingleton<ModelosVista.Traspasos.ModeloVistaTraspasos>();
+        servicios.AddSingleton<ModelosVista.Auditoria.ModeloVistaAuditoria>();
         servicios.AddSingleton<ModelosVista.Ayuda.ModeloVistaAyuda>();
-        // pendiente (área Servicios electrónicos): servicios.AddSingleton<ModelosVista.Servicios.ModeloVistaServiciosElectronicos>();
+        servicios.AddSingleton<ModelosVista.Servicios.ModeloVistaServiciosElectronicos>();
         return servicios;
     }
 
@@ -67,8 +67,8 @@ public static class ConfiguracionDI
         servicios.AddTransient<Vistas.Auth.VistaLogin>();
         servicios.AddTransient<Vistas.Cobro.ModalCobro>();
         servicios.AddTransient<Vistas.Cobro.ModalHistorialTickets>();
-        // pendiente (área Caja): servicios.AddTransient<Vistas.Caja.ModalAperturaTurno>();
-        // pendiente (área Caja): servicios.AddTransient<Vistas.Caja.ModalMovimientoCaja>();
+        servicios.AddTransient<Vistas.Caja.ModalAperturaTurno>();
+        servicios.AddTransient<Vistas.Caja.ModalMovimientoCaja>();
         servicios.AddTransient<Vistas.Cobro.ModalRecargasServicios>();
         servicios.AddTransient<Vistas.Cobro.ModalDevolucionEnvase>();
         servicios.AddTransient<Vistas.Cobro.ModalDevolucionVenta>();
@@ -80,11 +80,11 @@ public static class ConfiguracionDI
         servicios.AddSingleton<VentanaPrincipal>();
         // pendiente (área Cobro): servicios.AddSingleton<Vistas.Cobro.VistaCobro>();
         servicios.AddSingleton<Vistas.Catalogo.VistaCatalogo>();
-        // pendiente (área Compras): servicios.AddSingleton<Vistas.Compras.VistaCompras>();
-        // pendiente (área Inventario): servicios.AddSingleton<Vistas.Inventario.VistaInventario>();
-        // pendiente (área Auditoria): servicios.AddSingleton<Vistas.Auditoria.VistaAuditoria>();
-        // pendiente (área Traspasos): servicios.AddSingleton<Vistas.Traspasos.VistaTraspasos>();
-        // pendiente (área Clientes): servicios.AddSingleton<Vistas.Clientes.VistaClientes>();
+        servicios.AddSingleton<Vistas.Compras.VistaCompras>();
+        servicios.AddSingleton<Vistas.Inventario.VistaInventario>();
+        servicios.AddSingleton<Vistas.Auditoria.VistaAuditoria>();
+        servicios.AddSingleton<Vistas.Traspasos.VistaTraspasos>();
+        servicios.AddSingleton<Vistas.Clientes.VistaClientes>();
         servicios.AddSingleton<Vistas.Promociones.VistaPromociones>();
         // pendiente (área Reportes): servicios.AddSingleton<Vistas.Reportes.VistaReportes>();
         // pendiente (área Caja): servicios.AddSingleton<Vistas.Caja.VistaCorteCaja>();
@@ -92,7 +92,7 @@ public static class ConfiguracionDI
         servicios.AddSingleton<Vistas.Organizacion.VistaOrganizacion>();
         servicios.AddSingleton<Vistas.Configuracion.VistaPerifericos>();
         servicios.AddSingleton<Vistas.Ayuda.VistaAyuda>();
-        // pendiente (área Servicios electrónicos): servicios.AddSingleton<Vistas.Servicios.VistaServiciosElectronicos>();
+        servicios.AddSingleton<Vistas.Servicios.VistaServiciosElectronicos>();
         return servicios;
     }
 }
