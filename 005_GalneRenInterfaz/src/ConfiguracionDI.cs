@@ -78,7 +78,7 @@ public static class ConfiguracionDI
         // The main window is a singleton, so every resolve returns the same shell that hosts the
         // singleton screens below.
         servicios.AddSingleton<VentanaPrincipal>();
-        // pendiente (área Cobro): servicios.AddSingleton<Vistas.Cobro.VistaCobro>();
+        servicios.AddSingleton<Vistas.Cobro.VistaCobro>();
         servicios.AddSingleton<Vistas.Catalogo.VistaCatalogo>();
         servicios.AddSingleton<Vistas.Compras.VistaCompras>();
         servicios.AddSingleton<Vistas.Inventario.VistaInventario>();
