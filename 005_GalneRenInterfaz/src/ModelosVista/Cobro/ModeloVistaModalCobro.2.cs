@@ -549,7 +549,7 @@ public partial class ModeloVistaModalCobro : ModeloVistaBase
         }
     }
 
-    partial void OnAtajoConfirmarChanged(string? value)
+    partial void OnAtajoConfirmarChanged(string value)
     {
         OnPropertyChanged(nameof(TextoBotonConfirmar));
         OnPropertyChanged(nameof(IconoBotonConfirmar));
