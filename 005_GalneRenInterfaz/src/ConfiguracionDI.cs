@@ -86,8 +86,8 @@ public static class ConfiguracionDI
         servicios.AddSingleton<Vistas.Traspasos.VistaTraspasos>();
         servicios.AddSingleton<Vistas.Clientes.VistaClientes>();
         servicios.AddSingleton<Vistas.Promociones.VistaPromociones>();
-        // pendiente (área Reportes): servicios.AddSingleton<Vistas.Reportes.VistaReportes>();
-        // pendiente (área Caja): servicios.AddSingleton<Vistas.Caja.VistaCorteCaja>();
+        servicios.AddSingleton<Vistas.Reportes.VistaReportes>();
+        servicios.AddSingleton<Vistas.Caja.VistaCorteCaja>();
         servicios.AddSingleton<Vistas.Configuracion.VistaConfiguracion>();
         servicios.AddSingleton<Vistas.Organizacion.VistaOrganizacion>();
         servicios.AddSingleton<Vistas.Configuracion.VistaPerifericos>();
