@@ -655,7 +655,7 @@ namespace GalneRen.Interfaz
                     // The payment view is resolved now only to warm it up; the instance is
                     // discarded. A failure here does not stop startup, and only the main window is
                     // resolved again.
-                    // pendiente (área Cobro): _ = _host.Services.GetRequiredService<GalneRen.Interfaz.Vistas.Cobro.VistaCobro>();
+                    _ = _host.Services.GetRequiredService<GalneRen.Interfaz.Vistas.Cobro.VistaCobro>();
 
                     Log.Information("[ARRANQUE] Componentes principales inicializados.");
                 }
@@ -738,7 +738,7 @@ namespace GalneRen.Interfaz
                                 // async lambda itself, not just for it to be queued.
                                 await ventanaPrincipal.Dispatcher.InvokeAsync(async () =>
                                 {
-                                    // pendiente (CapturadorManuales, cuando todas las áreas compilen): await GalneRen.Interfaz.Servicios.CapturadorManuales.EjecutarCapturasAsync(ventanaPrincipal, _host.Services);
+                                    await GalneRen.Interfaz.Servicios.CapturadorManuales.EjecutarCapturasAsync(ventanaPrincipal, _host.Services);
                                     await Task.CompletedTask;
                                 }).Task.Unwrap();
                             }
