@@ -1,11 +1,16 @@
 // Stand-in for the GalneRen cloud API (production host https://api.ventas-nube.example), written from
 // the calls the program makes: 002 ClienteApiNube (ping, authentication by business code, sync batch),
 // 002 WorkerEventosNubeSse (change-event stream), 005 ModeloVistaConfiguracion (catalogue push through
-// /api/v1/sync/onboarding/* and /api/v1/sync/tickets/push, catalogue pull) and 003
-// ServicioOAuthMercadoPago (Mercado Pago OAuth code exchange and token refresh).
+// /api/v1/sync/onboarding/* and /api/v1/sync/tickets/push, catalogue pull, dashboard summary), 003
+// ServicioOAuthMercadoPago (Mercado Pago OAuth code exchange and token refresh), 005
+// ModalVinculacionNubeGalneRen (account sign-up and e-mail login; Google sign-in is not rebuilt, so it
+// is reported as unavailable), 005 ModeloVistaCatalogo (quick-add lookup in the global catalogue, token
+// refresh) and 005 ModalEquiposEnlaceVpn / ModalVincularPorCodigoGalneRen (the VPN coordination server:
+// devices, quota and one-time link codes; the tunnel itself is not stood in for).
 // It keeps everything it receives in memory and answers from what it stored.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
@@ -40,7 +45,28 @@ public sealed class ServidorNubeGalneRen : IAsyncDisposable
     {
         public required string Codigo { get; init; }
         public required string NegocioId { get; init; }
+        public DateTime CreadoEn { get; } = DateTime.UtcNow;
+        /// <summary>The business name given at account sign-up.</summary>
+        public string? Nombre { get; set; }
     }
+
+    private sealed record CuentaNube(string Email, string HashPassword, string NegocioId);
+
+    private sealed class DispositivoVpn
+    {
+        public required string Id { get; init; }
+        public required string NegocioId { get; init; }
+        public required string Tipo { get; init; }
+        public required string Ip { get; init; }
+        public string Nombre { get; set; } = string.Empty;
+        public bool Activo { get; set; }
+    }
+
+    /// <summary>A one-time link code; DispositivoId is set when it re-links a device already listed.</summary>
+    private sealed record CodigoVinculacion(string NegocioId, string Tipo, string NombreSugerido, DateTime ExpiraEn, string? DispositivoId);
+
+    /// <summary>A business's VPN pool: the first three octets of its /24 and the gateway's public key.</summary>
+    private sealed record PoolVpn(string Prefijo, string ClavePublica);
 
     private sealed class SinCicloDeConsola : IHostLifetime
     {
@@ -62,8 +88,20 @@ public sealed class ServidorNubeGalneRen : IAsyncDisposable
     private readonly HashSet<string> _codigosOAuthCanjeados = new(StringComparer.Ordinal);
     private readonly Dictionary<string, long> _refreshTokensMercadoPago = new(StringComparer.Ordinal);
     private readonly ConcurrentQueue<SolicitudRegistrada> _solicitudes = new();
+    private readonly Dictionary<string, CuentaNube> _cuentas = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, string> _refreshTokens = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, byte[]> _imagenesPorCodigoBarras = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, PoolVpn> _poolsVpn = new(StringComparer.OrdinalIgnoreCase);
+    private readonly List<DispositivoVpn> _dispositivosVpn = new();
+    // Keyed by the code without its hyphens.
+    private readonly Dictionary<string, CodigoVinculacion> _codigosVinculacion = new(StringComparer.OrdinalIgnoreCase);
     private long _siguienteUsuarioMercadoPago = 100000001;
     private WebApplication? _app;
+
+    // The cloud trial is as long as the program's own trial.
+    private const int DiasPruebaNube = 30;
+    // The quota ModalEquiposEnlaceVpn assumes when the cloud sends none.
+    private const int MaxDispositivosVpn = 2;
 
     public string Url { get; private set; } = string.Empty;
 
@@ -136,6 +174,21 @@ public sealed class ServidorNubeGalneRen : IAsyncDisposable
         app.MapPost("/api/v1/sync/tickets/push", Con(ctx => RecibirCargaAsync(ctx, "tickets")));
         app.MapPost("/api/v1/pagos/mercadopago/oauth/canjear", Con(CanjearCodigoMercadoPagoAsync));
         app.MapPost("/api/v1/pagos/mercadopago/oauth/refrescar", Con(RefrescarTokenMercadoPagoAsync));
+        app.MapPost("/api/v1/auth/registro", Con(RegistrarCuentaAsync));
+        app.MapPost("/api/v1/auth/login", Con(IniciarSesionAsync));
+        app.MapPost("/api/v1/auth/refresh", Con(RefrescarSesionAsync));
+        // Google sign-in is a sign-in service that is not rebuilt here.
+        app.MapGet("/api/v1/auth/google/status", () => Results.Json(new { enabled = false }));
+        app.MapGet("/api/v1/catalogo-global/{ean}", ConsultarCatalogoGlobal);
+        app.MapGet("/api/v1/catalogo-global/{ean}/imagen.jpg", ImagenCatalogoGlobal);
+        app.MapGet("/api/v1/negocios/resumen-dashboard", ResumenDashboard);
+        app.MapGet("/api/v1/vpn/cuota", CuotaVpn);
+        app.MapGet("/api/v1/vpn/dispositivos", ListarDispositivosVpn);
+        app.MapPut("/api/v1/vpn/dispositivos/{id}", ActualizarDispositivoVpnAsync);
+        app.MapDelete("/api/v1/vpn/dispositivos/{id}", QuitarDispositivoVpn);
+        app.MapPost("/api/v1/vpn/dispositivos/{id}/regenerar-codigo", RegenerarCodigoVpn);
+        app.MapPost("/api/v1/vpn/codigos-vinculacion", Con(CrearCodigoVinculacionAsync));
+        app.MapPost("/api/v1/vpn/vincular-por-codigo", Con(VincularPorCodigoAsync));
 
         await app.StartAsync();
         _app = app;
@@ -203,6 +256,68 @@ public sealed class ServidorNubeGalneRen : IAsyncDisposable
                 return Results.Json(new { detail = "Código de negocio no registrado en la nube." }, statusCode: StatusCodes.Status401Unauthorized);
 
             return Results.Json(new { token = EmitirTokenSinBloqueo(negocio), negocioId = negocio.NegocioId });
+        }
+    }
+
+    private static string HashPassword(string password) =>
+        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(password)));
+
+    /// <summary>An access token (it opens every route that needs a token) and a refresh token for the business.</summary>
+    private object EmitirSesionSinBloqueo(NegocioNube negocio)
+    {
+        var refresh = Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
+        _refreshTokens[refresh] = negocio.NegocioId;
+        return new { access_token = EmitirTokenSinBloqueo(negocio), refresh_token = refresh };
+    }
+
+    private async Task<IResult> RegistrarCuentaAsync(HttpContext ctx)
+    {
+        var cuerpo = await LeerObjetoAsync(ctx);
+        var email = Texto(cuerpo, "email");
+        var password = Texto(cuerpo, "password");
+        if (email.Length == 0 || password.Length == 0)
+            return Detalle("Faltan el correo o la contraseña.", StatusCodes.Status400BadRequest);
+
+        lock (_bloqueo)
+        {
+            if (_cuentas.ContainsKey(email))
+                return Detalle("Ya existe una cuenta con ese correo.", StatusCodes.Status409Conflict);
+
+            // The desktop's own business id becomes the cloud id, so it also authenticates as a business code.
+            var negocioId = Texto(cuerpo, "negocio_id_desktop") is { Length: > 0 } id ? id : Guid.NewGuid().ToString();
+            if (!_negocios.TryGetValue(negocioId, out var negocio))
+                _negocios[negocioId] = negocio = new NegocioNube { Codigo = negocioId, NegocioId = negocioId };
+            negocio.Nombre = Texto(cuerpo, "nombre_negocio");
+            _cuentas[email] = new CuentaNube(email, HashPassword(password), negocio.NegocioId);
+            return Results.Json(EmitirSesionSinBloqueo(negocio));
+        }
+    }
+
+    private async Task<IResult> IniciarSesionAsync(HttpContext ctx)
+    {
+        var cuerpo = await LeerObjetoAsync(ctx);
+        var email = Texto(cuerpo, "email");
+        var password = Texto(cuerpo, "password");
+        lock (_bloqueo)
+        {
+            if (!_cuentas.TryGetValue(email, out var cuenta) || cuenta.HashPassword != HashPassword(password))
+                return Detalle("Correo o contraseña incorrectos.", StatusCodes.Status401Unauthorized);
+
+            return Results.Json(EmitirSesionSinBloqueo(_negocios[cuenta.NegocioId]));
+        }
+    }
+
+    private async Task<IResult> RefrescarSesionAsync(HttpContext ctx)
+    {
+        var cuerpo = await LeerObjetoAsync(ctx);
+        var refresh = Texto(cuerpo, "refresh_token");
+        lock (_bloqueo)
+        {
+            // The refresh token rotates: the one used stops working.
+            if (!_refreshTokens.Remove(refresh, out var negocioId))
+                return Detalle("El refresh token no es válido.", StatusCodes.Status401Unauthorized);
+
+            return Results.Json(EmitirSesionSinBloqueo(_negocios[negocioId]));
         }
     }
 
@@ -311,6 +426,19 @@ public sealed class ServidorNubeGalneRen : IAsyncDisposable
                 }
                 recibidos = productos.Count;
             }
+            else if (string.Equals(recurso, "imagenes-productos", StringComparison.OrdinalIgnoreCase))
+            {
+                // Kept by barcode for the global catalogue; the last image pushed for a barcode wins.
+                var imagenes = (cuerpo as JsonArray)?.OfType<JsonObject>().ToList() ?? new List<JsonObject>();
+                foreach (var imagen in imagenes)
+                {
+                    var codigoBarras = imagen["codigoBarras"]?.ToString().Trim();
+                    var base64 = imagen["imagenBase64"]?.ToString();
+                    if (!string.IsNullOrEmpty(codigoBarras) && !string.IsNullOrEmpty(base64))
+                        _imagenesPorCodigoBarras[codigoBarras] = Convert.FromBase64String(base64);
+                }
+                recibidos = imagenes.Count;
+            }
             else
             {
                 recibidos = cuerpo is JsonArray arreglo ? arreglo.Count : 1;
@@ -348,6 +476,309 @@ public sealed class ServidorNubeGalneRen : IAsyncDisposable
         }
 
         return Results.Json(new { hasta = DateTime.UtcNow.ToString("O"), productos });
+    }
+
+    // ===== Catálogo global y resumen del negocio =====
+
+    /// <summary>
+    /// What the businesses that pushed this barcode agree on: the most common name, unit and category,
+    /// and the lowest, median and highest of their prices.
+    /// </summary>
+    private IResult ConsultarCatalogoGlobal(HttpContext ctx, string ean)
+    {
+        if (NegocioDelToken(ctx) is null) return NoAutorizado();
+
+        List<JsonObject> productos;
+        bool conImagen;
+        lock (_bloqueo)
+        {
+            productos = _productos.Values.SelectMany(catalogo => catalogo.Values)
+                .Where(p => string.Equals(p["codigoBarras"]?.ToString().Trim(), ean, StringComparison.OrdinalIgnoreCase))
+                .ToList();
+            conImagen = _imagenesPorCodigoBarras.ContainsKey(ean);
+        }
+        if (productos.Count == 0)
+            return Detalle("Ningún negocio ha publicado ese código de barras.", StatusCodes.Status404NotFound);
+
+        var precios = productos.Select(p => p["precioCentavos"]?.GetValue<long>() ?? 0).Where(c => c > 0).Order().ToList();
+        return Results.Json(new
+        {
+            nombre = MasFrecuente(productos, "nombre"),
+            unidad_medida_clave = MasFrecuente(productos, "unidadClave"),
+            categoria_sugerida = MasFrecuente(productos, "categoriaNombre"),
+            imagen_url = conImagen ? $"{Url}/api/v1/catalogo-global/{Uri.EscapeDataString(ean)}/imagen.jpg" : null,
+            precio_min_centavos = precios.Count > 0 ? precios[0] : (long?)null,
+            precio_sugerido_centavos = precios.Count > 0 ? (precios[(precios.Count - 1) / 2] + precios[precios.Count / 2]) / 2 : (long?)null,
+            precio_max_centavos = precios.Count > 0 ? precios[^1] : (long?)null
+        });
+    }
+
+    /// <summary>The value most products give a field, or null when none gives one.</summary>
+    private static string? MasFrecuente(IEnumerable<JsonObject> productos, string campo) =>
+        productos.Select(p => p[campo]?.ToString().Trim())
+            .Where(v => !string.IsNullOrEmpty(v))
+            .GroupBy(v => v!, StringComparer.OrdinalIgnoreCase)
+            .OrderByDescending(g => g.Count())
+            .Select(g => g.Key)
+            .FirstOrDefault();
+
+    /// <summary>The image last pushed for the barcode, public as the caller expects.</summary>
+    private IResult ImagenCatalogoGlobal(string ean)
+    {
+        lock (_bloqueo)
+        {
+            return _imagenesPorCodigoBarras.TryGetValue(ean, out var imagen)
+                ? Results.Bytes(imagen, "image/jpeg")
+                : Detalle("No hay imagen para ese código de barras.", StatusCodes.Status404NotFound);
+        }
+    }
+
+    /// <summary>The trial left since the business joined the cloud, and counts of what it pushed.</summary>
+    private IResult ResumenDashboard(HttpContext ctx)
+    {
+        var negocioId = NegocioDelToken(ctx);
+        if (negocioId is null) return NoAutorizado();
+
+        lock (_bloqueo)
+        {
+            var diasRestantes = Math.Max(0, DiasPruebaNube - (int)(DateTime.UtcNow - _negocios[negocioId].CreadoEn).TotalDays);
+            return Results.Json(new
+            {
+                negocio = new { suscripcion_estado = diasRestantes > 0 ? "prueba" : "vencida", dias_restantes_prueba = diasRestantes },
+                resumen = new
+                {
+                    total_productos = _productos.TryGetValue(negocioId, out var catalogo) ? catalogo.Count : 0,
+                    total_categorias = ContarDistintosSinBloqueo(negocioId, "categorias", "categoriaId"),
+                    total_unidades = ContarDistintosSinBloqueo(negocioId, "unidades", "unidadId"),
+                    total_clientes = ContarDistintosSinBloqueo(negocioId, "clientes", "clienteId"),
+                    total_proveedores = ContarDistintosSinBloqueo(negocioId, "proveedores", "proveedorId"),
+                    total_tickets = ContarDistintosSinBloqueo(negocioId, "tickets", "folioTicket")
+                }
+            });
+        }
+    }
+
+    /// <summary>Distinct ids over every upload of a resource (a list, or the "tickets" of a ticket push).</summary>
+    private int ContarDistintosSinBloqueo(string negocioId, string recurso, string campoId)
+    {
+        if (!_cargas.TryGetValue($"{negocioId}/{recurso}", out var textos)) return 0;
+        return textos.Select(t => JsonNode.Parse(t))
+            .SelectMany(n => (n as JsonArray ?? n?["tickets"] as JsonArray)?.OfType<JsonObject>() ?? Enumerable.Empty<JsonObject>())
+            .Select(o => o[campoId]?.ToString())
+            .Where(id => !string.IsNullOrEmpty(id))
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .Count();
+    }
+
+    /// <summary>The name in the business's last "negocio" upload, else the one given at sign-up.</summary>
+    private string NombreNegocioSinBloqueo(string negocioId)
+    {
+        var nombre = _cargas.TryGetValue($"{negocioId}/negocio", out var textos) ? JsonNode.Parse(textos[^1])?["nombre"]?.ToString() : null;
+        return nombre ?? _negocios[negocioId].Nombre ?? _negocios[negocioId].Codigo;
+    }
+
+    // ===== Coordinación VPN: equipos y códigos de vinculación (el túnel queda fuera) =====
+
+    /// <summary>The business's pool: 10.100.1.0/24 for the first, 10.100.2.0/24 for the next, …</summary>
+    private PoolVpn PoolSinBloqueo(string negocioId)
+    {
+        if (!_poolsVpn.TryGetValue(negocioId, out var pool))
+            _poolsVpn[negocioId] = pool = new PoolVpn($"10.100.{_poolsVpn.Count + 1}", Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)));
+        return pool;
+    }
+
+    private int ActivosSinBloqueo(string negocioId, string? excepto = null) =>
+        _dispositivosVpn.Count(d => d.NegocioId == negocioId && d.Activo && d.Id != excepto);
+
+    private static IResult CupoLleno() =>
+        Detalle($"Tu plan permite {MaxDispositivosVpn} equipos activos. Pausa o elimina uno para enlazar otro.", StatusCodes.Status403Forbidden);
+
+    private static object DispositivoJson(DispositivoVpn d) =>
+        new { dispositivo_id = d.Id, nombre = d.Nombre, tipo_dispositivo = d.Tipo, ip_asignada = d.Ip, activo = d.Activo };
+
+    private DispositivoVpn? DispositivoSinBloqueo(string negocioId, string id) =>
+        _dispositivosVpn.FirstOrDefault(d => d.NegocioId == negocioId && d.Id == id);
+
+    private void QuitarCodigosDeDispositivoSinBloqueo(string dispositivoId)
+    {
+        foreach (var clave in _codigosVinculacion.Where(c => c.Value.DispositivoId == dispositivoId).Select(c => c.Key).ToList())
+            _codigosVinculacion.Remove(clave);
+    }
+
+    private IResult CuotaVpn(HttpContext ctx)
+    {
+        var negocioId = NegocioDelToken(ctx);
+        if (negocioId is null) return NoAutorizado();
+
+        lock (_bloqueo)
+        {
+            var activos = ActivosSinBloqueo(negocioId);
+            return Results.Json(new
+            {
+                dispositivos_activos = activos,
+                max_dispositivos = MaxDispositivosVpn,
+                ilimitado = false,
+                puede_agregar = activos < MaxDispositivosVpn
+            });
+        }
+    }
+
+    private IResult ListarDispositivosVpn(HttpContext ctx)
+    {
+        var negocioId = NegocioDelToken(ctx);
+        if (negocioId is null) return NoAutorizado();
+
+        lock (_bloqueo)
+        {
+            return Results.Json(_dispositivosVpn.Where(d => d.NegocioId == negocioId).Select(DispositivoJson).ToList());
+        }
+    }
+
+    /// <summary>Reactivates (or pauses) a device; reactivating needs a free place in the quota.</summary>
+    private async Task<IResult> ActualizarDispositivoVpnAsync(HttpContext ctx, string id)
+    {
+        var negocioId = NegocioDelToken(ctx);
+        if (negocioId is null) return NoAutorizado();
+
+        var activo = (await LeerObjetoAsync(ctx))?["activo"]?.GetValue<bool>();
+        lock (_bloqueo)
+        {
+            var dispositivo = DispositivoSinBloqueo(negocioId, id);
+            if (dispositivo is null) return Detalle("Equipo no encontrado.", StatusCodes.Status404NotFound);
+            if (activo == true && !dispositivo.Activo && ActivosSinBloqueo(negocioId) >= MaxDispositivosVpn) return CupoLleno();
+            if (activo.HasValue) dispositivo.Activo = activo.Value;
+            return Results.Json(DispositivoJson(dispositivo));
+        }
+    }
+
+    /// <summary>Pauses a device (it stays listed and frees its place), or with ?permanente=true removes it.</summary>
+    private IResult QuitarDispositivoVpn(HttpContext ctx, string id)
+    {
+        var negocioId = NegocioDelToken(ctx);
+        if (negocioId is null) return NoAutorizado();
+
+        lock (_bloqueo)
+        {
+            var dispositivo = DispositivoSinBloqueo(negocioId, id);
+            if (dispositivo is null) return Detalle("Equipo no encontrado.", StatusCodes.Status404NotFound);
+            if (string.Equals(ctx.Request.Query["permanente"], "true", StringComparison.OrdinalIgnoreCase))
+            {
+                _dispositivosVpn.Remove(dispositivo);
+                QuitarCodigosDeDispositivoSinBloqueo(id);
+            }
+            else
+            {
+                dispositivo.Activo = false;
+            }
+        }
+        return Results.NoContent();
+    }
+
+    /// <summary>Revokes the device's link (paused until it links again) and issues a 15-minute code that re-links it.</summary>
+    private IResult RegenerarCodigoVpn(HttpContext ctx, string id)
+    {
+        var negocioId = NegocioDelToken(ctx);
+        if (negocioId is null) return NoAutorizado();
+
+        lock (_bloqueo)
+        {
+            var dispositivo = DispositivoSinBloqueo(negocioId, id);
+            if (dispositivo is null) return Detalle("Equipo no encontrado.", StatusCodes.Status404NotFound);
+            dispositivo.Activo = false;
+            QuitarCodigosDeDispositivoSinBloqueo(id);
+            var datos = new CodigoVinculacion(negocioId, dispositivo.Tipo, dispositivo.Nombre, DateTime.UtcNow.AddMinutes(15), dispositivo.Id);
+            return Results.Json(new { codigo = CrearCodigoSinBloqueo(datos) });
+        }
+    }
+
+    private async Task<IResult> CrearCodigoVinculacionAsync(HttpContext ctx)
+    {
+        var negocioId = NegocioDelToken(ctx);
+        if (negocioId is null) return NoAutorizado();
+
+        var cuerpo = await LeerObjetoAsync(ctx);
+        var minutos = cuerpo?["expira_minutos"]?.GetValue<int>() ?? 15;
+        var tipo = Texto(cuerpo, "tipo_dispositivo") is { Length: > 0 } t ? t : "universal";
+        lock (_bloqueo)
+        {
+            if (ActivosSinBloqueo(negocioId) >= MaxDispositivosVpn) return CupoLleno();
+            var datos = new CodigoVinculacion(negocioId, tipo, Texto(cuerpo, "nombre_sugerido"), DateTime.UtcNow.AddMinutes(minutos), null);
+            return Results.Json(new { codigo = CrearCodigoSinBloqueo(datos) });
+        }
+    }
+
+    /// <summary>A code in the form the link screen shows (MXP-8492-K7), kept until it is used or expires.</summary>
+    private string CrearCodigoSinBloqueo(CodigoVinculacion datos)
+    {
+        const string letras = "ABCDEFGHJKLMNPQRSTUVWXYZ";
+        string codigo;
+        do
+        {
+            codigo = $"{RandomNumberGenerator.GetString(letras, 3)}-{RandomNumberGenerator.GetInt32(10000):D4}-{RandomNumberGenerator.GetString(letras + "23456789", 2)}";
+        }
+        while (_codigosVinculacion.ContainsKey(codigo.Replace("-", "")));
+        _codigosVinculacion[codigo.Replace("-", "")] = datos;
+        return codigo;
+    }
+
+    /// <summary>
+    /// Links the station that types a code (no token: it has none yet). The code works once; the device
+    /// then appears in the business's list with the next free address of its pool.
+    /// </summary>
+    private async Task<IResult> VincularPorCodigoAsync(HttpContext ctx)
+    {
+        var cuerpo = await LeerObjetoAsync(ctx);
+        var clave = Texto(cuerpo, "codigo").ToUpperInvariant().Replace(" ", "").Replace("-", "");
+        lock (_bloqueo)
+        {
+            if (!_codigosVinculacion.TryGetValue(clave, out var datos) || datos.ExpiraEn < DateTime.UtcNow)
+            {
+                _codigosVinculacion.Remove(clave);
+                return Detalle("El código no es válido o ya expiró. Genera uno nuevo en la Computadora Principal.", StatusCodes.Status404NotFound);
+            }
+            if (ActivosSinBloqueo(datos.NegocioId, datos.DispositivoId) >= MaxDispositivosVpn) return CupoLleno();
+            _codigosVinculacion.Remove(clave);
+
+            var pool = PoolSinBloqueo(datos.NegocioId);
+            var dispositivo = datos.DispositivoId is null ? null : DispositivoSinBloqueo(datos.NegocioId, datos.DispositivoId);
+            if (dispositivo is null)
+            {
+                // A universal code is typed at this route by another PC of the business: a till terminal.
+                var usadas = _dispositivosVpn.Where(d => d.NegocioId == datos.NegocioId).Select(d => d.Ip).ToHashSet();
+                dispositivo = new DispositivoVpn
+                {
+                    Id = Guid.NewGuid().ToString(),
+                    NegocioId = datos.NegocioId,
+                    Tipo = datos.Tipo == "universal" ? "terminal_caja" : datos.Tipo,
+                    // .1 is the gateway and .2 the main computer (InformacionPoolVpnDto.IpMatrizFirebird).
+                    Ip = Enumerable.Range(3, 252).Select(h => $"{pool.Prefijo}.{h}").First(ip => !usadas.Contains(ip))
+                };
+                _dispositivosVpn.Add(dispositivo);
+            }
+            dispositivo.Nombre = Texto(cuerpo, "nombre_equipo") is { Length: > 0 } n ? n : datos.NombreSugerido;
+            dispositivo.Activo = true;
+
+            var config = $"""
+                [Interface]
+                PrivateKey = {Convert.ToBase64String(RandomNumberGenerator.GetBytes(32))}
+                Address = {dispositivo.Ip}/32
+
+                [Peer]
+                PublicKey = {pool.ClavePublica}
+                AllowedIPs = {pool.Prefijo}.0/24
+                Endpoint = {ctx.Request.Host.Host}:51820
+                PersistentKeepalive = 25
+                """;
+            return Results.Json(new
+            {
+                ip_asignada = dispositivo.Ip,
+                ip_matriz = $"{pool.Prefijo}.2",
+                subred = $"{pool.Prefijo}.0/24",
+                proveedor = "wireguard",
+                config_texto = config,
+                negocio_nombre = NombreNegocioSinBloqueo(datos.NegocioId)
+            });
+        }
     }
 
     // ===== Flujo de eventos (text/event-stream) =====
@@ -455,4 +886,10 @@ public sealed class ServidorNubeGalneRen : IAsyncDisposable
             return null;
         }
     }
+
+    private static string Texto(JsonObject? cuerpo, string campo) =>
+        cuerpo?[campo]?.GetValue<string>()?.Trim() ?? string.Empty;
+
+    private static IResult Detalle(string detalle, int estado) =>
+        Results.Json(new { detail = detalle }, statusCode: estado);
 }
