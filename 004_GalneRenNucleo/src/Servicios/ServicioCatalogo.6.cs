@@ -102,9 +102,10 @@ public partial class ServicioCatalogo : IServicioCatalogo
         // Prefijo fijo 2xx: reservado para uso interno del comercio (estándar GS1)
         for (var intento = 0; intento < 10; intento++)
         {
-            // The upper bound of NextInt64 is exclusive, so the segment ranges from 1000000000 to
-            // 9999999998. It always has exactly ten digits and never needs zero padding.
-            var segmento = Random.Shared.NextInt64(1_000_000_000, 9_999_999_999);
+            // The upper bound of NextInt64 is exclusive, so the segment ranges from 10000000000 to
+            // 99999999999. It always has exactly eleven digits, so with the prefix it gives the twelve
+            // the check digit needs, and never needs zero padding.
+            var segmento = Random.Shared.NextInt64(10_000_000_000, 100_000_000_000);
             var sinVerificador = $"2{segmento}";
             var verificador = CalcularDigitoVerificadorEan13(sinVerificador);
             var candidato = $"{sinVerificador}{verificador}";

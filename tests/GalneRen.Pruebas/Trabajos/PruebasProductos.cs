@@ -78,6 +78,13 @@ public class PruebasProductos
         Assert.True(ajuste.IsExito, ajuste.Mensaje);
         Assert.Equal(CodigosResultado.OPERACION_NO_PERMITIDA, (await catalogo.EliminarProductoAsync(id)).CodigoError);
         var otro = await catalogo.GuardarProductoAsync(new DtoGuardarProducto { Nombre = "Azúcar", PrecioVenta = 30m });
+
+        // Código interno (editor y etiquetas): EAN-13 válido con prefijo 2, generado y asignado.
+        var interno = await catalogo.GenerarCodigoBarrasInternoAsync();
+        var asignado = await catalogo.AsignarCodigoBarrasAsync(otro.Datos!, null);
+        Assert.True(interno.IsExito && asignado.IsExito, interno.Mensaje + asignado.Mensaje);
+        foreach (var codigo in new[] { interno.Datos!, asignado.Datos!.CodigoBarras })
+            Assert.True(codigo.Length == 13 && codigo[0] == '2' && ServicioCatalogo.CalcularDigitoVerificadorEan13(codigo[..12]) == codigo[12] - '0', codigo);
         Assert.True((await catalogo.EliminarProductoAsync(otro.Datos!)).IsExito);
     }
 }
