@@ -5,6 +5,7 @@ using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Dominio.Enumeraciones;
 using GalneRen.Pruebas.Comun;
 using GalneRen.Stubs.HostsNucleo.Taecel;
+using static GalneRen.Nucleo.Constantes.ConstantesServiciosElectronicos;
 
 namespace GalneRen.Pruebas.Trabajos;
 
@@ -48,6 +49,9 @@ public class PruebasServiciosElectronicos
         config.CredencialesJson = JsonSerializer.Serialize(new { Usuario = "tienda", Nip = "2468", UrlApi = taecel.UrlApi });
         Assert.True((await servicios.GuardarConfiguracionAsync(config)).IsExito);
         Assert.Equal(1000m, (await servicios.ConsultarSaldoAsync()).Datos);
+        // Cuentas para depositar saldo: la CLABE de TAECEL y la referencia CIE con el usuario, nunca el NIP.
+        var cuentas = (await servicios.ObtenerCuentasBancariasAsync()).Datos!;
+        Assert.Equal((ClabeTaecel.Principal, "TAEtienda"), (cuentas[0].NumeroCuentaOClabe, cuentas[1].ReferenciaRequerida));
         Assert.Equal(2, (await servicios.SincronizarCatalogoAsync()).Datos);
         var catalogo = (await servicios.ObtenerCatalogoAsync()).Datos!;
         var recargaTaecel = (await servicios.EjecutarTransaccionAsync(Solicitud(catalogo.Single(x => x.SkuProveedor == "TEL050"), "5587654321", 50m))).Datos!;

@@ -342,10 +342,8 @@ public class AdaptadorTaecelServicios : IProveedorServiciosElectronicos
     public Task<ResultadoOperacion<IReadOnlyList<DtoCuentaBancariaProveedor>>> ObtenerCuentasBancariasAsync(
         ConfiguracionServiciosElectronicos config)
     {
-        var (clabeUsuario, usuario) = EmpaquetarCredenciales(config.CredencialesJson);
-        var clabeEfectiva = !string.IsNullOrWhiteSpace(clabeUsuario)
-            ? clabeUsuario
-            : Constantes.ConstantesServiciosElectronicos.ClabeTaecel.Principal;
+        var (usuario, _) = EmpaquetarCredenciales(config.CredencialesJson);
+        var clabeEfectiva = Constantes.ConstantesServiciosElectronicos.ClabeTaecel.Principal;
 
         // Every option except the direct SPEI one shares this reference. Without a usuario, the
         // fixed control reference from the constants is used instead.
