@@ -178,14 +178,13 @@ public class ServicioControlAsistencia : IServicioControlAsistencia
     /// <returns>Cantidad de marcajes sincronizados o el error exacto del adaptador/red.</returns>
     public async Task<ResultadoOperacion<int>> SincronizarChecadorAsync(CancellationToken ct = default)
     {
-        // All the work happens in the download. This method only turns the list into a count and
-        // reuses the same error code.
+        // The download does the device work; this method stores its punches and reuses the same
+        // error code.
         ResultadoOperacion<List<DtoMarcajeChecador>> descargaFotos = await DescargarMarcajesDispositivoAsync(ct);
         if (!descargaFotos.IsExito || descargaFotos.Datos == null)
             return ResultadoOperacion<int>.Falla(descargaFotos.Mensaje, descargaFotos.CodigoError ?? ErroresAsistenciaGalneRen.ERROR_INTERNO);
 
-        int cantidad = descargaFotos.Datos.Count;
-        return ResultadoOperacion<int>.Exito(cantidad, $"Se sincronizaron {descargaFotos.Datos.Count} marcaje(s) del checador.");
+        return await _repositorio.GuardarMarcajesLoteAsync(descargaFotos.Datos);
     }
 
     /// <summary>

@@ -44,6 +44,12 @@ public class PruebasChecador
         Assert.All(marcajes.Datos.Where(m => m.ChecadorUserId == 7), m => Assert.Equal(sesion.UsuarioId, m.EmpleadoId));
         Assert.NotNull((await asistencia.ObtenerConfiguracionChecadorAsync()).Datos!.UltimaSincronizacionUtc);
 
+        // Sincronizar guarda los marcajes en la base, de donde leen los marcajes crudos y el reporte guardado.
+        Assert.Equal(3, (await asistencia.SincronizarChecadorAsync()).Datos);
+        Assert.Equal(3, (await asistencia.ObtenerMarcajesCrudosAsync(lunes, lunes)).Datos!.Count);
+        var reporteBd = (await asistencia.ObtenerReporteAsistenciasAsync(lunes, lunes, null, 10, TimeSpan.FromHours(9))).Datos!;
+        Assert.Equal((8.0, 25), reporteBd.Single(d => d.EmpleadoId == sesion.UsuarioId) is var l ? (l.TotalHorasLaboradas, l.MinutosRetardo) : default);
+
         // The attendance screen's report: hours between first and last punch, lateness past 09:00 + 10 min.
         var reporte = asistencia.GenerarReporteEnMemoria(marcajes.Datos, lunes, lunes, null, 10, TimeSpan.FromHours(9));
         var luis = reporte.Single(d => d.EmpleadoId == sesion.UsuarioId);
