@@ -600,7 +600,7 @@ public partial class ServicioVenta : IServicioVenta
                     return ResultadoOperacion<bool>.Falla("PIN de supervisor no válido.", Constantes.Errores.VentaCancelarPinInvalido);
                 }
 
-                if ((int)validacionSupervisor.Datos.Rol <= (int)Dominio.Enumeraciones.RolUsuario.Admin || 
+                if ((int)validacionSupervisor.Datos.Rol <= (int)Dominio.Enumeraciones.RolUsuario.Cajero || 
                     (validacionSupervisor.Datos.Permisos != null && validacionSupervisor.Datos.Permisos.Contains(Constantes.Permisos.CancelarPorMonto)))
                 {
                     cancelarUsuarioId = validacionSupervisor.Datos.UsuarioId;

@@ -12,13 +12,11 @@ public class PruebasHistorialTickets
         ProgramaPrueba.Configurar();
         await using var p = await ProgramaPrueba.IniciarAsync();
         var sesion = await PasosTrabajos.ActivarYEntrarAsync(p, fondoTurno: 500m);
-        var usuarios = p.Obtener<IRepositorioUsuario>();
-        foreach (var (usuario, rol, pin) in new[] { ("supervisor", "admin", "9876"), ("cajero2", "cajero", "5555") })
-            await usuarios.GuardarUsuarioAsync(new Usuario
-            {
-                NegocioId = sesion.NegocioId, Nombre = usuario, Username = usuario, Rol = rol,
-                PasswordHash = BCrypt.Net.BCrypt.HashPassword("Clave123!", 10), PinHash = BCrypt.Net.BCrypt.HashPassword(pin, 10)
-            });
+        await p.Obtener<IRepositorioUsuario>().GuardarUsuarioAsync(new Usuario
+        {
+            NegocioId = sesion.NegocioId, Nombre = "almacen", Username = "almacen", Rol = "inventarista",
+            PasswordHash = BCrypt.Net.BCrypt.HashPassword("Clave123!", 10), PinHash = BCrypt.Net.BCrypt.HashPassword("5555", 10)
+        });
         var leche = await PruebasVenta.ProductoAsync(p, "Leche 1L", "7504000000015", 28m, 10m);
         var ventas = p.Obtener<IServicioVenta>();
         var venta = (await ventas.ProcesarVentaAsync(PruebasVenta.Cobro([PruebasVenta.Partida(leche, 2)], "efectivo", 60m))).Datos!;
@@ -30,14 +28,15 @@ public class PruebasHistorialTickets
         Assert.Equal((venta.Folio, 56m, 60m, 4m), (reimpresion.Folio, reimpresion.Total, reimpresion.MontoRecibido, reimpresion.Cambio));
         Assert.Equal((leche.ProductoId, 2m), Assert.Single(reimpresion.Partidas) is var r ? (r.ProductoId, r.Cantidad) : default);
 
-        // La sesión (cajero) no cancela sin PIN; el PIN de otro cajero no autoriza; el del supervisor sí.
+        // La sesión no cancela sin PIN; el PIN de un inventarista no autoriza; el del usuario que crea la activación
+        // (que se lee como cajero) sí.
         Assert.False((await ventas.CancelarVentaAsync(venta.TicketId, "Cliente se arrepintió", null, true)).IsExito);
         Assert.False((await ventas.CancelarVentaAsync(venta.TicketId, "Cliente se arrepintió", "5555", true)).IsExito);
-        var cancelada = await ventas.CancelarVentaAsync(venta.TicketId, "Cliente se arrepintió", "9876", true);
+        var cancelada = await ventas.CancelarVentaAsync(venta.TicketId, "Cliente se arrepintió", "1234", true);
         Assert.True(cancelada.IsExito, cancelada.Mensaje);
 
         fila = Assert.Single((await ventas.ObtenerHistorialVentasAsync()).Datos!);
-        Assert.Equal((true, "supervisor", "Cliente se arrepintió"), (fila.EstaCancelado, fila.CanceladoPorNombre, fila.MotivoCancelacion));
+        Assert.Equal((true, "Administrador", "Cliente se arrepintió"), (fila.EstaCancelado, fila.CanceladoPorNombre, fila.MotivoCancelacion));
         Assert.True((await ventas.ConsultarTicketAsync(venta.TicketId)).Datos!.EstaCancelado);
         Assert.Equal(10m, (await p.Obtener<IServicioInventario>().ObtenerStockProductoAsync(leche.ProductoId)).Datos!.Cantidad);
     }
