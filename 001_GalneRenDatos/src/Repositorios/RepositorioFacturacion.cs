@@ -211,10 +211,10 @@ public class RepositorioFacturacion : IRepositorioFacturacion
             {
                 comprobanteId,
                 uuid,
-                xmlTimbrado,
-                selloSat,
-                selloCfdi,
-                cadenaOriginal,
+                xmlTimbrado = new DbString { Value = xmlTimbrado, Length = xmlTimbrado?.Length ?? 0 },
+                selloSat = new DbString { Value = selloSat, Length = selloSat?.Length ?? 0 },
+                selloCfdi = new DbString { Value = selloCfdi, Length = selloCfdi?.Length ?? 0 },
+                cadenaOriginal = new DbString { Value = cadenaOriginal, Length = cadenaOriginal?.Length ?? 0 },
                 qrCadena,
                 fechaTimbrado
             });

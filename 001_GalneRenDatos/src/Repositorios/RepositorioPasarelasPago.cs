@@ -151,7 +151,7 @@ namespace GalneRen.Datos.Repositorios
                     pasarela.NombreCuenta,
                     Activo = pasarela.Activo ? 1 : 0,
                     ModoPruebas = pasarela.ModoPruebas ? 1 : 0,
-                    pasarela.CredencialesJson,
+                    CredencialesJson = new DbString { Value = pasarela.CredencialesJson, Length = pasarela.CredencialesJson?.Length ?? 0 },
                     pasarela.ModificadoEn,
                     pasarela.PasarelaId
                 }, tx);
@@ -176,7 +176,7 @@ namespace GalneRen.Datos.Repositorios
                     pasarela.NombreCuenta,
                     Activo = pasarela.Activo ? 1 : 0,
                     ModoPruebas = pasarela.ModoPruebas ? 1 : 0,
-                    pasarela.CredencialesJson,
+                    CredencialesJson = new DbString { Value = pasarela.CredencialesJson, Length = pasarela.CredencialesJson?.Length ?? 0 },
                     pasarela.CreadoEn,
                     pasarela.ModificadoEn
                 }, tx);

@@ -87,7 +87,7 @@ public class RepositorioSync : IRepositorioSync
                 estado = CASE WHEN intentos + 1 >= max_intentos THEN 'fallido' ELSE 'pendiente' END
             WHERE evento_id = @eventoId;";
 
-        await conexion.ExecuteAsync(sql, new { eventoId, error });
+        await conexion.ExecuteAsync(sql, new { eventoId, error = new DbString { Value = error, Length = error?.Length ?? 0 } });
     }
 
     /// <inheritdoc/>

@@ -109,7 +109,7 @@ public class RepositorioTransaccionesTerminal : IRepositorioTransaccionesTermina
             transaccion.DeviceId,
             transaccion.ModeloTerminal,
             transaccion.UrlReciboDigital,
-            transaccion.PayloadRespuesta,
+            PayloadRespuesta = new DbString { Value = transaccion.PayloadRespuesta, Length = transaccion.PayloadRespuesta?.Length ?? 0 },
             transaccion.CreadoEn
         }, tx);
 

@@ -117,7 +117,7 @@ public class RepositorioVentaEnEspera : IRepositorioVentaEnEspera
                 Nota = venta.Nota ?? string.Empty,
                 venta.FechaHora,
                 venta.DescuentoGlobal,
-                PartidasJson = json
+                PartidasJson = new DbString { Value = json, Length = json.Length }
             });
     }
 
