@@ -7,6 +7,8 @@ public partial class ItemReglaPromocionEditor : ObservableObject
     /// fall back to empty strings.
     /// </summary>
     public string ReglaId { get; set; } = null!; public string ProductoId { get; set; } = string.Empty; public string CodigoBarras { get; set; } = null!;
+    /// <summary>A rule scoped to a whole category or brand carries it here instead of ProductoId.</summary>
+    public string? CategoriaId { get; set; } public string? MarcaId { get; set; }
     public string NombreProducto { get; set; } = string.Empty; public decimal PrecioUnitario { get; set; } public decimal PrecioCosto { get; set; }
     /// <summary>
     /// Only these three fields raise change notifications, so the grid refreshes when they are

@@ -23,6 +23,7 @@ public partial class ModeloVistaPromociones : ModeloVistaBase, IActivableVista
     private readonly IAppSesion _sesion;
     private readonly IServicioCatalogo? _servicioCatalogo;
     private readonly IRepositorioNegocio? _repositorioNegocio;
+    private readonly IServicioMarca? _servicioMarca;
 
     /// <summary>Id of the promotion being edited; null while creating a new one.</summary>
     private string? _editorPromocionId;
@@ -130,12 +131,14 @@ public partial class ModeloVistaPromociones : ModeloVistaBase, IActivableVista
         IServicioPromociones servicioPromociones,
         IAppSesion sesion,
         IServicioCatalogo? servicioCatalogo = null,
-        IRepositorioNegocio? repositorioNegocio = null)
+        IRepositorioNegocio? repositorioNegocio = null,
+        IServicioMarca? servicioMarca = null)
     {
         _servicioPromociones = servicioPromociones;
         _sesion = sesion;
         _servicioCatalogo = servicioCatalogo;
         _repositorioNegocio = repositorioNegocio;
+        _servicioMarca = servicioMarca;
         TituloModulo = "Promociones";
         SubtituloModulo = "Ofertas, combos y descuentos que el punto de venta aplica solo";
     }
@@ -231,15 +234,24 @@ public partial class ModeloVistaPromociones : ModeloVistaBase, IActivableVista
         EditorCantidadBeneficio = primera?.CantidadBeneficio;
         EditorValorDescuento = primera?.ValorDescuento ?? 0m;
 
+        // The grid shows each rule's product, category or brand by name; the id stays when none is found.
+        var categorias = _servicioCatalogo == null ? null : (await _servicioCatalogo.ListarCategoriasAsync()).Datos;
+        var marcas = _servicioMarca == null ? null : (await _servicioMarca.ListarMarcasAsync()).Datos;
         EditorReglas.Clear();
         foreach (var regla in completa.Reglas)
         {
+            var producto = regla.ProductoId == null || _servicioCatalogo == null ? null : (await _servicioCatalogo.ObtenerProductoPorIdAsync(regla.ProductoId)).Datos;
             EditorReglas.Add(new ItemReglaPromocionEditor
             {
                 ReglaId = regla.ReglaId,
                 ProductoId = regla.ProductoId ?? string.Empty,
+                CategoriaId = regla.CategoriaId,
+                MarcaId = regla.MarcaId,
                 CodigoBarras = string.Empty,
-                NombreProducto = regla.ProductoId ?? regla.CategoriaId ?? regla.MarcaId ?? string.Empty,
+                NombreProducto = producto?.Nombre
+                    ?? categorias?.FirstOrDefault(c => c.CategoriaId == regla.CategoriaId)?.Nombre
+                    ?? marcas?.FirstOrDefault(m => m.MarcaId == regla.MarcaId)?.Nombre
+                    ?? regla.ProductoId ?? regla.CategoriaId ?? regla.MarcaId ?? string.Empty,
                 GrupoCombinacion = regla.GrupoCombinacion ?? "Principal",
                 EsObligatorio = regla.EsObligatorio,
                 CantidadRequerida = regla.CantidadDisparador
@@ -289,6 +301,8 @@ public partial class ModeloVistaPromociones : ModeloVistaBase, IActivableVista
             {
                 ReglaId = string.IsNullOrWhiteSpace(r.ReglaId) ? null! : r.ReglaId,
                 ProductoId = string.IsNullOrWhiteSpace(r.ProductoId) ? null : r.ProductoId,
+                CategoriaId = r.CategoriaId,
+                MarcaId = r.MarcaId,
                 // Combos and assorted mixes ask each product for its own quantity.
                 CantidadDisparador = EditorTipo is TipoPromocion.Combo or TipoPromocion.MixAndMatch or TipoPromocion.ProductoGancho
                     ? r.CantidadRequerida
