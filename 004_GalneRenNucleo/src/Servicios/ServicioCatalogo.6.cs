@@ -103,8 +103,7 @@ public partial class ServicioCatalogo : IServicioCatalogo
         for (var intento = 0; intento < 10; intento++)
         {
             // The upper bound of NextInt64 is exclusive, so the segment ranges from 10000000000 to
-            // 99999999999. It always has exactly eleven digits, so with the prefix it gives the twelve
-            // the check digit needs, and never needs zero padding.
+            // 99999999999: exactly eleven digits, which after the 2 make the twelve the check digit needs.
             var segmento = Random.Shared.NextInt64(10_000_000_000, 100_000_000_000);
             var sinVerificador = $"2{segmento}";
             var verificador = CalcularDigitoVerificadorEan13(sinVerificador);

@@ -44,8 +44,9 @@ public class PruebasChecador
         Assert.All(marcajes.Datos.Where(m => m.ChecadorUserId == 7), m => Assert.Equal(sesion.UsuarioId, m.EmpleadoId));
         Assert.NotNull((await asistencia.ObtenerConfiguracionChecadorAsync()).Datos!.UltimaSincronizacionUtc);
 
-        // Sincronizar guarda los marcajes en la base, de donde leen los marcajes crudos y el reporte guardado.
+        // Sincronizar guarda los marcajes en la base sin repetirlos; de ahí leen los marcajes crudos y el reporte guardado.
         Assert.Equal(3, (await asistencia.SincronizarChecadorAsync()).Datos);
+        Assert.Equal(0, (await asistencia.SincronizarChecadorAsync()).Datos);
         Assert.Equal(3, (await asistencia.ObtenerMarcajesCrudosAsync(lunes, lunes)).Datos!.Count);
         var reporteBd = (await asistencia.ObtenerReporteAsistenciasAsync(lunes, lunes, null, 10, TimeSpan.FromHours(9))).Datos!;
         Assert.Equal((8.0, 25), reporteBd.Single(d => d.EmpleadoId == sesion.UsuarioId) is var l ? (l.TotalHorasLaboradas, l.MinutosRetardo) : default);
