@@ -114,6 +114,13 @@ namespace GalneRen.Interfaz.Vistas.Cobro
                 // Regla A: Pago de Servicios Públicos
                 if (_viewModel.EsPagoServicio)
                 {
+                    // An amount typed in its field reaches the view model now, before the binding's
+                    // delay runs out, so Enter right after typing it sees it.
+                    if (Keyboard.FocusedElement is System.Windows.Controls.TextBox { Tag: "MontoServicio" } campoMonto)
+                    {
+                        _viewModel.ActualizarMontoManualCommand.Execute(campoMonto.Text);
+                    }
+
                     // Si el monto es cero o el foco está explícitamente en la caja de texto de referencia de servicios,
                     // Enter abre/enfoca o valida la referencia de servicios directamente.
                     if (_viewModel.Monto <= 0 || EstaEnfocadoElementoPorTag("ReferenciaServicio"))
@@ -133,7 +140,7 @@ namespace GalneRen.Interfaz.Vistas.Cobro
                     if (EstaEnfocadoElementoPorTag("ReferenciaRecarga") && _viewModel.EsNumeroValido)
                     {
                         e.Handled = true;
-                        EnfocarPorTag("ConfirmacionRecarga");
+                        _viewModel.AvanzarAConfirmacionRecargaCommand.Execute(null);
                         return;
                     }
                 }

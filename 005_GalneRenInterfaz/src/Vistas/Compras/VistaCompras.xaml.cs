@@ -274,6 +274,19 @@ namespace GalneRen.Interfaz.Vistas.Compras
         }
 
         /// <summary>
+        /// The typed cost reaches the line through ActualizarCosto when the cell loses focus; a
+        /// negative cost is refused there and the cell shows the line's cost again.
+        /// </summary>
+        private void CampoCosto_LostFocus(object sender, RoutedEventArgs e)
+        {
+            if (sender is CampoTextoGalneRen campo && campo.DataContext is DtoItemCompra item)
+            {
+                _viewModel.ActualizarCostoCommand.Execute(Tuple.Create(item, campo.ValorDecimal));
+                campo.GetBindingExpression(CampoTextoGalneRen.ValorDecimalProperty)?.UpdateTarget();
+            }
+        }
+
+        /// <summary>
         /// Preview on the whole view, so F3 works whichever child has focus.
         /// </summary>
         private void VistaCompras_PreviewKeyDown(object sender, KeyEventArgs e)
