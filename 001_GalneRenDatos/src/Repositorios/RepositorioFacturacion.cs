@@ -174,12 +174,12 @@ public class RepositorioFacturacion : IRepositorioFacturacion
                     comprobante.TotalCentavos,
                     comprobante.Moneda,
                     comprobante.Estado,
-                    comprobante.XmlTimbrado,
-                    comprobante.SelloSat,
-                    comprobante.SelloCfdi,
-                    comprobante.CadenaOriginal,
+                    XmlTimbrado = new DbString { Value = comprobante.XmlTimbrado, Length = comprobante.XmlTimbrado?.Length ?? 0 },
+                    SelloSat = new DbString { Value = comprobante.SelloSat, Length = comprobante.SelloSat?.Length ?? 0 },
+                    SelloCfdi = new DbString { Value = comprobante.SelloCfdi, Length = comprobante.SelloCfdi?.Length ?? 0 },
+                    CadenaOriginal = new DbString { Value = comprobante.CadenaOriginal, Length = comprobante.CadenaOriginal?.Length ?? 0 },
                     comprobante.QrCadena,
-                    comprobante.ErrorMensaje,
+                    ErrorMensaje = new DbString { Value = comprobante.ErrorMensaje, Length = comprobante.ErrorMensaje?.Length ?? 0 },
                     comprobante.FechaTimbrado,
                     CreadoEn = DateTime.UtcNow
                 });
@@ -234,7 +234,7 @@ public class RepositorioFacturacion : IRepositorioFacturacion
                 estado = 'error',
                 error_mensaje = @mensajeError
             WHERE comprobante_id = @comprobanteId;",
-            new { comprobanteId, mensajeError });
+            new { comprobanteId, mensajeError = new DbString { Value = mensajeError, Length = mensajeError?.Length ?? 0 } });
 
         return filas > 0;
     }
