@@ -65,7 +65,6 @@ namespace GalneRen.Interfaz.Controles
             {
                 _ = CargarDatosNegocioLocalAsync();
             }
-            _ = ConsultarDisponibilidadGoogleAsync();
 
             if (System.Windows.Application.Current?.MainWindow is { IsVisible: true } ownerWindow)
             {
@@ -78,6 +77,7 @@ namespace GalneRen.Interfaz.Controles
             }
 
             _urlBase = ConfiguracionNubeGalneRen.ResolverUrlApi(urlSugerida);
+            _ = ConsultarDisponibilidadGoogleAsync();
 
             var area = SystemParameters.WorkArea;
             if (area.Height > 0 && area.Width > 0)
