@@ -94,7 +94,7 @@ namespace GalneRen.Interfaz.Controles
             };
             KeyDown += (_, e) =>
             {
-                if (e.Key == Key.Enter)
+                if (e.Key == Key.Escape)
                 {
                     e.Handled = true;
                     Close();
