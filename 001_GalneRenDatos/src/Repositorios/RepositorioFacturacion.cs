@@ -234,7 +234,7 @@ public class RepositorioFacturacion : IRepositorioFacturacion
                 estado = 'error',
                 error_mensaje = @mensajeError
             WHERE comprobante_id = @comprobanteId;",
-            new { comprobanteId, mensajeError = new DbString { Value = mensajeError, Length = mensajeError?.Length ?? 0 } });
+            new { comprobanteId, mensajeError });
 
         return filas > 0;
     }
