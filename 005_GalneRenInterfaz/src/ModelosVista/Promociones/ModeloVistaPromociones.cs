@@ -234,7 +234,7 @@ public partial class ModeloVistaPromociones : ModeloVistaBase, IActivableVista
         EditorCantidadBeneficio = primera?.CantidadBeneficio;
         EditorValorDescuento = primera?.ValorDescuento ?? 0m;
 
-        // The grid shows each rule's product, category or brand by name; the id stays when none is found.
+        // The grid shows each rule's product (with its price), category or brand by name; the id stays when none is found.
         var categorias = _servicioCatalogo == null ? null : (await _servicioCatalogo.ListarCategoriasAsync()).Datos;
         var marcas = _servicioMarca == null ? null : (await _servicioMarca.ListarMarcasAsync()).Datos;
         EditorReglas.Clear();
@@ -247,7 +247,9 @@ public partial class ModeloVistaPromociones : ModeloVistaBase, IActivableVista
                 ProductoId = regla.ProductoId ?? string.Empty,
                 CategoriaId = regla.CategoriaId,
                 MarcaId = regla.MarcaId,
-                CodigoBarras = string.Empty,
+                CodigoBarras = producto?.CodigoBarras ?? string.Empty,
+                PrecioUnitario = producto?.PrecioVenta ?? 0m,
+                PrecioCosto = producto?.PrecioCosto ?? 0m,
                 NombreProducto = producto?.Nombre
                     ?? categorias?.FirstOrDefault(c => c.CategoriaId == regla.CategoriaId)?.Nombre
                     ?? marcas?.FirstOrDefault(m => m.MarcaId == regla.MarcaId)?.Nombre
