@@ -46,7 +46,8 @@ public class PruebasChecador
 
         // Sincronizar guarda los marcajes en la base sin repetirlos; de ahí leen los marcajes crudos y el reporte guardado.
         Assert.Equal(3, (await asistencia.SincronizarChecadorAsync()).Datos);
-        Assert.Equal(0, (await asistencia.SincronizarChecadorAsync()).Datos);
+        var repetida = await asistencia.SincronizarChecadorAsync();
+        Assert.True(repetida.IsExito && repetida.Datos == 0, repetida.Mensaje);
         Assert.Equal(3, (await asistencia.ObtenerMarcajesCrudosAsync(lunes, lunes)).Datos!.Count);
         var reporteBd = (await asistencia.ObtenerReporteAsistenciasAsync(lunes, lunes, null, 10, TimeSpan.FromHours(9))).Datos!;
         Assert.Equal((8.0, 25), reporteBd.Single(d => d.EmpleadoId == sesion.UsuarioId) is var l ? (l.TotalHorasLaboradas, l.MinutosRetardo) : default);
