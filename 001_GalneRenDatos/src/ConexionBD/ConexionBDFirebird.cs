@@ -189,12 +189,14 @@ public class ConexionBDFirebird : IConexionBD, IFabricaConexion, IConexionReconf
                                 return true;
                             }
 
+                            builderOrigen.Password = ClaveOperativaFirebird;
+                            _cadenaConexion = builderOrigen.ToString();
+
                             // Actualizar conexion.json local con la nueva clave
                             try
                             {
-                                // The connection string in memory is not changed here; the next
-                                // open retries with the password it already holds, which now
-                                // matches the engine.
+                                // The connection string in memory already holds the new password,
+                                // so the next open matches the engine.
                                 var config = ConfiguracionConexionLocal.Cargar();
                                 config.PasswordFirebird = ClaveOperativaFirebird;
                                 config.Guardar();
@@ -341,6 +343,9 @@ public class ConexionBDFirebird : IConexionBD, IFabricaConexion, IConexionReconf
                                     cmd.ExecuteNonQuery();
                                     _logger?.LogInformation("[OK] Contraseña del usuario SYSDBA en Firebird actualizada.");
                                 }
+
+                                builderFallback.Password = ClaveOperativaFirebird;
+                                _cadenaConexion = builderFallback.ToString();
                             }
                         }
                         catch (Exception exAlterB)
