@@ -199,10 +199,10 @@ namespace GalneRen.Datos.ConexionBD
                         nivelBeginEnd++;
                     }
 
-                    // Any line ending in "END;" or "END^" closes one level, including an inner
+                    // Any line ending in the word "END;" or in "END^" closes one level, including an inner
                     // END; of nested blocks. The block is emitted once the depth falls to zero or
                     // below.
-                    if (linea.EndsWith("END;", StringComparison.OrdinalIgnoreCase) ||
+                    if (linea.EndsWith(" END;", StringComparison.OrdinalIgnoreCase) ||
                         linea.Equals("END", StringComparison.OrdinalIgnoreCase) ||
                         linea.Equals("END;", StringComparison.OrdinalIgnoreCase) ||
                         linea.EndsWith("END^", StringComparison.OrdinalIgnoreCase))
@@ -298,7 +298,6 @@ namespace GalneRen.Datos.ConexionBD
                         ex.Message.Contains("does not exist", StringComparison.OrdinalIgnoreCase) ||
                         ex.Message.Contains("not found", StringComparison.OrdinalIgnoreCase) ||
                         ex.Message.Contains("duplicate column name", StringComparison.OrdinalIgnoreCase) ||
-                        ex.Message.Contains("unsuccessful metadata update", StringComparison.OrdinalIgnoreCase) ||
                         ex.Message.Contains("violation of PRIMARY or UNIQUE KEY constraint", StringComparison.OrdinalIgnoreCase) ||
                         ex.Message.Contains("attempt to store duplicate value", StringComparison.OrdinalIgnoreCase))
                     {
