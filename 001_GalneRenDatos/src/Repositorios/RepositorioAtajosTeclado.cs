@@ -62,12 +62,16 @@ public class RepositorioAtajosTeclado : IRepositorioAtajosTeclado
         const string countSql = @"
             SELECT COUNT(1) 
             FROM config_atajos_teclado 
-            WHERE negocio_id = @NegocioId;";
+            WHERE negocio_id = @NegocioId
+              AND clave_accion || '|' || contexto IN @Pares;";
 
-        var totalActual = await conexion.ExecuteScalarAsync<int>(countSql, new { NegocioId = negocioId });
-        // The count covers every context of the business, not just the default ones, so custom
-        // rows can make this return early even when a default is missing. With 15 defaults, 15 or
-        // more rows of any kind skip the inserts.
+        var totalActual = await conexion.ExecuteScalarAsync<int>(countSql, new
+        {
+            NegocioId = negocioId,
+            Pares = _predeterminados.Select(p => p.ClaveAccion + "|" + p.Contexto).ToArray()
+        });
+        // The count covers only rows matching a default (clave_accion, contexto) pair, so it
+        // returns early only when all 15 defaults are present.
         if (totalActual >= _predeterminados.Length) return;
 
         // 3. Insertar solo los faltantes oficiales
@@ -192,6 +196,13 @@ public class RepositorioAtajosTeclado : IRepositorioAtajosTeclado
         // Inserción Upsert defensiva si la fila no existe
         if (filasAfectadas == 0)
         {
+            const string existeSql = @"
+                SELECT COUNT(1) FROM config_atajos_teclado
+                 WHERE negocio_id = @NegocioId AND clave_accion = @ClaveAccion AND contexto = @Contexto;";
+            var existe = await conexion.ExecuteScalarAsync<int>(existeSql,
+                new { NegocioId = negocioId, ClaveAccion = claveAccion, Contexto = contexto });
+            if (existe > 0) return false;
+
             // With no catalog match, FirstOrDefault yields the default tuple, so Nombre and
             // Descripcion are null and Orden is 0. The fallbacks then give the action key as the
             // name, an empty description and order 1.
@@ -221,8 +232,8 @@ public class RepositorioAtajosTeclado : IRepositorioAtajosTeclado
                 Orden = defaultOrden,
                 ModificadoEn = DateTime.UtcNow
             });
-            // Returns true when the upsert touched a row, which includes an update of an existing
-            // row.
+            // Returns true when the upsert touched a row; an existing row was already handled
+            // above.
             return inserted > 0;
         }
 
