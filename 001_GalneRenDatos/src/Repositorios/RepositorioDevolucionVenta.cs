@@ -261,12 +261,13 @@ namespace GalneRen.Datos.Repositorios
                     decimal cantVendida = AConvertirDecimal(validacion.CantidadVendida);
                     decimal cantYaDevuelta = AConvertirDecimal(validacion.CantidadYaDevuelta);
                     decimal disponible = Math.Max(0m, cantVendida - cantYaDevuelta);
+                    decimal totalSolicitado = partidas.Where(p => Equals(p.DetalleTicketId, partida.DetalleTicketId)).Sum(p => p.Cantidad);
 
-                    if (partida.Cantidad > disponible)
+                    if (totalSolicitado > disponible)
                     {
                         await transaccion.RollbackAsync();
                         return ResultadoOperacion<DtoResultadoDevolucionVenta>.Falla(
-                            $"La cantidad solicitada ({partida.Cantidad}) supera las piezas disponibles ({disponible}) para la partida '{partida.ProductoNombre ?? partida.ProductoId}'.",
+                            $"La cantidad solicitada ({totalSolicitado}) supera las piezas disponibles ({disponible}) para la partida '{partida.ProductoNombre ?? partida.ProductoId}'.",
                             "OPERACION_NO_PERMITIDA");
                     }
                 }
