@@ -89,7 +89,7 @@ namespace GalneRen.Datos.Repositorios
             // when the row was created.
             await conexion.ExecuteAsync(@"
             UPDATE config_impuestos
-            SET nombre = @Nombre, codigo = @Codigo, porcentaje = @Porcentaje,
+            SET nombre = @Nombre, codigo = @Codigo, porcentaje = @Porcentaje, tasa = @Porcentaje,
                 es_predeterminado = @EsPredeterminado, activo = @Activo, modificado_en = @ModificadoEn
             WHERE impuesto_id = @ImpuestoId;",
                 new
