@@ -522,9 +522,15 @@ public class RepositorioListasPrecio : IRepositorioListasPrecio
                     modificado_en = @FechaUtc
                 WHERE lista_id = @ListaId AND negocio_id = @NegocioId;";
 
-            // The result is true only if the chosen list belongs to this business; the first
-            // update is committed either way.
+            // The result is true only if the chosen list belongs to this business; otherwise the
+            // first update is rolled back.
             var filas = await conexion.ExecuteAsync(sqlAsignar, new { ListaId = listaId, NegocioId = negocioId, FechaUtc = DateTime.UtcNow }, transaccion);
+
+            if (filas == 0)
+            {
+                await transaccion.RollbackAsync();
+                return false;
+            }
 
             await transaccion.CommitAsync();
             return filas > 0;
