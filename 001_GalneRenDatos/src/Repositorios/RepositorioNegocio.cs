@@ -1012,8 +1012,12 @@ public class RepositorioNegocio : IRepositorioNegocio
                     oferta_hasta,
                     1,
                     @ahora
-                FROM catalogo_precios
-                WHERE sucursal_id = @sucursalOrigenIdParaReplicar AND activo = 1;";
+                FROM catalogo_precios o
+                WHERE o.sucursal_id = @sucursalOrigenIdParaReplicar AND o.activo = 1
+                  AND NOT EXISTS (
+                      SELECT 1 FROM catalogo_precios d
+                      WHERE d.sucursal_id = @nuevaSucursalId AND d.producto_id = o.producto_id
+                  );";
 
             await conexion.ExecuteAsync(sqlClonarPrecios, new { sucursalOrigenIdParaReplicar, nuevaSucursalId, ahora }, tx);
 
@@ -1029,8 +1033,12 @@ public class RepositorioNegocio : IRepositorioNegocio
                     cantidad_minima,
                     precio_unitario,
                     @ahora
-                FROM catalogo_precios_escalas
-                WHERE sucursal_id = @sucursalOrigenIdParaReplicar;";
+                FROM catalogo_precios_escalas o
+                WHERE o.sucursal_id = @sucursalOrigenIdParaReplicar
+                  AND NOT EXISTS (
+                      SELECT 1 FROM catalogo_precios_escalas d
+                      WHERE d.sucursal_id = @nuevaSucursalId AND d.producto_id = o.producto_id
+                  );";
 
             await conexion.ExecuteAsync(sqlClonarEscalas, new { sucursalOrigenIdParaReplicar, nuevaSucursalId, ahora }, tx);
 
@@ -1047,8 +1055,12 @@ public class RepositorioNegocio : IRepositorioNegocio
                     cantidad_min,
                     cantidad_max,
                     @ahora
-                FROM inventario_stock
-                WHERE sucursal_id = @sucursalOrigenIdParaReplicar;";
+                FROM inventario_stock o
+                WHERE o.sucursal_id = @sucursalOrigenIdParaReplicar
+                  AND NOT EXISTS (
+                      SELECT 1 FROM inventario_stock d
+                      WHERE d.sucursal_id = @nuevaSucursalId AND d.producto_id = o.producto_id
+                  );";
 
             await conexion.ExecuteAsync(sqlClonarStock, new { sucursalOrigenIdParaReplicar, nuevaSucursalId, ahora }, tx);
 
