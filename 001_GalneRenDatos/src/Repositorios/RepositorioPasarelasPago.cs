@@ -205,14 +205,14 @@ namespace GalneRen.Datos.Repositorios
             await using var conexion = await _conexion.AbrirConexionAsync();
             await using var tx = await conexion.BeginTransactionAsync();
 
-            // With a branch given, this deletes that branch's row and any business-wide row for
-            // the provider. With sucursalId null, it deletes the provider's rows in every branch.
+            // With a branch given, this deletes only that branch's row for the provider. With
+            // sucursalId null, it deletes the provider's rows in every branch.
             // The proveedor value is compared exactly as passed.
             var filas = await conexion.ExecuteAsync(@"
             DELETE FROM config_pasarelas_pago 
             WHERE negocio_id = @negocioId 
               AND proveedor = @proveedor
-              AND (@sucursalId IS NULL OR sucursal_id = @sucursalId OR sucursal_id IS NULL);",
+              AND (@sucursalId IS NULL OR sucursal_id = @sucursalId);",
                 new { negocioId, sucursalId, proveedor }, tx);
 
             await tx.CommitAsync();
