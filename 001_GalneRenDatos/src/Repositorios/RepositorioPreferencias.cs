@@ -86,7 +86,7 @@ namespace GalneRen.Datos.Repositorios
         {
             await using var conexion = await _conexion.AbrirConexionAsync();
             // All writes share one transaction, so the database applies the whole batch or none of
-            // it. The cache, however, is updated item by item as the loop runs. An empty
+            // it. The cache is updated only after the commit succeeds. An empty
             // dictionary commits an empty transaction.
             await using var transaccion = await conexion.BeginTransactionAsync();
 
@@ -94,11 +94,6 @@ namespace GalneRen.Datos.Repositorios
             {
                 var clave = kvp.Key;
                 var valor = kvp.Value;
-
-                if (valor == null)
-                    _cache.TryRemove($"{negocioId}:{clave}", out _);
-                else
-                    _cache[$"{negocioId}:{clave}"] = valor;
 
                 var existe = await conexion.ExecuteScalarAsync<int>(@"
                         SELECT COUNT(1) 
@@ -131,6 +126,14 @@ namespace GalneRen.Datos.Repositorios
             }
 
             await transaccion.CommitAsync();
+
+            foreach (var kvp in preferencias)
+            {
+                if (kvp.Value == null)
+                    _cache.TryRemove($"{negocioId}:{kvp.Key}", out _);
+                else
+                    _cache[$"{negocioId}:{kvp.Key}"] = kvp.Value;
+            }
         }
 
         public async Task<Dictionary<string, string?>> ObtenerTodasPorModuloAsync(string negocioId, string prefijoModulo)
