@@ -374,7 +374,7 @@ namespace GalneRen.Datos.Repositorios
                 SET rol_id = @rolDestinoId,
                     rol = @claveDestino,
                     modificado_en = @ahora
-                WHERE (rol_id = @rolId OR rol = @claveAntigua)
+                WHERE (rol_id = @rolId OR (rol = @claveAntigua AND (@negocioId IS NULL OR negocio_id = @negocioId)))
                   AND eliminado_en IS NULL;";
 
                 await conexion.ExecuteAsync(sqlReasignar, new
@@ -383,7 +383,8 @@ namespace GalneRen.Datos.Repositorios
                     claveDestino = rolDestino.Clave,
                     ahora = ahoraUtc,
                     rolId = rolAEliminar.RolId,
-                    claveAntigua = rolAEliminar.Clave
+                    claveAntigua = rolAEliminar.Clave,
+                    negocioId = rolAEliminar.NegocioId
                 }, transaction: tx);
 
                 // 2. Limpiar permisos del rol eliminado
