@@ -595,7 +595,7 @@ public class RepositorioTraspaso : IRepositorioTraspaso
         }
 
         // Cerrar Traspaso
-        await conexion.ExecuteAsync(
+        var cerrados = await conexion.ExecuteAsync(
             """
             UPDATE inventario_traspasos
             SET estado = 'completado',
@@ -603,9 +603,12 @@ public class RepositorioTraspaso : IRepositorioTraspaso
                 recibido_en = @RecibidoEn,
                 nota_recepcion = @NotaRecepcion,
                 actualizado_en = @ActualizadoEn
-            WHERE traspaso_id = @TraspasoId;
+            WHERE traspaso_id = @TraspasoId AND estado = 'en_transito';
             """,
             new { TraspasoId = traspasoId, UsuarioRecepcionId = usuarioRecepcionId, RecibidoEn = ahoraUtc, NotaRecepcion = notaRecepcion, ActualizadoEn = ahoraUtc }, tx);
+
+        if (cerrados == 0)
+            return false;
 
         await tx.CommitAsync();
         return true;
@@ -735,16 +738,19 @@ public class RepositorioTraspaso : IRepositorioTraspaso
         }
 
         // Cancelar Traspaso
-        await conexion.ExecuteAsync(
+        var cancelados = await conexion.ExecuteAsync(
             """
             UPDATE inventario_traspasos
             SET estado = 'cancelado',
                 cancelado_en = @CanceladoEn,
                 nota_recepcion = @NotaCancelacion,
                 actualizado_en = @ActualizadoEn
-            WHERE traspaso_id = @TraspasoId;
+            WHERE traspaso_id = @TraspasoId AND estado = 'en_transito';
             """,
             new { TraspasoId = traspasoId, CanceladoEn = ahoraUtc, NotaCancelacion = "Cancelado por usuario: " + motivoCancelacion, ActualizadoEn = ahoraUtc }, tx);
+
+        if (cancelados == 0)
+            return false;
 
         await tx.CommitAsync();
         return true;
