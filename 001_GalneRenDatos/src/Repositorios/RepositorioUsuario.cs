@@ -60,6 +60,10 @@ namespace GalneRen.Datos.Repositorios
         {
             await using var conexion = await _conexion.AbrirConexionAsync();
 
+            string colPass = _conexion.Motor == TipoMotorBd.Firebird
+                ? "COALESCE(u.password_hash, u.hash_password)"
+                : "u.password_hash";
+
             // On Firebird the login name falls back to the nombre_usuario column when username is
             // null. The same expression is used in the WHERE clause so both columns can match.
             string colUser = _conexion.Motor == TipoMotorBd.Firebird 
@@ -75,7 +79,7 @@ namespace GalneRen.Datos.Repositorios
                 COALESCE(s.nombre, 'Todas (Acceso Global)') AS SucursalNombre,
                 u.nombre        AS Nombre,
                 {colUser}  AS Username,
-                u.password_hash AS PasswordHash,
+                {colPass} AS PasswordHash,
                 u.pin_hash      AS PinHash,
                 u.rol           AS Rol,
                 u.activo        AS Activo,
@@ -84,12 +88,12 @@ namespace GalneRen.Datos.Repositorios
                 u.eliminado_en  AS EliminadoEn
             FROM auth_usuarios u
             LEFT JOIN config_sucursales s ON s.sucursal_id = u.sucursal_id
-            WHERE {colUser} = @username 
+            WHERE LOWER({colUser}) = @username 
               AND (@negocioId IS NULL OR u.negocio_id = @negocioId)
               AND u.eliminado_en IS NULL;";
 
-            // The login name is trimmed and lower-cased before matching, so the comparison ignores
-            // case only if stored names are also lower-case. A null username stays null and
+            // The login name is trimmed and lower-cased and compared with the lower-cased stored
+            // name, so the comparison ignores case. A null username stays null and
             // matches no row.
             var usuario = await conexion.QueryFirstOrDefaultAsync<Usuario>(sql, new { username = username?.Trim().ToLowerInvariant(), negocioId });
             if (usuario != null)
@@ -261,9 +265,13 @@ namespace GalneRen.Datos.Repositorios
             {
                 try
                 {
+                    // The edit form leaves NegocioId empty; the user's stored business scopes the key then.
+                    var negocioId = string.IsNullOrWhiteSpace(usuario.NegocioId)
+                        ? await conexion.ExecuteScalarAsync<string?>("SELECT negocio_id FROM auth_usuarios WHERE usuario_id = @UsuarioId;", new { usuario.UsuarioId })
+                        : usuario.NegocioId;
                     usuario.RolId = await conexion.ExecuteScalarAsync<string?>(
-                        "SELECT FIRST 1 rol_id FROM auth_roles WHERE clave = @clave AND eliminado_en IS NULL;",
-                        new { clave = usuario.Rol.Trim().ToLowerInvariant() }
+                        "SELECT FIRST 1 rol_id FROM auth_roles WHERE clave = @clave AND (@negocioId IS NULL OR negocio_id = @negocioId) AND eliminado_en IS NULL;",
+                        new { clave = usuario.Rol.Trim().ToLowerInvariant(), negocioId }
                     );
                 }
                 catch { }
