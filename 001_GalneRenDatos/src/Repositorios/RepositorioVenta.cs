@@ -834,6 +834,7 @@ namespace GalneRen.Datos.Repositorios
                 // 4. Desglosar descuentos de insumos de componentes guardados de forma determinista desde el snapshot JSON
                 var restituciones = new List<(string Prod, decimal Cant, string Motivo)>();
                 var faltantesJson = new List<string>();
+                var detallesSinJson = new List<DetalleTicket>();
 
                 foreach (var det in detalles)
                 {
@@ -868,6 +869,7 @@ namespace GalneRen.Datos.Repositorios
                     if (!usoJson)
                     {
                         faltantesJson.Add(det.ProductoId!);
+                        detallesSinJson.Add(det);
                     }
                 }
 
@@ -890,7 +892,7 @@ namespace GalneRen.Datos.Repositorios
                             g => g.Select(r => new DtoComponenteRecetaSimpleSql { ProductoId = r.ProductoId, Cantidad = r.Cantidad }).ToList()
                         );
 
-                    foreach (var det in detalles)
+                    foreach (var det in detallesSinJson)
                     {
                         if (det.ProductoId == "prod_comun" || string.IsNullOrEmpty(det.ProductoId)) continue;
                         if (recetasHistoricasMapShadow.TryGetValue(det.ProductoId, out var recetaHist) && recetaHist != null && recetaHist.Count > 0)
