@@ -150,7 +150,7 @@ public class MonitorConectividadServidor : IMonitorConectividadServidor, IDispos
                 }
 
                 // Only the step from contingency back to connected runs a sync. Sync errors are
-                // swallowed, so the state still ends as connected.
+                // logged and the state returns to contingency, so a later check retries.
                 if (_servicioEstado.EstadoActual == EstadoConexionServidor.Desconectado)
                 {
                     _servicioEstado.ActualizarEstado(
@@ -162,8 +162,13 @@ public class MonitorConectividadServidor : IMonitorConectividadServidor, IDispos
                         await _sincronizador.SincronizarVentasLocalesAServidorAsync();
                         await _sincronizador.DescargarCatalogoServidorALocalAsync(null);
                     }
-                    catch
+                    catch (Exception exSync)
                     {
+                        Log.Warning(exSync, "Error al sincronizar con el Servidor Central tras restablecer la conexión");
+                        _servicioEstado.ActualizarEstado(
+                            EstadoConexionServidor.Desconectado,
+                            "No se pudo completar la sincronización con el servidor central. Se reintentará.");
+                        return true;
                     }
 
                     _servicioEstado.ActualizarEstado(
