@@ -110,9 +110,8 @@ public class ServicioFolio : IServicioFolio
 
         if (secuencial <= 0)
         {
-            // If every attempt returned zero the number falls back to 1, which can repeat an
-            // earlier folio.
-            secuencial = 1;
+            // If every attempt returned zero no number is issued and the operation fails.
+            throw new InvalidOperationException("No se pudo obtener el secuencial del folio.");
         }
 
         if (!string.IsNullOrEmpty(prefijoCaja))
@@ -178,7 +177,7 @@ public class ServicioFolio : IServicioFolio
 
         if (secuencial <= 0)
         {
-            secuencial = 1;
+            throw new InvalidOperationException("No se pudo obtener el secuencial.");
         }
 
         // The zero string becomes a numeric format: length 5 turns 7 into "00007"; lengths below 1
