@@ -33,11 +33,10 @@ namespace GalneRen.Sincronizacion
         private EstadoEnlaceMatriz _ultimoEstadoDiagnostico;
 
         /// <summary>
-        /// Prefers the IP this instance was assigned; falls back to the head-office IP only when
-        /// none is known yet. With both null, any adapter matching the name and prefix rules
-        /// counts.
+        /// Looks for the IP this instance was assigned. With none known yet, any adapter
+        /// matching the name and prefix rules counts.
         /// </summary>
-        public bool EstaTunelActivo => ValidarTunelRealmenteActivo(_ipLocalVpn ?? _ipMatrizCanonica);
+        public bool EstaTunelActivo => ValidarTunelRealmenteActivo(_ipLocalVpn);
         public string? IpLocalVpn { get => _ipLocalVpn; private set => _ipLocalVpn = value; }
         public string? IpMatrizCanonica { get => _ipMatrizCanonica; private set => _ipMatrizCanonica = value; }
         public EstadoEnlaceMatriz UltimoEstadoDiagnostico { get => _ultimoEstadoDiagnostico; private set => _ultimoEstadoDiagnostico = value; }
@@ -81,8 +80,7 @@ namespace GalneRen.Sincronizacion
                     return ResultadoOperacion<InformacionPoolVpnDto>.Falla(StringTable.GetText112(), StringTable.GetText31());
                 }
 
-                // Remembered so that EstaTunelActivo has an address to look for before a device IP
-                // has been assigned.
+                // Remembered as the head-office address exposed through IpMatrizCanonica.
                 _ipMatrizCanonica = pool.IpMatrizFirebird;
                 return ResultadoOperacion<InformacionPoolVpnDto>.Exito(pool, StringTable.GetText113());
             }
