@@ -13,7 +13,7 @@ namespace GalneRen.Perifericos.Bascula.Adaptadores;
 public sealed class AdaptadorMettler : IAdaptadorBascula
 {
     private static readonly Regex RegexMettler = new(
-        @"([+-]?\s*\d+(?:\.\d+)?)",
+        @"([+-]?\s*\d+(?:[.,]\d+)?)",
         RegexOptions.Compiled);
 
     /// <inheritdoc />
@@ -56,9 +56,9 @@ public sealed class AdaptadorMettler : IAdaptadorBascula
         }
 
         var match = RegexMettler.Match(limpio);
-        // Spaces between sign and digits are removed; a comma decimal like "30,500" parses as 30
-        // because the pattern accepts only a dot.
-        if (match.Success && decimal.TryParse(match.Value.Replace(" ", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out var valor))
+        // Spaces between sign and digits are removed; a comma decimal like "30,500" is read
+        // as a dot decimal.
+        if (match.Success && decimal.TryParse(match.Value.Replace(" ", "").Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out var valor))
         {
             return ResultadoOperacion<decimal>.Exito(Math.Max(0m, valor), "Peso leído correctamente (Mettler-Toledo)");
         }
