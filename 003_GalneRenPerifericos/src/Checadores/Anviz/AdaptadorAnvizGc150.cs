@@ -615,7 +615,16 @@ public class AdaptadorAnvizGc150 : IAdaptadorChecador
             // '?'.
             Array.Copy(textoPass, 0, passBytes, 12, Math.Min(textoPass.Length, 12));
 
-            var resp = await sesion.TransaccionAsync(CMD_AUTH, passBytes, ct);
+            (byte ret, byte[] data) resp;
+            try
+            {
+                resp = await sesion.TransaccionAsync(CMD_AUTH, passBytes, ct);
+            }
+            catch
+            {
+                sesion.Dispose();
+                throw;
+            }
             if (resp.ret != 0)
             {
                 // The session is disposed here because the caller never receives it when
