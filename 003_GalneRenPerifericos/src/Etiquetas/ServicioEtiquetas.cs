@@ -158,9 +158,13 @@ public class ServicioEtiquetas : IServicioEtiquetas
 
                 if (File.Exists(rutaArchivoPdf))
                 {
-                    // A failed delete is ignored; the existence check after printing could then
-                    // see the old file and report success.
-                    try { File.Delete(rutaArchivoPdf); } catch { }
+                    // A failed delete stops the export so the existence check after printing
+                    // cannot see the old file and report success.
+                    try { File.Delete(rutaArchivoPdf); }
+                    catch (Exception exDel)
+                    {
+                        return ResultadoOperacion<string>.Falla("No se pudo reemplazar el archivo PDF existente", "ERROR_INTERNO", null, exDel.ToString());
+                    }
                 }
 
                 // Takes the first installed printer whose name contains "PDF", otherwise asks for
