@@ -744,7 +744,7 @@ public class AdaptadorMercadoPagoPoint : IServicioTerminalPago
                 resultadoDto.MotivoRechazo = motivoFinal;
                 resultadoDto.Mensaje = mensajeFinal;
             }
-            else if (status == "canceled" || status == "cancelled" || statusDetail == "cancellation_requested" || statusDetail == "cancel_by_terminal" || statusDetail == "canceled_by_api")
+            else if (status == "canceled" || status == "cancelled" || status == "expired" || statusDetail == "cancellation_requested" || statusDetail == "cancel_by_terminal" || statusDetail == "canceled_by_api")
             {
                 resultadoDto.Estado = EstadoTransaccionTerminal.Cancelado;
                 resultadoDto.Exitoso = false;
