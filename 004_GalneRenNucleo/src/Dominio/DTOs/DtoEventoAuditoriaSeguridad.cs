@@ -246,9 +246,8 @@ public record DtoEventoAuditoriaSeguridad
                             }
                             if (total.HasValue && total.Value > 0m)
                             {
-                                // Conversión inteligente: si el valor es muy grande (ej. 5000), asumimos que es centavos si supera cierto umbral
-                                // o simplemente formateamos como dinero.
-                                var importe = total.Value > 1000m ? total.Value / 100m : total.Value;
+                                // El total se formatea directamente como dinero.
+                                var importe = total.Value;
                                 mensaje += $" (Importe: ${importe:N2})";
                             }
 
