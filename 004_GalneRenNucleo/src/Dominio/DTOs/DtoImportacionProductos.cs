@@ -102,7 +102,6 @@ public class DtoItemImportacionAnalizado : INotifyPropertyChanged
     public bool RequiereConfirmacion => TipoCoincidencia is
         TipoCoincidenciaImportacion.VarianteMismoCodigo or
         TipoCoincidenciaImportacion.ActualizacionPrecio or
-        TipoCoincidenciaImportacion.Identico or
         TipoCoincidenciaImportacion.MismoNombreSinCodigo;
 
     public bool EsVarianteMismoCodigo => TipoCoincidencia == TipoCoincidenciaImportacion.VarianteMismoCodigo;
