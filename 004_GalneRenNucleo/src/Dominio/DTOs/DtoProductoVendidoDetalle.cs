@@ -55,7 +55,7 @@ namespace GalneRen.Nucleo.Dominio.DTOs
         /// <summary>
         /// Utilidad bruta obtenida por la venta del producto (TotalVendido - CostoTotal).
         /// </summary>
-        public decimal UtilidadGenerada => Math.Max(0m, TotalVendido - CostoTotal);
+        public decimal UtilidadGenerada => TotalVendido - CostoTotal;
 
         /// <summary>
         /// Margen de contribución porcentual del producto sobre sus ventas totales.
