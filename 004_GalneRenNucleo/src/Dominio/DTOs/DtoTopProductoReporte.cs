@@ -43,7 +43,7 @@ public record DtoTopProductoReporte
     /// <summary>
     /// Utilidad financiera bruta generada (TotalVendido - CostoTotal).
     /// </summary>
-    public decimal UtilidadGenerada => Math.Max(0m, TotalVendido - CostoTotal);
+    public decimal UtilidadGenerada => TotalVendido - CostoTotal;
 
     /// <summary>
     /// Margen de utilidad bruta del producto expresado en porcentaje (%).
@@ -59,7 +59,7 @@ public record DtoTopProductoReporte
                 return 0m;
             }
             
-            // UtilidadGenerada never goes below zero, so a product sold at a loss shows a 0%
+            // UtilidadGenerada can go below zero, so a product sold at a loss shows a negative
             // margin. Example: billed 80, cost 60, profit 20, margin 25.0.
             return Math.Round((UtilidadGenerada / TotalVendido) * 100m, 1);
         }
