@@ -225,7 +225,16 @@ namespace GalneRen.Nucleo.Dominio.Entidades
             }
             catch
             {
-                // Ignorar errores de lectura corrupta
+                // Conservar una copia del archivo ilegible para que un guardado posterior no lo pierda
+                try
+                {
+                    string rutaArchivo = ObtenerRutaArchivoConfiguracion();
+                    if (File.Exists(rutaArchivo))
+                    {
+                        File.Copy(rutaArchivo, rutaArchivo + ".bak", true);
+                    }
+                }
+                catch { }
             }
 
             // Also returned when the file is missing or the JSON is the literal null.
