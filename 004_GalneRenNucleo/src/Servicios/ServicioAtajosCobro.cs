@@ -106,17 +106,23 @@ public class ServicioAtajosCobro : IServicioAtajosCobro
                 (ContextoAtajo.ModalCobro, "modal_confirmar", config.ModalConfirmar)
             };
 
-            // Each shortcut is checked and then written before the next one is looked at. A
-            // rejection returns at once, and shortcuts earlier in the array have already been
-            // written by then.
+            // Every shortcut is checked first. A rejection returns at once, and nothing is
+            // written unless all of them pass. A key still held by an action that this save
+            // rewrites does not count as taken; the checks above keep the new keys apart.
+            var accionesGuardadas = atajosAValidar.Select(a => (a.Item1, a.Item2)).ToHashSet();
             foreach (var (ctx, accion, tecla) in atajosAValidar)
             {
                 // The action name and context are passed along with the key, presumably so the
                 // action's own current key is not reported as taken by another function.
-                if (await _repositorio.TeclaOcupadaAsync(negocioId, tecla, ctx, accion))
+                if (await _repositorio.TeclaOcupadaAsync(negocioId, tecla, ctx, accion)
+                    && (await _repositorio.ListarPorContextoAsync(negocioId, ctx))
+                        .Any(a => a.Tecla == tecla && !accionesGuardadas.Contains((ctx, a.ClaveAccion))))
                     return ResultadoOperacion<bool>.Falla(
                         $"La combinación '{tecla}' ya está asignada a otra función en este contexto.", EtiquetasOperacion.Fallo);
+            }
 
+            foreach (var (ctx, accion, tecla) in atajosAValidar)
+            {
                 await _repositorio.ActualizarTeclaAsync(negocioId, accion, ctx, tecla);
             }
 
