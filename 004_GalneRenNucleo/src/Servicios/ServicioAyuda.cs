@@ -736,10 +736,10 @@ public class ServicioAyuda : IServicioAyuda
                 string src = m.Groups["src"].Value;
                 string alt = m.Groups["alt"].Value;
 
-                // Relative prefixes and the "Documentacion/img/" prefix are removed so the path
-                // can be joined with an img folder. For example "./captura.png" becomes
+                // Relative prefixes, the "Documentacion/img/" prefix and a leading "img/" segment
+                // are removed so the path can be joined with an img folder. For example "./captura.png" becomes
                 // "captura.png" and is looked up under basePath first.
-                string rutaImagen = src.Replace("../", string.Empty).Replace("./", string.Empty).Replace("Documentacion/img/", string.Empty).Replace('/', Path.DirectorySeparatorChar);
+                string rutaImagen = Regex.Replace(src.Replace("../", string.Empty).Replace("./", string.Empty).Replace("Documentacion/img/", string.Empty), "^img/", string.Empty).Replace('/', Path.DirectorySeparatorChar);
                 string absolutaImagen = ResolverRutaImagen(basePath, rutaImagen);
 
                 if (!File.Exists(absolutaImagen))
