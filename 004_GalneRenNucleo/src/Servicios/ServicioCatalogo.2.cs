@@ -58,6 +58,14 @@ public partial class ServicioCatalogo : IServicioCatalogo
                 limpio = limpio.Replace(wc.ym.Ga(), wc.ym.aR());
             }
         }
+        else if (indicePunto >= 0)
+        {
+            // Several periods, or exactly three digits after a single one, mark thousands separators.
+            if (limpio.Count(caracter => caracter == '.') > 1 || limpio.Length - 1 - indicePunto == 3)
+            {
+                limpio = limpio.Replace(".", string.Empty);
+            }
+        }
         // Parsing uses the invariant culture, so the result does not depend on the machine's
         // regional settings.
         if (decimal.TryParse(limpio, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal valor))
