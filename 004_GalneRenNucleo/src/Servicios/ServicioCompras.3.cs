@@ -72,7 +72,9 @@ namespace GalneRen.Nucleo.Servicios
                             // checking it against quantity times cost; a negative manual subtotal
                             // falls through to the computed branch.
                             item.SubtotalCentavos = (int)Math.Round(precioNuevo.NuevoSubtotalManual.Value * 100);
-                            item.CostoUnitarioCentavos = (int)Math.Round(precioNuevo.NuevoCostoUnitario * 100);
+                            item.CostoUnitarioCentavos = (int)Math.Round((item.CantidadPorEmpaque > 0
+                                ? Math.Round(precioNuevo.NuevoCostoUnitario / item.CantidadPorEmpaque.Value, 4, MidpointRounding.AwayFromZero)
+                                : precioNuevo.NuevoCostoUnitario) * 100);
                         }
                         else
                         {
