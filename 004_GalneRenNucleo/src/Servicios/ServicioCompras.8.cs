@@ -45,7 +45,12 @@ namespace GalneRen.Nucleo.Servicios
 
             string folioFinal;
             if (string.IsNullOrWhiteSpace(datos.Folio))
-                folioFinal = editandoBorrador ? existing!.Folio : (await GenerarSiguienteFolioAsync()).Datos!;
+            {
+                var folGen = editandoBorrador ? null : await GenerarSiguienteFolioAsync();
+                if (folGen != null && (!folGen.IsExito || string.IsNullOrWhiteSpace(folGen.Datos)))
+                    return ResultadoOperacion<string>.Falla(folGen.Mensaje, folGen.CodigoError ?? Resources.resco_20);
+                folioFinal = editandoBorrador ? existing!.Folio : folGen!.Datos!;
+            }
             else
             {
                 folioFinal = datos.Folio.Trim();
