@@ -758,9 +758,9 @@ namespace GalneRen.Nucleo.Servicios
                             // Persistir configuración y salir
                             var configDr = ConfiguracionConexionLocal.Cargar();
                             configDr.RolEstacion = GalneRen.Nucleo.Localizacion.TextLibrary.PV;
-                            configDr.ServidorFirebird = d.Servidor.Trim();
-                            configDr.PuertoFirebird = puerto;
-                            configDr.RutaBdFirebird = rutaBd;
+                            configDr.ServidorFirebird = GalneRen.Nucleo.Localizacion.TextLibrary.Pu;
+                            configDr.PuertoFirebird = 3051;
+                            configDr.RutaBdFirebird = rutaLocal;
                             configDr.TerminalCajaId = d.CajaExistenteId.Trim();
                             configDr.TerminalCajaNombre = !string.IsNullOrWhiteSpace(d.NombreCaja)
                                 ? d.NombreCaja.Trim()
