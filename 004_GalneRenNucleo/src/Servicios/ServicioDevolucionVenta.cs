@@ -385,7 +385,7 @@ public class ServicioDevolucionVenta : IServicioDevolucionVenta
             }
 
             var resultadoPersistencia = await _repositorioDevolucion.RegistrarDevolucionAsync(entidadDevolucion, partidasEntidad, movimientoEgreso, timestampFijo);
-            if (!resultadoPersistencia.IsExito)
+            if (!resultadoPersistencia.EsExitoso)
             {
                 return resultadoPersistencia;
             }
