@@ -21,6 +21,7 @@ public partial class ServicioDisenoCobro : IServicioDisenoCobro
     private readonly ICatalogoPlantillasDisenoCobro catalogo;
 
     private DtoPreferenciaDisenoCobro? preferenciaEnCache;
+    private string? negocioEnCache;
 
     public event EventHandler<DtoPreferenciaDisenoCobro>? PreferenciaCambiada;
 
@@ -34,10 +35,9 @@ public partial class ServicioDisenoCobro : IServicioDisenoCobro
 
     public async Task<DtoPreferenciaDisenoCobro> ObtenerPreferenciaActualAsync(string? negocioId)
     {
-        // The cached copy is returned regardless of negocioId, so after the first load every
-        // business id gets the same preference until a save replaces it; callers always get a
-        // clone so they cannot mutate the cache.
-        if (preferenciaEnCache is not null) return preferenciaEnCache.Clonar();
+        // The cached copy is returned only for the business id it was loaded or saved for;
+        // callers always get a clone so they cannot mutate the cache.
+        if (preferenciaEnCache is not null && string.Equals(negocioEnCache, negocioId, StringComparison.Ordinal)) return preferenciaEnCache.Clonar();
 
         // Cloned up front because the catalogue's values may be shared; the clone is what gets
         // cached on every fallback path.
@@ -45,6 +45,7 @@ public partial class ServicioDisenoCobro : IServicioDisenoCobro
         if (string.IsNullOrWhiteSpace(negocioId))
         {
             preferenciaEnCache = predeterminada;
+            negocioEnCache = negocioId;
             return predeterminada.Clonar();
         }
 
@@ -56,6 +57,7 @@ public partial class ServicioDisenoCobro : IServicioDisenoCobro
             if (lote is null || lote.Count == 0)
             {
                 preferenciaEnCache = predeterminada;
+                negocioEnCache = negocioId;
                 return predeterminada.Clonar();
             }
 
@@ -176,6 +178,7 @@ public partial class ServicioDisenoCobro : IServicioDisenoCobro
             }
 
             preferenciaEnCache = resultado;
+            negocioEnCache = negocioId;
             return resultado.Clonar();
         }
         catch
@@ -183,6 +186,7 @@ public partial class ServicioDisenoCobro : IServicioDisenoCobro
             // Any failure while reading or parsing caches the defaults too, so a transient
             // repository error sticks until the next successful save.
             preferenciaEnCache = predeterminada;
+            negocioEnCache = negocioId;
             return predeterminada.Clonar();
         }
     }
@@ -232,6 +236,7 @@ public partial class ServicioDisenoCobro : IServicioDisenoCobro
 
             // Se guarda la copia defensiva y avisamos a quien quiera reaccionar en vivo.
             preferenciaEnCache = preferencia.Clonar();
+            negocioEnCache = negocioId;
             // Listeners receive their own clone, so changing the event argument cannot alter the
             // cached preference.
             PreferenciaCambiada?.Invoke(this, preferenciaEnCache.Clonar());
