@@ -54,9 +54,9 @@ public class ServicioProductoCompuesto : IServicioProductoCompuesto
             }
             catch { }
         }
-        // Only null reaches the fallback here. If the session held an empty string and no
-        // principal branch was found, that empty string is returned unchanged.
-        return sucursalId ?? CoreTexts.AppPredefinidaS11;
+        // A null or empty value reaches the fallback here, so an empty session value with no
+        // principal branch found returns the predefined branch.
+        return string.IsNullOrEmpty(sucursalId) ? CoreTexts.AppPredefinidaS11 : sucursalId;
     }
 
     // ─────────────────────────────────────────────────────────────────────
