@@ -1164,14 +1164,14 @@ namespace GalneRen.Nucleo.Servicios
             if (hitos <= 0) return;
 
             decimal precioPorHito = mainRegla?.ValorDescuento ?? 0m;
+            if (precioPorHito <= 0) return;
             decimal totalOriginal = globalCompatibles.Sum(o => o.Importe);
             decimal unidadesAplicables = hitos * minCant;
             decimal precioPromedio = cantTotal > 0 ? totalOriginal / cantTotal : 0m;
             // Example: groups of 3 for 20 with 7 units worth 84 gives 2 × 20 + 1 × 12 = 52, so the
             // savings are 32.
             decimal totalCalculado = hitos * precioPorHito + (cantTotal - unidadesAplicables) * precioPromedio;
-            // No discount when the group price does not beat the current amounts, which includes a
-            // missing price only if every amount is zero.
+            // No discount when the group price does not beat the current amounts.
             if (totalCalculado >= totalOriginal) return;
 
             decimal ahorroTotal = Math.Round(totalOriginal - totalCalculado, 2, MidpointRounding.AwayFromZero);
