@@ -144,9 +144,21 @@ namespace GalneRen.Nucleo.Servicios
         /// </summary>
         public async Task<ResultadoOperacion<bool>> EliminarProveedorAsync(string proveedorId)
         {
-            // Deletion never resolves the business; it relies only on the ID and does not check
-            // that the supplier belongs to the current business.
+            // Deletion resolves the business and only proceeds when the supplier belongs to it.
             if (string.IsNullOrWhiteSpace(proveedorId))
+            {
+                return ResultadoOperacion<bool>.Falla(Mensajes.ProveedorNoEliminado, Mensajes.CodigoValidacion);
+            }
+
+            var negocioId = await ObtenerNegocioIdAsync();
+            if (string.IsNullOrEmpty(negocioId))
+            {
+                return ResultadoOperacion<bool>.Falla(
+                    Mensajes.NegocioNoIdentificado, Mensajes.CodigoAuth);
+            }
+
+            var proveedoresNegocio = await _repositorioProveedor.ListarProveedoresAsync(negocioId);
+            if (proveedoresNegocio == null || !proveedoresNegocio.Any(p => p.ProveedorId == proveedorId))
             {
                 return ResultadoOperacion<bool>.Falla(Mensajes.ProveedorNoEliminado, Mensajes.CodigoValidacion);
             }
