@@ -117,7 +117,7 @@ public partial class ServicioVenta : IServicioVenta
                 // Caché de tiempo de gracia para fallos transitorios de red/base de datos en el cierre de caja
                 if (_cacheTurno.HasValue && _cacheTurno.Value.CajaId == _appSesion.CajaId && _cacheTurno.Value.Turno)
                 {
-                    _cacheTurno = (_appSesion.CajaId!, DateTime.UtcNow, true);
+                    _cacheTurno = (_appSesion.CajaId!, _cacheTurno.Value.UltimaVerificacion, false);
                 }
                 else
                 {
@@ -600,7 +600,7 @@ public partial class ServicioVenta : IServicioVenta
                     return ResultadoOperacion<bool>.Falla("PIN de supervisor no válido.", Constantes.Errores.VentaCancelarPinInvalido);
                 }
 
-                if ((int)validacionSupervisor.Datos.Rol <= (int)Dominio.Enumeraciones.RolUsuario.Cajero || 
+                if ((int)validacionSupervisor.Datos.Rol < (int)Dominio.Enumeraciones.RolUsuario.Cajero || 
                     (validacionSupervisor.Datos.Permisos != null && validacionSupervisor.Datos.Permisos.Contains(Constantes.Permisos.CancelarPorMonto)))
                 {
                     cancelarUsuarioId = validacionSupervisor.Datos.UsuarioId;
