@@ -205,7 +205,16 @@ public class ServicioServiciosElectronicos : IServicioServiciosElectronicos
                 transaccion.CodigoRespuesta = dtoResultado.CodigoRespuesta ?? Strings.ProveedorCodigoExitoso;
                 transaccion.MensajeProveedor = dtoResultado.Mensaje;
 
-                await _repositorio.ActualizarTransaccionAsync(transaccion);
+                try
+                {
+                    await _repositorio.ActualizarTransaccionAsync(transaccion);
+                }
+                catch (Exception exActualizar)
+                {
+                    // The provider already completed the charge; the Pendiente record can be
+                    // resolved later through ConsultarEstatusTransaccionAsync.
+                    _logger?.LogError(exActualizar, Strings.ErrSE_EjecutarTransaccion);
+                }
                 return ResultadoOperacion<DtoResultadoTransaccionServicio>.Exito(dtoResultado, Strings.Exito_TransaccionServicioRealizada);
             }
             else
