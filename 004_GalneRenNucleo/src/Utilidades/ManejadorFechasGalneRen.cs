@@ -119,9 +119,10 @@ public static partial class ManejadorFechasGalneRen
         if (DateTime.TryParse(nombre, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var parsedRoundTrip))
         {
             // A parsed string with no suffix is relabeled as UTC as it stands. Strings with a
-            // local offset come back as Local from TryParse and are also only relabeled, not
-            // converted.
-            return parsedRoundTrip.Kind == DateTimeKind.Utc ? parsedRoundTrip : DateTime.SpecifyKind(parsedRoundTrip, DateTimeKind.Utc);
+            // local offset come back as Local from TryParse and are converted to UTC.
+            return parsedRoundTrip.Kind == DateTimeKind.Utc ? parsedRoundTrip
+                : parsedRoundTrip.Kind == DateTimeKind.Local ? parsedRoundTrip.ToUniversalTime()
+                : DateTime.SpecifyKind(parsedRoundTrip, DateTimeKind.Utc);
         }
 
         if (DateTime.TryParse(nombre, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var parsedUtc))
