@@ -28,14 +28,19 @@ public static class TraductorErrores
         // which category wins.
         var message = ex.Message?.ToLowerInvariant() ?? string.Empty;
 
-        // Any message containing "sql" lands here first. That includes messages about locking or
-        // constraints, which then never reach the later categories.
+        // A message containing "sql" lands here unless it also names a lock or a constraint,
+        // which the later categories handle.
         if (ex is SocketException or TimeoutException
             || message.Contains("connection")
             || message.Contains("conexi")
             || message.Contains("timeout")
             || message.Contains("expired")
-            || message.Contains("sql")
+            || (message.Contains("sql")
+                && !message.Contains("locked")
+                && !message.Contains("busy")
+                && !message.Contains("unique")
+                && !message.Contains("duplicate")
+                && !message.Contains("constraint"))
             || message.Contains("npgsql"))
         {
             return Constantes.TraductorErroresConstantes.AlertaSinConexionLocal;
