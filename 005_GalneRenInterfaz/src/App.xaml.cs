@@ -840,10 +840,9 @@ namespace GalneRen.Interfaz
         }
 
         /// <summary>
-        /// async void: the runtime does not wait for this method. Code after the first await may
-        /// not run if the process ends first.
+        /// Runs the shutdown steps synchronously so they finish before the process ends.
         /// </summary>
-        protected override async void OnExit(ExitEventArgs e)
+        protected override void OnExit(ExitEventArgs e)
         {
             Log.Information("=== GalneRen cerrando ===");
 
@@ -853,7 +852,7 @@ namespace GalneRen.Interfaz
                 if (srvAuth != null)
                 {
                     // Logs the session close so the sign-out is recorded on shutdown.
-                    await srvAuth.CerrarSesionAsync();
+                    Task.Run(() => srvAuth.CerrarSesionAsync()).GetAwaiter().GetResult();
                 }
             }
             catch (Exception ex)
@@ -875,7 +874,8 @@ namespace GalneRen.Interfaz
             Log.CloseAndFlush();
             if (_host != null)
             {
-                await _host.StopAsync();
+                var host = _host;
+                Task.Run(() => host.StopAsync()).GetAwaiter().GetResult();
                 _host.Dispose();
             }
             base.OnExit(e);
