@@ -171,7 +171,7 @@ public static class AjustadorTablasGalneRen
 
         // A MinWidth set in XAML wins. A fixed width of 120 gives a minimum of 65, and a width of
         // 20 gives 38, so the minimum is clamped to 38 to 65.
-        if (col.MinWidth <= 0)
+        if (col.ReadLocalValue(DataGridColumn.MinWidthProperty) == DependencyProperty.UnsetValue)
         {
             if (col.Width.IsStar)
             {
