@@ -394,6 +394,13 @@ public partial class ModalOverlayGalneRen : UserControl
     /// </summary>
     private void ModalOverlayGalneRen_PreviewMouseWheel(object sender, System.Windows.Input.MouseWheelEventArgs e)
     {
+        // Si la rueda ocurre sobre un control con scroll propio que puede desplazarse, lo dejamos actuar
+        if (e.OriginalSource is DependencyObject origen
+            && EncontrarAncestroVisual<ScrollViewer>(origen) is ScrollViewer scrollInterno
+            && scrollInterno != ScrollContenidoModal
+            && scrollInterno.ScrollableHeight > 0)
+            return;
+
         if (ScrollContenidoModal != null && ScrollContenidoModal.ScrollableHeight > 0)
         {
             // Scroll más suave: dividimos por 2.5 para hacerlo progresivo (en vez de brusco)
