@@ -244,6 +244,13 @@ namespace GalneRen.Interfaz.Controles
                 _ventanaPadre.PreviewMouseDown += VentanaPadre_PreviewMouseDown;
             }
 
+            if (ItemsSource is INotifyCollectionChanged obs)
+            {
+                obs.CollectionChanged -= Coleccion_CollectionChanged;
+                obs.CollectionChanged += Coleccion_CollectionChanged;
+                CargarItems();
+            }
+
             // Heredar el AutomationProperties.AutomationId al buscador interno si existe
             var automationId = AutomationProperties.GetAutomationId(this);
             if (!string.IsNullOrWhiteSpace(automationId))
@@ -260,6 +267,11 @@ namespace GalneRen.Interfaz.Controles
             {
                 _ventanaPadre.PreviewMouseDown -= VentanaPadre_PreviewMouseDown;
                 _ventanaPadre = null;
+            }
+
+            if (ItemsSource is INotifyCollectionChanged obs)
+            {
+                obs.CollectionChanged -= Coleccion_CollectionChanged;
             }
         }
 
@@ -577,8 +589,10 @@ namespace GalneRen.Interfaz.Controles
         {
             if (SelectedItem != null)
             {
-                // The display text uses the path only, without CargarItems' ToString fallback.
+                // The display text uses the path, with the same ToString fallback as CargarItems.
                 var textoPrincipal = ExtraerPropiedad(SelectedItem, DisplayMemberPath);
+                if (string.IsNullOrWhiteSpace(textoPrincipal))
+                    textoPrincipal = SelectedItem.ToString() ?? string.Empty;
                 TxtSeleccion.Text = textoPrincipal;
                 TxtSeleccion.Visibility = Visibility.Visible;
                 TxtPlaceholder.Visibility = Visibility.Collapsed;
@@ -709,7 +723,9 @@ namespace GalneRen.Interfaz.Controles
         private void ListItems_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             // The ListBox selects on mouse down, so on mouse up SelectedItem is the clicked row.
-            if (ListItems.SelectedItem is ItemSelectorBuscable selected)
+            if (e.OriginalSource is DependencyObject origen &&
+                ItemsControl.ContainerFromElement(ListItems, origen) is ListBoxItem &&
+                ListItems.SelectedItem is ItemSelectorBuscable selected)
             {
                 ConfirmarSeleccion(selected);
                 e.Handled = true;
