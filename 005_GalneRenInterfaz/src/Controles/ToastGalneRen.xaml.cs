@@ -137,8 +137,12 @@ public partial class ToastGalneRen : UserControl
         DuracionSegundos = segundos;
         
         // Al asignar EstaAbierto = true, se disparará OnEstaAbiertoChanged,
-        // el cual invoca EjecutarAparicion().
-        EstaAbierto = true;
+        // el cual invoca EjecutarAparicion(). If it is already open or fading out, the value does
+        // not change, so the entrance is replayed directly.
+        if (EstaAbierto)
+            EjecutarAparicion();
+        else
+            EstaAbierto = true;
     }
 
     /// <summary>
