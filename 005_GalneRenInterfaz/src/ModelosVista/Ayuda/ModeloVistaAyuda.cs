@@ -44,6 +44,8 @@ namespace GalneRen.Interfaz.ModelosVista.Ayuda
         private bool _sinResultados;
 
         private CancellationTokenSource? _ctsBusqueda;
+        private int _busquedasEnCurso;
+        private Task _cargaGuia = Task.CompletedTask;
 
         public ModeloVistaAyuda(IServicioAyuda servicioAyuda)
         {
@@ -108,6 +110,7 @@ namespace GalneRen.Interfaz.ModelosVista.Ayuda
             else
             {
                 ModuloSeleccionado = modulo;
+                await _cargaGuia;
             }
         }
 
@@ -207,6 +210,7 @@ namespace GalneRen.Interfaz.ModelosVista.Ayuda
             ModoVista = "busqueda";
             EstaCargando = true;
             SinResultados = false;
+            _busquedasEnCurso++;
 
             try
             {
@@ -236,9 +240,9 @@ namespace GalneRen.Interfaz.ModelosVista.Ayuda
             }
             finally
             {
-                // When cancelled, the newer search owns the loading flag, so it is left set for
-                // that search to clear.
-                if (!cancellationToken.IsCancellationRequested) EstaCargando = false;
+                // When cancelled while another search is still running, that search owns the
+                // loading flag, so it is left set for that search to clear.
+                if (--_busquedasEnCurso == 0 || !cancellationToken.IsCancellationRequested) EstaCargando = false;
             }
         }
 
@@ -297,7 +301,8 @@ namespace GalneRen.Interfaz.ModelosVista.Ayuda
             if (value != null)
             {
                 SolicitudLimpiarResaltados?.Invoke();
-                await CargarGuiaModuloInternoAsync(value);
+                _cargaGuia = CargarGuiaModuloInternoAsync(value);
+                await _cargaGuia;
             }
         }
 
