@@ -111,7 +111,7 @@ public partial class ModeloVistaAperturaTurno : ModeloVistaBase
                 // notifications are raised by hand below.
                 _fondoInicial = null;
             }
-            else if (decimal.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out var p)
+            else if (decimal.TryParse(value, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var p)
                      || decimal.TryParse(value, NumberStyles.Any, CultureInfo.CurrentCulture, out p))
             {
                 // Negative input is clamped to 0 while typing, though the box keeps the typed text
