@@ -44,7 +44,20 @@ namespace GalneRen.Interfaz.ModelosVista.CajaTurnos
                 // The filter runs off the UI thread because every row is normalized once per
                 // keystroke; the catch swallows only cancellation, so other errors still reach the
                 // caller.
-                await Task.Run(FiltrarKardexTurnoActivo, cancellationToken);
+                var origen = _todosLosKardexTurnoActivo.ToList();
+                string? busqueda = TextoBusquedaKardex;
+                string? filtroTipo = FiltroTipoKardex;
+                var filtrados = await Task.Run(
+                    () => FiltrarKardexMemoria(origen, busqueda, filtroTipo).OrderByDescending(k => k.FechaHora).ToList(),
+                    cancellationToken);
+
+                if (cancellationToken.IsCancellationRequested)
+                {
+                    return;
+                }
+
+                KardexTurnoActivo.ReemplazarTodo(filtrados);
+                TotalMovimientosKardexTurno = KardexTurnoActivo.Count;
             }
             catch (OperationCanceledException) { }
         }
