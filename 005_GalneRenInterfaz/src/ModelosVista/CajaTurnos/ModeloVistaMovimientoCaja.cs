@@ -70,7 +70,7 @@ namespace GalneRen.Interfaz.ModelosVista.CajaTurnos
                     // ConfirmarMovimientoAsync treat as zero.
                     _monto = null;
                 }
-                else if (decimal.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out var val) ||
+                else if (decimal.TryParse(value, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var val) ||
                          decimal.TryParse(value, NumberStyles.Any, CultureInfo.CurrentCulture, out val))
                 {
                     // Invariant culture is tried first so "1500.50" reads as typed on any machine;
