@@ -865,7 +865,11 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo
                     SnackbarService.Mostrar(resVariante.Mensaje ?? "Variante guardada", TipoSnackbar.Exito);
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Log.Warning("AutoGuardarVariantesPendientesSiHay: {Msg}", ex.Message);
+                return;
+            }
             VariantesPendientesPorGrupo = new();
             GruposVariantesPendientesPorGrupo = new();
             TextoOpcionSeleccionada = null;
