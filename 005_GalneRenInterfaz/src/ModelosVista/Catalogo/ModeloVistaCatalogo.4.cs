@@ -208,12 +208,14 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo
             }
 
             // A bulk product counts as weight whatever its unit text says.
-            bool esPeso = prod.EsGranel || claveProd is "kg" or "gr" or "mg" or "kilo" or "kilogramo" or "kilogramos" or "kilos" or "gramo" or "g" or "gramos";
+            bool esPesoPorClave = claveProd is "kg" or "gr" or "mg" or "kilo" or "kilogramo" or "kilogramos" or "kilos" or "gramo" or "g" or "gramos";
+            bool esPeso = prod.EsGranel || esPesoPorClave;
             if (esPeso)
             {
-                // This writes the inferred category back onto the shared unit object in
-                // UnidadesMedida, so later lookups and the compatible-unit filter see it as well.
-                if (unidadEncontrada != null) unidadEncontrada.Categoria = "peso";
+                // When the key itself names a weight unit, this writes the inferred category back
+                // onto the shared unit object in UnidadesMedida, so later lookups and the
+                // compatible-unit filter see it as well.
+                if (unidadEncontrada != null && esPesoPorClave) unidadEncontrada.Categoria = "peso";
                 return "peso";
             }
 
