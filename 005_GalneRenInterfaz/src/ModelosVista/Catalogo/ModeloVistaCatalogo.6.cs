@@ -207,6 +207,13 @@ public partial class ModeloVistaCatalogo
         if (_servicioProductoCompuesto != null)
         {
             var elemResult = await _servicioProductoCompuesto.ListarElementosPorGrupoAsync(grupoId);
+            if (!elemResult.IsExito)
+            {
+                EsEdicionGrupo = false;
+                GrupoEnEdicionId = null;
+                MostrarNotificacion("No se pudieron cargar los elementos del grupo.", esError: true);
+                return;
+            }
             if (elemResult.IsExito && elemResult.Datos != null)
             {
                 foreach (var elem in elemResult.Datos)
@@ -293,9 +300,10 @@ public partial class ModeloVistaCatalogo
         if (_servicioProductoCompuesto == null) return;
 
         bool esEdicion = EsEdicionGrupo && !string.IsNullOrEmpty(GrupoEnEdicionId);
-        // A new group gets a 32-character hex GUID without hyphens. Editing keeps the existing id,
-        // so the save acts on the same group.
-        string grupoId = esEdicion ? GrupoEnEdicionId! : Guid.NewGuid().ToString("N");
+        // A new group gets a 32-character hex GUID without hyphens, or keeps the id of an earlier
+        // attempt whose elements failed to sync. Editing keeps the existing id, so the save acts on
+        // the same group.
+        string grupoId = esEdicion ? GrupoEnEdicionId! : GrupoEnEdicionId ?? Guid.NewGuid().ToString("N");
         // The business id must resolve before anything is written, because the group is stored
         // under it.
         var negocioIdResuelve = await ResolverNegocioIdAsync();
@@ -340,7 +348,16 @@ public partial class ModeloVistaCatalogo
 
         // Elements are synced only after the group itself saved successfully. Every element gets a
         // fresh ElementoId on each save.
-        await _servicioProductoCompuesto.SincronizarElementosDeGrupoAsync(grupoId, elementos);
+        var resultadoElementos = await _servicioProductoCompuesto.SincronizarElementosDeGrupoAsync(grupoId, elementos);
+        if (!resultadoElementos.IsExito)
+        {
+            // The group itself is already saved, so a retry acts on the same group; a new group
+            // stays new, so the retry still links it to the recipe.
+            GrupoEnEdicionId = grupoId;
+            RecetaModalMensajeError = resultadoElementos.Mensaje;
+            RecetaModalTieneError = true;
+            return;
+        }
 
         // Refrescar todos los grupos disponibles
         await CargarGruposOpcionesDisponiblesAsync();
