@@ -146,7 +146,7 @@ public partial class ModeloVistaCobro : ModeloVistaBase, IActivableVista, IDispo
         {
             CodigoBarra = string.IsNullOrWhiteSpace(codigoBarra) ? "9999999999999" : codigoBarra,
             Descripcion = descripcion,
-            Cantidad = 0,
+            Cantidad = 1,
             MultiplicaCantidad = !string.Equals(tipoCalculo, "Pesable", StringComparison.OrdinalIgnoreCase),
             TasaIva = Diseno.IvaIncluido ? tasaIva : 0m,
             CuotaIva = Diseno.IvaIncluido ? cuotaIva : 0m,
@@ -357,7 +357,7 @@ public partial class ModeloVistaCobro : ModeloVistaBase, IActivableVista, IDispo
         }
 
         var indice = dialogo.IndiceBotonPulsado;
-        if (indice is not > -1
+        if (indice is not 0
             || dialogo.ResultadosSeleccionados is null
             || dialogo.ResultadosSeleccionados.Length == 0)
         {
@@ -1169,7 +1169,7 @@ public partial class ModeloVistaCobro : ModeloVistaBase, IActivableVista, IDispo
 
                     // Simular cantidad hipotética
                     var cantidadActual = Partidas.Where(x => string.Equals(x.CodigoBarra, producto.Cb, StringComparison.OrdinalIgnoreCase))
-                                                 .Sum(x => x.MultiplicaCantidad ? 1.0m : (x.Cantidad > 0 ? x.Cantidad : 1.0m));
+                                                 .Sum(x => x.Cantidad > 0 ? x.Cantidad : 1.0m);
                     var cantidadHipotetica = cantidadActual + 1.0m; // El que estamos por sumar
 
                     // Evaluar si esta cantidad hipotética supera algún umbral en el motor nativo
