@@ -58,7 +58,7 @@ namespace GalneRen.Interfaz.ModelosVista.Cobro
                 var antes = partesInline[0].Trim();
                 // Invariant culture is tried first so "1.5" always parses. Current culture is the
                 // fallback, so "1,5" also works on a comma-decimal system.
-                if (decimal.TryParse(antes, System.Globalization.NumberStyles.Any,
+                if (decimal.TryParse(antes, System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands,
                         System.Globalization.CultureInfo.InvariantCulture, out var qtyInline)
                     || decimal.TryParse(antes, System.Globalization.NumberStyles.Any,
                         System.Globalization.CultureInfo.CurrentCulture, out qtyInline))
