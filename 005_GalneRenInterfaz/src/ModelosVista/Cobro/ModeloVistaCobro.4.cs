@@ -273,7 +273,7 @@ public partial class ModeloVistaCobro
 
             // Compatibilidad dual de parseo: siempre aceptamos decimal estándar con punto (.) para compatibilidad con escáneres,
             // y también la coma (,) de la configuración de Windows (para uso manual rápido del usuario).
-            if (decimal.TryParse(strCantidad, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out cantidad) ||
+            if (decimal.TryParse(strCantidad, System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out cantidad) ||
                 decimal.TryParse(strCantidad, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out cantidad))
             {
                 // Zero and negative multipliers are rejected before any lookup.
