@@ -187,7 +187,7 @@ public partial class ModeloVistaCobro : ModeloVistaBase, IActivableVista, IDispo
         // --- 2. VALIDACIÓN ESTRICTA DE STOCK AL AGREGAR POR ESCANER (PRE-VENTA) ---
         if (!producto.EsServicio)
         {
-            var partidaExistente = Partidas.FirstOrDefault(p => p.ProductoId == producto.ProductoId);
+            var partidaExistente = Partidas.FirstOrDefault(p => p.ProductoId == producto.ProductoId && !(p.FactorEmpaque > 1m));
             decimal cantidadSimulada = (partidaExistente?.Cantidad ?? 0m) + cantidad;
 
             // Policy 1 always blocks selling without stock. Policy 0 follows the general setting.
@@ -218,7 +218,7 @@ public partial class ModeloVistaCobro : ModeloVistaBase, IActivableVista, IDispo
         }
 
         // --- 3. AGREGAR AL TICKET ---
-        var existente = Partidas.FirstOrDefault(p => p.ProductoId == producto.ProductoId);
+        var existente = Partidas.FirstOrDefault(p => p.ProductoId == producto.ProductoId && !(p.FactorEmpaque > 1m));
         if (existente != null)
         {
             existente.Cantidad += cantidad;
