@@ -493,8 +493,8 @@ public partial class ModeloVistaHistorialTickets : ObservableObject
         OnPropertyChanged(nameof(PuedeDevolverMercancia));
         OnPropertyChanged(nameof(PuedeCancelarTicket));
         // This call is deliberately not awaited, since a property change cannot await. Fast
-        // selection changes can overlap, and the last load to finish wins the detail and preview
-        // fields.
+        // selection changes can overlap, and a load whose ticket is no longer selected discards
+        // its results.
         _ = CargarDetalleTicketAsync(value);
     }
 
@@ -639,18 +639,22 @@ public partial class ModeloVistaHistorialTickets : ObservableObject
         {
             try
             {
-                TransaccionTerminalSeleccionada = await _repositorioTransacciones.ObtenerPorTicketIdAsync(ticket.TicketId);
+                var transaccion = await _repositorioTransacciones.ObtenerPorTicketIdAsync(ticket.TicketId);
+                if (!ReferenceEquals(ticket, TicketSeleccionado)) return;
+                TransaccionTerminalSeleccionada = transaccion;
             }
             catch (Exception ex)
             {
                 Log.Warning(ex, "Error al consultar auditoria bancaria de terminal para el ticket {TicketId}", ticket.TicketId);
-                TransaccionTerminalSeleccionada = null;
+                if (ReferenceEquals(ticket, TicketSeleccionado)) TransaccionTerminalSeleccionada = null;
             }
         }
         else
         {
             TransaccionTerminalSeleccionada = null;
         }
+
+        if (!ReferenceEquals(ticket, TicketSeleccionado)) return;
 
         if (_cacheDetallesTickets.TryGetValue(ticket.TicketId, out var detalleCache))
         {
@@ -662,6 +666,7 @@ public partial class ModeloVistaHistorialTickets : ObservableObject
         try
         {
             var resultado = await _servicioVenta.ConsultarTicketAsync(ticket.TicketId);
+            if (!ReferenceEquals(ticket, TicketSeleccionado)) return;
             if (resultado.EsExitoso && resultado.Datos != null)
             {
                 DetalleTicketSeleccionado = resultado.Datos;
@@ -677,7 +682,7 @@ public partial class ModeloVistaHistorialTickets : ObservableObject
         catch (Exception ex)
         {
             Log.Error(ex, "Error al consultar detalle del ticket {TicketId}", ticket.TicketId);
-            DetalleTicketSeleccionado = null;
+            if (ReferenceEquals(ticket, TicketSeleccionado)) DetalleTicketSeleccionado = null;
         }
     }
 
@@ -733,6 +738,7 @@ public partial class ModeloVistaHistorialTickets : ObservableObject
         try
         {
             await AsegurarConfiguracionPlantillaAsync();
+            if (!ReferenceEquals(ticket, TicketSeleccionado)) return;
 
             var negocio = _negocioCache ?? new Negocio { Nombre = _appSesion.NegocioNombre ?? "GALNEREN" };
             var sucursal = _sucursalCache ?? new Sucursal { Nombre = _appSesion.SucursalNombre ?? "Sucursal 1" };
@@ -925,32 +931,35 @@ public partial class ModeloVistaHistorialTickets : ObservableObject
     /// </summary>
     private async Task ImprimirTicketCancelacionAsync()
     {
-        if (TicketSeleccionado == null) return;
+        var ticket = TicketSeleccionado;
+        var detalle = DetalleTicketSeleccionado;
+        var motivo = MotivoCancelacion.Trim();
+        if (ticket == null) return;
 
         try
         {
             // Asegurar que tenemos el detalle del ticket
-            if (DetalleTicketSeleccionado == null)
+            if (detalle == null)
             {
-                var resultadoDetalle = await _servicioVenta.ConsultarTicketAsync(TicketSeleccionado.TicketId);
+                var resultadoDetalle = await _servicioVenta.ConsultarTicketAsync(ticket.TicketId);
                 if (resultadoDetalle.EsExitoso && resultadoDetalle.Datos != null)
                 {
-                    DetalleTicketSeleccionado = resultadoDetalle.Datos;
+                    detalle = resultadoDetalle.Datos;
                 }
             }
 
-            if (DetalleTicketSeleccionado == null) return;
+            if (detalle == null) return;
 
             // Fusionar cliente del ticket resumen (si el detalle no lo lleva)
-            if (!string.IsNullOrWhiteSpace(TicketSeleccionado.ClienteNombre))
+            if (!string.IsNullOrWhiteSpace(ticket.ClienteNombre))
             {
-                if (DetalleTicketSeleccionado == null || 
-                    string.IsNullOrWhiteSpace(DetalleTicketSeleccionado.ClienteNombre) || 
-                    DetalleTicketSeleccionado.ClienteNombre == "PÚBLICO EN GENERAL")
+                if (detalle == null || 
+                    string.IsNullOrWhiteSpace(detalle.ClienteNombre) || 
+                    detalle.ClienteNombre == "PÚBLICO EN GENERAL")
                 {
-                    if (DetalleTicketSeleccionado != null)
+                    if (detalle != null)
                     {
-                        DetalleTicketSeleccionado = DetalleTicketSeleccionado with { ClienteNombre = TicketSeleccionado.ClienteNombre };
+                        detalle = detalle with { ClienteNombre = ticket.ClienteNombre };
                     }
                 }
             }
@@ -971,24 +980,24 @@ public partial class ModeloVistaHistorialTickets : ObservableObject
             {
                 var datosCancelacion = new DtoTicketCancelacionImpresion
                 {
-                    TicketId = TicketSeleccionado.TicketId,
-                    Folio = TicketSeleccionado.Folio,
-                    Fecha = TicketSeleccionado.Fecha,
-                    FechaCancelacion = TicketSeleccionado.CanceladoEn ?? DateTime.Now,
+                    TicketId = ticket.TicketId,
+                    Folio = ticket.Folio,
+                    Fecha = ticket.Fecha,
+                    FechaCancelacion = ticket.CanceladoEn ?? DateTime.Now,
                     NegocioId = _negocioCache.NegocioId,
                     NegocioNombre = _negocioCache.Nombre,
                     SucursalNombre = _sucursalCache.Nombre,
-                    CajaId = TicketSeleccionado.CajaId,
-                    CajaNombre = TicketSeleccionado.CajaNombre,
-                    CajeroNombre = TicketSeleccionado.CajeroNombre,
-                    ClienteNombre = TicketSeleccionado.ClienteNombre,
-                    Subtotal = TicketSeleccionado.Subtotal,
-                    Descuento = TicketSeleccionado.Descuento,
-                    Total = TicketSeleccionado.Total,
-                    FormaPago = TicketSeleccionado.FormasPago,
-                    MotivoCancelacion = MotivoCancelacion.Trim(),
-                    CanceladoPorNombre = TicketSeleccionado.CanceladoPorNombre ?? _appSesion.UsuarioNombre,
-                    Partidas = DetalleTicketSeleccionado?.Partidas ?? Array.Empty<DtoItemTicket>()
+                    CajaId = ticket.CajaId,
+                    CajaNombre = ticket.CajaNombre,
+                    CajeroNombre = ticket.CajeroNombre,
+                    ClienteNombre = ticket.ClienteNombre,
+                    Subtotal = ticket.Subtotal,
+                    Descuento = ticket.Descuento,
+                    Total = ticket.Total,
+                    FormaPago = ticket.FormasPago,
+                    MotivoCancelacion = motivo,
+                    CanceladoPorNombre = ticket.CanceladoPorNombre ?? _appSesion.UsuarioNombre,
+                    Partidas = detalle?.Partidas ?? Array.Empty<DtoItemTicket>()
                 };
 
                 var resultado = await _servicioImpresion.ImprimirTicketCancelacionAsync(
@@ -999,13 +1008,13 @@ public partial class ModeloVistaHistorialTickets : ObservableObject
                 if (!resultado.EsExitoso)
                 {
                     Log.Warning("No se pudo imprimir ticket de cancelación {Folio}: {Mensaje}", 
-                        TicketSeleccionado.Folio, resultado.Mensaje);
+                        ticket.Folio, resultado.Mensaje);
                 }
             }
         }
         catch (Exception ex)
         {
-            Log.Error(ex, "Error al preparar impresión de cancelación {Folio}", TicketSeleccionado.Folio);
+            Log.Error(ex, "Error al preparar impresión de cancelación {Folio}", ticket.Folio);
         }
     }
 
@@ -1094,14 +1103,15 @@ public partial class ModeloVistaHistorialTickets : ObservableObject
                 MostrarAlerta(mensajeExito, esError: false);
 
                 // The cancellation slip is printed fire-and-forget so the list reloads without
-                // waiting on the printer. It reads TicketSeleccionado when it runs, and the reload
-                // below may have replaced that selection by then. Print failures are only logged
+                // waiting on the printer. It captures the selected ticket and its detail before the
+                // reload below can replace that selection. Print failures are only logged
                 // and never reach the user.
+                var tareaImpresion = ImprimirTicketCancelacionAsync();
                 _ = Task.Run(async () =>
                 {
                     try
                     {
-                        await ImprimirTicketCancelacionAsync();
+                        await tareaImpresion;
                     }
                     catch (Exception ex)
                     {
