@@ -264,10 +264,9 @@ public partial class ModeloVistaModalCobro : ModeloVistaBase
 
     private async Task CargarAtajosAsync()
     {
-        // A shortcut that is already set is kept, and since the field starts as "Enter", the
-        // service is only asked once it has been cleared. Any lookup failure is swallowed, leaving
-        // the current shortcut in place.
-        if (!string.IsNullOrWhiteSpace(AtajoConfirmar)) return;
+        // The service is asked for the configured shortcut on every load. Any lookup failure is
+        // swallowed, leaving the current shortcut in place.
+        if (_servicioAtajosCobro is null) return;
         if (_servicioAtajosCobro is not null)
         {
             try
