@@ -159,9 +159,9 @@ public partial class ModeloVistaModalCobro : ModeloVistaBase
 
         FormaPagoActiva = formaClickeada;
 
-        // Credit is matched by substring, so keys like "tarjeta_credito" also enter this branch
-        // and go through the customer checks.
-        if (formaClickeada.Clave.Contains("credito", StringComparison.OrdinalIgnoreCase))
+        // Only the store-credit key "credito" enters this branch and goes through the customer
+        // checks.
+        if (string.Equals(formaClickeada.Clave, "credito", StringComparison.OrdinalIgnoreCase))
         {
             ConfirmacionNumerica = string.Empty;
             // Looks for the first "NUM:" key whose suffix names an identification field, and falls
@@ -306,10 +306,13 @@ public partial class ModeloVistaModalCobro : ModeloVistaBase
                 }
 
                 var claveOriginalI = ObtenerClaveOriginalDesdeItem(PagosCombinadosItems[i]);
-                // An existing full-credit item with the same key is kept; every other item is
-                // removed.
+                // An existing full-credit item with the same key is replaced by the new one; every
+                // other item is removed as well.
                 if (PagosCombinadosItems[i].EsCreditoCompleto && string.Equals(claveOriginalI, FormaPagoActiva.Clave, StringComparison.OrdinalIgnoreCase))
+                {
+                    itemsEliminar.Add(PagosCombinadosItems[i]);
                     continue;
+                }
                 itemsEliminar.Add(PagosCombinadosItems[i]);
             }
             foreach (var item in itemsEliminar)
@@ -424,9 +427,7 @@ public partial class ModeloVistaModalCobro : ModeloVistaBase
     [RelayCommand]
     private void CambiarAModoManualTerminal()
     {
-        TicketCobradoPendiente = null;
-        PuedeCancelar = true;
-        IniciarAnimacionSalida();
+        UsarTerminalIntegrada = false;
     }
 
 }
