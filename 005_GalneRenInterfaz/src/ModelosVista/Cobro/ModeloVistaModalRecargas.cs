@@ -713,8 +713,9 @@ public partial class ModeloVistaModalRecargas : ModeloVistaBase
             baseValida = baseValida && Monto > 0;
         }
 
-        // When the package requires a cashier PIN, an empty PIN blocks the form here. The PIN is
+        // When the configuration requires a cashier PIN, an empty PIN blocks the form here. The PIN is
         // checked against the auth service only in ConfirmarYContinuarACobroAsync.
+        RequierePin = _configuracion.ExigirPinCajero;
         if (RequierePin && string.IsNullOrWhiteSpace(PinCajero))
         {
             baseValida = false;
@@ -1104,7 +1105,7 @@ public partial class ModeloVistaModalRecargas : ModeloVistaBase
             {
                 // The current operator is kept only if the new catalog still lists it. Otherwise
                 // the first operator is chosen, and its change handler starts a package load that
-                // the guard in CargarPaquetesAsync may drop.
+                // the guard in CargarPaquetesAsync may defer.
                 if (string.IsNullOrEmpty(OperadorSeleccionado) || !Operadores.Contains(OperadorSeleccionado))
                 {
                     OperadorSeleccionado = Operadores[0];
@@ -1116,14 +1117,16 @@ public partial class ModeloVistaModalRecargas : ModeloVistaBase
     }
 
     private bool _cargandoPaquetes;
+    private bool _recargaPaquetesPendiente;
 
     /// <summary>Carga la lista de paquetes del catálogo para el operador y modalidad actuales.</summary>
     private async Task CargarPaquetesAsync()
     {
-        // This guard drops overlapping reloads. Otherwise, setting OperadorSeleccionado inside
+        // This guard defers overlapping reloads. Otherwise, setting OperadorSeleccionado inside
         // CargarCatalogoAsync and through its change handler would start concurrent loads that
-        // fill Paquetes twice. A call dropped here is not retried.
-        if (_cargandoPaquetes || string.IsNullOrEmpty(OperadorSeleccionado)) return;
+        // fill Paquetes twice. A call deferred here runs once the current load ends.
+        if (string.IsNullOrEmpty(OperadorSeleccionado)) return;
+        if (_cargandoPaquetes) { _recargaPaquetesPendiente = true; return; }
 
         try
         {
@@ -1196,6 +1199,11 @@ public partial class ModeloVistaModalRecargas : ModeloVistaBase
         finally
         {
             _cargandoPaquetes = false;
+            if (_recargaPaquetesPendiente)
+            {
+                _recargaPaquetesPendiente = false;
+                await CargarPaquetesAsync();
+            }
         }
     }
 
