@@ -408,6 +408,7 @@ public partial class ModeloVistaCompras : ModeloVistaBase, IActivableVista
             // not refresh the totals.
             SuscribirItemCompra(nuevaPartida);
             Partidas.Add(nuevaPartida);
+            NotificarTotalesFiscales();
         }
 
         OnPropertyChanged(nameof(TotalCompra));
@@ -503,6 +504,7 @@ public partial class ModeloVistaCompras : ModeloVistaBase, IActivableVista
             Partidas.Remove(item);
             OnPropertyChanged(nameof(SinPartidas));
             OnPropertyChanged(nameof(TienePartidas));
+            NotificarTotalesFiscales();
         }
 
         OnPropertyChanged(nameof(TotalCompra));
