@@ -333,7 +333,7 @@ public partial class ModeloVistaActivacion : ModeloVistaBase
         get
         {
             // A successful connection test is required before anything else counts. Editing the IP
-            // does not reset ConexionExitosa, so an earlier successful test still counts.
+            // resets ConexionExitosa, so the new address must be tested again.
             if (string.IsNullOrWhiteSpace(IpServidor) || !ConexionExitosa)
             {
                 return false;
@@ -1623,6 +1623,7 @@ public partial class ModeloVistaActivacion : ModeloVistaBase
     partial void OnIpServidorChanged(string value)
     {
         _tocoIpServidor = true;
+        ConexionExitosa = false;
         NotificarValidacionReactiva();
     }
 
