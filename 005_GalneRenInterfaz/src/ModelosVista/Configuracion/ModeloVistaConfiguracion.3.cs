@@ -51,8 +51,12 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
                     }
 
                     // Bloqueo de Cambios con Pendientes o Turno Abierto
+                    var configGuardada = ConfiguracionConexionLocal.Cargar();
                     bool hayCambiosDeConexion = !string.Equals(RolEstacion, _rolEstacionOriginal, StringComparison.OrdinalIgnoreCase) || 
-                                                (EsCajaSecundaria && (ServidorFirebird != _servidorFirebirdOriginal || PuertoFirebird != _puertoFirebirdOriginal));
+                                                (EsCajaSecundaria && (ServidorFirebird != _servidorFirebirdOriginal || PuertoFirebird != _puertoFirebirdOriginal)) ||
+                                                (RutaBdFirebird?.Trim() ?? string.Empty) != _rutaBdFirebirdOriginal ||
+                                                (string.IsNullOrWhiteSpace(UsuarioFirebird) ? "SYSDBA" : UsuarioFirebird.Trim()) != configGuardada.UsuarioFirebird ||
+                                                (!string.IsNullOrWhiteSpace(PasswordFirebird) && PasswordFirebird != configGuardada.PasswordFirebird);
 
                     if (hayCambiosDeConexion)
                     {
