@@ -141,6 +141,11 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
 
                 // 2. SUBIDA: Enviamos el lote local pendiente
                 var resultadoSubida = await _servicioSincronizacion.SincronizarLoteNubeAsync();
+                if (!resultadoSubida.IsExito)
+                {
+                    MostrarMensaje($"[ERROR] {resultadoSubida.Mensaje}", false);
+                    return;
+                }
 
                 // 3. SUBIDA ADICIONAL: Forzamos el envío de catálogo (categorías y artículos)
                 await SubirCatalogoNubeAsync();
