@@ -1425,8 +1425,14 @@ public partial class ModeloVistaConfiguracion
     [RelayCommand]
     private async Task CambiarCuentaNubeAsync()
     {
-        // The unlink result is discarded; the restart happens whether or not it succeeded.
-        _ = await _eliminarRegistroNube.EjecutarAsync();
+        // The restart happens only when the registration was removed.
+        var eliminado = await _eliminarRegistroNube.EjecutarAsync();
+        if (!eliminado)
+        {
+            AgregarMensaje("No se pudo limpiar el registro de esta caja. Revisa tu conexión y vuelve a intentar.",
+                "Caja desvinculada", TipoMensajeInfoBar.Error);
+            return;
+        }
 
         System.Windows.MessageBox.Show(
             "Se ha limpiado el registro de esta caja. Se reiniciará la interfaz a modo individual (SoloCaja).\n" +
