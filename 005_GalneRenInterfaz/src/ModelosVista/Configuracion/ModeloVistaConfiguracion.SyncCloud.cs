@@ -555,9 +555,14 @@ public partial class ModeloVistaConfiguracion
                     }
                 }
 
-                // Null asks for cuts from all cajas. The window runs from 30 days ago to one day
-                // ahead, so records stamped later today are included, and at most 50 are taken.
-                var histCortes = (await _repositorioCaja.ObtenerHistorialCortesAsync(null, DateTime.UtcNow.AddDays(-30), DateTime.UtcNow.AddDays(1))).Take(50).ToList();
+                // Cuts are read per caja of this business. The window runs from 30 days ago to one day
+                // ahead, so records stamped later today are included, and the 50 latest are taken.
+                var histCortes = new List<DtoHistorialCorte>();
+                foreach (var cajaNegocio in cajas)
+                {
+                    histCortes.AddRange(await _repositorioCaja.ObtenerHistorialCortesAsync(cajaNegocio.CajaId, DateTime.UtcNow.AddDays(-30), DateTime.UtcNow.AddDays(1)));
+                }
+                histCortes = histCortes.OrderByDescending(c => c.CerradoEn).Take(50).ToList();
                 foreach (var corte in histCortes)
                 {
                     var utcApertura = corte.IniciadoEn.Kind == DateTimeKind.Utc ? corte.IniciadoEn : DateTime.SpecifyKind(corte.IniciadoEn, DateTimeKind.Local).ToUniversalTime();
