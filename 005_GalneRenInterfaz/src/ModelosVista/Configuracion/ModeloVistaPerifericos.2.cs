@@ -377,9 +377,9 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
                 }
 
                 HoraEntradaFiltro = ChecadorConfig.HoraEntradaEsperada ?? "";
-                // A stored tolerance of zero or less loads as 10 minutes, so a saved zero
-                // tolerance never survives a reload.
-                ToleranciaMinutosFiltro = ChecadorConfig.ToleranciaMinutos > 0 ? ChecadorConfig.ToleranciaMinutos : 10;
+                // A negative stored tolerance loads as 10 minutes; a saved zero is kept and
+                // means no grace period.
+                ToleranciaMinutosFiltro = ChecadorConfig.ToleranciaMinutos >= 0 ? ChecadorConfig.ToleranciaMinutos : 10;
 
                 OnPropertyChanged(nameof(EtiquetaTarjetaChecador));
                 OnPropertyChanged(nameof(ValorTarjetaChecador));
