@@ -549,7 +549,7 @@ public partial class ModeloVistaPerifericos : ModeloVistaBase, IActivableVista
         {
             ImpresoraSeleccionada = seleccionAnteriorImpresora;
         }
-        else if (ImpresorasInstaladas.Count > 0 && string.IsNullOrEmpty(ImpresoraSeleccionada))
+        else if (ImpresorasInstaladas.Count > 0 && string.IsNullOrEmpty(ImpresoraSeleccionada) && TipoConexionImpresora != TipoConexionImpresora.RedTcp)
         {
             // Por defecto seleccionar la primera impresora física disponible o desactivar
             var defaultPrinter = ImpresorasInstaladas.FirstOrDefault(p => !EsImpresoraVirtual(p));
