@@ -225,7 +225,7 @@ public partial class ModeloVistaPerifericos : ModeloVistaBase, IActivableVista
                 MostrarNotificacion("[OK] Conexión con Mercado Pago exitosa.", false);
 
                 // Guardado silencioso de la cuenta validada si el Access Token es nuevo
-                if (TieneCambiosTokenPendientes)
+                if (TieneCambiosTokenPendientes && string.IsNullOrWhiteSpace(_tokenMercadoPagoOriginal))
                 {
                     await GuardarConfiguracionTokenValidoAsync();
                 }
@@ -258,6 +258,10 @@ public partial class ModeloVistaPerifericos : ModeloVistaBase, IActivableVista
                     "Verifica que hayas copiado el Access Token completo (inicia con APP_USR- o TEST-) y que la computadora tenga conexión a internet.",
                     esDestructivo: true);
             }
+        }
+        catch (Exception ex)
+        {
+            MostrarNotificacion($"[ERROR] Error al probar la conexión: {ex.Message}", true);
         }
         finally
         {
@@ -305,7 +309,7 @@ public partial class ModeloVistaPerifericos : ModeloVistaBase, IActivableVista
             if (res.IsExito && res.Datos is not null)
             {
                 // Guardar la configuración inmediatamente para que la terminal quede vinculada a esta misma cuenta
-                if (TieneCambiosTokenPendientes)
+                if (TieneCambiosTokenPendientes && string.IsNullOrWhiteSpace(_tokenMercadoPagoOriginal))
                 {
                     await GuardarConfiguracionTokenValidoAsync();
                 }
