@@ -589,6 +589,11 @@ public partial class ModeloVistaInventario : ModeloVistaBase, IActivableVista
             };
 
             var resultado = await _servicioInventario.ObtenerMovimientosGlobalesAsync(filtro);
+            if (!resultado.IsExito)
+            {
+                MostrarError("Error al consultar auditoría: " + resultado.Mensaje);
+                return;
+            }
             _todosLosMovimientosAuditoria = resultado.Datos?.ToList() ?? new();
 
             // Recalcular KPIs de mermas basándonos en el dataset evaluado que representa el periodo activo
