@@ -244,9 +244,9 @@ namespace GalneRen.Interfaz.ModelosVista.Inventario
             OnPropertyChanged(nameof(TieneAjusteError));
             RecalcularVistaPreviaAjuste();
 
-            // Reasons are always loaded for "entrada", whatever mode was chosen above. The call is
+            // Reasons are loaded for the mode chosen above. The call is
             // not awaited, so the modal can open before the reasons arrive.
-            _ = CargarMotivosAjusteAsync("entrada");
+            _ = CargarMotivosAjusteAsync(AjusteModo);
 
             if (_servicioConfiguracion != null && _appSesion != null && !string.IsNullOrEmpty(_appSesion.NegocioId))
             {
