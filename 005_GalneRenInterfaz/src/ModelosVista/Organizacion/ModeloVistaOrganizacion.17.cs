@@ -60,6 +60,7 @@ public partial class ModeloVistaOrganizacion : ModeloVistaBase, IActivableVista
             {
                 CajaId = FormCajaId,
                 SucursalId = FormCajaSucursalId,
+                SucursalNombre = _todasSucursales.FirstOrDefault(s => string.Equals(s.SucursalId, FormCajaSucursalId, StringComparison.OrdinalIgnoreCase))?.Nombre,
                 Nombre = nombreNormalizado,
                 Prefijo = prefijoNormalizado,
                 Secuencial = FormCajaSecuencial,
