@@ -121,12 +121,13 @@ public partial class ModeloVistaOrganizacion : ModeloVistaBase, IActivableVista
         _ctsEnrolamiento?.Cancel();
         _ctsEnrolamiento?.Dispose();
         _ctsEnrolamiento = new CancellationTokenSource();
+        var tokenEnrolamiento = _ctsEnrolamiento.Token;
 
         for (int paso = 1; paso <= 4; paso++)
         {
             // Cancellation is checked only between steps; within a step it surfaces as
             // OperationCanceledException from the delay.
-            if (_ctsEnrolamiento.IsCancellationRequested) break;
+            if (tokenEnrolamiento.IsCancellationRequested) break;
 
             PasoEnrolamientoActual = paso;
             EstaCapturandoMuestraHuella = true;
@@ -147,7 +148,7 @@ public partial class ModeloVistaOrganizacion : ModeloVistaBase, IActivableVista
                 var tareaCaptura = _servicioBiometria.CapturarMuestraEnrolamientoAsync(paso);
                 // Each step allows 15 seconds; four steps can take up to about 60 seconds plus the
                 // 350 ms pauses.
-                var tareaTimeout = Task.Delay(15000, _ctsEnrolamiento.Token);
+                var tareaTimeout = Task.Delay(15000, tokenEnrolamiento);
 
                 var completada = await Task.WhenAny(tareaCaptura, tareaTimeout);
                 // On timeout the capture task is left running and not awaited; the whole
