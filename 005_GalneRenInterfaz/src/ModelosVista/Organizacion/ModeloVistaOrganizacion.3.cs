@@ -274,7 +274,9 @@ public partial class ModeloVistaOrganizacion : ModeloVistaBase, IActivableVista
             // 3. Fallback por la Caja de Terminal asignada
             if (cajaLocalUnica is null && !string.IsNullOrWhiteSpace(CajaTerminalId))
             {
-                cajaLocalUnica = _todasCajas.FirstOrDefault(c => string.Equals(c.CajaId.Trim(), CajaTerminalId.Trim(), StringComparison.OrdinalIgnoreCase));
+                cajaLocalUnica = _todasCajas.FirstOrDefault(c => string.Equals(c.CajaId.Trim(), CajaTerminalId.Trim(), StringComparison.OrdinalIgnoreCase) &&
+                                                                 (string.IsNullOrWhiteSpace(c.HwidEquipoVinculado) ||
+                                                                  string.Equals(c.HwidEquipoVinculado.Trim(), hwid.Trim(), StringComparison.OrdinalIgnoreCase)));
             }
         }
 
@@ -507,6 +509,9 @@ public partial class ModeloVistaOrganizacion : ModeloVistaBase, IActivableVista
                 FormCajaBasculaMarca = caja.BasculaMarca ?? "Torrey";
                 FormCajaBasculaPuertoCom = caja.BasculaPuertoCom ?? PuertosComDisponibles.FirstOrDefault() ?? "COM1";
                 FormCajaBasculaBaudios = 9600;
+                FormCajaCajonHabilitado = caja.CajonHabilitado;
+                FormCajaCajonModo = caja.CajonModo ?? "PorImpresora";
+                FormCajaCajonSoloEfectivo = true;
             }
         }
         else
@@ -517,6 +522,9 @@ public partial class ModeloVistaOrganizacion : ModeloVistaBase, IActivableVista
             FormCajaBasculaMarca = caja.BasculaMarca ?? "Torrey";
             FormCajaBasculaPuertoCom = caja.BasculaPuertoCom ?? PuertosComDisponibles.FirstOrDefault() ?? "COM1";
             FormCajaBasculaBaudios = 9600;
+            FormCajaCajonHabilitado = caja.CajonHabilitado;
+            FormCajaCajonModo = caja.CajonModo ?? "PorImpresora";
+            FormCajaCajonSoloEfectivo = true;
         }
 
         ModalCajaVisible = true;
