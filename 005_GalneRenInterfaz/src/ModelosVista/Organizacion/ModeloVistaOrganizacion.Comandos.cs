@@ -132,15 +132,16 @@ public partial class ModeloVistaOrganizacion
 
             _todosRoles.Clear();
             _todosRoles.AddRange(lista);
-            // Roles, not the full list, feeds the info DTOs below, so an active search text limits
-            // which roles are added to it.
+            // The full list, not the filtered Roles, feeds the info DTOs below, so an active search
+            // text does not limit which roles are added to it.
             FiltrarRoles();
 
             // Poblar DTOs informativos de los roles disponibles
-            foreach (Rol rol in Roles)
+            RolesDisponiblesInfo.Clear();
+            foreach (Rol rol in _todosRoles)
             {
-                // The info list is never cleared, so dedup by Clave keeps reloads from adding
-                // duplicates. SuperAdmin is always excluded.
+                // The info list is rebuilt on each reload, and dedup by Clave keeps repeated keys
+                // out. SuperAdmin is always excluded.
                 if (!rol.EsSuperAdmin && !RolesDisponiblesInfo.Any(r => r.Clave == rol.Clave))
                 {
                     RolesDisponiblesInfo.Add(new DtoRolInfo
@@ -382,8 +383,8 @@ public partial class ModeloVistaOrganizacion
         RolAEliminar = rol;
         RolesParaReasignacion.Clear();
 
-        // The role being deleted and inactive roles are never offered as targets.
-        foreach (Rol r in Roles.Where(r => r.RolId != rol.RolId && r.Activo))
+        // The role being deleted, SuperAdmin and inactive roles are never offered as targets.
+        foreach (Rol r in Roles.Where(r => r.RolId != rol.RolId && r.Activo && !r.EsSuperAdmin))
         {
             RolesParaReasignacion.Add(r);
         }
@@ -410,6 +411,7 @@ public partial class ModeloVistaOrganizacion
     [RelayCommand]
     public async Task ConfirmarEliminarRolAsync()
     {
+        if (!PuedeAdministrarRoles) { MostrarError("No cuentas con permiso para administrar roles y permisos."); return; }
         if (RolAEliminar == null || RolReasignacionSeleccionado == null || _repositorioRol == null) return;
 
         // Reforzar blindaje de caja en el método mismo
