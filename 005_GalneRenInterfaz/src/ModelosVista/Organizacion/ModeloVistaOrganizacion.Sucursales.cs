@@ -161,7 +161,7 @@ public partial class ModeloVistaOrganizacion
                 ListasPreciosDisponibles.Add(l);
             }
 
-            if (!string.IsNullOrWhiteSpace(listaSeleccionadaId))
+            if (EsEdicionSucursal || !string.IsNullOrWhiteSpace(listaSeleccionadaId))
             {
                 FormSucursalListaPrecioDefaultId = listaSeleccionadaId;
             }
@@ -354,7 +354,10 @@ public partial class ModeloVistaOrganizacion
                         string.Equals(sucursal.SucursalId, SucursalTerminalId, StringComparison.OrdinalIgnoreCase))
                     {
                         // Till id and name are kept; only the branch id and name are refreshed.
-                        _sesion.ActualizarCajaYSucursal(_sesion.CajaId, _sesion.CajaNombre, sucursal.SucursalId, sucursal.Nombre);
+                        if (string.Equals(sucursal.SucursalId, _sesion.SucursalId, StringComparison.OrdinalIgnoreCase))
+                        {
+                            _sesion.ActualizarCajaYSucursal(_sesion.CajaId, _sesion.CajaNombre, sucursal.SucursalId, sucursal.Nombre);
+                        }
                         if (string.Equals(sucursal.SucursalId, _sesion.SucursalGlobalActivaId, StringComparison.OrdinalIgnoreCase))
                         {
                             _sesion.CambiarSucursalGlobal(sucursal.SucursalId, sucursal.Nombre);
