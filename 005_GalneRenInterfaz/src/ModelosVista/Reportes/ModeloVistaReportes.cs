@@ -946,7 +946,7 @@ public partial class ModeloVistaReportes : ModeloVistaBase, IActivableVista
 
         // Queries read only these fields, so changing a combo box has no effect until filters are
         // applied.
-        _sucursalIdFiltro = sucursalSeleccionada?.SucursalId;
+        _sucursalIdFiltro = sucursalSeleccionada?.SucursalId ?? (PuedeCambiarSucursal ? null : _sesion?.SucursalId);
         _productoIdFiltro = ProductoFiltroSeleccionado?.ProductoId;
         _categoriaIdFiltro = CategoriaFiltroSeleccionada?.CategoriaId;
         _formaPagoFiltro = FormaPagoFiltroSeleccionada;
