@@ -65,6 +65,7 @@ public partial class ImagenProductoCobro : UserControl
     private static readonly SemaphoreSlim _semaforoDescargas = new(3, 3);
 
     public static event Action<string>? ImagenDescargada;
+    private static event Action<string>? CargaImagenTerminada;
 
     /// <summary>
     /// Clears every cache entry whose file name matches, so controls bound to a different folder
@@ -103,6 +104,7 @@ public partial class ImagenProductoCobro : UserControl
         // Subscribed on Loaded and removed on Unloaded so the static event does not keep unloaded
         // controls alive.
         ImagenDescargada += OnImagenDescargadaGlobal;
+        CargaImagenTerminada += OnCargaImagenTerminadaGlobal;
         
         // Source is null when the path was set before the template loaded or the control was
         // reloaded; a cached bitmap is reapplied here.
@@ -115,6 +117,19 @@ public partial class ImagenProductoCobro : UserControl
     private void ImagenProductoCobro_Unloaded(object sender, RoutedEventArgs e)
     {
         ImagenDescargada -= OnImagenDescargadaGlobal;
+        CargaImagenTerminada -= OnCargaImagenTerminadaGlobal;
+    }
+
+    private void OnCargaImagenTerminadaGlobal(string rutaCargada)
+    {
+        _ = Dispatcher.InvokeAsync(() =>
+        {
+            if (ImgProducto.Source == null && _cacheBitmaps.ContainsKey(rutaCargada)
+                && string.Equals(RutaImagen?.Trim(), rutaCargada, StringComparison.Ordinal))
+            {
+                ActualizarImagen(RutaImagen);
+            }
+        });
     }
 
     private void OnImagenDescargadaGlobal(string nombreArchivo)
@@ -199,7 +214,7 @@ public partial class ImagenProductoCobro : UserControl
         }
 
         // Only one load per path runs at a time; other controls wanting the same path get the
-        // bitmap from the cache on a later update or after a download notice.
+        // bitmap from the cache when that load finishes.
         if (!_cargasEnCurso.TryAdd(rutaLimpia, 0))
         {
             return;
@@ -234,6 +249,7 @@ public partial class ImagenProductoCobro : UserControl
                 nuevoBitmap.Freeze();
 
                 _cacheBitmaps[rutaLimpia] = nuevoBitmap;
+                CargaImagenTerminada?.Invoke(rutaLimpia);
 
                 _ = Dispatcher.InvokeAsync(() =>
                 {
