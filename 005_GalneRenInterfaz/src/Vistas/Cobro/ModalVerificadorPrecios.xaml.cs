@@ -93,14 +93,14 @@ namespace GalneRen.Interfaz.Vistas.Cobro
 
                 // The token is checked again after every await. The text may have changed while
                 // the service call ran, and these results would then belong to an older query.
-                if (cts.Token.IsCancellationRequested) return;
+                if (cts.IsCancellationRequested) return;
 
                 // Búsqueda 1: Exacta por código de barras / código interno / empaque (resultados únicos instantáneos).
                 // En tipeo parcial (p. ej. «jitomate») este método puede devolver varios productos: no es todo el catálogo,
                 // solo coincidencias EXACTAS de código. Por eso mezclamos con BuscarProductosAsync (LIKE en nombre + códigos).
                 var resExacta = await _servicioCatalogo.ObtenerProductosPorCodigoBarrasAsync(texto);
 
-                if (cts.Token.IsCancellationRequested) return;
+                if (cts.IsCancellationRequested) return;
 
                 // Exact code matches go first, then the name and code search is appended without
                 // any ProductoId already present. For example, 3 exact plus 25 search hits sharing
@@ -113,7 +113,7 @@ namespace GalneRen.Interfaz.Vistas.Cobro
 
                 var resFulltext = await _servicioCatalogo.BuscarProductosAsync(texto, null, null, true, 25);
 
-                if (cts.Token.IsCancellationRequested) return;
+                if (cts.IsCancellationRequested) return;
 
                 if (resFulltext.IsExito && resFulltext.Datos != null)
                 {
@@ -219,6 +219,7 @@ namespace GalneRen.Interfaz.Vistas.Cobro
             if (e.Key == Key.Enter)
             {
                 e.Handled = true;
+                _ctsBusqueda?.Cancel();
 
                 if (PopupSugerencias.IsOpen)
                 {
@@ -466,6 +467,7 @@ namespace GalneRen.Interfaz.Vistas.Cobro
             if (escalas == null || escalas.Count == 0)
             {
                 var resEscalas = await _servicioCatalogo.ObtenerEscalasMayoreoAsync(p.ProductoId);
+                if (!ReferenceEquals(_productoActual, p)) return;
                 if (resEscalas.IsExito && resEscalas.Datos != null)
                 {
                     escalas = resEscalas.Datos;
