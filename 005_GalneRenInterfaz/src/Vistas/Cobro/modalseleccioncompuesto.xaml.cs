@@ -415,15 +415,16 @@ public partial class ModalSeleccionCompuesto : Wpf.Ui.Controls.FluentWindow
             foreach (var opcion in _opcionesVisuales)
             {
                 int puntaje = opcion.EvaluarPuntaje(terminoNormalizado, tokens);
+                bool coincide = puntaje > 0;
                 // A selected option that does not match the search is kept with a minimal score so
                 // the cashier can still see and reduce it while searching.
                 if (opcion.EstaSeleccionado && puntaje == 0) puntaje = 10;
 
                 if (puntaje > 0)
                 {
-                    // The 500 bonus lifts selected options above others with similar scores,
+                    // The 500 bonus lifts matching selected options above others with similar scores,
                     // keeping chosen items near the top of the results.
-                    if (opcion.EstaSeleccionado) puntaje += 500;
+                    if (opcion.EstaSeleccionado && coincide) puntaje += 500;
                     coincidenciasPuntuadas.Add((opcion, puntaje));
                 }
             }
