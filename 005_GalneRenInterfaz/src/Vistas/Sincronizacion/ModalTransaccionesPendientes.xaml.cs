@@ -97,12 +97,17 @@ public partial class ModalTransaccionesPendientes : FluentWindow
                 }
             }
         }
-        catch
+        catch (Exception ex)
         {
-            // On a load failure the empty panel shows, but the summary texts and the send button
-            // keep whatever values they had before.
-            PanelVacio.Visibility = Visibility.Visible;
+            // On a load failure neither result view shows, and the summary texts state that the
+            // pending list could not be read.
+            Log.Error(ex, "Error al consultar las operaciones pendientes: {Mensaje}", ex.Message);
+            PanelVacio.Visibility = Visibility.Collapsed;
+            GridTransacciones.ItemsSource = null;
             GridTransacciones.Visibility = Visibility.Collapsed;
+            TxtResumenConteo.Text = "No se pudieron consultar los movimientos pendientes";
+            TxtResumenMonto.Text = "Cierra esta ventana e inténtalo de nuevo.";
+            BtnSincronizar.IsEnabled = _servicioEstado.EstadoActual == EstadoConexionServidor.EnLinea;
         }
         finally
         {
