@@ -271,7 +271,7 @@ public partial class ModeloVistaCompras : ModeloVistaBase, IActivableVista
         if (terminoLimpio.Contains('*'))
         {
             var partesManual = terminoLimpio.Split('*', 2);
-            if (decimal.TryParse(partesManual[0].Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var cantManual) ||
+            if (decimal.TryParse(partesManual[0].Trim(), System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out var cantManual) ||
                 decimal.TryParse(partesManual[0].Trim(), out cantManual))
             {
                 if (cantManual > 0) _cantidadEntrada = cantManual;
@@ -430,7 +430,7 @@ public partial class ModeloVistaCompras : ModeloVistaBase, IActivableVista
         if (codigoLimpio.Contains('*'))
         {
             var partes = codigoLimpio.Split('*', 2);
-            if (decimal.TryParse(partes[0].Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var cant) ||
+            if (decimal.TryParse(partes[0].Trim(), System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out var cant) ||
                 decimal.TryParse(partes[0].Trim(), out cant))
             {
                 if (cant > 0) cantidadDetectada = cant;
