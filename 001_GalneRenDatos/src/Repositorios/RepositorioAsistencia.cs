@@ -92,8 +92,8 @@ namespace GalneRen.Datos.Repositorios
                         tolerancia_minutos = @ToleranciaMinutos,
                         activo = @Activo
                     WHERE id = @Id;";
-                    // The update leaves creado_en and ultima_sincronizacion untouched. A tolerance
-                    // of 0 or less is stored as 10, matching the default applied on read.
+                    // The update leaves creado_en and ultima_sincronizacion untouched. A negative
+                    // tolerance is stored as 10; zero is kept and means no grace period.
                     await conexion.ExecuteAsync(sqlUpdate, new
                     {
                         dto.Nombre,
@@ -102,7 +102,7 @@ namespace GalneRen.Datos.Repositorios
                         dto.Password,
                         dto.Modelo,
                         dto.HoraEntradaEsperada,
-                        ToleranciaMinutos = dto.ToleranciaMinutos > 0 ? dto.ToleranciaMinutos : 10,
+                        ToleranciaMinutos = dto.ToleranciaMinutos >= 0 ? dto.ToleranciaMinutos : 10,
                         Activo = dto.Activo ? 1 : 0,
                         dto.Id
                     });
@@ -128,7 +128,7 @@ namespace GalneRen.Datos.Repositorios
                         dto.Password,
                         dto.Modelo,
                         dto.HoraEntradaEsperada,
-                        ToleranciaMinutos = dto.ToleranciaMinutos > 0 ? dto.ToleranciaMinutos : 10,
+                        ToleranciaMinutos = dto.ToleranciaMinutos >= 0 ? dto.ToleranciaMinutos : 10,
                         Activo = dto.Activo ? 1 : 0,
                         CreadoEn = DateTime.UtcNow
                     });
