@@ -59,4 +59,20 @@ public class PruebasChecador
         Assert.True(luis.EsRetardo);
         Assert.False(reporte.Single(d => d.EmpleadoId == "U8").EsRetardo);
     }
+
+    [Fact]
+    public async Task UnaToleranciaDeCeroMinutosSeGuardaYSeLeeComoCero()
+    {
+        ProgramaPrueba.Configurar();
+        await using var p = await ProgramaPrueba.IniciarAsync();
+        await PasosTrabajos.ActivarYEntrarAsync(p);
+        var asistencia = p.Obtener<IServicioControlAsistencia>();
+
+        var guardada = await asistencia.GuardarConfiguracionChecadorAsync(new DtoDispositivoChecador
+        {
+            Ip = "127.0.0.1", Puerto = 5010, HoraEntradaEsperada = "09:00", ToleranciaMinutos = 0, Activo = true
+        });
+        Assert.True(guardada.IsExito, guardada.Mensaje);
+        Assert.Equal(0, (await asistencia.ObtenerConfiguracionChecadorAsync()).Datos!.ToleranciaMinutos);
+    }
 }
