@@ -42,5 +42,8 @@ public class PruebasDevolucionVenta
         Assert.Equal(1m, Assert.Single((await devoluciones.ConsultarTicketParaDevolucionAsync(venta.Folio)).Datos!.Partidas).CantidadPreviamenteDevuelta);
         // No se devuelve más de lo que queda.
         Assert.False((await devoluciones.ProcesarDevolucionAsync(solicitud with { Partidas = [new DtoItemSolicitudDevolucion(partida.DetalleTicketId, queso.ProductoId, 3m)] }, "9876")).IsExito);
+        // La misma partida dos veces, cada una dentro de lo que queda pero juntas por encima, tampoco.
+        Assert.False((await devoluciones.ProcesarDevolucionAsync(solicitud with { Partidas = [new DtoItemSolicitudDevolucion(partida.DetalleTicketId, queso.ProductoId, 2m), new DtoItemSolicitudDevolucion(partida.DetalleTicketId, queso.ProductoId, 2m)] }, "9876")).IsExito);
+        Assert.Equal(8m, (await p.Obtener<IServicioInventario>().ObtenerStockProductoAsync(queso.ProductoId)).Datos!.Cantidad);
     }
 }
