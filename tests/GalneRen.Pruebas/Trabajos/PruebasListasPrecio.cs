@@ -21,6 +21,9 @@ public class PruebasListasPrecio
         Assert.True(await listas.ExisteNombreAsync("Distribuidores", sesion.NegocioId));
         Assert.True(await listas.EstablecerPredeterminadaAsync(sesion.NegocioId, nueva.ListaId));
         Assert.Equal(nueva.ListaId, (await listas.ObtenerPredeterminadaAsync(sesion.NegocioId))!.ListaId);
+        // Una lista que no existe no le quita la predeterminada al negocio.
+        Assert.False(await listas.EstablecerPredeterminadaAsync(sesion.NegocioId, Guid.NewGuid().ToString("N")));
+        Assert.Equal(nueva.ListaId, (await listas.ObtenerPredeterminadaAsync(sesion.NegocioId))!.ListaId);
         Assert.False(await listas.EliminarListaAsync(nueva.ListaId)); // la predeterminada no se borra
 
         var producto = (await p.Obtener<IServicioCatalogo>().GuardarProductoAsync(new DtoGuardarProducto { Nombre = "Aceite 1L", PrecioVenta = 45m })).Datos!;
