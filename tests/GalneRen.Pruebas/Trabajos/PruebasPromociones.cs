@@ -46,6 +46,10 @@ public class PruebasPromociones
             Assert.True(guardada.IsExito, guardada.Mensaje);
             ids[tipo] = guardada.Datos!;
         }
+        // Un MixAndMatch guardado sin precio de grupo no deja gratis los grupos completos.
+        var chicle = await Partida("Chicle", 5m, 3m);
+        var sinPrecio = (await promociones.GuardarPromocionAsync(new DtoGuardarPromocion
+        { NegocioId = sesion.NegocioId, Nombre = "Promo MixAndMatch sin precio", TipoPromocion = TipoPromocion.MixAndMatch, Reglas = [new() { ProductoId = chicle, CantidadDisparador = 3 }], Prioridad = 1, Activo = true })).Datos!;
 
         var sinActivar = (await promociones.EvaluarPromocionesTicketAsync(ticket, sesion.NegocioId, sesion.SucursalId)).Datos!;
         Assert.DoesNotContain(sinActivar, r => r.PromocionId == ids[TipoPromocion.MontoMinimoTicket]);
@@ -54,6 +58,7 @@ public class PruebasPromociones
         Assert.True(evaluadas.IsExito, evaluadas.Mensaje);
         Assert.All(ids, par => Assert.Contains(evaluadas.Datos!, r => r.PromocionId == par.Value && r.TotalDescuentoAplicado > 0));
         Assert.Equal(10m, evaluadas.Datos!.First(r => r.PromocionId == ids[TipoPromocion.NxM]).TotalDescuentoAplicado);
+        Assert.DoesNotContain(evaluadas.Datos!, r => r.PromocionId == sinPrecio);
 
         // Cobro del ticket: el uso de cada promoción aplicada queda registrado
         var total = ticket.Sum(i => i.Importe);
