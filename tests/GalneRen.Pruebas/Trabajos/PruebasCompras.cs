@@ -60,5 +60,15 @@ public class PruebasCompras
         Assert.True(recibido.IsExito, recibido.Mensaje);
         Assert.Equal(6m, Stock());
         Assert.Equal("completada", (await compras.ObtenerDetalleCompraAsync(pedido.Datos!)).Datos!.Estado);
+
+        // Corrección con subtotal capturado (como la envía la pantalla) de una compra por caja: el costo de la
+        // partida sigue siendo por pieza
+        var porCaja = await compras.RegistrarCompraAsync(new DtoRegistrarCompra { ProveedorId = proveedor, Partidas = [new DtoItemCompra
+        { ProductoId = refresco, ProductoNombre = "Refresco cola 600ml", EmpaqueCompra = "Caja", CantidadPorEmpaque = 12m, ComprarPorEmpaque = true, Cantidad = 2m, CostoUnitario = 120m }] });
+        Assert.True(porCaja.IsExito, porCaja.Mensaje);
+        var correccionCaja = await compras.CorregirCostosCompraAsync(porCaja.Datos!, [new DtoItemCorregirCosto { ProductoId = refresco, NuevoCostoUnitario = 132m, NuevoSubtotalManual = 264m }]);
+        Assert.True(correccionCaja.IsExito, correccionCaja.Mensaje);
+        var partidaCaja = Assert.Single((await compras.ObtenerDetalleCompraAsync(porCaja.Datos!)).Datos!.Partidas);
+        Assert.Equal((11m, 264m), (partidaCaja.CostoUnitario, partidaCaja.Subtotal));
     }
 }
