@@ -28,7 +28,7 @@ public record DtoKpisReporte
     /// <summary>
     /// Utilidad financiera bruta (Ganancia Bruta) neta de los costos de productos.
     /// </summary>
-    public decimal UtilidadBruta => Math.Max(0m, TotalVentas - CostoTotal);
+    public decimal UtilidadBruta => TotalVentas - CostoTotal;
 
     /// <summary>
     /// Margen de utilidad bruta expresado en porcentaje (%).
@@ -44,8 +44,8 @@ public record DtoKpisReporte
                 return 0m;
             }
             
-            // Because UtilidadBruta is clamped at zero, a sale below cost shows 0% rather than a
-            // negative margin. Example: sales 200, cost 150, profit 50, margin 25.0.
+            // UtilidadBruta can go below zero, so a sale below cost shows a negative margin.
+            // Example: sales 200, cost 150, profit 50, margin 25.0.
             return Math.Round((UtilidadBruta / TotalVentas) * 100m, 1);
         }
     }
