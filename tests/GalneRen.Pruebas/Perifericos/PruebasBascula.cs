@@ -18,6 +18,7 @@ public class PruebasBascula
     [InlineData(MarcaBascula.Cas, "ST,GS,+  500g\r\n", 0.5)]
     [InlineData(MarcaBascula.Cas, "ST,OL\r\n", null)]
     [InlineData(MarcaBascula.Mettler, "S S     1.234 kg\r\n", 1.234)]
+    [InlineData(MarcaBascula.Mettler, "S S    30,500 kg\r\n", 30.5)]
     [InlineData(MarcaBascula.Mettler, "S +\r\n", null)]
     [InlineData(MarcaBascula.Dibal, "\u0002$  01500\u0003", 1.5)]
     [InlineData(MarcaBascula.Ohaus, "   2.5 lb\r\n", 1.134)]
