@@ -31,6 +31,19 @@ public class PruebasAjustesPuntoVenta
         Assert.True((await atajos.RestablecerPredeterminadosAsync(negocioId)).IsExito);
         leida = (await atajos.ObtenerConfiguracionAsync(negocioId)).Datos!;
         Assert.Equal(("F5", "F6"), (leida.Cobrar, leida.ModalTarjeta));
+        // A save that a later key refuses (F5 is Efectivo's in the payment dialog) writes none of
+        // the earlier keys; a key moved from one action to another in one save is accepted.
+        leida.Cobrar = "F2";
+        leida.ModalCredito = "F5";
+        Assert.False((await atajos.GuardarConfiguracionAsync(negocioId, leida)).IsExito);
+        leida = (await atajos.ObtenerConfiguracionAsync(negocioId)).Datos!;
+        Assert.Equal(("F5", "F4"), (leida.Cobrar, leida.ModalCredito));
+        leida.Cobrar = "F11";
+        leida.BuscarArticulo = "F5";
+        guardado = await atajos.GuardarConfiguracionAsync(negocioId, leida);
+        Assert.True(guardado.IsExito, guardado.Mensaje);
+        leida = (await atajos.ObtenerConfiguracionAsync(negocioId)).Datos!;
+        Assert.Equal(("F11", "F5"), (leida.Cobrar, leida.BuscarArticulo));
 
         // Payment methods: a new one, listed by its order.
         var formas = p.Obtener<IServicioFormaPago>();
