@@ -98,6 +98,17 @@ public class PruebasReportes
         Assert.Contains("Efectivo,180,1,81.8%", lineas);
         Assert.Contains(lineas, l => l.Contains(",Café 250 g,") && l.Contains(",3,60,180,"));
         File.Delete(exportado.Datos ?? csv);
+
+        // A product sold below its cost shows the loss: in its own line and in the period's profit.
+        var remate = await p.Obtener<IServicioCatalogo>().GuardarProductoAsync(new DtoGuardarProducto
+        {
+            Nombre = "Remate", CategoriaId = categorias[0].CategoriaId, CodigoBarras = "750000000001", PrecioCosto = 500m, PrecioVenta = 100m
+        });
+        Assert.True(remate.IsExito, remate.Mensaje);
+        await VenderAsync(p, remate.Datos!, 1, "efectivo");
+        Assert.Equal(-400m, Assert.Single((await reportes.ObtenerProductosVendidosDetalleAsync(desde, hasta, productoId: remate.Datos)).Datos!).UtilidadGenerada);
+        Assert.Equal(-400m, (await reportes.ObtenerTopProductosAsync(desde, hasta)).Datos!.Single(t => t.Nombre == "Remate").UtilidadGenerada);
+        Assert.Equal(-290m, (await reportes.ObtenerKpisAsync(desde, hasta)).Datos!.UtilidadBruta);
     }
 
     private static async Task<TR> Unico<T, TR>(Task<GalneRen.Nucleo.Resultados.ResultadoOperacion<IEnumerable<T>>> consulta, Func<T, bool> filtro, Func<T, TR> valor)
