@@ -58,7 +58,14 @@ public class PruebasConexionResiliente
         sp.GetRequiredService<IConexionReconfigurable>().Reconfigurar(BaseDatosPrueba.Servidor, BaseDatosPrueba.Puerto,
             rutaServidor, BaseDatosPrueba.Usuario, BaseDatosPrueba.Contrasena);
 
-        Assert.True(await sp.GetRequiredService<IMonitorConectividadServidor>().EjecutarVerificacionAsync());
+        // Its local sales can't be read yet (the contingency database has no tables), so the till stays on it.
+        var monitor = sp.GetRequiredService<IMonitorConectividadServidor>();
+        Assert.True(await monitor.EjecutarVerificacionAsync());
+        Assert.Equal(EstadoConexionServidor.Desconectado, estado.EstadoActual);
+
+        // With the contingency database migrated, as linking the till leaves it, the next check syncs and returns.
+        await sp.GetRequiredService<IMigradorBaseDatos>().MigrarAsync();
+        Assert.True(await monitor.EjecutarVerificacionAsync());
         Assert.Equal(EstadoConexionServidor.EnLinea, estado.EstadoActual);
         await using var central = await conexionBd.AbrirConexionAsync();
         Assert.Equal(rutaServidor, central.Database);
@@ -85,7 +92,7 @@ public class PruebasConexionResiliente
 
     /// <summary>
     /// Fills the place of ServicioSincronizacionLan only while it is not registered (it is still to
-    /// be written); the monitor swallows sync errors, so every member refuses.
+    /// be written); every member refuses.
     /// </summary>
     private sealed class SincronizacionLanPendiente : IServicioSincronizacionLan
     {
