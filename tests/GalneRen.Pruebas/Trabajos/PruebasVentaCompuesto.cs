@@ -56,5 +56,16 @@ public class PruebasVentaCompuesto
         var inventario = p.Obtener<IServicioInventario>();
         async Task<decimal> Stock(DtoProductoCatalogo x) => (await inventario.ObtenerStockProductoAsync(x.ProductoId)).Datos!.Cantidad;
         Assert.Equal((8m, 10m, 8m), (await Stock(pan), await Stock(jamon), await Stock(milanesa)));
+
+        // Cancelar un ticket con la torta (insumos guardados) y una partida simple devuelve cada existencia una vez.
+        async Task<decimal> StockTorta() => (await inventario.ObtenerStockProductoAsync(torta.ProductoId)).Datos?.Cantidad ?? 0m;
+        var antes = (await Stock(pan), await Stock(jamon), await Stock(milanesa), await StockTorta());
+        var otraTorta = PruebasVenta.Partida(torta, 1, torta.PrecioVenta + 10m);
+        otraTorta.ComponentesJson = JsonSerializer.Serialize(conMilanesa);
+        var mixta = await p.Obtener<IServicioVenta>().ProcesarVentaAsync(PruebasVenta.Cobro([otraTorta, PruebasVenta.Partida(jamon, 1)], "efectivo", 100m));
+        Assert.True(mixta.IsExito, mixta.Mensaje + mixta.DetalleTecnico);
+        var cancelada = await p.Obtener<IRepositorioVenta>().CancelarVentaAsync(mixta.Datos!.TicketId, sesion.UsuarioId, "Cliente se arrepintió", true);
+        Assert.True(cancelada.IsExito, cancelada.Mensaje);
+        Assert.Equal(antes, (await Stock(pan), await Stock(jamon), await Stock(milanesa), await StockTorta()));
     }
 }
