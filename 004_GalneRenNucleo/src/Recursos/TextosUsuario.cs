@@ -2,7 +2,7 @@ using GalneRen.Nucleo.Resultados;
 
 namespace GalneRen.Infraestructura.Datos;
 
-/// <summary>Códigos y textos para el usuario (ServicioCatalogo.5).</summary>
+/// <summary>Códigos y textos para el usuario (ServicioCatalogo.CodigosImagenesYBajas).</summary>
 public static class TextosUsuario
 {
     public static string ErrorGeneral() => CodigosError.ErrorInterno;
@@ -12,7 +12,7 @@ public static class TextosUsuario
     public static string ProductoNoEncontradoTrasGuardar() => "El producto se guardó, pero no se pudo volver a leer.";
 }
 
-/// <summary>Textos del catálogo por sucursal (ServicioCatalogo.5).</summary>
+/// <summary>Textos del catálogo por sucursal (ServicioCatalogo.CodigosImagenesYBajas).</summary>
 public static class TextosUsuarioInventario
 {
     public static string EspacioCatalogoNoDisponible() => "No hay un negocio y una sucursal activos para el catálogo.";

@@ -1,6 +1,6 @@
 namespace GalneRen.Nucleo.Resultados;
 
-/// <summary>Códigos de resultado del catálogo (ServicioCatalogo.6), con los valores de CodigosError.</summary>
+/// <summary>Códigos de resultado del catálogo (ServicioCatalogo.GeneracionYGuardado), con los valores de CodigosError.</summary>
 public static class CodigosResultado
 {
     public const string DATOS_INVALIDOS = CodigosError.DatosInvalidos;

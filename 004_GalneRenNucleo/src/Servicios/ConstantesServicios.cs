@@ -2,7 +2,7 @@ using GalneRen.Nucleo.Resultados;
 
 namespace GalneRen.Nucleo.Servicios;
 
-/// <summary>Códigos y textos de error de ServicioCatalogo.8.</summary>
+/// <summary>Códigos y textos de error de ServicioCatalogo.Listados.</summary>
 public static class ConstantesServicios
 {
     public const string CodigoErrorValidacion = CodigosError.DatosInvalidos;
@@ -11,7 +11,7 @@ public static class ConstantesServicios
     public const string MensajeErrorImagenFiltroFormato = "IMAGEN_NO_ENCONTRADA";
 }
 
-/// <summary>Textos de resultado de las consultas de ServicioCatalogo.8.</summary>
+/// <summary>Textos de resultado de las consultas de ServicioCatalogo.Listados.</summary>
 public static class Sentencias
 {
     public const string SQL_CONSULTA_EXITOSA = "Consulta realizada correctamente.";

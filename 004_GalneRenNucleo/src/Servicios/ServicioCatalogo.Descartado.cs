@@ -1,7 +1,7 @@
 // Losing copies of ServicioCatalogo members, moved here from ServicioCatalogo.cs.
 // They are written against the old API (ResultadoOperacion.Ok/Error/Exitoso, repository methods
 // without negocioId/sucursalId, the old CSV types). The copies that bind to the current API stand in
-// the numbered pieces (.2-.10). This file is left out of the build (see GalneRen.Nucleo.csproj).
+// the other pieces. This file is left out of the build (see GalneRen.Nucleo.csproj).
 using System.Collections.Concurrent;
 
 using System.Globalization;
