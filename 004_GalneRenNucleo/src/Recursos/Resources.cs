@@ -1,7 +1,7 @@
 namespace GalneRen.Nucleo.Recursos;
 
 /// <summary>
-/// Hidden-string table that ServicioCompras.8 reads as Resources.resco_NN. The text is not decoded here; each
+/// Hidden-string table that ServicioCompras.Registro reads as Resources.resco_NN. The text is not decoded here; each
 /// member reads as empty.
 /// </summary>
 internal static class Resources

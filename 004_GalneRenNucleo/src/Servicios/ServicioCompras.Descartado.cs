@@ -2,12 +2,12 @@
 // - From ServicioCompras.cs: the members written against the older data model (OrdenCompra.CompraId,
 //   *Centavos, DetallesJson, DtoRegistrarCompra.Detalles/ComisionBanco..., repository methods that no
 //   longer exist, MoneyConvert, OrdenInventario, Fiscal.GeneradorDocumentosCompra, ExcepcionBloqueante).
-//   The interface members are built from the numbered pieces (.2-.9) that bind to the current API.
-// - From ServicioCompras.2.cs: CorregirCostosOrdenAsync (DetalleOrdenCompraId, string costs, repository
-//   methods that do not exist); CorregirCostosCompraAsync is built from ServicioCompras.3.cs.
-// - From ServicioCompras.3.cs: RegistrarCompraAsync (the fuller copy in ServicioCompras.8.cs is kept) and
+//   The interface members are built from the other pieces that bind to the current API.
+// - From ServicioCompras.Cancelacion.cs: CorregirCostosOrdenAsync (DetalleOrdenCompraId, string costs, repository
+//   methods that do not exist); CorregirCostosCompraAsync is built from ServicioCompras.CorreccionCostos.cs.
+// - From ServicioCompras.CorreccionCostos.cs: RegistrarCompraAsync (the fuller copy in ServicioCompras.Registro.cs is kept) and
 //   ExportarOrdenCompraPdfAsync (DtoCompraDetallada.OrdenCompra/Proveedor, an unnamed PDF generator and
-//   PlataformaService exist nowhere); GenerarDocumentoPdfAsync is built from ServicioCompras.4.cs.
+//   PlataformaService exist nowhere); GenerarDocumentoPdfAsync is built from ServicioCompras.DocumentoPdf.cs.
 using GalneRen.Nucleo.Dominio.DTOs;
 using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Utilidades;
@@ -907,7 +907,7 @@ public partial class ServicioCompras
         return (negocio.NegocioId, suc?.SucursalId);
     }
 
-    // ===== From ServicioCompras.2.cs =====
+    // ===== From ServicioCompras.Cancelacion.cs =====
     // ================================================================================================
     // CORRECCION DE COSTOS
     // ================================================================================================
@@ -1015,7 +1015,7 @@ public partial class ServicioCompras
         return ResultadoOperacion<bool>.Exito(true, GalneRen.Nucleo.Textos.Servicios.Mx047);
     }
 
-    // ===== From ServicioCompras.3.cs =====
+    // ===== From ServicioCompras.CorreccionCostos.cs =====
         public async Task<ResultadoOperacion<string>> RegistrarCompraAsync(DtoRegistrarCompra dto)
         {
             try

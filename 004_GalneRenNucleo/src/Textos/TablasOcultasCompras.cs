@@ -1,7 +1,7 @@
 namespace GalneRen.Nucleo.Textos;
 
 /// <summary>
-/// Hidden-string table that ServicioCompras.2 reads as Textos.Servicios.MxNNN. The text is not decoded here;
+/// Hidden-string table that ServicioCompras.Cancelacion reads as Textos.Servicios.MxNNN. The text is not decoded here;
 /// each member reads as empty.
 /// </summary>
 internal static class Servicios
@@ -30,7 +30,7 @@ internal static class Servicios
 }
 
 /// <summary>
-/// Hidden-string table that ServicioCompras.2 reads as Textos.General.GNNN. The text is not decoded here; each
+/// Hidden-string table that ServicioCompras.Cancelacion reads as Textos.General.GNNN. The text is not decoded here; each
 /// member reads as empty.
 /// </summary>
 internal static class General

@@ -1,7 +1,7 @@
 namespace wc
 {
     /// <summary>
-    /// Accessors of the hidden-string table that ServicioCompras.6 reads through its alias _t and that the
+    /// Accessors of the hidden-string table that ServicioCompras.TarifasAfectadas reads through its alias _t and that the
     /// table did not declare. The text is not decoded here; each reads as empty.
     /// </summary>
     internal partial class ym
