@@ -9,7 +9,7 @@ namespace GalneRen.Nucleo.Servicios;
 public static partial class Mensajes
 {
     // Códigos (los que ya existen en CodigosError toman su valor).
-    public const string Datosinválidos = CodigosError.DatosInvalidos;
+    public const string DatosInvalidos = CodigosError.DatosInvalidos;
     public const string CodigoNoEncontrado = CodigosError.RegistroNoEncontrado;
     public const string CodigoPermisoDenegado = CodigosError.PermisoInsuficiente;
     public const string CuentaBloqueada = CodigosError.UsuarioInactivo;

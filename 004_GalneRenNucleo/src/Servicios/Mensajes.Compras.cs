@@ -10,10 +10,10 @@ namespace GalneRen.Nucleo.Servicios;
 static partial class Mensajes
 {
     // Compras
-    public const string compra_54 = "No hay un negocio y una sucursal activos en la sesión.";
-    public const string compra_55 = "No se pudo actualizar el borrador de la orden de compra.";
-    public const string compra_96 = "Debe seleccionar un proveedor.";
-    public const string compra_98 = "Debe agregar al menos un producto.";
+    public const string NegocioSucursalNoActivos = "No hay un negocio y una sucursal activos en la sesión.";
+    public const string BorradorOrdenNoActualizado = "No se pudo actualizar el borrador de la orden de compra.";
+    public const string ProveedorRequerido = "Debe seleccionar un proveedor.";
+    public const string ProductoRequerido = "Debe agregar al menos un producto.";
 
     // Proveedores
     public const string NegocioNoIdentificado = "No se pudo identificar el negocio activo.";

@@ -136,7 +136,7 @@ public class ServicioBiometria : IServicioBiometria, IDisposable
     public async Task<ResultadoOperacion<DtoUsuarioSesion>> IniciarSesionConHuellaAsync(byte[] muestraCapturada, string cajaId)
     {
         if (muestraCapturada == null || muestraCapturada.Length == 0)
-            return ResultadoOperacion<DtoUsuarioSesion>.Falla(Mensajes.MuestraHuellaInvalida, Mensajes.Datosinv\u00e1lidos);
+            return ResultadoOperacion<DtoUsuarioSesion>.Falla(Mensajes.MuestraHuellaInvalida, Mensajes.DatosInvalidos);
 
         await AsegurarCachePlantillasAsync();
 
@@ -195,7 +195,7 @@ public class ServicioBiometria : IServicioBiometria, IDisposable
         string? accionAuditoria = null)
     {
         if (muestraCapturada == null || muestraCapturada.Length == 0)
-            return ResultadoOperacion<DtoUsuarioSesion>.Falla(Mensajes.PlantillaInvalida, Mensajes.Datosinv\u00e1lidos);
+            return ResultadoOperacion<DtoUsuarioSesion>.Falla(Mensajes.PlantillaInvalida, Mensajes.DatosInvalidos);
 
         await AsegurarCachePlantillasAsync();
 
@@ -267,7 +267,7 @@ public class ServicioBiometria : IServicioBiometria, IDisposable
     public async Task<ResultadoOperacion<List<DtoPlantillaHuella>>> ListarHuellasUsuarioAsync(string usuarioId)
     {
         if (string.IsNullOrWhiteSpace(usuarioId))
-            return ResultadoOperacion<List<DtoPlantillaHuella>>.Falla(Mensajes.UsuarioIdRequeridoConsulta, Mensajes.Datosinv\u00e1lidos);
+            return ResultadoOperacion<List<DtoPlantillaHuella>>.Falla(Mensajes.UsuarioIdRequeridoConsulta, Mensajes.DatosInvalidos);
 
         var plantillas = await _repositorioBiometria.ObtenerPlantillasPorUsuarioAsync(usuarioId);
         return ResultadoOperacion<List<DtoPlantillaHuella>>.Exito(plantillas.ToList(), "Consulta de plantillas efectuada.");
@@ -288,7 +288,7 @@ public class ServicioBiometria : IServicioBiometria, IDisposable
         string? aliasDedo = null)
     {
         if (string.IsNullOrWhiteSpace(negocioId) || string.IsNullOrWhiteSpace(usuarioId))
-            return ResultadoOperacion<bool>.Falla(Mensajes.NegocioYUsuarioRequeridos, Mensajes.Datosinv\u00e1lidos);
+            return ResultadoOperacion<bool>.Falla(Mensajes.NegocioYUsuarioRequeridos, Mensajes.DatosInvalidos);
 
         var muestrasLista = muestrasCapturadas?.ToList() ?? new List<byte[]>();
         if (muestrasLista.Count < 4)
@@ -327,7 +327,7 @@ public class ServicioBiometria : IServicioBiometria, IDisposable
     public async Task<ResultadoOperacion<bool>> EliminarHuellaUsuarioAsync(string usuarioId, DedoMano dedo)
     {
         if (string.IsNullOrWhiteSpace(usuarioId))
-            return ResultadoOperacion<bool>.Falla(Mensajes.UsuarioIdRequeridoEliminacion, Mensajes.Datosinv\u00e1lidos);
+            return ResultadoOperacion<bool>.Falla(Mensajes.UsuarioIdRequeridoEliminacion, Mensajes.DatosInvalidos);
 
         var eliminada = await _repositorioBiometria.EliminarPlantillaAsync(usuarioId, dedo);
         if (!eliminada)

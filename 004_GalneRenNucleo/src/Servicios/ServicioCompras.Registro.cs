@@ -23,7 +23,7 @@ namespace GalneRen.Nucleo.Servicios
         {
             var (negocioId, sucursalBaseId) = await ResolverContextoOperativoAsync();
             if (string.IsNullOrEmpty(negocioId) || string.IsNullOrEmpty(sucursalBaseId))
-                return ResultadoOperacion<string>.Falla(Mensajes.compra_54, Resources.resco_24);
+                return ResultadoOperacion<string>.Falla(Mensajes.NegocioSucursalNoActivos, Resources.resco_24);
 
             var resultadoSucursal = await ResolverSucursalOperativaAsync(datos.SucursalIdDestino, sucursalBaseId);
             if (!resultadoSucursal.IsExito)
@@ -31,10 +31,10 @@ namespace GalneRen.Nucleo.Servicios
             var sucursalId = resultadoSucursal.Datos!;
 
             if (string.IsNullOrWhiteSpace(datos.ProveedorId))
-                return ResultadoOperacion<string>.Falla(Mensajes.compra_96, Resources.resco_27);
+                return ResultadoOperacion<string>.Falla(Mensajes.ProveedorRequerido, Resources.resco_27);
             // An empty item list is rejected before any number is generated or anything is saved.
             if (datos.Partidas == null || !datos.Partidas.Any())
-                return ResultadoOperacion<string>.Falla(Mensajes.compra_98, Resources.resco_27);
+                return ResultadoOperacion<string>.Falla(Mensajes.ProductoRequerido, Resources.resco_27);
 
             OrdenCompra? existing = null;
             if (!string.IsNullOrWhiteSpace(datos.OrdenId))
@@ -116,7 +116,7 @@ namespace GalneRen.Nucleo.Servicios
             {
                 var actualizado = await _repositorioCompras.ActualizarOrdenYDetallesAsync(orden, detalles);
                 if (!actualizado)
-                    return ResultadoOperacion<string>.Falla(Mensajes.compra_55, Resources.resco_20);
+                    return ResultadoOperacion<string>.Falla(Mensajes.BorradorOrdenNoActualizado, Resources.resco_20);
                 idRegistrado = orden.OrdenId;
             }
             else
