@@ -19,11 +19,11 @@ public partial class ServicioVenta
         public static class Errores
         {
             public const string VentaNoAutenticada = CodigosError.NoAutorizado;
-            public const string ValidacionIla2 = CodigosError.DatosInvalidos;
+            public const string VentaDatosInvalidos = CodigosError.DatosInvalidos;
             public const string ValidacionIla3 = CodigosError.LicenciaInvalida;
-            public const string ValidacionVentasIla1 = CodigosError.PagoInsuficiente;
-            public const string ValidacionVentasIla2 = CodigosError.DatosInvalidos;
-            public const string ValidacionVentasIla3 = CodigosError.CajaNoAbierta;
+            public const string VentaPagoInsuficiente = CodigosError.PagoInsuficiente;
+            public const string VentaImportesInconsistentes = CodigosError.DatosInvalidos;
+            public const string VentaSinCaja = CodigosError.CajaNoAbierta;
             public const string VentaSinTurnoActivo = CodigosError.CajaNoAbierta;
             public const string VentaStockInsuficiente = CodigosError.StockInsuficiente;
             public const string VentaPromocionInvalida = "PROMOCION_INVALIDA";
@@ -54,7 +54,7 @@ public partial class ServicioVenta
         /// <summary>Identificadores fijos de entidades especiales.</summary>
         public static class Entidades
         {
-            public const string IdProductoLiftPersonalizado = ProductoConstantes.IdArticuloComun;
+            public const string IdArticuloComun = ProductoConstantes.IdArticuloComun;
         }
     }
 }

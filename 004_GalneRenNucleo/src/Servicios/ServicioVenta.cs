@@ -76,7 +76,7 @@ public partial class ServicioVenta : IServicioVenta
 
         if (string.IsNullOrEmpty(_appSesion.CajaId))
         {
-            return ResultadoOperacion<DtoTicketCobrado>.Falla("No hay una caja activa configurada.", Constantes.Errores.ValidacionVentasIla3);
+            return ResultadoOperacion<DtoTicketCobrado>.Falla("No hay una caja activa configurada.", Constantes.Errores.VentaSinCaja);
         }
 
         // Validar estado de licencia o prueba antes de procesar cobro
@@ -136,12 +136,12 @@ public partial class ServicioVenta : IServicioVenta
             // Validaciones estrictas del contrato
             if (dto.Items.Count() == 0)
             {
-                return ResultadoOperacion<DtoTicketCobrado>.Falla("El ticket de venta debe tener al menos un concepto.", Constantes.Errores.ValidacionIla2);
+                return ResultadoOperacion<DtoTicketCobrado>.Falla("El ticket de venta debe tener al menos un concepto.", Constantes.Errores.VentaDatosInvalidos);
             }
 
             if (dto.Total <= 0m)
             {
-                return ResultadoOperacion<DtoTicketCobrado>.Falla("El total de la venta no puede ser menor o igual a cero.", Constantes.Errores.ValidacionIla2);
+                return ResultadoOperacion<DtoTicketCobrado>.Falla("El total de la venta no puede ser menor o igual a cero.", Constantes.Errores.VentaDatosInvalidos);
             }
 
             var items = dto.Items.ToList();
@@ -166,7 +166,7 @@ public partial class ServicioVenta : IServicioVenta
                 {
                     return ResultadoOperacion<DtoTicketCobrado>.Falla(
                         resultadoPagoCombinado.Mensaje,
-                        resultadoPagoCombinado.CodigoError ?? Constantes.Errores.ValidacionVentasIla2);
+                        resultadoPagoCombinado.CodigoError ?? Constantes.Errores.VentaImportesInconsistentes);
                 }
 
                 pagoCombinadoCalculado = resultadoPagoCombinado.Datos;
@@ -175,7 +175,7 @@ public partial class ServicioVenta : IServicioVenta
             {
                 return ResultadoOperacion<DtoTicketCobrado>.Falla(
                     $"El monto recibido ({dto.MontoRecibido:C2}) es menor al total de venta ({dto.Total:C2}).",
-                    Constantes.Errores.ValidacionVentasIla1);
+                    Constantes.Errores.VentaPagoInsuficiente);
             }
 
             var forzarSinStock = true;
@@ -201,7 +201,7 @@ public partial class ServicioVenta : IServicioVenta
 
             foreach (var item in items)
             {
-                if (item.EsServicio || item.EsComun || item.ProductoId == Constantes.Entidades.IdProductoLiftPersonalizado)
+                if (item.EsServicio || item.EsComun || item.ProductoId == Constantes.Entidades.IdArticuloComun)
                 {
                     continue;
                 }
@@ -276,7 +276,7 @@ public partial class ServicioVenta : IServicioVenta
             {
                 return ResultadoOperacion<DtoTicketCobrado>.Falla(
                     $"Inconsistencia en la matemática del ticket. El descuento total ({dto.Descuento:C2}) no concuerda con la suma de items ({subtotalCalculado:C2}) más descuento global ({dto.DescuentoGlobal:C2}).",
-                    Constantes.Errores.ValidacionVentasIla2);
+                    Constantes.Errores.VentaImportesInconsistentes);
             }
 
             // 1. Crear el encabezado del Ticket con el folio generado
