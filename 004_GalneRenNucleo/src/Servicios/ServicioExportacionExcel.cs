@@ -24,15 +24,15 @@ public class ServicioExportacionExcel : IServicioExportacion
             if (datos == null)
             {
                 return ResultadoOperacion<string>.Falla(
-                    Ct.Comun.DatosRequeridos,
-                    Ct.Codigos.Validacion);
+                    ConstantesExportacion.Comun.DatosRequeridos,
+                    ConstantesExportacion.Codigos.Validacion);
             }
 
             var sb = new StringBuilder();
 
             // Encabezados
             var encabezados = columnas.Keys.Select(k => EscaparCsv(k!));
-            sb.AppendLine(string.Join(Ct.Caracteres.ValorSeparadorCsv, encabezados));
+            sb.AppendLine(string.Join(ConstantesExportacion.Caracteres.ValorSeparadorCsv, encabezados));
 
             // Registros
             foreach (var item in datos)
@@ -48,7 +48,7 @@ public class ServicioExportacionExcel : IServicioExportacion
                     try { valor = columna.Value(item); } catch { }
                     valores.Add(EscaparCsv(valor?.ToString() ?? string.Empty));
                 }
-                sb.AppendLine(string.Join(Ct.Caracteres.ValorSeparadorCsv, valores));
+                sb.AppendLine(string.Join(ConstantesExportacion.Caracteres.ValorSeparadorCsv, valores));
             }
 
             // Escribir con BOM UTF-8
@@ -58,14 +58,14 @@ public class ServicioExportacionExcel : IServicioExportacion
 
             return ResultadoOperacion<string>.Exito(
                 rutaArchivo,
-                Ct.Comun.ExportacionExitosa);
+                ConstantesExportacion.Comun.ExportacionExitosa);
         }
         catch (Exception ex)
         {
             // Disk or path errors end up here, with the exception message appended.
             return ResultadoOperacion<string>.Falla(
-                Ct.Comun.ErrorExportacion + ex.Message,
-                Ct.Codigos.Excepcion);
+                ConstantesExportacion.Comun.ErrorExportacion + ex.Message,
+                ConstantesExportacion.Codigos.Excepcion);
         }
     }
 
@@ -76,7 +76,7 @@ public class ServicioExportacionExcel : IServicioExportacion
     {
         // Null or empty text returns a fixed constant instead of going through the wrapping below.
         if (string.IsNullOrEmpty(valor))
-            return Ct.Caracteres.ValorComillasDobles;
+            return ConstantesExportacion.Caracteres.ValorComillasDobles;
 
         if (valor.Contains(',') ||
             valor.Contains('"') ||
@@ -85,11 +85,11 @@ public class ServicioExportacionExcel : IServicioExportacion
         {
             // Inner quotes are doubled before wrapping, so a quote inside a value never ends the
             // field early.
-            return Ct.Caracteres.ValorComillas + valor.Replace(Ct.Caracteres.ValorComillas, Ct.Caracteres.ValorComillasDobles) + Ct.Caracteres.ValorComillas;
+            return ConstantesExportacion.Caracteres.ValorComillas + valor.Replace(ConstantesExportacion.Caracteres.ValorComillas, ConstantesExportacion.Caracteres.ValorComillasDobles) + ConstantesExportacion.Caracteres.ValorComillas;
         }
 
         // Fields without special characters are still quoted, so every field is written the same
         // way.
-        return Ct.Caracteres.ValorComillas + valor + Ct.Caracteres.ValorComillas;
+        return ConstantesExportacion.Caracteres.ValorComillas + valor + ConstantesExportacion.Caracteres.ValorComillas;
     }
 }

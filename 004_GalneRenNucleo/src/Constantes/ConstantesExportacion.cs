@@ -3,7 +3,7 @@ using GalneRen.Nucleo.Resultados;
 namespace GalneRen.Nucleo.Constantes;
 
 /// <summary>Caracteres, textos y códigos de ServicioExportacionExcel.</summary>
-public static class Ct
+public static class ConstantesExportacion
 {
     public static class Caracteres
     {
