@@ -8,13 +8,13 @@ public static class ConstantesServicios
     public const string CodigoErrorValidacion = CodigosError.DatosInvalidos;
     public const string MensajeErrorInternoIdProducto = "El identificador del producto es obligatorio.";
     public const string MensajeErrorImagenNoEncontrada = "El producto no tiene imagen guardada.";
-    public const string MensajeErrorImagenFiltroFormato = "IMAGEN_NO_ENCONTRADA";
+    public const string CodigoImagenNoEncontrada = "IMAGEN_NO_ENCONTRADA";
 }
 
 /// <summary>Textos de resultado de las consultas de ServicioCatalogo.Listados.</summary>
-public static class Sentencias
+public static class TextosConsultaCatalogo
 {
-    public const string SQL_CONSULTA_EXITOSA = "Consulta realizada correctamente.";
-    public const string SQL_NEGOCIO_INVALIDO = "No hay un negocio activo en la sesión.";
+    public const string MENSAJE_CONSULTA_EXITOSA = "Consulta realizada correctamente.";
+    public const string MENSAJE_NEGOCIO_NO_ACTIVO = "No hay un negocio activo en la sesión.";
     public const string MENSAJE_NEGOCIO_INVALIDO = "El negocio o el producto indicado no es válido.";
 }

@@ -18,13 +18,13 @@ public partial class ServicioCatalogo : IServicioCatalogo
         if (_cacheProductos.TryGetValue(cacheKey, out var cacheEntry))
         {
             if (DateTime.UtcNow - cacheEntry.timestamp < VigenciaCache)
-                return ResultadoOperacion<IEnumerable<DtoProductoCatalogo>>.Exito(cacheEntry.datos, Sentencias.SQL_CONSULTA_EXITOSA);
+                return ResultadoOperacion<IEnumerable<DtoProductoCatalogo>>.Exito(cacheEntry.datos, TextosConsultaCatalogo.MENSAJE_CONSULTA_EXITOSA);
             _cacheProductos.TryRemove(cacheKey, out _);
         }
 
         var (idNegocio, _) = await ObtenerNegocioSucursalActivosAsync();
         if (string.IsNullOrEmpty(idNegocio))
-            return ResultadoOperacion<IEnumerable<DtoProductoCatalogo>>.Falla(Sentencias.SQL_NEGOCIO_INVALIDO, ConstantesServicios.CodigoErrorValidacion);
+            return ResultadoOperacion<IEnumerable<DtoProductoCatalogo>>.Falla(TextosConsultaCatalogo.MENSAJE_NEGOCIO_NO_ACTIVO, ConstantesServicios.CodigoErrorValidacion);
 
         // The caller's branch id is not used as given; only the id returned by this check reaches
         // the repository, so a branch from another business never filters the query.
@@ -37,7 +37,7 @@ public partial class ServicioCatalogo : IServicioCatalogo
         var idSucursalValidada = resolucion.Datos;
         var productos = (await _repositorioCatalogo.ListarProductosAsync(idNegocio, idSucursalValidada, categoriaId)).ToList();
         _cacheProductos[cacheKey] = (DateTime.UtcNow, productos);
-        return ResultadoOperacion<IEnumerable<DtoProductoCatalogo>>.Exito(productos, Sentencias.SQL_CONSULTA_EXITOSA);
+        return ResultadoOperacion<IEnumerable<DtoProductoCatalogo>>.Exito(productos, TextosConsultaCatalogo.MENSAJE_CONSULTA_EXITOSA);
     }
 
     public async Task<ResultadoOperacion<IEnumerable<DtoProductoCatalogo>>> ListarProductosPosAsync(string? filtro)
@@ -46,10 +46,10 @@ public partial class ServicioCatalogo : IServicioCatalogo
         // used for the branch listing.
         var (idNegocio, idSucursal) = await ObtenerNegocioSucursalActivosAsync();
         if (string.IsNullOrEmpty(idNegocio))
-            return ResultadoOperacion<IEnumerable<DtoProductoCatalogo>>.Falla(Sentencias.SQL_NEGOCIO_INVALIDO, ConstantesServicios.CodigoErrorValidacion);
+            return ResultadoOperacion<IEnumerable<DtoProductoCatalogo>>.Falla(TextosConsultaCatalogo.MENSAJE_NEGOCIO_NO_ACTIVO, ConstantesServicios.CodigoErrorValidacion);
 
         var lista = await _repositorioCatalogo.ListarProductosPosAsync(idNegocio, idSucursal, filtro);
-        return ResultadoOperacion<IEnumerable<DtoProductoCatalogo>>.Exito(lista, Sentencias.SQL_CONSULTA_EXITOSA);
+        return ResultadoOperacion<IEnumerable<DtoProductoCatalogo>>.Exito(lista, TextosConsultaCatalogo.MENSAJE_CONSULTA_EXITOSA);
     }
 
     /// <summary>Mismo conjunto que <see cref="ListarImpuestosAsync"/>, sin exigir permiso de administración de impuestos (p. ej. tarjeta de producto en el POS).</summary>
@@ -99,17 +99,17 @@ public partial class ServicioCatalogo : IServicioCatalogo
 
         var (idNegocio, _) = await ObtenerNegocioSucursalActivosAsync();
         if (string.IsNullOrEmpty(idNegocio))
-            return ResultadoOperacion<TipoEmpaque>.Falla(Sentencias.SQL_NEGOCIO_INVALIDO, ConstantesServicios.CodigoErrorValidacion);
+            return ResultadoOperacion<TipoEmpaque>.Falla(TextosConsultaCatalogo.MENSAJE_NEGOCIO_NO_ACTIVO, ConstantesServicios.CodigoErrorValidacion);
 
         // The repository stores names without a duplicate check, so an existing type (matched
         // ignoring case) is returned instead of a second row.
         var existente = await _repositorioTipoEmpaque.ObtenerPorNombreAsync(idNegocio, nombre.Trim());
         if (existente != null)
-            return ResultadoOperacion<TipoEmpaque>.Exito(existente, Sentencias.SQL_CONSULTA_EXITOSA);
+            return ResultadoOperacion<TipoEmpaque>.Exito(existente, TextosConsultaCatalogo.MENSAJE_CONSULTA_EXITOSA);
 
         var empaque = new TipoEmpaque { NegocioId = idNegocio, Nombre = nombre.Trim() };
         await _repositorioTipoEmpaque.GuardarEmpaqueAsync(empaque);
-        return ResultadoOperacion<TipoEmpaque>.Exito(empaque, Sentencias.SQL_CONSULTA_EXITOSA);
+        return ResultadoOperacion<TipoEmpaque>.Exito(empaque, TextosConsultaCatalogo.MENSAJE_CONSULTA_EXITOSA);
     }
 
     /// <summary>
@@ -129,12 +129,12 @@ public partial class ServicioCatalogo : IServicioCatalogo
     public async Task<ResultadoOperacion<IReadOnlyList<DtoEscalaMayoreo>>> ObtenerEscalasMayoreoAsync(string idProducto)
     {
         if (string.IsNullOrWhiteSpace(idProducto))
-            return ResultadoOperacion<IReadOnlyList<DtoEscalaMayoreo>>.Falla(Sentencias.MENSAJE_NEGOCIO_INVALIDO, ConstantesServicios.CodigoErrorValidacion);
+            return ResultadoOperacion<IReadOnlyList<DtoEscalaMayoreo>>.Falla(TextosConsultaCatalogo.MENSAJE_NEGOCIO_INVALIDO, ConstantesServicios.CodigoErrorValidacion);
         // Only the branch from the context is used; the business id is not checked, so tiers are
         // requested even without a business in context.
         var (_, idSucursal) = await ObtenerNegocioSucursalActivosAsync();
         var escalas = await _repositorioCatalogo.ObtenerEscalasMayoreoAsync(idProducto, idSucursal);
-        return ResultadoOperacion<IReadOnlyList<DtoEscalaMayoreo>>.Exito(escalas, Sentencias.SQL_CONSULTA_EXITOSA);
+        return ResultadoOperacion<IReadOnlyList<DtoEscalaMayoreo>>.Exito(escalas, TextosConsultaCatalogo.MENSAJE_CONSULTA_EXITOSA);
     }
 
     public async Task<ResultadoOperacion<byte[]>> ObtenerImagenProductoBytesAsync(string idProducto)
@@ -146,7 +146,7 @@ public partial class ServicioCatalogo : IServicioCatalogo
         // A null or zero-length image is reported as not found, and never as a success with empty
         // content.
         if (bytes == null || bytes.Length == 0)
-            return ResultadoOperacion<byte[]>.Falla(ConstantesServicios.MensajeErrorImagenNoEncontrada, ConstantesServicios.MensajeErrorImagenFiltroFormato, null, null);
-        return ResultadoOperacion<byte[]>.Exito(bytes, Sentencias.SQL_CONSULTA_EXITOSA);
+            return ResultadoOperacion<byte[]>.Falla(ConstantesServicios.MensajeErrorImagenNoEncontrada, ConstantesServicios.CodigoImagenNoEncontrada, null, null);
+        return ResultadoOperacion<byte[]>.Exito(bytes, TextosConsultaCatalogo.MENSAJE_CONSULTA_EXITOSA);
     }
 }
