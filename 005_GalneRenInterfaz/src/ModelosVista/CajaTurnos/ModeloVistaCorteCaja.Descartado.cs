@@ -18,11 +18,11 @@ public partial class ModeloVistaCorteCaja
     [ObservableProperty] private int _cant1;
     [ObservableProperty] private int _cant050;
 
-    // ---- losing copies from ModeloVistaCorteCaja.2.cs ----
+    // ---- losing copies from ModeloVistaCorteCaja.TurnoEHistorial.cs ----
         [ObservableProperty]
         private string _observaciones = string.Empty;
 
-    // ---- losing copies from ModeloVistaCorteCaja.6.cs ----
+    // ---- losing copies from ModeloVistaCorteCaja.CambiosDenominaciones.cs ----
     [ObservableProperty]
     private string _pestanaCajaActiva = "Apertura";
 
