@@ -6,14 +6,14 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo;
 
 public partial class ModeloVistaCatalogo
 {
-    // ===== From ModeloVistaCatalogo.13.cs =====
+    // ===== From ModeloVistaCatalogo.ImportacionYListasPrecios.cs =====
         [ObservableProperty] private string _altaRapidaCodigoBarras = string.Empty;
         [ObservableProperty] private string _altaRapidaNombre = string.Empty;
         [ObservableProperty] private decimal? _altaRapidaPrecioCosto;
         [ObservableProperty] private decimal? _altaRapidaPrecioVenta;
         [ObservableProperty] private bool _altaRapidaEsServicio = false;
 
-    // ===== From ModeloVistaCatalogo.7.cs =====
+    // ===== From ModeloVistaCatalogo.Estado.cs =====
 
     [ObservableProperty]
     private string _altaRapidaFuenteTexto = string.Empty;
@@ -1299,8 +1299,8 @@ public partial class ModeloVistaCatalogo
     [ObservableProperty]
     private UnidadMedida? _gestionNuevoElementoUnidadSeleccionada;
 
-    // ===== From ModeloVistaCatalogo.10.cs =====
-    // Loses to CargarTarifasPersonalizadasParaProductoAsync (.26), which loads the same per-list
+    // ===== From ModeloVistaCatalogo.DuplicadoEImagen.cs =====
+    // Loses to CargarTarifasPersonalizadasParaProductoAsync (.CostoRecetaYTarifas), which loads the same per-list
     // prices into TarifasPersonalizadasProducto, the rows GuardarProductoAsync saves.
         private async System.Threading.Tasks.Task CargarTarifasProductoEnEditorAsync(string productoId)
         {
