@@ -6,9 +6,9 @@ using GalneRen.Interfaz.ModelosVista.Comun;
 namespace GalneRen.Interfaz.ModelosVista.Cobro;
 
 // Losing copies of ModeloVistaCobro members, kept out of the build (see the LEFT-OUT list of the project):
-// the command properties written by hand in ModeloVistaCobro.8.cs, which the [RelayCommand] methods of
-// ModeloVistaCobro.6.cs/.7.cs already generate; CargarNegocioYSucursalAsync of ModeloVistaCobro.4.cs (reads repositories the
-// constructor never sets; the copy in ModeloVistaCobro.9.cs binds).
+// the command properties written by hand in ModeloVistaCobro.DatosNegocio.cs, which the [RelayCommand] methods of
+// ModeloVistaCobro.PartidasYPantalla.cs/.VentasEnEspera.cs already generate; CargarNegocioYSucursalAsync of ModeloVistaCobro.TurnoDisenoYEntrada.cs (reads repositories the
+// constructor never sets; the copy in ModeloVistaCobro.CargaNegocio.cs binds).
 public partial class ModeloVistaCobro
 {
     [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
