@@ -9,7 +9,7 @@ namespace GalneRen.Interfaz.ModelosVista.Cobro;
 
 // Losing copies of ModeloVistaModalCobro members, kept out of the build (see the LEFT-OUT list of the project):
 // GuardarAltaRapidaClienteAsync of ModeloVistaModalCobro.cs saves a Cliente entity through an older
-// IServicioCliente; the copy in ModeloVistaModalCobro.8.cs (GuardarAltaRapidaCliente, DtoGuardarCliente) binds.
+// IServicioCliente; the copy in ModeloVistaModalCobro.AltaRapidaCliente.cs (GuardarAltaRapidaCliente, DtoGuardarCliente) binds.
 public partial class ModeloVistaModalCobro
 {
 
