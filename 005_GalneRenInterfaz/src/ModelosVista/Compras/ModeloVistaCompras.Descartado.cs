@@ -66,7 +66,7 @@ public partial class ModeloVistaCompras
         [ObservableProperty]
         private decimal _totalMontoEstimadoPedido;
 
-    // ---- losing copies from ModeloVistaCompras.4.cs ----
+    // ---- losing copies from ModeloVistaCompras.Estado.cs ----
     /// <summary>
     /// Toggle persistente para controlar visibilidad de columna Notas
     /// </summary>
@@ -79,7 +79,7 @@ public partial class ModeloVistaCompras
     [ObservableProperty]
     private string _filtroStockPedido = Datos.Productos.FiltroStockProductoCatalogo.Todos;
 
-    // ---- losing copies from ModeloVistaCompras.5.cs ----
+    // ---- losing copies from ModeloVistaCompras.EstadoYCambios.cs ----
     [ObservableProperty]
     private bool _mostrarModalCorregirCostos;
 
