@@ -85,7 +85,7 @@ public partial class ModeloVistaConfiguracion
     [NotifyPropertyChangedFor(nameof(TextoBadgeLicenciaNube))]
     private string _nombrePlanCloud = "Nube (Sin Licencia)";
 
-    // ===== From ModeloVistaConfiguracion.11.cs =====
+    // ===== From ModeloVistaConfiguracion.Cambios.cs =====
     [ObservableProperty]
     private string _resumenDatosNube = "Los datos se sincronizan y respaldan de forma automática en la nube segura de GalneRen cada vez que se registra un ticket de venta o un retiro de caja.";
 
@@ -648,7 +648,7 @@ public partial class ModeloVistaConfiguracion
         }
     }
 
-    // ===== From ModeloVistaConfiguracion.8.cs =====
+    // ===== From ModeloVistaConfiguracion.Sincronizacion.cs =====
         // ─── Apariencia y tipografía ─────────────────────────────────────────────
 
         [ObservableProperty] private string _temaActual;
@@ -1971,7 +1971,7 @@ public partial class ModeloVistaConfiguracion
         await EjecutarSincronizacionAsync();
     }
 
-    // ===== From ModeloVistaConfiguracion.2.cs =====
+    // ===== From ModeloVistaConfiguracion.Estado.cs =====
         private void ProgramarAutoGuardadoPreferencia(string clavePreferencia, string valor, string mensajeToast)
         {
             // While a load is running this returns at once, so values assigned by
