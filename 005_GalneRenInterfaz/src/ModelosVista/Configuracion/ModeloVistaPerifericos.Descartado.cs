@@ -46,7 +46,7 @@ public partial class ModeloVistaPerifericos
     [ObservableProperty]
     private string _encabezadoVenta = "Tu negocio";
 
-    // ===== From ModeloVistaPerifericos.7.cs =====
+    // ===== From ModeloVistaPerifericos.Cambios.cs =====
         [ObservableProperty]
         [NotifyPropertyChangedFor(nameof(EsBasculaActiva), nameof(EsBasculaDesactivada), nameof(EsBasculaSerial), nameof(EsBasculaSimulador))]
         private TipoBascula _tipoBascula = TipoBascula.Ninguna;
