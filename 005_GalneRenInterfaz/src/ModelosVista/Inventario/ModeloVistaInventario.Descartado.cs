@@ -24,7 +24,7 @@ public partial class ModeloVistaInventario
         [ObservableProperty]
         private bool _mostrarColumnaMargen;
 
-    // ---- losing copies from ModeloVistaInventario.4.cs ----
+    // ---- losing copies from ModeloVistaInventario.KardexYMotivos.cs ----
     [ObservableProperty]
     private bool _mostrarModalAjuste;
 
@@ -34,7 +34,7 @@ public partial class ModeloVistaInventario
     [ObservableProperty]
     private string _ajusteCodigoBarras = string.Empty;
 
-    // ---- losing copies from ModeloVistaInventario.2.cs ----
+    // ---- losing copies from ModeloVistaInventario.Auditoria.cs ----
     /// <summary>
     /// Filtra al hacer clic rápido sobre KPIs superiores de auditoría.
     /// </summary>
@@ -44,7 +44,7 @@ public partial class ModeloVistaInventario
         FiltroAuditoriaTipo = tipo;
     }
 
-    // ---- losing copies from ModeloVistaInventario.6.cs ----
+    // ---- losing copies from ModeloVistaInventario.Cambios.cs ----
     [ObservableProperty] private bool _mostrarColumnaMargen;
     [ObservableProperty] private bool _mostrarColumnaUnidad;
     [ObservableProperty] private bool _mostrarColumnaEstado;
