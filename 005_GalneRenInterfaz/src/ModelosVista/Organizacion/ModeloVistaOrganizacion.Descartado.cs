@@ -395,7 +395,7 @@ public partial class ModeloVistaOrganizacion
         [ObservableProperty]
         private string _formUsuarioRol = string.Empty;
 
-    // ===== From ModeloVistaOrganizacion.14.cs =====
+    // ===== From ModeloVistaOrganizacion.Cambios.cs =====
     /// <summary>ID de la sucursal del usuario en modo edición.</summary>
     [ObservableProperty]
     private string _formUsuarioSucursalId = "";
@@ -603,7 +603,7 @@ public partial class ModeloVistaOrganizacion
         _servicioBiometria = servicioBiometria;
     }
 
-    // ===== From ModeloVistaOrganizacion.14.cs (body of OnNegocioRegimenFiscalChanged calling EjecutarGuardarDatosNegocioAsync, which exists nowhere; the hook calls AutoGuardarRegimenFiscal of .15, which does this job) =====
+    // ===== From ModeloVistaOrganizacion.Cambios.cs (body of OnNegocioRegimenFiscalChanged calling EjecutarGuardarDatosNegocioAsync, which exists nowhere; the hook calls AutoGuardarRegimenFiscal of .CajonYRegimen, which does this job) =====
         // Cancelling the previous source is what makes the pause restart on every change; the old
         // source is replaced without being disposed.
         _ctsAutoGuardadoRegimen?.Cancel();
@@ -618,7 +618,7 @@ public partial class ModeloVistaOrganizacion
             catch (TaskCanceledException) { }
         }, token);
 
-    // ===== From ModeloVistaOrganizacion.4.cs (inline register save in GuardarCajaAsync, against the old Caja members (FolioPrefijo, FecHoraRegistro); GuardarCajaFormularioAsync of .17 does this save against the current Caja, with its peripherals and licence) =====
+    // ===== From ModeloVistaOrganizacion.GuardadoCaja.cs (inline register save in GuardarCajaAsync, against the old Caja members (FolioPrefijo, FecHoraRegistro); GuardarCajaFormularioAsync of .FormularioCaja does this save against the current Caja, with its peripherals and licence) =====
             // A missing or unknown CajaId creates a new register with a new GUID and registration
             // time. Otherwise the existing record is overwritten and reactivated.
             GalneRen.Nucleo.Dominio.Entidades.Caja? cajaExistente = await _repositorioNegocio.ObtenerCajaPorIdAsync(CajaId ?? string.Empty);
@@ -638,7 +638,7 @@ public partial class ModeloVistaOrganizacion
             MostrarExito($"[OK] Caja '{cajaExistente.Nombre}' y su folio de venta ('{cajaExistente.FolioPrefijo}') fueron guardados correctamente.");
             await CargarCajasPorSucursalAsync(SucursalFiltroCajasSeleccionada?.SucursalId);
 
-    // ===== From ModeloVistaOrganizacion.Usuarios.cs (pending fingerprints saved as CredencialBiometrica rows through a biometric repository that exists nowhere; IServicioBiometria.GuardarHuellaEnroladaAsync stores them, as ModeloVistaOrganizacion.16 does) =====
+    // ===== From ModeloVistaOrganizacion.Usuarios.cs (pending fingerprints saved as CredencialBiometrica rows through a biometric repository that exists nowhere; IServicioBiometria.GuardarHuellaEnroladaAsync stores them, as ModeloVistaOrganizacion.GuardadoAjeno does) =====
                     foreach (var huellaBytes in _huellasPendientesNuevo)
                     {
                         var credBio = new Nucleo.Dominio.Entidades.CredencialBiometrica
