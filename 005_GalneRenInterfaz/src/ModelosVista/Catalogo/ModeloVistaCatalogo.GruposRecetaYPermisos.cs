@@ -435,11 +435,11 @@ public partial class ModeloVistaCatalogo
     /// <summary>
     /// This depends on EditorEsNuevo, so it needs re-notifying when the editor mode changes.
     /// </summary>
-    public bool PermisoModificarPrecios => _sesion != null && _sesion.EstaAutenticado && (_EditorPermitePreciosNuevo || _sesion.TienePermiso("catalogo.modificar_precios"));
+    public bool PermisoModificarPrecios => _sesion != null && _sesion.EstaAutenticado && (EditorPermitePreciosNuevo || _sesion.TienePermiso("catalogo.modificar_precios"));
     /// <summary>
     /// While creating a new product, the create permission also grants price editing.
     /// </summary>
-    private bool _EditorPermitePreciosNuevo => EditorEsNuevo && _sesion != null && _sesion.TienePermiso("catalogo.crear_producto");
+    private bool EditorPermitePreciosNuevo => EditorEsNuevo && _sesion != null && _sesion.TienePermiso("catalogo.crear_producto");
     public bool PuedeCambiarSucursal => _sesion != null && _sesion.EstaAutenticado && _sesion.TienePermiso("catalogo.cambiar_sucursal");
     public bool MostrarSelectorSucursal => TieneMultiplesSucursales && PuedeCambiarSucursal;
     public bool TieneTarifaSucursalActiva => !string.IsNullOrWhiteSpace(TarifaSucursalActivaTexto);
