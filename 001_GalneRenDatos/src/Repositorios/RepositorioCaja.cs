@@ -26,7 +26,7 @@ public class RepositorioCaja(GalneRen.Nucleo.Contratos.IConexionBD conexion, Gal
     private readonly IServicioPlanNube? _servicioPlan = servicioPlan;
 
     /// <summary>
-    /// Determina el destino de sincronización activo dependiendo del protocolo comercial y red del cliente (AX-18).
+    /// Determina el destino de sincronización activo dependiendo del protocolo comercial y red del cliente.
     /// </summary>
     private string? ObtenerDestinoSyncActual(string modulo = "cortes")
     {

@@ -459,7 +459,7 @@ public class RepositorioCatalogo : IRepositorioCatalogo
             precio.CreadoEn = ahora;
             precio.ModificadoEn = ahora;
 
-            // UPSERT nativo de Firebird 3: elimina el TOCTOU race condition (BUG-03)
+            // UPSERT nativo de Firebird 3: elimina el TOCTOU race condition
             // que existía cuando dos transacciones insertaban al mismo tiempo
             var sqlPrecio = _conexion.Motor == Nucleo.Dominio.Enumeraciones.TipoMotorBd.Firebird
                 ? @"UPDATE OR INSERT INTO catalogo_precios (
@@ -1798,7 +1798,7 @@ public class RepositorioCatalogo : IRepositorioCatalogo
 
     public async Task<bool> EliminarProductoAsync(string productoId)
     {
-        // Borrado lógico por protección de operaciones heredadas en ventas/compras (RNF-01)
+        // Borrado lógico por protección de operaciones heredadas en ventas/compras
         const string sql = @"
             UPDATE catalogo_productos SET
                 eliminado_en = @EliminadoEn,
@@ -1852,7 +1852,7 @@ public class RepositorioCatalogo : IRepositorioCatalogo
                 ModificadoEn = ahora
             }, tx);
 
-            // 2. Si se proporcionó un precio venta en centavos, actualizar catalogo_precios y la lista predeterminada (BUG-B fix)
+            // 2. Si se proporcionó un precio venta en centavos, actualizar catalogo_precios y la lista predeterminada
             if (nuevoPrecioVentaCentavos.HasValue && nuevoPrecioVentaCentavos.Value > 0)
             {
                 // Actualizar/Crear precio en catalogo_precios
@@ -2067,7 +2067,7 @@ public class RepositorioCatalogo : IRepositorioCatalogo
     }
 
     /// <summary>
-    /// Actualiza el precio de mayoreo principal de un producto directamente en catalogo_productos (BUG-C fix).
+    /// Actualiza el precio de mayoreo principal de un producto directamente en catalogo_productos.
     /// </summary>
     public async Task<bool> ActualizarPrecioMayoreoProductoAsync(string productoId, int nuevoPrecioMayoreoCentavos)
     {
