@@ -6,7 +6,7 @@ using System.Globalization;
 namespace GalneRen.Nucleo.Dominio.DTOs;
 
 /// <summary>
-/// DTO plano de catálogo de productos MixOS v6.2-UI (actualizado con NIDIs y empaques).
+/// DTO plano de catálogo de productos MixOS v6.2-UI (actualizado con empaques).
 /// </summary>
 /// <remarks>
 /// Construido para enviar información plana y soportar bindings directos en la interfaz
@@ -33,10 +33,10 @@ public record DtoProductoCatalogo
     public string CodigoBarras { get; init; } = string.Empty;
     public string? CodigoInterno { get; init; }
 
-    // NIDI02 - Alias amigable de SKU para interfaz visual
+    // Alias amigable de SKU para interfaz visual
     public string Sku => CodigoInterno ?? string.Empty;
 
-    // NIDI14 - Oculta el código de barras visible si está vacío o repite el código interno
+    // Oculta el código de barras visible si está vacío o repite el código interno
     public string? CodigoBarrasVisible =>
         string.IsNullOrWhiteSpace(CodigoBarras) ||
         string.Equals(CodigoBarras.Trim(), CodigoInterno?.Trim(), StringComparison.OrdinalIgnoreCase)

@@ -128,7 +128,7 @@ public record DtoResumenTurno
     public decimal EfectivoEsperadoPeriodo { get; init; }
 
     // ======================================================
-    //  SECCIÓN 5: Movimientos de envases retornables (RetEmpV2)
+    //  SECCIÓN 5: Movimientos de envases retornables
     //
     //  Métricas operativas del periodo vigente — paralelo a las Sección 3.
     //  Fuente: tabla Envases (transacciones físicas: Prestado / Devuelto) para

@@ -84,7 +84,7 @@ public class Producto
     public DateTime? ModificadoEn { get; set; }
     public DateTime? EliminadoEn { get; set; }
 
-    // --- PROPIEDADES OPERATIVAS Y ENRUTADORES (Fase 37) ---
+    // --- PROPIEDADES OPERATIVAS Y ENRUTADORES ---
 
     public decimal PrecioCostoDecimal => (decimal)PrecioCosto / 100m;
     public decimal CostoPromedioDecimal => (decimal)CostoPromedio / 100m;

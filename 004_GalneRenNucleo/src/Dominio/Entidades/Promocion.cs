@@ -53,7 +53,7 @@ public class Promocion
     // Reglas de Validación y Operación
     public List<ReglaPromocion> Reglas { get; set; } = new();
 
-    // Propiedades de enrutamiento para el Frontend de Control (Fase 33)
+    // Propiedades de enrutamiento para el Frontend de Control
     public int TotalUsosHistoricos { get; set; }
     public string ResumenUsosKardex => TotalUsosHistoricos > 0
         ? (TotalUsosHistoricos == 1 ? "1 venta registrada" : $"{TotalUsosHistoricos:N0} ventas")

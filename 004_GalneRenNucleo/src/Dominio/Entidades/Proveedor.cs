@@ -12,7 +12,7 @@ public class Proveedor
     /// <summary>
     /// Alias that reads and writes Rfc, so both names always hold the same value.
     /// </summary>
-    public string? IdentificacionFiscal { get => Rfc; set => Rfc = value; } // Alias Fase 35
+    public string? IdentificacionFiscal { get => Rfc; set => Rfc = value; }
     public string? NombreContacto { get; set; }
     public string? Telefono { get; set; }
     public string? Email { get; set; }
