@@ -82,7 +82,7 @@ public partial class ServicioCompras
 
         if (eOrdenNueva)
         {
-            // Spec-01+02 v2.2: CompraId UUID es la PK canónica; FolioCompra es dato de negocio con su correlativo propio.
+            // CompraId UUID es la PK canónica; FolioCompra es dato de negocio con su correlativo propio.
             var folioCompra = await GenerarSiguienteFolioAsync();
             // A folio is reserved before anything is saved. If a later step fails, that number is
             // not released here.
@@ -138,11 +138,11 @@ public partial class ServicioCompras
                 Observacion = dto.Observacion,
                 UsuarioId = _appSesion.UsuarioId!,
                 FechaOrden = DateTime.UtcNow,
-                Estado = "Recibida",    // UC-13: La compra ingresa directo al inventario
+                Estado = "Recibida",    // La compra ingresa directo al inventario
                 Historial = "Pendiente",  // Flujo ERP: Pendiente en almacén
                 EstadoFinanciero = "Sin Pago",
                 
-                // Registro de costos absorbidos ERP (ENT-15 snapshot)
+                // Registro de costos absorbidos ERP (snapshot)
                 ComisionBancoCentavos = MoneyConvert.ToCents(dto.ComisionBanco),
                 ComisionPlataformaCentavos = MoneyConvert.ToCents(dto.ComisionPlataforma),
                 TotalImpuestoCentavos = MoneyConvert.ToCents(dto.TotalImpuesto),
@@ -193,7 +193,7 @@ public partial class ServicioCompras
             eOrden.DetallesJson = System.Text.Json.JsonSerializer.Serialize(dto.Detalles);
             eOrden.Observacion = dto.Observacion;
 
-            // Registro de costos absorbidos ERP (ENT-15 snapshot)
+            // Registro de costos absorbidos ERP (snapshot)
             eOrden.ComisionBancoCentavos = MoneyConvert.ToCents(dto.ComisionBanco);
             eOrden.ComisionPlataformaCentavos = MoneyConvert.ToCents(dto.ComisionPlataforma);
             eOrden.TotalImpuestoCentavos = MoneyConvert.ToCents(dto.TotalImpuesto);
@@ -332,7 +332,7 @@ public partial class ServicioCompras
 
     /// <summary>
     /// Cancela una compra y ajusta el inventario revirtiendo las entradas.
-    /// CR-04: La reversión usa el CódigoReferencia (CompraId) para correlacionar los movimientos.
+    /// La reversión usa el CódigoReferencia (CompraId) para correlacionar los movimientos.
     /// </summary>
     public async Task<ResultadoOperacion<bool>> CancelarCompraAsync(string ordenId, string motivo)
     {
@@ -587,7 +587,7 @@ public partial class ServicioCompras
                 Observacion = orden.Observacion
             };
 
-            // Usar RegistrarCompraAsync para unificar validaciones, transacciones y actualización automática de Utilidades (Fase 3)
+            // Usar RegistrarCompraAsync para unificar validaciones, transacciones y actualización automática de Utilidades
             var resultado = await RegistrarCompraAsync(dtoFinal);
             if (resultado.EsExitoso)
             {
@@ -873,7 +873,7 @@ public partial class ServicioCompras
         }
     }
 
-    /// <summary>UC-18: Obtiene sugerencias de abastecimiento para productos en stock bajo o agotado.</summary>
+    /// <summary>Obtiene sugerencias de abastecimiento para productos en stock bajo o agotado.</summary>
     public async Task<ResultadoOperacion<IEnumerable<DtoSugerenciaAbastecimiento>>> ObtenerSugerenciasAbastecimientoAsync(string? proveedorId = null)
     {
         try

@@ -7,13 +7,13 @@ using GalneRen.Nucleo.Contratos;
 namespace GalneRen.Nucleo.Servicios;
 
 /// <summary>
-/// UC-13 Registrar Compra: Gobierna el ingreso de mercancía al inventario.
+/// Registrar compra: gobierna el ingreso de mercancía al inventario.
 /// 
 /// Flujo:
 /// 1. Validar el DTO de compra.
 /// 2. Generar folio de compra FC-XXXXXX vía IServicioFolio.
 /// 3. Construir OrdenCompra (tipo Compra, estado Recibida).
-/// 4. Crear OrdenInventario tipo "Entrada" (AT-02) con el folio de compra.
+/// 4. Crear OrdenInventario tipo "Entrada" con el folio de compra.
 /// 5. Registrar MovimientosInventario por cada línea.
 /// 6. Cambiar estado de la compra a Recibida.
 /// 7. El trigger SQL (trg_inv_stock_entrada) actualiza InventarioStock automáticamente.

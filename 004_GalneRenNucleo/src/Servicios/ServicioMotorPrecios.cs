@@ -13,7 +13,7 @@ using GalneRen.Nucleo.Utilidades;
 namespace GalneRen.Nucleo.Servicios;
 
 /// <summary>
-/// Motor central de resolución de precios dinámicos (RF-21).
+/// Motor central de resolución de precios dinámicos.
 /// Implementa la precedencia: Tarjeta de Cliente -> Sucursal Default -> Global Default.
 /// </summary>
 public class ServicioMotorPrecios : IServicioMotorPrecios
@@ -24,7 +24,7 @@ public class ServicioMotorPrecios : IServicioMotorPrecios
     private readonly IRepositorioNegocio _repositorioNegocio;
     private readonly IAppSesion _sesion;
 
-    // Caché en memoria compartido para los datos maestros del motor de precios (RF-28)
+    // Caché en memoria compartido para los datos maestros del motor de precios
     private readonly ConcurrentDictionary<string, ListaPrecio> _cacheListas = new();
     private readonly ConcurrentDictionary<string, Sucursal> _cacheSucursales = new();
     private readonly ConcurrentDictionary<string, Cliente> _cacheClientes = new();
