@@ -201,7 +201,7 @@ public partial class ModeloVistaCorteCaja : ModeloVistaBase, IActivableVista
     [RelayCommand]
     private async Task AbrirModalArqueoXAsync()
     {
-        // P0: Validar permiso de Corte X (Parcial)
+        // Validar permiso de Corte X (Parcial)
         if (!PuedeRealizarCorteX)
         {
             MostrarNotificacion("[AVISO] No cuentas con permiso para realizar el Corte Parcial (Corte X).", esError: true);
@@ -240,7 +240,7 @@ public partial class ModeloVistaCorteCaja : ModeloVistaBase, IActivableVista
             catch { /* No bloquear si falla la consulta */ }
         }
 
-        // P1: Corte directo sin modal cuando está configurado
+        // Corte directo sin modal cuando está configurado
         if (PuedeCorteDirecto)
         {
             await EjecutarCorteXDirectoAsync();
@@ -262,7 +262,7 @@ public partial class ModeloVistaCorteCaja : ModeloVistaBase, IActivableVista
     [RelayCommand]
     private async Task AbrirConfirmacionCorteZAsync()
     {
-        // P0: Validar permiso de cerrar turno
+        // Validar permiso de cerrar turno
         if (!PuedeCerrarTurno)
         {
             MostrarNotificacion("[AVISO] No cuentas con permiso para cerrar el turno ni realizar el Corte Z.", esError: true);
@@ -303,7 +303,7 @@ public partial class ModeloVistaCorteCaja : ModeloVistaBase, IActivableVista
             }
         }
 
-        // P1: Corte directo sin modal cuando está configurado
+        // Corte directo sin modal cuando está configurado
         if (PuedeCorteDirecto)
         {
             await EjecutarCorteZDirectoAsync();
@@ -349,7 +349,7 @@ public partial class ModeloVistaCorteCaja : ModeloVistaBase, IActivableVista
     }
 
     /// <summary>
-    /// P1: Ejecuta Corte X directamente con el monto esperado, sin modal.
+    /// Ejecuta Corte X directamente con el monto esperado, sin modal.
     /// </summary>
     private async Task EjecutarCorteXDirectoAsync()
     {
@@ -370,7 +370,7 @@ public partial class ModeloVistaCorteCaja : ModeloVistaBase, IActivableVista
     }
 
     /// <summary>
-    /// P1: Ejecuta Corte Z directamente con el monto esperado, sin modal.
+    /// Ejecuta Corte Z directamente con el monto esperado, sin modal.
     /// </summary>
     private async Task EjecutarCorteZDirectoAsync()
     {

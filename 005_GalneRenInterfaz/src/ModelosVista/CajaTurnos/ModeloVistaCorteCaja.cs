@@ -48,7 +48,7 @@ public partial class ModeloVistaCorteCaja : ModeloVistaBase, IActivableVista
     private string _usuarioIdUltimaCarga = string.Empty;
     
     [ObservableProperty]
-    private int _totalCortesRegistrados = 0; // Contador de cortes de caja [REQ-CORTE-009]
+    private int _totalCortesRegistrados = 0; // Contador de cortes de caja
     
     [ObservableProperty]
     private bool _mostrarModalArqueo = false; // Mostrar modal inline de arqueo de caja
@@ -60,7 +60,7 @@ public partial class ModeloVistaCorteCaja : ModeloVistaBase, IActivableVista
     private DtoCorteImpresion? _corteDetalle = null; // Corte cargado en el detalle
     
     [ObservableProperty]
-    private bool _mostrarModalRectificarCorte = false; // Mostrar modal inline de rectificar corte pasado [REQ-CORTE-003]
+    private bool _mostrarModalRectificarCorte = false; // Mostrar modal inline de rectificar corte pasado
     
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(NuevaDiferenciaRectificada))]
@@ -70,7 +70,7 @@ public partial class ModeloVistaCorteCaja : ModeloVistaBase, IActivableVista
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(NuevaDiferenciaRectificada))]
     [NotifyPropertyChangedFor(nameof(NuevaDiferenciaRectificadaFormato))]
-    private decimal _montoRectificado = 0; // Monto físico contado en mostrador [REQ-CORTE-003]
+    private decimal _montoRectificado = 0; // Monto físico contado en mostrador
 
     // ---- NUEVO - Integración de Kardex de Movimientos de Efectivo y Conciliación de Turno ----
     private CancellationTokenSource? _ctsBusquedaKardex;
@@ -283,7 +283,7 @@ public partial class ModeloVistaCorteCaja : ModeloVistaBase, IActivableVista
     private void SincronizarTextoEfectivoContado()
     {
         _actualizandoTextoInterno = true;
-        // CORRECCIÓN FORMATEO [REQ-CORTE-001]: Conserva ceros decimales exactos durante la edición (.00 y .50) sin auto-eliminar dígitos.
+        // Conserva ceros decimales exactos durante la edición (.00 y .50) sin auto-eliminar dígitos.
         TextoEfectivoContado = EfectivoContado > 0m 
             ? EfectivoContado.ToString("N2", System.Globalization.CultureInfo.InvariantCulture) 
             : string.Empty;
