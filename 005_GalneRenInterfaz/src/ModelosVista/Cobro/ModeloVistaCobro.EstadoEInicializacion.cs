@@ -726,7 +726,7 @@ public partial class ModeloVistaCobro : ModeloVistaBase, IActivableVista, System
             var resPrecio = await _servicioMotorPrecios.ResolverPrecioAsync(partida.ProductoId, sucursalId, clienteId: cliente?.ClienteId, cantidad: partida.Cantidad);
             if (resPrecio.EsExitoso && resPrecio.Datos is not null && resPrecio.Datos.PrecioFinalDecimal > 0)
             {
-                // HU-03-REOP-007: hilar la lista asignada del cliente a la línea para que el badge
+                // Hilar la lista asignada del cliente a la línea para que el badge
                 // de la grilla muestre el precio del cliente aun cuando la venta se haga a precio
                 // base (selección manual o default de sucursal).
                 if (cliente is not null && !string.IsNullOrWhiteSpace(cliente.ListaPrecioId))

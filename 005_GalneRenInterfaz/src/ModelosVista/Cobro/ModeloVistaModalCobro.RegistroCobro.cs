@@ -37,7 +37,7 @@ public partial class ModeloVistaModalCobro : ModeloVistaBase
                 return;
             }
 
-            // PRD FORMAS DE COBRO: limitar combinado a máximo 2 pagos
+            // Limitar combinado a máximo 2 pagos
             if (PagosCombinados.Count > 2)
             {
                 MostrarError("El pago mixto solo permite un máximo de 2 métodos de pago.");
@@ -52,14 +52,14 @@ public partial class ModeloVistaModalCobro : ModeloVistaBase
                 return;
             }
 
-            // Regla HU03: la suma de pagos sin cambio no puede exceder el total a cobrar
+            // Regla: la suma de pagos sin cambio no puede exceder el total a cobrar
             if (TotalSinCambioCombinado > Total)
             {
                 MostrarError($"Los pagos sin cambio (${TotalSinCambioCombinado:F2}) no pueden exceder el total a cobrar (${Total:F2}).");
                 return;
             }
 
-            // FIX-139: Validar crédito disponible ANTES de cobrar si alguna forma de pago es Crédito
+            // Validar crédito disponible ANTES de cobrar si alguna forma de pago es Crédito
             var montoCreditoCombinado = PagosCombinados
                 .Where(p => p.EsCredito)
                 .Sum(p => p.Monto);
@@ -138,7 +138,7 @@ public partial class ModeloVistaModalCobro : ModeloVistaBase
             }
         }
 
-        // PRD Sprint 10 - Etapa 1: Autorización Previa de Operaciones Bancarias (HU03)
+        // Autorización Previa de Operaciones Bancarias
         if (!EsModoCombinado && DebeCobrarConTerminal(FormaPagoActiva) && _transaccionAprobadaTerminal == null && UsarTerminalIntegrada)
         {
             // Returns without recording the sale. The sale only continues past this point once
@@ -213,7 +213,7 @@ public partial class ModeloVistaModalCobro : ModeloVistaBase
                 }
                 else
                 {
-                    // PRD: Adjuntar el PIN, folio o referencia del operador a las notas de la venta (certificación de Telecom)
+                    // Adjuntar el PIN, folio o referencia del operador a las notas de la venta (certificación de Telecom)
                     var autorizacion = resultadoServicio.Datos.FolioProveedor ?? resultadoServicio.Datos.AutorizacionProveedor;
                     // The operator's folio or authorization is appended to the payment reference.
                     // This keeps any existing reference rather than overwriting it.
@@ -314,7 +314,7 @@ public partial class ModeloVistaModalCobro : ModeloVistaBase
                 ModeloVistaCobro.DescontarStockEnMemoria(ticketCobrado.Partidas);
                 InvalidarCacheClientes();
 
-                // GAP 2 FIX: Abrir cajón INMEDIATAMENTE con los datos ya disponibles del resultado,
+                // Abrir cajón INMEDIATAMENTE con los datos ya disponibles del resultado,
                 // sin esperar a la primera pregunta al usuario. Fire-and-forget.
                 if (permiteCambio)
                 {
@@ -380,7 +380,7 @@ public partial class ModeloVistaModalCobro : ModeloVistaBase
                     }
                 }
 
-                // PRD UI UX: Respetar la configuración de impresión del ticket de venta
+                // Respetar la configuración de impresión del ticket de venta
                 var modoImpresion = ModoImpresion ?? _modoImpresionCache;
                 if (modoImpresion == null && _servicioConfiguracion != null && _sesion != null)
                 {
