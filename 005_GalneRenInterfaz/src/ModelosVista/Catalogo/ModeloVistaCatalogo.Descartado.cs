@@ -223,7 +223,7 @@ public partial class ModeloVistaCatalogo
                 return;
             }
 
-            // F-5: garantizar unidad + categoría en maestros antes de resolver mapeos (jerarquía nunca se pierde).
+            // Garantizar unidad + categoría en maestros antes de resolver mapeos (jerarquía nunca se pierde).
             var unidadGlobal = dto.Unidad?.Trim() is { Length: > 0 } uom
                 ? await _servicioUnidadMedida.ObtenerOCrearPorCodigoAsync(uom, descripcionCorta: uom)
                 : await _servicioUnidadMedida.ObtenerDefectoAsync();
@@ -234,7 +234,7 @@ public partial class ModeloVistaCatalogo
                 ? await _servicioCatalogo.ObtenerOCrearCategoriaAsync(catGlobal)
                 : null;
 
-            // F-3: crear proveedor a partir del payload si aún no existe en el maestro de esta sucursal.
+            // Crear proveedor a partir del payload si aún no existe en el maestro de esta sucursal.
             if (!string.IsNullOrWhiteSpace(dto.ProveedorSugeridoNombre))
             {
                 // Only the supplier record is created here; the form fields do not link the
@@ -252,7 +252,7 @@ public partial class ModeloVistaCatalogo
                     nombreContacto: dto.ProveedorSugeridoNombreContacto);
             }
 
-            // F-2: datos 1:1 desde el payload serializado en la nube; solo el costo sigue siendo del usuario.
+            // Datos 1:1 desde el payload serializado en la nube; solo el costo sigue siendo del usuario.
             AltaRapidaDescripcion = dto.Descripcion;
             AltaRapidaCodInterno = dto.CodigoInterno;
             AltaRapidaPrecioVenta = dto.PrecioVenta;

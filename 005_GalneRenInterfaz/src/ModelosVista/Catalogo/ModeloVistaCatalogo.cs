@@ -527,7 +527,7 @@ public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
     [ObservableProperty]
     private bool _modalTieneError;
 
-    // --- MODAL CONFIGURADOR DE RECETA DE COMPUESTO (F-3.8) ---
+    // --- MODAL CONFIGURADOR DE RECETA DE COMPUESTO ---
     [ObservableProperty]
     private bool _mostrarModalRecetaCompuesto;
 

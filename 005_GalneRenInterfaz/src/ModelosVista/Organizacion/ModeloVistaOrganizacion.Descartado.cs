@@ -312,7 +312,7 @@ public partial class ModeloVistaOrganizacion
         private bool _formSucursalEsPrincipal = false;
 
         /// <summary>
-        /// Lista de precio por defecto de la sucursal (RF-211).
+        /// Lista de precio por defecto de la sucursal.
         /// </summary>
         [ObservableProperty]
         private string? _formSucursalListaPrecioDefaultId = null;
