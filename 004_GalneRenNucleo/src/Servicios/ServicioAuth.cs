@@ -491,7 +491,7 @@ public class ServicioAuth : IServicioAuth
                     await _repositorioPreferencias.GuardarPreferenciaAsync(negocio.NegocioId, ConstantesPreferencias.HardwareTerminalPrefix + currentHardwareId, cajaEncontrada.CajaId);
                     await _repositorioPreferencias.GuardarPreferenciaAsync(negocio.NegocioId, ConstantesPreferencias.HardwareTerminalSucursalPrefix + currentHardwareId, cajaEncontrada.SucursalId ?? string.Empty);
 
-                    // Anclar en la nueva clave dinámica de 2ª fase de AIO (Hardware ID + Caja ID unificado)
+                    // Anclar en la nueva clave dinámica (Hardware ID + Caja ID unificado)
                     await _repositorioPreferencias.GuardarPreferenciaAsync(negocio.NegocioId, ConstantesPreferencias.LocalCajaIdPrefix + cajaEncontrada.CajaId + ConstantesPreferencias.LocalCajaIdSuffix, currentHardwareId);
 
                     // Salvado de metadatos ricos de equipo

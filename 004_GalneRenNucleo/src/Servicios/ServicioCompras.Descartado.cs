@@ -1,4 +1,4 @@
-// Losing copies of ServicioCompras members (GUIA §3). This file is left out of the build.
+// Losing copies of ServicioCompras members. This file is left out of the build.
 // - From ServicioCompras.cs: the members written against the older data model (OrdenCompra.CompraId,
 //   *Centavos, DetallesJson, DtoRegistrarCompra.Detalles/ComisionBanco..., repository methods that no
 //   longer exist, MoneyConvert, OrdenInventario, Fiscal.GeneradorDocumentosCompra, ExcepcionBloqueante).
@@ -564,7 +564,7 @@ public partial class ServicioCompras
                     PrecioListaNuevo = eDet?.PrecioListaNuevo,
                     PrecioListaNuevoCentavos = eDet?.PrecioListaNuevoCentavos ?? 0,
 
-                    // SPEC: Conservar ajustes de utilidad para NO codearlos a cero en edición
+                    // Conservar ajustes de utilidad para NO codearlos a cero en edición
                     NombreTarifa = eDet?.NombreListaUtilidad,
                     ValorMermaPreviaSalida = eDet?.MargenUtilidadUnidad,
                     AjustePrecioVenta = eDet?.NuevoPrecioVenta != null,

@@ -3,7 +3,7 @@ using GalneRen.Nucleo.Dominio.Enumeraciones;
 namespace GalneRen.Nucleo.Dominio.Entidades;
 
 /// <summary>
-/// Fila del detalle del ticket. Precios en CENTAVOS (GETDATE_SPEC §9).
+/// Fila del detalle del ticket. Precios en CENTAVOS.
 /// </summary>
 public class DetalleTicket
 {

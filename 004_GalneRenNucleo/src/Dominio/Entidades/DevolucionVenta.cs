@@ -4,7 +4,7 @@ namespace GalneRen.Nucleo.Dominio.Entidades;
 
 /// <summary>
 /// Devolución o cancelación parcial/total de una venta.
-/// Precios en CENTAVOS (GETDATE_SPEC §9).
+/// Precios en CENTAVOS.
 /// </summary>
 public class DevolucionVenta
 {

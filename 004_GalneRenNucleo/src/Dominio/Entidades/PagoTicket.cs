@@ -2,7 +2,7 @@ namespace GalneRen.Nucleo.Dominio.Entidades;
 
 /// <summary>
 /// Un pago dentro de un ticket. Soporta pago mixto (varias filas con el mismo TicketId).
-/// Montos en CENTAVOS (GETDATE_SPEC §9).
+/// Montos en CENTAVOS.
 /// </summary>
 public class PagoTicket
 {
