@@ -19,13 +19,13 @@ public static class InyeccionDependencias
     /// </summary>
     public static IServiceCollection AddDatosGalneRen(this IServiceCollection servicios, string rutaBd)
     {
-        return AddDatosGalneRen(servicios, "localhost", 3051, rutaBd);
+        return AddDatosGalneRen(servicios, "localhost", ConfiguracionConexionLocal.PuertoFirebirdPorDefecto, rutaBd);
     }
 
     public static IServiceCollection AddDatosGalneRen(
         this IServiceCollection servicios,
         string servidor = "localhost",
-        int puerto = 3051,
+        int puerto = ConfiguracionConexionLocal.PuertoFirebirdPorDefecto,
         string rutaBd = @"C:\GalneRen\Datos\galneren_server.fdb",
         string usuario = "SYSDBA",
         string contrasena = "<DB_PASSWORD>")
@@ -66,7 +66,7 @@ public static class InyeccionDependencias
             // the till's own fallback database. It reuses the central credentials.
             return new ConexionBDFirebirdRespaldo(
                 servidor: "localhost",
-                puerto: 3051,
+                puerto: ConfiguracionConexionLocal.PuertoFirebirdPorDefecto,
                 rutaBaseDatos: rutaContingenciaLocal,
                 usuario: usuario,
                 contrasena: contrasena,

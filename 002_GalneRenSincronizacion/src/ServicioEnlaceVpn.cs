@@ -16,6 +16,7 @@ using System.Runtime.InteropServices;
 using App.Text;
 using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.DTOs;
+using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Resultados;
 using Microsoft.Extensions.Logging;
 
@@ -651,7 +652,7 @@ namespace GalneRen.Sincronizacion
         /// <summary>
         /// Diagnostica si la Matriz es accesible por TCP y, si no, si hay ruta de red.
         /// </summary>
-        public async Task<DiagnosticoEnlaceServidorDto> DiagnosticarMatrizAsync(string ipMatriz, int puerto = 3051, CancellationToken cancellationToken = default)
+        public async Task<DiagnosticoEnlaceServidorDto> DiagnosticarMatrizAsync(string ipMatriz, int puerto = ConfiguracionConexionLocal.PuertoFirebirdPorDefecto, CancellationToken cancellationToken = default)
         {
             var resultado = new DiagnosticoEnlaceServidorDto { IpDestino = ipMatriz, Puerto = puerto };
 
@@ -717,7 +718,7 @@ namespace GalneRen.Sincronizacion
         /// <summary>
         /// Prueba primero la IP LAN y luego la IP VPN de la Matriz.
         /// </summary>
-        public async Task<ResultadoOperacion<string>> AutoDescubrirMatrizHibridaAsync(string ipLanPrevia, string ipVpnMatriz, int puerto = 3051, CancellationToken cancellationToken = default)
+        public async Task<ResultadoOperacion<string>> AutoDescubrirMatrizHibridaAsync(string ipLanPrevia, string ipVpnMatriz, int puerto = ConfiguracionConexionLocal.PuertoFirebirdPorDefecto, CancellationToken cancellationToken = default)
         {
             // Comprobar IP LAN primero
             if (!string.IsNullOrWhiteSpace(ipLanPrevia))

@@ -37,7 +37,7 @@ public class ConexionBDFirebird : IConexionBD, IFabricaConexion, IConexionReconf
         {
             ServerType = FbServerType.Default,
             DataSource = servidor,
-            Port = puerto > 0 ? puerto : 3051,
+            Port = puerto > 0 ? puerto : ConfiguracionConexionLocal.PuertoFirebirdPorDefecto,
             Database = string.IsNullOrWhiteSpace(rutaBaseDatos) ? @"C:\GalneRen\Datos\galneren_server.fdb" : rutaBaseDatos,
             UserID = string.IsNullOrWhiteSpace(usuario) ? "SYSDBA" : usuario,
             Password = string.IsNullOrWhiteSpace(contrasena) ? ClaveOperativaFirebird : contrasena,
@@ -77,7 +77,7 @@ public class ConexionBDFirebird : IConexionBD, IFabricaConexion, IConexionReconf
         {
             ServerType = FbServerType.Default,
             DataSource = servidor,
-            Port = puerto > 0 ? puerto : 3051,
+            Port = puerto > 0 ? puerto : ConfiguracionConexionLocal.PuertoFirebirdPorDefecto,
             Database = string.IsNullOrWhiteSpace(rutaBaseDatos) ? @"C:\GalneRen\Datos\galneren_server.fdb" : rutaBaseDatos,
             UserID = string.IsNullOrWhiteSpace(usuario) ? "SYSDBA" : usuario,
             Password = string.IsNullOrWhiteSpace(contrasena) ? ClaveOperativaFirebird : contrasena,
@@ -239,12 +239,12 @@ public class ConexionBDFirebird : IConexionBD, IFabricaConexion, IConexionReconf
             var builder = new FbConnectionStringBuilder(_cadenaConexion);
             return (
                 string.IsNullOrWhiteSpace(builder.DataSource) ? "localhost" : builder.DataSource,
-                builder.Port > 0 ? builder.Port : 3051
+                builder.Port > 0 ? builder.Port : ConfiguracionConexionLocal.PuertoFirebirdPorDefecto
             );
         }
         catch
         {
-            return ("localhost", 3051);
+            return ("localhost", ConfiguracionConexionLocal.PuertoFirebirdPorDefecto);
         }
     }
 

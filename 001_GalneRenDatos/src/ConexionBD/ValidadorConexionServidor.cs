@@ -19,7 +19,7 @@ public class ValidadorConexionServidor : IValidadorConexionServidor
         {
             ServerType = FbServerType.Default,
             DataSource = servidor.Trim(),
-            Port = puerto > 0 ? puerto : 3051,
+            Port = puerto > 0 ? puerto : ConfiguracionConexionLocal.PuertoFirebirdPorDefecto,
             Database = ruta,
             UserID = "SYSDBA",
             Password = ClaveTecnica,

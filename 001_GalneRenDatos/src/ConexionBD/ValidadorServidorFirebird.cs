@@ -11,13 +11,13 @@ public static class ValidadorServidorFirebird
 {
     public static async Task<ResultadoOperacion<bool>> ProbarConectividadAsync(
         string servidor,
-        int puerto = 3051,
+        int puerto = ConfiguracionConexionLocal.PuertoFirebirdPorDefecto,
         int timeoutMs = 2000)
     {
         try
         {
             var host = string.IsNullOrWhiteSpace(servidor) ? "localhost" : servidor.Trim();
-            var port = puerto > 0 ? puerto : 3051;
+            var port = puerto > 0 ? puerto : ConfiguracionConexionLocal.PuertoFirebirdPorDefecto;
 
             using var cts = new CancellationTokenSource(timeoutMs);
             using var tcp = new TcpClient();

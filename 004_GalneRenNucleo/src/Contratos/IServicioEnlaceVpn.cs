@@ -1,6 +1,7 @@
 using System.Threading;
 using System.Threading.Tasks;
 using GalneRen.Nucleo.Dominio.DTOs;
+using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Resultados;
 
 namespace GalneRen.Nucleo.Contratos;
@@ -97,10 +98,10 @@ public interface IServicioEnlaceVpn
     /// <summary>
     /// Diagnostica la conectividad de red hacia la Matriz.
     /// </summary>
-    Task<DiagnosticoEnlaceServidorDto> DiagnosticarMatrizAsync(string ipMatriz, int puerto = 3051, CancellationToken cancellationToken = default);
+    Task<DiagnosticoEnlaceServidorDto> DiagnosticarMatrizAsync(string ipMatriz, int puerto = ConfiguracionConexionLocal.PuertoFirebirdPorDefecto, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Escanea ambas subredes (LAN directa y VPN) para localizar el servidor GalneRen vivo en cualquier dirección.
     /// </summary>
-    Task<ResultadoOperacion<string>> AutoDescubrirMatrizHibridaAsync(string ipLanPrevia, string ipVpnMatriz, int puerto = 3051, CancellationToken cancellationToken = default);
+    Task<ResultadoOperacion<string>> AutoDescubrirMatrizHibridaAsync(string ipLanPrevia, string ipVpnMatriz, int puerto = ConfiguracionConexionLocal.PuertoFirebirdPorDefecto, CancellationToken cancellationToken = default);
 }

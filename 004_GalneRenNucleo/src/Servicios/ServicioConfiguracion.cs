@@ -636,7 +636,7 @@ namespace GalneRen.Nucleo.Servicios
             // are trimmed before being passed on.
             return await validadorServidor.ProbarConexionFirebirdAsync(
                 servidor.Trim(),
-                puerto > 0 ? puerto : 3051,
+                puerto > 0 ? puerto : ConfiguracionConexionLocal.PuertoFirebirdPorDefecto,
                 string.IsNullOrWhiteSpace(rutaBaseDatos) ? GalneRen.Nucleo.Localizacion.TextLibrary.PL : rutaBaseDatos.Trim());
         }
 
@@ -653,7 +653,7 @@ namespace GalneRen.Nucleo.Servicios
 
             return await validadorServidor.ObtenerSucursalesServidorAsync(
                 servidor.Trim(),
-                puerto > 0 ? puerto : 3051,
+                puerto > 0 ? puerto : ConfiguracionConexionLocal.PuertoFirebirdPorDefecto,
                 string.IsNullOrWhiteSpace(rutaBaseDatos) ? GalneRen.Nucleo.Localizacion.TextLibrary.PL : rutaBaseDatos.Trim());
         }
 
@@ -670,7 +670,7 @@ namespace GalneRen.Nucleo.Servicios
 
             return await validadorServidor.ObtenerCajasServidorAsync(
                 servidor.Trim(),
-                puerto > 0 ? puerto : 3051,
+                puerto > 0 ? puerto : ConfiguracionConexionLocal.PuertoFirebirdPorDefecto,
                 string.IsNullOrWhiteSpace(rutaBaseDatos) ? GalneRen.Nucleo.Localizacion.TextLibrary.PL : rutaBaseDatos.Trim());
         }
 
@@ -684,7 +684,7 @@ namespace GalneRen.Nucleo.Servicios
 
             return await validadorServidor.ValidarAdminRemotoAsync(
                 servidor.Trim(),
-                puerto > 0 ? puerto : 3051,
+                puerto > 0 ? puerto : ConfiguracionConexionLocal.PuertoFirebirdPorDefecto,
                 string.IsNullOrWhiteSpace(rutaBaseDatos) ? GalneRen.Nucleo.Localizacion.TextLibrary.PL : rutaBaseDatos.Trim(),
                 pinOPassword);
         }
@@ -703,7 +703,7 @@ namespace GalneRen.Nucleo.Servicios
 
             // A port of zero or less falls back to 3051. The same default applies in every server
             // method of this class.
-            var puerto = d.Puerto > 0 ? d.Puerto : 3051;
+            var puerto = d.Puerto > 0 ? d.Puerto : ConfiguracionConexionLocal.PuertoFirebirdPorDefecto;
             var rutaBd = string.IsNullOrWhiteSpace(d.RutaBaseDatos) ? GalneRen.Nucleo.Localizacion.TextLibrary.PL : d.RutaBaseDatos.Trim();
 
             // ── Subsanación: si la ruta explícita no responde, se intenta la BD local ─────
@@ -731,7 +731,7 @@ namespace GalneRen.Nucleo.Servicios
                         // Intentar conectar al archivo local
                         var retryTest = await validadorServidor.ProbarConexionFirebirdAsync(
                             GalneRen.Nucleo.Localizacion.TextLibrary.Pu,
-                            3051,
+                            ConfiguracionConexionLocal.PuertoFirebirdPorDefecto,
                             rutaLocal);
 
                         if (retryTest.IsExito)
@@ -746,7 +746,7 @@ namespace GalneRen.Nucleo.Servicios
 
                             var adminLocal = await validadorServidor.ValidarAdminRemotoAsync(
                                 GalneRen.Nucleo.Localizacion.TextLibrary.Pu,
-                                3051,
+                                ConfiguracionConexionLocal.PuertoFirebirdPorDefecto,
                                 rutaLocal,
                                 d.PinOContrasenaAdmin.Trim());
 
@@ -759,7 +759,7 @@ namespace GalneRen.Nucleo.Servicios
                             var configDr = ConfiguracionConexionLocal.Cargar();
                             configDr.RolEstacion = GalneRen.Nucleo.Localizacion.TextLibrary.PV;
                             configDr.ServidorFirebird = GalneRen.Nucleo.Localizacion.TextLibrary.Pu;
-                            configDr.PuertoFirebird = 3051;
+                            configDr.PuertoFirebird = ConfiguracionConexionLocal.PuertoFirebirdPorDefecto;
                             configDr.RutaBdFirebird = rutaLocal;
                             configDr.TerminalCajaId = d.CajaExistenteId.Trim();
                             configDr.TerminalCajaNombre = !string.IsNullOrWhiteSpace(d.NombreCaja)

@@ -30,7 +30,7 @@ public partial class VentanaRequerimientoFirebird
         // Blank server defaults to the loopback address and a non-positive port to 3051, so the
         // text and the connectivity test always have a target.
         _servidor = string.IsNullOrWhiteSpace(servidor) ? "127.0.0.1" : servidor.Trim();
-        _puerto = puerto > 0 ? puerto : 3051;
+        _puerto = puerto > 0 ? puerto : ConfiguracionConexionLocal.PuertoFirebirdPorDefecto;
         _config = config;
 
         TxtInfoPuerto.Text = $"Puerto: {_puerto} • Local-First";

@@ -1,3 +1,5 @@
+using GalneRen.Nucleo.Dominio.Entidades;
+
 namespace GalneRen.Nucleo.Dominio.DTOs
 {
     /// <summary>
@@ -13,7 +15,7 @@ namespace GalneRen.Nucleo.Dominio.DTOs
         /// <summary>
         /// Puerto destino evaluado
         /// </summary>
-        public int Puerto { get; set; } = 3051;
+        public int Puerto { get; set; } = ConfiguracionConexionLocal.PuertoFirebirdPorDefecto;
 
         /// <summary>
         /// Estado de enlace detectado

@@ -1,3 +1,5 @@
+using GalneRen.Nucleo.Dominio.Entidades;
+
 namespace GalneRen.Nucleo.Dominio.DTOs;
 
 /// <summary>
@@ -11,7 +13,7 @@ public class DtoVinculacionTerminal
     /// Default server port and database path; both must match the central Firebird setup for the
     /// terminal to connect.
     /// </summary>
-    public int Puerto { get; set; } = 3051;
+    public int Puerto { get; set; } = ConfiguracionConexionLocal.PuertoFirebirdPorDefecto;
     public string RutaBaseDatos { get; set; } = @"C:\GalneRen\Datos\galneren_server.fdb";
     public string NombreCaja { get; set; } = "Caja 2";
     /// <summary>

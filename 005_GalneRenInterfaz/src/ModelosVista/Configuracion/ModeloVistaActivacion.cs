@@ -4,6 +4,7 @@ using GalneRen.Interfaz.ModelosVista.Comun;
 using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.Constantes;
 using GalneRen.Nucleo.Dominio.DTOs;
+using GalneRen.Nucleo.Dominio.Entidades;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -1128,7 +1129,7 @@ public partial class ModeloVistaActivacion : ModeloVistaBase
             // A port that is blank, not numeric, zero or negative falls back to 3051. For example,
             // "abc" gives 0 from TryParse, and then 3051 is used.
             int.TryParse(PuertoServidorTexto, out puerto);
-            if (puerto <= 0) puerto = 3051;
+            if (puerto <= 0) puerto = ConfiguracionConexionLocal.PuertoFirebirdPorDefecto;
 
             var resultado = await _servicioConfiguracion.ProbarConexionServidorAsync(IpServidor.Trim(), puerto, RutaRedServidor);
             if (resultado.IsExito)
@@ -1451,7 +1452,7 @@ public partial class ModeloVistaActivacion : ModeloVistaBase
         {
             int puerto;
             int.TryParse(PuertoServidorTexto, out puerto);
-            if (puerto <= 0) puerto = 3051;
+            if (puerto <= 0) puerto = ConfiguracionConexionLocal.PuertoFirebirdPorDefecto;
 
             string ipServidor = IpServidor.Trim();
             // A blank database path falls back to the same default as the RutaRedServidor field.

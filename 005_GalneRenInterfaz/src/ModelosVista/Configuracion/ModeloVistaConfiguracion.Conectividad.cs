@@ -2,6 +2,7 @@ using CommunityToolkit.Mvvm.Input;
 using GalneRen.Interfaz.Controles;
 using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.DTOs;
+using GalneRen.Nucleo.Dominio.Entidades;
 using GalneRen.Nucleo.Dominio.Constantes;
 using GalneRen.Nucleo.Resultados;
 using System;
@@ -382,7 +383,7 @@ public partial class ModeloVistaConfiguracion
                 ServidorFirebird = IpMatrizVpn;
                 // Once linked, this station's database connection points at the main computer's
                 // VPN IP on port 3051.
-                PuertoFirebird = 3051;
+                PuertoFirebird = ConfiguracionConexionLocal.PuertoFirebirdPorDefecto;
             }
 
             // 3. Verificación de estado real del túnel

@@ -36,7 +36,7 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
 
         private string _rolEstacionOriginal = "servidor";
         private string _servidorFirebirdOriginal = "127.0.0.1";
-        private int _puertoFirebirdOriginal = 3051;
+        private int _puertoFirebirdOriginal = ConfiguracionConexionLocal.PuertoFirebirdPorDefecto;
         private string _rutaBdFirebirdOriginal = @"C:\GalneRen\Datos\galneren_server.fdb";
 
         [ObservableProperty]
@@ -169,7 +169,7 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
         private string _servidorFirebird = string.Empty;
 
         [ObservableProperty]
-        private int _puertoFirebird = 3051;
+        private int _puertoFirebird = ConfiguracionConexionLocal.PuertoFirebirdPorDefecto;
 
         [ObservableProperty]
         private string _rutaBdFirebird = @"C:\GalneRen\Datos\galneren_server.fdb";

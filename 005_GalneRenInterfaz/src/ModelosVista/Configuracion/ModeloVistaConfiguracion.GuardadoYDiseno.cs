@@ -111,7 +111,7 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
                             // Probar conexión real con la Caja Principal
                             string rutaRemota = string.IsNullOrWhiteSpace(RutaBdFirebird) ? @"C:\GalneRen\Datos\galneren_server.fdb" : RutaBdFirebird.Trim();
                             string hostTest = ServidorFirebird?.Trim() ?? "127.0.0.1";
-                            int puertoTest = PuertoFirebird > 0 ? PuertoFirebird : 3051;
+                            int puertoTest = PuertoFirebird > 0 ? PuertoFirebird : ConfiguracionConexionLocal.PuertoFirebirdPorDefecto;
 
                             if (_servicioConfiguracion != null)
                             {
@@ -134,7 +134,7 @@ namespace GalneRen.Interfaz.ModelosVista.Configuracion
                         config.MotorBd = "firebird";
                         config.RolEstacion = RolEstacion;
                         config.ServidorFirebird = string.IsNullOrWhiteSpace(ServidorFirebird) ? "127.0.0.1" : ServidorFirebird.Trim();
-                        config.PuertoFirebird = PuertoFirebird > 0 ? PuertoFirebird : 3051;
+                        config.PuertoFirebird = PuertoFirebird > 0 ? PuertoFirebird : ConfiguracionConexionLocal.PuertoFirebirdPorDefecto;
                         config.RutaBdFirebird = string.IsNullOrWhiteSpace(RutaBdFirebird) ? @"C:\GalneRen\Datos\galneren_server.fdb" : RutaBdFirebird.Trim();
                         config.UsuarioFirebird = string.IsNullOrWhiteSpace(UsuarioFirebird) ? "SYSDBA" : UsuarioFirebird.Trim();
                         

@@ -575,7 +575,7 @@ public partial class ModeloVistaConfiguracion : ModeloVistaBase, IDisposable, IA
 
         string ip = config.ServidorFirebird;
         // A port of zero or less falls back to 3051.
-        int puerto = config.PuertoFirebird > 0 ? config.PuertoFirebird : 3051;
+        int puerto = config.PuertoFirebird > 0 ? config.PuertoFirebird : ConfiguracionConexionLocal.PuertoFirebirdPorDefecto;
 
         if (_servicioEstadoConexion.EsClienteLan || string.Equals(rol, "cliente", StringComparison.OrdinalIgnoreCase))
         {

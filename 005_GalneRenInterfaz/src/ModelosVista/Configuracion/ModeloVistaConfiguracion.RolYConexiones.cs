@@ -282,7 +282,7 @@ public partial class ModeloVistaConfiguracion : ModeloVistaBase, IDisposable, IA
             // test always has a complete target. Values are trimmed because stray spaces from the
             // form would break the connection string.
             var servidor = string.IsNullOrWhiteSpace(ServidorFirebird) ? "127.0.0.1" : ServidorFirebird.Trim();
-            var puerto = PuertoFirebird > 0 ? PuertoFirebird : 3051;
+            var puerto = PuertoFirebird > 0 ? PuertoFirebird : ConfiguracionConexionLocal.PuertoFirebirdPorDefecto;
             var ruta = string.IsNullOrWhiteSpace(RutaBdFirebird) ? "C:\\GalneRen\\Datos\\galneren_server.fdb" : RutaBdFirebird.Trim();
 
             if (_servicioConfiguracion is not null)
@@ -453,7 +453,7 @@ public partial class ModeloVistaConfiguracion : ModeloVistaBase, IDisposable, IA
                 // An extra register is pointed at the main register's private IP on the fixed port
                 // 3051, overwriting whatever host was set before.
                 ServidorFirebird = pool.IpMatrizFirebird;
-                PuertoFirebird = 3051;
+                PuertoFirebird = ConfiguracionConexionLocal.PuertoFirebirdPorDefecto;
             }
 
             // Verificar de forma real que el túnel esté arriba y la interfaz tenga la IP configurada
