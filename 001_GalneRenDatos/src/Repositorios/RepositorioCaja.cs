@@ -892,8 +892,8 @@ public class RepositorioCaja(GalneRen.Nucleo.Contratos.IConexionBD conexion, Gal
             DateTime inicio = ParsearFecha(r.IniciadoEn, DateTime.Now);
             DateTime fin = ParsearFecha(r.CerradoEn, DateTime.Now);
 
-            decimal? efectivoRectif = r.EfectivoRectificadoCentavos != null ? (decimal?)(AConvertirDecimal(r.EfectivoRectificadoCentavos) / 100m) : null;
-            decimal? diffRectif = r.DiferenciaRectificadaCentavos != null ? (decimal?)(AConvertirDecimal(r.DiferenciaRectificadaCentavos) / 100m) : null;
+            decimal? efectivoRectif = r.EfectivoRectificadoCentavos != null ? AConvertirDecimal(r.EfectivoRectificadoCentavos) / 100m : null;
+            decimal? diffRectif = r.DiferenciaRectificadaCentavos != null ? AConvertirDecimal(r.DiferenciaRectificadaCentavos) / 100m : null;
 
             lista.Add(new DtoHistorialCorte
             {

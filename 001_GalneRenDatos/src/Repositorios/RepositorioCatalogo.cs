@@ -2035,7 +2035,7 @@ public class RepositorioCatalogo : IRepositorioCatalogo
             ProductoId = f.ProductoId,
             SucursalId = f.SucursalId,
             CantidadMinima = f.CantidadMinima,
-            PrecioUnitario = (decimal)f.PrecioUnitarioCentavos / 100m
+            PrecioUnitario = f.PrecioUnitarioCentavos / 100m
         }).ToList();
     }
 
@@ -2147,7 +2147,7 @@ public class RepositorioCatalogo : IRepositorioCatalogo
                     ProductoId = f.ProductoId,
                     SucursalId = f.SucursalId,
                     CantidadMinima = f.CantidadMinima,
-                    PrecioUnitario = (decimal)f.PrecioUnitarioCentavos / 100m
+                    PrecioUnitario = f.PrecioUnitarioCentavos / 100m
                 });
             }
         }

@@ -483,11 +483,11 @@ namespace GalneRen.Datos.Repositorios
             if (val == null || val is DBNull) return 0m;
             if (val is decimal dec) return dec;
             if (val is System.Numerics.BigInteger bi) return (decimal)bi;
-            if (val is int i) return (decimal)i;
-            if (val is long l) return (decimal)l;
+            if (val is int i) return i;
+            if (val is long l) return l;
             if (val is double d) return (decimal)d;
             if (val is float f) return (decimal)f;
-            if (val is short s) return (decimal)s;
+            if (val is short s) return s;
             var str = val.ToString();
             if (string.IsNullOrWhiteSpace(str)) return 0m;
             // Invariant culture is tried first, so "1234.5" parses the same on any machine;

@@ -864,12 +864,12 @@ namespace GalneRen.Datos.Repositorios
             
             if (val is decimal dec) return dec;
             if (val is System.Numerics.BigInteger bi) return (decimal)bi;
-            if (val is int iInt) return (decimal)iInt;
-            if (val is long lLong) return (decimal)lLong;
+            if (val is int iInt) return iInt;
+            if (val is long lLong) return lLong;
             // Casting a double outside the decimal range throws OverflowException.
             if (val is double d) return (decimal)d;
             if (val is float f) return (decimal)f;
-            if (val is short sShort) return (decimal)sShort;
+            if (val is short sShort) return sShort;
             
             string? str = val.ToString();
             if (string.IsNullOrWhiteSpace(str)) return 0m;
@@ -888,7 +888,7 @@ namespace GalneRen.Datos.Repositorios
             // around. Converting a BigInteger to int throws when the value does not fit.
             if (val is long lLong) return (int)lLong;
             if (val is System.Numerics.BigInteger bi) return (int)bi;
-            if (val is short sShort) return (int)sShort;
+            if (val is short sShort) return sShort;
             
             string? str = val.ToString();
             if (string.IsNullOrWhiteSpace(str)) return 0;

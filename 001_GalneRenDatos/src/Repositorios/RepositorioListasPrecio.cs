@@ -22,7 +22,7 @@ public class RepositorioListasPrecio : IRepositorioListasPrecio
             return new List<ListaPrecio>();
         }
 
-        await using var conexion = (DbConnection)await _conexion.AbrirConexionAsync();
+        await using var conexion = await _conexion.AbrirConexionAsync();
 
         // Soft-deleted lists are always excluded; soloActivas also drops lists with activo = 0.
         var condicionActiva = soloActivas ? "AND activo = 1 AND eliminado_en IS NULL" : "AND eliminado_en IS NULL";
@@ -64,7 +64,7 @@ public class RepositorioListasPrecio : IRepositorioListasPrecio
             return null;
         }
 
-        await using var conexion = (DbConnection)await _conexion.AbrirConexionAsync();
+        await using var conexion = await _conexion.AbrirConexionAsync();
 
         const string consulta = @"
             SELECT 
@@ -93,7 +93,7 @@ public class RepositorioListasPrecio : IRepositorioListasPrecio
             return null;
         }
 
-        await using var conexion = (DbConnection)await _conexion.AbrirConexionAsync();
+        await using var conexion = await _conexion.AbrirConexionAsync();
 
         const string consulta = @"
             SELECT FIRST 1
@@ -137,7 +137,7 @@ public class RepositorioListasPrecio : IRepositorioListasPrecio
             return new List<ListaPrecio>();
         }
 
-        await using var conexion = (DbConnection)await _conexion.AbrirConexionAsync();
+        await using var conexion = await _conexion.AbrirConexionAsync();
 
         // Revisar si la instancia ya posee tarifas
         var conteoExistente = await conexion.ExecuteScalarAsync<int>(
@@ -182,7 +182,7 @@ public class RepositorioListasPrecio : IRepositorioListasPrecio
         }
 
         // No existe ninguna lista para este negocio. Usar transacción inicial
-        await using var transaccion = (DbTransaction)await conexion.BeginTransactionAsync();
+        await using var transaccion = await conexion.BeginTransactionAsync();
         try
         {
             var ahora = DateTime.UtcNow;
@@ -309,7 +309,7 @@ public class RepositorioListasPrecio : IRepositorioListasPrecio
     /// </summary>
     public async Task<string> GuardarListaAsync(ListaPrecio lista)
     {
-        await using var conexion = (DbConnection)await _conexion.AbrirConexionAsync();
+        await using var conexion = await _conexion.AbrirConexionAsync();
         if (string.IsNullOrWhiteSpace(lista.ListaId))
         {
             lista.ListaId = Guid.NewGuid().ToString("N");
@@ -345,7 +345,7 @@ public class RepositorioListasPrecio : IRepositorioListasPrecio
     /// </summary>
     public async Task<bool> ActualizarListaAsync(ListaPrecio lista)
     {
-        await using var conexion = (DbConnection)await _conexion.AbrirConexionAsync();
+        await using var conexion = await _conexion.AbrirConexionAsync();
         lista.ModificadoEn = DateTime.UtcNow;
 
         const string sql = @"
@@ -381,7 +381,7 @@ public class RepositorioListasPrecio : IRepositorioListasPrecio
             return false;
         }
 
-        await using var conexion = (DbConnection)await _conexion.AbrirConexionAsync();
+        await using var conexion = await _conexion.AbrirConexionAsync();
 
         const string sql = @"
             SELECT COUNT(1) FROM catalogo_listas_precios
@@ -412,7 +412,7 @@ public class RepositorioListasPrecio : IRepositorioListasPrecio
             return impacto;
         }
 
-        await using var conexion = (DbConnection)await _conexion.AbrirConexionAsync();
+        await using var conexion = await _conexion.AbrirConexionAsync();
 
         var nombreLista = await conexion.ExecuteScalarAsync<string?>(
             "SELECT nombre FROM catalogo_listas_precios WHERE lista_id = @ListaId;",
@@ -455,8 +455,8 @@ public class RepositorioListasPrecio : IRepositorioListasPrecio
             return false;
         }
 
-        await using var conexion = (DbConnection)await _conexion.AbrirConexionAsync();
-        await using var tx = (DbTransaction)await conexion.BeginTransactionAsync();
+        await using var conexion = await _conexion.AbrirConexionAsync();
+        await using var tx = await conexion.BeginTransactionAsync();
 
         try
         {
@@ -501,8 +501,8 @@ public class RepositorioListasPrecio : IRepositorioListasPrecio
 
     public async Task<bool> EstablecerPredeterminadaAsync(string negocioId, string listaId)
     {
-        await using var conexion = (DbConnection)await _conexion.AbrirConexionAsync();
-        await using var transaccion = (DbTransaction)await conexion.BeginTransactionAsync();
+        await using var conexion = await _conexion.AbrirConexionAsync();
+        await using var transaccion = await conexion.BeginTransactionAsync();
 
         try
         {
@@ -544,7 +544,7 @@ public class RepositorioListasPrecio : IRepositorioListasPrecio
 
     public async Task<List<ListaPrecioDetalle>> ListarDetallesPorListaAsync(string listaId)
     {
-        await using var conexion = (DbConnection)await _conexion.AbrirConexionAsync();
+        await using var conexion = await _conexion.AbrirConexionAsync();
 
         const string consulta = @"
             SELECT 
@@ -563,7 +563,7 @@ public class RepositorioListasPrecio : IRepositorioListasPrecio
 
     public async Task<List<ListaPrecioDetalle>> ListarPreciosPorProductoAsync(string productoId)
     {
-        await using var conexion = (DbConnection)await _conexion.AbrirConexionAsync();
+        await using var conexion = await _conexion.AbrirConexionAsync();
 
         const string consulta = @"
             SELECT 
@@ -587,7 +587,7 @@ public class RepositorioListasPrecio : IRepositorioListasPrecio
             return null;
         }
 
-        await using var conexion = (DbConnection)await _conexion.AbrirConexionAsync();
+        await using var conexion = await _conexion.AbrirConexionAsync();
 
         const string consulta = @"
             SELECT 
@@ -616,7 +616,7 @@ public class RepositorioListasPrecio : IRepositorioListasPrecio
             return false;
         }
 
-        await using var conexion = (DbConnection)await _conexion.AbrirConexionAsync();
+        await using var conexion = await _conexion.AbrirConexionAsync();
         var fechaUtc = DateTime.UtcNow;
 
         const string sqlUpdate = @"
@@ -669,8 +669,8 @@ public class RepositorioListasPrecio : IRepositorioListasPrecio
             return true;
         }
 
-        await using var conexion = (DbConnection)await _conexion.AbrirConexionAsync();
-        await using var transaccion = (DbTransaction)await conexion.BeginTransactionAsync();
+        await using var conexion = await _conexion.AbrirConexionAsync();
+        await using var transaccion = await conexion.BeginTransactionAsync();
 
         try
         {
@@ -740,7 +740,7 @@ public class RepositorioListasPrecio : IRepositorioListasPrecio
             return new Dictionary<string, int>();
         }
 
-        await using var conexion = (DbConnection)await _conexion.AbrirConexionAsync();
+        await using var conexion = await _conexion.AbrirConexionAsync();
 
         const string consulta = @"
             SELECT 
@@ -765,7 +765,7 @@ public class RepositorioListasPrecio : IRepositorioListasPrecio
             return false;
         }
 
-        await using var conexion = (DbConnection)await _conexion.AbrirConexionAsync();
+        await using var conexion = await _conexion.AbrirConexionAsync();
 
         const string sql = @"
             DELETE FROM catalogo_listas_precios_det

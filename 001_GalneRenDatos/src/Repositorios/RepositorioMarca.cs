@@ -94,7 +94,7 @@ public class RepositorioMarca : IRepositorioMarca
         {
             NegocioId = negocioId,
             Nombre = nombre?.Trim().ToLowerInvariant(),
-            ExcluirId = string.IsNullOrWhiteSpace(marcaIdExcluir) ? (string?)null : marcaIdExcluir
+            ExcluirId = string.IsNullOrWhiteSpace(marcaIdExcluir) ? null : marcaIdExcluir
         });
         return count > 0;
     }

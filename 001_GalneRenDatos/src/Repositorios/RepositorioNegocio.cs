@@ -471,7 +471,7 @@ public class RepositorioNegocio : IRepositorioNegocio
             {
                 NegocioId = negocioId,
                 Nombre = nombre.Trim().ToLowerInvariant(),
-                ExcluirId = string.IsNullOrWhiteSpace(sucursalIdExcluir) ? (string?)null : sucursalIdExcluir
+                ExcluirId = string.IsNullOrWhiteSpace(sucursalIdExcluir) ? null : sucursalIdExcluir
             });
 
         return count > 0;
@@ -493,7 +493,7 @@ public class RepositorioNegocio : IRepositorioNegocio
             {
                 NegocioId = negocioId,
                 Prefijo = prefijo.Trim().TrimEnd('-').ToUpperInvariant(),
-                ExcluirId = string.IsNullOrWhiteSpace(sucursalIdExcluir) ? (string?)null : sucursalIdExcluir
+                ExcluirId = string.IsNullOrWhiteSpace(sucursalIdExcluir) ? null : sucursalIdExcluir
             });
 
         return count > 0;

@@ -516,11 +516,11 @@ public class RepositorioProductoCompuesto : IRepositorioProductoCompuesto
         // The explicit cast throws OverflowException when the value is outside the decimal range.
         if (val is System.Numerics.BigInteger bi) return (decimal)bi;
         if (val is int i) return i;
-        if (val is long l) return (decimal)l;
+        if (val is long l) return l;
         // This cast throws OverflowException for NaN, infinity or magnitudes beyond decimal range.
         if (val is double dbl) return (decimal)dbl;
         if (val is float f) return (decimal)f;
-        if (val is short sh) return (decimal)sh;
+        if (val is short sh) return sh;
 
         string? s = val?.ToString();
         if (string.IsNullOrWhiteSpace(s)) return 0;

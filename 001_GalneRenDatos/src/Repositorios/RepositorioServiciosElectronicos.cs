@@ -409,7 +409,7 @@ public class RepositorioServiciosElectronicos : IRepositorioServiciosElectronico
                         ModalidadRecargaMovil.PaqueteDatos => "paquete_datos",
                         ModalidadRecargaMovil.Internet => "internet",
                         ModalidadRecargaMovil.SaldoRegular => "saldo_regular",
-                        _ => (string?)null
+                        _ => null
                     },
                     Operador = p.Operador.ToUpperInvariant(),
                     p.SkuProveedor,
@@ -944,7 +944,7 @@ public class RepositorioServiciosElectronicos : IRepositorioServiciosElectronico
                 "paquete_datos" => ModalidadRecargaMovil.PaqueteDatos,
                 "internet" => ModalidadRecargaMovil.Internet,
                 "saldo_regular" => ModalidadRecargaMovil.SaldoRegular,
-                _ => (ModalidadRecargaMovil?)null
+                _ => null
             },
             Operador = row.Operador ?? string.Empty,
             SkuProveedor = row.SkuProveedor ?? string.Empty,

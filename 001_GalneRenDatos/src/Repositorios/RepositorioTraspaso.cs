@@ -166,7 +166,7 @@ public class RepositorioTraspaso : IRepositorioTraspaso
             // whole cent. Example: 2.5 units at 199 cents is 497.5, which Math.Round (banker's
             // rounding) turns into 498. The header total is the sum of these rounded lines, not a
             // rounding of the exact total.
-            var costoLinea = (long)Math.Round(partida.Cantidad * (decimal)costoUnitario);
+            var costoLinea = (long)Math.Round(partida.Cantidad * costoUnitario);
 
             costoTotalCentavos += costoLinea;
             totalArticulos += partida.Cantidad;

@@ -1112,11 +1112,11 @@ namespace GalneRen.Datos.Repositorios
             if (val == null || val is System.DBNull) return 0m;
             if (val is decimal d) return d;
             if (val is System.Numerics.BigInteger bi) return (decimal)bi;
-            if (val is int i) return (decimal)i;
-            if (val is long l) return (decimal)l;
+            if (val is int i) return i;
+            if (val is long l) return l;
             if (val is double db) return (decimal)db;
             if (val is float f) return (decimal)f;
-            if (val is short s) return (decimal)s;
+            if (val is short s) return s;
             
             string raw = val.ToString();
             if (string.IsNullOrWhiteSpace(raw)) return 0m;
