@@ -401,7 +401,7 @@ public class AdaptadorAnvizGc150 : IAdaptadorChecador
         byte estadoByte = b[10];
 
         // Bytes 11-13: work code (3B BE)
-        int codigoTrabajo = (int)b[11] << 16 | (int)b[12] << 8 | b[13];
+        int codigoTrabajo = b[11] << 16 | b[12] << 8 | b[13];
 
         // Decodificación
         int tipoCodigo = estadoByte & 0x0F;

@@ -279,7 +279,7 @@ public class AdaptadorMercadoPagoPoint : IServicioTerminalPago
             // Converts cents to currency units for the orders body, e.g. 12345 cents gives 123.45,
             // which is sent as the string "123.45" in invariant culture. The legacy body further
             // down sends the integer cents unchanged.
-            var montoDecimal = Math.Round((decimal)solicitud.MontoCentavos / 100m, 2);
+            var montoDecimal = Math.Round(solicitud.MontoCentavos / 100m, 2);
 
             // 1. PRIMER INTENTO: API Moderna Universal de Órdenes (v1/orders)
             var bodyOrdersPv1Obj = JsonSerializer.Serialize(new
