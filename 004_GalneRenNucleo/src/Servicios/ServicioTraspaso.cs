@@ -419,7 +419,7 @@ public class ServicioTraspaso : IServicioTraspaso
                 UsuarioEnvio = dtoTraspaso.UsuarioEnvioNombre,
                 UsuarioRecepcion = dtoTraspaso.UsuarioRecepcionNombre,
                 FechaEnvioLocal = ManejadorFechasGalneRen.AFechaLocal(dtoTraspaso.EnviadoEn),
-                FechaRecepcionLocal = ((!dtoTraspaso.RecibidoEn.HasValue) ? ((DateTime?)null) : ManejadorFechasGalneRen.AFechaLocal(dtoTraspaso.RecibidoEn.Value)),
+                FechaRecepcionLocal = ((!dtoTraspaso.RecibidoEn.HasValue) ? null : ManejadorFechasGalneRen.AFechaLocal(dtoTraspaso.RecibidoEn.Value)),
                 Estado = estado,
                 NotaEnvio = dtoTraspaso.NotaEnvio,
                 TotalArticulos = dtoTraspaso.TotalArticulos,

@@ -50,7 +50,7 @@ public record DtoResumenEnvasesCalle
 
     /// <summary>Propiedad de conveniencia — convierte centavos a pesos decimales.</summary>
     public decimal TotalGarantiaRetenida =>
-        (decimal)TotalGarantiaRetenidaCentavos / 100m;
+        TotalGarantiaRetenidaCentavos / 100m;
 
     public int TotalValesPendientes { get; init; }
     /// <summary>

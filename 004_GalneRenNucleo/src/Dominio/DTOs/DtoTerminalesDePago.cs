@@ -15,7 +15,7 @@ namespace GalneRen.Nucleo.Dominio.DTOs
         /// <summary>
         /// Divides by 100 in decimal: 12345 cents gives 123.45 pesos.
         /// </summary>
-        public decimal MontoPesos => (decimal)MontoCentavos / 100m;
+        public decimal MontoPesos => MontoCentavos / 100m;
         public string Descripcion { get; set; } = string.Empty;
         public string ReferenciaExterna { get; set; } = string.Empty;
         public string CajaId { get; set; } = string.Empty;

@@ -50,12 +50,12 @@ namespace GalneRen.Nucleo.Dominio.DTOs
         /// <summary>
         /// Promedio monetario por transacción (TotalVendido / NumeroTickets).
         /// </summary>
-        public decimal TicketPromedio => NumeroTickets > 0 ? Math.Round(TotalVendido / (decimal)NumeroTickets, 2) : 0m;
+        public decimal TicketPromedio => NumeroTickets > 0 ? Math.Round(TotalVendido / NumeroTickets, 2) : 0m;
 
         /// <summary>
         /// Promedio de artículos comerciales despachados por cada ticket individual (TotalArticulos / NumeroTickets).
         /// </summary>
-        public decimal ArticulosPorTicket => NumeroTickets > 0 ? Math.Round(TotalArticulosVendidos / (decimal)NumeroTickets, 1) : 0m;
+        public decimal ArticulosPorTicket => NumeroTickets > 0 ? Math.Round(TotalArticulosVendidos / NumeroTickets, 1) : 0m;
 
         /// <summary>
         /// Porcentaje decimal de participación comercial del cajero sobre la facturación bruta del periodo (0.0 a 100.0).

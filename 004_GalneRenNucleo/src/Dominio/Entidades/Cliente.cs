@@ -46,8 +46,8 @@ namespace GalneRen.Nucleo.Dominio.Entidades
         public DateTime? EliminadoEn  { get; set; }
 
         // ── Propiedades calculadas ────────────────────────────────────────────
-        public decimal LimiteCredito     => (decimal)LimiteCreditoCentavos / 100m;
-        public decimal SaldoActual       => (decimal)SaldoActualCentavos   / 100m;
+        public decimal LimiteCredito     => LimiteCreditoCentavos / 100m;
+        public decimal SaldoActual       => SaldoActualCentavos   / 100m;
         /// <summary>
         /// Clamped at zero. A limit of 1000.00 with a balance of 1200.00 gives 0, not -200.00.
         /// </summary>
@@ -81,8 +81,8 @@ namespace GalneRen.Nucleo.Dominio.Entidades
         /// <summary>
         /// Cents to currency: 25050 centavos gives 250.50.
         /// </summary>
-        public decimal Monto          => (decimal)MontoCentavos         / 100m;
-        public decimal SaldoAnterior  => (decimal)SaldoAnteriorCentavos / 100m;
-        public decimal SaldoDespues   => (decimal)SaldoDespuesCentavos  / 100m;
+        public decimal Monto          => MontoCentavos         / 100m;
+        public decimal SaldoAnterior  => SaldoAnteriorCentavos / 100m;
+        public decimal SaldoDespues   => SaldoDespuesCentavos  / 100m;
     }
 }

@@ -60,9 +60,9 @@ namespace GalneRen.Nucleo.Dominio.Entidades
         public string?  MotivoCancelacion    { get; set; }
 
         // Propiedades calculadas
-        public decimal  Subtotal             => (decimal)SubtotalCentavos  / 100m;
-        public decimal  Descuento            => (decimal)DescuentoCentavos / 100m;
-        public decimal  Impuestos            => (decimal)ImpuestosCentavos / 100m;
-        public decimal  Total                => (decimal)TotalCentavos     / 100m;
+        public decimal  Subtotal             => SubtotalCentavos  / 100m;
+        public decimal  Descuento            => DescuentoCentavos / 100m;
+        public decimal  Impuestos            => ImpuestosCentavos / 100m;
+        public decimal  Total                => TotalCentavos     / 100m;
     }
 }

@@ -27,13 +27,13 @@ public class PrecioProducto
     public DateTime? ModificadoEn { get; set; }
 
     // --- PROPIEDADES ENRUTADAS ---
-    public decimal PrecioVentaDecimal => (decimal)PrecioVenta / 100m;
+    public decimal PrecioVentaDecimal => PrecioVenta / 100m;
     /// <summary>
     /// Null stays null rather than becoming 0, so "no wholesale price" and "wholesale price of
     /// zero" remain distinct.
     /// </summary>
-    public decimal? PrecioMayoreoDecimal => PrecioMayoreo.HasValue ? (decimal)PrecioMayoreo.Value / 100m : null;
-    public decimal? PrecioOfertaDecimal => PrecioOferta.HasValue ? (decimal)PrecioOferta.Value / 100m : null;
+    public decimal? PrecioMayoreoDecimal => PrecioMayoreo.HasValue ? PrecioMayoreo.Value / 100m : null;
+    public decimal? PrecioOfertaDecimal => PrecioOferta.HasValue ? PrecioOferta.Value / 100m : null;
 
     public bool TieneOfertaVigente
     {

@@ -36,7 +36,7 @@ public class PrestamoEnvase
     public DateTime CreadoEn { get; set; } = DateTime.UtcNow;
     public DateTime? ModificadoEn { get; set; }
 
-    public decimal TotalGarantiaDecimal => (decimal)TotalGarantia / 100m;
+    public decimal TotalGarantiaDecimal => TotalGarantia / 100m;
 
     /// <summary>
     /// Only a pending loan can be overdue, compared in UTC against FechaLimite; returned or sold

@@ -86,7 +86,7 @@ public class Producto
 
     // --- PROPIEDADES OPERATIVAS Y ENRUTADORES ---
 
-    public decimal PrecioCostoDecimal => (decimal)PrecioCosto / 100m;
-    public decimal CostoPromedioDecimal => (decimal)CostoPromedio / 100m;
-    public decimal? PrecioEmpaqueDecimal => PrecioEmpaqueCentavos.HasValue ? (decimal)PrecioEmpaqueCentavos.Value / 100m : null;
+    public decimal PrecioCostoDecimal => PrecioCosto / 100m;
+    public decimal CostoPromedioDecimal => CostoPromedio / 100m;
+    public decimal? PrecioEmpaqueDecimal => PrecioEmpaqueCentavos.HasValue ? PrecioEmpaqueCentavos.Value / 100m : null;
 }

@@ -41,7 +41,7 @@ public class ElementoGrupoOpcion
     public string? ProductoCodigo { get; set; }
     public decimal ProductoPrecioCosto { get; set; } = 0;
 
-    public decimal PrecioExtraDecimal => (decimal)PrecioExtra / 100m;
+    public decimal PrecioExtraDecimal => PrecioExtra / 100m;
 }
 
 /// <summary>

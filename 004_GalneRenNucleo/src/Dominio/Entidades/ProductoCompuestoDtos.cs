@@ -20,7 +20,7 @@ public class DtoComponenteSeleccionado
     /// Stock snapshot taken when the option was chosen; it can be stale by the time of sale.
     /// </summary>
     public decimal StockDisponible { get; set; }
-    public decimal PrecioExtraDecimal => (decimal)PrecioExtraCentavos / 100m;
+    public decimal PrecioExtraDecimal => PrecioExtraCentavos / 100m;
 }
 
 /// <summary>
@@ -66,7 +66,7 @@ public class DtoOpcionElegible
     public decimal CantidadPorcion { get; set; } = 1.0m; // 0.1 = 100g
     public string Unidad { get; set; } = string.Empty;
     public int PrecioExtraCentavos { get; set; } = 0;
-    public decimal PrecioExtraDecimal => (decimal)PrecioExtraCentavos / 100m;
+    public decimal PrecioExtraDecimal => PrecioExtraCentavos / 100m;
     /// <summary>
     /// Only a positive surcharge counts, so zero or negative amounts are hidden.
     /// </summary>

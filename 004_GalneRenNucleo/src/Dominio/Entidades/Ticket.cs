@@ -33,10 +33,10 @@ namespace GalneRen.Nucleo.Dominio.Entidades
         public int Total { get; set; }
         public DateTime CreadoEn { get; set; } = DateTime.UtcNow;
 
-        public decimal SubtotalDecimal => (decimal)Subtotal / 100m;
-        public decimal DescuentoDecimal => (decimal)Descuento / 100m;
-        public decimal ImpuestosDecimal => (decimal)Impuestos / 100m;
-        public decimal TotalDecimal => (decimal)Total / 100m;
+        public decimal SubtotalDecimal => Subtotal / 100m;
+        public decimal DescuentoDecimal => Descuento / 100m;
+        public decimal ImpuestosDecimal => Impuestos / 100m;
+        public decimal TotalDecimal => Total / 100m;
 
         /// <summary>
         /// False until the ticket is uploaded; SincronizadoEn records when.

@@ -59,10 +59,10 @@ namespace GalneRen.Nucleo.Dominio.Entidades
         /// Amounts are long cents here, unlike the int cents of the other entities.
         /// </summary>
         public long MontoCentavos { get; set; }
-        public decimal MontoPesos => (decimal)MontoCentavos / 100.0m;
+        public decimal MontoPesos => MontoCentavos / 100.0m;
 
         public long ComisionCentavos { get; set; }
-        public decimal ComisionPesos => (decimal)ComisionCentavos / 100.0m;
+        public decimal ComisionPesos => ComisionCentavos / 100.0m;
 
         /// <summary>
         /// Zero is read as "not reported" by MontoNetoCentavosCalculado.
@@ -82,7 +82,7 @@ namespace GalneRen.Nucleo.Dominio.Entidades
         // 🔥 ¡MOTOR DE FORMATEO PROFESIONAL PARA LA GUI!
         // Normaliza los códigos feos de las APIs de bancos (IZTAC, DEBVISA, etc.) a marcas premium legibles
 
-        public decimal MontoNetoPesos => (decimal)MontoNetoCentavosCalculado / 100.0m;
+        public decimal MontoNetoPesos => MontoNetoCentavosCalculado / 100.0m;
 
         /// <summary>
         /// Uses the reported net when above zero, otherwise amount minus commission floored at 0;

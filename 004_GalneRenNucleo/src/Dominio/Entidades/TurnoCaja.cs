@@ -18,7 +18,7 @@ namespace GalneRen.Nucleo.Dominio.Entidades
         public string Estado { get; set; } = EnumExtensiones.ObtenerDescripcion(EstadoTurno.Abierto);
         public DateTime AbiertoEn { get; set; } = DateTime.UtcNow;
         public int FondoInicial { get; set; }
-        public decimal FondoInicialMonto => (decimal)FondoInicial / 100m;
+        public decimal FondoInicialMonto => FondoInicial / 100m;
         /// <summary>
         /// Alias of FondoInicialMonto so either name can be bound.
         /// </summary>
