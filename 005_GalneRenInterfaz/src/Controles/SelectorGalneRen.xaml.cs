@@ -482,7 +482,7 @@ namespace GalneRen.Interfaz.Controles
             // Items from the binding.
             if (ComboInterno?.Items != null && ComboInterno.Items.Count > 0)
             {
-                return (int)ComboInterno.Items.Count;
+                return ComboInterno.Items.Count;
             }
             if (ItemsSource == null) return 0;
 

@@ -267,7 +267,7 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo
                         UnidadId = insumoPoblado?.UnidadId ?? comp.InsumoUnidadId,
                         Unidad = unidadClave,
                         PrecioCosto = costo,
-                        PoliticaStock = insumoPoblado?.PoliticaStock ?? (byte)0
+                        PoliticaStock = insumoPoblado?.PoliticaStock ?? 0
                     });
                 }
                 else if (!string.IsNullOrEmpty(comp.GrupoId))

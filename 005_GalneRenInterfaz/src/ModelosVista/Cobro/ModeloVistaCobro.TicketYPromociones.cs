@@ -253,7 +253,7 @@ public partial class ModeloVistaCobro : ModeloVistaBase, IActivableVista, IDispo
                 PrecioMenudeo = producto.PrecioVenta,
                 PrecioListaSucursal = producto.PrecioVenta,
                 PrecioMayoreo = producto.PrecioMayoreo,
-                MinimoMayoreo = (decimal)producto.MinimoMayoreo,
+                MinimoMayoreo = producto.MinimoMayoreo,
                 PrecioOferta = producto.PrecioOferta,
                 OfertaDesde = producto.OfertaDesde,
                 OfertaHasta = producto.OfertaHasta,

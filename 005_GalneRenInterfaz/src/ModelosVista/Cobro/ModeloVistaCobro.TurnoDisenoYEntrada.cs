@@ -27,7 +27,7 @@ public partial class ModeloVistaCobro
                 TieneTurnoAbierto = true;
                 // FondoInicial is kept in cents and divided by 100 for display, so 150000 shows as
                 // 1,500.00 in the current culture's currency format.
-                InfoTurnoCaja = $"Turno Abierto · Fondo: {(decimal)resultado.Datos.FondoInicial / 100m:C2}";
+                InfoTurnoCaja = $"Turno Abierto · Fondo: {resultado.Datos.FondoInicial / 100m:C2}";
             }
             else if (!resultado.IsExito && TieneTurnoAbierto)
             {

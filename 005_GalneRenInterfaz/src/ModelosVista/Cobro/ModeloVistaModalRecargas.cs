@@ -856,7 +856,7 @@ public partial class ModeloVistaModalRecargas : ModeloVistaBase
                 // The amount field is in cents, so "00012345" becomes 123.45. An all-zero amount
                 // field makes the method return false even for a 30-digit code, and the caller
                 // then tries the online lookup.
-                montoDetectado = (decimal)mLong / 100.0m;
+                montoDetectado = mLong / 100.0m;
                 
                 // Formatear fecha YYMMDD -> DD/MM/YYYY
                 string venc = dateStr;

@@ -412,7 +412,7 @@ public partial class ModeloVistaOrganizacion
                         Activo = true
                     };
 
-                    var sucursalOrigenId = string.IsNullOrWhiteSpace(FormSucursalOrigenId) ? (string?)null : FormSucursalOrigenId;
+                    var sucursalOrigenId = string.IsNullOrWhiteSpace(FormSucursalOrigenId) ? null : FormSucursalOrigenId;
                     // A null origin creates a blank catalogue; without the initial till the branch
                     // is set up as a warehouse.
                     var resultadoCrear = await _repositorioNegocio.CrearYAprovisionarSucursalAsync(
