@@ -397,11 +397,9 @@ public class ClienteApiNube : IClienteApiNube
             // sent.
             if (string.IsNullOrEmpty(negocioId)) return null;
 
-            var token = await _repositorioPreferencias.ObtenerPreferenciaAsync(
+            return await _repositorioPreferencias.ObtenerPreferenciaAsync(
                 negocioId,
                 Constantes.ClaveApiToken);
-
-            return token;
         }
         catch
         {

@@ -326,7 +326,7 @@ namespace GalneRen.Datos.Repositorios
 
             // Hours with no sales produce no entry, so the list can have fewer than 24 items.
             // Several days in the range fall into the same hour bucket.
-            var reporte = rawTickets
+            return rawTickets
                 .Select(r => new
                 {
                     HoraLocal = ManejadorFechasGalneRen.AFechaLocal(r.Fecha).Hour,
@@ -341,8 +341,6 @@ namespace GalneRen.Datos.Repositorios
                 })
                 .OrderBy(h => h.Hora)
                 .ToList();
-
-            return reporte;
         }
 
         /// <summary>

@@ -135,8 +135,7 @@ namespace GalneRen.Datos.Repositorios
 
             // D6 pads to at least six digits. Example: branch "S01", register "C02", counter 42
             // gives "S01-C02-000042". Counters above 999999 simply grow wider.
-            var foliosCaja = $"{prefijoSucursal}-{prefijoCaja}-{valorEntero:D6}";
-            return foliosCaja;
+            return $"{prefijoSucursal}-{prefijoCaja}-{valorEntero:D6}";
         }
 
         // ========================================================

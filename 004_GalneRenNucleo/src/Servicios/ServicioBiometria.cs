@@ -183,9 +183,7 @@ public class ServicioBiometria : IServicioBiometria, IDisposable
                                usuario.Username, identificacion.Datos.DedoCoincidente);
 
         // 4. Iniciar sesi\u00f3n directa usando IServicioAuth con el usuario ya validado
-        var sesionResult = await _servicioAuth.IniciarSesionConUsuarioDirectoAsync(usuario, cajaId, Mensajes.MetodoAutenticacionHuella);
-
-        return sesionResult;
+        return await _servicioAuth.IniciarSesionConUsuarioDirectoAsync(usuario, cajaId, Mensajes.MetodoAutenticacionHuella);
     }
 
     /// <inheritdoc />

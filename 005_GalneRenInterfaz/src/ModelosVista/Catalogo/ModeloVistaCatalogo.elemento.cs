@@ -170,7 +170,7 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo
 
             // Packaging fields are only kept while packaging is enabled. Otherwise the quantity
             // per package is forced to 1 and the package price is null.
-            var dto = new DtoGuardarProducto
+            return new DtoGuardarProducto
             {
                 ProductoId = EditorProductoId,
                 CategoriaId = EditorCategoriaId,
@@ -245,7 +245,6 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo
                 ReplicarOfertaATodasLasSucursales = sucursalesDestinoIds.Count == SucursalesOferta.Count && SucursalesOferta.Count > 0,
                 SucursalesIdsOferta = sucursalesDestinoIds,
             };
-            return dto;
         }
     }
 }
