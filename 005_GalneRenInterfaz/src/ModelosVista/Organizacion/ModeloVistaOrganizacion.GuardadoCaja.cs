@@ -336,9 +336,12 @@ public partial class ModeloVistaOrganizacion : ModeloVistaBase, IActivableVista
 
             await _repositorioPreferencias.GuardarPreferenciaAsync(negocioId, $"terminal_hwid_{hwid}", string.Empty);
             await _repositorioPreferencias.GuardarPreferenciaAsync(negocioId, $"terminal_info_{hwid}", string.Empty);
-            // terminal_caja_id is cleared on every station, although binding writes it only on a
-            // principal server.
-            await _repositorioPreferencias.GuardarPreferenciaAsync(negocioId, "terminal_caja_id", string.Empty);
+            // Binding writes the business-wide terminal_caja_id only on a principal server, so only
+            // a principal server clears it.
+            if (esPrincipal)
+            {
+                await _repositorioPreferencias.GuardarPreferenciaAsync(negocioId, "terminal_caja_id", string.Empty);
+            }
 
             if (!string.IsNullOrEmpty(cajaAnterior))
             {
