@@ -311,6 +311,8 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo
 
                     System.Windows.Application.Current?.Dispatcher.Invoke(() =>
                     {
+                        // Taken before Clear, which makes the bound list drop the selection.
+                        var impresoraGuardada = EtiquetaImpresoraSeleccionada;
                         ImpresorasInstaladas.Clear();
 
                         // Agregar impresoras reales detectadas en el sistema
@@ -320,9 +322,16 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo
                         }
 
                         // Preseleccionar:
-                        // 1. Impresora configurada en el “Negocio” si coincide exactamente
-                        // 2. Caso contrario, la primera disponible
-                        if (!string.IsNullOrWhiteSpace(impresoraConfigurada))
+                        // 1. La impresora ya elegida (la preferencia guardada), aunque no se detecte
+                        // 2. Impresora configurada en el “Negocio” si coincide exactamente
+                        // 3. Caso contrario, la primera disponible
+                        if (!string.IsNullOrWhiteSpace(impresoraGuardada))
+                        {
+                            if (!ImpresorasInstaladas.Contains(impresoraGuardada))
+                                ImpresorasInstaladas.Add(impresoraGuardada);
+                            EtiquetaImpresoraSeleccionada = impresoraGuardada;
+                        }
+                        else if (!string.IsNullOrWhiteSpace(impresoraConfigurada))
                         {
                             // An exact match ignoring case wins first. Then the first installed
                             // name that contains the configured text. If neither is found, the
@@ -332,8 +341,6 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo
                             {
                                 match = ImpresorasInstaladas.FirstOrDefault(i => i.Contains(impresoraConfigurada, StringComparison.OrdinalIgnoreCase));
                             }
-                            // This overwrites any printer that CargarPreferenciasEtiquetasAsync
-                            // restored, if detection finishes after the preferences have loaded.
                             EtiquetaImpresoraSeleccionada = match ?? ImpresorasInstaladas.FirstOrDefault();
                         }
                         else
