@@ -593,12 +593,19 @@ public partial class ModeloVistaCatalogo : ModeloVistaBase, IActivableVista
 
         if (!value)
         {
-            EditorEmpaqueCompra = string.Empty;
-            EditorCantidadPorEmpaque = 1m;
-            EditorCodigoBarrasEmpaque = null;
-            EditorPrecioEmpaque = null;
-            EditorCostoPorEmpaque = 0m;
-            EditorPermiteVentaEmpaque = false;
+            // The reset runs under the sync guard so the quantity and pack handlers leave the unit
+            // sale price and unit cost as they are.
+            _sincronizandoCostoEmpaque = true;
+            try
+            {
+                EditorEmpaqueCompra = string.Empty;
+                EditorCantidadPorEmpaque = 1m;
+                EditorCodigoBarrasEmpaque = null;
+                EditorPrecioEmpaque = null;
+                EditorCostoPorEmpaque = 0m;
+                EditorPermiteVentaEmpaque = false;
+            }
+            finally { _sincronizandoCostoEmpaque = false; }
         }
         else
         {
