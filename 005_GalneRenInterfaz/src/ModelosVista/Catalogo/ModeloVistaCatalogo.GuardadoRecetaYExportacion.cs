@@ -99,7 +99,16 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo
 
             // Every element gets a fresh ElementoId on each save, so element ids do not stay the
             // same across edits of a group.
-            await _servicioProductoCompuesto.SincronizarElementosDeGrupoAsync(grupoId, listaElementosEntidad);
+            var resElementos = await _servicioProductoCompuesto.SincronizarElementosDeGrupoAsync(grupoId, listaElementosEntidad);
+            if (!resElementos.IsExito)
+            {
+                // The group itself is already saved, so a retry updates that same group.
+                EsEdicionGestionGrupo = true;
+                GestionGrupoIdEnEdicion = grupoId;
+                GestionModalTieneError = true;
+                GestionModalMensajeError = resElementos.Mensaje;
+                return;
+            }
 
             // Only a group already in the open recipe has its name, limits, unit and cost range
             // refreshed, so the recipe's loss warnings use the new limits before the recipe is
