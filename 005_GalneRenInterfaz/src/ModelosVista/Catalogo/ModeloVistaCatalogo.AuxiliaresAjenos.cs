@@ -280,8 +280,9 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo
         }
 
         /// <summary>
-        /// Builds one value per date in _fechasEvolucionPreciosTrioOrdenDescendente; dates missing
-        /// from the map give 0, and the gain key always yields zeros. Returns an empty list before
+        /// Builds one value per date in _fechasEvolucionPreciosTrioOrdenDescendente, looked up in
+        /// the map by its "yyyy-MM-dd" key; dates missing from the map give 0, and the gain key
+        /// always yields zeros. Returns an empty list before
         /// any dates are loaded.
         /// </summary>
         private List<decimal> FilaPorClaveDescendenteOrdenFechas(
@@ -296,7 +297,7 @@ namespace GalneRen.Interfaz.ModelosVista.Catalogo
                 if (string.Equals(clavePedidaDescendente, VmListaPrecioHelper.ClaveEvolucionPreciosGanancia, StringComparison.Ordinal))
                     res.Add(0m);
                 else
-                    res.Add(mapa != null && mapa.TryGetValue(f, out var v) ? v : 0m);
+                    res.Add(mapa != null && mapa.TryGetValue(f.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), out var v) ? v : 0m);
             }
 
             return res;
