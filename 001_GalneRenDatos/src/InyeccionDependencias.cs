@@ -49,7 +49,7 @@ public static class InyeccionDependencias
         // This resolves to the same singleton as ConexionBDFirebird, so reconfiguring through this
         // interface changes the connection every other consumer holds.
         servicios.AddSingleton<IConexionReconfigurable>(sp => sp.GetRequiredService<ConexionBDFirebird>());
-        servicios.AddSingleton<IValidadorConexionServidor, ValidadorConexionServidor>();
+        servicios.AddSingleton<IValidadorConexionServidor>(_ => new ValidadorConexionServidor(usuario, contrasena));
 
         // 2. Registrar Conexión Secundaria/Contingencia Local
         servicios.AddSingleton<ConexionBDFirebirdRespaldo>(sp =>

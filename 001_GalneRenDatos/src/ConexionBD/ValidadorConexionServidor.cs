@@ -10,10 +10,17 @@ namespace GalneRen.Datos.ConexionBD;
 
 public class ValidadorConexionServidor : IValidadorConexionServidor
 {
-    private const string ClaveTecnica = "<SYSDBA_PASSWORD>";
     private const string ClaveTecnicaLegada = "masterkey";
+    private readonly string _usuario;
+    private readonly string _contrasena;
 
-    private static async Task<FbConnection> AbrirConexionServidorResilienteAsync(string servidor, int puerto, string ruta)
+    public ValidadorConexionServidor(string usuario, string contrasena)
+    {
+        _usuario = usuario;
+        _contrasena = contrasena;
+    }
+
+    private async Task<FbConnection> AbrirConexionServidorResilienteAsync(string servidor, int puerto, string ruta)
     {
         var builder = new FbConnectionStringBuilder
         {
@@ -21,8 +28,8 @@ public class ValidadorConexionServidor : IValidadorConexionServidor
             DataSource = servidor.Trim(),
             Port = puerto > 0 ? puerto : ConfiguracionConexionLocal.PuertoFirebirdPorDefecto,
             Database = ruta,
-            UserID = "SYSDBA",
-            Password = ClaveTecnica,
+            UserID = _usuario,
+            Password = _contrasena,
             Charset = "UTF8",
             ConnectionTimeout = 4
         };
@@ -37,6 +44,7 @@ public class ValidadorConexionServidor : IValidadorConexionServidor
         catch
         {
             // Retrocompatibilidad: servidores Firebird anteriores con clave SYSDBA legada.
+            builder.UserID = "SYSDBA";
             builder.Password = ClaveTecnicaLegada;
             conexion = new FbConnection(builder.ToString());
             await conexion.OpenAsync();
@@ -60,7 +68,7 @@ public class ValidadorConexionServidor : IValidadorConexionServidor
 
         try
         {
-            // 2. Intentar conectar con credenciales SYSDBA y consultar el nombre del negocio
+            // 2. Intentar conectar con las credenciales configuradas y consultar el nombre del negocio
             var ruta = string.IsNullOrWhiteSpace(rutaBaseDatos) ? @"C:\GalneRen\Datos\galneren_server.fdb" : rutaBaseDatos.Trim();
             await using var conexion = await AbrirConexionServidorResilienteAsync(servidor, puerto, ruta);
 
@@ -306,14 +314,7 @@ public class ValidadorConexionServidor : IValidadorConexionServidor
                 }
             }
 
-            // C. Verificar Contraseña de Base de Datos Firebird (SYSDBA) para soporte técnico
-            if (pinOPasswordTrim.Equals(ClaveTecnica, StringComparison.Ordinal) ||
-                pinOPasswordTrim.Equals(ClaveTecnicaLegada, StringComparison.Ordinal))
-            {
-                return ResultadoOperacion<string>.Exito("Soporte Técnico GalneRen", "Autorizado mediante Credencial Maestra de Base de Datos (Soporte Técnico).");
-            }
-
-            // D. Verificación alternativa: ¿Puede el PIN introducido abrir la base de datos Firebird por TCP/IP?
+            // C. Verificación alternativa: ¿Puede el PIN introducido abrir la base de datos Firebird por TCP/IP?
             try
             {
                 var builderTecnico = new FbConnectionStringBuilder
