@@ -45,9 +45,9 @@ namespace GalneRen.Datos.ConexionBD
                     {
                         await MigrarConexionAsync(resiliente.Respaldo);
                     }
-                    catch (Exception exContingencia)
+                    catch (Exception exContingencia) when (exContingencia is FbException { ErrorCode: 335544323 or 335544379 })
                     {
-                        // Base local antigua o incompleta: recrear y reaplicar.
+                        // Archivo local que no es una base válida o es de un motor antiguo (ODS): recrear y reaplicar.
                         _logger.LogWarning(exContingencia,
                             "Base local de contingencia con estructura incompatible o incompleta. Recreando archivo local en motor Firebird 3051...");
                         try
@@ -76,6 +76,11 @@ namespace GalneRen.Datos.ConexionBD
                             _logger.LogWarning(exReintento,
                                 "No se pudo migrar la base local de contingencia tras recreacion.");
                         }
+                    }
+                    catch (Exception exContingencia)
+                    {
+                        // Cualquier otra falla (script, bloqueo, motor sin responder) conserva el archivo y sus registros.
+                        _logger.LogWarning(exContingencia, "No se pudo migrar la base local de contingencia; se conserva el archivo.");
                     }
                 }
                 else

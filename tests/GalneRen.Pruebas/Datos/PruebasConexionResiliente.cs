@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using Dapper;
 using FirebirdSql.Data.FirebirdClient;
+using FirebirdSql.Data.Services;
 using GalneRen.Datos;
 using GalneRen.Nucleo.Contratos;
 using GalneRen.Nucleo.Dominio.DTOs;
@@ -69,6 +70,17 @@ public class PruebasConexionResiliente
         Assert.Equal(EstadoConexionServidor.EnLinea, estado.EstadoActual);
         await using var central = await conexionBd.AbrirConexionAsync();
         Assert.Equal(rutaServidor, central.Database);
+
+        // The local database is shut down for maintenance: its migration fails, and what it holds stays.
+        var cadenaLocal = new FbConnectionStringBuilder(CadenaServidor(rutaLocal)) { Pooling = false }.ToString();
+        await using (var c = new FbConnection(cadenaLocal))
+            await c.ExecuteAsync("INSERT INTO config_preferencias (negocio_id, clave, valor) VALUES ('n1', 'venta_local', '1')");
+        var mantenimiento = new FbConfiguration(cadenaLocal);
+        mantenimiento.DatabaseShutdown2(FbShutdownOnlineMode.Full, FbShutdownType.ForceShutdown, 0);
+        await sp.GetRequiredService<IMigradorBaseDatos>().MigrarAsync();
+        mantenimiento.DatabaseOnline2(FbShutdownOnlineMode.Normal);
+        await using var local2 = new FbConnection(cadenaLocal);
+        Assert.Equal(1, await local2.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM config_preferencias WHERE clave = 'venta_local'"));
     }
 
     private static int PuertoCerrado()
