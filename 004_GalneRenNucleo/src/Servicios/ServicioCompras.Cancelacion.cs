@@ -92,20 +92,21 @@ public partial class ServicioCompras : IServicioCompras
 
             List<DtoDetalleOrdenCompra> detallesConNombre = detallesConNombreEnumerable.ToList();
 
-            // ToDictionary throws on a repeated ProductoId, so an order holding the same product
-            // on two lines fails here before any stock is reversed.
-            var nombrePorProducto = detallesConNombre.ToDictionary(d => d.ProductoId, d => d.ProductoNombre);
+            // A product on several lines is keyed once, with the name of its first line, so an
+            // order holding the same product on two lines is checked like any other.
+            var nombrePorProducto = detallesConNombre.DistinctBy(d => d.ProductoId).ToDictionary(d => d.ProductoId, d => d.ProductoNombre);
             var faltantes = new List<string>();
-            foreach (DetalleOrdenCompra detalle in detalles)
+            foreach (DetalleOrdenCompra detalle in detalles.DistinctBy(d => d.ProductoId))
             {
                 decimal stockActual = await _repositorioInventario.ObtenerCantidadActualAsync(sucursalId, detalle.ProductoId);
-                // Each line is compared on its own against current stock; two lines for the same
-                // product are not added together before the comparison.
-                if (stockActual < detalle.Cantidad)
+                // The lines for the same product are added together before the comparison, since
+                // the reversal below removes all of them.
+                decimal cantidadProducto = detalles.Where(d => d.ProductoId == detalle.ProductoId).Sum(d => d.Cantidad);
+                if (stockActual < cantidadProducto)
                 {
                     string nombre = nombrePorProducto.TryGetValue(detalle.ProductoId, out string? n) && !string.IsNullOrWhiteSpace(n)
                         ? n : detalle.ProductoId;
-                    faltantes.Add($"{nombre} (se requiere {detalle.Cantidad:0.##} y hay {stockActual:0.##})");
+                    faltantes.Add($"{nombre} (se requiere {cantidadProducto:0.##} y hay {stockActual:0.##})");
                 }
             }
 

@@ -52,6 +52,17 @@ public class PruebasCompras
         Assert.Equal(0m, Stock());
         Assert.Equal("cancelada", (await compras.ObtenerDetalleCompraAsync(compra.Datos!)).Datos!.Estado);
 
+        // El mismo producto en dos partidas: las existencias se comparan con la suma de ambas y la compra se anula
+        var doble = await compras.RegistrarCompraAsync(new DtoRegistrarCompra { ProveedorId = proveedor, Partidas = [.. Compra(3m, 12m).Partidas, .. Compra(4m, 12m).Partidas] });
+        Assert.True(doble.IsExito, doble.Mensaje);
+        Assert.True((await inventario.RegistrarAjusteAsync(new DtoAjusteStock { ProductoId = refresco, Cantidad = 5m, EsConteoFisico = true })).IsExito);
+        Assert.False((await compras.CancelarCompraAsync(doble.Datos!, "Error de captura")).IsExito);
+        Assert.Equal(5m, Stock());
+        Assert.True((await inventario.RegistrarAjusteAsync(new DtoAjusteStock { ProductoId = refresco, Cantidad = 7m, EsConteoFisico = true })).IsExito);
+        var canceladaDoble = await compras.CancelarCompraAsync(doble.Datos!, "Error de captura");
+        Assert.True(canceladaDoble.IsExito, canceladaDoble.Mensaje);
+        Assert.Equal(0m, Stock());
+
         // Pedido: se guarda sin mover existencias y se recibe después
         var pedido = await compras.CrearPedidoAsync(Compra(6m, 11m));
         Assert.True(pedido.IsExito, pedido.Mensaje);
