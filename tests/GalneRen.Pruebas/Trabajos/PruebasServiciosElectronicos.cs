@@ -60,6 +60,12 @@ public class PruebasServiciosElectronicos
         Assert.Equal(670m, taecel.SaldoDe("tienda"));
         Assert.Equal(["5587654321", "0123456789"], taecel.Recargas.Select(r => r.Telefono));
         Assert.True((await servicios.ConsultarEstatusTransaccionAsync(recargaTaecel.TransaccionId)).Datos!.Exito);
+        // Depósito reportado: TAECEL lo libera; el mismo folio otra vez lo rechaza y no se guarda como pendiente.
+        var deposito = new DtoSolicitudLiberacionSaldo { MontoPesos = 300m, Banco = "BBVA", FolioAutorizacion = "AUT123456" };
+        Assert.Equal(Estatus.Liberada, (await servicios.ReportarLiberacionSaldoAsync(deposito)).Datos!.Estatus);
+        Assert.False((await servicios.ReportarLiberacionSaldoAsync(deposito)).IsExito);
+        Assert.Single((await servicios.ObtenerHistorialDepositosAsync()).Datos!);
+        Assert.Equal(970m, taecel.SaldoDe("tienda"));
 
         var historial = (await servicios.ObtenerHistorialAsync(new FiltroHistorialServicios())).Datos!;
         Assert.Equal(4, historial.Count(t => t.Estado == EstadoTransaccionServicio.Exitosa && t.TurnoId == turnoId));

@@ -481,7 +481,7 @@ public class AdaptadorTaecelServicios : IProveedorServiciosElectronicos
             using var response = await _httpClient.PostAsync(url, content);
             var responseBody = await response.Content.ReadAsStringAsync();
 
-            // These defaults stand when the status is not a success or the body cannot be read.
+            // These defaults stand when a success status comes with a body that cannot be read.
             // The report is then still returned as Exito, with status Pendiente.
             var estatusReporte = Constantes.ConstantesServiciosElectronicos.Estatus.Pendiente;
             var mensajeReporte = $"Depósito reportado en {solicitud.Banco} por ${solicitud.MontoPesos:F2}. Se aplicará el abono en 1 a 3 días hábiles.";
@@ -498,9 +498,14 @@ public class AdaptadorTaecelServicios : IProveedorServiciosElectronicos
                     if (root.TryGetProperty("RESPUESTA", out var respElem) &&
                         string.Equals(respElem.GetString(), "EXITO", StringComparison.OrdinalIgnoreCase))
                     {
-                        // Only an "EXITO" response moves the status to Liberada. MENSAJE and
-                        // AUTORIZACION are applied whatever the RESPUESTA was.
+                        // Only an "EXITO" response moves the status to Liberada; any other
+                        // RESPUESTA is the provider rejecting the report.
                         estatusReporte = Constantes.ConstantesServiciosElectronicos.Estatus.Liberada;
+                    }
+                    else
+                    {
+                        var mensajeError = root.TryGetProperty("MENSAJE", out var msg) ? msg.GetString() ?? "Error desconocido" : "Error al reportar depósito.";
+                        return ResultadoOperacion<DtoResultadoLiberacionSaldo>.Falla(mensajeError, CodigosError.TransaccionRechazada);
                     }
 
                     if (root.TryGetProperty("MENSAJE", out var msgElem))
@@ -514,6 +519,10 @@ public class AdaptadorTaecelServicios : IProveedorServiciosElectronicos
                     }
                 }
                 catch { }
+            }
+            else
+            {
+                return ResultadoOperacion<DtoResultadoLiberacionSaldo>.Falla("Ocupado, consulte más tarde.", CodigosError.ErrorComunicacion);
             }
 
             return ResultadoOperacion<DtoResultadoLiberacionSaldo>.Exito(
