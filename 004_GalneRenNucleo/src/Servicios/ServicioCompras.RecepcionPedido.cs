@@ -41,6 +41,13 @@ namespace GalneRen.Nucleo.Servicios
             // session user.
             var usuarioOperacionId = string.IsNullOrWhiteSpace(_appSesion.UsuarioId) ? orden.UsuarioId : _appSesion.UsuarioId;
 
+            // Las notas de la orden se conservan al completar.
+            var actualizado = await _repositorioCompras.ActualizarEstadoOrdenAsync(ordenId, EstadoOrdenCompra.Completada.ObtenerDescripcion(), orden.Notas);
+            // The order is completed before any stock or cost moves, so a failed status update
+            // leaves both untouched and a retry cannot add the stock a second time.
+            if (!actualizado)
+                return ResultadoOperacion<bool>.Falla(ym.oW(), ym.Na());
+
             foreach (var detalle in detalles)
             {
                 // Cantidad actual del producto en el almacen destino, antes de sumar la entrada.
@@ -90,13 +97,6 @@ namespace GalneRen.Nucleo.Servicios
                 }
                 await _repositorioCatalogo.ActualizarCostosYPrecioAsync(detalle.ProductoId, almacenId, costoCentavos, costoPromedio);
             }
-
-            // Las notas de la orden se conservan al completar.
-            var actualizado = await _repositorioCompras.ActualizarEstadoOrdenAsync(ordenId, EstadoOrdenCompra.Completada.ObtenerDescripcion(), orden.Notas);
-            // Stock and costs adjusted in the loop above stay applied even when this status update
-            // fails.
-            if (!actualizado)
-                return ResultadoOperacion<bool>.Falla(ym.oW(), ym.Na());
 
             // Listeners are notified only after the order is completed. The broadcaster may be
             // absent, so the calls are skipped when it is null.
