@@ -117,7 +117,27 @@ public partial class ServicioCompras : IServicioCompras
                     $"{GalneRen.Nucleo.Textos.Servicios.Mx024}{lista}{GalneRen.Nucleo.Textos.Servicios.Mx025}",
                     GalneRen.Nucleo.Textos.CodigosError.ReglaNegocio);
             }
+        }
 
+        // 5) Marcar la orden como cancelada
+        string notas = string.IsNullOrWhiteSpace(orden.Notas)
+            ? $"{GalneRen.Nucleo.Textos.Servicios.Mx029}{motivoLimpio}{GalneRen.Nucleo.Textos.Servicios.Mx030}"
+            : $"{orden.Notas}{GalneRen.Nucleo.Textos.Servicios.Mx029Anexo}{motivoLimpio}{GalneRen.Nucleo.Textos.Servicios.Mx030}";
+
+        bool actualizado = await _repositorioCompras.ActualizarEstadoOrdenAsync(
+            ordenCompraId,
+            EstadoOrdenCompra.Cancelada.ObtenerDescripcion(),
+            notas);
+
+        // The order is cancelled before any stock is reversed, so a failed status update leaves
+        // stock untouched and a retry cannot reverse it a second time.
+        if (!actualizado)
+        {
+            return ResultadoOperacion<bool>.Falla(GalneRen.Nucleo.Textos.Servicios.Mx031, GalneRen.Nucleo.Textos.CodigosError.ErrorActualizacion);
+        }
+
+        if (!esBorradorOrden)
+        {
             // 4) Procesar reversas
             foreach (DetalleOrdenCompra detalle in detalles)
             {
@@ -144,26 +164,9 @@ public partial class ServicioCompras : IServicioCompras
                 };
 
                 // Each movement is saved as soon as it is built, so a failure partway leaves
-                // earlier lines already reversed while the order is still not cancelled.
+                // earlier lines already reversed while the order is already cancelled.
                 await _repositorioInventario.RegistrarMovimientoYAjustarStockAsync(movimientoReversa);
             }
-        }
-
-        // 5) Marcar la orden como cancelada
-        string notas = string.IsNullOrWhiteSpace(orden.Notas)
-            ? $"{GalneRen.Nucleo.Textos.Servicios.Mx029}{motivoLimpio}{GalneRen.Nucleo.Textos.Servicios.Mx030}"
-            : $"{orden.Notas}{GalneRen.Nucleo.Textos.Servicios.Mx029Anexo}{motivoLimpio}{GalneRen.Nucleo.Textos.Servicios.Mx030}";
-
-        bool actualizado = await _repositorioCompras.ActualizarEstadoOrdenAsync(
-            ordenCompraId,
-            EstadoOrdenCompra.Cancelada.ObtenerDescripcion(),
-            notas);
-
-        // By this point stock has already been reversed, so a failed status update leaves the
-        // order active with its stock removed.
-        if (!actualizado)
-        {
-            return ResultadoOperacion<bool>.Falla(GalneRen.Nucleo.Textos.Servicios.Mx031, GalneRen.Nucleo.Textos.CodigosError.ErrorActualizacion);
         }
 
         if (!esBorradorOrden)
