@@ -190,9 +190,9 @@ public partial class ServicioCatalogo : IServicioCatalogo
         if (string.IsNullOrWhiteSpace(sucursalIdDestino) || string.Equals(sucursalIdDestino.Trim(), sucursalIdActual, StringComparison.OrdinalIgnoreCase))
             return ResultadoOperacion<string>.Exito(sucursalIdActual, GalneRen.Nucleo.Recursos.RecursoSucursal.Resolver(Mdr.FM, Mdr.RJ, Mdr.BG, Mdr.BK));
 
-        // The permission check applies only to an authenticated non-admin session; with no session
-        // or an unauthenticated one the change passes this step.
-        if (_appSesion != null && _appSesion.EstaAutenticado && !_appSesion.TieneRol(RolUsuario.Admin) && !_appSesion.TienePermiso(GalneRen.Nucleo.Recursos.RecursoSucursal.Resolver(Mdr.FW, Mdr.RV, Mdr.BX, Mdr.BY)))
+        // Changing branch needs an authenticated session that is admin or holds the permission;
+        // with no session or an unauthenticated one the change is refused.
+        if (_appSesion == null || !_appSesion.EstaAutenticado || (!_appSesion.TieneRol(RolUsuario.Admin) && !_appSesion.TienePermiso(GalneRen.Nucleo.Recursos.RecursoSucursal.Resolver(Mdr.FW, Mdr.RV, Mdr.BX, Mdr.BY))))
             return ResultadoOperacion<string>.Falla(GalneRen.Nucleo.Recursos.RecursoSucursal.Resolver(Mdr.FX, Mdr.RW, Mdr.BZ, Mdr.U2), GalneRen.Nucleo.Recursos.RecursoSucursal.Resolver(Mdr.FY, Mdr.RX, Mdr.BM, Mdr.Y2));
 
         // Without an operating context the target is not checked against the business's branches,

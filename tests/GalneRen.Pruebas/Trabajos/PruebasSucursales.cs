@@ -55,5 +55,9 @@ public class PruebasSucursales
         Assert.True((await negocios.ReactivarSucursalAsync(norte)).IsExito);
         Assert.Contains(await negocios.ListarSucursalesAsync(sesion.NegocioId), s => s.SucursalId == norte && s.Activo);
         Assert.True((await negocios.ObtenerCajaPorIdAsync(caja.CajaId))!.Activo);
+
+        // With the session closed, the catalogue refuses to switch to the other branch.
+        p.Obtener<IAppSesion>().CerrarSesion();
+        Assert.False((await catalogo.ListarProductosAsync(null, norte)).IsExito);
     }
 }
