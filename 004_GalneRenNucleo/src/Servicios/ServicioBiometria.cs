@@ -22,6 +22,7 @@ public class ServicioBiometria : IServicioBiometria, IDisposable
     private readonly IServicioAuth _servicioAuth;
     private readonly IRepositorioNegocio? _repositorioNegocio;
     private readonly IRepositorioAuditoria? _repositorioAuditoria;
+    private readonly IRepositorioRol? _repositorioRol;
     private readonly ILogger<ServicioBiometria> _logger;
 
     private readonly List<DtoPlantillaHuella> _plantillasCache = new();
@@ -41,7 +42,8 @@ public class ServicioBiometria : IServicioBiometria, IDisposable
         IServicioAuth servicioAuth,
         ILogger<ServicioBiometria> logger,
         IRepositorioNegocio? repositorioNegocio = null,
-        IRepositorioAuditoria? repositorioAuditoria = null)
+        IRepositorioAuditoria? repositorioAuditoria = null,
+        IRepositorioRol? repositorioRol = null)
     {
         _repositorioBiometria = repositorioBiometria;
         _repositorioUsuario = repositorioUsuario;
@@ -50,6 +52,7 @@ public class ServicioBiometria : IServicioBiometria, IDisposable
         _logger = logger;
         _repositorioNegocio = repositorioNegocio;
         _repositorioAuditoria = repositorioAuditoria;
+        _repositorioRol = repositorioRol;
 
         _lectorHuella.HuellaCapturada += SincResultadoLector_HuellaCapturada;
         _lectorHuella.EstadoCambiado += SincResultadoLector_EstadoCambiado;
@@ -235,7 +238,12 @@ public class ServicioBiometria : IServicioBiometria, IDisposable
 
         if (!esAdmin && !string.IsNullOrWhiteSpace(permisoRequerido))
         {
-            return ResultadoOperacion<DtoUsuarioSesion>.Falla(Mensajes.SinPermisoSupervisor, Mensajes.CodigoPermisoDenegado);
+            // Other users need the permission in their role's catalogue, as loaded at login.
+            IEnumerable<string> permisos = _repositorioRol != null && !string.IsNullOrWhiteSpace(usuario.Rol)
+                ? await _repositorioRol.ObtenerClavesPermisosPorRolClaveAsync(usuario.Rol, usuario.NegocioId)
+                : GalneRen.Nucleo.Dominio.Constantes.ConstantesPermisos.ObtenerPermisosPredeterminadosPorRol(usuario.ObtenerRolEnum());
+            if (!permisos.Contains(permisoRequerido, StringComparer.OrdinalIgnoreCase))
+                return ResultadoOperacion<DtoUsuarioSesion>.Falla(Mensajes.SinPermisoSupervisor, Mensajes.CodigoPermisoDenegado);
         }
 
         if (_repositorioAuditoria != null && !string.IsNullOrEmpty(accionAuditoria))

@@ -74,6 +74,9 @@ public class PruebasUsuarios
         var porHuella = await biometria.IniciarSesionConHuellaAsync(dedo!.BytesMuestra, sesion.CajaId);
         Assert.True(porHuella.IsExito, porHuella.Mensaje);
         Assert.Equal((ana.UsuarioId, RolUsuario.Inventarista), (porHuella.Datos!.UsuarioId, p.Obtener<IAppSesion>().Rol));
+        // Her finger authorises what her role allows, and only that.
+        Assert.True((await biometria.ValidarSupervisorHuellaAsync(muestras[0], "inventario.ajuste_stock")).IsExito);
+        Assert.False((await biometria.ValidarSupervisorHuellaAsync(muestras[0], "caja.corte_z")).IsExito);
 
         // Deactivated as Organización's switch does: neither the finger nor the password lets her in.
         leida.Activo = false;
